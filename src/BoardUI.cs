@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
-using Rules = EconomyOverhaul.Mods.Common.MissionBoard;
 namespace EconomyOverhaul
 {
     /// <summary>One order for every mission list the board shows.</summary>

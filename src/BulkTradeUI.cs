@@ -180,6 +180,14 @@ namespace EconomyOverhaul
             }
         }
 
+        // Each pill names its action and, for a batch, the count ("Sell x10"), at its own text size.
+        void Apply(GoPointerButton button, TradeAction action, int quantity)
+        {
+            TextMesh label = button == loan ? loanText : Fields.Get<TextMesh>(button, "text");
+            label.characterSize = action == TradeAction.Buy ? buyTextSize : action == TradeAction.Sell ? sellTextSize : loanTextSize;
+            label.text = action + (quantity > 1 ? " x" + quantity : "");
+        }
+
         internal void ResetCart()
         {
             // Also rebinds to the island open now, so CartSelected stays false until toggled

@@ -85,6 +85,48 @@ namespace EconomyOverhaul
 			for (int n = s.events.Count; n < 5; n++) if (!Create(day)) break;
 		}
 
+		/// <summary>Starts one event: a managed port short of a good that another managed port
+		/// makes, not picked before while others remain. Its supply drops to the demand target and
+		/// the producer's rises to the producer target. False when nothing fits.</summary>
+		private static bool Create(int day)
+		{
+			DemandState s = State;
+			int[] ports = Ports();
+			var options = new List<(int port, int good, int producer)>();
+			for (int pass = 0; pass < 2 && options.Count == 0; pass++)
+			{
+				// Once every fitting pick has been used, the picked lists start over.
+				if (pass == 1) { s.pickedGoods.Clear(); s.pickedPorts.Clear(); }
+				foreach (int good in Goods())
+				{
+					if (s.pickedGoods.Contains(good) || s.events.Any(e => e.good == good)) continue;
+					int[] producers = ports.Where(p => MarketEntry.Supply.TryGet(p, out SupplyRow r) && good < r.Production.Length && Rules.DemandProducer(r.Production[good])).ToArray();
+					if (producers.Length == 0) continue;
+					foreach (int port in ports)
+					{
+						if (s.pickedPorts.Contains(port) || !MarketEntry.Supply.TryGet(port, out SupplyRow row)) continue;
+						float production = good < row.Production.Length ? row.Production[good] : 0f;
+						if (Rules.DemandFits(production, World.Market(port).currentSupply[good], MarketEntry.Economy.Cap(port)))
+							options.Add((port, good, producers[UnityEngine.Random.Range(0, producers.Length)]));
+					}
+				}
+			}
+			if (options.Count == 0) return false;
+			var pick = options[UnityEngine.Random.Range(0, options.Count)];
+			IslandMarket demand = World.Market(pick.port), producer = World.Market(pick.producer);
+			float before = demand.currentSupply[pick.good];
+			demand.currentSupply[pick.good] = Rules.DemandTarget(MarketEntry.Economy.Cap(pick.port));
+			float made = producer.currentSupply[pick.good];
+			producer.currentSupply[pick.good] = Rules.ProducerTarget(MarketEntry.Economy.Cap(pick.producer), made);
+			var e = new DemandEvent { id = s.nextId++, demand = pick.port, producer = pick.producer, good = pick.good, startDay = day,
+				amount = before - demand.currentSupply[pick.good], added = producer.currentSupply[pick.good] - made };
+			s.events.Add(e);
+			s.pickedGoods.Add(pick.good);
+			s.pickedPorts.Add(pick.port);
+			Plugin.Log?.LogInfo($"Demand event {e.id} created: good {e.good} at port {e.demand} (producer {e.producer}), day {day}.");
+			return true;
+		}
+
 		internal static void CheckAll()
 		{
 			// Snapshot, because Check can call End, which removes from the list being walked.

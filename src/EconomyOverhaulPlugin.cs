@@ -25,28 +25,26 @@ namespace EconomyOverhaul
         }
     }
 
-    [HarmonyPatch(typeof(TavernRumorsDude), "ClickDrinkButton")]
     internal static class RumorDrinkPatch
     {
         /// <summary>
         /// Records the rounded drink amount for the duration of the click. -1 means no bottle.
         /// </summary>
-        static void Prefix(ShipItemBottle ___currentDrink) { Fleet.RumorDrink = ___currentDrink ? Mathf.RoundToInt(___currentDrink.amount) : -1; }
+        internal static void Prefix(ShipItemBottle ___currentDrink) { Fleet.RumorDrink = ___currentDrink ? Mathf.RoundToInt(___currentDrink.amount) : -1; }
         /// <summary>
         /// Clears the amount whether or not the click throws, and passes any exception on
         /// unchanged.
         /// </summary>
-        static Exception Finalizer(Exception __exception) { Fleet.RumorDrink = -1; return __exception; }
+        internal static Exception Finalizer(Exception __exception) { Fleet.RumorDrink = -1; return __exception; }
     }
 
-    [HarmonyPatch(typeof(TavernRumorsDude), "OnTriggerEnter")]
     internal static class RumorRefusedDrinkPatch
     {
         /// <summary>
         /// Remembers the drink held before the game takes a new one.
         /// </summary>
-        static void Prefix(ShipItemBottle ___currentDrink, out ShipItemBottle __state) { __state = ___currentDrink; }
-        static void Postfix(TavernRumorsDude __instance, ref ShipItemBottle ___currentDrink, ShipItemBottle __state)
+        internal static void Prefix(ShipItemBottle ___currentDrink, out ShipItemBottle __state) { __state = ___currentDrink; }
+        internal static void Postfix(TavernRumorsDude __instance, ref ShipItemBottle ___currentDrink, ShipItemBottle __state)
         {
             // Only a newly taken drink that the rules reject is undone. The earlier drink is
             // restored, and the button shows only if that drink exists.
@@ -116,31 +114,28 @@ namespace EconomyOverhaul
         public double seen;
     }
 
-    [HarmonyPatch(typeof(EconomyUI), "OpenUI")]
     internal static class TradeBookOpenPatch
     {
         /// <summary>
         /// First priority, so the book opens before other postfixes on OpenUI.
         /// </summary>
         [HarmonyPriority(Priority.First)]
-        static void Postfix(EconomyUI __instance) { TradeBook.Open(__instance); }
+        internal static void Postfix(EconomyUI __instance) { TradeBook.Open(__instance); }
     }
 
-    [HarmonyPatch(typeof(EconomyUI), "CloseUI")]
     internal static class TradeBookClosePatch
     {
         /// <summary>
         /// Close runs before the game tears the screen down, and Closed runs once it has.
         /// </summary>
-        static void Prefix() { TradeBook.Close(); }
-        static void Postfix() { TradeBook.Closed(); }
+        internal static void Prefix() { TradeBook.Close(); }
+        internal static void Postfix() { TradeBook.Closed(); }
     }
 
-    [HarmonyPatch]
     internal static class TradeBookSavePatch
     {
         // The game writes the file from an enumerator; keep the view out of that capture.
-        static MethodBase TargetMethod()
+        internal static MethodBase TargetMethod()
         {
             return AccessTools.EnumeratorMoveNext(AccessTools.Method(typeof(SaveLoadManager), "DoSaveGame"));
         }
@@ -148,8 +143,8 @@ namespace EconomyOverhaul
         /// This patches MoveNext, so the view is hidden and restored around each step of the save.
         /// The finalizer restores it even when a step throws.
         /// </summary>
-        static void Prefix(out bool __state) { __state = TradeBook.HideView(); }
-        static Exception Finalizer(Exception __exception, bool __state)
+        internal static void Prefix(out bool __state) { __state = TradeBook.HideView(); }
+        internal static Exception Finalizer(Exception __exception, bool __state)
         {
             if (__state) TradeBook.ShowView();
             return __exception;

@@ -19,5 +19,13 @@ namespace EconomyOverhaul
                 while ((line = reader.ReadLine()) != null) yield return line.Split(',');
             }
         }
+
+        // The embedded data names that start with prefix, without the "EconomyOverhaul.Data." root.
+        internal static IEnumerable<string> Names(string prefix)
+        {
+            const string root = "EconomyOverhaul.Data.";
+            foreach (string name in typeof(Embedded).Assembly.GetManifestResourceNames())
+                if (name.StartsWith(root + prefix, System.StringComparison.Ordinal)) yield return name.Substring(root.Length);
+        }
     }
 }

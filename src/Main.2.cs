@@ -72,22 +72,10 @@ namespace EconomyOverhaul
 
         void Update()
         {
-            WoodPlanks.Tick();
-            RentalSign.Poll();
             if (!Startup.Running) BottleneckCompatibility.Poll();
-            // While preparing, only the pump runs; world ticking and the trade book watch are held
-            // back.
-            if (Startup.IsPreparing) Startup.Pump(250.0, 16384);
-            else
-            {
-                World.Tick();
-                TradeBook.Watch();
-            }
-            // This runs after the pump, so a save held back during preparation can go out on the
-            // frame it finishes.
-            Startup.SaveWhenReady();
-            World.SaveRetryTick();
-            VisibleTraders.Update();
+            // The frame's steps in their order: while preparing, only the pump runs in place of the
+            // world tick and the trade book watch, and a save held back then goes out after it.
+            foreach (System.Action step in Lifecycle.Frame) step();
         }
 
         void FixedUpdate() { VisibleTraders.FixedUpdate(); }

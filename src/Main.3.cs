@@ -6,9 +6,8 @@ using HarmonyLib;
 using UnityEngine;
 
 namespace EconomyOverhaul {
-[HarmonyPatch(typeof(CurrencyExchangeUI), "OpenUI")]
 internal static class FxBoothOpenPatch {
-	private static void Postfix(CurrencyExchangeUI __instance) {
+	internal static void Postfix(CurrencyExchangeUI __instance) {
 		FxBooth.For(__instance).Open();
 	}
 }
@@ -57,9 +56,8 @@ internal static class FxBoothRefreshPatch {
 	}
 }
 
-[HarmonyPatch(typeof(CurrencyExchangeUI), "UpdateTexts")]
 internal static class FxBoothTextPatch {
-	private static void Postfix(CurrencyExchangeUI __instance) {
+	internal static void Postfix(CurrencyExchangeUI __instance) {
 		FxBooth.For(__instance).Text();
 	}
 }
@@ -174,16 +172,14 @@ public sealed class FxQuantityButton : MonoBehaviour {
 	}
 }
 
-[HarmonyPatch(typeof(CurrencyExchangeUI), "OpenUI")]
 internal static class FxQuantityOpenPatch {
-	private static void Postfix(CurrencyExchangeUI __instance) {
+	internal static void Postfix(CurrencyExchangeUI __instance) {
 		FxQuantityButton.Attach(__instance);
 	}
 }
 
-[HarmonyPatch(typeof(CurrencyExchangeUIButton), "OnActivate")]
 internal static class FxQuantityClickPatch {
-	private static bool Prefix(CurrencyExchangeUIButton __instance) {
+	internal static bool Prefix(CurrencyExchangeUIButton __instance) {
 		if (!FxQuantityButton.IsAmountButton(__instance))
 			return true;
 		// Clicks on disabled buttons or a closed booth are swallowed rather than passed to the
@@ -495,7 +491,7 @@ internal static class FxShops {
 		// A crate still holding items cannot be sold, so its contents are not destroyed along with
 		// it.
 		if (!playerBuy && crate && crate.containedItems.Count > 0) {
-			Loans.Notify("Cannot sell with items inside");
+			Notice.Show("Cannot sell with items inside");
 			return;
 		}
 		MoneyQuote quote;
@@ -504,13 +500,13 @@ internal static class FxShops {
 		try {
 			quote = Quote(shop, item);
 		} catch (OverflowException) {
-			Loans.Notify("Price exceeds wallet limit");
+			Notice.Show("Price exceeds wallet limit");
 			return;
 		}
 		int total = quote.Total;
 		// A purchase fails outright rather than leaving the wallet negative.
 		if (playerBuy && PlayerGold.currency[currency] < total) {
-			Loans.Notify("Not enough money");
+			Notice.Show("Not enough money");
 			return;
 		}
 		if (!playerBuy) {
@@ -531,14 +527,14 @@ internal static class FxShops {
 				long loanBalance = PlayerGold.currency[loanCurrency]
 					- (long)settlement.Shortfall;
 				if (loanBalance < int.MinValue) {
-					Loans.Notify("Wallet limit exceeded");
+					Notice.Show("Wallet limit exceeded");
 					return;
 				}
 			}
 			// Compared in long so a payout that would push the sale currency past int.MaxValue is
 			// refused before any wallet or item state changes.
 			if ((long)PlayerGold.currency[currency] + payout > int.MaxValue) {
-				Loans.Notify("Wallet limit exceeded");
+				Notice.Show("Wallet limit exceeded");
 				return;
 			}
 			// Sale proceeds are replaced by what remains after the loan is settled, so the wallet
@@ -668,6 +664,7 @@ internal static class ActiveShopQuotePatch {
 
 internal sealed class TradeUnit {
 	internal Good Cargo;
+	internal int Raw;   // the unit's undamaged price before currency and fees, what Fx.Quote starts from
 	internal MoneyQuote Quote;
 	internal int Principal;
 	internal int Interest;

@@ -85,6 +85,12 @@ namespace EconomyOverhaul {
 			Content.SetLive(on);
 			return info;
 		}
+		// The pack that holds the Bottleneck port goes live or not with it; the other packs stay as they are.
+		internal static void SetBottleneckEnabled(bool enabled) {
+			ContentPack bottleneck = Content.Packs.FirstOrDefault(p => p.Ports.Any(r => r.Port == BottleneckCompatibility.PortId));
+			if (bottleneck == null) return;
+			foreach (string line in SetPacks(Content.Packs.Where(p => p == bottleneck ? enabled : Content.IsLive(p)).ToList())) Plugin.Log.LogInfo(line);
+		}
 		internal static void Apply(IslandMarket m) {
 			SupplyRow row;
 			if (!TryGet(m.GetPortIndex(), out row)) return;

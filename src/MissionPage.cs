@@ -46,8 +46,8 @@ namespace EconomyOverhaul
 
             // The category is shown unless it is general goods; fragile goods
             // are flagged beside it.
-            categoryLabel.gameObject.SetActive(category2 != MissionCategory.GeneralGoods);
-            category.gameObject.SetActive(category2 != MissionCategory.GeneralGoods);
+            categoryLabel.gameObject.SetActive(category2 != MissionCategory.None);
+            category.gameObject.SetActive(category2 != MissionCategory.None);
             category.text = Rules.CategoryName(category2) + ((modifiers & MissionModifier.Fragile) != 0 ? " (FRAGILE)" : "");
 
             // Postal Expansion's letter location goes under the destination

@@ -17,5 +17,8 @@ namespace EconomyOverhaul
         public int category;
         [OptionalField]
         public int modifiers;
+        /// <summary>The good count offered to the player when it differs from the mission's own; 0 otherwise.</summary>
+        [OptionalField]
+        public int offered;
         }
     }

@@ -4,17 +4,15 @@ using HarmonyLib;
 
 namespace EconomyOverhaul
 {
-    [HarmonyPatch(typeof(StartMenu), "StartNewGame")]
     static class NewGamePatch
     {
         /// <summary>
         /// First priority lets this mod's new-game reset run before other mods' prefixes.
         /// </summary>
         [HarmonyPriority(Priority.First)]
-        static void Prefix() { World.NewGame(); }
+        internal static void Prefix() { World.NewGame(); }
     }
 
-    [HarmonyPatch(typeof(SaveLoadManager), "LoadGame")]
     static class BeginLoadPatch
     {
         /// <summary>
@@ -22,8 +20,8 @@ namespace EconomyOverhaul
         /// reset state instead of carrying the old data over. Loading is true only while LoadGame
         /// runs.
         /// </summary>
-        static void Prefix() { World.Reset(); World.Loading = true; GameState.modData.Remove(Plugin.Guid); }
-        static void Postfix() { World.Loading = false; }
+        internal static void Prefix() { World.Reset(); World.Loading = true; GameState.modData.Remove(Plugin.Guid); }
+        internal static void Postfix() { World.Loading = false; }
     }
 
     [HarmonyPatch(typeof(SaveLoadManager), "SaveModData")]

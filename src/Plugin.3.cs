@@ -19,10 +19,9 @@ namespace EconomyOverhaul
     /// Items other than crates are snapped after the game's own alt-activate has run; crates are
     /// left to the prefix patch so none is snapped twice.
     /// </summary>
-    [HarmonyPatch(typeof(GoPointerButton), "OnAltActivate", new[] { typeof(GoPointer) })]
     static class PalletItemSnapPatch
     {
-        static void Postfix(GoPointerButton __instance, GoPointer activatingPointer)
+        internal static void Postfix(GoPointerButton __instance, GoPointer activatingPointer)
         {
             if (WoodPallets.Registered && __instance is ShipItem item && item is not ShipItemCrate)
                 WoodPallets.Snap(item, activatingPointer);
@@ -32,10 +31,9 @@ namespace EconomyOverhaul
     /// <summary>
     /// Runs every pointer frame to draw the snap preview after the pointer has moved.
     /// </summary>
-    [HarmonyPatch(typeof(GoPointer), "LateUpdate")]
     static class PalletPointerPatch
     {
-        static void Postfix(GoPointer __instance)
+        internal static void Postfix(GoPointer __instance)
         {
             if (WoodPallets.Registered) WoodPallets.Ghost(__instance);
         }
@@ -84,27 +82,25 @@ namespace EconomyOverhaul
         }
     }
 
-    [HarmonyPatch(typeof(ShipItem), "OnPickup")]
     static class PalletPickupPatch
     {
         /// <summary>
         /// Runs before the game's pickup so pallet state is read while the item is still in its
         /// resting place.
         /// </summary>
-        static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance)
         {
             if (WoodPallets.Registered) WoodPallets.PickedUp(__instance);
         }
     }
 
-    [HarmonyPatch(typeof(ItemRigidbody), "FixedUpdate")]
     static class PalletCarryStepPatch
     {
         /// <summary>
         /// After each physics step of a carried body, so carried loads follow where the body ended
         /// up.
         /// </summary>
-        static void Postfix(ItemRigidbody __instance)
+        internal static void Postfix(ItemRigidbody __instance)
         {
             if (WoodPallets.Carrying) WoodPallets.AfterStep(__instance);
         }
@@ -121,13 +117,12 @@ namespace EconomyOverhaul
             !WoodPallets.Carrying || !WoodPallets.Riding(__instance);
     }
 
-    [HarmonyPatch(typeof(ShipItem), "DestroyItem")]
     static class PalletRemovePatch
     {
         /// <summary>
         /// Before destruction, so the pallet bookkeeping can still reach the item.
         /// </summary>
-        static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance)
         {
             if (WoodPallets.Registered) WoodPallets.Removed(__instance);
         }

@@ -6,10 +6,9 @@ namespace EconomyOverhaul
     // inventory, crate withdrawal, removal and nailing.
 
     // Runs the unblocked drop for poles and planks before the pointer's own late update.
-    [HarmonyPatch(typeof(GoPointer), "LateUpdate")]
     internal static class RodUnblockedDropPatch
     {
-        private static void Prefix(GoPointer __instance)
+        internal static void Prefix(GoPointer __instance)
         {
             if (WoodPoles.Registered || WoodPlanks.Registered) WoodPoles.UnblockedDrop(__instance);
         }
@@ -35,15 +34,14 @@ namespace EconomyOverhaul
 
     // Picking up a pole takes along the things locked on it and resets its lean. A sold pole
     // marked in the inventory comes out braced, and a notice is shown for it.
-    [HarmonyPatch(typeof(ShipItem), "OnPickup")]
     internal static class PolePickupPatch
     {
-        private static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance)
         {
             if (WoodPoles.Registered) PoleCarry.PickedUp(__instance);
         }
 
-        private static void Postfix(ShipItem __instance)
+        internal static void Postfix(ShipItem __instance)
         {
             // A plank is reset only in its end mode and never goes through the inventory brace or
             // the notice below.
@@ -53,12 +51,11 @@ namespace EconomyOverhaul
             // The marked amount is read and cleared inside TakenOut, so this must run before
             // anything else reads or resets the pole's amount.
             if (__instance.sold) InventoryBrace.TakenOut(__instance);
-            if (__instance.sold) Loans.Notify(WoodPoles.PickupNotice(__instance));
+            if (__instance.sold) Notice.Show(WoodPoles.PickupNotice(__instance));
         }
     }
 
     // Runs after the deft hands pickup; a sold rod the pointer picks up is handed to its hold.
-    [HarmonyPatch(typeof(GoPointer), "PickUpItem")]
     internal static class PoleDeftPickupPatch
     {
         /// <summary>
@@ -66,7 +63,7 @@ namespace EconomyOverhaul
         /// overwritten by that mod's own postfix.
         /// </summary>
         [HarmonyAfter("com.melterio.defthands")]
-        private static void Postfix(PickupableItem item)
+        internal static void Postfix(PickupableItem item)
         {
             ShipItem sold = item as ShipItem;
             if (sold != null && WoodPoles.IsRod(sold) && sold.sold) DeftHands.Hold(sold);
@@ -130,10 +127,9 @@ namespace EconomyOverhaul
 
     // A destroyed item lets go of whatever it carries and leaves any pole it rides. A nailed pole
     // that is destroyed is also untied from its tarps and let out of their run.
-    [HarmonyPatch(typeof(ShipItem), "DestroyItem")]
     internal static class PoleRemovePatch
     {
-        private static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance)
         {
             // Skipped when nothing is carried, which keeps every destroy call cheap.
             if (PoleCarry.Active) PoleCarry.Removed(__instance);

@@ -6,7 +6,6 @@ namespace EconomyOverhaul
 /// While the rental panel is open, Escape, F10 or the controller's back button close the panel
 /// instead of reaching the game's own menu.
 /// </summary>
-[HarmonyLib.HarmonyPatch(typeof(InputHandler), nameof(InputHandler.EscapeEventCatch))]
 internal static class RentalPanelEscapePatch
 {
     internal static bool Prefix(bool __runOriginal)

@@ -196,7 +196,7 @@ namespace EconomyOverhaul
             // from repeating while hovering near 80.
             if (cleats.Any(m => m.spring != null && m.spring.connectedBody != null && !Rentals.Tied(boat, m.transform)) && Rentals.NearBerth(boat, 80f))
             {
-                if (!occupiedNoted) Loans.Notify("Berth occupied: move the other ship");
+                if (!occupiedNoted) Notice.Show("Berth occupied: move the other ship");
                 occupiedNoted = true;
                 return;
             }

@@ -38,20 +38,18 @@ namespace EconomyOverhaul
     }
 
     /// <summary>The trader's read rides the same warm-up as the rest.</summary>
-    [HarmonyPatch(typeof(EconomyUI), nameof(EconomyUI.OpenUI))]
     static class PrepareTradePatch
     {
         /// <summary>
         /// Returning false skips the original method, so the screen does not open during warm-up.
         /// </summary>
-        static bool Prefix() => !Startup.BlocksGameplay;
+        internal static bool Prefix() => !Startup.BlocksGameplay;
     }
 
     /// <summary>The mission screen, same rule.</summary>
-    [HarmonyPatch(typeof(MissionListUI), nameof(MissionListUI.EnablePortMissionUI))]
     static class PrepareMissionsPatch
     {
-        static bool Prefix() => !Startup.BlocksGameplay;
+        internal static bool Prefix() => !Startup.BlocksGameplay;
     }
 
     /// <summary>

@@ -9,12 +9,11 @@ namespace EconomyOverhaul
     /// Patches the hammer's alt-use so that tarps tied to an item are untied when the hammer pulls
     /// its nail.
     /// </summary>
-    [HarmonyPatch(typeof(ShipItemHammer), "OnAltActivate", new Type[]{})]
     static class TarpUnnailPatch
     {
         [HarmonyPriority(Priority.First)]
         [HarmonyBefore("com.dizzy.sailwind.nudge")]
-        static void Prefix(ShipItemHammer __instance, out ShipItem __state)
+        internal static void Prefix(ShipItemHammer __instance, out ShipItem __state)
         {
             // Only a sold hammer in hand can un-nail; the item it points at is captured before the
             // original runs, because afterwards the pointer may no longer resolve to it.
@@ -25,7 +24,7 @@ namespace EconomyOverhaul
             __state = item && item.nailed ? item : null;
         }
 
-        static void Postfix(ShipItem __state)
+        internal static void Postfix(ShipItem __state)
         {
             // Acts only if the item really came loose during the call; a still-nailed item means
             // the hammer did nothing to it.
@@ -37,17 +36,15 @@ namespace EconomyOverhaul
         }
     }
 
-    [HarmonyPatch(typeof(GoPointer), "LateUpdate")]
     static class TarpAimPatch
     {
-        static void Postfix(GoPointer __instance)
+        internal static void Postfix(GoPointer __instance)
         {
             // Runs after the game has updated what the pointer aims at this frame.
             if (Tarps.Registered) Tarps.Watch(__instance);
         }
     }
 
-    [HarmonyPatch(typeof(GoPointer), "PickUpItem")]
     static class PackHoldPatch
     {
         /// <summary>
@@ -55,7 +52,7 @@ namespace EconomyOverhaul
         /// </summary>
         internal static readonly Vector3 Hold = new Vector3(0f, -0.6f, 1f);
 
-        static void Postfix(GoPointer __instance, PickupableItem item)
+        internal static void Postfix(GoPointer __instance, PickupableItem item)
         {
             // Only big items that are canvas packs get the fixed hold point; other pickups keep
             // the game's own placement.

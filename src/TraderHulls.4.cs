@@ -5,10 +5,10 @@ using System.Linq;
 using System.Collections.Generic;
 
 namespace EconomyOverhaul {
-    internal static partial class TraderHulls {
+    internal static partial class HullStrip {
         // Lists the mesh pieces whose bounds reach more than three metres past the hull's size. Meshes under the ship's own
         // Sail components are not checked.
-        private static string Outside(GameObject copy, int hull) {
+        internal static string Outside(GameObject copy, int hull) {
             Vector2 size = HullData.Size(hull);
             Transform[] sailRoots = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
             List<string> outside = new List<string>();
@@ -39,7 +39,7 @@ namespace EconomyOverhaul {
 
         // Removes every component that is neither wanted nor required by a sibling. Repeated, because stripping an outer
         // component can expose one hidden beneath it.
-        private static int Strip(GameObject root) {
+        internal static int Strip(GameObject root) {
             int total = 0;
             // Stops at six passes, or earlier once a pass removes nothing.
             for (int pass = 0; pass < 6; pass++) {
@@ -91,7 +91,7 @@ namespace EconomyOverhaul {
         }
 
         // True when some OTHER component on the same GameObject declared it needs one of ours.
-        private static bool Required(Component c) {
+        internal static bool Required(Component c) {
             System.Type t = c.GetType();
             // The shared list is refilled on every call.
             c.GetComponents<Component>(siblings);
@@ -135,7 +135,7 @@ namespace EconomyOverhaul {
 
         // Drops inactive children under an active ancestry that are not part of a sail, then any mesh that is larger than
         // 200 units or sits farther than 200 units from the root.
-        private static int DropParts(GameObject root) {
+        internal static int DropParts(GameObject root) {
             Transform[] sailRoots = root.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
             List<Transform> gear = root.GetComponentsInChildren<Transform>(true).Where(t => t != root.transform && !t.gameObject.activeSelf &&
                 ActiveUnder(t.parent, root.transform) && !sailRoots.Any(s => t.IsChildOf(s))).ToList();
@@ -168,7 +168,7 @@ namespace EconomyOverhaul {
 
         // Keeps the root's solid capsule, the colliders the cloth uses and the fifteen largest colliders on the root's body;
         // every other solid collider goes.
-        private static int TrimColliders(GameObject root) {
+        internal static int TrimColliders(GameObject root) {
             Rigidbody body = root.GetComponent<Rigidbody>();
             List<Collider> all = root.GetComponentsInChildren<Collider>(true).Where(c => !c.isTrigger).ToList();
             HashSet<Collider> keep = new HashSet<Collider>();
@@ -225,7 +225,7 @@ namespace EconomyOverhaul {
         }
 
         // World volume of a collider, scaled by its transform.
-        private static float Volume(Collider c) {
+        internal static float Volume(Collider c) {
             Vector3 s = c.transform.lossyScale;
             float v = Mathf.Abs(s.x * s.y * s.z);
             BoxCollider b = c as BoxCollider;
@@ -251,37 +251,6 @@ namespace EconomyOverhaul {
             }
             // Other collider shapes rank last.
             return 0f;
-        }
-
-        internal static IList<Outfit> Outfits {
-            get {
-                return outfits;
-            }
-        }
-
-        // Walks up to the first transform that holds a Modular_Characters child.
-        private static Transform NpcRoot(Transform t) {
-            for (Transform p = t; p; p = p.parent) {
-                // Find looks only at direct children.
-                if (p.Find("Modular_Characters")) {
-                    return p;
-                }
-            }
-            return null;
-        }
-
-        private static string PathUnder(Transform t, Transform root) {
-            List<string> p = new List<string>();
-            // The root's own name is left out, so a sail under a mast gives "Mast/Sail".
-            for (Transform n = t; n && n != root; n = n.parent) {
-                p.Insert(0, n.name);
-            }
-            return string.Join("/", p.ToArray());
-        }
-
-        private static IEnumerable<SkinnedMeshRenderer> Clothes(Transform root) {
-            Transform p = root.Find("Modular_Characters");
-            return p ? p.GetComponentsInChildren<SkinnedMeshRenderer>(true) : Enumerable.Empty<SkinnedMeshRenderer>();
         }
     }
 }

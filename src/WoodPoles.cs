@@ -960,7 +960,7 @@ namespace EconomyOverhaul
             if (step == 0) { return; }
             if (PoleCarry.Carries(held))
             {
-                Loans.Notify("Length fixed: things on the pole");
+                Notice.Show("Length fixed: things on the pole");
                 return;
             }
             if (WoodPlanks.IsPlank(held))
@@ -975,7 +975,7 @@ namespace EconomyOverhaul
                 float plankLength = Rules.PlankLength(stepped);
                 if (plankLength >= 4f || plankLength <= 0.5f)
                 {
-                    Loans.Notify("Wood plank " + Format(plankLength) + (plankLength >= 4f ? " (longest)" : " (shortest)"));
+                    Notice.Show("Wood plank " + Format(plankLength) + (plankLength >= 4f ? " (longest)" : " (shortest)"));
                 }
                 return;
             }
@@ -985,7 +985,7 @@ namespace EconomyOverhaul
             if (next != length) { SetLength(held, next); }
             if (next >= 8f || next <= 0.2f)
             {
-                Loans.Notify("Wood pole " + Format(next) + (next >= 8f ? " (longest)" : " (shortest)"));
+                Notice.Show("Wood pole " + Format(next) + (next >= 8f ? " (longest)" : " (shortest)"));
             }
         }
 
@@ -1001,7 +1001,7 @@ namespace EconomyOverhaul
             if (step == 0) { return; }
             if (PoleCarry.Carries(pole))
             {
-                Loans.Notify(SizeFixed);
+                Notice.Show(SizeFixed);
                 return;
             }
             int steps = DiameterSteps(pole);
@@ -1010,7 +1010,7 @@ namespace EconomyOverhaul
             if (next != steps) { SetShape(pole, Length(pole), next); }
             if (next >= 45 || next <= 0)
             {
-                Loans.Notify("Wood pole " + (Diameter(pole) * 100f).ToString("F1", CultureInfo.InvariantCulture) + " cm across"
+                Notice.Show("Wood pole " + (Diameter(pole) * 100f).ToString("F1", CultureInfo.InvariantCulture) + " cm across"
                     + (next >= 45 ? " (thickest)" : " (thinnest)"));
             }
         }
@@ -1054,7 +1054,7 @@ namespace EconomyOverhaul
             if (step == 0) { return; }
             if (PoleCarry.Carries(plank))
             {
-                Loans.Notify("Length fixed: things on the pole");
+                Notice.Show("Length fixed: things on the pole");
                 return;
             }
             Rules.PlankShape shape = WoodPlanks.Shape(plank);
@@ -1067,7 +1067,7 @@ namespace EconomyOverhaul
             }
             if (width >= 12 || width <= -2)
             {
-                Loans.Notify("Wood plank " + WoodPlanks.Width(plank).ToString("F2", CultureInfo.InvariantCulture) + " m wide"
+                Notice.Show("Wood plank " + WoodPlanks.Width(plank).ToString("F2", CultureInfo.InvariantCulture) + " m wide"
                     + (width >= 12 ? " (widest)" : " (narrowest)"));
             }
         }

@@ -36,10 +36,9 @@ static class CargoRecords
 	}
 }
 
-[HarmonyPatch(typeof(ShipItem), "DestroyItem")]
 static class RetireCargoRecordPatch
 {
-	private static void Prefix(ShipItem __instance, out int __state)
+	internal static void Prefix(ShipItem __instance, out int __state)
 	{
 		__state = 0;
 		// Destruction during loading, before the world is ready or while saving is blocked removes
@@ -54,6 +53,6 @@ static class RetireCargoRecordPatch
 	/// <summary>
 	/// A zero state, set when the prefix skipped the item, is ignored by Destroyed.
 	/// </summary>
-	private static void Postfix(int __state) => CargoRecords.Destroyed(__state);
+	internal static void Postfix(int __state) => CargoRecords.Destroyed(__state);
 }
 }
