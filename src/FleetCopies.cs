@@ -157,7 +157,7 @@ namespace EconomyOverhaul
                 // A null result means every check passed.
                 bad = plan == null ? "no rig"
                     : original == null ? "the game's ship of hull " + hull + " not found"
-                    : TraderRigs.Check(plan, original.GetComponent<BoatCustomParts>(), original.GetComponent<BoatRefs>(), requireDest: true);
+                    : TraderRigs.Check(plan, original.GetComponent<BoatCustomParts>(), original.GetComponent<BoatRefs>(), fleet: true);
             }
             catch (Exception e) { bad = e.GetType().Name + ": " + e.Message; }
             var job = new FleetJob { Key = key, Hull = hull, Rig = rig, Plan = plan, Original = original };

@@ -122,9 +122,10 @@ namespace EconomyOverhaul
         /// <summary>
         /// Before destruction, so the pallet bookkeeping can still reach the item.
         /// </summary>
-        internal static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance, bool __runOriginal)
         {
-            if (WoodPallets.Registered) WoodPallets.Removed(__instance);
+            // A destruction that an earlier prefix cancelled leaves the pallet as it is.
+            if (__runOriginal && WoodPallets.Registered) WoodPallets.Removed(__instance);
         }
     }
 }

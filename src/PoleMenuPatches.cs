@@ -129,8 +129,10 @@ namespace EconomyOverhaul
     // that is destroyed is also untied from its tarps and let out of their run.
     internal static class PoleRemovePatch
     {
-        internal static void Prefix(ShipItem __instance)
+        internal static void Prefix(ShipItem __instance, bool __runOriginal)
         {
+            // A destruction that an earlier prefix cancelled leaves the pole as it is.
+            if (!__runOriginal) return;
             // Skipped when nothing is carried, which keeps every destroy call cheap.
             if (PoleCarry.Active) PoleCarry.Removed(__instance);
             if (WoodPoles.IsPole(__instance) && Tarps.Registered && __instance.nailed)

@@ -127,7 +127,7 @@ namespace EconomyOverhaul {
             if (c is Joint) {
                 return false;
             }
-            if (Keep.Contains(n)) {
+            if (TraderHulls.Keep.Contains(n)) {
                 return true;
             }
             return c.GetType().Assembly.GetName().Name == "Crest" && n.StartsWith("Register");
@@ -138,7 +138,7 @@ namespace EconomyOverhaul {
         internal static int DropParts(GameObject root) {
             Transform[] sailRoots = root.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
             List<Transform> gear = root.GetComponentsInChildren<Transform>(true).Where(t => t != root.transform && !t.gameObject.activeSelf &&
-                ActiveUnder(t.parent, root.transform) && !sailRoots.Any(s => t.IsChildOf(s))).ToList();
+                TraderHulls.ActiveUnder(t.parent, root.transform) && !sailRoots.Any(s => t.IsChildOf(s))).ToList();
             // Destroying a parent already takes its inactive children, so those entries may be
             // null here.
             foreach (Transform g in gear) {

@@ -151,7 +151,7 @@ namespace EconomyOverhaul
             if (v.Slot >= 0 && v.Port >= 0 && VisibleTraders.anchorPlaces.TryGetValue(v.Port, out var list) && list.Remove(v))
             {
                 // A boat sharing this place takes it over once it fits there on its own.
-                if (!v.Shares) { var h = LaneMap.HarbourOf(v.Port); var placed = list.Where(o => !o.Shares).Select(o => new[] { o.AnchorAt.x, o.AnchorAt.y, o.Size.x / 2, o.Size.y / 2 }).ToList();
+                if (!v.Shares) { var h = LaneMap.HarbourOf(v.Port); var placed = list.Where(o => !o.Shares).Select(o => new double[] { o.AnchorAt.x, o.AnchorAt.y, o.Size.x / 2, o.Size.y / 2 }).ToList();
                     // The sharer must lie within 0.1 of the freed place and fit among the
                     // remaining placed boats. Only the first such sharer is promoted.
                     var other = h == null ? null : list.FirstOrDefault(o => o.Shares && (o.AnchorAt - v.AnchorAt).sqrMagnitude < 0.01f

@@ -42,7 +42,7 @@ namespace EconomyOverhaul
                 ? list.Where(o => o != v && !o.Shares).ToList() : new List<VisibleTraders.Visual>();
             // Each entry is centre x, centre y, half length and half beam. Sharing boats are left
             // out because they lie on a place that is already counted.
-            var occupied = places.Select(o => new[] { o.AnchorAt.x, o.AnchorAt.y, o.Size.x / 2, o.Size.y / 2 }).ToList();
+            var occupied = places.Select(o => new double[] { o.AnchorAt.x, o.AnchorAt.y, o.Size.x / 2, o.Size.y / 2 }).ToList();
             if (Rules.AnchorPlace(h.AnchorRadius, occupied, v.Size.x, v.Size.y,
                                   (x, y) => PlaceHeld(v, h, new UnityEngine.Vector2((float)x, (float)y)), out var px, out var py))
             { at = new UnityEngine.Vector2((float)px, (float)py); return true; }

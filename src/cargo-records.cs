@@ -53,6 +53,6 @@ static class RetireCargoRecordPatch
 	/// <summary>
 	/// A zero state, set when the prefix skipped the item, is ignored by Destroyed.
 	/// </summary>
-	internal static void Postfix(int __state) => CargoRecords.Destroyed(__state);
+	internal static void Postfix(int __state, bool __runOriginal) { if (__runOriginal) CargoRecords.Destroyed(__state); }
 }
 }

@@ -1,0 +1,26 @@
+// Stand-in for the game's IslandMarketWarehouseArea: the area by a market where goods the player leaves count as his goods there.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class IslandMarketWarehouseArea : MonoBehaviour
+{
+    private List<Good> goodsInArea = new List<Good>();
+
+    /// <summary>A good counts when no mission holds it.</summary>
+    private bool IsGoodValid(Good good)
+    {
+        return good && good.GetAssignedMission() == null;
+    }
+
+    private void OnTriggerEnter(Collider other)
+    {
+        Good good = other.GetComponentInParent<Good>();
+        if (good && IsGoodValid(good) && !goodsInArea.Contains(good)) goodsInArea.Add(good);
+    }
+
+    private void OnTriggerExit(Collider other)
+    {
+        Good good = other.GetComponentInParent<Good>();
+        if (good) goodsInArea.Remove(good);
+    }
+}

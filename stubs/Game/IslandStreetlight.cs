@@ -1,0 +1,15 @@
+// Stand-in for the game's IslandStreetlight: a street lamp of an island, lit or dark by its manager.
+using UnityEngine;
+
+public class IslandStreetlight : MonoBehaviour
+{
+    public Material offMat;
+    [SerializeField] private Material onMat;
+    public IslandStreetlightsManager streetlightManager;
+
+    public void SetLight(bool on)
+    {
+        Renderer renderer = GetComponent<Renderer>();
+        if (renderer) renderer.sharedMaterial = on ? onMat : offMat;
+    }
+}

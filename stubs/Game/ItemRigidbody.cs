@@ -1,0 +1,77 @@
+// Stand-in for the game's ItemRigidbody: the physics body of an item, which carries the item each physics step unless it is attached or stowed.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ItemRigidbody : MonoBehaviour
+{
+    public bool attached;
+    public bool inStove;
+    private ShipItem item;
+    private Rigidbody body;
+    private BoxCollider boxCol;
+    private Transform currentInventorySlot;
+    private Transform currentBox;
+    private Transform walkCol;
+
+    public ShipItem GetShipItem()
+    {
+        if (!item) item = GetComponentInParent<ShipItem>();
+        return item;
+    }
+
+    public Rigidbody GetBody()
+    {
+        if (!body) body = GetComponent<Rigidbody>();
+        return body;
+    }
+
+    public Transform GetCurrentInventorySlot() { return currentInventorySlot; }
+
+    public Transform GetCurrentBox() { return currentBox; }
+
+    public void EnterInventorySlot(Transform slot)
+    {
+        currentInventorySlot = slot;
+        transform.SetParent(slot);
+        transform.localPosition = Vector3.zero;
+        if (GetBody()) body.isKinematic = true;
+    }
+
+    public void ExitInventorySlot()
+    {
+        currentInventorySlot = null;
+        transform.SetParent(null);
+        if (GetBody()) body.isKinematic = false;
+    }
+
+    /// <summary>Moves the body under the walkable collider of the boat the item is on.</summary>
+    public void ForceRigidbodyToWalkCol()
+    {
+        ShipItem ship = GetShipItem();
+        walkCol = ship ? ship.currentWalkCol : null;
+        if (walkCol) transform.SetParent(walkCol, true);
+    }
+
+    /// <summary>The body weighs what its item weighs.</summary>
+    public void UpdateMass()
+    {
+        ShipItem ship = GetShipItem();
+        if (ship && GetBody()) body.mass = ship.mass;
+    }
+
+    /// <summary>An item burnt away in a stove is destroyed; any other free item follows its body.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FixedUpdate()
+    {
+        ShipItem ship = GetShipItem();
+        if (!ship) return;
+        if (inStove && ship.health <= 0f)
+        {
+            ship.DestroyItem();
+            return;
+        }
+        if (attached || currentInventorySlot) return;
+        ship.transform.position = transform.position;
+        ship.transform.rotation = transform.rotation;
+    }
+}

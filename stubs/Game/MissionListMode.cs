@@ -1,0 +1,7 @@
+// Stand-in for the game's MissionListMode: the pages of the mission log.
+public enum MissionListMode
+{
+    missions,
+    reputation,
+    stats
+}

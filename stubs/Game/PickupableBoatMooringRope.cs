@@ -1,0 +1,44 @@
+// Stand-in for the game's PickupableBoatMooringRope: a boat's mooring rope that the player can carry to a cleat.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class PickupableBoatMooringRope : MonoBehaviour
+{
+    public bool held;
+    private GPButtonDockMooring mooredTo;
+    private Vector3 initialLocalPos;
+    private Rigidbody boatRigidbody;
+
+    private void Awake()
+    {
+        initialLocalPos = transform.localPosition;
+        boatRigidbody = GetComponentInParent<Rigidbody>();
+    }
+
+    public Rigidbody GetBoatRigidbody() { return boatRigidbody; }
+
+    public bool IsMoored() { return mooredTo; }
+
+    public bool IsAtInitialPos() { return !held && !mooredTo && transform.localPosition == initialLocalPos; }
+
+    public void MoorTo(GPButtonDockMooring cleat)
+    {
+        mooredTo = cleat;
+        held = false;
+    }
+
+    public void Unmoor()
+    {
+        mooredTo = null;
+    }
+
+    public void ResetRopePos()
+    {
+        Unmoor();
+        held = false;
+        transform.localPosition = initialLocalPos;
+    }
+}

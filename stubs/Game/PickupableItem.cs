@@ -1,0 +1,11 @@
+// Stand-in for the game's PickupableItem: an object the player's pointer can pick up and hold.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class PickupableItem : GoPointerButton
+{
+    public bool big;
+}

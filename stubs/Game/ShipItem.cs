@@ -1,0 +1,115 @@
+// Stand-in for the game's ShipItem: an item aboard or ashore that the player can carry, sell, nail down or stow.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ShipItem : PickupableItem
+{
+    public float amount;
+    public float health = 1f;
+    public int value;
+    public float mass;
+    public bool sold;
+    public bool nailed;
+    public bool wallAttachment;
+    public int daysInStorage;
+    public float heldRotationOffset;
+    public GoPointer held;
+    public ItemRigidbody itemRigidbodyC;
+    public PickupableItemCollisionChecker colChecker;
+    public Transform currentActualBoat;
+    public Transform currentWalkCol;
+
+    private Collider currentBoatCollider;
+    private bool inRangeOfWall;
+    private Vector3 attachPos;
+    private Quaternion attachRot = Quaternion.identity;
+    private ShopArea shopArea;
+    private CargoCarrier currentCarrier;
+    private int currentInventorySlot = -1;
+
+    public ItemRigidbody GetItemRigidbody() { return itemRigidbodyC; }
+
+    public int GetCurrentInventorySlot() { return currentInventorySlot; }
+
+    public void SetInventorySlot(int slot) { currentInventorySlot = slot; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnPickup()
+    {
+        if (currentCarrier) WithdrawFromCarrier();
+        nailed = false;
+    }
+
+    public virtual void OnDrop()
+    {
+        if (inRangeOfWall && wallAttachment)
+        {
+            transform.position = attachPos;
+            transform.rotation = attachRot;
+        }
+        inRangeOfWall = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void ExtraFixedUpdate()
+    {
+        if (!held) inRangeOfWall = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void UpdateLookText()
+    {
+        lookText = sold ? name : name + "\n" + value;
+    }
+
+    /// <summary>The shop sells this item to the player.</summary>
+    public void Sell()
+    {
+        sold = true;
+        shopArea = null;
+    }
+
+    public void InsertIntoCargoCarrier(CargoCarrier carrier)
+    {
+        currentCarrier = carrier;
+        daysInStorage = 0;
+        carrier.cargo.Add(this);
+    }
+
+    public void WithdrawFromCarrier()
+    {
+        if (currentCarrier) currentCarrier.cargo.Remove(this);
+        currentCarrier = null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DestroyItem()
+    {
+        if (currentCarrier) WithdrawFromCarrier();
+        if (itemRigidbodyC && itemRigidbodyC.gameObject != gameObject) Destroy(itemRigidbodyC.gameObject);
+        Destroy(gameObject);
+    }
+
+    private void EnterBoat(Collider boatCollider)
+    {
+        currentBoatCollider = boatCollider;
+        currentWalkCol = boatCollider.transform;
+        currentActualBoat = boatCollider.attachedRigidbody ? boatCollider.attachedRigidbody.transform : boatCollider.transform;
+    }
+
+    private void ExitBoat()
+    {
+        currentBoatCollider = null;
+        currentWalkCol = null;
+        currentActualBoat = null;
+    }
+
+    private void SetUpTargeter(Vector3 position, Quaternion rotation, Mesh mesh)
+    {
+        GoPointerTargeter targeter = held ? held.GetTargeter() : null;
+        if (targeter) targeter.DisplayTargeter(position, rotation, mesh);
+    }
+}

@@ -1,0 +1,31 @@
+// Stand-in for the game's ShipItemBottle: a bottle the player can drink from or fill.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class ShipItemBottle : ShipItem
+{
+    [SerializeField] private float capacity = 1f;
+
+    public float GetCapacity() { return capacity; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Drink()
+    {
+        amount = Mathf.Max(0f, amount - 0.1f * capacity);
+    }
+
+    /// <summary>Clicking another bottle on this one pours it in; says whether it did.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OnItemClick(PickupableItem heldItem)
+    {
+        ShipItemBottle other = heldItem as ShipItemBottle;
+        if (!other || other == this) return false;
+        float poured = Mathf.Min(other.amount, capacity - amount);
+        amount += poured;
+        other.amount -= poured;
+        return poured > 0f;
+    }
+}

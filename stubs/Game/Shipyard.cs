@@ -1,0 +1,90 @@
+// Stand-in for the game's Shipyard: a shipyard that holds a boat for refitting, prices the order and releases the boat.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Shipyard : MonoBehaviour
+{
+    public int region;
+    public int[] availableSailColors = new int[0];
+    public GameObject[] sailPrefabs = new GameObject[0];
+    public Transform editedShipPosition;
+    public Transform shipReleasePosition;
+    public ShipyardPartsInstaller partsInstaller;
+    [SerializeField] private int hullCleaningPrice;
+    [SerializeField] private int repairPrice;
+    [SerializeField] private bool hullCleaningOrdered;
+    [SerializeField] private bool repairOrdered;
+
+    private List<GameObject> boatsInTrigger = new List<GameObject>();
+    private string currentOrderText = "";
+    private int currentOrderTotal;
+    private bool movingShip;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        if (boatsInTrigger == null) boatsInTrigger = new List<GameObject>();
+    }
+
+    public GameObject GetCurrentBoat()
+    {
+        boatsInTrigger.RemoveAll(b => !b);
+        return boatsInTrigger.Count > 0 ? boatsInTrigger[0] : null;
+    }
+
+    public void ReceiveBoat(GameObject boat)
+    {
+        if (!boatsInTrigger.Contains(boat)) boatsInTrigger.Add(boat);
+        if (editedShipPosition) boat.transform.SetPositionAndRotation(editedShipPosition.position, editedShipPosition.rotation);
+        GameState.currentShipyard = this;
+    }
+
+    public bool IncludeHullCleaning() { return hullCleaningOrdered; }
+
+    public bool IncludeRepair() { return repairOrdered; }
+
+    public void SetOrder(bool hullCleaning, bool repair)
+    {
+        hullCleaningOrdered = hullCleaning;
+        repairOrdered = repair;
+        UpdateOrder(true);
+    }
+
+    /// <summary>Writes the order's lines ("price: item") and total, and shows them when asked.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateOrder(bool updateUI)
+    {
+        List<string> lines = new List<string>();
+        int total = 0;
+        if (IncludeHullCleaning()) { lines.Add(hullCleaningPrice + ": hull cleaning"); total += hullCleaningPrice; }
+        if (IncludeRepair()) { lines.Add(repairPrice + ": hull repair"); total += repairPrice; }
+        string currency = PlayerGold.GetCurrencyName(region);
+        currentOrderTotal = total;
+        currentOrderText = string.Join("\n", lines) + "\n\n TOTAL: " + total + " " + currency;
+        if (!updateUI || !ShipyardUI.instance || !ShipyardUI.instance.shipyardOrderText) return;
+        ShipyardOrderText text = ShipyardUI.instance.shipyardOrderText;
+        text.lines.Clear();
+        text.lines.AddRange(lines);
+        text.SetTotalLine("TOTAL: " + total + " " + currency);
+        text.DisplayCurrentText();
+    }
+
+    /// <summary>Charges the order and lets the boat go at the release position.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DischargeShip()
+    {
+        GameObject boat = GetCurrentBoat();
+        if (!boat) return;
+        PlayerGold.currency[region] -= currentOrderTotal;
+        if (shipReleasePosition) boat.transform.SetPositionAndRotation(shipReleasePosition.position, shipReleasePosition.rotation);
+        boatsInTrigger.Remove(boat);
+        hullCleaningOrdered = false;
+        repairOrdered = false;
+        currentOrderTotal = 0;
+        currentOrderText = "";
+        if (GameState.currentShipyard == this) GameState.currentShipyard = null;
+    }
+}

@@ -1,0 +1,71 @@
+// Stand-in for the game's Shopkeeper: a shopkeeper who prices items and buys and sells them for the island's currency.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Shopkeeper : MonoBehaviour
+{
+    [SerializeField] private IslandEconomy economy;
+    [SerializeField] private ShopArea shop;
+    [SerializeField] private float sellBackMult = 0.5f;
+
+    public void RegisterShop(ShopArea area)
+    {
+        shop = area;
+    }
+
+    public void RegisterShop(GameObject area)
+    {
+        RegisterShop(area.GetComponent<ShopArea>());
+    }
+
+    private int Currency()
+    {
+        IslandMarket market = economy ? economy.GetComponent<IslandMarket>() : null;
+        return market ? (int)market.GetPort().region : 0;
+    }
+
+    /// <summary>The price of an item: its value, less for one the player sells back.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetPrice(ShipItem item)
+    {
+        float price = item.value;
+        if (item.sold) price *= sellBackMult * item.health;
+        return Mathf.RoundToInt(price);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetLocalPrice(ShipItem item)
+    {
+        return GetPrice(item);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetLocalPriceString(ShipItem item)
+    {
+        return GetLocalPrice(item) + " " + PlayerGold.GetCurrencyName(Currency());
+    }
+
+    /// <summary>The player buys an item of the shop.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryToBuyItem(ShipItem item)
+    {
+        int price = GetLocalPrice(item);
+        int currency = Currency();
+        if (item.sold || PlayerGold.currency[currency] < price) return;
+        PlayerGold.currency[currency] -= price;
+        if (shop) shop.itemsForSale.Remove(item);
+        item.Sell();
+    }
+
+    /// <summary>The player sells an item to the shop.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void TryToSellItem(ShipItem item)
+    {
+        if (!item.sold) return;
+        PlayerGold.currency[Currency()] += GetLocalPrice(item);
+        item.DestroyItem();
+    }
+}

@@ -1,0 +1,52 @@
+// Stand-in for the game's TavernRumorsDude: a tavern keeper who tells rumours for a drink.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class TavernRumorsDude : MonoBehaviour
+{
+    public int portIndex;
+    public GameObject drinkButton;
+    public GameObject speechUI;
+    public TextMesh text;
+    private ShipItemBottle currentDrink;
+    private PortRumors rumors;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake()
+    {
+        rumors = GetComponent<PortRumors>();
+        if (speechUI) speechUI.SetActive(false);
+    }
+
+    /// <summary>A full bottle offered to the keeper buys a rumour.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ClickDrinkButton()
+    {
+        if (!currentDrink || currentDrink.amount <= 0f) return;
+        currentDrink.Drink();
+        if (text) text.text = rumors ? rumors.GenerateRumorText(0) : "";
+        if (drinkButton) drinkButton.SetActive(false);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnTriggerEnter(Collider other)
+    {
+        ShipItemBottle bottle = other.GetComponent<ShipItemBottle>();
+        if (!bottle || !bottle.sold) return;
+        currentDrink = bottle;
+        if (speechUI) speechUI.SetActive(true);
+        if (drinkButton) drinkButton.SetActive(true);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnTriggerExit(Collider other)
+    {
+        if (!currentDrink || other.GetComponent<ShipItemBottle>() != currentDrink) return;
+        currentDrink = null;
+        if (drinkButton) drinkButton.SetActive(false);
+        if (speechUI) speechUI.SetActive(false);
+    }
+}
