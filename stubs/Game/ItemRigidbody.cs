@@ -12,6 +12,7 @@ public class ItemRigidbody : MonoBehaviour
     private Transform currentInventorySlot;
     private Transform currentBox;
     private Transform walkCol;
+    private bool onBoat;
 
     public ShipItem GetShipItem()
     {
@@ -49,6 +50,7 @@ public class ItemRigidbody : MonoBehaviour
     {
         ShipItem ship = GetShipItem();
         walkCol = ship ? ship.currentWalkCol : null;
+        onBoat = walkCol;
         if (walkCol) transform.SetParent(walkCol, true);
     }
 

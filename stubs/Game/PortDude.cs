@@ -8,6 +8,7 @@ using UnityEngine;
 public class PortDude : MonoBehaviour
 {
     private Port port;
+    public int shownReputation;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -22,6 +23,8 @@ public class PortDude : MonoBehaviour
     public void ActivateMissionListUI(bool openEconomyUI)
     {
         Port p = GetPort();
+        // The player's reputation where this clerk works, as the mission book shows it.
+        shownReputation = PlayerReputation.GetSaveData()[(int)p.region];
         if (openEconomyUI)
         {
             IslandMarket market = p ? p.GetComponent<IslandMarket>() : null;

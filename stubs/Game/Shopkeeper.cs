@@ -33,8 +33,13 @@ public class Shopkeeper : MonoBehaviour
     {
         float price = item.value;
         if (item.sold) price *= sellBackMult * item.health;
+        // The player's reputation at the shop's port lowers the price by this much a point.
+        Port port = economy ? economy.GetComponent<IslandMarket>().GetPort() : null;
+        if (port) price *= 1f - reputationDiscount * PlayerReputation.GetSaveData()[(int)port.region];
         return Mathf.RoundToInt(price);
     }
+
+    public float reputationDiscount;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetLocalPrice(ShipItem item)

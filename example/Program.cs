@@ -1,0 +1,27 @@
+// The short host: plays the mod loader for the plug-in. It registers the plug-in, adds it to a
+// GameObject (Awake), runs frames (Start, Update, FixedUpdate, OnGUI) in the least world the
+// jobs need, and ends with OnDestroy. The log goes to the console.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using EconomyOverhaul;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+static class Program
+{
+    static int Main()
+    {
+        Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "EconomyOverhaul-example");
+        EngineLoop.Reset();
+        StandInWorld.Build();
+        Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
+        var host = new GameObject("BepInEx_Manager");
+        host.AddComponent<Plugin>();
+        EngineLoop.Frames(300);
+        Object.Destroy(host);
+        Console.WriteLine(EngineLoop.Errors.Count == 0 ? "Frames ran with no error." : EngineLoop.Errors.Count + " errors in the frames.");
+        return EngineLoop.Errors.Count == 0 ? 0 : 1;
+    }
+}
