@@ -19,7 +19,10 @@ static class Program
         Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
         var host = new GameObject("BepInEx_Manager");
         host.AddComponent<Plugin>();
-        EngineLoop.Frames(300);
+        EngineLoop.Frames(10);
+        // A new game: the economy is prepared first, then play begins.
+        StandInWorld.StartMenu.StartNewGame();
+        EngineLoop.Frames(600);
         Object.Destroy(host);
         Console.WriteLine(EngineLoop.Errors.Count == 0 ? "Frames ran with no error." : EngineLoop.Errors.Count + " errors in the frames.");
         return EngineLoop.Errors.Count == 0 ? 0 : 1;

@@ -1,7 +1,153 @@
-// The least world the plug-in's jobs need, as the game would have loaded it.
+// The least world the plug-in's jobs need, as the game would have loaded it before the mod loader
+// starts the plug-in: the ports of ports.csv with their islands and markets, the item prefabs the
+// plug-in reads by index (the goods of goods.csv among them), the ships and the house that the
+// tables name, and the game's singletons. It is built from the plug-in's own embedded tables, so
+// the data and the world agree.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using EconomyOverhaul;
+using UnityEngine;
+
 public static class StandInWorld
 {
+    /// <summary>Where each island lies (x, z), by port; the lanes and charts in data/ are drawn around these.</summary>
+    static readonly Vector2[] IslandAt = { new Vector2(0, 0), new Vector2(2000, 0), new Vector2(0, 3000), new Vector2(2000, 3000), new Vector2(1000, -3000) };
+
+    /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, scroll, lantern, tarp cloth, lumber.</summary>
+    static readonly int[] ItemPrefabs = { 67, 91, 110, 120, 217 };
+
+    public static StartMenu StartMenu;
+
+    /// <summary>The rows of one of the plug-in's embedded tables, header left out.</summary>
+    public static List<string[]> Table(string name)
+    {
+        using var reader = new StreamReader(typeof(Plugin).Assembly.GetManifestResourceStream("EconomyOverhaul.Data." + name));
+        reader.ReadLine();
+        var rows = new List<string[]>();
+        for (string line; (line = reader.ReadLine()) != null;) rows.Add(line.Split(','));
+        return rows;
+    }
+
     public static void Build()
     {
+        GameState.day = 1;
+        GameState.playing = false;
+        GameState.modData.Clear();
+        Refs.shiftingWorld = new GameObject("shifting world").transform;
+        new GameObject("floating origin").AddComponent<FloatingOriginManager>();
+        new GameObject("sun").AddComponent<Sun>();
+        new GameObject("save load manager").AddComponent<SaveLoadManager>();
+        StartMenu = new GameObject("start menu").AddComponent<StartMenu>();
+        var regions = Table("regions.csv");
+        PlayerGold.currency = new int[regions.Count];
+        var market = new GameObject("currency market").AddComponent<CurrencyMarket>();
+        market.currentPrices = regions.Select(r => float.Parse(r[4], CultureInfo.InvariantCulture)).ToArray();
+        var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
+        DebugMarketTracker.goodsAmountSoftCap = 50;
+        tracker.negativePriceMult = tracker.positivePriceMult = 1;
+        Panel<EconomyUI>("economy book");
+        Panel<MissionListUI>("mission book");
+        Panel<CurrencyExchangeUI>("currency exchange");
+
+        // Prefabs sit under an inactive holder, so they never run; copies are made active.
+        var holder = new GameObject("prefabs");
+        holder.SetActive(false);
+        var goods = Table("goods.csv").Select(r => int.Parse(r[0])).ToList();
+        int goodCount = goods.Max() + 1;
+        var directory = new GameObject[goods.Concat(ItemPrefabs).Max() + 1];
+        foreach (int good in goods) directory[good] = Item(holder, good, "good " + good, 100).gameObject;
+        foreach (int index in ItemPrefabs) directory[index] = Item(holder, index, "item " + index, 20).gameObject;
+        directory[217].name = "lumber";
+        new GameObject("prefabs directory").AddComponent<PrefabsDirectory>().directory = directory;
+
+        var ports = Table("ports.csv");
+        Refs.islands = new Transform[ports.Count];
+        Port.ports = new Port[ports.Count];
+        foreach (var row in ports)
+        {
+            int index = int.Parse(row[0]);
+            var island = new GameObject("island " + index).transform;
+            island.SetParent(Refs.shiftingWorld, false);
+            island.localPosition = new Vector3(IslandAt[index].x, 0, IslandAt[index].y);
+            Refs.islands[index] = island;
+            var go = new GameObject(row[1]);
+            go.transform.SetParent(island, false);
+            var port = go.AddComponent<Port>();
+            port.portIndex = index;
+            port.region = (PortRegion)int.Parse(row[3]);
+            port.island = go.AddComponent<IslandEconomy>();
+            var islandMarket = go.AddComponent<IslandMarket>();
+            islandMarket.production = new float[goodCount];
+            islandMarket.currentSupply = new float[goodCount];
+            islandMarket.currentPlayerGoods = new int[goodCount];
+            new GameObject("port dude").AddComponent<PortDude>().transform.SetParent(go.transform, false);
+            Port.ports[index] = port;
+        }
+
+        // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv.
+        foreach (var row in Table("hulls.csv").Where(r => r[1].Length > 0))
+            Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform);
+        foreach (var row in Table("houses.csv"))
+            Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
+    }
+
+    static ShipItem Item(GameObject holder, int index, string name, int value)
+    {
+        var go = Part(name, holder.transform);
+        var item = go.AddComponent<ShipItem>();
+        item.value = value;
+        item.mass = 10;
+        go.AddComponent<SaveablePrefab>().prefabIndex = index;
+        go.AddComponent<Good>();
+        return item;
+    }
+
+    /// <summary>A plain painted box, the shape every part and item here takes.</summary>
+    static GameObject Part(string name, Transform parent)
+    {
+        var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = name;
+        go.transform.SetParent(parent, false);
+        go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+        return go;
+    }
+
+    /// <summary>One of the game's panels with the parts its scene holds: each empty field of a
+    /// part's type (texts, buttons, transforms, objects) gets a child of that name, and so do the
+    /// parts' own fields, one level down.</summary>
+    static T Panel<T>(string name) where T : Component
+    {
+        var panel = new GameObject(name).AddComponent<T>();
+        Fill(panel, 1);
+        return panel;
+    }
+
+    static void Fill(Component c, int depth)
+    {
+        for (var type = c.GetType(); type != typeof(MonoBehaviour) && type != null; type = type.BaseType)
+            foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                bool part = f.FieldType == typeof(TextMesh) || f.FieldType == typeof(Transform) || f.FieldType == typeof(GameObject) || typeof(GoPointerButton).IsAssignableFrom(f.FieldType);
+                if (!part || f.GetValue(c) is UnityEngine.Object held && held) continue;
+                var go = Part(f.Name, c.transform);
+                object made = f.FieldType == typeof(GameObject) ? go : f.FieldType == typeof(Transform) ? go.transform : go.AddComponent(f.FieldType);
+                f.SetValue(c, made);
+                if (depth > 0 && made is Component child && !(made is Transform)) Fill(child, depth - 1);
+            }
+    }
+
+    static void Lot(int saveNumber, string name, bool house, Transform at)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(at, false);
+        go.AddComponent<SaveableObject>().sceneIndex = saveNumber;
+        var lot = go.AddComponent<PurchasableBoat>();
+        lot.isHouse = house;
+        lot.price = house ? 2000 : 1000;
+        if (!house) go.AddComponent<BoatRefs>().masts = new Mast[0];
     }
 }

@@ -10,13 +10,13 @@ public class PurchasableBoat : MonoBehaviour
     public int price;
     public bool isHouse;
     [SerializeField] private GameObject purchaseUI;
-    private bool purchased;
 
-    public bool isPurchased() { return purchased; }
+    // Whether it is bought is kept with the saved object, as its extra setting.
+    public bool isPurchased() { return GetComponent<SaveableObject>().extraSetting; }
 
     public void Purchase()
     {
-        purchased = true;
+        GetComponent<SaveableObject>().extraSetting = true;
         if (purchaseUI) purchaseUI.SetActive(false);
     }
 }
