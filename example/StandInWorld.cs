@@ -17,10 +17,11 @@ public static class StandInWorld
     /// <summary>Where each island lies (x, z), by port; the lanes and charts in data/ are drawn around these.</summary>
     static readonly Vector2[] IslandAt = { new Vector2(0, 0), new Vector2(2000, 0), new Vector2(0, 3000), new Vector2(2000, 3000), new Vector2(1000, -3000) };
 
-    /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, scroll, lantern, tarp cloth, lumber.</summary>
-    static readonly int[] ItemPrefabs = { 67, 91, 110, 120, 217 };
+    /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, lantern, tarp cloth, lumber (and the scroll).</summary>
+    static readonly int[] ItemPrefabs = { 67, 110, 120, 217 };
 
     public static StartMenu StartMenu;
+    static Font Font;
 
     /// <summary>The rows of one of the plug-in's embedded tables, header left out.</summary>
     public static List<string[]> Table(string name)
@@ -34,6 +35,7 @@ public static class StandInWorld
 
     public static void Build()
     {
+        Font = new Font("book font");
         GameState.day = 1;
         GameState.playing = false;
         GameState.modData.Clear();
@@ -46,21 +48,22 @@ public static class StandInWorld
         PlayerGold.currency = new int[regions.Count];
         var market = new GameObject("currency market").AddComponent<CurrencyMarket>();
         market.currentPrices = regions.Select(r => float.Parse(r[4], CultureInfo.InvariantCulture)).ToArray();
+        var goods = Table("goods.csv").Select(r => int.Parse(r[0])).ToList();
+        int goodCount = goods.Max() + 1;
         var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
         DebugMarketTracker.goodsAmountSoftCap = 50;
         tracker.negativePriceMult = tracker.positivePriceMult = 1;
-        Panel<EconomyUI>("economy book");
-        Panel<MissionListUI>("mission book");
-        Panel<CurrencyExchangeUI>("currency exchange");
+        Panel<EconomyUI>("economy book", goodCount);
+        Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
+        Panel<CurrencyExchangeUI>("currency exchange", regions.Count);
 
         // Prefabs sit under an inactive holder, so they never run; copies are made active.
         var holder = new GameObject("prefabs");
         holder.SetActive(false);
-        var goods = Table("goods.csv").Select(r => int.Parse(r[0])).ToList();
-        int goodCount = goods.Max() + 1;
         var directory = new GameObject[goods.Concat(ItemPrefabs).Max() + 1];
-        foreach (int good in goods) directory[good] = Item(holder, good, "good " + good, 100).gameObject;
-        foreach (int index in ItemPrefabs) directory[index] = Item(holder, index, "item " + index, 20).gameObject;
+        foreach (int good in goods) directory[good] = Item<ShipItemCrate>(holder, good, "good " + good, 100).gameObject;
+        foreach (int index in ItemPrefabs) directory[index] = Item<ShipItem>(holder, index, "item " + index, 20).gameObject;
+        directory[91] = Item<ShipItemScroll>(holder, 91, "scroll", 5).gameObject;
         directory[217].name = "lumber";
         new GameObject("prefabs directory").AddComponent<PrefabsDirectory>().directory = directory;
 
@@ -86,6 +89,7 @@ public static class StandInWorld
             islandMarket.currentPlayerGoods = new int[goodCount];
             new GameObject("port dude").AddComponent<PortDude>().transform.SetParent(go.transform, false);
             Port.ports[index] = port;
+            islandMarket.UpdateSelfPriceReport();
         }
 
         // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv.
@@ -95,10 +99,10 @@ public static class StandInWorld
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
     }
 
-    static ShipItem Item(GameObject holder, int index, string name, int value)
+    static T Item<T>(GameObject holder, int index, string name, int value) where T : ShipItem
     {
         var go = Part(name, holder.transform);
-        var item = go.AddComponent<ShipItem>();
+        var item = go.AddComponent<T>();
         item.value = value;
         item.mass = 10;
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
@@ -116,27 +120,50 @@ public static class StandInWorld
         return go;
     }
 
-    /// <summary>One of the game's panels with the parts its scene holds: each empty field of a
-    /// part's type (texts, buttons, transforms, objects) gets a child of that name, and so do the
-    /// parts' own fields, one level down.</summary>
-    static T Panel<T>(string name) where T : Component
+    /// <summary>One of the game's panels with the parts its scene holds, three levels down: each
+    /// empty field of a part's type (texts, buttons, transforms, objects) gets a child of that name,
+    /// a list of buttons gets rows of them (a tab's mode is its row), and the parts' own fields
+    /// are filled one level down.</summary>
+    static T Panel<T>(string name, int rows) where T : Component
     {
         var panel = new GameObject(name).AddComponent<T>();
-        Fill(panel, 1);
+        Fill(panel, Part("area", Part("page", Part("pages", panel.transform).transform).transform).transform, rows, 1);
         return panel;
     }
 
-    static void Fill(Component c, int depth)
+    static bool IsPart(Type t) => t == typeof(TextMesh) || t == typeof(Transform) || t == typeof(GameObject) || typeof(GoPointerButton).IsAssignableFrom(t);
+
+    static object Make(Type t, string name, Transform under)
+    {
+        var go = Part(name, under);
+        if (t == typeof(TextMesh)) { var text = go.AddComponent<TextMesh>(); text.font = Font; return text; }
+        // A button carries its label.
+        if (typeof(GoPointerButton).IsAssignableFrom(t)) Make(typeof(TextMesh), "text", go.transform);
+        return t == typeof(GameObject) ? go : t == typeof(Transform) ? go.transform : go.AddComponent(t);
+    }
+
+    static void Fill(Component c, Transform under, int rows, int depth)
     {
         for (var type = c.GetType(); type != typeof(MonoBehaviour) && type != null; type = type.BaseType)
             foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                bool part = f.FieldType == typeof(TextMesh) || f.FieldType == typeof(Transform) || f.FieldType == typeof(GameObject) || typeof(GoPointerButton).IsAssignableFrom(f.FieldType);
-                if (!part || f.GetValue(c) is UnityEngine.Object held && held) continue;
-                var go = Part(f.Name, c.transform);
-                object made = f.FieldType == typeof(GameObject) ? go : f.FieldType == typeof(Transform) ? go.transform : go.AddComponent(f.FieldType);
+                if (f.FieldType.IsArray && IsPart(f.FieldType.GetElementType()) && f.GetValue(c) == null)
+                {
+                    var list = Array.CreateInstance(f.FieldType.GetElementType(), rows);
+                    for (int i = 0; i < rows; i++)
+                    {
+                        var row = Make(f.FieldType.GetElementType(), f.Name + " " + i, under);
+                        row.GetType().GetField("mode", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.SetValue(row, i);
+                        list.SetValue(row, i);
+                        if (depth > 0 && row is Component part && !(row is Transform)) Fill(part, part.transform, rows, depth - 1);
+                    }
+                    f.SetValue(c, list);
+                }
+                if (!IsPart(f.FieldType) || f.GetValue(c) is UnityEngine.Object held && held) continue;
+                var label = f.FieldType == typeof(TextMesh) ? under.Find(f.Name)?.GetComponent<TextMesh>() : null;
+                object made = label ? label : Make(f.FieldType, f.Name, under);
                 f.SetValue(c, made);
-                if (depth > 0 && made is Component child && !(made is Transform)) Fill(child, depth - 1);
+                if (depth > 0 && made is Component child && !(made is Transform)) Fill(child, child.transform, rows, depth - 1);
             }
     }
 

@@ -1,0 +1,52 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using EconomyOverhaul;
+using UnityEngine;
+using Xunit;
+
+// The plug-in and the engine keep static state, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>
+    /// The plug-in as the example host starts it, in the same stand-in world: registered with the
+    /// loader, added to a GameObject and its first frames run. Like the game, the run loads it once
+    /// and plays new games in it; each test starts its own.
+    /// </summary>
+    public static class PluginHost
+    {
+        public static readonly List<string> Log = new List<string>();
+        static GameObject host;
+
+        public static void Start()
+        {
+            if (host) return;
+            Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "EconomyOverhaul-tests", Guid.NewGuid().ToString("N"));
+            EngineLoop.Reset();
+            BepInEx.Logging.Logger.Listeners.Add(e => Log.Add(e.Level + ": " + e.Data));
+            StandInWorld.Build();
+            Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
+            host = new GameObject("BepInEx_Manager");
+            host.AddComponent<Plugin>();
+            EngineLoop.Frames(3);
+        }
+
+        /// <summary>A new game, prepared and in play, with the log and the frame errors of the test's own.</summary>
+        public static void NewGame()
+        {
+            Start();
+            Log.Clear();
+            EngineLoop.Errors.Clear();
+            StandInWorld.StartMenu.StartNewGame();
+            for (int i = 0; i < 600 && (!World.Ready || Startup.IsPreparing || !GameState.playing); i++) EngineLoop.Frame();
+            Assert.True(World.Ready && !Startup.IsPreparing, "the new game was not prepared");
+        }
+
+        /// <summary>Runs frames of the given length.</summary>
+        public static void Frames(int count, float seconds = 1 / 60f) => EngineLoop.Frames(count, seconds);
+    }
+}

@@ -1,0 +1,25 @@
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    public class PluginStartTests
+    {
+        [Fact]
+        public void LoadsWithEveryPatchAndRunsANewGameWithoutError()
+        {
+            PluginHost.Start();
+            Assert.DoesNotContain(PluginHost.Log, l => l.StartsWith("Error"));
+            var patched = Harmony.GetPatchInfo(AccessTools.Method(typeof(StartMenu), nameof(StartMenu.StartNewGame)));
+            Assert.Contains(patched.Prefixes, p => p.owner == Plugin.Guid);
+            Assert.True(Plugin.Instance.enabled);
+            PluginHost.NewGame();
+            PluginHost.Frames(120);
+            Assert.Empty(EngineLoop.Errors);
+            Assert.DoesNotContain(PluginHost.Log, l => l.StartsWith("Error"));
+        }
+    }
+}
