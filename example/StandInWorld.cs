@@ -54,7 +54,9 @@ public static class StandInWorld
         DebugMarketTracker.goodsAmountSoftCap = 50;
         tracker.negativePriceMult = tracker.positivePriceMult = 1;
         Panel<EconomyUI>("economy book", goodCount);
-        Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
+        var log = Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
+        log.GetComponentsInChildren<Transform>(true).First(t => t.name == "portWelcome").gameObject.AddComponent<TextMesh>().font = Font;
+        new GameObject("ui sounds").AddComponent<UISoundPlayer>();
         Panel<CurrencyExchangeUI>("currency exchange", regions.Count);
 
         // Prefabs sit under an inactive holder, so they never run; copies are made active.
@@ -78,6 +80,8 @@ public static class StandInWorld
             island.localPosition = new Vector3(IslandAt[index].x, 0, IslandAt[index].y);
             Refs.islands[index] = island;
             var go = new GameObject(row[1]);
+            // The port wakes (and takes its place in Port.ports) once its number is set.
+            go.SetActive(false);
             go.transform.SetParent(island, false);
             var port = go.AddComponent<Port>();
             port.portIndex = index;
@@ -88,7 +92,7 @@ public static class StandInWorld
             islandMarket.currentSupply = new float[goodCount];
             islandMarket.currentPlayerGoods = new int[goodCount];
             new GameObject("port dude").AddComponent<PortDude>().transform.SetParent(go.transform, false);
-            Port.ports[index] = port;
+            go.SetActive(true);
             islandMarket.UpdateSelfPriceReport();
         }
 

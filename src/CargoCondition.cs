@@ -98,7 +98,13 @@ namespace EconomyOverhaul
             if (!Settings.FragileEnabled || !item) return false;
             if (Rules.FragileGood(good)) return true;
             CargoState record = CargoRecords.Of(item);
-            return record != null && record.fragile;
+            if (record != null && record.fragile) return true;
+            // Cargo of an accepted fragile mission is fragile while it is on that mission.
+            Good assigned = item.GetComponent<Good>();
+            Mission mission = assigned ? assigned.GetAssignedMission() : null;
+            if (mission == null) return false;
+            Missions.Info(mission, out MissionCategory _, out MissionModifier modifiers);
+            return (modifiers & MissionModifier.Fragile) != 0;
         }
 
         /// <summary>

@@ -103,7 +103,7 @@ namespace EconomyOverhaul
         internal static bool Enabled { get { return Content.ModLoaded(TransportGuid); } }
 
         /// <summary>Whether the Virtual Crew mod is loaded.</summary>
-        internal static bool CrewInstalled { get { return Content.ModLoaded("com.modauthor.virtualcrew"); } }
+        internal static bool CrewInstalled { get { return Content.ModLoaded(OfficeCrew.Guid); } }
 
         // --- the houses' lookup table ------------------------------------
 

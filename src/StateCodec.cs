@@ -425,7 +425,8 @@ namespace EconomyOverhaul
             private static Assembly Resolve(System.Reflection.AssemblyName name)
             {
                 if (name.Name == OwnName) return Own;
-                if (name.Name == CoreName) return Core;
+                // The formatter names the core library's types by their mscorlib name on every runtime.
+                if (name.Name == CoreName || name.Name == "mscorlib") return Core;
                 throw new InvalidDataException("Economic save names an assembly it may not hold: " + name.Name);
             }
 

@@ -97,6 +97,5 @@ public class Mission
     {
         if (missionIndex >= 0 && missionIndex < PlayerMissions.missions.Length && PlayerMissions.missions[missionIndex] == this)
             PlayerMissions.missions[missionIndex] = null;
-        missionIndex = -1;
     }
 }

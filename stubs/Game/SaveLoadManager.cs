@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -28,9 +29,13 @@ public class SaveLoadManager : MonoBehaviour
         if (!currentPrefabs.Contains(prefab)) currentPrefabs.Add(prefab);
     }
 
+    /// <summary>The scene's saveable objects, each at its save number (sceneIndex).</summary>
     public SaveableObject[] GetCurrentObjects()
     {
-        return FindObjectsOfType<SaveableObject>();
+        var found = FindObjectsOfType<SaveableObject>();
+        var objects = new SaveableObject[found.Length == 0 ? 0 : found.Max(o => o.sceneIndex) + 1];
+        foreach (var o in found) objects[o.sceneIndex] = o;
+        return objects;
     }
 
     public List<SaveablePrefab> GetCurrentPrefabs()

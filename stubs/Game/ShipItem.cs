@@ -76,7 +76,6 @@ public class ShipItem : PickupableItem
     {
         currentCarrier = carrier;
         daysInStorage = 0;
-        carrier.cargo.Add(this);
     }
 
     public void WithdrawFromCarrier()

@@ -53,9 +53,9 @@ public class Shopkeeper : MonoBehaviour
         return GetLocalPrice(item) + " " + PlayerGold.GetCurrencyName(Currency());
     }
 
-    /// <summary>The player buys an item of the shop.</summary>
+    /// <summary>The shopkeeper sells an item of the shop: the player buys it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TryToBuyItem(ShipItem item)
+    public void TryToSellItem(ShipItem item)
     {
         int price = GetLocalPrice(item);
         int currency = Currency();
@@ -65,9 +65,9 @@ public class Shopkeeper : MonoBehaviour
         item.Sell();
     }
 
-    /// <summary>The player sells an item to the shop.</summary>
+    /// <summary>The shopkeeper buys an item: the player sells it to the shop.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void TryToSellItem(ShipItem item)
+    public void TryToBuyItem(ShipItem item)
     {
         if (!item.sold) return;
         PlayerGold.currency[Currency()] += GetLocalPrice(item);

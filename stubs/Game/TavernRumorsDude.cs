@@ -29,6 +29,8 @@ public class TavernRumorsDude : MonoBehaviour
         currentDrink.Drink();
         if (text) text.text = rumors ? rumors.GenerateRumorText(0) : "";
         if (drinkButton) drinkButton.SetActive(false);
+        // The drink is taken: the keeper holds none until the next one is offered.
+        currentDrink = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

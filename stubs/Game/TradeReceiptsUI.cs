@@ -33,6 +33,8 @@ public class TradeReceiptsUI : MonoBehaviour
         int final = 0;
         for (int i = 0; i < r.goods.Length; i++)
         {
+            // An unused line holds no good.
+            if (r.goods[i] == 0) continue;
             goods += PrefabsDirectory.instance.GetGood(r.goods[i]).name + "\n";
             amounts += r.tradeAmounts[i] + "\n";
             prices += (r.tradeAmounts[i] != 0 ? r.tradeTotals[i] / r.tradeAmounts[i] : 0) + "\n";

@@ -5,6 +5,7 @@
 //     var go = new GameObject("Plugin");
 //     go.AddComponent<Plugin>();                   // Awake, then OnEnable, at once
 //     Input.SetKey(KeyCode.F10, true);             // keys / mouse / axes for the next frame
+//     GUILayout.Click = "OK";                      // the next GUILayout.Button "OK" drawn is clicked; GUILayout.Drawn lists the texts drawn
 //     EngineLoop.Frame();                          // one frame of 1/60 s: Start (first time), FixedUpdate, Update, LateUpdate, OnGUI ...
 //     EngineLoop.Frames(10, 0.1f);                 // several frames
 //     Object.Destroy(go);                          // OnDisable, OnDestroy; go == null from now on

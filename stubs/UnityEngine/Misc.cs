@@ -206,10 +206,20 @@ namespace UnityEngine
         public static void EndHorizontal() { }
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
+        /// <summary>Host API: the texts of the labels and buttons drawn since the host last cleared the list.</summary>
+        public static readonly System.Collections.Generic.List<string> Drawn = new System.Collections.Generic.List<string>();
+        /// <summary>Host API: the text of a button the player clicks; the next button drawn with it returns true, once.</summary>
+        public static string Click;
+        public static void Label(string text, params GUILayoutOption[] options) { Drawn.Add(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Drawn.Add(text); }
+        public static bool Button(string text, params GUILayoutOption[] options)
+        {
+            Drawn.Add(text);
+            if (text != Click) return false;
+            Click = null;
+            return true;
+        }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(text, options);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
         public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;

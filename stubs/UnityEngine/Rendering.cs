@@ -658,6 +658,7 @@ namespace UnityEngine
         public float spotAngle { get; set; } = 30f;
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
@@ -698,7 +699,9 @@ namespace UnityEngine
         readonly HashSet<(char, int, FontStyle)> m_Requested = new HashSet<(char, int, FontStyle)>();
         public Font() { }
         public Font(string name) { this.name = name; }
-        public Material material { get; set; }
+        Material m_Material;
+        /// <summary>The material its text is drawn with; every font has one.</summary>
+        public Material material { get => m_Material ? m_Material : m_Material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" }; set => m_Material = value; }
         public int fontSize { get; set; } = 16;
         public int lineHeight { get; set; } = 18;
         public int ascent { get; set; } = 14;

@@ -41,8 +41,16 @@ namespace EconomyOverhaul.Tests
             Start();
             Log.Clear();
             EngineLoop.Errors.Clear();
+            // A new game's scene: day one, the markets holding no stock.
+            GameState.day = 1;
+            foreach (var port in Port.ports)
+            {
+                var market = port.GetComponent<IslandMarket>();
+                System.Array.Clear(market.currentSupply, 0, market.currentSupply.Length);
+                System.Array.Clear(market.currentPlayerGoods, 0, market.currentPlayerGoods.Length);
+            }
             StandInWorld.StartMenu.StartNewGame();
-            for (int i = 0; i < 600 && (!World.Ready || Startup.IsPreparing || !GameState.playing); i++) EngineLoop.Frame();
+            for (int i = 0; i < 600 && (!World.Ready || Startup.Running || !GameState.playing); i++) EngineLoop.Frame();
             Assert.True(World.Ready && !Startup.IsPreparing, "the new game was not prepared");
         }
 

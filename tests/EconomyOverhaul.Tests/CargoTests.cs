@@ -1,0 +1,432 @@
+using System.Linq;
+using System.Reflection;
+using EconomyOverhaul;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>Cargo condition (J22 fragile cargo, J23 water), canvas tarps (J24) and the starting items (J25).</summary>
+    public class CargoTests
+    {
+        const int Grain = 1, Tools = 3, Gems = 4;   // goods.csv: 4 is fragile, 3 is waterproof
+
+        /// <summary>A crate of a good, bought and taken in hand aboard a boat: the game's pickup gives it its condition.</summary>
+        static ShipItem Cargo(int good, Transform boat)
+        {
+            var item = Object.Instantiate(PrefabsDirectory.instance.directory[good]).GetComponent<ShipItem>();
+            item.sold = true;
+            item.currentActualBoat = boat;
+            item.OnPickup();
+            return item;
+        }
+
+        [Fact]
+        public void HullImpactDamagesTheFragileCargoAboardAndLowersItsValue()
+        {
+            NewGame();
+            var boat = new GameObject("struck boat").AddComponent<BoatDamage>();
+            var gems = Cargo(Gems, boat.transform);
+            var grain = Cargo(Grain, boat.transform);
+
+            boat.Impact(0.1f);
+
+            Assert.Equal(25, Rules.DamagePercent(CargoCondition.Impact(gems)));
+            Assert.Equal(0.75f, CargoCondition.Factor(gems), 3);
+            Assert.Contains("Cargo Damage: 25%", gems.description);
+            Assert.Equal(1f, CargoCondition.Factor(grain));
+            Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Fragile cargo") && l.EndsWith("25% damaged."));
+        }
+
+        [Theory]
+        [InlineData("other boat")]
+        [InlineData("fragile cargo off")]
+        [InlineData("no added hull damage")]
+        public void HullImpactSparesFragileCargoOnAnotherBoatOrWhenFragileIsOffOrNothingWasAdded(string why)
+        {
+            NewGame();
+            var boat = new GameObject("struck boat").AddComponent<BoatDamage>();
+            var other = new GameObject("other boat");
+            var cargo = Cargo(Gems, why == "other boat" ? other.transform : boat.transform);
+            if (why == "no added hull damage") boat.hullDamage = 1f;
+            if (why == "fragile cargo off") Settings.FragileCargo.Value = false;
+            try { boat.Impact(0.1f); }
+            finally { Settings.FragileCargo.Value = true; }
+            Assert.Equal(0f, CargoCondition.Impact(cargo));
+        }
+
+        /// <summary>A crate of tools on an accepted fragile mission from port 0 to port 1 paying 200 gold, aboard the boat.</summary>
+        static Good FragileMissionTools(BoatDamage boat)
+        {
+            var prefab = PrefabsDirectory.instance.directory[Tools];
+            var mission = new Mission(Port.ports[0], Port.ports[1], prefab, 1, 200, 1f, 0, GameState.day + 10) { missionIndex = 0 };
+            PlayerMissions.missions[0] = mission;
+            World.State.missions.RemoveAll(r => r.slot == 0);
+            World.State.missions.Add(new MissionState
+            {
+                slot = 0, origin = 0, destination = 1, prefab = Tools, dueDay = mission.dueDay, totalPrice = 200,
+                modifiers = (int)MissionModifier.Fragile
+            });
+            var tools = Cargo(Tools, boat.transform);
+            tools.GetComponent<SaveablePrefab>().RegisterToSave();
+            mission.RegisterGood(tools.gameObject);
+            return tools.GetComponent<Good>();
+        }
+
+        [Theory]
+        [InlineData(0f, 200)]
+        [InlineData(0.1f, 75)]
+        public void AFragileMissionsToolsTakeImpactsAndPayDoubleOnlyIntact(float hit, int paid)
+        {
+            NewGame();
+            var boat = new GameObject("struck boat").AddComponent<BoatDamage>();
+            var tools = FragileMissionTools(boat);
+            int region = (int)Port.ports[1].region, gold = PlayerGold.currency[region];
+            try
+            {
+                if (hit > 0) boat.Impact(hit);
+                Assert.Equal(hit * 250f, CargoCondition.Impact(tools.GetComponent<ShipItem>()), 3);
+                tools.Deliver();
+                Assert.Equal(gold + paid, PlayerGold.currency[region]);   // damaged: half of 200, times 0.75 kept
+            }
+            finally { PlayerMissions.missions[0] = null; }
+        }
+
+        /// <summary>The start of a new game holds water damage back; the game lets the start flag go once play is under way.</summary>
+        static void PastTheStartHold()
+        {
+            GameState.justStarted = false;
+            PluginHost.Frames(11, 1f);
+        }
+
+        [Fact]
+        public void SeaWaterWetsCargoAndItDriesOnceOutOfTheWater()
+        {
+            NewGame();
+            PastTheStartHold();
+            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            sea.transform.position = new Vector3(0, 0.5f, 0);
+            var grain = Cargo(Grain, null);
+            grain.transform.position = new Vector3(500, 0, 500);
+            try
+            {
+                PluginHost.Frames(61, 2f);   // two game hours in the sea, past 10% water damage
+                float wet = CargoCondition.Health(grain);
+                Assert.InRange(wet, 70f, 80f);
+                Assert.Equal(0.1f + wet / 100f, CargoCondition.Factor(grain), 3);
+                Assert.Contains("Water Damage: " + Rules.WaterHintPercent(wet) + "%", grain.description);
+                Assert.Equal(WetOutline.Wet, Outline(grain));
+
+                sea.transform.position = new Vector3(0, -10, 0);
+                PluginHost.Frames(61, 2f);
+                Assert.True(CargoCondition.Health(grain) > wet, "the cargo did not dry");
+                Assert.Equal(WetOutline.Drying, Outline(grain));
+            }
+            finally { Object.Destroy(sea.gameObject); }
+        }
+
+        [Theory]
+        [InlineData("waterproof good")]
+        [InlineData("water damage off")]
+        [InlineData("shallow water")]
+        [InlineData("hold after the start")]
+        public void SeaWaterLeavesCargoDryWhenItMayNotHarmIt(string why)
+        {
+            NewGame();
+            if (why != "hold after the start") PastTheStartHold();
+            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            sea.transform.position = new Vector3(0, why == "shallow water" ? -0.4f : 0.5f, 0);   // the crate stands from -0.5 to 0.5
+            var cargo = Cargo(why == "waterproof good" ? Tools : Grain, null);
+            cargo.transform.position = new Vector3(500, 0, 500);
+            if (why == "water damage off") Settings.WaterDamage.Value = false;
+            try
+            {
+                PluginHost.Frames(why == "hold after the start" ? 4 : 61, 2f);
+                Assert.Equal(100f, CargoCondition.Health(cargo));
+            }
+            finally { Settings.WaterDamage.Value = true; Object.Destroy(sea.gameObject); }
+        }
+
+        [Fact]
+        public void RuinedCargoNoLongerDries()
+        {
+            NewGame();
+            PastTheStartHold();
+            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            sea.transform.position = new Vector3(0, 0.5f, 0);
+            var grain = Cargo(Grain, null);
+            grain.transform.position = new Vector3(500, 0, 500);
+            try
+            {
+                PluginHost.Frames(200, 2f);   // six and a half game hours in the sea
+                float ruined = CargoCondition.Health(grain);
+                Assert.True(Rules.Ruined(ruined), "the cargo is not ruined: " + ruined);
+                sea.transform.position = new Vector3(0, -10, 0);
+                PluginHost.Frames(61, 2f);
+                Assert.Equal(ruined, CargoCondition.Health(grain));
+            }
+            finally { Object.Destroy(sea.gameObject); }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void CoveredCargoDriesOnlyByALitLantern(bool lantern)
+        {
+            NewGame();
+            PastTheStartHold();
+            var roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            roof.transform.position = new Vector3(500, 3, 500);
+            roof.transform.localScale = new Vector3(4, 0.2f, 4);
+            var lamp = new GameObject("lantern").AddComponent<ShipItem>();
+            lamp.sold = true;
+            lamp.transform.position = new Vector3(500, 1.2f, 500);
+            var light = new GameObject("light").AddComponent<Light>();
+            light.transform.SetParent(lamp.transform, false);
+            light.range = 10f;
+            light.enabled = lantern;
+            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            sea.transform.position = new Vector3(0, 0.5f, 0);
+            var grain = Cargo(Grain, null);
+            grain.transform.position = new Vector3(500, 0, 500);
+            try
+            {
+                PluginHost.Frames(61, 2f);   // wetter than the 80 that cargo dries back to
+                float wet = CargoCondition.Health(grain);
+                Assert.True(wet < 80f);
+                sea.transform.position = new Vector3(0, -10, 0);
+                PluginHost.Frames(61, 2f);
+                Assert.Equal(lantern, CargoCondition.Health(grain) > wet);
+            }
+            finally { Object.Destroy(sea.gameObject); Object.Destroy(roof); Object.Destroy(lamp.gameObject); }
+        }
+
+        static int Outline(ShipItem cargo) =>
+            cargo.GetComponentsInChildren<cakeslice.Outline>(true).Select(o => o.enabled ? o.color : -1).FirstOrDefault();
+
+        /// <summary>A new game in a world cleared of the tarps and packs of earlier tests (the game loads its scene afresh).</summary>
+        static void NewGame()
+        {
+            foreach (var tarp in TarpCloth.All.ToArray()) Object.DestroyImmediate(tarp.gameObject);
+            foreach (var pack in Object.FindObjectsOfType<ShipItem>().Where(Tarps.IsPack)) Object.DestroyImmediate(pack.gameObject);
+            // A new game starts from the menu, out of play, so the start runs to its end before play.
+            GameState.playing = false;
+            PluginHost.NewGame();
+        }
+
+        static GoPointer pointer;
+
+        /// <summary>The player's one pointer, its hand empty. The game has one; a second would take the canvas pack's tie spots away.</summary>
+        internal static GoPointer Pointer()
+        {
+            if (!pointer) pointer = new GameObject("player pointer").AddComponent<GoPointer>();
+            pointer.DropItem();
+            return pointer;
+        }
+
+        /// <summary>A plain item of the world nailed down where a tarp may be tied.</summary>
+        static ShipItem Post(Vector3 at)
+        {
+            var post = Object.Instantiate(PrefabsDirectory.instance.directory[110]).GetComponent<ShipItem>();
+            post.transform.position = at;
+            post.sold = post.nailed = true;
+            return post;
+        }
+
+        /// <summary>With the pack in hand, R at each post, then E: the tarp is rigged over the corner.</summary>
+        static ShipItem[] RigTarp(GoPointer pointer, ShipItem pack)
+        {
+            pointer.PickUpItem(pack);
+            var posts = new[] { Post(new Vector3(498, 2, 498)), Post(new Vector3(504, 2, 498)), Post(new Vector3(498, 2, 504)) };
+            foreach (var post in posts)
+            {
+                pointer.PointAt(post);
+                post.OnAltActivate(pointer);
+            }
+            Input.SetKey(KeyCode.E, true);
+            PluginHost.Frames(1);
+            Input.SetKey(KeyCode.E, false);
+            PluginHost.Frames(1);
+            return posts;
+        }
+
+        [Fact]
+        public void ACanvasPackRigsATarpOverCargoAndHammeringOutANailUntiesIt()
+        {
+            NewGame();
+            var pointer = Pointer();
+            var pack = Tarps.SpawnPack(new Vector3(510, 0, 510), 100f);
+            var posts = RigTarp(pointer, pack);
+
+            var tarp = Assert.Single(TarpCloth.All);
+            Assert.False(pack, "the pack was not used up");
+            Assert.Equal(posts, tarp.Tied);
+
+            var hammer = new GameObject("hammer").AddComponent<ShipItemHammer>();
+            hammer.sold = true;
+            pointer.PickUpItem(hammer);
+            pointer.PointAt(posts[1]);
+            hammer.OnAltActivate();
+            PluginHost.Frames(1);
+
+            Assert.False(posts[1].nailed);
+            Assert.Empty(TarpCloth.All);
+            Assert.Contains(PluginHost.Log, l => l.EndsWith(": 1 canvas tarp(s) untied from it."));
+            var recovered = Object.FindObjectsOfType<ShipItem>().Single(Tarps.IsPack);
+            Assert.Equal(100f, recovered.health, 1);
+        }
+
+        [Fact]
+        public void ATarpCoversTheCargoUnderIt()
+        {
+            NewGame();
+            Settings.CoverHint.Value = true;
+            try
+            {
+                var under = Cargo(Grain, null);
+                under.transform.position = new Vector3(499, 0, 499);
+                var beside = Cargo(Grain, null);
+                beside.transform.position = new Vector3(520, 0, 520);
+                RigTarp(Pointer(), Tarps.SpawnPack(new Vector3(510, 0, 510), 100f));
+                PastTheStartHold();
+                Assert.Contains("Cover: 100%", under.description);
+                Assert.Contains("Cover: 0%", beside.description);
+            }
+            finally { Settings.CoverHint.Value = false; }
+        }
+
+        [Theory]
+        [InlineData(true, 70f)]
+        [InlineData(false, 100f)]
+        public void ATarpWearsTenADayOnlyWhileWearingIsOn(bool wearing, float left)
+        {
+            NewGame();
+            RigTarp(Pointer(), Tarps.SpawnPack(new Vector3(510, 0, 510), 100f));
+            int day = GameState.day;
+            Settings.TarpWear.Value = wearing;
+            try
+            {
+                GameState.day += 3;
+                Assert.Equal(left, Assert.Single(TarpCloth.All).Health, 1);
+            }
+            finally { GameState.day = day; Settings.TarpWear.Value = true; }
+        }
+
+        [Fact]
+        public void ATarpWornThroughTears()
+        {
+            NewGame();
+            RigTarp(Pointer(), Tarps.SpawnPack(new Vector3(510, 0, 510), 30f));
+            int day = GameState.day;
+            try
+            {
+                GameState.day += 3;
+                PluginHost.Frames(3, 1f);
+                Assert.Empty(TarpCloth.All);
+            }
+            finally { GameState.day = day; }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void RAtAKnotMendsTheTarpWithAPackInHandElseChangesItsColour(bool withPack)
+        {
+            NewGame();
+            var pointer = Pointer();
+            RigTarp(pointer, Tarps.SpawnPack(new Vector3(510, 0, 510), 40f));
+            var tarp = Assert.Single(TarpCloth.All);
+            string colour = tarp.Colour;
+            var pack = Tarps.SpawnPack(new Vector3(510, 0, 510), 30f);
+            if (withPack) pointer.PickUpItem(pack); else pointer.DropItem();
+            var knot = tarp.GetComponentInChildren<TarpKnot>();
+
+            knot.OnAltActivate(pointer);
+            PluginHost.Frames(1);
+
+            Assert.Equal(withPack ? 70f : 40f, tarp.Health, 1);
+            Assert.Equal(withPack, !pack);
+            Assert.Equal(withPack, tarp.Colour == colour);
+        }
+
+        [Fact]
+        public void ClickingAKnotTakesTheTarpDownIntoAPackWithItsHealth()
+        {
+            NewGame();
+            RigTarp(Pointer(), Tarps.SpawnPack(new Vector3(510, 0, 510), 40f));
+            Assert.Single(TarpCloth.All).GetComponentInChildren<TarpKnot>().OnActivate();
+            PluginHost.Frames(1);
+            Assert.Empty(TarpCloth.All);
+            Assert.Equal(40f, Object.FindObjectsOfType<ShipItem>().Single(Tarps.IsPack).health, 1);
+        }
+
+        [Fact]
+        public void ATarpNeedsThreeNailedTieSpots()
+        {
+            NewGame();
+            var pointer = Pointer();
+            var pack = Tarps.SpawnPack(new Vector3(510, 0, 510), 100f);
+            pointer.PickUpItem(pack);
+            var loose = Post(new Vector3(498, 2, 498));
+            loose.nailed = false;
+            foreach (var spot in new[] { loose, Post(new Vector3(504, 2, 498)), Post(new Vector3(498, 2, 504)) })
+            {
+                pointer.PointAt(spot);
+                spot.OnAltActivate(pointer);
+            }
+            Input.SetKey(KeyCode.E, true);
+            PluginHost.Frames(1);
+            Input.SetKey(KeyCode.E, false);
+
+            Assert.Equal(2, Tarps.SpotCount);
+            Assert.Empty(TarpCloth.All);
+            Assert.True(pack);
+        }
+
+        static StarterSet StarterSet(int region, bool boat)
+        {
+            var set = new GameObject("starter set " + region).AddComponent<StarterSet>();
+            set.region = region;
+            if (boat)
+            {
+                set.starterBoat = new GameObject("start ship").transform;
+                set.starterBoat.position = new Vector3(600, 0, 600);
+            }
+            return set;
+        }
+
+        [Fact]
+        public void ANewGamePutsAWornCanvasPackAndTheThreePageManualOnTheStartShip()
+        {
+            PluginHost.Start();
+            var set = StarterSet(GameState.newGameRegion, true);
+            var sets = typeof(StartMenu).GetField("starterSets", BindingFlags.Instance | BindingFlags.NonPublic);
+            object had = sets.GetValue(StandInWorld.StartMenu);
+            sets.SetValue(StandInWorld.StartMenu, new[] { set });
+            try { NewGame(); }
+            finally { sets.SetValue(StandInWorld.StartMenu, had); }
+
+            var items = set.GetComponentsInChildren<ShipItem>(true);
+            Assert.Equal(StartItems.PackHealth, Assert.Single(items, Tarps.IsPack).health);
+            var manual = (ShipItemScroll)Assert.Single(items, CargoManual.Is);
+            Assert.Equal(CargoManual.ManualIndex, manual.GetComponent<SaveablePrefab>().prefabIndex);
+            Assert.Same(CargoManual.Template, PrefabsDirectory.instance.directory[CargoManual.ManualIndex]);
+
+            manual.OnLoad();
+            Assert.Equal(3, ((Texture[])typeof(ShipItemScroll).GetField("pages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manual)).Length);
+            Assert.Equal(CargoManual.Name, manual.name);
+        }
+
+        [Theory]
+        [InlineData(true, true)]
+        [InlineData(false, false)]
+        public void AStarterSetOfAnotherRegionOrWithoutAShipGetsNoItems(bool otherRegion, bool boat)
+        {
+            NewGame();
+            var set = StarterSet(GameState.newGameRegion + (otherRegion ? 1 : 0), boat);
+            set.InitiateStarterSet();
+            Assert.Empty(set.GetComponentsInChildren<ShipItem>(true));
+            Assert.Equal(!boat, PluginHost.Log.Any(l => l.StartsWith("Warning: Starting items: the starter set")));
+        }
+    }
+}

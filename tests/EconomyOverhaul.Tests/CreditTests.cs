@@ -1,0 +1,449 @@
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    public class CreditTests
+    {
+        // Sand Port: region Al'Ankh, whose account and currency are 0; good 1 is a staple.
+        const int PortIndex = 1, Region = 0, GoodIndex = 1;
+
+        static IslandMarket Market => Port.ports[PortIndex].GetComponent<IslandMarket>();
+
+        /// <summary>The market's warehouse as the scene would hold it: a floor under the market and the trigger area over it.</summary>
+        static void Warehouse(IslandMarket market)
+        {
+            if (market.GetWarehouseArea()) return;
+            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            floor.name = "warehouse floor";
+            floor.transform.SetParent(market.transform, false);
+            floor.transform.localPosition = new Vector3(0, -0.5f, 0);
+            floor.transform.localScale = new Vector3(12, 1, 12);
+            var area = new GameObject("warehouse area");
+            area.transform.SetParent(market.transform, false);
+            var box = area.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.center = new Vector3(0, 1.5f, 0);
+            box.size = new Vector3(8, 3, 8);
+            area.AddComponent<IslandMarketWarehouseArea>();
+        }
+
+        /// <summary>The trade book open at Sand Port on good 1, with stock, money and the given reputation.</summary>
+        static EconomyUI OpenBook(int reputation, int gold = 10000)
+        {
+            PlayerReputation.ChangeReputation(reputation - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
+            PlayerGold.currency[Region] = gold;
+            Warehouse(Market);
+            // The world outlives each game: crates of good 1 bought in earlier tests are cleared away.
+            foreach (var p in SaveLoadManager.instance.GetCurrentPrefabs().ToArray())
+                if (p && p.GetComponent<Good>() && PrefabsDirectory.ItemToGoodIndex(p.prefabIndex) == GoodIndex) Object.Destroy(p.gameObject);
+            PluginHost.Frames(1);
+            Market.currentSupply[GoodIndex] = 40;
+            var ui = EconomyUI.instance;
+            ui.currentSelectedGood = GoodIndex;
+            // The book shows prices in the region's own coin, as the player last chose it.
+            AccessTools.Field(typeof(EconomyUI), "currentPlayerCurrency").SetValue(ui, (Currency)Region);
+            ui.OpenUI(Market);
+            PluginHost.Frames(2);
+            return ui;
+        }
+
+        static LoanAction LoanButton(EconomyUI ui) =>
+            (LoanAction)AccessTools.Field(typeof(TradeLoanUI), "loan").GetValue(ui.GetComponent<TradeLoanUI>());
+
+        static ShipItemCrate Crate(CargoState loan) =>
+            SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p && p.instanceId == loan.id).GetComponent<ShipItemCrate>();
+
+        [Fact]
+        public void LoanButtonFinancesACrateAndUnsealingItRepaysTheDebt()
+        {
+            PluginHost.NewGame();
+            var ui = OpenBook(10);
+            LoanButton(ui).OnActivate();
+
+            var loan = World.State.cargo.Single(c => c.loan);
+            Assert.Equal(Region, loan.region);
+            Assert.Equal(System.Math.Round(loan.principal * Rules.Interest(1)), loan.interest);
+            Assert.Equal(10000, PlayerGold.currency[Region]);
+            var crate = Crate(loan);
+            crate.amount = 1;
+            crate.gameObject.AddComponent<CrateInventory>();
+
+            crate.UnsealCrate();
+
+            Assert.False(loan.loan);
+            Assert.False(crate.sealedCrate);
+            Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void BankruptcyZeroesTheRegionAndCancelsItsLoans()
+        {
+            PluginHost.NewGame();
+            var ui = OpenBook(40);
+            LoanButton(ui).OnActivate();
+            var loan = World.State.cargo.Single(c => c.loan);
+            var crate = Crate(loan);
+
+            Loans.Bankruptcy(Region);
+
+            Assert.False(loan.loan);
+            Assert.Equal(0, PlayerGold.currency[Region]);
+            Assert.Equal(0, Reputations.Points(Region));
+            PluginHost.Frames(1);
+            Assert.False(crate);
+        }
+    
+
+        static T Get<T>(object o, string field) => (T)AccessTools.Field(o.GetType(), field).GetValue(o);
+
+        /// <summary>An exchange box at Sand Port's clerk, as the port's scene holds one, and the booth's own exit button.</summary>
+        static CurrencyExchangeUIButton ExchangeBox()
+        {
+            var ui = CurrencyExchangeUI.instance;
+            // A page opened at a box by an earlier test, before the booth's buttons were here, was built without its tab.
+            var page = ui.GetComponent<BottomryPage>();
+            if (page && !(LoanAction)AccessTools.Field(typeof(BottomryPage), "tab").GetValue(page)) Object.DestroyImmediate(page);
+            var exit = ui.transform.Find("button exit (1)")?.gameObject;
+            if (!exit)
+            {
+                exit = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                exit.name = "button exit (1)";
+                exit.transform.SetParent(ui.transform, false);
+                var label = new GameObject("text").AddComponent<TextMesh>();
+                label.font = new Font("booth font");
+                label.transform.SetParent(exit.transform, false);
+            }
+            if (!exit.GetComponent<MeshRenderer>().sharedMaterial) exit.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            if (!exit.GetComponent<CurrencyExchangeUIButton>())
+                AccessTools.Field(typeof(CurrencyExchangeUIButton), "function").SetValue(exit.AddComponent<CurrencyExchangeUIButton>(), CurrencyExchangeUIButton.Function.close);
+            var dude = Port.ports[PortIndex].GetComponentInChildren<PortDude>();
+            var found = dude.GetComponentsInChildren<CurrencyExchangeUIButton>().FirstOrDefault(b => b.name == "exchange box");
+            if (found) return found;
+            var chest = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            chest.name = "exchange box";
+            chest.transform.SetParent(dude.transform, false);
+            var open = chest.AddComponent<CurrencyExchangeUIButton>();
+            AccessTools.Field(typeof(CurrencyExchangeUIButton), "function").SetValue(open, CurrencyExchangeUIButton.Function.openUI);
+            return open;
+        }
+
+        [Fact]
+        public void ShipPledgedAtAnExchangeBoxIsSeizedTenDaysPastDue()
+        {
+            PluginHost.NewGame();
+            OpenBook(10, gold: 0);
+            EconomyUI.instance.CloseUI();
+            var ship = Pledges.All().First(b => !b.isHouse);
+            ship.Purchase();
+
+            ExchangeBox().OnActivate();
+            var page = CurrencyExchangeUI.instance.GetComponent<BottomryPage>();
+            Get<LoanAction>(page, "tab").OnActivate();
+            int row = System.Array.IndexOf(Get<PurchasableBoat[]>(page, "shown"), ship);
+            Get<LoanAction[]>(page, "actions")[row].OnActivate();
+
+            var loan = World.State.bottomry.Single();
+            Assert.Equal(Pledges.Index(ship), loan.pledge);
+            Assert.True(loan.principal > 0);
+            Assert.Equal(Bottomry.Limit(ship, Region), PlayerGold.currency[Region]);
+            Bottomry.AdvanceDay(loan.dueDay + Bottomry.SeizeAfter - 1);
+            Assert.Contains(loan, World.State.bottomry);
+
+            Bottomry.AdvanceDay(loan.dueDay + Bottomry.SeizeAfter);
+
+            Assert.Empty(World.State.bottomry);
+            Assert.Contains(World.State.seized, s => s.pledge == loan.pledge);
+            Assert.False(ship.isPurchased());
+            Assert.True(ForcedMove.Busy);
+            PluginHost.Frames(120);
+            Assert.False(ForcedMove.Busy);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Theory]
+        [InlineData(Region, 0, 1200)]      // at a box of the lending region
+        [InlineData(1, 0, 1300)]           // at a box of another region
+        [InlineData(-1, 0, 1400)]          // remotely, from the log book
+        [InlineData(Region, 5, 1300)]      // five days late: the rate grows by half its base
+        public void BottomryCostsByWhereItIsSettledAndHowLate(int boxRegion, int daysLate, int cost)
+        {
+            PluginHost.NewGame();
+            var loan = new BottomryLoan { id = 1, pledge = 1, region = Region, currency = Region, principal = 1000, baseRate = 0.2,
+                startDay = GameState.day - 10 - daysLate, dueDay = GameState.day - daysLate };
+            Assert.Equal(cost, Bottomry.Cost(loan, boxRegion));
+        }
+
+        /// <summary>A tavern keeper with the speech bubble, its text and its drink button, as a tavern's scene holds it.</summary>
+        static void WakeTavern()
+        {
+            var go = new GameObject("tavern keeper");
+            go.SetActive(false);
+            var keeper = go.AddComponent<TavernRumorsDude>();
+            keeper.speechUI = new GameObject("speech ui");
+            keeper.speechUI.transform.SetParent(go.transform, false);
+            var bubble = new GameObject("bubble");
+            bubble.transform.SetParent(keeper.speechUI.transform, false);
+            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(bubble.transform, false);
+            keeper.text = new GameObject("text").AddComponent<TextMesh>();
+            keeper.text.font = new Font("tavern font");
+            keeper.text.transform.SetParent(bubble.transform, false);
+            var row = new GameObject("button row");
+            row.transform.SetParent(keeper.speechUI.transform, false);
+            keeper.drinkButton = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            keeper.drinkButton.transform.SetParent(row.transform, false);
+            keeper.drinkButton.AddComponent<GPButtonInterface>();
+            var reply = new GameObject("reply").AddComponent<TextMesh>();
+            reply.font = keeper.text.font;
+            reply.transform.SetParent(row.transform, false);
+            go.SetActive(true);
+        }
+
+        [Fact]
+        public void PortClerkExplainsRespondentiaOnceAtReputationOne()
+        {
+            PluginHost.NewGame();
+            WakeTavern();
+            var clerk = new GameObject("port dude with reach");
+            clerk.SetActive(false);
+            clerk.transform.SetParent(Port.ports[PortIndex].transform, false);
+            clerk.AddComponent<SphereCollider>().radius = 2;
+            var dude = clerk.AddComponent<PortDude>();
+            clerk.SetActive(true);
+            var reach = clerk.GetComponentInChildren<LoanTutorialReach>();
+            Assert.NotNull(reach);
+            PlayerReputation.ChangeReputation(10 - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
+            var player = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            player.tag = "Player";
+            player.transform.position = clerk.transform.position + Vector3.forward;
+
+            // The physics engine's trigger message as the player walks into the reach.
+            AccessTools.Method(typeof(LoanTutorialReach), "OnTriggerEnter").Invoke(reach, new object[] { player.GetComponent<Collider>() });
+
+            var tutorial = clerk.GetComponent<LoanTutorial>();
+            Assert.Equal(LoanTutorial.Kind.Respondentia, tutorial.kind);
+            Assert.Equal("Respondentia? Please elaborate.", tutorial.Reply);
+            var button = clerk.GetComponentInChildren<LoanTutorialButton>();
+            for (int i = 0; i < LoanTutorial.Lines[0].Length; i++) button.Activate();
+            Assert.Equal(LoanTutorial.Kind.None, tutorial.kind);
+            Assert.True(World.State.tutorialRespondentia);
+            Assert.Equal(LoanTutorial.Kind.None, LoanTutorial.Due(dude));
+            Object.Destroy(player);
+            Object.Destroy(clerk);
+        }
+    
+
+        /// <summary>A ship's sale sign as the yard's scene holds it: the purchase plate with its label beside it, and the sign's text.</summary>
+        static void SaleSign(PurchasableBoat ship)
+        {
+            if (AccessTools.Field(typeof(PurchasableBoat), "purchaseUI").GetValue(ship) != null) return;
+            var font = new Font("sign font");
+            var sign = new GameObject("purchase sign");
+            sign.transform.SetParent(ship.transform, false);
+            var text = new GameObject("sign text").AddComponent<TextMesh>();
+            text.font = font;
+            text.transform.SetParent(sign.transform, false);
+            var row = new GameObject("buy row");
+            row.transform.SetParent(sign.transform, false);
+            var plate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            plate.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            plate.transform.SetParent(row.transform, false);
+            plate.AddComponent<GPButtonPurchaseBoat>();
+            var label = new GameObject("buy label").AddComponent<TextMesh>();
+            label.font = font;
+            label.transform.SetParent(row.transform, false);
+            AccessTools.Field(typeof(PurchasableBoat), "purchaseUI").SetValue(ship, sign);
+        }
+
+        [Fact]
+        public void RentalScrollRentsAShipAndReturningHerBillsTheDaysAndPaysTheDepositBack()
+        {
+            PluginHost.NewGame();
+            var ship = Pledges.All().Last(b => !b.isHouse);
+            SaleSign(ship);
+            if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
+            int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
+            Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
+            const int Start = 1000000;
+            PlayerGold.currency[currency] = Start;
+            PluginHost.Frames(70);
+            var sign = ship.GetComponent<RentalSign>();
+            Assert.True(sign.scroll.activeSelf);
+            Assert.StartsWith("BOAT RENTAL", sign.text.text);
+            var act = (LoanAction)AccessTools.Field(typeof(RentalPanel), "act").GetValue(null);
+
+            Assert.Null(Rentals.Refusal(ship));
+            sign.button.OnActivate();
+            if (act == null) act = (LoanAction)AccessTools.Field(typeof(RentalPanel), "act").GetValue(null);
+            act.OnActivate();
+
+            var rental = World.State.rental;
+            Assert.NotNull(rental);
+            Assert.True(ship.isPurchased());
+            Assert.Equal(Start - rental.deposit, PlayerGold.currency[currency]);
+            GameState.day += 3;
+            PluginHost.Frames(20);
+            Assert.Equal("Return", sign.label.text);
+            sign.button.OnActivate();
+            act.OnActivate();
+
+            Assert.Null(World.State.rental);
+            Assert.Equal(Start - 3 * rental.daily, PlayerGold.currency[currency]);
+            PluginHost.Frames(120);
+            Assert.False(ship.isPurchased());
+            Assert.Empty(EngineLoop.Errors);
+        }
+    
+
+        /// <summary>One crate taken on credit at Sand Port with the given reputation; its loan record.</summary>
+        static CargoState Borrow(int reputation)
+        {
+            var ui = OpenBook(reputation);
+            LoanButton(ui).OnActivate();
+            return World.State.cargo.Single(c => c.loan);
+        }
+
+        [Fact]
+        public void SellingFinancedCargoRepaysTheDebtFromTheSale()
+        {
+            PluginHost.NewGame();
+            var loan = Borrow(10);
+            var quote = BulkTrade.Quote(EconomyUI.instance, TradeAction.Sell, 1);
+            Assert.Null(quote.Error);
+            var unit = quote.Units.Single();
+            Assert.True(unit.Shortfall > 0);
+
+            EconomyUI.instance.SellGood();
+
+            Assert.False(loan.loan);
+            Assert.Equal(10000 - unit.Shortfall, PlayerGold.currency[Region]);
+            Assert.Equal(unit.Quote.Total + unit.Shortfall, loan.principal + loan.interest, 1.0);
+        }
+
+        [Theory]
+        [InlineData(100, 150, 1.0, 1.0, 50, 0)]     // same currency, the sale covers the debt
+        [InlineData(100, 60, 1.0, 1.0, 0, 40)]      // same currency, short: the rest is owed
+        [InlineData(100, 300, 1.0, 2.0, 100, 0)]    // sold in a coin worth half: the debt is 200 of it
+        [InlineData(100, 100, 1.0, 2.0, 0, 50)]     // ... and a sale of 100 of it covers half the debt
+        public void SaleSettlesTheDebtAtBothRates(double debt, int proceeds, double lenderRate, double saleRate, int payout, int shortfall)
+        {
+            var s = Rules.Settle(debt, proceeds, lenderRate, saleRate);
+            Assert.Equal(payout, s.Payout);
+            Assert.Equal(shortfall, s.Shortfall);
+        }
+
+        [Fact]
+        public void SinkingWithFinancedCargoWritesTheLoanOffCutsReputationAndPausesLoans()
+        {
+            PluginHost.NewGame();
+            var loan = Borrow(Reputations.Required(Region, 4));
+            var boat = Pledges.All().First(b => !b.isHouse);
+            var hold = boat.GetComponent<BoatLocalItems>() ?? boat.gameObject.AddComponent<BoatLocalItems>();
+            var crate = Crate(loan);
+            // Aboard: the crate lies in the boat and its save names the boat as its parent.
+            crate.transform.SetParent(boat.transform, true);
+            AccessTools.Field(typeof(SaveablePrefab), "parentObject").SetValue(crate.GetComponent<SaveablePrefab>(), boat.GetComponent<SaveableObject>().sceneIndex);
+
+            hold.CacheItemsOnSinking();
+
+            Assert.False(loan.loan);
+            Assert.Equal(Reputations.Required(Region, 4 - Rules.SinkingLevels), Reputations.Points(Region));
+            Assert.StartsWith("Loans paused", Loans.BlockReason(Region));
+            PluginHost.Frames(1);
+            Assert.False(crate);
+        }
+
+        [Theory]
+        [InlineData(0, 10000, "Requires reputation level 1")]
+        [InlineData(10, -1, "Negative balance")]
+        [InlineData(10, 10000, null)]
+        public void LoansNeedReputationOneAndNoNegativeBalance(int reputation, int gold, string reason)
+        {
+            PluginHost.NewGame();
+            OpenBook(reputation, gold);
+            Assert.Equal(reason, BulkTrade.Quote(EconomyUI.instance, TradeAction.Loan, 1).Error);
+        }
+
+        [Fact]
+        public void CrateSealPromptSaysWhatOpeningRepays()
+        {
+            PluginHost.NewGame();
+            var loan = Borrow(10);
+            var seal = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
+            var label = new GameObject("label").AddComponent<TextMesh>();
+            label.transform.SetParent(seal.transform, false);
+
+            seal.ShowUI(Crate(loan));
+
+            var prompt = seal.GetComponentsInChildren<TextMesh>(true).Single(t => t.name == "Respondentia repayment prompt");
+            Assert.Equal("Opening repays " + (loan.principal + loan.interest).ToString("N0") + " " + PlayerGold.GetCurrencyName(Region), prompt.text);
+            Object.Destroy(seal.gameObject);
+        }
+
+        [Fact]
+        public void BankruptcyAsksYesOrNoAndTheQuestionLapsesAfterFifteenSeconds()
+        {
+            PluginHost.NewGame();
+            var ui = OpenBook(40);
+            var prompt = Get<BankruptcyPrompt>(ui.GetComponent<TradeLoanUI>(), "bankrupt");
+            LoanAction Button(string field) => Get<GameObject>(prompt, field).GetComponentInChildren<LoanAction>(true);
+
+            Button("button").OnActivate();
+            Assert.True(prompt.Asking);
+            PluginHost.Frames(16, 1f);
+            Assert.False(prompt.Asking);
+            Assert.Equal(10000, PlayerGold.currency[Region]);
+
+            Button("button").OnActivate();
+            Button("yes").OnActivate();
+            Assert.Equal(10000, PlayerGold.currency[Region]);   // too soon after the question to count
+            PluginHost.Frames(1, 1f);
+            Button("yes").OnActivate();
+            Assert.Equal(0, PlayerGold.currency[Region]);
+            Assert.Equal(0, Reputations.Points(Region));
+        }
+
+        [Fact]
+        public void BankruptcyIsRefusedWhileARentalRuns()
+        {
+            PluginHost.NewGame();
+            OpenBook(40);
+            var ship = Pledges.All().Last(b => !b.isHouse);
+            World.State.rental = new RentalState { ship = Pledges.Index(ship), region = Region, currency = Region };
+            try
+            {
+                Loans.Bankruptcy(Region);
+                Assert.Equal(10000, PlayerGold.currency[Region]);
+                Assert.Equal(40, Reputations.Points(Region));
+            }
+            finally { World.State.rental = null; }
+        }
+    
+
+        [Theory]
+        [InlineData(2, 1000000, false, "Needs ")]              // below the home region's level 3
+        [InlineData(3, 0, false, "The deposit is ")]         // short of the deposit
+        [InlineData(3, 1000000, true, "Return the ")]          // another rental still runs
+        [InlineData(3, 1000000, false, null)]
+        public void RentingNeedsLevelThreeTheDepositAndNoOtherRental(int level, int gold, bool renting, string refusal)
+        {
+            PluginHost.NewGame();
+            var ship = Pledges.All().Last(b => !b.isHouse);
+            int region = Rentals.HomeRegion(ship);
+            Reputations.Change(Reputations.Required(region, level) - Reputations.Points(region), region);
+            PlayerGold.currency[Rentals.Currency(region)] = gold;
+            if (renting) World.State.rental = new RentalState { ship = Pledges.Index(Pledges.All().First(b => !b.isHouse)), region = region };
+            try
+            {
+                string said = Rentals.Refusal(ship);
+                if (refusal == null) Assert.Null(said);
+                else Assert.StartsWith(refusal, said);
+            }
+            finally { World.State.rental = null; }
+        }
+    }
+}

@@ -1,0 +1,201 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>The tavern's demand news (J05), the trader fleet and the trade book's reports (J06)
+    /// and the tavern's trader rumours (J07).</summary>
+    public class FleetTests
+    {
+        /// <summary>The rumour seller of a port, as the tavern holds him: on the port with its
+        /// rumours (the patch finds the port beside them), the drink plate with its label, the
+        /// speech bubble and its text in a tavern under the port.</summary>
+        static TavernRumorsDude Tavern(int portIndex)
+        {
+            GameObject port = Port.ports[portIndex].gameObject;
+            var tavern = new GameObject("tavern");
+            tavern.transform.SetParent(port.transform, false);
+            port.AddComponent<PortRumors>();
+            var dude = port.AddComponent<TavernRumorsDude>();
+            dude.portIndex = portIndex;
+            dude.drinkButton = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            dude.drinkButton.transform.SetParent(tavern.transform, false);
+            dude.drinkButton.SetActive(false);
+            new GameObject("label").AddComponent<TextMesh>().transform.SetParent(dude.drinkButton.transform, false);
+            dude.speechUI = new GameObject("speech");
+            dude.speechUI.transform.SetParent(tavern.transform, false);
+            dude.text = new GameObject("text").AddComponent<TextMesh>();
+            dude.text.transform.SetParent(dude.speechUI.transform, false);
+            return dude;
+        }
+
+        /// <summary>The drinks and meals a test brought, taken away with the tavern.</summary>
+        static readonly List<GameObject> brought = new List<GameObject>();
+
+        static void Remove(TavernRumorsDude dude)
+        {
+            foreach (GameObject item in brought) if (item) UnityEngine.Object.DestroyImmediate(item);
+            brought.Clear();
+            GameObject port = dude.gameObject;
+            UnityEngine.Object.DestroyImmediate(port.transform.Find("tavern").gameObject);
+            if (port.GetComponent<DemandTalk>()) UnityEngine.Object.DestroyImmediate(port.GetComponent<DemandTalk>());
+            UnityEngine.Object.DestroyImmediate(dude);
+            UnityEngine.Object.DestroyImmediate(port.GetComponent<PortRumors>());
+        }
+
+        static T Item<T>(string name, float amount = 0) where T : ShipItem
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = name;
+            brought.Add(go);
+            var item = go.AddComponent<T>();
+            item.amount = amount;
+            item.sold = true;
+            return item;
+        }
+
+        static void Enter(TavernRumorsDude dude, Component other) =>
+            AccessTools.Method(typeof(TavernRumorsDude), "OnTriggerEnter").Invoke(dude, new object[] { other.GetComponent<Collider>() });
+
+        static ShipItemBottle Drink(TavernRumorsDude dude) => Traverse.Create(dude).Field<ShipItemBottle>("currentDrink").Value;
+
+        static string Said(TavernRumorsDude dude) => dude.text.text.Replace('\n', ' ');
+
+        // J05: after a drink, the seller offers news of other captains, asks for food, and once it
+        // is brought tells where a good is wanted, where it is made and how old the news is.
+        [Fact]
+        public void TavernTellsDemandNewsForAMeal()
+        {
+            MarketTests.NewGameInEmptyMarkets();
+            if (!UISoundPlayer.instance) new GameObject("ui sounds").AddComponent<UISoundPlayer>();
+            DemandEvent e = Demand.Active.First();
+            TavernRumorsDude dude = Tavern(1);
+            try
+            {
+                Enter(dude, Item<ShipItemBottle>("rum", 5));
+                dude.ClickDrinkButton();
+                DemandTalk talk = dude.GetComponent<DemandTalk>();
+                Assert.Equal(DemandTalk.Step.Asking, talk.step);
+
+                talk.Activate();
+                Assert.Equal(DemandTalk.Step.WaitFood, talk.step);
+                Assert.Equal(Rules.Wrap(Rules.FoodLine("something hot"), 33), dude.text.text);
+
+                ShipItemFood meal = Item<ShipItemFood>("stew");
+                Enter(dude, meal);
+                Assert.Equal(DemandTalk.Step.FoodHere, talk.step);
+                talk.Activate();
+                Assert.Equal(DemandTalk.Step.Where, talk.step);
+                DemandEvent told = talk.told;
+                Assert.Contains(told.id, Demand.State.heard);
+                Assert.Contains(Port.ports[told.demand].GetPortName(), Said(dude));
+                PluginHost.Frames(1);
+                Assert.False(meal);
+
+                talk.Activate();
+                Assert.Contains(Port.ports[told.producer].GetPortName(), Said(dude));
+                talk.Activate();
+                Assert.Contains(Rules.When(GameState.day - told.startDay), Said(dude));
+                Assert.Equal(DemandTalk.Step.None, talk.step);
+                Assert.Empty(EngineLoop.Errors);
+            }
+            finally { Remove(dude); }
+        }
+
+        [Fact]
+        public void NewsPrefersUnheardEventsThenStartsOver()
+        {
+            var events = new[] { (1, false, 500.0), (2, false, 100.0), (3, true, 900.0) };
+            Assert.Equal(3, Rules.PickNews(events, new int[0]));
+            Assert.Equal(2, Rules.PickNews(events, new[] { 3 }));
+            Assert.Equal(3, Rules.PickNews(events, new[] { 1, 2, 3 }));
+        }
+
+        // J06: a market's own report is captured with its supply and cap; the trade book shows a
+        // report of any age, day 0 too; the traders carry reports from port to port.
+        [Fact]
+        public void ReportsAreCapturedCarriedAndShownAtAnyAge()
+        {
+            PluginHost.NewGame();
+            IslandMarket reed = World.Market(3);
+            reed.UpdateSelfPriceReport();
+            ReportState own = Fleet.Report(World.MarketData(3).reports, 3);
+            Assert.Equal(150f, own.cap);
+            Assert.Equal(reed.currentSupply, own.supply);
+            Assert.Equal(GameState.day, own.day);
+
+            IslandMarket green = World.Market(2);
+            Economy.EnsureKnownPrices(green);
+            green.knownPrices[3] = new PriceReport { day = 0, buyPrices = new int[5], sellPrices = new[] { 0, 0, 0, 77, 0 } };
+            EconomyUI.instance.currentSelectedGood = 3;
+            EconomyUI.instance.OpenUI(green);
+            AccessTools.Method(typeof(EconomyUI), "ShowGoodPage").Invoke(EconomyUI.instance, new object[] { 3 });
+            string page = Fields.Get<TextMesh>(EconomyUI.instance, "textConversionInfo").text;
+            Assert.True(page.Contains("Reed Bay: 77"), page);
+            EconomyUI.instance.CloseUI();
+
+            // Three days of sailing; the calendar goes back after, for the next game.
+            int day = GameState.day;
+            float time = Sun.sun.localTime;
+            try
+            {
+                PluginHost.Frames(72, 60f);
+                Assert.Contains(World.State.markets, s => s.reports.Any(r => r.port != s.port));
+                Assert.Contains(World.State.fleet, b => b.reports.Count > 0);
+                Assert.Empty(EngineLoop.Errors);
+            }
+            finally { GameState.day = day; Sun.sun.localTime = time; }
+        }
+
+        // J07: the rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's
+        // type and load, and a drink the rules refuse is handed back.
+        [Fact]
+        public void RumoursTellTheLastTraderByTheDrink()
+        {
+            PluginHost.NewGame();
+            BoatState boat = World.State.fleet.First();
+            World.MarketData(1).lastDeparture = new DepartureState { boat = boat.id, origin = 1, destination = 2, goods = new[] { 1, 1 }, calendarHour = World.CalendarHour - 5 };
+            TavernRumorsDude dude = Tavern(1);
+            try
+            {
+                Enter(dude, Item<ShipItemBottle>("big jug", 9));
+                Assert.Null(Drink(dude));
+                Assert.False(dude.drinkButton.activeSelf);
+
+                Enter(dude, Item<ShipItemBottle>("cup", 3));
+                Assert.NotNull(Drink(dude));
+                // The first roll decides whether the last departure is known (under 0.4).
+                int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < Rules.LastDepartureKnown; });
+                UnityEngine.Random.InitState(seed);
+                dude.ClickDrinkButton();
+                string said = Said(dude);
+                Assert.StartsWith("The last trader out of here sailed for Green Port", said);
+                Assert.Contains("She was a", said);
+                Assert.Contains("She carried 2 of her " + boat.units + " crates.", said);
+                Assert.Equal(-1, Fleet.RumorDrink);
+                Assert.Empty(EngineLoop.Errors);
+            }
+            finally { Remove(dude); }
+        }
+
+        [Theory]
+        [InlineData(1, false, false, false)]
+        [InlineData(2, true, true, true)]
+        [InlineData(5, true, true, false)]
+        [InlineData(9, false, false, false)]
+        [InlineData(10, true, false, false)]
+        [InlineData(13, true, false, false)]
+        [InlineData(14, false, false, false)]
+        public void DrinkSizeChoosesTheDetail(int drink, bool accepted, bool type, bool load)
+        {
+            Assert.Equal(accepted, Rules.RumorAccepted(drink));
+            Assert.Equal(type, Rules.RumorBoatType(drink));
+            Assert.Equal(load, Rules.RumorLoadSize(drink));
+        }
+    }
+}

@@ -1,0 +1,192 @@
+using System;
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    public class MissionTests
+    {
+        // Sand Port: region Al'Ankh, account and currency 0.
+        const int PortIndex = 1, Account = 0;
+
+        /// <summary>Sand Port's mission office, as the port's scene holds it beside the market, with the
+        /// reputation whose reach takes in every other island (they lie kilometres apart here).</summary>
+        static IslandMissionOffice Office()
+        {
+            var port = Port.ports[PortIndex];
+            var office = port.GetComponent<IslandMissionOffice>() ?? port.gameObject.AddComponent<IslandMissionOffice>();
+            Reputations.Change(Reputations.Required(Account, 8) - Reputations.Points(Account), Account);
+            Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
+            // What the player learnt of the other ports: they pay well for every good.
+            var market = port.GetComponent<IslandMarket>();
+            Economy.EnsureKnownPrices(market);
+            var prices = Enumerable.Repeat(5000, market.currentSupply.Length).ToArray();
+            foreach (var other in Port.ports.Where(p => p != port))
+                market.knownPrices[other.portIndex] = new PriceReport { day = GameState.day, buyPrices = prices, sellPrices = prices, approved = true };
+            return office;
+        }
+
+        [Fact]
+        public void ClaimedOfficeStocksItsWarehouseWritesOffersAndPaysTheirDelivery()
+        {
+            PluginHost.NewGame();
+            var office = Office();
+            office.debugRunCycle = true;
+            PluginHost.Frames(3);
+            Assert.Contains(office.GetData(), g => g > 0);
+
+            var offers = office.GenerateMissions(0, true);
+            var mission = offers.First(m => m != null && !Missions.Postal(m));
+            PlayerMissions.AcceptMission(mission);
+
+            var record = World.State.missions.Single(s => s.slot == mission.missionIndex);
+            Assert.Equal(mission.totalPrice, record.totalPrice);
+            int currency = (int)mission.destinationPort.region;
+            int gold = PlayerGold.currency[currency];
+            Port.ports[PortIndex].SpawnGoods(mission);
+            var goods = UnityEngine.Object.FindObjectsOfType<Good>().Where(g => g.GetAssignedMission() == mission).ToList();
+            Assert.Equal(mission.goodCount, goods.Count);
+            // The game saves the crates it spawns, each under its own id.
+            foreach (var g in goods) g.GetComponent<SaveablePrefab>().RegisterToSave();
+            var destination = mission.destinationPort.GetComponent<IslandMarket>();
+            int good = PrefabsDirectory.ItemToGoodIndex(record.prefab);
+            float supply = destination.currentSupply[good];
+
+            foreach (var g in goods) g.Deliver();
+
+            Assert.Equal(gold + mission.totalPrice, PlayerGold.currency[currency], 1.0 * mission.goodCount);
+            Assert.True(record.awarded);
+            Assert.True(destination.currentSupply[good] >= supply + 0.5f * goods.Count - 0.01f);
+            Assert.Empty(EngineLoop.Errors);
+        }
+    
+
+        static GameObject Box(string name, Transform parent)
+        {
+            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            go.name = name;
+            go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            go.transform.SetParent(parent, false);
+            return go;
+        }
+
+        static TextMesh Text(string name, string text, Transform parent)
+        {
+            var t = new GameObject(name).AddComponent<TextMesh>();
+            t.font = new Font("log font");
+            t.text = text;
+            t.transform.SetParent(parent, false);
+            return t;
+        }
+
+        /// <summary>The mission book's back button beside its page buttons, as the book's scene holds it.</summary>
+        static void BackButton()
+        {
+            var pages = (GameObject)AccessTools.Field(typeof(MissionListUI), "pageButtons").GetValue(MissionListUI.instance);
+            // A board opened by an earlier test, before the button was here, gave up on its dropdowns for good.
+            var board = MissionListUI.instance.GetComponent<BoardUI>();
+            if (board && (bool)AccessTools.Field(typeof(BoardUI), "failed").GetValue(board)) UnityEngine.Object.DestroyImmediate(board);
+            if (pages.transform.parent.Find("mission button (back)")) return;
+            var back = new GameObject("mission button (back)");
+            back.transform.SetParent(pages.transform.parent, false);
+            Box("bg+trigger", back.transform);
+            Text("text", "back", back.transform);
+        }
+
+        [Fact]
+        public void BoardOpensWithSortAndRegionDropdownsAndSortsByGold()
+        {
+            PluginHost.NewGame();
+            Office();
+            BackButton();
+            var dude = Port.ports[PortIndex].GetComponentInChildren<PortDude>();
+
+            MissionListUI.instance.EnablePortMissionUI(dude);
+
+            var board = BoardUI.Instance;
+            Assert.Equal("Sort: Gold per mile", board.SortDrop.headText.text);
+            Assert.Equal("Region: All regions", board.RegionDrop.headText.text);
+            Port.ports[PortIndex].GetMissions(0, true);
+            var perMile = ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).Select(m => m.totalPrice).ToList();
+            Assert.NotEqual(perMile.OrderByDescending(p => p), perMile);
+            try
+            {
+                board.Click(true, (int)Rules.BoardSort.Gold);
+                Assert.Equal(Rules.BoardSort.Gold, Board.Sort);
+                Assert.Equal("Sort: Gold reward", board.SortDrop.headText.text);
+                // The world board's first page, as its tab shows it (every other island lies over 140 away).
+                Port.ports[PortIndex].GetMissions(0, true);
+                var shown = ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
+                Assert.NotEmpty(shown);
+                Assert.Equal(shown.OrderByDescending(m => m.totalPrice).Select(m => m.totalPrice), shown.Select(m => m.totalPrice));
+            }
+            finally { board.Click(true, (int)Rules.BoardSort.PerMile); }
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        /// <summary>The mission book's details page, as the book's scene holds it: its labels, texts and map.</summary>
+        static MissionDetailsUI DetailsPage()
+        {
+            // A page shown by an earlier test without the scene's labels made the layout give up for good.
+            AccessTools.Field(typeof(MissionPage), "failed").SetValue(null, false);
+            var go = new GameObject("mission details");
+            var page = go.AddComponent<MissionDetailsUI>();
+            var ui = new GameObject("UI");
+            ui.transform.SetParent(go.transform, false);
+            void Set(string field, object value) => AccessTools.Field(typeof(MissionDetailsUI), field).SetValue(page, value);
+            Set("UI", ui);
+            foreach (var label in new[] { "Origin port:", "Destination:", "Due:", "Reward:" }) Text(label, label, ui.transform);
+            foreach (var field in new[] { "origin", "destination", "due", "distance", "amount", "goldPerUnit", "goldPerMile", "totalGold", "locationText" })
+                Set(field, Text(field, "", ui.transform));
+            Set("mapRenderer", Box("map", ui.transform).GetComponent<MeshRenderer>());
+            return page;
+        }
+
+        [Fact]
+        public void MissionPageShowsCategoryFragileCapacityAndTheIntactNote()
+        {
+            PluginHost.NewGame();
+            var office = Office();
+            // A warehouse of luxury goods, which every fragile roll takes (goods.csv).
+            Missions.Reset();
+            office.LoadData(new[] { 4, 4, 4 });
+            var mission = office.GenerateMissions(0, true).First(m => m != null && !Missions.Postal(m));
+            var page = DetailsPage();
+
+            page.InsertMissionData(mission);
+
+            var texts = page.GetComponentsInChildren<TextMesh>(true);
+            string Named(string name) => texts.Single(t => t.name == "EconomyOverhaul " + name).text;
+            Assert.Equal("Luxury (FRAGILE)", Named("category"));
+            Assert.Matches(@"^\+\d+ at origin$", Named("capacity origin"));
+            Assert.Matches(@"^\+\d+ at destination$", Named("capacity destination"));
+            Assert.Equal(mission.GetDeliveryRep() * mission.goodCount + " reputation", Named("reputation"));
+            Missions.Info(mission, out _, out var modifiers);
+            Assert.Equal((modifiers & MissionModifier.Pristine) != 0 ? "Only get increased reward\nwhen fully dry" : "Only get increased reward\nwhen intact", Named("note"));
+            UnityEngine.Object.Destroy(page.gameObject);
+            Assert.Empty(EngineLoop.Errors);
+        }
+    
+
+        [Theory]
+        [InlineData(0, 2)]
+        [InlineData(1, 3)]
+        public void AcceptingIsHeldToTheMissionsTheOriginsLevelAllows(int level, int allowed)
+        {
+            PluginHost.NewGame();
+            Office();
+            Reputations.Change(Reputations.Required(Account, level) - Reputations.Points(Account), Account);
+            var crate = PrefabsDirectory.instance.GetGood(1).gameObject;
+            var taken = Enumerable.Range(0, 5).Select(i => new Mission(Port.ports[PortIndex], Port.ports[2 + i % 3], crate, 1, 100, 1f, 0, GameState.day + 5)).ToList();
+
+            foreach (var m in taken) PlayerMissions.AcceptMission(m);
+
+            Assert.Equal(allowed, PlayerMissions.GetMissionCount());
+            Assert.All(taken.Skip(allowed), m => Assert.Equal(-1, m.missionIndex));
+            Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
+        }
+    }
+}

@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using NANDCommand.Commands;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>Reputation accounts (J08), the setlevel command (J09), the exchange booth (J10) and shop prices (J11).</summary>
+    public class MoneyTests : IDisposable
+    {
+        readonly int[] reputation = (int[])PlayerReputation.GetSaveData().Clone();
+        readonly int currency = GameState.currentCurrency;
+
+        /// <summary>The booth is closed, Shift let go and the game's reputation and currency as they were after each test.</summary>
+        public void Dispose()
+        {
+            Input.SetKey(KeyCode.LeftShift, false);
+            if (CurrencyExchangeUI.instance) CurrencyExchangeUI.instance.CloseUI();
+            reputation.CopyTo(PlayerReputation.GetSaveData(), 0);
+            GameState.currentCurrency = currency;
+        }
+
+        const int Hub = 0, SandPort = 1, Gold = 3;
+
+        /// <summary>
+        /// A new game in a world whose ports stand at their own indices: each stand-in port's Awake
+        /// runs while its index is still 0, so the last port made takes the hub's place in Port.ports.
+        /// </summary>
+        internal static void NewGame()
+        {
+            PluginHost.Start();
+            foreach (Port port in UnityEngine.Object.FindObjectsOfType<Port>()) Port.ports[port.portIndex] = port;
+            PluginHost.NewGame();
+        }
+
+        internal static int FirstGood => StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
+
+        /// <summary>The game's notice panel, as the scene holds it; returns its text.</summary>
+        internal static TextMesh Notices()
+        {
+            if (!NotificationUi.instance)
+            {
+                var ui = new GameObject("notification ui").AddComponent<NotificationUi>();
+                var text = new GameObject("text").AddComponent<TextMesh>();
+                text.transform.SetParent(ui.transform, false);
+                Traverse.Create(ui).Field("text").SetValue(text);
+            }
+            var shown = Traverse.Create(NotificationUi.instance).Field("text").GetValue<TextMesh>();
+            shown.text = "";
+            return shown;
+        }
+
+        static Mission NewMission(int from, int to, int count)
+            => new Mission(Port.ports[from], Port.ports[to], PrefabsDirectory.instance.directory[FirstGood], count, 100 * count, 1, 0, GameState.day + 10);
+
+        static void NativeReputation(int region, int points) => PlayerReputation.GetSaveData()[region] = points;
+
+        // J08: a delivery's reward goes to the destination's account once, not to the game's regions.
+        [Fact]
+        public void DeliveryRewardGoesOnceToTheDestinationsAccount()
+        {
+            NewGame();
+            int[] native = (int[])PlayerReputation.GetSaveData().Clone();
+            var mission = NewMission(SandPort, Hub, 3);
+            int each = mission.GetDeliveryRep();
+            for (int i = 0; i < 3; i++) mission.DeliverGood();
+            Assert.Equal(Reputations.Chronos, Reputations.Account(Port.ports[Hub]));
+            Assert.Equal(3 * each, World.State.chronosReputation);
+            Assert.Equal(native, PlayerReputation.GetSaveData());
+        }
+
+        // J08: an abandoned mission costs the account of the port that gave it, and Chronos stays at 0 or more.
+        [Theory]
+        [InlineData(500)]
+        [InlineData(0)]
+        public void AbandonedMissionCostsTheOriginsAccount(int before)
+        {
+            NewGame();
+            World.State.chronosReputation = before;
+            var mission = NewMission(Hub, SandPort, 4);
+            mission.DeliverGood();
+            int[] native = (int[])PlayerReputation.GetSaveData().Clone();
+            int after = World.State.chronosReputation;
+            mission.EndMission();
+            Assert.Equal(Math.Max(0, after - 3 * mission.GetDeliveryRep()), World.State.chronosReputation);
+            Assert.Equal(native, PlayerReputation.GetSaveData());
+        }
+
+        // J08: the origin's level sets how many missions may be held: min(5, level + 2).
+        [Theory]
+        [InlineData(0, 2)]
+        [InlineData(2, 4)]
+        [InlineData(10, 5)]
+        public void MissionCountFollowsTheOriginsLevel(int level, int allowed)
+        {
+            NewGame();
+            PlayerMissions.missions = new Mission[8];
+            World.State.chronosReputation = Reputations.Required(Reputations.Chronos, level);
+            try
+            {
+                for (int i = 0; i < 6; i++) PlayerMissions.AcceptMission(NewMission(Hub, SandPort, 1));
+                Assert.Equal(allowed, PlayerMissions.missions.Count(m => m != null));
+            }
+            finally { PlayerMissions.missions = new Mission[5]; }
+        }
+
+        // J08: the mission page's "log full" warning uses the origin account's limit, not the game's region table.
+        [Theory]
+        [InlineData(0, true)]
+        [InlineData(3, false)]
+        public void MissionPageWarnsAtTheAccountsLimit(int level, bool full)
+        {
+            NewGame();
+            World.State.chronosReputation = Reputations.Required(Reputations.Chronos, level);
+            PlayerMissions.missions = new Mission[8];
+            try
+            {
+                PlayerMissions.missions[0] = NewMission(SandPort, Hub, 1);
+                PlayerMissions.missions[1] = NewMission(SandPort, Hub, 1);
+                var page = new GameObject("mission details").AddComponent<MissionDetailsUI>();
+                foreach (var field in new[] { "origin", "destination", "due", "distance", "amount", "goldPerUnit", "goldPerMile", "totalGold" })
+                    Traverse.Create(page).Field(field).SetValue(new GameObject(field).AddComponent<TextMesh>());
+                Traverse.Create(page).Field("currentMission").SetValue(NewMission(Hub, SandPort, 1));
+                page.UpdateTexts();
+                Assert.Equal(full, Traverse.Create(page).Field("due").GetValue<TextMesh>().text == "mission log full");
+            }
+            finally { PlayerMissions.missions = new Mission[5]; }
+        }
+
+        // J08: a shop's reputation discount reads the port's account (Chronos at the hub), not the game's region.
+        [Theory]
+        [InlineData(Hub, 10)]
+        [InlineData(SandPort, 20)]
+        public void RetailDiscountFollowsThePortsAccount(int port, int price)
+        {
+            NewGame();
+            World.State.chronosReputation = 500;
+            NativeReputation(0, 0);
+            var (shop, _, _) = Shop(port, FirstGood);
+            shop.reputationDiscount = 0.001f;
+            var table = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[67]).GetComponent<ShipItem>();
+            Assert.Equal(price, shop.GetPrice(table));
+        }
+
+        // J09: setlevel 3 N sets Chronos to the start of level N, with a notice, and the command itself stays out.
+        [Fact]
+        public void SetLevelThreeSetsChronosToTheStartOfTheLevel()
+        {
+            NewGame();
+            var notice = Notices();
+            SetLevelCommand.Runs.Clear();
+            var command = new SetLevelCommand();
+            command.OnRun(new List<string> { "3", "6" });
+            Assert.Equal(250, World.State.chronosReputation);
+            Assert.Equal(6, Reputations.Level(Reputations.Chronos));
+            Assert.Contains("Set Chronos to level 6", notice.text);
+            Assert.Empty(SetLevelCommand.Runs);
+            Assert.Equal("<region (0-2 native, 3 Chronos)> <level (0-10)>", command.Usage);
+        }
+
+        // J09: other regions go to the command; a bad Chronos level gets the usage and changes nothing.
+        [Theory]
+        [InlineData(new[] { "1", "6" }, true, null)]
+        [InlineData(new[] { "3", "11" }, false, "Usage: setlevel 3")]
+        [InlineData(new[] { "3" }, false, "Usage: setlevel 3")]
+        public void SetLevelPassesOtherRegionsToTheCommand(string[] args, bool ranCommand, string shown)
+        {
+            NewGame();
+            var notice = Notices();
+            SetLevelCommand.Runs.Clear();
+            new SetLevelCommand().OnRun(args.ToList());
+            Assert.Equal(ranCommand, SetLevelCommand.Runs.Count == 1);
+            Assert.Equal(0, World.State.chronosReputation);
+            if (shown != null) Assert.Contains(shown, notice.text);
+        }
+
+        /// <summary>A booth button of the given function standing at a port, as the scene holds them.</summary>
+        static CurrencyExchangeUIButton BoothButton(int port, CurrencyExchangeUIButton.Function function, int index = 0)
+        {
+            var button = new GameObject("booth " + function + " " + index).AddComponent<CurrencyExchangeUIButton>();
+            button.transform.SetParent(Port.ports[port].transform, false);
+            Traverse.Create(button).Field("function").SetValue(function);
+            Traverse.Create(button).Field("index").SetValue(index);
+            return button;
+        }
+
+        static void Wallet(params int[] coins)
+        {
+            for (int i = 0; i < PlayerGold.currency.Length; i++) PlayerGold.currency[i] = i < coins.Length ? coins[i] : 0;
+        }
+
+        // J10: the booth asked for 100 gold takes 100 crowns at even rates and pays 100 less its 5% fee.
+        [Fact]
+        public void BoothExchangesAtTheRatesLessItsFee()
+        {
+            NewGame();
+            GameState.currentCurrency = 0;
+            Wallet(1000);
+            BoothButton(SandPort, CurrencyExchangeUIButton.Function.openUI).OnActivate();
+            var ui = CurrencyExchangeUI.instance;
+            ui.ChangeBuyAmount(100);
+            ui.ConfirmExchange();
+            Assert.Equal(900, PlayerGold.currency[0]);
+            Assert.Equal(95, PlayerGold.currency[Gold]);
+        }
+
+        // J10: the fee falls with the booth account's level (5% at 0, 1% at 10), and the Chronos booth charges half.
+        [Theory]
+        [InlineData(SandPort, 0, 95)]
+        [InlineData(SandPort, 10, 99)]
+        [InlineData(Hub, 0, 97)]
+        [InlineData(Hub, 10, 99)]
+        public void BoothFeeFollowsTheAccountsLevel(int port, int level, int received)
+        {
+            NewGame();
+            int account = Reputations.Account(Port.ports[port]);
+            if (account == Reputations.Chronos) World.State.chronosReputation = Reputations.Required(account, level);
+            else NativeReputation(account, Reputations.Required(account, level));
+            GameState.currentCurrency = 0;
+            Wallet(1000);
+            BoothButton(port, CurrencyExchangeUIButton.Function.openUI).OnActivate();
+            CurrencyExchangeUI.instance.ChangeBuyAmount(100);
+            CurrencyExchangeUI.instance.ConfirmExchange();
+            Assert.Equal(received, PlayerGold.currency[Gold]);
+        }
+
+        // J10: with a rate board in the booth, days of trading float the rates and the table shows five days of three coins.
+        [Fact]
+        public void RateTableShowsFiveDaysOfFloatingRates()
+        {
+            NewGame();
+            var ui = CurrencyExchangeUI.instance;
+            if (!ui.transform.Find("text price info"))
+            {
+                new GameObject("text price info").AddComponent<TextMesh>().transform.SetParent(ui.transform, false);
+                var panel = new GameObject("panel  top (SELL)");
+                panel.transform.SetParent(ui.transform, false);
+                var board = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                board.name = "bg (1)";
+                board.transform.SetParent(panel.transform, false);
+            }
+            var old = ui.GetComponent<FxRateTable>();
+            if (old && !old.Table) UnityEngine.Object.DestroyImmediate(old);
+            int day = GameState.day;
+            try
+            {
+                ui.OpenUI();
+                GameState.day = day + 5;
+                ui.OpenUI();
+                var cells = Traverse.Create(FxRateTable.For(ui)).Field("cells").GetValue<TextMesh[,]>();
+                var ups = Traverse.Create(FxRateTable.For(ui)).Field("ups").GetValue<GameObject[,]>();
+                var downs = Traverse.Create(FxRateTable.For(ui)).Field("downs").GetValue<GameObject[,]>();
+                Assert.Equal(new[] { 5, 3 }, new[] { cells.GetLength(0), cells.GetLength(1) });
+                foreach (TextMesh cell in cells) Assert.True(double.TryParse(cell.text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _), cell.text);
+                Assert.NotEqual(cells[0, 0].text, cells[4, 0].text);
+                for (int column = 0; column < 3; column++)
+                    Assert.True(ups[0, column].activeSelf || downs[0, column].activeSelf);
+            }
+            finally { GameState.day = day; }
+        }
+
+        // J10: Shift over an amount button multiplies its step by 1000; without Shift or off the button it is the plain step.
+        [Theory]
+        [InlineData(true, true, 100000)]
+        [InlineData(false, true, 100)]
+        [InlineData(true, false, 100)]
+        public void ShiftOverAnAmountButtonMultipliesItBy1000(bool shift, bool over, int requested)
+        {
+            NewGame();
+            var ui = CurrencyExchangeUI.instance;
+            ui.OpenUI();
+            var plus = BoothButton(SandPort, CurrencyExchangeUIButton.Function.changeBuyAmount, 100);
+            plus.SetLookedAt(over);
+            Input.SetKey(KeyCode.LeftShift, shift);
+            try { plus.OnActivate(); }
+            finally { Input.SetKey(KeyCode.LeftShift, false); }
+            Assert.Equal(requested, FxBooth.For(ui).requested);
+        }
+
+        /// <summary>A shopkeeper of the island's economy at a port, with a crate of a good for sale.</summary>
+        static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
+        {
+            var market = Port.ports[port].GetComponent<IslandMarket>();
+            var go = new GameObject("shop");
+            go.transform.SetParent(market.transform, false);
+            var shop = go.AddComponent<Shopkeeper>();
+            Traverse.Create(shop).Field("economy").SetValue(market.GetComponent<IslandEconomy>());
+            var area = go.AddComponent<ShopArea>();
+            shop.RegisterShop(area);
+            var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[good]).GetComponent<ShipItem>();
+            area.itemsForSale.Add(item);
+            return (shop, area, item);
+        }
+
+        // J11: the shop prices a good in the island's coins at the floating rate and sells it for that.
+        [Fact]
+        public void ShopSellsInTheIslandsCurrencyAtTheFloatingRate()
+        {
+            NewGame();
+            int good = FirstGood;
+            var market = Port.ports[SandPort].GetComponent<IslandMarket>();
+            market.currentSupply[good] = 50;
+            var (shop, area, item) = Shop(SandPort, good);
+            int even = shop.GetLocalPrice(item);
+            Fx.State.smooth[Fx.Currency(market)] *= 2;
+            int price = shop.GetLocalPrice(item);
+            Assert.Equal(2 * even, price);
+            Assert.Equal(price + " " + PlayerGold.GetCurrencyName(Fx.Currency(market)), shop.GetLocalPriceString(item));
+            Wallet(1000);
+            shop.TryToSellItem(item);
+            Assert.True(item.sold);
+            Assert.DoesNotContain(item, area.itemsForSale);
+            Assert.Equal(1000 - price, PlayerGold.currency[Fx.Currency(market)]);
+            Assert.Equal(49, market.currentSupply[good]);
+        }
+
+        // J11: the shop menu's button reads "Buy (N)" with the island price.
+        [Fact]
+        public void ShopButtonShowsTheIslandPrice()
+        {
+            NewGame();
+            int good = FirstGood;
+            Port.ports[SandPort].GetComponent<IslandMarket>().currentSupply[good] = 50;
+            var (shop, _, item) = Shop(SandPort, good);
+            var menu = BuyItemUI.instance ? BuyItemUI.instance : new GameObject("buy item ui").AddComponent<BuyItemUI>();
+            if (!menu.menu) menu.menu = new GameObject("menu");
+            if (!menu.buttonText) menu.buttonText = new GameObject("button text").AddComponent<TextMesh>();
+            menu.ActivateUI(item, shop, false);
+            PluginHost.Frames(2);
+            Assert.Equal("Buy (" + shop.GetLocalPrice(item) + ")", menu.buttonText.text);
+            menu.DeactivateUI();
+        }
+
+        // J11: the player sells a bought crate back for the shop's price, but not while it holds items.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ShopBuysBackACrateOnlyWhenEmpty(bool holdsItems)
+        {
+            NewGame();
+            var notice = Notices();
+            int good = FirstGood;
+            var market = Port.ports[SandPort].GetComponent<IslandMarket>();
+            market.currentSupply[good] = 50;
+            var (shop, _, item) = Shop(SandPort, good);
+            item.sold = true;
+            if (holdsItems) item.gameObject.AddComponent<CrateInventory>().containedItems.Add(item);
+            int price = shop.GetLocalPrice(item);
+            Wallet(0);
+            shop.TryToBuyItem(item);
+            Assert.Equal(holdsItems ? 0 : price, PlayerGold.currency[Fx.Currency(market)]);
+            Assert.Equal(holdsItems ? 50 : 51, market.currentSupply[good]);
+            if (holdsItems) Assert.Equal("Cannot sell with items inside", notice.text);
+            PluginHost.Frames(1);
+            Assert.Equal(holdsItems, (bool)item);
+        }
+    }
+}

@@ -1,0 +1,283 @@
+using System.Linq;
+using EconomyOverhaul;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>The trade office (J30 to J39) at the stand-in world's one house, the Harbour House (save number 3, Green Port).</summary>
+    public class OfficeTests : System.IDisposable
+    {
+        const int House = 3;
+
+        /// <summary>The player's camera stood by the house; it goes with the test, so no other test's world has it.</summary>
+        public void Dispose() => LeaveHouse();
+
+        internal static void LeaveHouse()
+        {
+            if (Camera.main) Object.DestroyImmediate(Camera.main.gameObject);
+            Camera.main = null;
+        }
+
+        /// <summary>A new game in which the player owns the house, has the region's reputation 6 and gold,
+        /// and stands (a main camera) by the house.</summary>
+        static PurchasableBoat OwnHouse()
+        {
+            PluginHost.NewGame();
+            // The game's scene names the world's moving root so; the office finds its island under it.
+            Refs.shiftingWorld.name = "_shifting world";
+            OfficeScene.Build();
+            var boat = Pledges.Find(House);
+            boat.Purchase();
+            int region = Office.Region(House);
+            int need = Reputations.Required(region, 6) - Reputations.Points(region);
+            if (need > 0) PlayerReputation.ChangeReputation(need, (PortRegion)region);
+            PlayerGold.currency[FxRules.GoldCurrency] = 100000;
+            if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
+            Camera.main.transform.position = boat.transform.position + new Vector3(0, 2, -10);
+            return boat;
+        }
+
+        /// <summary>The site's part of that name (the office's copies of the game's objects).</summary>
+        static Transform Part(string name) => OfficeSites.Site(House).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+
+        static void Press(Transform part) => part.GetComponentInChildren<GoPointerButton>(true).OnActivate();
+
+        [Fact]
+        public void TheSignConvertsTheHouseThePaperOpensTheScreenAndEscapeClosesIt()
+        {
+            var boat = OwnHouse();
+            int gold = PlayerGold.currency[FxRules.GoldCurrency];
+            PluginHost.Frames(70);
+            var sign = Part("trade office sign");
+            Assert.Contains("TRADE OFFICE\n\n" + Rules.OfficePrice(boat.price) + " gold", sign.GetComponentsInChildren<TextMesh>().Select(t => t.text));
+            Press(sign);
+            Assert.True(Office.IsOffice(House));
+            Assert.Equal(gold - Rules.OfficePrice(boat.price), PlayerGold.currency[FxRules.GoldCurrency]);
+            PluginHost.Frames(70);
+            Assert.False(Part("trade office sign"));
+            Press(Part("trade office paper"));
+            Assert.True(OfficePanel.IsOpenFor(House));
+            Input.SetKey(KeyCode.Escape, true);
+            PluginHost.Frames(1);
+            Input.SetKey(KeyCode.Escape, false);
+            Assert.False(OfficePanel.IsOpen);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void UpgradesAreBoughtInTheirOrder()
+        {
+            OwnHouse();
+            Assert.True(Office.Convert(House));
+            int gold = PlayerGold.currency[FxRules.GoldCurrency];
+            Assert.False(Office.Buy(House, OfficeUpgrade.Clerk));
+            Assert.Equal("Needs the treasury", Office.UpgradeRefusal(House, OfficeUpgrade.Clerk));
+            Assert.True(Office.Buy(House, OfficeUpgrade.Treasury));
+            Assert.Equal("Needs the clerk", Office.UpgradeRefusal(House, OfficeUpgrade.Cart));
+            Assert.True(Office.Buy(House, OfficeUpgrade.Clerk));
+            Assert.True(Office.Buy(House, OfficeUpgrade.Cooperation));
+            Assert.Equal(gold - 100 - 50 - 500, PlayerGold.currency[FxRules.GoldCurrency]);
+            Assert.Equal("Bought", Office.UpgradeRefusal(House, OfficeUpgrade.Clerk));
+            PlayerGold.currency[FxRules.GoldCurrency] = 10;
+            Assert.Equal("Not enough gold", Office.UpgradeRefusal(House, OfficeUpgrade.Items));
+        }
+
+        [Fact]
+        public void TheSignAsksForReputationSixBeforeItConverts()
+        {
+            OwnHouse();
+            int region = Office.Region(House);
+            PlayerReputation.ChangeReputation(Reputations.Required(region, 5) - Reputations.Points(region), (PortRegion)region);
+            Assert.StartsWith("Needs ", Office.ConvertRefusal(House));
+            Assert.False(Office.Convert(House));
+            Assert.False(Office.IsOffice(House));
+        }
+
+        /// <summary>An office with the upgrades given, its site built by the frames' poll.</summary>
+        internal static void OfficeWith(params OfficeUpgrade[] upgrades)
+        {
+            OwnHouse();
+            Assert.True(Office.Convert(House));
+            foreach (var u in upgrades) Assert.True(Office.Buy(House, u), Office.UpgradeRefusal(House, u));
+            PluginHost.Frames(70);
+        }
+
+        [Fact]
+        public void TheChestOpensTheExchangeWithATreasuryTabThatOpensTheLedger()
+        {
+            OfficeWith(OfficeUpgrade.Treasury);
+            Press(Part("trade office chest"));
+            Assert.True(CurrencyExchangeUI.instance.gameObject.activeSelf);
+            var tab = CurrencyExchangeUI.instance.transform.Find("button treasury tab");
+            Assert.True(tab.gameObject.activeSelf);
+            tab.GetComponent<LoanAction>().OnActivate();
+            Assert.True(TreasuryBook.IsOpenFor(House), string.Join("\n", PluginHost.Log.Where(l => !l.StartsWith("Info"))));
+            TreasuryBook.Close();
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void DepositsAndWithdrawalsMoveCoinBetweenWalletAndTreasury()
+        {
+            OfficeWith(OfficeUpgrade.Treasury);
+            int region = Office.Region(House), coin = Office.Coin(House);
+            PlayerGold.currency[coin] = 300;
+            Assert.Null(Office.Move(House, coin, 200, true));
+            Assert.Equal(100, PlayerGold.currency[coin]);
+            Assert.Equal(200, Office.Treasury(region, coin));
+            Assert.Equal("Not enough money", Office.Move(House, coin, 101, true));
+            Assert.Equal("Not enough in the treasury", Office.Move(House, coin, 201, false));
+            Assert.Null(Office.Move(House, coin, 50, false));
+            Assert.Equal(150, PlayerGold.currency[coin]);
+            Assert.Equal(150, Office.Treasury(region, coin));
+        }
+
+        [Fact]
+        public void TheClerkIsPaidFromTheTreasuryTellsOfOwedWagesAndQuitsAfter30UnpaidDays()
+        {
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cart);
+            int region = Office.Region(House), coin = Office.Coin(House), salary = Office.Salary(House), day = GameState.day;
+            PlayerGold.currency[coin] = salary * 2;
+            Assert.Null(Office.Move(House, coin, salary * 2, true));
+            Office.Midnight(day + 1);
+            Assert.Equal(salary, Office.Treasury(region, coin));
+            Assert.Equal(0, Office.Wages(House));
+            Office.Midnight(day + 3);
+            Assert.Equal(0, Office.Treasury(region, coin));
+            Assert.Equal(salary, Office.Wages(House));
+            Assert.Equal("Pay the clerk's wages first", Office.UpgradeRefusal(House, OfficeUpgrade.Cooperation));
+            var talk = OfficeSites.Site(House).Clerk.GetComponent<ClerkTalk>();
+            talk.Clicked();
+            Assert.Contains("my wages are owed", talk.Text.Replace("\n", " "));
+            Office.Midnight(day + 3 + 29);
+            Assert.True(Office.Has(House, OfficeUpgrade.Clerk));
+            Office.Midnight(day + 3 + 30);
+            Assert.False(Office.Has(House, OfficeUpgrade.Clerk));
+            Assert.True(Office.Has(House, OfficeUpgrade.Cart));
+            Assert.False(Office.Working(House, OfficeUpgrade.Cart));
+            Assert.Contains(PluginHost.Log, l => l.Contains("clerk quit after 30 days unpaid"));
+        }
+
+        [Fact]
+        public void TheCartContractMakesTheIslandsCartFreeWhileItWorksAndPlacesACartMan()
+        {
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cart);
+            var carrier = CargoCarrier.carriers[OfficeCarts.IslandOf(House)];
+            Assert.Equal(0f, carrier.transportPriceMult);
+            Assert.Equal(0f, carrier.storagePriceMult);
+            Assert.True(OfficeSites.Site(House).CartDude);
+            Office.Quit(House);
+            OfficeCarts.Apply();
+            Assert.Equal(2f, carrier.transportPriceMult);
+            Assert.Equal(1f, carrier.storagePriceMult);
+        }
+
+        [Fact]
+        public void TheOfficeBookOpensThePortsMarketAsTheOfficesOwnBookAtTenPercentOff()
+        {
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cooperation);
+            var ui = EconomyUI.instance;
+            var market = Office.PortOf(House).GetComponent<IslandMarket>();
+            int good = StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
+            ui.currentSelectedGood = good;
+            Press(OfficeSites.Site(House).Book.transform);
+            Assert.True(ui.uiActive);
+            Assert.Equal(House, OfficeBook.Active(ui));
+            float price = market.GetGoodPriceAtSupply(good, 10);
+            Assert.Equal(Mathf.RoundToInt(price * (1f + (float)Rules.Spread(price)) * 0.9f), OfficeBook.BuyRaw(market, good, 10, false));
+            ui.CloseUI();
+            Assert.Equal(0, OfficeBook.Active(ui));
+            ui.OpenUI(market);
+            Assert.Equal(0, OfficeBook.Active(ui));
+            ui.CloseUI();
+        }
+
+        [Fact]
+        public void TheOfficeBookSellsAtMostTenCratesADay()
+        {
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cooperation);
+            OfficeBook.Count(House, 4);
+            OfficeBook.Count(House, 6);
+            Assert.Equal(0, OfficeBook.Left(House));
+            GameState.day++;
+            Assert.Equal(10, OfficeBook.Left(House));
+        }
+
+        [Fact]
+        public void AnItemSoldElsewhereIsBoughtAtTenPercentMoreAndSetDownInTheOffice()
+        {
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cooperation, OfficeUpgrade.Items);
+            var lantern = OfficeItems.List(House, true).First(e => e.Prefab == 110);
+            int coin = Office.Coin(House), value = PrefabsDirectory.instance.directory[110].GetComponent<ShipItem>().value;
+            int price = OfficeItems.Price(House, lantern);
+            Assert.Equal((int)System.Math.Ceiling(value * 1.1 * Fx.State.smooth[coin] - 1e-9), price);
+            PlayerGold.currency[coin] = price;
+            var bought = OfficeItems.Buy(House, lantern);
+            Assert.True(bought);
+            Assert.True(bought.sold);
+            Assert.Equal(0, PlayerGold.currency[coin]);
+            OfficeSpots.TryGet(House, OfficePart.Drop, out var drop);
+            Assert.True((bought.transform.position - Office.IslandRoot(House).TransformPoint(drop.Position)).magnitude < 1.5f);
+            Assert.Equal("Not enough " + PlayerGold.GetCurrencyName(coin), OfficeItems.Refusal(House, lantern));
+            Office.Quit(House);
+            Assert.Equal("Not available", OfficeItems.Refusal(House, lantern));
+        }
+
+        [Fact]
+        public void AShipJoinsTheFleetPaysItsDailyFeeFromTheTreasuryStopsWhenItIsEmptyAndIsDismissedForEightyPercent()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Office.TransportGuid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Office.TransportGuid, "Transport", "1.0"));
+            try
+            {
+                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Fleet);
+                int region = Office.Region(House), coin = Office.Coin(House), sloop = 1;
+                Assert.True(OfficeFleetApi.Add(region, sloop, "Swift", OfficeFleetApi.RigOf(Pledges.Find(sloop).gameObject)) >= OfficeFleet.FirstId);
+                int i = OfficeFleet.Of(House).Single();
+                OfficeFleet.SetKind(i, 0);
+                int fee = OfficeFleet.FeeCoins(House, 0);
+                PlayerGold.currency[coin] = fee;
+                Assert.Null(Office.Move(House, coin, fee, true));
+                OfficeFleet.Midnight(GameState.day + 1);
+                Assert.Equal(0, Office.Treasury(region, coin));
+                Assert.Equal(0, Office.State.fleetHeld[i]);
+                OfficeFleet.Midnight(GameState.day + 2);
+                Assert.Equal(1, Office.State.fleetHeld[i]);
+                OfficeFleet.Dismiss(i);
+                Assert.Empty(OfficeFleet.Of(House));
+                Assert.Equal(Pledges.Find(sloop).price * 8 / 10, Office.Treasury(region, FxRules.GoldCurrency));
+            }
+            finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
+        }
+
+        [Fact]
+        public void TheCrewTabOffersFiveCandidatesOfItsOwnPoolAndHiresThemForFree()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[OfficeCrew.Guid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(OfficeCrew.Guid, "Virtual Crew", "1.0"));
+            // The mod is looked for once a session; this test's mod is there from now on.
+            HarmonyLib.AccessTools.Field(typeof(OfficeCrew), "tried").SetValue(null, false);
+            try
+            {
+                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Crew);
+                OfficePanel.Open(House);
+                OfficePanel.Instance.Tab = 1;
+                var candidates = OfficePanel.Instance.Candidates;
+                Assert.Equal(5, candidates.Count);
+                Assert.All(candidates, c => Assert.Contains(c.Name, SailwindVirtualCrew.VirtualCrewManager.CrewNamePool));
+                int gold = PlayerGold.currency[FxRules.GoldCurrency];
+                var crew = SailwindVirtualCrew.VirtualCrewManager.Instance.Crew;
+                int before = crew.Count;
+                Assert.True(OfficeCrew.Hire(House, candidates[0]));
+                Assert.Equal(before + 1, crew.Count);
+                Assert.Equal(gold, PlayerGold.currency[FxRules.GoldCurrency]);
+                Assert.Equal("Hired", OfficeCrew.Refusal(House, OfficeCrew.Candidates(House)[0]));
+                OfficePanel.Close();
+            }
+            finally
+            {
+                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(OfficeCrew.Guid);
+                HarmonyLib.AccessTools.Field(typeof(OfficeCrew), "tried").SetValue(null, false);
+            }
+        }
+    }
+}

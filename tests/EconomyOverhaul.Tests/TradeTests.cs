@@ -1,0 +1,392 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EconomyOverhaul;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>The trade book's batches (J12), placing bought cargo (J13) and the detailed receipts (J14).</summary>
+    public class TradeTests : IDisposable
+    {
+        readonly Currency wallet = EconomyUI.instance ? Traverse.Create(EconomyUI.instance).Field("currentPlayerCurrency").GetValue<Currency>() : 0;
+
+        /// <summary>The book is closed on the wallet it had and the keys let go after each test, as a player leaves them.</summary>
+        public void Dispose()
+        {
+            Input.SetKey(KeyCode.LeftShift, false);
+            Input.SetKey(KeyCode.RightControl, false);
+            if (!EconomyUI.instance) return;
+            EconomyUI.instance.CloseUI();
+            Traverse.Create(EconomyUI.instance).Field("currentPlayerCurrency").SetValue(wallet);
+        }
+
+        const int SandPort = 1, GreenPort = 2, StonePort = 4;
+        static int Good => MoneyTests.FirstGood;
+
+        /// <summary>
+        /// The market's warehouse as the scene holds it: a floor under the market and the trigger
+        /// area over it, size metres square.
+        /// </summary>
+        static IslandMarket Warehouse(int port, float size = 8)
+        {
+            var market = Port.ports[port].GetComponent<IslandMarket>();
+            if (market.GetWarehouseArea()) return market;
+            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            floor.name = "warehouse floor";
+            floor.transform.SetParent(market.transform, false);
+            floor.transform.localPosition = new Vector3(0, -0.5f, 0);
+            floor.transform.localScale = new Vector3(12, 1, 12);
+            var area = new GameObject("warehouse area");
+            area.transform.SetParent(market.transform, false);
+            var box = area.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.center = new Vector3(0, 1.5f, 0);
+            box.size = new Vector3(size, 3, size);
+            area.AddComponent<IslandMarketWarehouseArea>();
+            return market;
+        }
+
+        /// <summary>The receipt book and the trade book's scribe, as the scene holds them.</summary>
+        static TradeReceiptsUI ReceiptBook()
+        {
+            var ui = UnityEngine.Object.FindObjectOfType<TradeReceiptsUI>();
+            if (ui) return ui;
+            ui = new GameObject("receipt book").AddComponent<TradeReceiptsUI>();
+            var page = Traverse.Create(ui);
+            var background = new GameObject("background");
+            background.transform.SetParent(ui.transform, false);
+            page.Field("background").SetValue(background);
+            foreach (var field in new[] { "goodNameText", "amountText", "priceText", "totalText", "currencyText", "finalTotalText" })
+            {
+                var text = new GameObject(field).AddComponent<TextMesh>();
+                text.transform.SetParent(background.transform, false);
+                page.Field(field).SetValue(text);
+            }
+            new GameObject("receipt scribe").AddComponent<EconomyUIReceiptScribe>().receiptsUI = ui;
+            return ui;
+        }
+
+        static string Text(TradeReceiptsUI ui, string field) => Traverse.Create(ui).Field(field).GetValue<TextMesh>().text;
+
+        /// <summary>Opens the trade book at the market on the good, with the pointer on its Buy and Sell buttons.</summary>
+        static EconomyUI OpenBook(IslandMarket market, float supply, int crowns)
+        {
+            market.currentSupply[Good] = supply;
+            for (int i = 0; i < PlayerGold.currency.Length; i++) PlayerGold.currency[i] = 0;
+            PlayerGold.currency[0] = crowns;
+            var ui = EconomyUI.instance;
+            ui.currentSelectedGood = Good;
+            Traverse.Create(ui).Field("currentPlayerCurrency").SetValue((Currency)0);
+            ui.OpenUI(market);
+            Traverse.Create(ui).Field("buyButton").GetValue<EconomyUIButton>().SetLookedAt(true);
+            Traverse.Create(ui).Field("sellButton").GetValue<EconomyUIButton>().SetLookedAt(true);
+            return ui;
+        }
+
+        /// <summary>Clicks a trade-book button with Shift held (a batch of 10).</summary>
+        static void WithShift(Action click)
+        {
+            Input.SetKey(KeyCode.LeftShift, true);
+            try { click(); }
+            finally { Input.SetKey(KeyCode.LeftShift, false); }
+        }
+
+        static ShipItemCrate[] Bought() => UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.sold).ToArray();
+
+        static void ClearBought()
+        {
+            foreach (var crate in Bought()) UnityEngine.Object.DestroyImmediate(crate.gameObject);
+        }
+
+        // J12 and J13: Shift over Buy buys 10 crates, set down inside the warehouse area; Shift over Sell sells them back.
+        [Fact]
+        public void BookBuysAndSellsABatchFromTheWarehouse()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            var market = Warehouse(SandPort);
+            var ui = OpenBook(market, 200, 100000);
+            var notice = MoneyTests.Notices();
+            WithShift(ui.BuyGood);
+            var crates = Bought();
+            Assert.True(10 == crates.Length, notice.text + " | " + BulkTrade.Quote(ui, TradeAction.Buy, 10).Error + " | " + string.Join("\n", PluginHost.Log.Where(l => !l.StartsWith("Info"))));
+            Assert.Equal(190, market.currentSupply[Good]);
+            int spent = 100000 - PlayerGold.currency[0];
+            Assert.True(spent > 0);
+            var area = market.GetWarehouseArea().GetComponent<BoxCollider>().bounds;
+            foreach (var crate in crates) Assert.True(area.Contains(crate.transform.position), crate.transform.position.ToString());
+            Assert.Equal(10, crates.Select(c => c.transform.position).Distinct().Count());
+
+            WithShift(ui.SellGood);
+            Assert.Equal(200, market.currentSupply[Good]);
+            Assert.True(PlayerGold.currency[0] > 100000 - spent);
+            PluginHost.Frames(1);
+            Assert.Empty(Bought());
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        // J12: the batch is what the held keys ask for, and only while the pointer is on the button.
+        [Theory]
+        [InlineData(false, false, true, 1)]
+        [InlineData(true, false, true, 10)]
+        [InlineData(false, true, true, 100)]
+        [InlineData(true, true, true, 1000)]
+        [InlineData(true, true, false, 1)]
+        public void BatchSizeComesFromTheHeldKeys(bool shift, bool ctrl, bool over, int count)
+        {
+            var button = new GameObject("button").AddComponent<EconomyUIButton>();
+            button.SetLookedAt(over);
+            Input.SetKey(KeyCode.LeftShift, shift);
+            Input.SetKey(KeyCode.RightControl, ctrl);
+            try { Assert.Equal(count, BulkTrade.Quantity(button)); }
+            finally
+            {
+                Input.SetKey(KeyCode.LeftShift, false);
+                Input.SetKey(KeyCode.RightControl, false);
+                UnityEngine.Object.DestroyImmediate(button.gameObject);
+            }
+        }
+
+        // J12: a batch the wallet or the stock can't cover is refused whole: nothing paid, made or taken.
+        [Theory]
+        [InlineData(500, 200, "Not enough money")]
+        [InlineData(100000, 3, "Only 3 for sale")]
+        public void BatchThatCantBeCoveredIsRefused(int crowns, int forSale, string notice)
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            var shown = MoneyTests.Notices();
+            var market = Warehouse(SandPort);
+            float supply = market.supplyPurchaseLimit - 1 + forSale;
+            var ui = OpenBook(market, supply, crowns);
+            WithShift(ui.BuyGood);
+            Assert.Contains(notice, shown.text);
+            Assert.Equal(crowns, PlayerGold.currency[0]);
+            Assert.Equal(supply, market.currentSupply[Good]);
+            PluginHost.Frames(1);
+            Assert.Empty(Bought());
+        }
+
+        // J12: the pills preview the held batch, and a wallet in another coin than the port's notes the FX fees.
+        [Theory]
+        [InlineData(0, "")]
+        [InlineData(1, "FX fees included")]
+        public void BookLabelsShowTheBatchAndTheFxNote(int wallet, string note)
+        {
+            MoneyTests.NewGame();
+            var ui = OpenBook(Warehouse(SandPort), 200, 0);
+            Traverse.Create(ui).Field("currentPlayerCurrency").SetValue((Currency)wallet);
+            Input.SetKey(KeyCode.LeftShift, true);
+            try { PluginHost.Frames(2); }
+            finally { Input.SetKey(KeyCode.LeftShift, false); }
+            string Label(string button) => Traverse.Create(Traverse.Create(ui).Field(button).GetValue<EconomyUIButton>()).Field("text").GetValue<TextMesh>().text;
+            Assert.Equal("Buy x10", Label("buyButton"));
+            Assert.Equal("Sell x10", Label("sellButton"));
+            Assert.Equal(note, Traverse.Create(ui).Field("textConversionInfo").GetValue<TextMesh>().text);
+        }
+
+        /// <summary>
+        /// The port's cargo transport, hired: its cart registered for the island, the storage
+        /// panel open on it beside its worker, the player looking on. Carrying costs 1 a unit of mass.
+        /// </summary>
+        static CargoCarrier HireCart(int port)
+        {
+            var island = Port.ports[port].transform.parent;
+            var horizon = island.GetComponent<IslandHorizon>() ?? island.gameObject.AddComponent<IslandHorizon>();
+            horizon.islandIndex = port;
+            // Made inactive, so the cart wakes with its port's index and registers there.
+            var go = new GameObject("cargo carrier");
+            go.SetActive(false);
+            go.transform.SetParent(island, false);
+            var carrier = go.AddComponent<CargoCarrier>();
+            carrier.portIndex = port;
+            carrier.transportPriceMult = 1;
+            go.SetActive(true);
+            var dude = new GameObject("cargo transport dude").transform;
+            dude.SetParent(carrier.transform, false);
+            Refs.observerMirror = new GameObject("observer mirror");
+            Refs.observerMirror.transform.SetParent(carrier.transform, false);
+            var storage = CargoStorageUI.instance ? CargoStorageUI.instance : new GameObject("cargo storage ui").AddComponent<CargoStorageUI>();
+            storage.OpenUI(carrier, dude);
+            return carrier;
+        }
+
+        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee, and sells from it at 20x.
+        [Fact]
+        public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            // The game's cargo has its rigidbody part and holds its amount.
+            var prefab = PrefabsDirectory.instance.GetGood(Good);
+            prefab.itemRigidbodyC = prefab.gameObject.AddComponent<ItemRigidbody>();
+            prefab.amount = 1;
+            var mirror = Refs.observerMirror;
+            var carrier = HireCart(SandPort);
+            try
+            {
+                var market = Warehouse(SandPort);
+                var ui = OpenBook(market, 200, 100000);
+                var bulk = ui.GetComponent<BulkTradeUI>();
+                Traverse.Create(bulk).Field("cart").GetValue<LoanAction>().OnActivate();
+                Assert.True(bulk.CartSelected);
+
+                TradeBatch quote = BulkTrade.Quote(ui, TradeAction.Buy, 10);
+                Assert.Equal(10 * 10 * 10, quote.CartFee);
+                WithShift(ui.BuyGood);
+                Assert.Equal(10, carrier.cargo.Count);
+                Assert.Equal(100000 - quote.Total - quote.CartFee, PlayerGold.currency[0]);
+
+                market.currentSupply[Good] = 100;
+                int before = PlayerGold.currency[0];
+                quote = BulkTrade.Quote(ui, TradeAction.Sell, 10);
+                Assert.Equal(10 * 10 * 20, quote.CartCharge);
+                WithShift(ui.SellGood);
+                Assert.Empty(carrier.cargo);
+                Assert.Equal(before + quote.Payout - quote.CartCharge, PlayerGold.currency[0]);
+                Assert.Equal(110, market.currentSupply[Good]);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(prefab.itemRigidbodyC);
+                prefab.itemRigidbodyC = null;
+                prefab.amount = 0;
+                CargoStorageUI.instance.CloseUI();
+                EconomyUI.instance.CloseUI();
+                UnityEngine.Object.DestroyImmediate(carrier.gameObject);
+                Refs.observerMirror = mirror;
+            }
+        }
+
+        // J12: the crouch key does nothing while the trade book is open.
+        [Theory]
+        [InlineData(true, false)]
+        [InlineData(false, true)]
+        public void CrouchKeyIsIdleWhileTheBookIsOpen(bool bookOpen, bool crouches)
+        {
+            MoneyTests.NewGame();
+            var input = (InputName)0;
+            GameInput.keyCodes[input] = new[] { KeyCode.C };
+            var player = new GameObject("player").AddComponent<PlayerCrouching>();
+            Traverse.Create(player).Field("crouchInput").SetValue(input);
+            if (bookOpen) OpenBook(Warehouse(SandPort), 200, 0);
+            else EconomyUI.instance.CloseUI();
+            try
+            {
+                PluginHost.Frames(1);
+                Input.SetKey(KeyCode.C, true);
+                PluginHost.Frames(1);
+                Assert.Equal(crouches, player.crouching);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.C, false);
+                EconomyUI.instance.CloseUI();
+                UnityEngine.Object.DestroyImmediate(player.gameObject);
+            }
+        }
+
+        // J13: a mission's crates spawn into the market's warehouse, each in its own spot, and stay the mission's.
+        [Fact]
+        public void MissionCratesAreSetDownInTheWarehouse()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            var market = Warehouse(SandPort);
+            var mission = new Mission(Port.ports[SandPort], Port.ports[GreenPort], PrefabsDirectory.instance.directory[Good], 3, 300, 1, 0, GameState.day + 10);
+            mission.missionIndex = 2;
+            int before = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Length;
+            Port.ports[SandPort].SpawnGoods(mission);
+            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>().missionIndex == 2).ToArray();
+            Assert.Equal(3, crates.Length);
+            Assert.Equal(before + 3, UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Length);
+            var area = market.GetWarehouseArea().GetComponent<BoxCollider>().bounds;
+            foreach (var crate in crates) Assert.True(area.Contains(crate.transform.position), crate.transform.position.ToString());
+            Assert.Equal(3, crates.Select(c => c.transform.position).Distinct().Count());
+            foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);
+        }
+
+        // J13: with no room in the warehouse a bought batch is undone with a notice, and mission crates stay where the game puts them.
+        [Fact]
+        public void NoRoomUndoesTheBatchAndLeavesMissionCratesAtTheGamesSpots()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            var shown = MoneyTests.Notices();
+            var market = Warehouse(StonePort, 0.5f);
+            var ui = OpenBook(market, 200, 100000);
+            WithShift(ui.BuyGood);
+            Assert.Equal("No room for 10 (room for 0)", shown.text);
+            Assert.Equal(100000, PlayerGold.currency[0]);
+            Assert.Equal(200, market.currentSupply[Good]);
+            PluginHost.Frames(1);
+            Assert.Empty(Bought());
+
+            var mission = new Mission(Port.ports[StonePort], Port.ports[SandPort], PrefabsDirectory.instance.directory[Good], 2, 200, 1, 0, GameState.day + 10);
+            mission.missionIndex = 3;
+            Port.ports[StonePort].SpawnGoods(mission);
+            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>().missionIndex == 3).ToArray();
+            Assert.Equal(2, crates.Length);
+            Assert.Contains(PluginHost.Log, l => l.Contains("Mission crates at port 4: room for 0 of 2"));
+            foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);
+        }
+
+        // J14: the receipt of a batch bought and sold shows both rows, and the sale opens to its price, cost and profit.
+        [Fact]
+        public void ReceiptShowsTheBatchesAndTheSalesProfit()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            var book = ReceiptBook();
+            EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            var market = Warehouse(SandPort);
+            var ui = OpenBook(market, 200, 100000);
+            WithShift(ui.BuyGood);
+            int cost = 100000 - PlayerGold.currency[0];
+            market.currentSupply[Good] = 100;
+            WithShift(ui.SellGood);
+            int revenue = PlayerGold.currency[0] - (100000 - cost);
+            EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            int last = Traverse.Create(book).Field("receipts").GetValue<TradeReceipt[]>().Length - 1;
+
+            book.ShowReceipt(last);
+            string coin = PlayerGold.GetCurrencyName(0);
+            Assert.Equal("+10\n-10\n", Text(book, "amountText"));
+            Assert.Equal("-" + cost + "\n+" + revenue + "\n", Text(book, "totalText"));
+            Assert.Equal((revenue - cost > 0 ? "+" : "") + (revenue - cost) + " " + coin + "\n", Text(book, "finalTotalText"));
+
+            ReceiptPage.BoxOf(1).OnActivate();
+            string names = Text(book, "goodNameText");
+            Assert.Contains("sold", names);
+            Assert.Contains("bought", names);
+            Assert.Contains("profit", names);
+            Assert.Contains("-" + cost, Text(book, "totalText"));
+            Assert.Contains(ReceiptPage.Green + "+" + (revenue - cost) + ReceiptPage.End, Text(book, "totalText"));
+        }
+
+        // J14: only the last 12 receipts are kept, newest first.
+        [Fact]
+        public void OnlyTheLast12ReceiptsAreKept()
+        {
+            MoneyTests.NewGame();
+            ClearBought();
+            ReceiptBook();
+            EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            var market = Warehouse(SandPort);
+            var ui = OpenBook(market, 200, 100000);
+            for (int i = 0; i < 13; i++)
+            {
+                GameState.day = 1 + i;
+                ui.BuyGood();
+                EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            }
+            GameState.day = 1;
+            Assert.Equal(12, World.State.receipts.Count);
+            Assert.Equal(Enumerable.Range(2, 12).Reverse(), World.State.receipts.Select(r => r.day));
+            ClearBought();
+        }
+    }
+}

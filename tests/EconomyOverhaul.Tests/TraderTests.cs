@@ -1,0 +1,203 @@
+using System.Collections;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using EconomyOverhaul;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>The visible traders (J40) on the stand-in world, whose islands lie away from the shipped
+    /// map's places, so its sea lanes are rebuilt around them (J43).</summary>
+    public class TraderTests
+    {
+        /// <summary>The player's eyes, where the traders are drawn around.</summary>
+        static void Stand(Vector3 at)
+        {
+            if (!Refs.observerMirror) Refs.observerMirror = new GameObject("observer mirror");
+            Refs.observerMirror.transform.position = at;
+        }
+
+        /// <summary>Frames until the condition holds; the lanes are built off the game's thread.</summary>
+        static bool Until(System.Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed.TotalSeconds < 20) { Thread.Sleep(5); PluginHost.Frames(1); }
+            return done();
+        }
+
+        [Fact]
+        public void TradersNearThePlayerAreDrawnInPortHideTheGamesBoatsAndGoWhenTurnedOff()
+        {
+            PluginHost.NewGame();
+            var npc = new GameObject("npc boat");
+            npc.AddComponent<NPCBoatController>();
+            npc.transform.SetParent(Refs.shiftingWorld, false);
+            float time = Sun.sun.localTime;
+            Sun.sun.localTime = 22;
+            try
+            {
+                // Trader 1 lies at port 1.
+                Stand(Port.ports[1].transform.position);
+                Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
+
+                var trader = VisibleTraders.Of(1);
+                Assert.True(trader.Phase == VisibleTraders.Phase.Moored || trader.Phase == VisibleTraders.Phase.Anchored);
+                Assert.True(trader.Copy.Go.activeInHierarchy);
+                Assert.True(Vector3.Distance(trader.Copy.Go.transform.position, Port.ports[1].transform.position) < 3000);
+                // Its lantern is lit at night.
+                Assert.True(trader.Copy.Lit);
+                Assert.False(npc.activeSelf);
+
+                Settings.VisibleTraders.Value = false;
+                PluginHost.Frames(2);
+                Assert.Empty(VisibleTraders.Shown);
+                Assert.True(npc.activeSelf);
+            }
+            finally { Settings.VisibleTraders.Value = true; Sun.sun.localTime = time; Object.Destroy(npc); }
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void FarFromThePlayerNoTraderIsDrawn()
+        {
+            PluginHost.NewGame();
+            Stand(Port.ports[1].transform.position + new Vector3(20000, 0, 0));
+            Assert.True(Until(() => LaneMap.Scrambled != null));
+            PluginHost.Frames(120);
+            Assert.Empty(VisibleTraders.Shown);
+        }
+
+        [Fact]
+        public void OnAMovedMapTheLanesAreRebuiltAroundTheIslands()
+        {
+            PluginHost.NewGame();
+            Stand(Port.ports[4].transform.position);
+            var island = Refs.islands[4];
+            var was = island.localPosition;
+            try
+            {
+                island.localPosition = was + new Vector3(400, 0, 0);
+                PluginHost.NewGame();
+                Assert.True(Until(() => LaneMap.Scrambled != null));
+                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Visible traders: the routes for this map are ready"));
+                // Port 4's harbour moved with its island.
+                Assert.Equal(LaneMap.VanillaHarbours[4].Approach.x + 400, LaneMap.HarbourOf(4).Approach.x, 0);
+            }
+            finally { island.localPosition = was; }
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        /// <summary>Trader 1 drawn in port beside the player.</summary>
+        static VisibleTraders.Visual DrawTraderOne()
+        {
+            PluginHost.NewGame();
+            Stand(Port.ports[1].transform.position);
+            Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
+            return VisibleTraders.Of(1);
+        }
+
+        /// <summary>A trader that bumps the player's ship barks at it; one of reputation 7-10 apologises.</summary>
+        [Theory]
+        [InlineData(2, TraderBubble.KindCollision)]
+        [InlineData(8, TraderBubble.KindApology)]
+        public void ABumpedTraderSpeaksByItsReputationBand(int level, int kind)
+        {
+            var trader = DrawTraderOne();
+            // The player's ship: a bought one of the stand-in world, with its impact collider.
+            var ship = Object.FindObjectsOfType<PurchasableBoat>().First(b => !b.isHouse);
+            ship.GetComponent<SaveableObject>().extraSetting = true;
+            var hull = new GameObject("hull impacts");
+            hull.transform.SetParent(ship.transform, false);
+            var impacts = hull.AddComponent<BoatImpactSoundsCollider>();
+            // The stand-in ships have no body, so the copy gets the one the game's hull would give it.
+            if (!trader.Copy.Body) TraderHulls.bodies.Add(trader.Copy.Body = trader.Copy.Go.AddComponent<Rigidbody>());
+            var side = trader.Copy.Go.AddComponent<BoxCollider>();
+            TraderRep.TestLevel = level;
+            try
+            {
+                HarmonyLib.AccessTools.Method(typeof(BoatImpactSoundsCollider), "OnCollisionEnter").Invoke(impacts, new object[] { new Collision { collider = side } });
+                Assert.True(trader.Copy.Bubble);
+                Assert.Equal(kind, trader.Copy.BubbleKind);
+                string said = trader.Copy.Bubble.GetComponentsInChildren<TextMesh>().Single().text.Replace("\n", " ");
+                Assert.Contains(said, TraderBubble.LinesOf(kind));
+            }
+            finally
+            {
+                TraderRep.TestLevel = -1;
+                ship.GetComponent<SaveableObject>().extraSetting = false;
+                Object.Destroy(hull);
+                Object.Destroy(side);
+            }
+        }
+
+        /// <summary>On the sea lane from port 1 to port 0, the player's ship lying across the way of trader 1:
+        /// one of reputation 7-10 gives way, one of 4-6 goes round.</summary>
+        [Theory]
+        [InlineData(8, "gives way to the player's ship")]
+        [InlineData(5, "goes round the player's ship at sea")]
+        public void ATraderAtSeaMeetsThePlayersShipByItsReputationBand(int level, string does)
+        {
+            PluginHost.NewGame();
+            var boat = World.State.fleet.First(b => b.id == 1);
+            boat.origin = 1;
+            boat.destination = 0;
+            boat.trip = 10000;
+            boat.remaining = 5000;
+            Stand(Port.ports[1].transform.position);
+            Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
+            var trader = VisibleTraders.Of(1);
+            Assert.Equal(VisibleTraders.Phase.Sail, trader.Phase);
+
+            // The player's ship, aboard, 60 m ahead on the trader's track: a 20 m hull.
+            var ship = new GameObject("player's ship");
+            ship.transform.SetParent(Refs.shiftingWorld, false);
+            ship.AddComponent<BoatRefs>().masts = new Mast[0];
+            var hull = new GameObject("hull");
+            hull.transform.SetParent(ship.transform, false);
+            hull.tag = "Boat";
+            var capsule = hull.AddComponent<CapsuleCollider>();
+            capsule.radius = 3;
+            capsule.height = 20;
+            capsule.direction = 2;
+            Vector2 dir = trader.Path.Direction(trader.S, 5);
+            Vector2 at = trader.Path.At(trader.S + 60) + new Vector2(dir.y, -dir.x) * trader.Offset;
+            ship.transform.position = new Vector3(at.x, 0, at.y);
+            ship.transform.rotation = Quaternion.LookRotation(new Vector3(dir.y, 0, -dir.x));
+            GameState.currentBoat = ship.transform;
+            Stand(ship.transform.position);
+            TraderRep.TestLevel = level;
+            try
+            {
+                PluginHost.Frames(120);
+                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains(does));
+            }
+            finally
+            {
+                TraderRep.TestLevel = -1;
+                GameState.currentBoat = null;
+                Object.Destroy(ship);
+            }
+        }
+
+        /// <summary>Scrambled Seas' start routine runs on time; play waits for the economy's warm-up after it.</summary>
+        [Fact]
+        public void ScrambledSeasStartRunsOnTimeThenWaitsForTheWarmUp()
+        {
+            PluginHost.NewGame();
+            Assert.Contains(HarmonyLib.Harmony.GetPatchInfo(HarmonyLib.AccessTools.Method(typeof(ScrambledSeas.Patches.StartNewGamePatch), "MovePlayerToStartPos")).Postfixes, p => p.owner == Plugin.Guid);
+            StandInWorld.StartMenu.StartNewGame();
+            Assert.True(Startup.IsPreparing);
+            ScrambledSeas.Patches.StartNewGamePatch.Steps = 0;
+            IEnumerator start = ScrambledSeas.Patches.StartNewGamePatch.MovePlayerToStartPos(StandInWorld.StartMenu);
+            Assert.True(start.MoveNext());
+            Assert.True(start.MoveNext());
+            Assert.Equal(2, ScrambledSeas.Patches.StartNewGamePatch.Steps);
+            Assert.True(start.MoveNext());
+            PluginHost.Frames(3);
+            Assert.False(Startup.IsPreparing);
+            Assert.False(start.MoveNext());
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using System.Linq;
+using EconomyOverhaul;
+using UnityEngine;
+using Xunit;
+
+namespace EconomyOverhaul.Tests
+{
+    /// <summary>The office wharf (J37) and its sail yard (J38) at the Harbour House (wharves.csv: a pier).</summary>
+    public class WharfTests : System.IDisposable
+    {
+        const int House = 3;
+
+        public void Dispose() => OfficeTests.LeaveHouse();
+
+        /// <summary>The office with its wharf, built by the frames' poll with the island's scene loaded.</summary>
+        static OfficeWharves.Wharf Wharf()
+        {
+            OfficeTests.OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cooperation, OfficeUpgrade.Wharf);
+            PluginHost.Frames(70);
+            return OfficeWharves.wharves[House];
+        }
+
+        [Fact]
+        public void TheWharfIsBuiltByTheOfficeWithCleatsAndDeliversTheBooksGoods()
+        {
+            var w = Wharf();
+            Assert.Contains(House, OfficeWharfApi.Standing());
+            Assert.True(w.Built);
+            Assert.True(w.Cleats.Length > 0 && w.Cleats.All(c => c));
+            Assert.True(WharfGoods.Delivers(House));
+            Assert.Empty(EngineLoop.Errors);
+        }
+
+        [Fact]
+        public void TheWharfStopsDeliveringAndLosesItsYardWhileNoClerkIsHired()
+        {
+            var w = Wharf();
+            Assert.True(w.YardRoot);
+            Office.Quit(House);
+            PluginHost.Frames(70);
+            Assert.False(WharfGoods.Delivers(House));
+            Assert.False(w.YardRoot);
+            Assert.True(w.Built);
+        }
+
+        [Fact]
+        public void TheWharfYardMakesHullCleaningAndRepairFree()
+        {
+            var w = Wharf();
+            if (!ShipyardUI.instance)
+            {
+                var ui = new GameObject("shipyard UI").AddComponent<ShipyardUI>();
+                ui.shipyardOrderText = new GameObject("order text").AddComponent<ShipyardOrderText>();
+            }
+            var yard = w.Yard;
+            HarmonyLib.Traverse.Create(yard).Field("hullCleaningPrice").SetValue(40);
+            HarmonyLib.Traverse.Create(yard).Field("repairPrice").SetValue(60);
+            yard.SetOrder(true, true);
+            yard.UpdateOrder(true);
+            Assert.Equal(0, HarmonyLib.Traverse.Create(yard).Field("currentOrderTotal").GetValue<int>());
+            // The region's own yards still charge.
+            var other = new GameObject("a port's yard").AddComponent<Shipyard>();
+            HarmonyLib.Traverse.Create(other).Field("repairPrice").SetValue(60);
+            other.SetOrder(false, true);
+            other.UpdateOrder(true);
+            Assert.Equal(60, HarmonyLib.Traverse.Create(other).Field("currentOrderTotal").GetValue<int>());
+            Object.Destroy(other.gameObject);
+        }
+    }
+}
