@@ -14,8 +14,9 @@ using UnityEngine;
 
 public static class StandInWorld
 {
-    /// <summary>Where each island lies (x, z), by port; the lanes and charts in data/ are drawn around these.</summary>
-    static readonly Vector2[] IslandAt = { new Vector2(0, 0), new Vector2(2000, 0), new Vector2(0, 3000), new Vector2(2000, 3000), new Vector2(1000, -3000) };
+    /// <summary>Where each island lies (x, z), by port: the shipped map's places that MapStretch names (port 0 at the
+    /// origin); the lanes and charts in data/ are drawn around these.</summary>
+    static readonly Vector2[] IslandAt = { new Vector2(0, 0), new Vector2(-5397.4f, 1166.5f), new Vector2(-5248.4f, -1884f), new Vector2(3166.7f, -2574.5f), new Vector2(-183.1f, -3884.3f) };
 
     /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, lantern, tarp cloth, lumber (and the scroll).</summary>
     static readonly int[] ItemPrefabs = { 67, 110, 120, 217 };
@@ -53,7 +54,8 @@ public static class StandInWorld
         var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
         DebugMarketTracker.goodsAmountSoftCap = 50;
         tracker.negativePriceMult = tracker.positivePriceMult = 1;
-        Panel<EconomyUI>("economy book", goodCount);
+        // The book opens on the first good.
+        Panel<EconomyUI>("economy book", goodCount).currentSelectedGood = goods.Min();
         var log = Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
         log.GetComponentsInChildren<Transform>(true).First(t => t.name == "portWelcome").gameObject.AddComponent<TextMesh>().font = Font;
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
@@ -110,7 +112,8 @@ public static class StandInWorld
         item.value = value;
         item.mass = 10;
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
-        go.AddComponent<Good>();
+        // Only the trade goods carry a Good.
+        if (typeof(T) == typeof(ShipItemCrate)) go.AddComponent<Good>();
         return item;
     }
 
@@ -179,6 +182,8 @@ public static class StandInWorld
         var lot = go.AddComponent<PurchasableBoat>();
         lot.isHouse = house;
         lot.price = house ? 2000 : 1000;
-        if (!house) go.AddComponent<BoatRefs>().masts = new Mast[0];
+        if (house) return;
+        go.AddComponent<BoatRefs>().masts = new Mast[0];
+        go.AddComponent<Rigidbody>();
     }
 }

@@ -215,6 +215,11 @@ namespace EconomyOverhaul
         // Runs after Postal Expansion's own patch on the same method, so that
         // its texts are there to be moved.
         [HarmonyAfter("com.DogEggz.postalexpansion")]
-        static void Postfix(MissionDetailsUI __instance, Mission mission) => MissionPage.Show(__instance, mission);
+        static void Postfix(MissionDetailsUI __instance, Mission mission)
+        {
+            MissionPage.Show(__instance, mission);
+            // The arrows that choose the offer's crate count.
+            QuantityArrows.Show(__instance, mission);
+        }
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using EconomyOverhaul;
 using HarmonyLib;
@@ -6,8 +7,14 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    public class CreditTests
+    public class CreditTests : IDisposable
     {
+        /// <summary>The world outlives each game: the reputation these tests raise goes back to a new game's.</summary>
+        public void Dispose()
+        {
+            for (int account = 0; account < Content.RegionCount; account++) Reputations.Change(-Reputations.Points(account), account);
+        }
+
         // Sand Port: region Al'Ankh, whose account and currency are 0; good 1 is a staple.
         const int PortIndex = 1, Region = 0, GoodIndex = 1;
 
@@ -39,7 +46,7 @@ namespace EconomyOverhaul.Tests
             Warehouse(Market);
             // The world outlives each game: crates of good 1 bought in earlier tests are cleared away.
             foreach (var p in SaveLoadManager.instance.GetCurrentPrefabs().ToArray())
-                if (p && p.GetComponent<Good>() && PrefabsDirectory.ItemToGoodIndex(p.prefabIndex) == GoodIndex) Object.Destroy(p.gameObject);
+                if (p && p.GetComponent<Good>() && PrefabsDirectory.ItemToGoodIndex(p.prefabIndex) == GoodIndex) UnityEngine.Object.Destroy(p.gameObject);
             PluginHost.Frames(1);
             Market.currentSupply[GoodIndex] = 40;
             var ui = EconomyUI.instance;
@@ -107,7 +114,7 @@ namespace EconomyOverhaul.Tests
             var ui = CurrencyExchangeUI.instance;
             // A page opened at a box by an earlier test, before the booth's buttons were here, was built without its tab.
             var page = ui.GetComponent<BottomryPage>();
-            if (page && !(LoanAction)AccessTools.Field(typeof(BottomryPage), "tab").GetValue(page)) Object.DestroyImmediate(page);
+            if (page && !(LoanAction)AccessTools.Field(typeof(BottomryPage), "tab").GetValue(page)) UnityEngine.Object.DestroyImmediate(page);
             var exit = ui.transform.Find("button exit (1)")?.gameObject;
             if (!exit)
             {
@@ -232,8 +239,8 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(LoanTutorial.Kind.None, tutorial.kind);
             Assert.True(World.State.tutorialRespondentia);
             Assert.Equal(LoanTutorial.Kind.None, LoanTutorial.Due(dude));
-            Object.Destroy(player);
-            Object.Destroy(clerk);
+            UnityEngine.Object.Destroy(player);
+            UnityEngine.Object.Destroy(clerk);
         }
     
 
@@ -381,7 +388,7 @@ namespace EconomyOverhaul.Tests
 
             var prompt = seal.GetComponentsInChildren<TextMesh>(true).Single(t => t.name == "Respondentia repayment prompt");
             Assert.Equal("Opening repays " + (loan.principal + loan.interest).ToString("N0") + " " + PlayerGold.GetCurrencyName(Region), prompt.text);
-            Object.Destroy(seal.gameObject);
+            UnityEngine.Object.Destroy(seal.gameObject);
         }
 
         [Fact]

@@ -7,8 +7,14 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    public class MissionTests
+    public class MissionTests : IDisposable
     {
+        /// <summary>The world outlives each game: the reputation these tests raise goes back to a new game's.</summary>
+        public void Dispose()
+        {
+            for (int account = 0; account < Content.RegionCount; account++) Reputations.Change(-Reputations.Points(account), account);
+        }
+
         // Sand Port: region Al'Ankh, account and currency 0.
         const int PortIndex = 1, Account = 0;
 

@@ -26,30 +26,19 @@ namespace EconomyOverhaul.Tests
 
         const int Hub = 0, SandPort = 1, Gold = 3;
 
-        /// <summary>
-        /// A new game in a world whose ports stand at their own indices: each stand-in port's Awake
-        /// runs while its index is still 0, so the last port made takes the hub's place in Port.ports.
-        /// </summary>
-        internal static void NewGame()
-        {
-            PluginHost.Start();
-            foreach (Port port in UnityEngine.Object.FindObjectsOfType<Port>()) Port.ports[port.portIndex] = port;
-            PluginHost.NewGame();
-        }
-
         internal static int FirstGood => StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
 
         /// <summary>The game's notice panel, as the scene holds it; returns its text.</summary>
         internal static TextMesh Notices()
         {
-            if (!NotificationUi.instance)
-            {
-                var ui = new GameObject("notification ui").AddComponent<NotificationUi>();
-                var text = new GameObject("text").AddComponent<TextMesh>();
-                text.transform.SetParent(ui.transform, false);
-                Traverse.Create(ui).Field("text").SetValue(text);
-            }
+            if (!NotificationUi.instance) new GameObject("notification ui").AddComponent<NotificationUi>();
             var shown = Traverse.Create(NotificationUi.instance).Field("text").GetValue<TextMesh>();
+            if (!shown)
+            {
+                shown = new GameObject("text").AddComponent<TextMesh>();
+                shown.transform.SetParent(NotificationUi.instance.transform, false);
+                Traverse.Create(NotificationUi.instance).Field("text").SetValue(shown);
+            }
             shown.text = "";
             return shown;
         }
@@ -63,7 +52,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void DeliveryRewardGoesOnceToTheDestinationsAccount()
         {
-            NewGame();
+            PluginHost.NewGame();
             int[] native = (int[])PlayerReputation.GetSaveData().Clone();
             var mission = NewMission(SandPort, Hub, 3);
             int each = mission.GetDeliveryRep();
@@ -79,7 +68,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(0)]
         public void AbandonedMissionCostsTheOriginsAccount(int before)
         {
-            NewGame();
+            PluginHost.NewGame();
             World.State.chronosReputation = before;
             var mission = NewMission(Hub, SandPort, 4);
             mission.DeliverGood();
@@ -97,7 +86,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(10, 5)]
         public void MissionCountFollowsTheOriginsLevel(int level, int allowed)
         {
-            NewGame();
+            PluginHost.NewGame();
             PlayerMissions.missions = new Mission[8];
             World.State.chronosReputation = Reputations.Required(Reputations.Chronos, level);
             try
@@ -114,7 +103,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(3, false)]
         public void MissionPageWarnsAtTheAccountsLimit(int level, bool full)
         {
-            NewGame();
+            PluginHost.NewGame();
             World.State.chronosReputation = Reputations.Required(Reputations.Chronos, level);
             PlayerMissions.missions = new Mission[8];
             try
@@ -137,7 +126,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(SandPort, 20)]
         public void RetailDiscountFollowsThePortsAccount(int port, int price)
         {
-            NewGame();
+            PluginHost.NewGame();
             World.State.chronosReputation = 500;
             NativeReputation(0, 0);
             var (shop, _, _) = Shop(port, FirstGood);
@@ -150,7 +139,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void SetLevelThreeSetsChronosToTheStartOfTheLevel()
         {
-            NewGame();
+            PluginHost.NewGame();
             var notice = Notices();
             SetLevelCommand.Runs.Clear();
             var command = new SetLevelCommand();
@@ -169,7 +158,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(new[] { "3" }, false, "Usage: setlevel 3")]
         public void SetLevelPassesOtherRegionsToTheCommand(string[] args, bool ranCommand, string shown)
         {
-            NewGame();
+            PluginHost.NewGame();
             var notice = Notices();
             SetLevelCommand.Runs.Clear();
             new SetLevelCommand().OnRun(args.ToList());
@@ -197,7 +186,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void BoothExchangesAtTheRatesLessItsFee()
         {
-            NewGame();
+            PluginHost.NewGame();
             GameState.currentCurrency = 0;
             Wallet(1000);
             BoothButton(SandPort, CurrencyExchangeUIButton.Function.openUI).OnActivate();
@@ -216,7 +205,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(Hub, 10, 99)]
         public void BoothFeeFollowsTheAccountsLevel(int port, int level, int received)
         {
-            NewGame();
+            PluginHost.NewGame();
             int account = Reputations.Account(Port.ports[port]);
             if (account == Reputations.Chronos) World.State.chronosReputation = Reputations.Required(account, level);
             else NativeReputation(account, Reputations.Required(account, level));
@@ -232,7 +221,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void RateTableShowsFiveDaysOfFloatingRates()
         {
-            NewGame();
+            PluginHost.NewGame();
             var ui = CurrencyExchangeUI.instance;
             if (!ui.transform.Find("text price info"))
             {
@@ -270,7 +259,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(true, false, 100)]
         public void ShiftOverAnAmountButtonMultipliesItBy1000(bool shift, bool over, int requested)
         {
-            NewGame();
+            PluginHost.NewGame();
             var ui = CurrencyExchangeUI.instance;
             ui.OpenUI();
             var plus = BoothButton(SandPort, CurrencyExchangeUIButton.Function.changeBuyAmount, 100);
@@ -300,7 +289,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void ShopSellsInTheIslandsCurrencyAtTheFloatingRate()
         {
-            NewGame();
+            PluginHost.NewGame();
             int good = FirstGood;
             var market = Port.ports[SandPort].GetComponent<IslandMarket>();
             market.currentSupply[good] = 50;
@@ -322,7 +311,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void ShopButtonShowsTheIslandPrice()
         {
-            NewGame();
+            PluginHost.NewGame();
             int good = FirstGood;
             Port.ports[SandPort].GetComponent<IslandMarket>().currentSupply[good] = 50;
             var (shop, _, item) = Shop(SandPort, good);
@@ -335,20 +324,40 @@ namespace EconomyOverhaul.Tests
             menu.DeactivateUI();
         }
 
+        // J11: a crate the player sells is priced by its recorded condition: whole from 90, else 0.1 plus its share.
+        [Theory]
+        [InlineData(100, 50)]
+        [InlineData(90, 50)]
+        [InlineData(50, 30)]
+        public void ShopPaysForACrateByItsCondition(int health, int price)
+        {
+            PluginHost.NewGame();
+            int good = FirstGood;
+            Port.ports[SandPort].GetComponent<IslandMarket>().currentSupply[good] = 50;
+            var (shop, _, item) = Shop(SandPort, good);
+            item.sold = true;
+            var prefab = item.GetComponent<SaveablePrefab>();
+            prefab.RegisterToSave();
+            var record = new CargoState { id = prefab.instanceId, good = good, health = health };
+            World.State.cargo.Add(record);
+            World.Cargo[record.id] = record;
+            Assert.Equal(price, shop.GetLocalPrice(item));
+        }
+
         // J11: the player sells a bought crate back for the shop's price, but not while it holds items.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
         public void ShopBuysBackACrateOnlyWhenEmpty(bool holdsItems)
         {
-            NewGame();
+            PluginHost.NewGame();
             var notice = Notices();
             int good = FirstGood;
             var market = Port.ports[SandPort].GetComponent<IslandMarket>();
             market.currentSupply[good] = 50;
             var (shop, _, item) = Shop(SandPort, good);
             item.sold = true;
-            if (holdsItems) item.gameObject.AddComponent<CrateInventory>().containedItems.Add(item);
+            if (holdsItems) item.gameObject.AddComponent<CrateInventory>().containedItems.Add(UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[67]).GetComponent<ShipItem>());
             int price = shop.GetLocalPrice(item);
             Wallet(0);
             shop.TryToBuyItem(item);

@@ -10,11 +10,15 @@ namespace EconomyOverhaul.Tests
     {
         const int House = 3;
 
-        /// <summary>The player's camera stood by the house; it goes with the test, so no other test's world has it.</summary>
+        /// <summary>The office, its wharf and yard, the bought house and the player's camera by it go with the
+        /// test, so no other test's world has them.</summary>
         public void Dispose() => LeaveHouse();
 
         internal static void LeaveHouse()
         {
+            OfficeWharves.RemoveAll();
+            OfficeSites.Clear();
+            Pledges.Find(House).GetComponent<SaveableObject>().extraSetting = false;
             if (Camera.main) Object.DestroyImmediate(Camera.main.gameObject);
             Camera.main = null;
         }

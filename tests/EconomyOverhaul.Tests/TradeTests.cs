@@ -105,7 +105,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void BookBuysAndSellsABatchFromTheWarehouse()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             var market = Warehouse(SandPort);
             var ui = OpenBook(market, 200, 100000);
@@ -156,7 +156,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(100000, 3, "Only 3 for sale")]
         public void BatchThatCantBeCoveredIsRefused(int crowns, int forSale, string notice)
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             var shown = MoneyTests.Notices();
             var market = Warehouse(SandPort);
@@ -176,7 +176,7 @@ namespace EconomyOverhaul.Tests
         [InlineData(1, "FX fees included")]
         public void BookLabelsShowTheBatchAndTheFxNote(int wallet, string note)
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             var ui = OpenBook(Warehouse(SandPort), 200, 0);
             Traverse.Create(ui).Field("currentPlayerCurrency").SetValue((Currency)wallet);
             Input.SetKey(KeyCode.LeftShift, true);
@@ -218,7 +218,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             // The game's cargo has its rigidbody part and holds its amount.
             var prefab = PrefabsDirectory.instance.GetGood(Good);
@@ -261,13 +261,40 @@ namespace EconomyOverhaul.Tests
             }
         }
 
+        // J12: Dizzy's own sale prefix is taken off while the mod sells for the book, and put back when the mod stops.
+        [Fact]
+        public void DizzysSalePrefixIsSuspendedAndRestored()
+        {
+            PluginHost.NewGame();
+            var sale = AccessTools.Method(typeof(EconomyUI), nameof(EconomyUI.SellGood));
+            var dizzy = new Harmony(TradeSaleCompatibility.DizzyGuid);
+            dizzy.Patch(sale, prefix: new HarmonyMethod(typeof(Dizzy.Fixes.EconomyUiSellGoodPatch), "Prefix"));
+            try
+            {
+                TradeSaleCompatibility.Install(new Harmony(Plugin.Guid));
+                Dizzy.Fixes.EconomyUiSellGoodPatch.Calls = 0;
+                OpenBook(Warehouse(SandPort), 200, 0).SellGood();
+                Assert.Equal(0, Dizzy.Fixes.EconomyUiSellGoodPatch.Calls);
+                Assert.Contains(Harmony.GetPatchInfo(sale).Prefixes, p => p.owner == Plugin.Guid);
+
+                TradeSaleCompatibility.Restore();
+                EconomyUI.instance.SellGood();
+                Assert.Equal(1, Dizzy.Fixes.EconomyUiSellGoodPatch.Calls);
+            }
+            finally
+            {
+                TradeSaleCompatibility.Restore();
+                dizzy.UnpatchAll(TradeSaleCompatibility.DizzyGuid);
+            }
+        }
+
         // J12: the crouch key does nothing while the trade book is open.
         [Theory]
         [InlineData(true, false)]
         [InlineData(false, true)]
         public void CrouchKeyIsIdleWhileTheBookIsOpen(bool bookOpen, bool crouches)
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             var input = (InputName)0;
             GameInput.keyCodes[input] = new[] { KeyCode.C };
             var player = new GameObject("player").AddComponent<PlayerCrouching>();
@@ -293,7 +320,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void MissionCratesAreSetDownInTheWarehouse()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             var market = Warehouse(SandPort);
             var mission = new Mission(Port.ports[SandPort], Port.ports[GreenPort], PrefabsDirectory.instance.directory[Good], 3, 300, 1, 0, GameState.day + 10);
@@ -313,7 +340,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void NoRoomUndoesTheBatchAndLeavesMissionCratesAtTheGamesSpots()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             var shown = MoneyTests.Notices();
             var market = Warehouse(StonePort, 0.5f);
@@ -338,7 +365,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void ReceiptShowsTheBatchesAndTheSalesProfit()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             var book = ReceiptBook();
             EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
@@ -367,11 +394,42 @@ namespace EconomyOverhaul.Tests
             Assert.Contains(ReceiptPage.Green + "+" + (revenue - cost) + ReceiptPage.End, Text(book, "totalText"));
         }
 
+        // J14: a soaked crate's sale breaks out the water damage between the undamaged price and what it paid.
+        [Fact]
+        public void ReceiptBreaksOutTheWaterDamage()
+        {
+            PluginHost.NewGame();
+            ClearBought();
+            var book = ReceiptBook();
+            EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            var market = Warehouse(SandPort);
+            var ui = OpenBook(market, 200, 100000);
+            ui.BuyGood();
+            var crate = Bought().Single();
+            World.Cargo[crate.GetComponent<SaveablePrefab>().instanceId].health = 50;
+            // A crate with its live condition takes the record's health as on loading.
+            if (crate.GetComponent<CargoCondition>()) crate.GetComponent<CargoCondition>().Restore();
+            int before = PlayerGold.currency[0];
+            ui.SellGood();
+            int paid = PlayerGold.currency[0] - before;
+            EconomyUIReceiptScribe.instance.RequestCurrentReceipt();
+            book.ShowReceipt(Traverse.Create(book).Field("receipts").GetValue<TradeReceipt[]>().Length - 1);
+            ReceiptPage.BoxOf(1).OnActivate();
+
+            var names = Text(book, "goodNameText").Split('\n');
+            var totals = Text(book, "totalText").Split('\n');
+            int sold = names.ToList().FindIndex(l => l.Contains("sold")), water = names.ToList().FindIndex(l => l.Contains("water damage"));
+            Assert.True(water > sold, Text(book, "goodNameText"));
+            int price = int.Parse(System.Text.RegularExpressions.Regex.Match(totals[sold], @"[+-]\d+").Value);
+            Assert.Contains("-" + (price - paid), totals[water]);
+            Assert.Equal(Math.Round(price * 0.6), paid, 0);
+        }
+
         // J14: only the last 12 receipts are kept, newest first.
         [Fact]
         public void OnlyTheLast12ReceiptsAreKept()
         {
-            MoneyTests.NewGame();
+            PluginHost.NewGame();
             ClearBought();
             ReceiptBook();
             EconomyUIReceiptScribe.instance.RequestCurrentReceipt();

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The visible traders (J40) on the stand-in world, whose islands lie away from the shipped
-    /// map's places, so its sea lanes are rebuilt around them (J43).</summary>
+    /// <summary>The visible traders (J40) on the stand-in world, whose islands lie at the shipped map's places,
+    /// so they sail the shipped lanes; a moved island has the lanes rebuilt around it (J43).</summary>
     public class TraderTests
     {
         /// <summary>The player's eyes, where the traders are drawn around.</summary>
@@ -18,6 +18,9 @@ namespace EconomyOverhaul.Tests
             if (!Refs.observerMirror) Refs.observerMirror = new GameObject("observer mirror");
             Refs.observerMirror.transform.position = at;
         }
+
+        /// <summary>Where trader 1 lies in port: the new game starts it at one of its ports, kilometres apart.</summary>
+        static Vector3 TraderOnePort() => Port.ports[World.State.fleet.First(b => b.id == 1).origin].transform.position;
 
         /// <summary>Frames until the condition holds; the lanes are built off the game's thread.</summary>
         static bool Until(System.Func<bool> done)
@@ -38,14 +41,13 @@ namespace EconomyOverhaul.Tests
             Sun.sun.localTime = 22;
             try
             {
-                // Trader 1 lies at port 1.
-                Stand(Port.ports[1].transform.position);
+                Stand(TraderOnePort());
                 Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
 
                 var trader = VisibleTraders.Of(1);
                 Assert.True(trader.Phase == VisibleTraders.Phase.Moored || trader.Phase == VisibleTraders.Phase.Anchored);
                 Assert.True(trader.Copy.Go.activeInHierarchy);
-                Assert.True(Vector3.Distance(trader.Copy.Go.transform.position, Port.ports[1].transform.position) < 3000);
+                Assert.True(Vector3.Distance(trader.Copy.Go.transform.position, TraderOnePort()) < 3000);
                 // Its lantern is lit at night.
                 Assert.True(trader.Copy.Lit);
                 Assert.False(npc.activeSelf);
@@ -64,7 +66,9 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             Stand(Port.ports[1].transform.position + new Vector3(20000, 0, 0));
-            Assert.True(Until(() => LaneMap.Scrambled != null));
+            // The map is judged the shipped one: the traders are on, on the shipped lanes.
+            Assert.True(Until(() => PluginHost.Log.Contains("Info: Visible traders: on.")));
+            Assert.Null(LaneMap.Scrambled);
             PluginHost.Frames(120);
             Assert.Empty(VisibleTraders.Shown);
         }
@@ -93,7 +97,7 @@ namespace EconomyOverhaul.Tests
         static VisibleTraders.Visual DrawTraderOne()
         {
             PluginHost.NewGame();
-            Stand(Port.ports[1].transform.position);
+            Stand(TraderOnePort());
             Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
             return VisibleTraders.Of(1);
         }
@@ -139,18 +143,69 @@ namespace EconomyOverhaul.Tests
         [InlineData(5, "goes round the player's ship at sea")]
         public void ATraderAtSeaMeetsThePlayersShipByItsReputationBand(int level, string does)
         {
+            var trader = TraderOneAtSea();
+            var ship = ShipAhead(trader);
+            TraderRep.TestLevel = level;
+            try
+            {
+                PluginHost.Frames(120);
+                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains(does));
+            }
+            finally
+            {
+                TraderRep.TestLevel = -1;
+                GameState.currentBoat = null;
+                Object.Destroy(ship);
+            }
+        }
+
+        [Fact]
+        public void ATraderThatGaveWayGoesOnOnceItsWayIsClearForThreeSeconds()
+        {
+            var trader = TraderOneAtSea();
+            var ship = ShipAhead(trader);
+            TraderRep.TestLevel = 8;
+            try
+            {
+                PluginHost.Frames(120);
+                Assert.True(trader.Rep.Giving);
+                GameState.currentBoat = null;
+                Object.Destroy(ship);
+                PluginHost.Frames(90);
+                Assert.True(trader.Rep.Giving);
+                PluginHost.Frames(150);
+                Assert.False(trader.Rep.Giving);
+                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains("goes on, its way clear for 3 s"));
+            }
+            finally
+            {
+                TraderRep.TestLevel = -1;
+                GameState.currentBoat = null;
+                Object.Destroy(ship);
+            }
+        }
+
+        /// <summary>Trader 1 drawn halfway along the sea lane from port 1 to port 0.</summary>
+        static VisibleTraders.Visual TraderOneAtSea()
+        {
             PluginHost.NewGame();
             var boat = World.State.fleet.First(b => b.id == 1);
             boat.origin = 1;
             boat.destination = 0;
             boat.trip = 10000;
             boat.remaining = 5000;
-            Stand(Port.ports[1].transform.position);
+            // The player stands where the trader is, halfway out on the lane.
+            Assert.True(VisibleTraders.PlaceOf(boat, out Vector2 at));
+            Stand(new Vector3(at.x, 0, at.y));
             Assert.True(Until(() => VisibleTraders.Of(1) != null && VisibleTraders.Of(1).Copy.Shown));
             var trader = VisibleTraders.Of(1);
             Assert.Equal(VisibleTraders.Phase.Sail, trader.Phase);
+            return trader;
+        }
 
-            // The player's ship, aboard, 60 m ahead on the trader's track: a 20 m hull.
+        /// <summary>The player's ship, aboard, 60 m ahead on the trader's track: a 20 m hull.</summary>
+        static GameObject ShipAhead(VisibleTraders.Visual trader)
+        {
             var ship = new GameObject("player's ship");
             ship.transform.SetParent(Refs.shiftingWorld, false);
             ship.AddComponent<BoatRefs>().masts = new Mast[0];
@@ -167,18 +222,7 @@ namespace EconomyOverhaul.Tests
             ship.transform.rotation = Quaternion.LookRotation(new Vector3(dir.y, 0, -dir.x));
             GameState.currentBoat = ship.transform;
             Stand(ship.transform.position);
-            TraderRep.TestLevel = level;
-            try
-            {
-                PluginHost.Frames(120);
-                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains(does));
-            }
-            finally
-            {
-                TraderRep.TestLevel = -1;
-                GameState.currentBoat = null;
-                Object.Destroy(ship);
-            }
+            return ship;
         }
 
         /// <summary>Scrambled Seas' start routine runs on time; play waits for the economy's warm-up after it.</summary>
