@@ -25,6 +25,22 @@ namespace EconomyOverhaul
         /// <summary>A page point in the page frame's local space.</summary>
         internal static Vector3 Position(float x, float y, float z) => new Vector3(-x, z, -y);
 
+        /// <summary>A sheet of paper behind a page: a thin box of the given size at height z, in the
+        /// paper colour, whose material comes back for the page to free.</summary>
+        internal static GameObject Paper(Transform page, string name, float z, float width, float height, out Material paper)
+        {
+            var back = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            back.name = name;
+            back.layer = page.gameObject.layer;
+            back.transform.SetParent(page, false);
+            back.transform.localPosition = Position(0f, 0f, z);
+            back.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
+            back.transform.localScale = new Vector3(width, height, 0.002f);
+            paper = new Material(Shader.Find("Unlit/Color") ?? Shader.Find("Standard")) { color = new Color(0.93f, 0.87f, 0.72f) };
+            back.GetComponent<MeshRenderer>().sharedMaterial = paper;
+            return back;
+        }
+
         /// <summary>
         /// A line of text on the page at x, y. With fit and a width above 0, the text shrinks to
         /// stay within that width (LoanTextFit). The colour defaults to the ink, the alignment to

@@ -83,21 +83,7 @@ namespace EconomyOverhaul
             Vector3 lossy = ui.transform.lossyScale;
             root.transform.localScale = new Vector3(1f / Mathf.Max(1e-5f, lossy.x), 1f / Mathf.Max(1e-5f, lossy.y), 1f / Mathf.Max(1e-5f, lossy.z));
 
-            var back = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            back.name = "bottomry page paper";
-            back.layer = root.layer;
-            back.transform.SetParent(root.transform, false);
-            back.transform.localPosition = BookUI.Position(0f, 0f, 0.008f);
-            back.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
-            back.transform.localScale = new Vector3(0.46f, 0.36f, 0.002f);
-            var shader = Shader.Find("Unlit/Color") ?? Shader.Find("Standard");
-            var renderer = back.GetComponent<MeshRenderer>();
-            if (shader && renderer)
-            {
-                paper = new Material(shader);
-                paper.color = new Color(0.93f, 0.87f, 0.72f);
-                renderer.sharedMaterial = paper;
-            }
+            var back = BookUI.Paper(root.transform, "bottomry page paper", 0.008f, 0.46f, 0.36f, out paper);
             var collider = back.GetComponent<Collider>();
             if (collider) DestroyImmediate(collider);
 

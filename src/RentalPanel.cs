@@ -54,21 +54,7 @@ namespace EconomyOverhaul
             root.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
             root.transform.localScale = Vector3.one;
 
-            var back = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            back.name = "rental panel paper";
-            back.layer = root.layer;
-            back.transform.SetParent(root.transform, false);
-            back.transform.localPosition = BookUI.Position(0f, 0f, 0f);
-            back.transform.localRotation = Quaternion.LookRotation(Vector3.down, Vector3.back);
-            back.transform.localScale = new Vector3(0.42f, 0.27f, 0.002f);
-            var shader = Shader.Find("Unlit/Color") ?? Shader.Find("Standard");
-            var renderer = back.GetComponent<MeshRenderer>();
-            if (shader && renderer)
-            {
-                paper = new Material(shader);
-                paper.color = new Color(0.93f, 0.87f, 0.72f);
-                renderer.sharedMaterial = paper;
-            }
+            BookUI.Paper(root.transform, "rental panel paper", 0f, 0.42f, 0.27f, out paper);
 
             Transform p = root.transform;
             title = BookUI.Text(p, font, "BOAT RENTAL", 0f, 0.105f, 0.02f, 0.38f);
