@@ -20,6 +20,8 @@ namespace EconomyOverhaul.Tests
     public static class PluginHost
     {
         public static readonly List<string> Log = new List<string>();
+        /// <summary>The log of the plug-in's start and first frames.</summary>
+        public static List<string> StartLog;
         static GameObject host;
 
         public static void Start()
@@ -33,6 +35,7 @@ namespace EconomyOverhaul.Tests
             host = new GameObject("BepInEx_Manager");
             host.AddComponent<Plugin>();
             EngineLoop.Frames(3);
+            StartLog = new List<string>(Log);
         }
 
         /// <summary>A new game, prepared and in play, with the log and the frame errors of the test's own.</summary>

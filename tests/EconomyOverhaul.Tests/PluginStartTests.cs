@@ -12,7 +12,8 @@ namespace EconomyOverhaul.Tests
         public void LoadsWithEveryPatchAndRunsANewGameWithoutError()
         {
             PluginHost.Start();
-            Assert.DoesNotContain(PluginHost.Log, l => l.StartsWith("Error"));
+            Assert.Contains(PluginHost.StartLog, l => l.StartsWith("Info: EconomyOverhaul 1.1.2 loaded"));
+            Assert.DoesNotContain(PluginHost.StartLog, l => l.StartsWith("Error"));
             var patched = Harmony.GetPatchInfo(AccessTools.Method(typeof(StartMenu), nameof(StartMenu.StartNewGame)));
             Assert.Contains(patched.Prefixes, p => p.owner == Plugin.Guid);
             Assert.True(Plugin.Instance.enabled);

@@ -34,6 +34,8 @@ namespace EconomyOverhaul.Tests
         public void TradersNearThePlayerAreDrawnInPortHideTheGamesBoatsAndGoWhenTurnedOff()
         {
             PluginHost.NewGame();
+            // Trader 1 stays in port however long the lanes take to build.
+            World.State.fleet.First(b => b.id == 1).remaining = 1e9;
             var npc = new GameObject("npc boat");
             npc.AddComponent<NPCBoatController>();
             npc.transform.SetParent(Refs.shiftingWorld, false);
