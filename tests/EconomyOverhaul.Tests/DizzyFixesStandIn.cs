@@ -1,4 +1,4 @@
-// Stand-in for Dizzy's Sailwind fixes' trade-book sale prefix, which the plug-in finds by its owner and name.
+// Stand-in for the Dizzy fixes mod's trade-book sale prefix, which the plug-in finds by its owner and name.
 namespace Dizzy.Fixes
 {
     public static class EconomyUiSellGoodPatch

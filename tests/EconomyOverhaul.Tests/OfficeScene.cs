@@ -1,3 +1,4 @@
+// Test helper: the scene parts of the trade office and its wharf that the game would hold beside the stand-in world.
 using UnityEngine;
 
 namespace EconomyOverhaul.Tests
