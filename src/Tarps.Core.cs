@@ -83,12 +83,7 @@ namespace EconomyOverhaul
                 pack.GetComponent<SaveablePrefab>().prefabIndex = PackIndex;
                 foreach (MeshRenderer r in pack.GetComponentsInChildren<MeshRenderer>(true))
                     if (r.sharedMaterial) r.sharedMaterial = new Material(r.sharedMaterial) { name = "canvas pack", color = TarpColours.Default };
-                if (all.Length <= PackIndex)
-                {
-                    GameObject[] longer = new GameObject[PackIndex + 1];
-                    Array.Copy(all, longer, all.Length);
-                    directory.directory = all = longer;
-                }
+                if (all.Length <= PackIndex) directory.directory = all = SaveLoadManager.ResizeArray(all, PackIndex + 1);
                 all[PackIndex] = pack;
                 template = pack;
                 Plugin.Log?.LogInfo($"Registered the canvas pack ({PackIndex}).");

@@ -197,12 +197,7 @@ namespace EconomyOverhaul
                 WoodPoles.HeldPose(look.transform, Rules.PlankLength(plain.length), 0f);
                 plank.AddComponent<PoleHeldLook>();
 
-                if (arr.Length <= BundleIndex)
-                {
-                    GameObject[] grown = new GameObject[BundleIndex + 1];
-                    Array.Copy(arr, grown, arr.Length);
-                    arr = directory.directory = grown;
-                }
+                if (arr.Length <= BundleIndex) arr = directory.directory = SaveLoadManager.ResizeArray(arr, BundleIndex + 1);
                 arr[PlankIndex] = plank;
                 PlankTemplate = plank;
                 Plugin.Log?.LogInfo("Registered wood plank (640).");

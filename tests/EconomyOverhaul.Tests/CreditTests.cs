@@ -20,30 +20,12 @@ namespace EconomyOverhaul.Tests
 
         static IslandMarket Market => Port.ports[PortIndex].GetComponent<IslandMarket>();
 
-        /// <summary>The market's warehouse as the scene would hold it: a floor under the market and the trigger area over it.</summary>
-        static void Warehouse(IslandMarket market)
-        {
-            if (market.GetWarehouseArea()) return;
-            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            floor.name = "warehouse floor";
-            floor.transform.SetParent(market.transform, false);
-            floor.transform.localPosition = new Vector3(0, -0.5f, 0);
-            floor.transform.localScale = new Vector3(12, 1, 12);
-            var area = new GameObject("warehouse area");
-            area.transform.SetParent(market.transform, false);
-            var box = area.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.center = new Vector3(0, 1.5f, 0);
-            box.size = new Vector3(8, 3, 8);
-            area.AddComponent<IslandMarketWarehouseArea>();
-        }
-
         /// <summary>The trade book open at Sand Port on good 1, with stock, money and the given reputation.</summary>
         static EconomyUI OpenBook(int reputation, int gold = 10000)
         {
             PlayerReputation.ChangeReputation(reputation - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
             PlayerGold.currency[Region] = gold;
-            Warehouse(Market);
+            TradeTests.Warehouse(PortIndex);
             // The world outlives each game: crates of good 1 bought in earlier tests are cleared away.
             foreach (var p in SaveLoadManager.instance.GetCurrentPrefabs().ToArray())
                 if (p && p.GetComponent<Good>() && PrefabsDirectory.ItemToGoodIndex(p.prefabIndex) == GoodIndex) UnityEngine.Object.Destroy(p.gameObject);

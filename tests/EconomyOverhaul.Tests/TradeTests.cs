@@ -30,7 +30,7 @@ namespace EconomyOverhaul.Tests
         /// The market's warehouse as the scene holds it: a floor under the market and the trigger
         /// area over it, size metres square.
         /// </summary>
-        static IslandMarket Warehouse(int port, float size = 8)
+        internal static IslandMarket Warehouse(int port, float size = 8)
         {
             var market = Port.ports[port].GetComponent<IslandMarket>();
             if (market.GetWarehouseArea()) return market;
