@@ -40,7 +40,7 @@ public static class StandInWorld
         GameState.day = 1;
         GameState.playing = false;
         GameState.modData.Clear();
-        Refs.shiftingWorld = new GameObject("shifting world").transform;
+        Refs.shiftingWorld = new GameObject("_shifting world").transform;
         new GameObject("floating origin").AddComponent<FloatingOriginManager>();
         new GameObject("sun").AddComponent<Sun>();
         new GameObject("save load manager").AddComponent<SaveLoadManager>();
@@ -58,6 +58,15 @@ public static class StandInWorld
         Panel<EconomyUI>("economy book", goodCount).currentSelectedGood = goods.Min();
         var log = Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
         log.GetComponentsInChildren<Transform>(true).First(t => t.name == "portWelcome").gameObject.AddComponent<TextMesh>().font = Font;
+        // Among the page buttons, the back and page-turn buttons: each a plate and its label.
+        var pageButtons = log.GetComponentsInChildren<Transform>(true).First(t => t.name == "pageButtons");
+        foreach (var button in new[] { "back", "previous", "next" })
+        {
+            var part = new GameObject("mission button (" + button + ")").transform;
+            part.SetParent(pageButtons, false);
+            Part("bg+trigger", part);
+            Make(typeof(TextMesh), "text", part);
+        }
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
         Panel<CurrencyExchangeUI>("currency exchange", regions.Count);
 
@@ -94,6 +103,17 @@ public static class StandInWorld
             islandMarket.currentSupply = new float[goodCount];
             islandMarket.currentPlayerGoods = new int[goodCount];
             new GameObject("port dude").AddComponent<PortDude>().transform.SetParent(go.transform, false);
+            // The market's warehouse: a floor under the market and the trigger area over it, 8 metres square.
+            var floor = Part("warehouse floor", go.transform).transform;
+            floor.localPosition = new Vector3(0, -0.5f, 0);
+            floor.localScale = new Vector3(12, 1, 12);
+            var area = new GameObject("warehouse area");
+            area.transform.SetParent(go.transform, false);
+            var box = area.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.center = new Vector3(0, 1.5f, 0);
+            box.size = new Vector3(8, 3, 8);
+            area.AddComponent<IslandMarketWarehouseArea>();
             go.SetActive(true);
             islandMarket.UpdateSelfPriceReport();
         }
@@ -185,5 +205,12 @@ public static class StandInWorld
         if (house) return;
         go.AddComponent<BoatRefs>().masts = new Mast[0];
         go.AddComponent<Rigidbody>();
+        go.AddComponent<BoatDamage>();
+        // The water in the hull: a flat surface at the hull's foot, with no collider.
+        var water = GameObject.CreatePrimitive(PrimitiveType.Plane);
+        water.name = "damage water";
+        UnityEngine.Object.DestroyImmediate(water.GetComponent<Collider>());
+        water.transform.SetParent(go.transform, false);
+        water.AddComponent<BoatDamageWater>();
     }
 }

@@ -125,6 +125,23 @@ namespace EconomyOverhaul.Tests
             finally { Object.Destroy(sea.gameObject); }
         }
 
+        // J23: the water in a ship's hull wets the cargo standing in it.
+        [Fact]
+        public void BilgeWaterWetsTheCargoStandingInIt()
+        {
+            NewGame();
+            PastTheStartHold();
+            var ship = Object.FindObjectOfType<BoatDamageWater>().GetComponentInParent<BoatDamage>().transform;
+            var grain = Cargo(Grain, ship);
+            grain.transform.position = ship.position;   // the crate stands from -0.5 to 0.5, the water at 0
+            try
+            {
+                PluginHost.Frames(61, 2f);
+                Assert.True(CargoCondition.Health(grain) < 100f, "the bilge water left the cargo dry");
+            }
+            finally { Object.Destroy(grain.gameObject); }
+        }
+
         [Theory]
         [InlineData("waterproof good")]
         [InlineData("water damage off")]

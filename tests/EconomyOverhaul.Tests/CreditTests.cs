@@ -25,7 +25,6 @@ namespace EconomyOverhaul.Tests
         {
             PlayerReputation.ChangeReputation(reputation - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
             PlayerGold.currency[Region] = gold;
-            TradeTests.Warehouse(PortIndex);
             // The world outlives each game: crates of good 1 bought in earlier tests are cleared away.
             foreach (var p in SaveLoadManager.instance.GetCurrentPrefabs().ToArray())
                 if (p && p.GetComponent<Good>() && PrefabsDirectory.ItemToGoodIndex(p.prefabIndex) == GoodIndex) UnityEngine.Object.Destroy(p.gameObject);

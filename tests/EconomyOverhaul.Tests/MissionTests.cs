@@ -88,26 +88,11 @@ namespace EconomyOverhaul.Tests
             return t;
         }
 
-        /// <summary>The mission book's back button beside its page buttons, as the book's scene holds it.</summary>
-        static void BackButton()
-        {
-            var pages = (GameObject)AccessTools.Field(typeof(MissionListUI), "pageButtons").GetValue(MissionListUI.instance);
-            // A board opened by an earlier test, before the button was here, gave up on its dropdowns for good.
-            var board = MissionListUI.instance.GetComponent<BoardUI>();
-            if (board && (bool)AccessTools.Field(typeof(BoardUI), "failed").GetValue(board)) UnityEngine.Object.DestroyImmediate(board);
-            if (pages.transform.parent.Find("mission button (back)")) return;
-            var back = new GameObject("mission button (back)");
-            back.transform.SetParent(pages.transform.parent, false);
-            Box("bg+trigger", back.transform);
-            Text("text", "back", back.transform);
-        }
-
         [Fact]
         public void BoardOpensWithSortAndRegionDropdownsAndSortsByGold()
         {
             PluginHost.NewGame();
             Office();
-            BackButton();
             var dude = Port.ports[PortIndex].GetComponentInChildren<PortDude>();
 
             MissionListUI.instance.EnablePortMissionUI(dude);

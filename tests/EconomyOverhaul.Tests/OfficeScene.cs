@@ -54,14 +54,6 @@ namespace EconomyOverhaul.Tests
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(dock, UnityEngine.SceneManagement.SceneManager.GetSceneByBuildIndex(islandIndex));
             Box("dock piece", dock.transform);
             Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
-            // The port's warehouse area, whose packing the wharf's deck borrows.
-            if (!housePort.GetComponent<IslandMarket>().GetWarehouseArea())
-            {
-                var warehouse = new GameObject("warehouse area");
-                warehouse.transform.SetParent(housePort.transform, false);
-                warehouse.AddComponent<BoxCollider>().isTrigger = true;
-                warehouse.AddComponent<IslandMarketWarehouseArea>();
-            }
             var carrier = new GameObject("cart carrier");
             carrier.transform.SetParent(island, false);
             carrier.SetActive(false);

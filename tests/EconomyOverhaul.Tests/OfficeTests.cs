@@ -28,8 +28,6 @@ namespace EconomyOverhaul.Tests
         static PurchasableBoat OwnHouse()
         {
             PluginHost.NewGame();
-            // The game's scene names the world's moving root so; the office finds its island under it.
-            Refs.shiftingWorld.name = "_shifting world";
             OfficeScene.Build();
             var boat = Pledges.Find(House);
             boat.Purchase();

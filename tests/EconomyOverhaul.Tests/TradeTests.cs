@@ -26,26 +26,12 @@ namespace EconomyOverhaul.Tests
         const int SandPort = 1, GreenPort = 2, StonePort = 4;
         static int Good => MoneyTests.FirstGood;
 
-        /// <summary>
-        /// The market's warehouse as the scene holds it: a floor under the market and the trigger
-        /// area over it, size metres square.
-        /// </summary>
-        internal static IslandMarket Warehouse(int port, float size = 8)
+        /// <summary>The port's market, its warehouse area (the world's) size metres square (the world's are 8).</summary>
+        static IslandMarket Warehouse(int port, float size = 8)
         {
             var market = Port.ports[port].GetComponent<IslandMarket>();
-            if (market.GetWarehouseArea()) return market;
-            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            floor.name = "warehouse floor";
-            floor.transform.SetParent(market.transform, false);
-            floor.transform.localPosition = new Vector3(0, -0.5f, 0);
-            floor.transform.localScale = new Vector3(12, 1, 12);
-            var area = new GameObject("warehouse area");
-            area.transform.SetParent(market.transform, false);
-            var box = area.AddComponent<BoxCollider>();
-            box.isTrigger = true;
-            box.center = new Vector3(0, 1.5f, 0);
-            box.size = new Vector3(size, 3, size);
-            area.AddComponent<IslandMarketWarehouseArea>();
+            var box = market.GetWarehouseArea().GetComponent<BoxCollider>();
+            box.size = new Vector3(size, box.size.y, size);
             return market;
         }
 
