@@ -18,8 +18,11 @@ public static class StandInWorld
     /// origin); the lanes and charts in data/ are drawn around these.</summary>
     static readonly Vector2[] IslandAt = { new Vector2(0, 0), new Vector2(-5397.4f, 1166.5f), new Vector2(-5248.4f, -1884f), new Vector2(3166.7f, -2574.5f), new Vector2(-183.1f, -3884.3f) };
 
-    /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, lantern, tarp cloth, lumber (and the scroll).</summary>
-    static readonly int[] ItemPrefabs = { 67, 110, 120, 217 };
+    /// <summary>The item prefabs the plug-in takes by index, besides the goods: table, lantern, tarp cloth (and the scroll).</summary>
+    static readonly int[] ItemPrefabs = { 67, 110, 120 };
+
+    /// <summary>Lumber's item prefab: a market good of the game's, beside those of goods.csv.</summary>
+    const int Lumber = 217;
 
     public static StartMenu StartMenu;
     static Font Font;
@@ -49,7 +52,7 @@ public static class StandInWorld
         PlayerGold.currency = new int[regions.Count];
         var market = new GameObject("currency market").AddComponent<CurrencyMarket>();
         market.currentPrices = regions.Select(r => float.Parse(r[4], CultureInfo.InvariantCulture)).ToArray();
-        var goods = Table("goods.csv").Select(r => int.Parse(r[0])).ToList();
+        var goods = Table("goods.csv").Select(r => int.Parse(r[0])).Append(PrefabsDirectory.ItemToGoodIndex(Lumber)).ToList();
         int goodCount = goods.Max() + 1;
         var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
         DebugMarketTracker.goodsAmountSoftCap = 50;
@@ -73,11 +76,13 @@ public static class StandInWorld
         // Prefabs sit under an inactive holder, so they never run; copies are made active.
         var holder = new GameObject("prefabs");
         holder.SetActive(false);
-        var directory = new GameObject[goods.Concat(ItemPrefabs).Max() + 1];
-        foreach (int good in goods) directory[good] = Item<ShipItemCrate>(holder, good, "good " + good, 100).gameObject;
+        // A good's prefab stands at its item index.
+        int goodsFrom = -PrefabsDirectory.ItemToGoodIndex(0);
+        var directory = new GameObject[goods.Max() + goodsFrom + 1];
+        foreach (int good in goods.SkipLast(1)) directory[good + goodsFrom] = Item<ShipItemCrate>(holder, good + goodsFrom, "good " + good, 100).gameObject;
+        directory[Lumber] = Item<ShipItem>(holder, Lumber, "lumber", 20).gameObject;
         foreach (int index in ItemPrefabs) directory[index] = Item<ShipItem>(holder, index, "item " + index, 20).gameObject;
         directory[91] = Item<ShipItemScroll>(holder, 91, "scroll", 5).gameObject;
-        directory[217].name = "lumber";
         new GameObject("prefabs directory").AddComponent<PrefabsDirectory>().directory = directory;
 
         var ports = Table("ports.csv");
@@ -133,7 +138,7 @@ public static class StandInWorld
         item.mass = 10;
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         // Only the trade goods carry a Good.
-        if (typeof(T) == typeof(ShipItemCrate)) go.AddComponent<Good>();
+        if (PrefabsDirectory.ItemToGoodIndex(index) > 0) go.AddComponent<Good>();
         return item;
     }
 

@@ -43,5 +43,5 @@ public class PrefabsDirectory : MonoBehaviour
     }
 
     /// <summary>Trade goods follow the other items in the directory from this index.</summary>
-    private const int GoodsOffset = 0;
+    private const int GoodsOffset = 212;
 }

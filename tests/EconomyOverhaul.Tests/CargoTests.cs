@@ -14,7 +14,7 @@ namespace EconomyOverhaul.Tests
         /// <summary>A crate of a good, bought and taken in hand aboard a boat: the game's pickup gives it its condition.</summary>
         static ShipItem Cargo(int good, Transform boat)
         {
-            var item = Object.Instantiate(PrefabsDirectory.instance.directory[good]).GetComponent<ShipItem>();
+            var item = Object.Instantiate(PrefabsDirectory.instance.GetGood(good).gameObject).GetComponent<ShipItem>();
             item.sold = true;
             item.currentActualBoat = boat;
             item.OnPickup();
@@ -58,13 +58,13 @@ namespace EconomyOverhaul.Tests
         /// <summary>A crate of tools on an accepted fragile mission from port 0 to port 1 paying 200 gold, aboard the boat.</summary>
         static Good FragileMissionTools(BoatDamage boat)
         {
-            var prefab = PrefabsDirectory.instance.directory[Tools];
+            var prefab = PrefabsDirectory.instance.GetGood(Tools).gameObject;
             var mission = new Mission(Port.ports[0], Port.ports[1], prefab, 1, 200, 1f, 0, GameState.day + 10) { missionIndex = 0 };
             PlayerMissions.missions[0] = mission;
             World.State.missions.RemoveAll(r => r.slot == 0);
             World.State.missions.Add(new MissionState
             {
-                slot = 0, origin = 0, destination = 1, prefab = Tools, dueDay = mission.dueDay, totalPrice = 200,
+                slot = 0, origin = 0, destination = 1, prefab = prefab.GetComponent<SaveablePrefab>().prefabIndex, dueDay = mission.dueDay, totalPrice = 200,
                 modifiers = (int)MissionModifier.Fragile
             });
             var tools = Cargo(Tools, boat.transform);

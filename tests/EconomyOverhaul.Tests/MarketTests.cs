@@ -31,7 +31,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             PluginHost.Frames(2);
             IslandMarket m = World.Market(3);
-            Assert.Equal(new[] { 0f, 0f, 0f, 1f, -0.25f }, m.production);
+            Assert.Equal(new[] { 0f, 0f, 0f, 1f, -0.25f, 0f }, m.production);
             Assert.Equal(150f, m.goodsSoftCapOverride);
             Assert.Equal(1 - 8f, m.supplyPurchaseLimit);
             // The game's tracker update is skipped and the economy's settings hold.

@@ -44,7 +44,7 @@ namespace EconomyOverhaul.Tests
         }
 
         static Mission NewMission(int from, int to, int count)
-            => new Mission(Port.ports[from], Port.ports[to], PrefabsDirectory.instance.directory[FirstGood], count, 100 * count, 1, 0, GameState.day + 10);
+            => new Mission(Port.ports[from], Port.ports[to], PrefabsDirectory.instance.GetGood(FirstGood).gameObject, count, 100 * count, 1, 0, GameState.day + 10);
 
         static void NativeReputation(int region, int points) => PlayerReputation.GetSaveData()[region] = points;
 
@@ -280,7 +280,7 @@ namespace EconomyOverhaul.Tests
             Traverse.Create(shop).Field("economy").SetValue(market.GetComponent<IslandEconomy>());
             var area = go.AddComponent<ShopArea>();
             shop.RegisterShop(area);
-            var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[good]).GetComponent<ShipItem>();
+            var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.GetGood(good).gameObject).GetComponent<ShipItem>();
             area.itemsForSale.Add(item);
             return (shop, area, item);
         }

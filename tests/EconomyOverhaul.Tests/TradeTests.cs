@@ -309,7 +309,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             ClearBought();
             var market = Warehouse(SandPort);
-            var mission = new Mission(Port.ports[SandPort], Port.ports[GreenPort], PrefabsDirectory.instance.directory[Good], 3, 300, 1, 0, GameState.day + 10);
+            var mission = new Mission(Port.ports[SandPort], Port.ports[GreenPort], PrefabsDirectory.instance.GetGood(Good).gameObject, 3, 300, 1, 0, GameState.day + 10);
             mission.missionIndex = 2;
             int before = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Length;
             Port.ports[SandPort].SpawnGoods(mission);
@@ -338,7 +338,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.Frames(1);
             Assert.Empty(Bought());
 
-            var mission = new Mission(Port.ports[StonePort], Port.ports[SandPort], PrefabsDirectory.instance.directory[Good], 2, 200, 1, 0, GameState.day + 10);
+            var mission = new Mission(Port.ports[StonePort], Port.ports[SandPort], PrefabsDirectory.instance.GetGood(Good).gameObject, 2, 200, 1, 0, GameState.day + 10);
             mission.missionIndex = 3;
             Port.ports[StonePort].SpawnGoods(mission);
             var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>().missionIndex == 3).ToArray();

@@ -234,7 +234,7 @@ namespace EconomyOverhaul.Tests
         /// <summary>A bought regular crate of a good, in hand, the pointer looking down at the pallet.</summary>
         static ShipItem CrateInHand(ShipItem pallet, string size = "standard crate")
         {
-            var crate = WithBody(Bought(PrefabsDirectory.instance.directory[1], pallet.transform.position + new Vector3(0, 0, -1.5f)));
+            var crate = WithBody(Bought(PrefabsDirectory.instance.GetGood(1).gameObject, pallet.transform.position + new Vector3(0, 0, -1.5f)));
             crate.big = true;
             crate.GetComponent<Good>().sizeDescription = size;
             var eye = pallet.transform.position + new Vector3(0, 1.6f, -1.2f);
@@ -340,7 +340,8 @@ namespace EconomyOverhaul.Tests
                 var area = root.Find(WoodVendors.AreaName).GetComponent<ShopArea>();
                 var vendor = root.Find(WoodVendors.VendorName).GetComponent<Shopkeeper>();
                 Assert.Same(vendor, area.GetShopkeeper());
-                Assert.Contains(Object.FindObjectsOfType<ShipItem>(), i => WoodPlanks.IsBundle(i) && !i.sold);
+                var bundle = Object.FindObjectsOfType<ShipItem>().First(i => WoodPlanks.IsBundle(i) && !i.sold);
+                Assert.True(vendor.GetLocalPrice(bundle) > 0);   // a share of lumber's price at the market
             }
             finally { SceneManager.UnloadScene(1); }
         }
