@@ -107,11 +107,10 @@ internal static class BulkTrade
             if (reason == null && loanCurrency != batch.Currency) reason = "Loans here are in " + PlayerGold.GetCurrencyName(loanCurrency);
             if (reason != null) { batch.Error = reason; return; }
         }
-        batch.Absent = false;
-        if (OfficeEntry.OfficeBook.FromOtherSources(ui, m, g, out int office))
+        batch.Absent = OfficeEntry.OfficeBook.FromOtherSources(ui, m, g, out int office);
+        batch.Office = office;
+        if (batch.Absent)
         {
-            batch.Office = office;
-            batch.Absent = true;
             if (OfficeEntry.OfficeBook.Left(office) < batch.Count) { batch.Error = "The office can get only " + OfficeEntry.OfficeBook.Left(office) + " more today"; return; }
         }
         else
@@ -261,7 +260,7 @@ internal static class BulkTrade
                 record.financedPort = port + 1;
             }
         }
-        if (batch.Office != 0) OfficeEntry.OfficeBook.Count(batch.Office, batch.Count);
+        if (batch.Absent) OfficeEntry.OfficeBook.Count(batch.Office, batch.Count);
         Receipts(batch, false);
         VirtualCrewCompatibility.Traded(batch, goods);
         if (DayLogs.instance && cash > 0) DayLogs.instance.dayLogs[batch.Currency].LogTransaction((int)-cash, TransactionCategory.Buying);
@@ -273,7 +272,7 @@ internal static class BulkTrade
     {
         IslandMarket m = batch.Market;
         long cart = batch.Carrier ? batch.CartCharge : 0;
-        if (cart > 0 && batch.CartCurrency != batch.Currency && PlayerGold.currency[batch.CartCurrency] < cart)
+        if (cart > 0 && PlayerGold.currency[batch.CartCurrency] < cart)
         {
             Notice.Show("Not enough money for the cart");
             return;

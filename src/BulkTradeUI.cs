@@ -180,12 +180,14 @@ namespace EconomyOverhaul
             }
         }
 
-        // Each pill names its action and, for a batch, the count ("Sell x10"), at its own text size.
+        // Each pill names its action and, for a batch, the count ("Sell x10"), at its own text size,
+        // and shows that batch's breakdown as its hover text.
         void Apply(GoPointerButton button, TradeAction action, int quantity)
         {
             TextMesh label = button == loan ? loanText : Fields.Get<TextMesh>(button, "text");
             label.characterSize = action == TradeAction.Buy ? buyTextSize : action == TradeAction.Sell ? sellTextSize : loanTextSize;
             label.text = action + (quantity > 1 ? " x" + quantity : "");
+            button.description = BulkTrade.Quote(ui, action, quantity).Breakdown();
         }
 
         internal void ResetCart()

@@ -274,6 +274,13 @@ namespace EconomyOverhaul
             }
         }
 
+        [HarmonyPatch(typeof(IslandMarketWarehouseArea), "IsGoodValid")]
+        internal static class IslandMarketWarehouseAreaIsGoodValid
+        {
+            static void Postfix(IslandMarketWarehouseArea __instance, Good good, ref bool __result)
+                => WarehouseReachPatch.Postfix(__instance, good, ref __result);
+        }
+
         [HarmonyPatch(typeof(ItemRigidbody), "FixedUpdate")]
         internal static class ItemRigidbodyFixedUpdate
         {

@@ -6,16 +6,16 @@ public class IslandMarketWarehouseArea : MonoBehaviour
 {
     private List<Good> goodsInArea = new List<Good>();
 
-    /// <summary>A good counts when no mission holds it.</summary>
+    /// <summary>A good counts while it lies in the area and no mission holds it.</summary>
     private bool IsGoodValid(Good good)
     {
-        return good && good.GetAssignedMission() == null;
+        return good && goodsInArea.Contains(good) && good.GetAssignedMission() == null;
     }
 
     private void OnTriggerEnter(Collider other)
     {
         Good good = other.GetComponentInParent<Good>();
-        if (good && IsGoodValid(good) && !goodsInArea.Contains(good)) goodsInArea.Add(good);
+        if (good && !goodsInArea.Contains(good)) goodsInArea.Add(good);
     }
 
     private void OnTriggerExit(Collider other)

@@ -49,10 +49,13 @@ namespace EconomyOverhaul.Tests
             while (UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings <= islandIndex)
                 UnityEngine.SceneManagement.SceneManager.AddBuildScene("Assets/Scenes/island " + UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings + ".unity");
             UnityEngine.SceneManagement.SceneManager.LoadScene(islandIndex, UnityEngine.SceneManagement.LoadSceneMode.Additive);
-            // In the island's scene, its dock (wharves.csv copies "dock/dock piece"); on the island, a mooring cleat.
+            // In the island's scene, its dock (wharves.csv copies "dock/dock piece", a deck 4 m square whose top is at
+            // its pivot); on the island, a mooring cleat.
             var dock = new GameObject("dock");
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(dock, UnityEngine.SceneManagement.SceneManager.GetSceneByBuildIndex(islandIndex));
-            Box("dock piece", dock.transform);
+            var deck = Box("dock piece", dock.transform).GetComponent<BoxCollider>();
+            deck.center = new Vector3(0, -0.5f, 0);
+            deck.size = new Vector3(4, 1, 4);
             Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
             // The port's warehouse area, whose packing the wharf's deck borrows.
             if (!housePort.GetComponent<IslandMarket>().GetWarehouseArea())

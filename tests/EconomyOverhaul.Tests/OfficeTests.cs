@@ -236,6 +236,26 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(10, OfficeBook.Left(House));
         }
 
+        // J34 and J37: a good the port stocks is bought through the office's book at 10% off the port's price, onto the wharf.
+        [Fact]
+        public void TheOfficeBookBuysAStockedGoodAtTenPercentOffOntoTheWharf()
+        {
+            WharfTests.Wharf();
+            var ui = EconomyUI.instance;
+            var market = Office.PortOf(House).GetComponent<IslandMarket>();
+            int good = MoneyTests.FirstGood;
+            market.currentSupply[good] = 200;
+            ui.currentSelectedGood = good;
+            Press(OfficeSites.Site(House).Book.transform);
+            PlayerGold.currency[(int)HarmonyLib.Traverse.Create(ui).Field("currentPlayerCurrency").GetValue<Currency>()] = 100000;
+            float price = market.GetGoodPriceAtSupply(good, 200);
+            Assert.Equal(Mathf.RoundToInt(price * (1f + (float)Rules.Spread(price)) * 0.9f), BulkTrade.Quote(ui, TradeAction.Buy, 1).Units.Single().Raw);
+            ui.BuyGood();
+            Assert.Equal(199, market.currentSupply[good]);
+            Assert.Single(WharfGoods.Goods(House));
+            ui.CloseUI();
+        }
+
         [Fact]
         public void AnItemSoldElsewhereIsBoughtAtTenPercentMoreAndSetDownInTheOffice()
         {

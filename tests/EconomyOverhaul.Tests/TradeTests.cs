@@ -128,6 +128,27 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
+        // J12: the book sells a crate in the warehouse, and not one lying 2 km from the market.
+        [Fact]
+        public void FarCrateIsNotSold()
+        {
+            PluginHost.NewGame();
+            ClearBought();
+            var market = Warehouse(SandPort);
+            var ui = OpenBook(market, 200, 100000);
+            ui.BuyGood();
+            ui.BuyGood();
+            var far = Bought()[0];
+            far.transform.position += new Vector3(2000, 0, 0);
+            var shown = MoneyTests.Notices();
+            ui.SellGood();
+            ui.SellGood();
+            Assert.Equal("No cargo to sell", shown.text);
+            Assert.Equal(199, market.currentSupply[Good]);
+            PluginHost.Frames(1);
+            Assert.Equal(far, Bought().Single());
+        }
+
         // J12: the batch is what the held keys ask for, and only while the pointer is on the button.
         [Theory]
         [InlineData(false, false, true, 1)]
@@ -214,9 +235,11 @@ namespace EconomyOverhaul.Tests
             return carrier;
         }
 
-        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee, and sells from it at 20x.
-        [Fact]
-        public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
+        /// <summary>
+        /// Runs test with the book open on 100000 crowns at Sand Port, its cart hired and the cart box
+        /// ticked, the game's cargo carriable; puts the cart and the cargo back after.
+        /// </summary>
+        static void WithCart(Action<IslandMarket, EconomyUI, CargoCarrier> test)
         {
             PluginHost.NewGame();
             ClearBought();
@@ -233,7 +256,26 @@ namespace EconomyOverhaul.Tests
                 var bulk = ui.GetComponent<BulkTradeUI>();
                 Traverse.Create(bulk).Field("cart").GetValue<LoanAction>().OnActivate();
                 Assert.True(bulk.CartSelected);
+                test(market, ui, carrier);
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(prefab.itemRigidbodyC);
+                prefab.itemRigidbodyC = null;
+                prefab.amount = 0;
+                CargoStorageUI.instance.CloseUI();
+                EconomyUI.instance.CloseUI();
+                UnityEngine.Object.DestroyImmediate(carrier.gameObject);
+                Refs.observerMirror = mirror;
+            }
+        }
 
+        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee, and sells from it at 20x.
+        [Fact]
+        public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
+        {
+            WithCart((market, ui, carrier) =>
+            {
                 TradeBatch quote = BulkTrade.Quote(ui, TradeAction.Buy, 10);
                 Assert.Equal(10 * 10 * 10, quote.CartFee);
                 WithShift(ui.BuyGood);
@@ -248,17 +290,35 @@ namespace EconomyOverhaul.Tests
                 Assert.Empty(carrier.cargo);
                 Assert.Equal(before + quote.Payout - quote.CartCharge, PlayerGold.currency[0]);
                 Assert.Equal(110, market.currentSupply[Good]);
-            }
-            finally
+            });
+        }
+
+        // J12: a sale from the cart is refused when the wallet can't pay the cart upfront, though the cart is paid in the sale's coin.
+        [Fact]
+        public void CartSaleIsRefusedWithoutTheCartsCash()
+        {
+            WithCart((market, ui, carrier) =>
             {
-                UnityEngine.Object.DestroyImmediate(prefab.itemRigidbodyC);
-                prefab.itemRigidbodyC = null;
-                prefab.amount = 0;
-                CargoStorageUI.instance.CloseUI();
-                EconomyUI.instance.CloseUI();
-                UnityEngine.Object.DestroyImmediate(carrier.gameObject);
-                Refs.observerMirror = mirror;
-            }
+                ui.BuyGood();
+                PlayerGold.currency[0] = 0;
+                var shown = MoneyTests.Notices();
+                ui.SellGood();
+                Assert.Equal("Not enough money for the cart", shown.text);
+                Assert.Single(carrier.cargo);
+                Assert.Equal(0, PlayerGold.currency[0]);
+            });
+        }
+
+        // J12: the hovered pill's hover text is the breakdown of the batch it would trade.
+        [Fact]
+        public void PillShowsTheBreakdownOfItsBatch()
+        {
+            PluginHost.NewGame();
+            var ui = OpenBook(Warehouse(SandPort), 200, 0);
+            WithShift(() => PluginHost.Frames(2));
+            var buy = Traverse.Create(ui).Field("buyButton").GetValue<EconomyUIButton>();
+            Assert.StartsWith("Cargo cost: ", buy.description);
+            Assert.Equal(BulkTrade.Quote(ui, TradeAction.Buy, 10).Breakdown(), buy.description);
         }
 
         // J12: Dizzy's own sale prefix is taken off while the mod sells for the book, and put back when the mod stops.

@@ -13,7 +13,7 @@ namespace EconomyOverhaul.Tests
         public void Dispose() => OfficeTests.LeaveHouse();
 
         /// <summary>The office with its wharf, built by the frames' poll with the island's scene loaded.</summary>
-        static OfficeWharves.Wharf Wharf()
+        internal static OfficeWharves.Wharf Wharf()
         {
             OfficeTests.OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cooperation, OfficeUpgrade.Wharf);
             PluginHost.Frames(70);
