@@ -24,6 +24,8 @@ static class Program
         StandInWorld.StartMenu.StartNewGame();
         EngineLoop.Frames(600);
         Object.Destroy(host);
+        // The engine destroys it at the end of the frame.
+        EngineLoop.Frame();
         Console.WriteLine(EngineLoop.Errors.Count == 0 ? "Frames ran with no error." : EngineLoop.Errors.Count + " errors in the frames.");
         return EngineLoop.Errors.Count == 0 ? 0 : 1;
     }

@@ -1,5 +1,9 @@
-// Stand-in for the game's Currency: which of the player's currencies is meant (an index into PlayerGold.currency).
+// Stand-in for the game's Currency: which of the player's currencies is meant (an index into PlayerGold.currency),
+// named by its coin.
 public enum Currency
 {
-    Coppers
+    Crowns,
+    Shells,
+    Marks,
+    Gold
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's GPButtonInterface: a button that, clicked, shows its interface object.
+// Stand-in for the game's GPButtonInterface: a button that, clicked, shows its interface object and activates the IGPButton it carries.
 using UnityEngine;
 
 public class GPButtonInterface : GoPointerButton
@@ -7,6 +7,9 @@ public class GPButtonInterface : GoPointerButton
 
     public override void OnActivate()
     {
-        if (onActivateInterface) onActivateInterface.SetActive(true);
+        if (!onActivateInterface) return;
+        onActivateInterface.SetActive(true);
+        IGPButton button = onActivateInterface.GetComponent<IGPButton>();
+        if (button != null) button.Activate();
     }
 }

@@ -97,7 +97,7 @@ public class IslandMarket : MonoBehaviour
         return knownPrices != null && port >= 0 && port < knownPrices.Length ? knownPrices[port] : null;
     }
 
-    /// <summary>Writes this market's own report: today's buy and sell price of every good.</summary>
+    /// <summary>Writes this market's own report, approved: today's buy and sell price of every good.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSelfPriceReport()
     {
@@ -111,6 +111,7 @@ public class IslandMarket : MonoBehaviour
         int goods = currentSupply != null ? currentSupply.Length : 0;
         PriceReport report = new PriceReport();
         report.day = GameState.day;
+        report.approved = true;
         report.buyPrices = new int[goods];
         report.sellPrices = new int[goods];
         for (int good = 1; good < goods; good++)

@@ -24,14 +24,17 @@ public class PickupableBoatMooringRope : MonoBehaviour
 
     public bool IsAtInitialPos() { return !held && !mooredTo && transform.localPosition == initialLocalPos; }
 
+    /// <summary>Ties the rope to the cleat: the cleat's spring holds the rope's body.</summary>
     public void MoorTo(GPButtonDockMooring cleat)
     {
         mooredTo = cleat;
         held = false;
+        if (cleat.spring) cleat.spring.connectedBody = GetComponent<Rigidbody>();
     }
 
     public void Unmoor()
     {
+        if (mooredTo && mooredTo.spring) mooredTo.spring.connectedBody = null;
         mooredTo = null;
     }
 

@@ -84,6 +84,11 @@ public class ShipItem : PickupableItem
         currentCarrier = null;
     }
 
+    /// <summary>Called once the item is loaded into play; each kind of item sets itself up.</summary>
+    public virtual void OnLoad()
+    {
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyItem()
     {

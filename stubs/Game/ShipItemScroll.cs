@@ -13,7 +13,7 @@ public class ShipItemScroll : ShipItem
     private int currentPage;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnLoad()
+    public override void OnLoad()
     {
         pageCount = pages.Length;
         currentPage = 0;

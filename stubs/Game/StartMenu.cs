@@ -23,7 +23,7 @@ public class StartMenu : MonoBehaviour
         StartCoroutine(LoadGameAnimation());
     }
 
-    /// <summary>Sets up the chosen region's starter set, moves the player there, then play begins.</summary>
+    /// <summary>Sets up the chosen region's starter set, moves the player there, then play begins and the game is no longer just started.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerator MovePlayerToStartPos()
     {
@@ -36,6 +36,7 @@ public class StartMenu : MonoBehaviour
         }
         yield return null;
         GameState.playing = true;
+        GameState.justStarted = false;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

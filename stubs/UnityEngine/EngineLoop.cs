@@ -8,7 +8,8 @@
 //     GUILayout.Click = "OK";                      // the next GUILayout.Button "OK" drawn is clicked; GUILayout.Drawn lists the texts drawn
 //     EngineLoop.Frame();                          // one frame of 1/60 s: Start (first time), FixedUpdate, Update, LateUpdate, OnGUI ...
 //     EngineLoop.Frames(10, 0.1f);                 // several frames
-//     Object.Destroy(go);                          // OnDisable, OnDestroy; go == null from now on
+//     Object.Destroy(go);                          // at the end of the frame: OnDisable, OnDestroy; go == null from then on
+//     Object.DestroyImmediate(go);                 // the same, at once
 // Errors thrown by the messages are written to the console and kept in EngineLoop.Errors, and the frame goes on,
 // as the engine does.
 //
@@ -16,7 +17,8 @@
 // Start for every live behaviour that has not started; FixedUpdate (once a frame, Time.deltaTime reads fixedDeltaTime
 // inside it) and coroutines waiting on WaitForFixedUpdate; Update; due Invoke calls; coroutines waiting on a frame
 // (yield return null, WaitForSeconds by Time.time, WaitForSecondsRealtime, another coroutine);
-// LateUpdate; Application.onBeforeRender; OnGUI; then the key and button edges are cleared.
+// LateUpdate; Application.onBeforeRender; OnGUI; then the key and button edges are cleared, and the objects given to
+// Destroy (during the frame or before it) are destroyed.
 // "Live" = not destroyed, enabled, and its GameObject active in the hierarchy. Behaviours run in the order they woke,
 // after sorting by [DefaultExecutionOrder].
 using System;
@@ -39,6 +41,7 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(Object obj, double at)> delayedDestroys = new List<(Object, double)>();
+        static readonly List<Object> endOfFrameDestroys = new List<Object>();
         static readonly List<Invocation> invokes = new List<Invocation>();
         static int seq;
         static bool inFixed;
@@ -72,6 +75,13 @@ namespace UnityEngine
             try { Application.BeforeRender(); } catch (Exception ex) { Report(ex, "Application.onBeforeRender"); }
             Run(Msg.OnGUI);
             Input.EndFrame();
+            // An OnDestroy may destroy more, which goes in the same frame.
+            while (endOfFrameDestroys.Count > 0)
+            {
+                var due = endOfFrameDestroys.ToArray();
+                endOfFrameDestroys.Clear();
+                foreach (var obj in due) Object.DestroyNow(obj);
+            }
         }
 
         /// <summary>Runs <paramref name="count"/> frames of <paramref name="deltaTime"/> seconds each.</summary>
@@ -84,7 +94,7 @@ namespace UnityEngine
                 Object.DestroyNow(go);
             foreach (var o in Object.registry.Values.ToList()) o.MarkDestroyed();
             Object.registry.Clear();
-            behaviours.Clear(); coroutines.Clear(); delayedDestroys.Clear(); invokes.Clear(); Errors.Clear();
+            behaviours.Clear(); coroutines.Clear(); delayedDestroys.Clear(); endOfFrameDestroys.Clear(); invokes.Clear(); Errors.Clear();
             Resources.Clear();
             Application.Reset();
             Time.Reset(); Input.Reset(); Random.InitState(0);
@@ -238,5 +248,6 @@ namespace UnityEngine
             }
         }
         internal static void ScheduleDestroy(Object obj, double at) => delayedDestroys.Add((obj, at));
+        internal static void DestroyAtEndOfFrame(Object obj) => endOfFrameDestroys.Add(obj);
     }
 }

@@ -60,12 +60,12 @@ namespace UnityEngine
 
         // ---- destruction ----
         public static void Destroy(Object obj) => Destroy(obj, 0f);
-        /// <summary>Destroys at once (the object compares equal to null right after the call); with a delay, at the first frame after it.</summary>
+        /// <summary>Destroys at the end of the frame (the object lives on until then); with a delay, at the first frame after it.</summary>
         public static void Destroy(Object obj, float t)
         {
             if (!Alive(obj)) return;
             if (t > 0f) { EngineLoop.ScheduleDestroy(obj, Time.time + t); return; }
-            DestroyNow(obj);
+            EngineLoop.DestroyAtEndOfFrame(obj);
         }
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
         public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);

@@ -406,13 +406,14 @@ namespace EconomyOverhaul.Tests
             try { NewGame(); }
             finally { sets.SetValue(StandInWorld.StartMenu, had); }
 
-            var items = set.GetComponentsInChildren<ShipItem>(true);
+            // In play: on the start ship's deck, owned and saved.
+            var items = set.GetComponentsInChildren<ShipItem>();
+            Assert.All(items, i => Assert.True(i.sold && i.currentActualBoat == set.starterBoat && i.transform.position.y < 2
+                && SaveLoadManager.instance.GetCurrentPrefabs().Contains(i.GetComponent<SaveablePrefab>())));
             Assert.Equal(StartItems.PackHealth, Assert.Single(items, Tarps.IsPack).health);
             var manual = (ShipItemScroll)Assert.Single(items, CargoManual.Is);
             Assert.Equal(CargoManual.ManualIndex, manual.GetComponent<SaveablePrefab>().prefabIndex);
             Assert.Same(CargoManual.Template, PrefabsDirectory.instance.directory[CargoManual.ManualIndex]);
-
-            manual.OnLoad();
             Assert.Equal(3, ((Texture[])typeof(ShipItemScroll).GetField("pages", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(manual)).Length);
             Assert.Equal(CargoManual.Name, manual.name);
         }

@@ -346,6 +346,21 @@ namespace EconomyOverhaul.Tests
             Assert.False(crate);
         }
 
+        [Fact]
+        public void DangerousWatersPlunderOfFinancedCargoWritesTheLoanOffAsASinkingDoes()
+        {
+            PluginHost.NewGame();
+            var loan = Borrow(Reputations.Required(Region, 4));
+            // The crate lies aboard the player's boat.
+            GameState.currentBoat = Crate(loan).currentActualBoat = Pledges.All().First(b => !b.isHouse).transform;
+
+            DangerousWaters.Plunder.TakeCargo(1);
+
+            Assert.False(loan.loan);
+            Assert.Equal(Reputations.Required(Region, 4 - Rules.SinkingLevels), Reputations.Points(Region));
+            Assert.StartsWith("Loans paused", Loans.BlockReason(Region));
+        }
+
         [Theory]
         [InlineData(0, 10000, "Requires reputation level 1")]
         [InlineData(10, -1, "Negative balance")]

@@ -24,6 +24,7 @@ namespace EconomyOverhaul.Tests
             var dude = port.AddComponent<TavernRumorsDude>();
             dude.portIndex = portIndex;
             dude.drinkButton = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            dude.drinkButton.AddComponent<GPButtonInterface>();
             dude.drinkButton.transform.SetParent(tavern.transform, false);
             dude.drinkButton.SetActive(false);
             new GameObject("label").AddComponent<TextMesh>().transform.SetParent(dude.drinkButton.transform, false);
@@ -81,15 +82,16 @@ namespace EconomyOverhaul.Tests
                 dude.ClickDrinkButton();
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
+                var plate = dude.drinkButton.transform.parent.Find("economic news button").GetComponent<GPButtonInterface>();
 
-                talk.Activate();
+                plate.OnActivate();
                 Assert.Equal(DemandTalk.Step.WaitFood, talk.step);
                 Assert.Equal(Rules.Wrap(Rules.FoodLine("something hot"), 33), dude.text.text);
 
                 ShipItemFood meal = Item<ShipItemFood>("stew");
                 Enter(dude, meal);
                 Assert.Equal(DemandTalk.Step.FoodHere, talk.step);
-                talk.Activate();
+                plate.OnActivate();
                 Assert.Equal(DemandTalk.Step.Where, talk.step);
                 DemandEvent told = talk.told;
                 Assert.Contains(told.id, Demand.State.heard);
@@ -97,9 +99,9 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(1);
                 Assert.False(meal);
 
-                talk.Activate();
+                plate.OnActivate();
                 Assert.Contains(Port.ports[told.producer].GetPortName(), Said(dude));
-                talk.Activate();
+                plate.OnActivate();
                 Assert.Contains(Rules.When(GameState.day - told.startDay), Said(dude));
                 Assert.Equal(DemandTalk.Step.None, talk.step);
                 Assert.Empty(EngineLoop.Errors);

@@ -49,11 +49,12 @@ namespace EconomyOverhaul.Tests
             while (UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings <= islandIndex)
                 UnityEngine.SceneManagement.SceneManager.AddBuildScene("Assets/Scenes/island " + UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings + ".unity");
             UnityEngine.SceneManagement.SceneManager.LoadScene(islandIndex, UnityEngine.SceneManagement.LoadSceneMode.Additive);
-            // In the island's scene, its dock (wharves.csv copies "dock/dock piece"); on the island, a mooring cleat.
+            // In the island's scene, its dock (wharves.csv copies "dock/dock piece"); on the island, a mooring cleat with its spring.
             var dock = new GameObject("dock");
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(dock, UnityEngine.SceneManagement.SceneManager.GetSceneByBuildIndex(islandIndex));
             Box("dock piece", dock.transform);
-            Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
+            var cleat = Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
+            cleat.spring = cleat.gameObject.AddComponent<SpringJoint>();
             // The port's warehouse area, whose packing the wharf's deck borrows.
             if (!housePort.GetComponent<IslandMarket>().GetWarehouseArea())
             {

@@ -31,6 +31,8 @@ namespace EconomyOverhaul.Tests
             EngineLoop.Reset();
             BepInEx.Logging.Logger.Listeners.Add(e => Log.Add(e.Level + ": " + e.Data));
             StandInWorld.Build();
+            // The loader loads the other mods' assemblies before it starts the plug-in, which looks their classes up by name.
+            System.Reflection.Assembly.Load("OtherMods");
             Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
             host = new GameObject("BepInEx_Manager");
             host.AddComponent<Plugin>();

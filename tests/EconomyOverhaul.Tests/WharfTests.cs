@@ -32,6 +32,26 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void AShipMooredAtTheWharfIsLetGoWithANoticeWhenTheWharfIsGone()
+        {
+            var w = Wharf();
+            var notice = MoneyTests.Notices();
+            var ship = Pledges.All().First(b => !b.isHouse);
+            var rope = new GameObject("mooring rope").AddComponent<PickupableBoatMooringRope>();
+            rope.gameObject.AddComponent<Rigidbody>();
+            rope.transform.SetParent(ship.transform, false);
+            (ship.GetComponent<BoatMooringRopes>() ?? ship.gameObject.AddComponent<BoatMooringRopes>()).ropes = new[] { rope };
+            rope.MoorTo(w.Cleats[0].GetComponent<GPButtonDockMooring>());
+
+            // The house is no longer the player's, and the office's wharf goes with it.
+            Pledges.Find(House).GetComponent<SaveableObject>().extraSetting = false;
+            PluginHost.Frames(70);
+
+            Assert.Contains("is gone. Let go from it: " + Pledges.Name(Pledges.Index(ship)), notice.text);
+            Assert.False(rope.IsMoored());
+        }
+
+        [Fact]
         public void TheWharfStopsDeliveringAndLosesItsYardWhileNoClerkIsHired()
         {
             var w = Wharf();
