@@ -50,13 +50,14 @@ namespace EconomyOverhaul.Tests
                 UnityEngine.SceneManagement.SceneManager.AddBuildScene("Assets/Scenes/island " + UnityEngine.SceneManagement.SceneManager.sceneCountInBuildSettings + ".unity");
             UnityEngine.SceneManagement.SceneManager.LoadScene(islandIndex, UnityEngine.SceneManagement.LoadSceneMode.Additive);
             // In the island's scene, its dock (wharves.csv copies "dock/dock piece", a deck 4 m square whose top is at
-            // its pivot); on the island, a mooring cleat.
+            // its pivot); on the island, a mooring cleat with its spring.
             var dock = new GameObject("dock");
             UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(dock, UnityEngine.SceneManagement.SceneManager.GetSceneByBuildIndex(islandIndex));
             var deck = Box("dock piece", dock.transform).GetComponent<BoxCollider>();
             deck.center = new Vector3(0, -0.5f, 0);
             deck.size = new Vector3(4, 1, 4);
-            Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
+            var cleat = Box("cleat", island).gameObject.AddComponent<GPButtonDockMooring>();
+            cleat.spring = cleat.gameObject.AddComponent<SpringJoint>();
             var carrier = new GameObject("cart carrier");
             carrier.transform.SetParent(island, false);
             carrier.SetActive(false);

@@ -128,6 +128,7 @@ namespace EconomyOverhaul.Tests
             far.transform.position += new Vector3(2000, 0, 0);
             var shown = MoneyTests.Notices();
             ui.SellGood();
+            PluginHost.Frames(1);
             ui.SellGood();
             Assert.Equal("No cargo to sell", shown.text);
             Assert.Equal(199, market.currentSupply[Good]);
