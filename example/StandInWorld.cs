@@ -103,6 +103,16 @@ public static class StandInWorld
             Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform);
         foreach (var row in Table("houses.csv"))
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
+
+        // The island of a house whose office adds a cart carrier (houses.csv cart "add"): its horizon, by which the
+        // office knows the island (ports.csv's island column); the island has no carrier of its own.
+        foreach (var row in Table("houses.csv").Where(r => r[6] == "add"))
+        {
+            var port = Port.ports[int.Parse(row[4])];
+            var horizon = port.transform.parent.gameObject.AddComponent<IslandHorizon>();
+            horizon.islandIndex = int.Parse(ports.First(p => p[0] == row[4])[5]);
+            horizon.economy = port.island;
+        }
     }
 
     static T Item<T>(GameObject holder, int index, string name, int value) where T : ShipItem

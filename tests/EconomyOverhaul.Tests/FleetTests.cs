@@ -117,7 +117,9 @@ namespace EconomyOverhaul.Tests
         }
 
         // J06: a market's own report is captured with its supply and cap; the trade book shows a
-        // report of any age, day 0 too; the traders carry reports from port to port.
+        // report of any age, day 0 too; the traders carry reports from port to port, and into the
+        // books once the reputation unlocks them: the hub's book too, from the traders that sail
+        // between it and the capitals.
         [Fact]
         public void ReportsAreCapturedCarriedAndShownAtAnyAge()
         {
@@ -139,17 +141,22 @@ namespace EconomyOverhaul.Tests
             Assert.True(page.Contains("Reed Bay: 77"), page);
             EconomyUI.instance.CloseUI();
 
-            // Three days of sailing; the calendar goes back after, for the next game.
+            // Three days of sailing at reputation 1 (the book tier of the hub's traders, in any
+            // region); the calendar and the reputation go back after, for the next game.
             int day = GameState.day;
             float time = Sun.sun.localTime;
+            int need = Math.Max(0, Reputations.Required(0, 1) - Reputations.Points(0));
+            PlayerReputation.ChangeReputation(need, PortRegion.alankh);
             try
             {
                 PluginHost.Frames(72, 60f);
                 Assert.Contains(World.State.markets, s => s.reports.Any(r => r.port != s.port));
                 Assert.Contains(World.State.fleet, b => b.reports.Count > 0);
+                Assert.NotNull(World.Market(0).knownPrices[1]);
+                Assert.NotNull(World.Market(0).knownPrices[2]);
                 Assert.Empty(EngineLoop.Errors);
             }
-            finally { GameState.day = day; Sun.sun.localTime = time; }
+            finally { GameState.day = day; Sun.sun.localTime = time; PlayerReputation.ChangeReputation(-need, PortRegion.alankh); }
         }
 
         // J07: the rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's

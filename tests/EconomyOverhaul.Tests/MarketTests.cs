@@ -82,9 +82,10 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(factor, Rules.FlowFactor(supply, production, 100, capped, limit), 6);
         }
 
-        // J02 without a content pack (none ships in data/): the Bottleneck port is found by index,
-        // region and name; while it matches it is active and in its region's tab exactly once,
-        // and when it no longer matches its tab goes and its native market values come back.
+        // J02: the Bottleneck port is found by index, region and name; while it matches it is
+        // active, its pack (data/packs.bottleneck) is live and the port is managed from the pack's
+        // rows, and it is in its region's tab exactly once; when it no longer matches, the pack
+        // goes off, its tab goes and its native market values come back.
         [Fact]
         public void BottleneckPortJoinsWhileItMatchesAndGivesBackItsValues()
         {
@@ -97,6 +98,7 @@ namespace EconomyOverhaul.Tests
             port.region = PortRegion.emerald;
             var market = go.AddComponent<IslandMarket>();
             market.production = new float[65];
+            market.production[1] = 2;
             // Its market holds the goods of this world; the port is known by the longer production
             // list of the game it comes from.
             market.currentSupply = new float[World.Market(1).currentSupply.Length];
@@ -108,16 +110,18 @@ namespace EconomyOverhaul.Tests
                 go.SetActive(true);
                 PluginHost.Frames(40);
                 Assert.True(BottleneckCompatibility.Active);
-                // No pack holds the port, so it keeps its own stock.
-                Assert.False(Supply.Contains(BottleneckCompatibility.PortId));
+                Assert.True(Supply.Contains(BottleneckCompatibility.PortId));
+                Assert.Equal(new[] { 0f, 0.5f, 0f, -0.5f, 0f }, market.production.Take(5));
+                Assert.Equal(0.72f, market.econCycleDuration);
+                Assert.Equal(150f, market.goodsSoftCapOverride);
                 EconomyUI.instance.InitializeRegionIslands();
                 Assert.Single(Fields.Get<int[][]>(EconomyUI.instance, "bookmarkIslands")[1], p => p == BottleneckCompatibility.PortId);
 
-                market.econCycleDuration = 0.72f;
-                market.goodsSoftCapOverride = 200;
                 go.name = "Another Isle";
                 PluginHost.Frames(40);
                 Assert.False(BottleneckCompatibility.Active);
+                Assert.False(Supply.Contains(BottleneckCompatibility.PortId));
+                Assert.Equal(2f, market.production[1]);
                 Assert.Equal(5f, market.econCycleDuration);
                 Assert.Equal(30f, market.goodsSoftCapOverride);
                 EconomyUI.instance.InitializeRegionIslands();

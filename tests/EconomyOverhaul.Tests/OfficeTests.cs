@@ -5,7 +5,8 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The trade office (J30 to J39) at the stand-in world's one house, the Harbour House (save number 3, Green Port).</summary>
+    /// <summary>The trade office (J30 to J39) at the stand-in world's Harbour House (save number 3, Green Port); the
+    /// added cart carrier (J33) at its Reed House (4, Reed Bay).</summary>
     public class OfficeTests : System.IDisposable
     {
         const int House = 3;
@@ -280,6 +281,67 @@ namespace EconomyOverhaul.Tests
                 Assert.Equal(Pledges.Find(sloop).price * 8 / 10, Office.Treasury(region, FxRules.GoldCurrency));
             }
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
+        }
+
+        // J36: a brig's route changes from one kind of office_fleet.csv to another, which reshapes it to that
+        // kind's fleet.csv group; the Chronos kind is refused below Chronos reputation 6 and taken at 6.
+        [Fact]
+        public void AShipsRouteChangesKindAndTheChronosKindNeedsChronosReputationSix()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Office.TransportGuid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Office.TransportGuid, "Transport", "1.0"));
+            try
+            {
+                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Fleet);
+                int brig = 2;
+                Assert.True(OfficeFleetApi.Add(Office.Region(House), brig, "Stout", OfficeFleetApi.RigOf(Pledges.Find(brig).gameObject)) >= OfficeFleet.FirstId);
+                int i = OfficeFleet.Of(House).Single();
+                var ship = OfficeFleet.Ships[i];
+                OfficeFleet.SetKind(i, 1);
+                Assert.Equal("medium", ship.group);
+                OfficeFleet.SetKind(i, 2);
+                Assert.Equal(2, Office.State.fleetKind[i]);
+                Assert.Equal("regional", ship.group);
+                Assert.Equal("Needs Chronos reputation 6", OfficeFleet.KindRefusal(i, 4));
+                OfficeFleet.SetKind(i, 4);
+                Assert.Equal(2, Office.State.fleetKind[i]);
+                Reputations.Change(Reputations.Required(Reputations.Chronos, 6) - Reputations.Points(Reputations.Chronos), Reputations.Chronos);
+                OfficeFleet.SetKind(i, 4);
+                Assert.Equal(4, Office.State.fleetKind[i]);
+                Assert.Equal("chronos", ship.group);
+                Assert.Equal(new[] { 0, Office.PortOf(House).portIndex }, ship.network.OrderBy(p => p));
+            }
+            finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
+        }
+
+        // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House) gets one added
+        // while its cart contract is bought and loses it when the office closes; a stored item of that
+        // carrier, loading with a save, makes it again.
+        [Fact]
+        public void AnIslandWithoutACartCarrierGetsOneAddedWithTheCartContract()
+        {
+            const int reed = 4;
+            OwnHouse();
+            try
+            {
+                Pledges.Find(reed).Purchase();
+                Assert.True(Office.Convert(reed));
+                foreach (var u in new[] { OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cart }) Assert.True(Office.Buy(reed, u), Office.UpgradeRefusal(reed, u));
+                PluginHost.Frames(70);
+                int island = OfficeCarts.IslandOf(reed);
+                var carrier = OfficeCarts.Carrier(island);
+                Assert.True(carrier);
+                Assert.Equal(0f, carrier.transportPriceMult);
+                Office.Bankruptcy(Office.Region(reed));
+                OfficeCarts.Apply();
+                Assert.False(OfficeCarts.Carrier(island));
+                var item = new GameObject("stored item").AddComponent<SaveablePrefab>();
+                item.Load(new SavePrefabData { inventorySlot = 100 + island });
+                Assert.True(OfficeCarts.Carrier(island));
+                Object.DestroyImmediate(item.gameObject);
+                OfficeCarts.Apply();
+                Assert.False(OfficeCarts.Carrier(island));
+            }
+            finally { Pledges.Find(reed).GetComponent<SaveableObject>().extraSetting = false; }
         }
 
         [Fact]
