@@ -138,6 +138,17 @@ public static class StandInWorld
             horizon.islandIndex = int.Parse(ports.First(p => p[0] == row[4])[5]);
             horizon.economy = port.island;
         }
+
+        // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there.
+        var sets = regions.Select((_, region) =>
+        {
+            var set = new GameObject("starter set " + region).AddComponent<StarterSet>();
+            set.gameObject.SetActive(false);
+            set.region = region;
+            set.starterBoat = new GameObject("start ship " + region).transform;
+            return set;
+        }).ToArray();
+        typeof(StartMenu).GetField("starterSets", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(StartMenu, sets);
     }
 
     static T Item<T>(GameObject holder, int index, string name, int value) where T : ShipItem

@@ -231,6 +231,9 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
         }
 
+        /// <summary>The one pack of the world that is not the start ship's own.</summary>
+        static ShipItem TakenDownPack() => Object.FindObjectsOfType<ShipItem>().Single(p => Tarps.IsPack(p) && !p.GetComponentInParent<StarterSet>());
+
         static GoPointer pointer;
 
         /// <summary>The player's one pointer, its hand empty. The game has one; a second would take the canvas pack's tie spots away.</summary>
@@ -289,7 +292,7 @@ namespace EconomyOverhaul.Tests
             Assert.False(posts[1].nailed);
             Assert.Empty(TarpCloth.All);
             Assert.Contains(PluginHost.Log, l => l.EndsWith(": 1 canvas tarp(s) untied from it."));
-            var recovered = Object.FindObjectsOfType<ShipItem>().Single(Tarps.IsPack);
+            var recovered = TakenDownPack();
             Assert.Equal(100f, recovered.health, 1);
         }
 
@@ -374,7 +377,7 @@ namespace EconomyOverhaul.Tests
             Assert.Single(TarpCloth.All).GetComponentInChildren<TarpKnot>().OnActivate();
             PluginHost.Frames(1);
             Assert.Empty(TarpCloth.All);
-            Assert.Equal(40f, Object.FindObjectsOfType<ShipItem>().Single(Tarps.IsPack).health, 1);
+            Assert.Equal(40f, TakenDownPack().health, 1);
         }
 
         [Fact]
@@ -416,15 +419,13 @@ namespace EconomyOverhaul.Tests
         public void ANewGamePutsAWornCanvasPackAndTheThreePageManualOnTheStartShip()
         {
             PluginHost.Start();
-            var set = StarterSet(GameState.newGameRegion, true);
-            var sets = typeof(StartMenu).GetField("starterSets", BindingFlags.Instance | BindingFlags.NonPublic);
-            object had = sets.GetValue(StandInWorld.StartMenu);
-            sets.SetValue(StandInWorld.StartMenu, new[] { set });
-            try { NewGame(); }
-            finally { sets.SetValue(StandInWorld.StartMenu, had); }
+            // The world's starter set of the new game's region; a new game before this one left its own items there.
+            var set = Object.FindObjectsOfType<StarterSet>(true).Single(s => s.region == GameState.newGameRegion);
+            var had = set.GetComponentsInChildren<ShipItem>(true);
+            NewGame();
 
             // In play: on the start ship's deck, owned and saved.
-            var items = set.GetComponentsInChildren<ShipItem>();
+            var items = set.GetComponentsInChildren<ShipItem>().Except(had).ToArray();
             Assert.All(items, i => Assert.True(i.sold && i.currentActualBoat == set.starterBoat && i.transform.position.y < 2
                 && SaveLoadManager.instance.GetCurrentPrefabs().Contains(i.GetComponent<SaveablePrefab>())));
             Assert.Equal(StartItems.PackHealth, Assert.Single(items, Tarps.IsPack).health);
