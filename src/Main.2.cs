@@ -21,6 +21,7 @@ namespace EconomyOverhaul
     [BepInDependency("com.bosun.dangerouswaters", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.deckhand.scrambledseas", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.navigator.virtualcrew", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(CustomShipPaintCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "BriviLin.EconomyOverhaul";
@@ -57,6 +58,10 @@ namespace EconomyOverhaul
                 catch (System.Exception ex) { Logger.LogWarning("Scrambled Seas start compatibility unavailable: " + ex.Message); }
                 try { VirtualCrewCompatibility.Install(harmony); }
                 catch (System.Exception ex) { Logger.LogWarning("Virtual Crew compatibility unavailable: " + ex.Message); }
+                try { PostalBoardCompatibility.Install(harmony); }
+                catch (System.Exception ex) { Logger.LogWarning("Postal Expansion board compatibility unavailable: " + ex.Message); }
+                try { CustomShipPaintCompat.Install(harmony); }
+                catch (System.Exception ex) { Logger.LogWarning("Custom Ship Paint compatibility unavailable: " + ex.Message); }
                 Logger.LogInfo("EconomyOverhaul 1.1.2 loaded; zero starting stock for new games, experimental port economy and capacity-based purchase floors.");
             }
             catch (System.Exception ex)

@@ -194,5 +194,19 @@ namespace EconomyOverhaul.Tests
             Assert.All(taken.Skip(allowed), m => Assert.Equal(-1, m.missionIndex));
             Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
         }
+
+        [Fact]
+        public void PostalExpansionsMissionListTakesTheBoardsOrder()
+        {
+            PluginHost.NewGame();
+            var crate = PrefabsDirectory.instance.GetGood(1).gameObject;
+            PostalExpansion.PostalMissionUi.Offered.Clear();
+            foreach (int price in new[] { 100, 300, 200 })
+                PostalExpansion.PostalMissionUi.Offered.Add(new Mission(Port.ports[PortIndex], Port.ports[2], crate, 1, price, 1f, 0, GameState.day + 5));
+
+            var shown = new PostalExpansion.PostalMissionUi().GetAvailableMissions();
+
+            Assert.Equal(new[] { 300, 200, 100 }, shown.Select(m => m.totalPrice));
+        }
     }
 }
