@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
@@ -863,7 +864,7 @@ namespace EconomyOverhaul
             if (AttachesAnyway(held) && (bool)held.colChecker) { held.colChecker.allowObstructedDropping = true; }
         }
 
-        // ---- keys: Q/E length, O/L diameter ------------------------------------------------------
+        // ---- keys: length and diameter (or width), each read from its setting; Q/E and O/L by default
 
         internal const KeyCode WiderKey = KeyCode.O;
         internal const KeyCode NarrowerKey = KeyCode.L;
@@ -881,13 +882,19 @@ namespace EconomyOverhaul
         private static float widthRepeatAt;
         internal static Func<KeyCode, bool> TestWidthKey;
 
+        /// <summary>A size key as set, or its default before the settings are bound.</summary>
+        private static KeyboardShortcut Key(ConfigEntry<KeyboardShortcut> setting, KeyCode fallback)
+        {
+            return setting != null ? setting.Value : new KeyboardShortcut(fallback);
+        }
+
         internal static string PickupNotice(ShipItem pole)
         {
             return "Wood pole " + SizeText(pole) + (PoleCarry.Carries(pole) ? " (things on it: size fixed)" : " (Q/E: length, O/L: diameter)");
         }
 
-        /// <summary>E shortens the held rod, Q lengthens it (a tap, or held to repeat); Q used for
-        /// leaning does not count as a tap.</summary>
+        /// <summary>The shorter key (E) shortens the held rod, the longer key (Q) lengthens it (a tap,
+        /// or held to repeat); the longer key used for leaning does not count as a tap.</summary>
         internal static void Keys(GoPointer pointer)
         {
             ShipItem held = pointer ? pointer.GetHeldItem() as ShipItem : null;
@@ -901,21 +908,24 @@ namespace EconomyOverhaul
                 return;
             }
             WidthKeys(held);
+            bool plank = WoodPlanks.IsPlank(held);
+            KeyboardShortcut longer = Key(plank ? Settings.PlankLongerKey : Settings.PoleLongerKey, KeyCode.Q);
+            KeyboardShortcut shorter = Key(plank ? Settings.PlankShorterKey : Settings.PoleShorterKey, KeyCode.E);
             int step = 0;
             float now = Time.unscaledTime;
-            if (Input.GetKeyDown(KeyCode.E))
+            if (shorter.IsDown())
             {
                 step = -1;
-                repeating = KeyCode.E;
+                repeating = shorter.MainKey;
                 repeatAt = now + TapSeconds;
             }
-            else if (repeating == KeyCode.E && Input.GetKey(KeyCode.E) && now >= repeatAt)
+            else if (repeating == shorter.MainKey && shorter.IsPressed() && now >= repeatAt)
             {
                 step = -1;
                 repeatAt = now + 0.08f;
             }
-            // Releasing E ends the repeat, so a later press starts with the tap delay again.
-            if (repeating == KeyCode.E && !Input.GetKey(KeyCode.E)) { repeating = KeyCode.None; }
+            // Releasing the shorter key ends the repeat, so a later press starts with the tap delay again.
+            if (repeating == shorter.MainKey && !shorter.IsPressed()) { repeating = KeyCode.None; }
 
             bool qDown, qPressed;
             if (TestQKey != null)
@@ -926,8 +936,8 @@ namespace EconomyOverhaul
             }
             else
             {
-                qDown = Input.GetKey(KeyCode.Q);
-                qPressed = Input.GetKeyDown(KeyCode.Q);
+                qDown = longer.IsPressed();
+                qPressed = longer.IsDown();
                 testQWas = false;
             }
             if (qPressed)
@@ -997,7 +1007,7 @@ namespace EconomyOverhaul
 
         private static void DiameterKeys(ShipItem pole)
         {
-            int step = WidthStep();
+            int step = WidthStep(Key(Settings.PoleThickerKey, WiderKey), Key(Settings.PoleThinnerKey, NarrowerKey));
             if (step == 0) { return; }
             if (PoleCarry.Carries(pole))
             {
@@ -1016,33 +1026,33 @@ namespace EconomyOverhaul
         }
 
         /// <summary>+1 for the wider key, -1 for the narrower one, on a press or while held to repeat.</summary>
-        private static int WidthStep()
+        private static int WidthStep(KeyboardShortcut wider, KeyboardShortcut narrower)
         {
             int step = 0;
             float now = Time.unscaledTime;
             if (TestWidthKey != null)
             {
                 // Test input is read once a frame without repeat timing.
-                step = TestWidthKey(WiderKey) ? 1 : TestWidthKey(NarrowerKey) ? -1 : 0;
+                step = TestWidthKey(wider.MainKey) ? 1 : TestWidthKey(narrower.MainKey) ? -1 : 0;
             }
             else
             {
-                foreach (var binding in new[] { Tuple.Create(WiderKey, 1), Tuple.Create(NarrowerKey, -1) })
+                foreach (var binding in new[] { Tuple.Create(wider, 1), Tuple.Create(narrower, -1) })
                 {
-                    KeyCode key = binding.Item1;
+                    KeyboardShortcut key = binding.Item1;
                     int value = binding.Item2;
-                    if (Input.GetKeyDown(key))
+                    if (key.IsDown())
                     {
                         step = value;
-                        widthRepeating = key;
+                        widthRepeating = key.MainKey;
                         widthRepeatAt = now + TapSeconds;
                     }
-                    else if (widthRepeating == key && Input.GetKey(key) && now >= widthRepeatAt)
+                    else if (widthRepeating == key.MainKey && key.IsPressed() && now >= widthRepeatAt)
                     {
                         step = value;
                         widthRepeatAt = now + 0.08f;
                     }
-                    if (widthRepeating == key && !Input.GetKey(key)) { widthRepeating = KeyCode.None; }
+                    if (widthRepeating == key.MainKey && !key.IsPressed()) { widthRepeating = KeyCode.None; }
                 }
             }
             return step;
@@ -1050,7 +1060,7 @@ namespace EconomyOverhaul
 
         private static void PlankWidthKeys(ShipItem plank)
         {
-            int step = WidthStep();
+            int step = WidthStep(Key(Settings.PlankWiderKey, WiderKey), Key(Settings.PlankNarrowerKey, NarrowerKey));
             if (step == 0) { return; }
             if (PoleCarry.Carries(plank))
             {

@@ -205,6 +205,23 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void ALongerKeyReboundToRLengthensThePoleAndQNoLonger()
+        {
+            PluginHost.NewGame();
+            var pole = HeldPole();
+            float length = WoodPoles.Length(pole);
+            Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.R);
+            try
+            {
+                Press(KeyCode.R);
+                Assert.Equal(length + 0.1f, WoodPoles.Length(pole), 3);
+                Press(KeyCode.Q);
+                Assert.Equal(length + 0.1f, WoodPoles.Length(pole), 3);
+            }
+            finally { Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Q); }
+        }
+
+        [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
             PluginHost.NewGame();
