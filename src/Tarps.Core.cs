@@ -12,7 +12,7 @@ namespace EconomyOverhaul
     /// </summary>
     internal static class Tarps
     {
-        internal const int PackIndex = 647;
+        internal const int PackIndex = 642;
         /// <summary>
         /// The pack is copied from this plain item prefab.
         /// </summary>

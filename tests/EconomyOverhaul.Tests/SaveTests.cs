@@ -138,6 +138,16 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void PrepareToUninstallRemovesABoughtCanvasPack()
+        {
+            PluginHost.NewGame();
+            var pack = Tarps.SpawnPack(new Vector3(800, 0, 800), Rules.TarpFullHealth);
+            Uninstall.Run();
+            PluginHost.Frames(1);
+            Assert.False(pack);
+        }
+
+        [Fact]
         public void ASecondClickAfterFiveSecondsOnlyArmsAgain()
         {
             PluginHost.NewGame();
