@@ -552,9 +552,9 @@ namespace EconomyOverhaul
         }
 
         /// <summary>
-        /// Each shop area is offered to the wood vendors once, after every wood template is
-        /// registered and while no scene is loading; a reloaded scene brings new areas, so its
-        /// stock is set up again.
+        /// Each shop area is offered to the wood vendors and the canvas pack stock once, after every
+        /// wood template is registered and while no scene is loading; a reloaded scene brings new
+        /// areas, so its stock is set up again.
         /// </summary>
         private static void Vendors()
         {
@@ -565,7 +565,7 @@ namespace EconomyOverhaul
             triedAreas.RemoveWhere(a => !a);
             foreach (ShopArea area in Object.FindObjectsOfType<ShopArea>())
             {
-                if (triedAreas.Add(area)) WoodVendors.Build(area);
+                if (triedAreas.Add(area)) { WoodVendors.Build(area); WoodVendors.Packs(area); }
             }
         }
 

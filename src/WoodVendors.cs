@@ -18,6 +18,7 @@ internal static class WoodVendors
     internal const string AreaName = "EconomyOverhaul wood stock";
     internal const string SlotName = "EconomyOverhaul wood stock item";
     internal const string KiciaStall = "shop area (15)";
+    internal const string PackSlotName = "EconomyOverhaul canvas pack stock item";
 
     internal enum Layout
     {
@@ -251,10 +252,27 @@ internal static class WoodVendors
             + poleBundles + " pole bundles" + (place.shared ? " (the furniture stall's keeper)." : "."));
     }
 
-    /// One stock spot: a shop item spawner for the prefab at the given pose, not sold at night.
-    private static void Slot(Transform root, GameObject prefab, Pose at)
+    /// <summary>
+    /// Beside the oakum for sale in the scene of any shop area, a canvas pack for sale: one slot
+    /// next to the first oakum slot under each parent, which then holds it.
+    /// </summary>
+    internal static void Packs(ShopArea any)
     {
-        GameObject slot = new GameObject(SlotName);
+        if (!any || !Tarps.Registered) return;
+        foreach (ShopItemSpawner oakum in any.gameObject.scene.GetRootGameObjects()
+            .SelectMany(r => r.GetComponentsInChildren<ShopItemSpawner>(true)).ToList())
+        {
+            Transform shelf = oakum.transform.parent ? oakum.transform.parent : oakum.transform;
+            if (!oakum.itemPrefab || !oakum.itemPrefab.GetComponent<ShipItemOakum>() || shelf.Find(PackSlotName)) continue;
+            Slot(shelf, Tarps.PackTemplate, new Pose(oakum.transform.position + oakum.transform.right * 0.3f,
+                oakum.transform.rotation), PackSlotName);
+        }
+    }
+
+    /// One stock spot: a shop item spawner for the prefab at the given pose, not sold at night.
+    private static void Slot(Transform root, GameObject prefab, Pose at, string name = SlotName)
+    {
+        GameObject slot = new GameObject(name);
         slot.transform.SetParent(root, false);
         WoodPlanks.ScaleOne(slot.transform);
         slot.transform.SetPositionAndRotation(at.position, at.rotation);

@@ -383,6 +383,29 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void AShopThatSellsOakumSellsACanvasPackBesideIt()
+        {
+            PluginHost.NewGame();
+            var root = SceneryScene(5, "shopkeeper", "shop area");
+            try
+            {
+                var area = root.Find("shop area").GetComponent<ShopArea>();
+                var oakum = new GameObject("oakum slot").AddComponent<ShopItemSpawner>();
+                oakum.transform.SetParent(area.transform, false);
+                // The oakum prefab, inactive as prefabs are, in the scene so it goes with it.
+                oakum.itemPrefab = new GameObject("oakum").AddComponent<ShipItemOakum>().gameObject;
+                oakum.itemPrefab.SetActive(false);
+                oakum.itemPrefab.transform.SetParent(root, false);
+                PluginHost.Frames(3, 1f);
+
+                var pack = area.itemsForSale.Single(Tarps.IsPack);
+                Assert.False(pack.sold);
+                Assert.Equal(0.3f, Vector3.Distance(oakum.transform.position, pack.transform.position), 2);
+            }
+            finally { SceneManager.UnloadScene(5); }
+        }
+
+        [Fact]
         public void AShipyardWithNoShopkeeperToCopyGetsNoStock()
         {
             PluginHost.NewGame();
