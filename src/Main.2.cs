@@ -20,7 +20,7 @@ namespace EconomyOverhaul
     [BepInDependency("com.deckhand.shipyardexpansion", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.bosun.dangerouswaters", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.deckhand.scrambledseas", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.navigator.virtualcrew", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(VirtualCrewCompatibility.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(CustomShipPaintCompat.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {

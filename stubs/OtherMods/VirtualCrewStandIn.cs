@@ -1,5 +1,9 @@
-// Stand-in for the Virtual Crew mod's classes that the office's crew recruitment finds by name (Office.2.cs OfficeCrew): its manager with the crew, its crewman and his role.
+// Stand-in for the Virtual Crew mod's classes that the plug-in finds by name: its manager with the crew (the office's
+// crew recruitment, Office.2.cs OfficeCrew), its crewman and his role; the supercargo's sale of cargo at a port, the
+// steward's water source and the crew's cargo records with its pay patch's pending trade-book trades (the plug-in's
+// VirtualCrewCompatibility).
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace SailwindVirtualCrew
 {
@@ -19,11 +23,71 @@ namespace SailwindVirtualCrew
         }
     }
 
+    /// <summary>A crate the crew counted as bought or sold, at its price in the coin.</summary>
+    public class CargoRecord
+    {
+        public ShipItem Item;
+        public int Price, Currency;
+        public bool Sold;
+    }
+
     public class VirtualCrewManager
     {
         public static string[] CrewNamePool = { "Anna", "Bo", "Cid" };
         public static VirtualCrewManager Instance { get; } = new VirtualCrewManager();
         public List<Crewman> Crew { get; } = new List<Crewman>();
         public int FirstOfficerCount => Crew.FindAll(c => c.Role == ShipRole.ChiefOfficer).Count;
+        /// <summary>The cargo the crew counted, for their pay.</summary>
+        public List<CargoRecord> CargoRecords { get; } = new List<CargoRecord>();
+
+        /// <summary>The steward takes water from a barrel or bottle that holds some.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsStewardWaterSource(ShipItemBottle bottle)
+        {
+            return bottle && bottle.amount > 0f;
+        }
+
+        public void RecordCargoSale(ShipItem item, int price, int currency)
+        {
+            CargoRecords.Add(new CargoRecord { Item = item, Price = price, Currency = currency, Sold = true });
+        }
+
+        public void RecordCargoPurchase(ShipItem item, int price, int currency)
+        {
+            CargoRecords.Add(new CargoRecord { Item = item, Price = price, Currency = currency });
+        }
+    }
+
+    /// <summary>The crew pay patch's trade-book sale or purchase under way, until it is counted.</summary>
+    public static class CrewPayPatchState
+    {
+        public static CargoRecord PendingEconomySale;
+        public static CargoRecord PendingEconomyPurchase;
+    }
+
+    /// <summary>The supercargo's trade: he sells the crew's cargo at a port.</summary>
+    public static class SupercargoTradeService
+    {
+        /// <summary>Sells the crate at the port's market for the crew's price, paid into the wallet of the coin; whether it sold.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool TrySellCargoAtPort(ShipItem item, IslandMarket market, int currency)
+        {
+            var saved = item && item.GetComponent<Good>() ? item.GetComponent<SaveablePrefab>() : null;
+            if (!saved || !market) return false;
+            int good = PrefabsDirectory.ItemToGoodIndex(saved.prefabIndex);
+            int price = GetSellPrice(market, good, currency);
+            if (price <= 0) return false;
+            PlayerGold.currency[currency] += price;
+            market.SellGood(good);
+            item.DestroyItem();
+            return true;
+        }
+
+        /// <summary>What the market pays for one more of the good, in the coin.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static int GetSellPrice(IslandMarket market, int good, int currency)
+        {
+            return CurrencyMarket.instance.GetSellPriceInCurrency((PortRegion)currency, market.GetGoodPriceAtSupply(good, market.currentSupply[good] + 1f), true);
+        }
     }
 }

@@ -312,6 +312,20 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(unit.Quote.Total + unit.Shortfall, loan.principal + loan.interest, 1.0);
         }
 
+        [Fact]
+        public void AFinancedCrateSoldByVirtualCrewsSupercargoRepaysItsLoanFromTheSale()
+        {
+            PluginHost.NewGame();
+            var loan = Borrow(10);
+            GameState.currentCurrency = Region;
+            var settled = Rules.Settle(loan.principal + loan.interest, SailwindVirtualCrew.SupercargoTradeService.GetSellPrice(Market, GoodIndex, Region), 1, 1);
+
+            Assert.True(SailwindVirtualCrew.SupercargoTradeService.TrySellCargoAtPort(Crate(loan), Market, Region));
+
+            Assert.False(loan.loan);
+            Assert.Equal(10000 + settled.Payout - settled.Shortfall, PlayerGold.currency[Region]);
+        }
+
         [Theory]
         [InlineData(100, 150, 1.0, 1.0, 50, 0)]     // same currency, the sale covers the debt
         [InlineData(100, 60, 1.0, 1.0, 0, 40)]      // same currency, short: the rest is owed
