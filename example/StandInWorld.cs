@@ -229,7 +229,15 @@ public static class StandInWorld
         lot.isHouse = house;
         lot.price = house ? 2000 : 1000;
         if (house) return;
-        go.AddComponent<BoatRefs>().masts = new Mast[0];
+        // Her mast with its sail.
+        var mast = new GameObject("mast").AddComponent<Mast>();
+        mast.transform.SetParent(go.transform, false);
+        var sail = new GameObject("sail").AddComponent<Sail>();
+        sail.transform.SetParent(mast.transform, false);
+        sail.sailArea = 40;
+        typeof(Sail).GetField("price", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sail, 300);
+        mast.sails.Add(sail.gameObject);
+        go.AddComponent<BoatRefs>().masts = new[] { mast };
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoatDamage>();
         // The water in the hull: a flat surface at the hull's foot, with no collider.

@@ -287,6 +287,30 @@ namespace EconomyOverhaul.Tests
         }
     
 
+        [Fact]
+        public void ARentedShipReturnedWithATornSailIsChargedDoubleTheSailRepair()
+        {
+            PluginHost.NewGame();
+            var ship = Pledges.All().Last(b => !b.isHouse);
+            int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
+            Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
+            PlayerGold.currency[currency] = 1000000;
+            Assert.Null(Rentals.Rent(ship));
+            var rental = World.State.rental;
+            var sail = ship.GetComponentInChildren<Sail>();
+            SailDamage.DamageModel.Instance.Holes[sail] = 10;
+            float rate = (float)(Loans.Rate(currency) / Loans.Rate(FxRules.GoldCurrency));
+            int repair = Rules.SailRepairFee(new[] { new Rules.SailHoles { Price = sail.GetSailPrice(), Hole = 10, Area = sail.sailArea } }, rate, SailDamage.Plugin.ShipyardRepairShare.Value);
+            int days = Rules.RentalDays(rental.startDay, GameState.day, rental.charges) * rental.daily;
+
+            Assert.Null(Rentals.Return(ship));
+
+            Assert.True(repair > 0);
+            Assert.Equal(1000000 - days - 2 * repair, PlayerGold.currency[currency]);
+            PluginHost.Frames(120);
+            Assert.Equal(0f, SailDamage.DamageModel.Instance.HoleArea(sail));
+        }
+
         /// <summary>One crate taken on credit at Sand Port with the given reputation; its loan record.</summary>
         static CargoState Borrow(int reputation)
         {

@@ -31,10 +31,12 @@ namespace EconomyOverhaul.Tests
             EngineLoop.Reset();
             BepInEx.Logging.Logger.Listeners.Add(e => Log.Add(e.Level + ": " + e.Data));
             StandInWorld.Build();
-            // The loader loads the other mods' assemblies before it starts the plug-in, which looks their classes up by name.
-            System.Reflection.Assembly.Load("OtherMods");
+            // The loader loads the other mods' assemblies and starts their plug-ins on its object before it starts the
+            // plug-in, which looks their classes up by name and their plug-ins up in its registry.
+            var mods = System.Reflection.Assembly.Load("OtherMods");
             Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
             host = new GameObject("BepInEx_Manager");
+            foreach (var mod in mods.GetTypes()) if (mod.IsSubclassOf(typeof(BaseUnityPlugin))) host.AddComponent(mod);
             host.AddComponent<Plugin>();
             EngineLoop.Frames(3);
             StartLog = new List<string>(Log);
