@@ -229,7 +229,10 @@ public static class StandInWorld
         lot.isHouse = house;
         lot.price = house ? 2000 : 1000;
         if (house) return;
-        // Her mast with its sail.
+        // The hull as drawn, in the game's paint (a texture of the ship's own), with no collider; her mast with its sail.
+        var hull = Part("hull", go.transform);
+        UnityEngine.Object.DestroyImmediate(hull.GetComponent<Collider>());
+        hull.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(1, 1) { name = name + " paint" };
         var mast = new GameObject("mast").AddComponent<Mast>();
         mast.transform.SetParent(go.transform, false);
         var sail = new GameObject("sail").AddComponent<Sail>();

@@ -14,6 +14,8 @@ namespace EconomyOverhaul.Tests
             PluginHost.Start();
             Assert.Contains(PluginHost.StartLog, l => l.StartsWith("Info: EconomyOverhaul 1.1.2 loaded"));
             Assert.DoesNotContain(PluginHost.StartLog, l => l.StartsWith("Error"));
+            // The other mods' stand-ins are loaded: every compatibility with them installs.
+            Assert.DoesNotContain(PluginHost.StartLog, l => l.Contains("unavailable"));
             var patched = Harmony.GetPatchInfo(AccessTools.Method(typeof(StartMenu), nameof(StartMenu.StartNewGame)));
             Assert.Contains(patched.Prefixes, p => p.owner == Plugin.Guid);
             Assert.True(Plugin.Instance.enabled);

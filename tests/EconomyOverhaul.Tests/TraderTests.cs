@@ -104,6 +104,19 @@ namespace EconomyOverhaul.Tests
             return VisibleTraders.Of(1);
         }
 
+        [Fact]
+        public void AVisibleTraderRepaintedByCustomShipPaintsScanShowsTheGamesPaintAgain()
+        {
+            var hull = DrawTraderOne().Copy.Go.GetComponentsInChildren<Renderer>(true).Select(r => r.sharedMaterial).First(m => m && m.mainTexture);
+            var game = hull.mainTexture;
+            var paint = (CustomShipPaint.CustomShipPaintPlugin)BepInEx.Bootstrap.Chainloader.PluginInfos[CustomShipPaintCompat.Guid].Instance;
+
+            Assert.True(paint.Scan());
+
+            Assert.Same(game, hull.mainTexture);
+            Assert.Empty(EngineLoop.Errors);
+        }
+
         /// <summary>A trader that bumps the player's ship barks at it; one of reputation 7-10 apologises.</summary>
         [Theory]
         [InlineData(2, TraderBubble.KindCollision)]
