@@ -229,7 +229,18 @@ public static class StandInWorld
         lot.isHouse = house;
         lot.price = house ? 2000 : 1000;
         if (house) return;
-        go.AddComponent<BoatRefs>().masts = new Mast[0];
+        // The hull as drawn, in the game's paint (a texture of the ship's own), with no collider; her mast with its sail.
+        var hull = Part("hull", go.transform);
+        UnityEngine.Object.DestroyImmediate(hull.GetComponent<Collider>());
+        hull.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(1, 1) { name = name + " paint" };
+        var mast = new GameObject("mast").AddComponent<Mast>();
+        mast.transform.SetParent(go.transform, false);
+        var sail = new GameObject("sail").AddComponent<Sail>();
+        sail.transform.SetParent(mast.transform, false);
+        sail.sailArea = 40;
+        typeof(Sail).GetField("price", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sail, 300);
+        mast.sails.Add(sail.gameObject);
+        go.AddComponent<BoatRefs>().masts = new[] { mast };
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoatDamage>();
         // The water in the hull: a flat surface at the hull's foot, with no collider.
