@@ -274,6 +274,13 @@ namespace EconomyOverhaul
             }
         }
 
+        [HarmonyPatch(typeof(GoPointer), "Zoom")]
+        internal static class GoPointerZoom
+        {
+            /// <summary>A wheel that leant the held rod this frame does not zoom as well.</summary>
+            static bool Prefix() => !WoodPoles.KeepScroll;
+        }
+
         [HarmonyPatch(typeof(IslandMarketWarehouseArea), "IsGoodValid")]
         internal static class IslandMarketWarehouseAreaIsGoodValid
         {
@@ -328,6 +335,12 @@ namespace EconomyOverhaul
                 BoardOpenPatch.Postfix(__instance);
                 LedgerOfficePatch.Postfix(__instance);
             }
+        }
+
+        [HarmonyPatch(typeof(PickupableItem), "OnScroll")]
+        internal static class PickupableItemOnScroll
+        {
+            static bool Prefix(PickupableItem __instance, float input) => WoodPoles.Scroll(__instance, input);
         }
 
         [HarmonyPatch(typeof(PortDude), "ActivateMissionListUI")]

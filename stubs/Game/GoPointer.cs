@@ -1,4 +1,5 @@
-// Stand-in for the game's GoPointer: the player's pointer, which holds the item picked up and carries it each frame.
+// Stand-in for the game's GoPointer: the player's pointer, which holds the item picked up and carries it each frame, and
+// takes the mouse wheel: a zoom of the view, or a turn of the held item.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -43,10 +44,15 @@ public class GoPointer : MonoBehaviour
         heldItem = null;
     }
 
-    /// <summary>A held big item sits at the big item pose; any other at the pointer.</summary>
+    /// <summary>The wheel zooms with the zoom key down, else it goes to the held item (an axis step of 0.1 as
+    /// 2.5, the size the plug-in gives a wheel notch). A held big item sits at the big item pose; any other
+    /// at the pointer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
+        float wheel = GameInput.GetScrollAxis();
+        if (wheel != 0f && GameInput.GetKey(InputName.CameraZoom)) Zoom(wheel);
+        else if (wheel != 0f && heldItem) heldItem.OnScroll(wheel * 25f);
         if (!heldItem) return;
         if (heldItem.big)
         {
@@ -57,5 +63,13 @@ public class GoPointer : MonoBehaviour
         {
             heldItem.transform.position = transform.TransformPoint(decolLocalPos);
         }
+    }
+
+    /// <summary>The wheel turned forward narrows the main camera's view.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Zoom(float wheel)
+    {
+        Camera view = Camera.main;
+        if (view) view.fieldOfView -= wheel * 25f;
     }
 }

@@ -8,4 +8,10 @@ using UnityEngine;
 public class PickupableItem : GoPointerButton
 {
     public bool big;
+
+    /// <summary>The wheel turned while the item is held; an item of its own does nothing with it.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnScroll(float input)
+    {
+    }
 }

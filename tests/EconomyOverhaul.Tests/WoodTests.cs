@@ -221,6 +221,20 @@ namespace EconomyOverhaul.Tests
             finally { Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Q); }
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheWheelTiltsAHeldPoleOnlyOnceBought(bool bought)
+        {
+            PluginHost.NewGame();
+            var pole = HeldPole();
+            pole.sold = bought;
+            GameInput.scrollAxis = 0.1f;
+            try { PluginHost.Frames(1); }
+            finally { GameInput.scrollAxis = 0f; }
+            Assert.Equal(bought ? 3f : 0f, WoodPoles.Tilt(pole), 3);
+        }
+
         [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
