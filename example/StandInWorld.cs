@@ -72,6 +72,7 @@ public static class StandInWorld
         }
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
         Panel<CurrencyExchangeUI>("currency exchange", regions.Count);
+        Panel<LookUI>("look text", 1);
 
         // Prefabs sit under an inactive holder, so they never run; copies are made active.
         var holder = new GameObject("prefabs");

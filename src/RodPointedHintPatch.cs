@@ -20,8 +20,12 @@ namespace EconomyOverhaul
             string brace = Settings.BraceKey != null ? Settings.BraceKey.Value.ToString() : "H";
             string thick = Settings.PlankThickerKey != null && Settings.PlankThinnerKey != null
                 ? Settings.PlankThickerKey.Value + "/" + Settings.PlankThinnerKey.Value : "I/K";
+            string length = WoodPoles.KeyPair(pole ? Settings.PoleLongerKey : Settings.PlankLongerKey, KeyCode.Q,
+                pole ? Settings.PoleShorterKey : Settings.PlankShorterKey, KeyCode.E);
+            string width = WoodPoles.KeyPair(pole ? Settings.PoleThickerKey : Settings.PlankWiderKey, WoodPoles.WiderKey,
+                pole ? Settings.PoleThinnerKey : Settings.PlankNarrowerKey, WoodPoles.NarrowerKey);
             var keys = new List<(string, string)>();
-            foreach (var line in Rules.RodHintLines(pole, WoodPlanks.EndMode(rod), PoleCarry.Carries(rod), brace, thick: thick))
+            foreach (var line in Rules.RodHintLines(pole, WoodPlanks.EndMode(rod), PoleCarry.Carries(rod), brace, length, width, thick))
                 keys.Add((line.Item1, line.Item1 + ": " + line.Item2));
             int sizeLines;
             controls.text = string.Join("\n", Rules.PointedControlLines(controls.text, keys, out sizeLines));

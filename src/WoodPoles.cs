@@ -888,9 +888,17 @@ namespace EconomyOverhaul
             return setting != null ? setting.Value : new KeyboardShortcut(fallback);
         }
 
+        /// <summary>Two size keys as set, named as the hints show them: "Q/E".</summary>
+        internal static string KeyPair(ConfigEntry<KeyboardShortcut> more, KeyCode moreDefault, ConfigEntry<KeyboardShortcut> less, KeyCode lessDefault)
+        {
+            return Key(more, moreDefault) + "/" + Key(less, lessDefault);
+        }
+
         internal static string PickupNotice(ShipItem pole)
         {
-            return "Wood pole " + SizeText(pole) + (PoleCarry.Carries(pole) ? " (things on it: size fixed)" : " (Q/E: length, O/L: diameter)");
+            return "Wood pole " + SizeText(pole) + (PoleCarry.Carries(pole) ? " (things on it: size fixed)"
+                : " (" + KeyPair(Settings.PoleLongerKey, KeyCode.Q, Settings.PoleShorterKey, KeyCode.E) + ": length, "
+                + KeyPair(Settings.PoleThickerKey, WiderKey, Settings.PoleThinnerKey, NarrowerKey) + ": diameter)");
         }
 
         /// <summary>The shorter key (E) shortens the held rod, the longer key (Q) lengthens it (a tap,

@@ -236,6 +236,28 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void ThePickupNoticeAndTheControlsNameTheSizeKeysAsSet()
+        {
+            PluginHost.NewGame();
+            var notice = MoneyTests.Notices();
+            Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.R);
+            Settings.PoleThinnerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.J);
+            try
+            {
+                HeldPole();
+                Assert.EndsWith("(R/E: length, O/J: diameter)", notice.text);
+                var look = Object.FindObjectOfType<LookUI>();
+                look.ShowLookText(null);
+                Assert.StartsWith("R/E: length\nO/J: diameter\n", Fields.Get<TextMesh>(look, "controlsText").text);
+            }
+            finally
+            {
+                Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Q);
+                Settings.PoleThinnerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.L);
+            }
+        }
+
+        [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
             PluginHost.NewGame();
