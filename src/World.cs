@@ -106,15 +106,17 @@ namespace EconomyOverhaul
 
         /// <summary>
         /// After the game has read its mod data: the mod's entry, or a fresh state for a save
-        /// without one. An entry that cannot be read blocks saving, so the save keeps it.
+        /// without one, whose claimed ports' mission warehouses are then migrated. An entry that
+        /// cannot be read blocks saving, so the save keeps it.
         /// </summary>
         internal static void Load()
         {
             string slot;
             SaveState loaded;
+            bool entry = GameState.modData.TryGetValue(Plugin.Guid, out slot) && !string.IsNullOrEmpty(slot);
             try
             {
-                loaded = GameState.modData.TryGetValue(Plugin.Guid, out slot) && !string.IsNullOrEmpty(slot) ? StateCodec.Decode(slot) : Fresh();
+                loaded = entry ? StateCodec.Decode(slot) : Fresh();
             }
             catch (Exception e)
             {
@@ -127,6 +129,12 @@ namespace EconomyOverhaul
                 Plugin.Log?.LogWarning("EconomyOverhaul's economy data was saved at hour " + loaded.savedHour.ToString("F2") + " of the calendar, the game at hour "
                     + CalendarHour.ToString("F2") + ": the save was written without the mod's latest data.");
             Live(loaded, false);
+            if (entry) return;
+            foreach (Port port in Port.ports)
+            {
+                IslandMissionOffice office = port ? port.GetComponent<IslandMissionOffice>() : null;
+                if (office && !Missions.Vanilla(office)) Missions.Migrate(port.GetComponent<IslandMarket>(), office, MarketData(port.portIndex));
+            }
         }
 
         /// <summary>

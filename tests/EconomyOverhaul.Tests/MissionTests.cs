@@ -70,6 +70,30 @@ namespace EconomyOverhaul.Tests
         }
     
 
+        [Fact]
+        public void ASaveWithoutTheModsEntrySellsItsWarehouseBackAndLoadsItAfresh()
+        {
+            PluginHost.NewGame();
+            var office = Office();
+            var market = office.GetComponent<IslandMarket>();
+            int good = MoneyTests.FirstGood;
+            office.LoadData(new[] { good, good, good });
+            SaveLoadManager.instance.SaveGame(false);
+            PluginHost.Frames(3);
+            int[] saved = office.GetData();
+            float supply = market.currentSupply[good];
+            // The game's save as it was before the mod came: no entry of the mod's.
+            World.Reset();
+            GameState.modData.Remove(Plugin.Guid);
+            SaveLoadManager.instance.SaveModData();
+
+            SaveLoadManager.instance.LoadGame();
+
+            Assert.Equal(supply + saved.Count(g => g == good), market.currentSupply[good]);
+            Assert.NotSame(saved, office.GetData());
+            Assert.Contains(office.GetData(), g => g > 0);
+        }
+
         static GameObject Box(string name, Transform parent)
         {
             var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
