@@ -231,10 +231,15 @@ namespace EconomyOverhaul
         /// is served (its need, up to the hold), else one whose producer is in reach is fetched
         /// from, else any port the routes allow. The rest of the hold takes the good that the
         /// trader's report of the destination pays most over the price here. The port's last
-        /// departure is recorded. False when no trip is allowed.
+        /// departure is recorded. False when no trip is allowed. A trader lying at a port that has
+        /// left its network and the scene goes on from its home port (a hub trader's), else from a
+        /// port of its network.
         /// </summary>
         static bool Depart(BoatState b)
         {
+            if (Array.IndexOf(b.network, b.origin) < 0 && !World.Market(b.origin))
+                b.origin = FleetDefinitions.Kind(b.group)?.HubTrips == true && Array.IndexOf(b.network, b.home) >= 0
+                    ? b.home : b.network[UnityEngine.Random.Range(0, b.network.Length)];
             int from = b.origin;
             IslandMarket here = World.Market(from);
             int need = 0;

@@ -161,6 +161,43 @@ namespace EconomyOverhaul.Tests
             finally { GameState.day = day; Sun.sun.localTime = time; PlayerReputation.ChangeReputation(-need, PortRegion.alankh); }
         }
 
+        // J06: the traders lying at the Bottleneck port when the port goes sail on from a port of their networks.
+        [Fact]
+        public void TradersLyingAtAPortThatWentAwaySailOnFromTheirNetworks()
+        {
+            PluginHost.NewGame();
+            Port[] before = Port.ports;
+            var go = new GameObject("Bottleneck Is.");
+            go.SetActive(false);
+            var port = go.AddComponent<Port>();
+            port.portIndex = BottleneckCompatibility.PortId;
+            port.region = PortRegion.emerald;
+            var market = go.AddComponent<IslandMarket>();
+            market.production = new float[65];
+            market.currentSupply = new float[World.Market(1).currentSupply.Length];
+            market.currentPlayerGoods = new int[market.currentSupply.Length];
+            try
+            {
+                go.SetActive(true);
+                PluginHost.Frames(40);
+                var lying = World.State.fleet.Where(b => b.network.Contains(BottleneckCompatibility.PortId)).ToList();
+                Assert.NotEmpty(lying);
+                foreach (var b in lying) { b.origin = BottleneckCompatibility.PortId; b.destination = -1; b.remaining = 1e9; }
+                UnityEngine.Object.DestroyImmediate(go);
+                PluginHost.Frames(40);
+                foreach (var b in lying) b.remaining = 0;
+                PluginHost.Frames(1);
+
+                Assert.All(lying, b => Assert.True(b.destination >= 0 && b.network.Contains(b.origin)));
+            }
+            finally
+            {
+                if (go) UnityEngine.Object.DestroyImmediate(go);
+                Port.ports = before;
+                PluginHost.Frames(40);
+            }
+        }
+
         // J07: the rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's
         // type and load, and a drink the rules refuse is handed back.
         [Fact]
