@@ -221,6 +221,42 @@ namespace EconomyOverhaul.Tests
             finally { Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Q); }
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TheWheelTiltsAHeldPoleOnlyOnceBought(bool bought)
+        {
+            PluginHost.NewGame();
+            var pole = HeldPole();
+            pole.sold = bought;
+            GameInput.scrollAxis = 0.1f;
+            try { PluginHost.Frames(1); }
+            finally { GameInput.scrollAxis = 0f; }
+            Assert.Equal(bought ? 3f : 0f, WoodPoles.Tilt(pole), 3);
+        }
+
+        [Fact]
+        public void ThePickupNoticeAndTheControlsNameTheSizeKeysAsSet()
+        {
+            PluginHost.NewGame();
+            var notice = MoneyTests.Notices();
+            Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.R);
+            Settings.PoleThinnerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.J);
+            try
+            {
+                HeldPole();
+                Assert.EndsWith("(R/E: length, O/J: diameter)", notice.text);
+                var look = Object.FindObjectOfType<LookUI>();
+                look.ShowLookText(null);
+                Assert.StartsWith("R/E: length\nO/J: diameter\n", Fields.Get<TextMesh>(look, "controlsText").text);
+            }
+            finally
+            {
+                Settings.PoleLongerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.Q);
+                Settings.PoleThinnerKey.Value = new BepInEx.Configuration.KeyboardShortcut(KeyCode.L);
+            }
+        }
+
         [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
