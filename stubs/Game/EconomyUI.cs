@@ -18,6 +18,7 @@ public class EconomyUI : MonoBehaviour
     private TextMesh textGoodAmounts;
     private TextMesh textBuyPrice;
     private TextMesh textConversionInfo;
+    private TextMesh textPortPrices;
 
     private void Awake()
     {
@@ -82,8 +83,8 @@ public class EconomyUI : MonoBehaviour
         }
     }
 
-    /// <summary>Shows the good's name, the amounts here, its buy price, and its sell price at each
-    /// bookmarked port of this region whose report has a day.</summary>
+    /// <summary>Shows the good's name, the amounts here, its buy price, and in a list of their own its sell
+    /// price at each bookmarked port of this region whose report has a day.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ShowGoodPage(int goodIndex)
     {
@@ -91,7 +92,7 @@ public class EconomyUI : MonoBehaviour
         if (textGoodName) textGoodName.text = PrefabsDirectory.instance.GetGood(goodIndex).name;
         if (textGoodAmounts) textGoodAmounts.text = Mathf.FloorToInt(currentIsland.currentSupply[goodIndex]) + " / " + currentIsland.currentPlayerGoods[goodIndex];
         if (textBuyPrice) textBuyPrice.text = currentIsland.GetGoodPrice(goodIndex).ToString();
-        if (!textConversionInfo || bookmarkIslands == null) return;
+        if (!textPortPrices || bookmarkIslands == null) return;
         string lines = "";
         int region = (int)currentIsland.GetPort().region;
         foreach (int port in bookmarkIslands[region])
@@ -101,7 +102,7 @@ public class EconomyUI : MonoBehaviour
             if (report.day <= 0) lines += Port.ports[port].GetPortName() + ": ?\n";
             else lines += Port.ports[port].GetPortName() + ": " + report.sellPrices[goodIndex] + "\n";
         }
-        textConversionInfo.text = lines;
+        textPortPrices.text = lines;
     }
 
     /// <summary>The price the player gets for one unit of a good at the given port, from this market's report of it.</summary>

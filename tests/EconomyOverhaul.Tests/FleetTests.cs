@@ -138,8 +138,7 @@ namespace EconomyOverhaul.Tests
             green.knownPrices[3] = new PriceReport { day = 0, buyPrices = new int[5], sellPrices = new[] { 0, 0, 0, 77, 0 } };
             EconomyUI.instance.currentSelectedGood = 3;
             EconomyUI.instance.OpenUI(green);
-            AccessTools.Method(typeof(EconomyUI), "ShowGoodPage").Invoke(EconomyUI.instance, new object[] { 3 });
-            string page = Fields.Get<TextMesh>(EconomyUI.instance, "textConversionInfo").text;
+            string page = Fields.Get<TextMesh>(EconomyUI.instance, "textPortPrices").text;
             Assert.True(page.Contains("Reed Bay: 77"), page);
             EconomyUI.instance.CloseUI();
 
