@@ -1,4 +1,9 @@
 // Stand-in for the game's Mission: a delivery mission: goods to carry from one port to another for gold and reputation.
+// Its distance is on the mission scale the plug-in's rules read (their rush days take ten units for a kilometre): a unit
+// is 100 world units (metres). Within a region it is the straight way between the two ports. A mission between regions
+// goes on the ocean map (UseOceanMapFor), across the open sea between the regions, which the stand-in world leaves out
+// (its islands, of three regions, lie within ten kilometres of each other): the crossing counts OceanCrossing units
+// more, the local board's bound, so a mission within a region is a local one and one between regions a world one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -36,10 +41,14 @@ public class Mission
         missionName = (goodPrefab ? goodPrefab.name : "goods") + " to " + (destinationPort ? destinationPort.GetPortName() : "?");
     }
 
+    /// <summary>World units to a unit of mission distance, and the open sea a mission between regions crosses.</summary>
+    private const float WorldUnits = 100f, OceanCrossing = 140f;
+
     public static float GetDistance(Port from, Port to)
     {
         if (!from || !to) return 0f;
-        return Vector3.Distance(from.transform.position, to.transform.position);
+        float distance = Vector3.Distance(from.transform.position, to.transform.position) / WorldUnits;
+        return UseOceanMapFor(from, to) ? distance + OceanCrossing : distance;
     }
 
     public static bool UseOceanMapFor(Port from, Port to)
@@ -63,11 +72,11 @@ public class Mission
         return goodCount > 0 ? totalPrice / goodCount : 0;
     }
 
-    /// <summary>Reputation earned for one delivered unit.</summary>
+    /// <summary>Reputation earned for one delivered unit: a point a kilometre.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetDeliveryRep()
     {
-        return Mathf.Max(1, Mathf.RoundToInt(distance * reputationMult / 1000f));
+        return Mathf.Max(1, Mathf.RoundToInt(distance * reputationMult / 10f));
     }
 
     /// <summary>Pays one unit; reputation goes to the origin's region, and to the destination's once all are in.</summary>

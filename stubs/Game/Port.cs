@@ -26,10 +26,11 @@ public class Port : MonoBehaviour
 
     public PortDude GetDude() { return GetComponentInChildren<PortDude>(); }
 
-    /// <summary>The day a mission from here to the destination is due: a day per thousand units of distance, at least one.</summary>
+    /// <summary>The day a mission from here to the destination is due: a day per kilometre (ten units of mission
+    /// distance, Mission's scale), at least one.</summary>
     public int GetDueDay(Port destination, Good good)
     {
-        return GameState.day + Mathf.Max(1, Mathf.CeilToInt(Mission.GetDistance(this, destination) / 1000f));
+        return GameState.day + Mathf.Max(1, Mathf.CeilToInt(Mission.GetDistance(this, destination) / 10f));
     }
 
     public void GetMissions(int page, bool world)

@@ -70,6 +70,27 @@ namespace EconomyOverhaul.Tests
         }
     
 
+        // J20: the local board offers missions within the region from level 0; the world board, those to other regions once the reach takes them in.
+        [Fact]
+        public void LocalOffersStayInTheRegionFromLevelZeroAndWorldOffersGoBeyond()
+        {
+            PluginHost.NewGame();
+            var office = Office();
+            office.debugRunCycle = true;
+            PluginHost.Frames(3);
+            Mission[] Offers(int level, bool world)
+            {
+                Reputations.Change(Reputations.Required(Account, level) - Reputations.Points(Account), Account);
+                Missions.Reset();
+                return office.GenerateMissions(0, world).Where(m => m != null && !Missions.Postal(m)).ToArray();
+            }
+            var local = Offers(0, false);
+            Assert.Empty(Offers(0, true));
+            var world = Offers(2, true);
+            Assert.True(local.Length > 0 && local.All(m => m.originPort.region == m.destinationPort.region));
+            Assert.True(world.Length > 0 && world.All(m => m.originPort.region != m.destinationPort.region));
+        }
+
         static GameObject Box(string name, Transform parent)
         {
             var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -108,7 +129,7 @@ namespace EconomyOverhaul.Tests
                 board.Click(true, (int)Rules.BoardSort.Gold);
                 Assert.Equal(Rules.BoardSort.Gold, Board.Sort);
                 Assert.Equal("Sort: Gold reward", board.SortDrop.headText.text);
-                // The world board's first page, as its tab shows it (every other island lies over 140 away).
+                // The world board's first page, as its tab shows it (every island of another region lies over 140 away).
                 Port.ports[PortIndex].GetMissions(0, true);
                 var shown = ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
                 Assert.NotEmpty(shown);
