@@ -27,12 +27,12 @@ public class Shopkeeper : MonoBehaviour
         return market ? (int)market.GetPort().region : 0;
     }
 
-    /// <summary>The price of an item: its value, less for one the player sells back.</summary>
+    /// <summary>The price of an item: its value, less for one the player sells back, by its health against a new one's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetPrice(ShipItem item)
     {
         float price = item.value;
-        if (item.sold) price *= sellBackMult * item.health;
+        if (item.sold) price *= sellBackMult * Condition(item);
         // The player's reputation at the shop's port lowers the price by this much a point.
         Port port = economy ? economy.GetComponent<IslandMarket>().GetPort() : null;
         if (port) price *= 1f - reputationDiscount * PlayerReputation.GetSaveData()[(int)port.region];
@@ -40,6 +40,16 @@ public class Shopkeeper : MonoBehaviour
     }
 
     public float reputationDiscount;
+
+    /// <summary>An item's health on its own scale: against its prefab's, a new one's, and whole at most.</summary>
+    private static float Condition(ShipItem item)
+    {
+        SaveablePrefab saveable = item.GetComponent<SaveablePrefab>();
+        GameObject[] prefabs = PrefabsDirectory.instance ? PrefabsDirectory.instance.directory : new GameObject[0];
+        GameObject prefab = saveable && saveable.prefabIndex >= 0 && saveable.prefabIndex < prefabs.Length ? prefabs[saveable.prefabIndex] : null;
+        float full = prefab ? prefab.GetComponent<ShipItem>().health : 1f;
+        return full > 0f ? Mathf.Clamp01(item.health / full) : 1f;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetLocalPrice(ShipItem item)

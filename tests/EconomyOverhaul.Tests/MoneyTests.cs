@@ -307,6 +307,18 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(49, market.currentSupply[good]);
         }
 
+        // J11: a canvas pack sells back for no more than a new one costs.
+        [Fact]
+        public void ACanvasPackSellsBackForNoMoreThanANewOne()
+        {
+            PluginHost.NewGame();
+            var (shop, _, _) = Shop(SandPort, FirstGood);
+            var pack = Tarps.SpawnPack(new Vector3(800, 0, 800), Rules.TarpFullHealth);
+            int back = shop.GetLocalPrice(pack);
+            pack.sold = false;
+            Assert.InRange(back, 1, shop.GetLocalPrice(pack));
+        }
+
         // J11: the shop menu's button reads "Buy (N)" with the island price.
         [Fact]
         public void ShopButtonShowsTheIslandPrice()
