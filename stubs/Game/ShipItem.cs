@@ -65,11 +65,13 @@ public class ShipItem : PickupableItem
         lookText = sold ? name : name + "\n" + value;
     }
 
-    /// <summary>The shop sells this item to the player.</summary>
+    /// <summary>The shop sells this item to the player: it is the player's now, and saved with the game.</summary>
     public void Sell()
     {
         sold = true;
         shopArea = null;
+        SaveablePrefab prefab = GetComponent<SaveablePrefab>();
+        if (prefab) prefab.RegisterToSave();
     }
 
     public void InsertIntoCargoCarrier(CargoCarrier carrier)

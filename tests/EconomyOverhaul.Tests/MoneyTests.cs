@@ -271,7 +271,7 @@ namespace EconomyOverhaul.Tests
         }
 
         /// <summary>A shopkeeper of the island's economy at a port, with a crate of a good for sale.</summary>
-        static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
+        internal static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
         {
             var market = Port.ports[port].GetComponent<IslandMarket>();
             var go = new GameObject("shop");

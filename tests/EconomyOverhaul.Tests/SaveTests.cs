@@ -141,7 +141,10 @@ namespace EconomyOverhaul.Tests
         public void PrepareToUninstallRemovesABoughtCanvasPack()
         {
             PluginHost.NewGame();
-            var pack = Tarps.SpawnPack(new Vector3(800, 0, 800), Rules.TarpFullHealth);
+            var shop = MoneyTests.Shop(1, MoneyTests.FirstGood).shop;
+            var pack = Object.Instantiate(Tarps.PackTemplate).GetComponent<ShipItem>();
+            PlayerGold.currency[0] = 1000;   // Sand Port's crowns
+            shop.TryToSellItem(pack);
             Uninstall.Run();
             PluginHost.Frames(1);
             Assert.False(pack);
