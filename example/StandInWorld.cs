@@ -24,6 +24,9 @@ public static class StandInWorld
     /// <summary>Lumber's item prefab: a market good of the game's, beside those of goods.csv.</summary>
     const int Lumber = 217;
 
+    /// <summary>The units of its good a sealed goods crate holds.</summary>
+    const int CrateUnits = 10;
+
     public static StartMenu StartMenu;
     static Font Font;
 
@@ -160,6 +163,13 @@ public static class StandInWorld
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         // Only the trade goods carry a Good.
         if (PrefabsDirectory.ItemToGoodIndex(index) > 0) go.AddComponent<Good>();
+        if (!(item is ShipItemCrate)) return item;
+        // A goods crate holds its units, and has its physics body, which it follows.
+        item.amount = CrateUnits;
+        var body = new GameObject(name + " body");
+        body.transform.SetParent(go.transform, false);
+        body.AddComponent<Rigidbody>().mass = item.mass;
+        item.itemRigidbodyC = body.AddComponent<ItemRigidbody>();
         return item;
     }
 

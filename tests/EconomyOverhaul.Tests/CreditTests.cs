@@ -57,7 +57,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(System.Math.Round(loan.principal * Rules.Interest(1)), loan.interest);
             Assert.Equal(10000, PlayerGold.currency[Region]);
             var crate = Crate(loan);
-            crate.amount = 1;
             crate.gameObject.AddComponent<CrateInventory>();
 
             crate.UnsealCrate();

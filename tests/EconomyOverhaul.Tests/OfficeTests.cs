@@ -255,6 +255,24 @@ namespace EconomyOverhaul.Tests
             ui.CloseUI();
         }
 
+        // J34: a crate of a good the port neither stocks nor makes (supply.csv) is got from other sources, counted against the day's ten.
+        [Fact]
+        public void TheOfficeBookGetsAnAbsentGoodFromOtherSources()
+        {
+            WharfTests.Wharf();
+            var ui = EconomyUI.instance;
+            var market = Office.PortOf(House).GetComponent<IslandMarket>();
+            market.currentSupply[MoneyTests.FirstGood] = market.supplyPurchaseLimit - 1;
+            ui.currentSelectedGood = MoneyTests.FirstGood;
+            Press(OfficeSites.Site(House).Book.transform);
+            PlayerGold.currency[(int)HarmonyLib.Traverse.Create(ui).Field("currentPlayerCurrency").GetValue<Currency>()] = 100000;
+            ui.BuyGood();
+            var crate = Assert.Single(WharfGoods.Goods(House));
+            Assert.Equal(9, OfficeBook.Left(House));
+            ui.CloseUI();
+            Object.DestroyImmediate(crate.gameObject);
+        }
+
         [Fact]
         public void AnItemSoldElsewhereIsBoughtAtTenPercentMoreAndSetDownInTheOffice()
         {

@@ -224,16 +224,12 @@ namespace EconomyOverhaul.Tests
 
         /// <summary>
         /// Runs test with the book open on 100000 crowns at Sand Port, its cart hired and the cart box
-        /// ticked, the game's cargo carriable; puts the cart and the cargo back after.
+        /// ticked; puts the cart back after.
         /// </summary>
         static void WithCart(Action<IslandMarket, EconomyUI, CargoCarrier> test)
         {
             PluginHost.NewGame();
             ClearBought();
-            // The game's cargo has its rigidbody part and holds its amount.
-            var prefab = PrefabsDirectory.instance.GetGood(Good);
-            prefab.itemRigidbodyC = prefab.gameObject.AddComponent<ItemRigidbody>();
-            prefab.amount = 1;
             var mirror = Refs.observerMirror;
             var carrier = HireCart(SandPort);
             try
@@ -247,9 +243,6 @@ namespace EconomyOverhaul.Tests
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(prefab.itemRigidbodyC);
-                prefab.itemRigidbodyC = null;
-                prefab.amount = 0;
                 CargoStorageUI.instance.CloseUI();
                 EconomyUI.instance.CloseUI();
                 UnityEngine.Object.DestroyImmediate(carrier.gameObject);
