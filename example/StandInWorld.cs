@@ -126,9 +126,10 @@ public static class StandInWorld
             islandMarket.UpdateSelfPriceReport();
         }
 
-        // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv.
+        // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv. A hull takes
+        // in water up to its size, length by beam by draft (a unit a cubic metre).
         foreach (var row in Table("hulls.csv").Where(r => r[1].Length > 0))
-            Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform);
+            Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform, row.Skip(12).Take(3).Aggregate(1f, (v, f) => v * float.Parse(f, CultureInfo.InvariantCulture)));
         foreach (var row in Table("houses.csv"))
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
 
@@ -230,7 +231,7 @@ public static class StandInWorld
             }
     }
 
-    static void Lot(int saveNumber, string name, bool house, Transform at)
+    static void Lot(int saveNumber, string name, bool house, Transform at, float capacity = 0)
     {
         var go = new GameObject(name);
         go.transform.SetParent(at, false);
@@ -241,7 +242,7 @@ public static class StandInWorld
         if (house) return;
         go.AddComponent<BoatRefs>().masts = new Mast[0];
         go.AddComponent<Rigidbody>();
-        go.AddComponent<BoatDamage>();
+        go.AddComponent<BoatDamage>().waterUnitsCapacity = capacity;
         // The water in the hull: a flat surface at the hull's foot, with no collider.
         var water = GameObject.CreatePrimitive(PrimitiveType.Plane);
         water.name = "damage water";

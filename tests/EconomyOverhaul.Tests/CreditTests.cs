@@ -275,11 +275,15 @@ namespace EconomyOverhaul.Tests
             GameState.day += 3;
             PluginHost.Frames(20);
             Assert.Equal("Return", sign.label.text);
+            // She comes back holed: her hull's repair is billed too.
+            ship.GetComponent<BoatDamage>().hullDamage = 0.01f;
+            int repair = Rentals.Damage(ship, rental);
             sign.button.OnActivate();
             act.OnActivate();
 
             Assert.Null(World.State.rental);
-            Assert.Equal(Start - 3 * rental.daily, PlayerGold.currency[currency]);
+            Assert.True(repair > 0);
+            Assert.Equal(Start - 3 * rental.daily - repair, PlayerGold.currency[currency]);
             PluginHost.Frames(120);
             Assert.False(ship.isPurchased());
             Assert.Empty(EngineLoop.Errors);
