@@ -24,6 +24,9 @@ public static class StandInWorld
     /// <summary>Lumber's item prefab: a market good of the game's, beside those of goods.csv.</summary>
     const int Lumber = 217;
 
+    /// <summary>The units of its good a sealed goods crate holds.</summary>
+    const int CrateUnits = 10;
+
     public static StartMenu StartMenu;
     static Font Font;
 
@@ -124,9 +127,10 @@ public static class StandInWorld
             islandMarket.UpdateSelfPriceReport();
         }
 
-        // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv.
+        // The ships and the house of the tables, by save number: hulls.csv's engine hulls and houses.csv. A hull takes
+        // in water up to its size, length by beam by draft (a unit a cubic metre).
         foreach (var row in Table("hulls.csv").Where(r => r[1].Length > 0))
-            Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform);
+            Lot(int.Parse(row[1]), row[4], false, Port.ports[0].transform, row.Skip(12).Take(3).Aggregate(1f, (v, f) => v * float.Parse(f, CultureInfo.InvariantCulture)));
         foreach (var row in Table("houses.csv"))
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
 
@@ -161,6 +165,13 @@ public static class StandInWorld
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
         // Only the trade goods carry a Good.
         if (PrefabsDirectory.ItemToGoodIndex(index) > 0) go.AddComponent<Good>();
+        if (!(item is ShipItemCrate)) return item;
+        // A goods crate holds its units, and has its physics body, which it follows.
+        item.amount = CrateUnits;
+        var body = new GameObject(name + " body");
+        body.transform.SetParent(go.transform, false);
+        body.AddComponent<Rigidbody>().mass = item.mass;
+        item.itemRigidbodyC = body.AddComponent<ItemRigidbody>();
         return item;
     }
 
@@ -221,7 +232,7 @@ public static class StandInWorld
             }
     }
 
-    static void Lot(int saveNumber, string name, bool house, Transform at)
+    static void Lot(int saveNumber, string name, bool house, Transform at, float capacity = 0)
     {
         var go = new GameObject(name);
         go.transform.SetParent(at, false);
@@ -243,7 +254,7 @@ public static class StandInWorld
         mast.sails.Add(sail.gameObject);
         go.AddComponent<BoatRefs>().masts = new[] { mast };
         go.AddComponent<Rigidbody>();
-        go.AddComponent<BoatDamage>();
+        go.AddComponent<BoatDamage>().waterUnitsCapacity = capacity;
         // The water in the hull: a flat surface at the hull's foot, with no collider.
         var water = GameObject.CreatePrimitive(PrimitiveType.Plane);
         water.name = "damage water";

@@ -57,7 +57,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(System.Math.Round(loan.principal * Rules.Interest(1)), loan.interest);
             Assert.Equal(10000, PlayerGold.currency[Region]);
             var crate = Crate(loan);
-            crate.amount = 1;
             crate.gameObject.AddComponent<CrateInventory>();
 
             crate.UnsealCrate();
@@ -276,11 +275,15 @@ namespace EconomyOverhaul.Tests
             GameState.day += 3;
             PluginHost.Frames(20);
             Assert.Equal("Return", sign.label.text);
+            // She comes back holed: her hull's repair is billed too.
+            ship.GetComponent<BoatDamage>().hullDamage = 0.01f;
+            int repair = Rentals.Damage(ship, rental);
             sign.button.OnActivate();
             act.OnActivate();
 
             Assert.Null(World.State.rental);
-            Assert.Equal(Start - 3 * rental.daily, PlayerGold.currency[currency]);
+            Assert.True(repair > 0);
+            Assert.Equal(Start - 3 * rental.daily - repair, PlayerGold.currency[currency]);
             PluginHost.Frames(120);
             Assert.False(ship.isPurchased());
             Assert.Empty(EngineLoop.Errors);

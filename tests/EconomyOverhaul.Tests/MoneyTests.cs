@@ -271,7 +271,7 @@ namespace EconomyOverhaul.Tests
         }
 
         /// <summary>A shopkeeper of the island's economy at a port, with a crate of a good for sale.</summary>
-        static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
+        internal static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
         {
             var market = Port.ports[port].GetComponent<IslandMarket>();
             var go = new GameObject("shop");
@@ -305,6 +305,18 @@ namespace EconomyOverhaul.Tests
             Assert.DoesNotContain(item, area.itemsForSale);
             Assert.Equal(1000 - price, PlayerGold.currency[Fx.Currency(market)]);
             Assert.Equal(49, market.currentSupply[good]);
+        }
+
+        // J11: a canvas pack sells back for no more than a new one costs.
+        [Fact]
+        public void ACanvasPackSellsBackForNoMoreThanANewOne()
+        {
+            PluginHost.NewGame();
+            var (shop, _, _) = Shop(SandPort, FirstGood);
+            var pack = Tarps.SpawnPack(new Vector3(800, 0, 800), Rules.TarpFullHealth);
+            int back = shop.GetLocalPrice(pack);
+            pack.sold = false;
+            Assert.InRange(back, 1, shop.GetLocalPrice(pack));
         }
 
         // J11: the shop menu's button reads "Buy (N)" with the island price.
