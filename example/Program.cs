@@ -15,10 +15,11 @@ static class Program
     {
         Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "EconomyOverhaul-example");
         EngineLoop.Reset();
-        StandInWorld.Build();
         Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
         var host = new GameObject("BepInEx_Manager");
         host.AddComponent<Plugin>();
+        // The game loads its scene after the loader has started the plug-ins, so the world's parts wake patched.
+        StandInWorld.Build();
         EngineLoop.Frames(10);
         // A new game: the economy is prepared first, then play begins.
         StandInWorld.StartMenu.StartNewGame();

@@ -30,12 +30,13 @@ namespace EconomyOverhaul.Tests
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "EconomyOverhaul-tests", Guid.NewGuid().ToString("N"));
             EngineLoop.Reset();
             BepInEx.Logging.Logger.Listeners.Add(e => Log.Add(e.Level + ": " + e.Data));
-            StandInWorld.Build();
             // The loader loads the other mods' assemblies before it starts the plug-in, which looks their classes up by name.
             System.Reflection.Assembly.Load("OtherMods");
             Chainloader.PluginInfos[Plugin.Guid] = new PluginInfo(new BepInPlugin(Plugin.Guid, "EconomyOverhaul", Plugin.Version));
             host = new GameObject("BepInEx_Manager");
             host.AddComponent<Plugin>();
+            // The game loads its scene after the loader has started the plug-ins, so the world's parts wake patched.
+            StandInWorld.Build();
             EngineLoop.Frames(3);
             StartLog = new List<string>(Log);
         }
