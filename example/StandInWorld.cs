@@ -1,8 +1,8 @@
-// The least world the plug-in's jobs need, as the game would have loaded it before the mod loader
-// starts the plug-in: the ports of ports.csv with their islands and markets, the item prefabs the
-// plug-in reads by index (the goods of goods.csv among them), the ships and the house that the
-// tables name, and the game's singletons. It is built from the plug-in's own embedded tables, so
-// the data and the world agree.
+// The least world the plug-in's jobs need, as the game loads it once the mod loader has started
+// the plug-in: the ports of ports.csv with their islands and markets, the item prefabs the plug-in
+// reads by index (the goods of goods.csv among them), the ships and the houses that the tables
+// name, and the game's singletons; their scene parts are in StandInWorld.Scene.cs. It is built
+// from the plug-in's own embedded tables, so the data and the world agree.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +12,7 @@ using System.Reflection;
 using EconomyOverhaul;
 using UnityEngine;
 
-public static class StandInWorld
+public static partial class StandInWorld
 {
     /// <summary>Where each island lies (x, z), by port: the shipped map's places that MapStretch names (port 0 at the
     /// origin); the lanes and charts in data/ are drawn around these.</summary>
@@ -57,21 +57,15 @@ public static class StandInWorld
         var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
         DebugMarketTracker.goodsAmountSoftCap = 50;
         tracker.negativePriceMult = tracker.positivePriceMult = 1;
-        // The book opens on the first good.
-        Panel<EconomyUI>("economy book", goodCount).currentSelectedGood = goods.Min();
-        var log = Panel<MissionListUI>("mission book", Enum.GetValues(typeof(MissionListMode)).Length);
-        log.GetComponentsInChildren<Transform>(true).First(t => t.name == "portWelcome").gameObject.AddComponent<TextMesh>().font = Font;
-        // Among the page buttons, the back and page-turn buttons: each a plate and its label.
-        var pageButtons = log.GetComponentsInChildren<Transform>(true).First(t => t.name == "pageButtons");
-        foreach (var button in new[] { "back", "previous", "next" })
-        {
-            var part = new GameObject("mission button (" + button + ")").transform;
-            part.SetParent(pageButtons, false);
-            Part("bg+trigger", part);
-            Make(typeof(TextMesh), "text", part);
-        }
+        // The book opens on the first good; its rows are drawn plain, selected or held.
+        var book = Panel<EconomyUI>("economy book", goodCount);
+        book.currentSelectedGood = goods.Min();
+        Set(book, "buttonMaterials", new[] { Paint(), Paint(), Paint() });
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
-        Panel<CurrencyExchangeUI>("currency exchange", regions.Count);
+        // The mission book and the exchange booth hang under the UI canvas, side by side.
+        var canvas = new GameObject("ui canvas").transform;
+        MissionBook(canvas);
+        Booth(canvas, regions.Count);
 
         // Prefabs sit under an inactive holder, so they never run; copies are made active.
         var holder = new GameObject("prefabs");
@@ -107,7 +101,9 @@ public static class StandInWorld
             islandMarket.production = new float[goodCount];
             islandMarket.currentSupply = new float[goodCount];
             islandMarket.currentPlayerGoods = new int[goodCount];
-            new GameObject("port dude").AddComponent<PortDude>().transform.SetParent(go.transform, false);
+            go.AddComponent<IslandMissionOffice>();
+            Clerk(go.transform);
+            Tavern(go);
             // The market's warehouse: a floor under the market and the trigger area over it, 8 metres square.
             var floor = Part("warehouse floor", go.transform).transform;
             floor.localPosition = new Vector3(0, -0.5f, 0);
@@ -129,15 +125,9 @@ public static class StandInWorld
         foreach (var row in Table("houses.csv"))
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
 
-        // The island of a house whose office adds a cart carrier (houses.csv cart "add"): its horizon, by which the
-        // office knows the island (ports.csv's island column); the island has no carrier of its own.
-        foreach (var row in Table("houses.csv").Where(r => r[6] == "add"))
-        {
-            var port = Port.ports[int.Parse(row[4])];
-            var horizon = port.transform.parent.gameObject.AddComponent<IslandHorizon>();
-            horizon.islandIndex = int.Parse(ports.First(p => p[0] == row[4])[5]);
-            horizon.economy = port.island;
-        }
+        foreach (var lot in UnityEngine.Object.FindObjectsOfType<PurchasableBoat>()) Sign(lot);
+        Islands(ports, holder);
+        Interfaces();
 
         // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there.
         var sets = regions.Select((_, region) =>
@@ -177,9 +167,12 @@ public static class StandInWorld
     /// empty field of a part's type (texts, buttons, transforms, objects) gets a child of that name,
     /// a list of buttons gets rows of them (a tab's mode is its row), and the parts' own fields
     /// are filled one level down.</summary>
-    static T Panel<T>(string name, int rows) where T : Component
+    static T Panel<T>(string name, int rows, Transform under = null, Action<T> named = null) where T : Component
     {
         var panel = new GameObject(name).AddComponent<T>();
+        panel.transform.SetParent(under, false);
+        // The parts the plug-in looks up by their own names come first; Fill leaves them be.
+        named?.Invoke(panel);
         Fill(panel, Part("area", Part("page", Part("pages", panel.transform).transform).transform).transform, rows, 1);
         return panel;
     }

@@ -225,14 +225,14 @@ namespace EconomyOverhaul.Tests
         static void NewGame()
         {
             foreach (var tarp in TarpCloth.All.ToArray()) Object.DestroyImmediate(tarp.gameObject);
-            foreach (var pack in Object.FindObjectsOfType<ShipItem>().Where(Tarps.IsPack)) Object.DestroyImmediate(pack.gameObject);
+            foreach (var pack in Object.FindObjectsOfType<ShipItem>().Where(p => Tarps.IsPack(p) && p.sold)) Object.DestroyImmediate(pack.gameObject);
             // A new game starts from the menu, out of play, so the start runs to its end before play.
             GameState.playing = false;
             PluginHost.NewGame();
         }
 
-        /// <summary>The one pack of the world that is not the start ship's own.</summary>
-        static ShipItem TakenDownPack() => Object.FindObjectsOfType<ShipItem>().Single(p => Tarps.IsPack(p) && !p.GetComponentInParent<StarterSet>());
+        /// <summary>The one pack of the player's that is not the start ship's own.</summary>
+        static ShipItem TakenDownPack() => Object.FindObjectsOfType<ShipItem>().Single(p => Tarps.IsPack(p) && p.sold && !p.GetComponentInParent<StarterSet>());
 
         static GoPointer pointer;
 

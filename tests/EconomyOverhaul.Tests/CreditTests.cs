@@ -89,37 +89,6 @@ namespace EconomyOverhaul.Tests
 
         static T Get<T>(object o, string field) => (T)AccessTools.Field(o.GetType(), field).GetValue(o);
 
-        /// <summary>An exchange box at Sand Port's clerk, as the port's scene holds one, and the booth's own exit button.</summary>
-        static CurrencyExchangeUIButton ExchangeBox()
-        {
-            var ui = CurrencyExchangeUI.instance;
-            // A page opened at a box by an earlier test, before the booth's buttons were here, was built without its tab.
-            var page = ui.GetComponent<BottomryPage>();
-            if (page && !(LoanAction)AccessTools.Field(typeof(BottomryPage), "tab").GetValue(page)) UnityEngine.Object.DestroyImmediate(page);
-            var exit = ui.transform.Find("button exit (1)")?.gameObject;
-            if (!exit)
-            {
-                exit = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                exit.name = "button exit (1)";
-                exit.transform.SetParent(ui.transform, false);
-                var label = new GameObject("text").AddComponent<TextMesh>();
-                label.font = new Font("booth font");
-                label.transform.SetParent(exit.transform, false);
-            }
-            if (!exit.GetComponent<MeshRenderer>().sharedMaterial) exit.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            if (!exit.GetComponent<CurrencyExchangeUIButton>())
-                AccessTools.Field(typeof(CurrencyExchangeUIButton), "function").SetValue(exit.AddComponent<CurrencyExchangeUIButton>(), CurrencyExchangeUIButton.Function.close);
-            var dude = Port.ports[PortIndex].GetComponentInChildren<PortDude>();
-            var found = dude.GetComponentsInChildren<CurrencyExchangeUIButton>().FirstOrDefault(b => b.name == "exchange box");
-            if (found) return found;
-            var chest = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            chest.name = "exchange box";
-            chest.transform.SetParent(dude.transform, false);
-            var open = chest.AddComponent<CurrencyExchangeUIButton>();
-            AccessTools.Field(typeof(CurrencyExchangeUIButton), "function").SetValue(open, CurrencyExchangeUIButton.Function.openUI);
-            return open;
-        }
-
         [Fact]
         public void ShipPledgedAtAnExchangeBoxIsSeizedTenDaysPastDue()
         {
@@ -129,7 +98,7 @@ namespace EconomyOverhaul.Tests
             var ship = Pledges.All().First(b => !b.isHouse);
             ship.Purchase();
 
-            ExchangeBox().OnActivate();
+            MoneyTests.Chest(PortIndex).OnActivate();
             var page = CurrencyExchangeUI.instance.GetComponent<BottomryPage>();
             Get<LoanAction>(page, "tab").OnActivate();
             int row = System.Array.IndexOf(Get<PurchasableBoat[]>(page, "shown"), ship);
@@ -166,93 +135,38 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(cost, Bottomry.Cost(loan, boxRegion));
         }
 
-        /// <summary>A tavern keeper with the speech bubble, its text and its drink button, as a tavern's scene holds it.</summary>
-        static void WakeTavern()
-        {
-            var go = new GameObject("tavern keeper");
-            go.SetActive(false);
-            var keeper = go.AddComponent<TavernRumorsDude>();
-            keeper.speechUI = new GameObject("speech ui");
-            keeper.speechUI.transform.SetParent(go.transform, false);
-            var bubble = new GameObject("bubble");
-            bubble.transform.SetParent(keeper.speechUI.transform, false);
-            GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(bubble.transform, false);
-            keeper.text = new GameObject("text").AddComponent<TextMesh>();
-            keeper.text.font = new Font("tavern font");
-            keeper.text.transform.SetParent(bubble.transform, false);
-            var row = new GameObject("button row");
-            row.transform.SetParent(keeper.speechUI.transform, false);
-            keeper.drinkButton = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            keeper.drinkButton.transform.SetParent(row.transform, false);
-            keeper.drinkButton.AddComponent<GPButtonInterface>();
-            var reply = new GameObject("reply").AddComponent<TextMesh>();
-            reply.font = keeper.text.font;
-            reply.transform.SetParent(row.transform, false);
-            go.SetActive(true);
-        }
-
         [Fact]
         public void PortClerkExplainsRespondentiaOnceAtReputationOne()
         {
             PluginHost.NewGame();
-            WakeTavern();
-            var clerk = new GameObject("port dude with reach");
-            clerk.SetActive(false);
-            clerk.transform.SetParent(Port.ports[PortIndex].transform, false);
-            clerk.AddComponent<SphereCollider>().radius = 2;
-            var dude = clerk.AddComponent<PortDude>();
-            clerk.SetActive(true);
-            var reach = clerk.GetComponentInChildren<LoanTutorialReach>();
+            var dude = Port.ports[PortIndex].GetDude();
+            var reach = dude.GetComponentInChildren<LoanTutorialReach>();
             Assert.NotNull(reach);
             PlayerReputation.ChangeReputation(10 - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
             var player = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             player.tag = "Player";
-            player.transform.position = clerk.transform.position + Vector3.forward;
+            player.transform.position = dude.transform.position + Vector3.forward;
 
             // The physics engine's trigger message as the player walks into the reach.
             AccessTools.Method(typeof(LoanTutorialReach), "OnTriggerEnter").Invoke(reach, new object[] { player.GetComponent<Collider>() });
 
-            var tutorial = clerk.GetComponent<LoanTutorial>();
+            var tutorial = dude.GetComponent<LoanTutorial>();
             Assert.Equal(LoanTutorial.Kind.Respondentia, tutorial.kind);
             Assert.Equal("Respondentia? Please elaborate.", tutorial.Reply);
-            var button = clerk.GetComponentInChildren<LoanTutorialButton>();
+            var button = dude.GetComponentInChildren<LoanTutorialButton>();
             for (int i = 0; i < LoanTutorial.Lines[0].Length; i++) button.Activate();
             Assert.Equal(LoanTutorial.Kind.None, tutorial.kind);
             Assert.True(World.State.tutorialRespondentia);
             Assert.Equal(LoanTutorial.Kind.None, LoanTutorial.Due(dude));
             UnityEngine.Object.Destroy(player);
-            UnityEngine.Object.Destroy(clerk);
         }
     
-
-        /// <summary>A ship's sale sign as the yard's scene holds it: the purchase plate with its label beside it, and the sign's text.</summary>
-        static void SaleSign(PurchasableBoat ship)
-        {
-            if (AccessTools.Field(typeof(PurchasableBoat), "purchaseUI").GetValue(ship) != null) return;
-            var font = new Font("sign font");
-            var sign = new GameObject("purchase sign");
-            sign.transform.SetParent(ship.transform, false);
-            var text = new GameObject("sign text").AddComponent<TextMesh>();
-            text.font = font;
-            text.transform.SetParent(sign.transform, false);
-            var row = new GameObject("buy row");
-            row.transform.SetParent(sign.transform, false);
-            var plate = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            plate.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            plate.transform.SetParent(row.transform, false);
-            plate.AddComponent<GPButtonPurchaseBoat>();
-            var label = new GameObject("buy label").AddComponent<TextMesh>();
-            label.font = font;
-            label.transform.SetParent(row.transform, false);
-            AccessTools.Field(typeof(PurchasableBoat), "purchaseUI").SetValue(ship, sign);
-        }
 
         [Fact]
         public void RentalScrollRentsAShipAndReturningHerBillsTheDaysAndPaysTheDepositBack()
         {
             PluginHost.NewGame();
             var ship = Pledges.All().Last(b => !b.isHouse);
-            SaleSign(ship);
             if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
             int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
             Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
@@ -376,15 +290,12 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var loan = Borrow(10);
-            var seal = new GameObject("crate seal ui").AddComponent<CrateSealUI>();
-            var label = new GameObject("label").AddComponent<TextMesh>();
-            label.transform.SetParent(seal.transform, false);
+            var seal = UnityEngine.Object.FindObjectOfType<CrateSealUI>();
 
             seal.ShowUI(Crate(loan));
 
             var prompt = seal.GetComponentsInChildren<TextMesh>(true).Single(t => t.name == "Respondentia repayment prompt");
             Assert.Equal("Opening repays " + (loan.principal + loan.interest).ToString("N0") + " " + PlayerGold.GetCurrencyName(Region), prompt.text);
-            UnityEngine.Object.Destroy(seal.gameObject);
         }
 
         [Fact]

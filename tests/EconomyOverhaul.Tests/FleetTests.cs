@@ -12,41 +12,16 @@ namespace EconomyOverhaul.Tests
     /// and the tavern's trader rumours (J07).</summary>
     public class FleetTests
     {
-        /// <summary>The rumour seller of a port, as the tavern holds him: on the port with its
-        /// rumours (the patch finds the port beside them), the drink plate with its label, the
-        /// speech bubble and its text in a tavern under the port.</summary>
-        static TavernRumorsDude Tavern(int portIndex)
-        {
-            GameObject port = Port.ports[portIndex].gameObject;
-            var tavern = new GameObject("tavern");
-            tavern.transform.SetParent(port.transform, false);
-            port.AddComponent<PortRumors>();
-            var dude = port.AddComponent<TavernRumorsDude>();
-            dude.portIndex = portIndex;
-            dude.drinkButton = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            dude.drinkButton.AddComponent<GPButtonInterface>();
-            dude.drinkButton.transform.SetParent(tavern.transform, false);
-            dude.drinkButton.SetActive(false);
-            new GameObject("label").AddComponent<TextMesh>().transform.SetParent(dude.drinkButton.transform, false);
-            dude.speechUI = new GameObject("speech");
-            dude.speechUI.transform.SetParent(tavern.transform, false);
-            dude.text = new GameObject("text").AddComponent<TextMesh>();
-            dude.text.transform.SetParent(dude.speechUI.transform, false);
-            return dude;
-        }
+        /// <summary>The rumour seller of a port's tavern.</summary>
+        static TavernRumorsDude Tavern(int portIndex) => Port.ports[portIndex].GetComponent<TavernRumorsDude>();
 
-        /// <summary>The drinks and meals a test brought, taken away with the tavern.</summary>
+        /// <summary>The drinks and meals a test brought, taken away after it.</summary>
         static readonly List<GameObject> brought = new List<GameObject>();
 
-        static void Remove(TavernRumorsDude dude)
+        static void Remove()
         {
             foreach (GameObject item in brought) if (item) UnityEngine.Object.DestroyImmediate(item);
             brought.Clear();
-            GameObject port = dude.gameObject;
-            UnityEngine.Object.DestroyImmediate(port.transform.Find("tavern").gameObject);
-            if (port.GetComponent<DemandTalk>()) UnityEngine.Object.DestroyImmediate(port.GetComponent<DemandTalk>());
-            UnityEngine.Object.DestroyImmediate(dude);
-            UnityEngine.Object.DestroyImmediate(port.GetComponent<PortRumors>());
         }
 
         static T Item<T>(string name, float amount = 0) where T : ShipItem
@@ -73,7 +48,6 @@ namespace EconomyOverhaul.Tests
         public void TavernTellsDemandNewsForAMeal()
         {
             MarketTests.NewGameInEmptyMarkets();
-            if (!UISoundPlayer.instance) new GameObject("ui sounds").AddComponent<UISoundPlayer>();
             DemandEvent e = Demand.Active.First();
             TavernRumorsDude dude = Tavern(1);
             try
@@ -82,7 +56,7 @@ namespace EconomyOverhaul.Tests
                 dude.ClickDrinkButton();
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
-                var plate = dude.drinkButton.transform.parent.Find("economic news button").GetComponent<GPButtonInterface>();
+                var plate = dude.drinkButton.transform.parent.Find("economic news button").GetComponentInChildren<GPButtonInterface>();
 
                 plate.OnActivate();
                 Assert.Equal(DemandTalk.Step.WaitFood, talk.step);
@@ -106,7 +80,7 @@ namespace EconomyOverhaul.Tests
                 Assert.Equal(DemandTalk.Step.None, talk.step);
                 Assert.Empty(EngineLoop.Errors);
             }
-            finally { Remove(dude); }
+            finally { Remove(); }
         }
 
         [Fact]
@@ -189,7 +163,7 @@ namespace EconomyOverhaul.Tests
                 Assert.Equal(-1, Fleet.RumorDrink);
                 Assert.Empty(EngineLoop.Errors);
             }
-            finally { Remove(dude); }
+            finally { Remove(); }
         }
 
         [Theory]

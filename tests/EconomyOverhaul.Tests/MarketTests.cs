@@ -171,8 +171,6 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var ui = MissionListUI.instance;
-            var welcome = Fields.Get<GameObject>(ui, "portWelcome");
-            if (!welcome.GetComponentInChildren<TextMesh>(true)) new GameObject("welcome text").AddComponent<TextMesh>().transform.SetParent(welcome.transform, false);
             ui.EnablePortMissionUI(Port.ports[3].GetDude());
             TextMesh text = ui.GetComponentsInChildren<TextMesh>(true).First(t => t.name == "EconomyOverhaul port capacity");
             Assert.Equal("Port capacity: 150 (base 150, +0 from missions, at most 300)", text.text);

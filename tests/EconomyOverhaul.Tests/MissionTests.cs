@@ -18,12 +18,12 @@ namespace EconomyOverhaul.Tests
         // Sand Port: region Al'Ankh, account and currency 0.
         const int PortIndex = 1, Account = 0;
 
-        /// <summary>Sand Port's mission office, as the port's scene holds it beside the market, with the
-        /// reputation whose reach takes in every other island (they lie kilometres apart here).</summary>
+        /// <summary>Sand Port's mission office, with the reputation whose reach takes in every other island
+        /// (they lie kilometres apart here).</summary>
         static IslandMissionOffice Office()
         {
             var port = Port.ports[PortIndex];
-            var office = port.GetComponent<IslandMissionOffice>() ?? port.gameObject.AddComponent<IslandMissionOffice>();
+            var office = port.GetComponent<IslandMissionOffice>();
             Reputations.Change(Reputations.Required(Account, 8) - Reputations.Points(Account), Account);
             Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
             // What the player learnt of the other ports: they pay well for every good.
@@ -70,24 +70,6 @@ namespace EconomyOverhaul.Tests
         }
     
 
-        static GameObject Box(string name, Transform parent)
-        {
-            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.name = name;
-            go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
-            go.transform.SetParent(parent, false);
-            return go;
-        }
-
-        static TextMesh Text(string name, string text, Transform parent)
-        {
-            var t = new GameObject(name).AddComponent<TextMesh>();
-            t.font = new Font("log font");
-            t.text = text;
-            t.transform.SetParent(parent, false);
-            return t;
-        }
-
         [Fact]
         public void BoardOpensWithSortAndRegionDropdownsAndSortsByGold()
         {
@@ -118,23 +100,8 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        /// <summary>The mission book's details page, as the book's scene holds it: its labels, texts and map.</summary>
-        static MissionDetailsUI DetailsPage()
-        {
-            // A page shown by an earlier test without the scene's labels made the layout give up for good.
-            AccessTools.Field(typeof(MissionPage), "failed").SetValue(null, false);
-            var go = new GameObject("mission details");
-            var page = go.AddComponent<MissionDetailsUI>();
-            var ui = new GameObject("UI");
-            ui.transform.SetParent(go.transform, false);
-            void Set(string field, object value) => AccessTools.Field(typeof(MissionDetailsUI), field).SetValue(page, value);
-            Set("UI", ui);
-            foreach (var label in new[] { "Origin port:", "Destination:", "Due:", "Reward:" }) Text(label, label, ui.transform);
-            foreach (var field in new[] { "origin", "destination", "due", "distance", "amount", "goldPerUnit", "goldPerMile", "totalGold", "locationText" })
-                Set(field, Text(field, "", ui.transform));
-            Set("mapRenderer", Box("map", ui.transform).GetComponent<MeshRenderer>());
-            return page;
-        }
+        /// <summary>The mission book's details page.</summary>
+        internal static MissionDetailsUI DetailsPage() => MissionListUI.instance.GetComponentInChildren<MissionDetailsUI>(true);
 
         [Fact]
         public void MissionPageShowsCategoryFragileCapacityAndTheIntactNote()
@@ -157,7 +124,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(mission.GetDeliveryRep() * mission.goodCount + " reputation", Named("reputation"));
             Missions.Info(mission, out _, out var modifiers);
             Assert.Equal((modifiers & MissionModifier.Pristine) != 0 ? "Only get increased reward\nwhen fully dry" : "Only get increased reward\nwhen intact", Named("note"));
-            UnityEngine.Object.Destroy(page.gameObject);
             Assert.Empty(EngineLoop.Errors);
         }
     

@@ -28,17 +28,10 @@ namespace EconomyOverhaul.Tests
 
         internal static int FirstGood => StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
 
-        /// <summary>The game's notice panel, as the scene holds it; returns its text.</summary>
+        /// <summary>The game's notice box, cleared; returns its text.</summary>
         internal static TextMesh Notices()
         {
-            if (!NotificationUi.instance) new GameObject("notification ui").AddComponent<NotificationUi>();
             var shown = Traverse.Create(NotificationUi.instance).Field("text").GetValue<TextMesh>();
-            if (!shown)
-            {
-                shown = new GameObject("text").AddComponent<TextMesh>();
-                shown.transform.SetParent(NotificationUi.instance.transform, false);
-                Traverse.Create(NotificationUi.instance).Field("text").SetValue(shown);
-            }
             shown.text = "";
             return shown;
         }
@@ -110,9 +103,7 @@ namespace EconomyOverhaul.Tests
             {
                 PlayerMissions.missions[0] = NewMission(SandPort, Hub, 1);
                 PlayerMissions.missions[1] = NewMission(SandPort, Hub, 1);
-                var page = new GameObject("mission details").AddComponent<MissionDetailsUI>();
-                foreach (var field in new[] { "origin", "destination", "due", "distance", "amount", "goldPerUnit", "goldPerMile", "totalGold" })
-                    Traverse.Create(page).Field(field).SetValue(new GameObject(field).AddComponent<TextMesh>());
+                var page = MissionTests.DetailsPage();
                 Traverse.Create(page).Field("currentMission").SetValue(NewMission(Hub, SandPort, 1));
                 page.UpdateTexts();
                 Assert.Equal(full, Traverse.Create(page).Field("due").GetValue<TextMesh>().text == "mission log full");
@@ -167,15 +158,8 @@ namespace EconomyOverhaul.Tests
             if (shown != null) Assert.Contains(shown, notice.text);
         }
 
-        /// <summary>A booth button of the given function standing at a port, as the scene holds them.</summary>
-        static CurrencyExchangeUIButton BoothButton(int port, CurrencyExchangeUIButton.Function function, int index = 0)
-        {
-            var button = new GameObject("booth " + function + " " + index).AddComponent<CurrencyExchangeUIButton>();
-            button.transform.SetParent(Port.ports[port].transform, false);
-            Traverse.Create(button).Field("function").SetValue(function);
-            Traverse.Create(button).Field("index").SetValue(index);
-            return button;
-        }
+        /// <summary>The money chest on the port clerk's desk, which opens the booth.</summary>
+        internal static CurrencyExchangeUIButton Chest(int port) => Port.ports[port].GetDude().GetComponentInChildren<CurrencyExchangeUIButton>();
 
         static void Wallet(params int[] coins)
         {
@@ -189,7 +173,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             GameState.currentCurrency = 0;
             Wallet(1000);
-            BoothButton(SandPort, CurrencyExchangeUIButton.Function.openUI).OnActivate();
+            Chest(SandPort).OnActivate();
             var ui = CurrencyExchangeUI.instance;
             ui.ChangeBuyAmount(100);
             ui.ConfirmExchange();
@@ -211,29 +195,18 @@ namespace EconomyOverhaul.Tests
             else NativeReputation(account, Reputations.Required(account, level));
             GameState.currentCurrency = 0;
             Wallet(1000);
-            BoothButton(port, CurrencyExchangeUIButton.Function.openUI).OnActivate();
+            Chest(port).OnActivate();
             CurrencyExchangeUI.instance.ChangeBuyAmount(100);
             CurrencyExchangeUI.instance.ConfirmExchange();
             Assert.Equal(received, PlayerGold.currency[Gold]);
         }
 
-        // J10: with a rate board in the booth, days of trading float the rates and the table shows five days of three coins.
+        // J10: days of trading float the rates and the booth's table shows five days of three coins.
         [Fact]
         public void RateTableShowsFiveDaysOfFloatingRates()
         {
             PluginHost.NewGame();
             var ui = CurrencyExchangeUI.instance;
-            if (!ui.transform.Find("text price info"))
-            {
-                new GameObject("text price info").AddComponent<TextMesh>().transform.SetParent(ui.transform, false);
-                var panel = new GameObject("panel  top (SELL)");
-                panel.transform.SetParent(ui.transform, false);
-                var board = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                board.name = "bg (1)";
-                board.transform.SetParent(panel.transform, false);
-            }
-            var old = ui.GetComponent<FxRateTable>();
-            if (old && !old.Table) UnityEngine.Object.DestroyImmediate(old);
             int day = GameState.day;
             try
             {
@@ -262,7 +235,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             var ui = CurrencyExchangeUI.instance;
             ui.OpenUI();
-            var plus = BoothButton(SandPort, CurrencyExchangeUIButton.Function.changeBuyAmount, 100);
+            var plus = ui.transform.Find("button changeBuyAmount 100").GetComponent<CurrencyExchangeUIButton>();
             plus.SetLookedAt(over);
             Input.SetKey(KeyCode.LeftShift, shift);
             try { plus.OnActivate(); }
@@ -270,16 +243,11 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(requested, FxBooth.For(ui).requested);
         }
 
-        /// <summary>A shopkeeper of the island's economy at a port, with a crate of a good for sale.</summary>
+        /// <summary>The shop of the port's island, with a crate of a good for sale.</summary>
         static (Shopkeeper shop, ShopArea area, ShipItem item) Shop(int port, int good)
         {
-            var market = Port.ports[port].GetComponent<IslandMarket>();
-            var go = new GameObject("shop");
-            go.transform.SetParent(market.transform, false);
-            var shop = go.AddComponent<Shopkeeper>();
-            Traverse.Create(shop).Field("economy").SetValue(market.GetComponent<IslandEconomy>());
-            var area = go.AddComponent<ShopArea>();
-            shop.RegisterShop(area);
+            var area = UnityEngine.Object.FindObjectsOfType<ShopArea>().Single(a => a.name == "shop area" && a.GetComponentInParent<IslandSceneryScene>().parentIslandIndex == port);
+            var shop = area.GetShopkeeper();
             var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.GetGood(good).gameObject).GetComponent<ShipItem>();
             area.itemsForSale.Add(item);
             return (shop, area, item);
@@ -315,9 +283,7 @@ namespace EconomyOverhaul.Tests
             int good = FirstGood;
             Port.ports[SandPort].GetComponent<IslandMarket>().currentSupply[good] = 50;
             var (shop, _, item) = Shop(SandPort, good);
-            var menu = BuyItemUI.instance ? BuyItemUI.instance : new GameObject("buy item ui").AddComponent<BuyItemUI>();
-            if (!menu.menu) menu.menu = new GameObject("menu");
-            if (!menu.buttonText) menu.buttonText = new GameObject("button text").AddComponent<TextMesh>();
+            var menu = BuyItemUI.instance;
             menu.ActivateUI(item, shop, false);
             PluginHost.Frames(2);
             Assert.Equal("Buy (" + shop.GetLocalPrice(item) + ")", menu.buttonText.text);

@@ -29,7 +29,6 @@ namespace EconomyOverhaul.Tests
         static PurchasableBoat OwnHouse()
         {
             PluginHost.NewGame();
-            OfficeScene.Build();
             var boat = Pledges.Find(House);
             boat.Purchase();
             int region = Office.Region(House);

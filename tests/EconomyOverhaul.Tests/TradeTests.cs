@@ -35,25 +35,7 @@ namespace EconomyOverhaul.Tests
             return market;
         }
 
-        /// <summary>The receipt book and the trade book's scribe, as the scene holds them.</summary>
-        static TradeReceiptsUI ReceiptBook()
-        {
-            var ui = UnityEngine.Object.FindObjectOfType<TradeReceiptsUI>();
-            if (ui) return ui;
-            ui = new GameObject("receipt book").AddComponent<TradeReceiptsUI>();
-            var page = Traverse.Create(ui);
-            var background = new GameObject("background");
-            background.transform.SetParent(ui.transform, false);
-            page.Field("background").SetValue(background);
-            foreach (var field in new[] { "goodNameText", "amountText", "priceText", "totalText", "currencyText", "finalTotalText" })
-            {
-                var text = new GameObject(field).AddComponent<TextMesh>();
-                text.transform.SetParent(background.transform, false);
-                page.Field(field).SetValue(text);
-            }
-            new GameObject("receipt scribe").AddComponent<EconomyUIReceiptScribe>().receiptsUI = ui;
-            return ui;
-        }
+        static TradeReceiptsUI ReceiptBook() => UnityEngine.Object.FindObjectOfType<TradeReceiptsUI>();
 
         static string Text(TradeReceiptsUI ui, string field) => Traverse.Create(ui).Field(field).GetValue<TextMesh>().text;
 
@@ -197,34 +179,21 @@ namespace EconomyOverhaul.Tests
         }
 
         /// <summary>
-        /// The port's cargo transport, hired: its cart registered for the island, the storage
-        /// panel open on it beside its worker, the player looking on. Carrying costs 1 a unit of mass.
+        /// The port's cargo transport (its island's, here of the port's number), hired: the storage
+        /// panel open on it beside its cart man, the player looking on. Carrying costs 2 a unit of mass.
         /// </summary>
         static CargoCarrier HireCart(int port)
         {
-            var island = Port.ports[port].transform.parent;
-            var horizon = island.GetComponent<IslandHorizon>() ?? island.gameObject.AddComponent<IslandHorizon>();
-            horizon.islandIndex = port;
-            // Made inactive, so the cart wakes with its port's index and registers there.
-            var go = new GameObject("cargo carrier");
-            go.SetActive(false);
-            go.transform.SetParent(island, false);
-            var carrier = go.AddComponent<CargoCarrier>();
-            carrier.portIndex = port;
-            carrier.transportPriceMult = 1;
-            go.SetActive(true);
-            var dude = new GameObject("cargo transport dude").transform;
-            dude.SetParent(carrier.transform, false);
+            var dude = UnityEngine.Object.FindObjectsOfType<CargoTransportDude>().First(d => d.carrierIndex == port).transform;
             Refs.observerMirror = new GameObject("observer mirror");
-            Refs.observerMirror.transform.SetParent(carrier.transform, false);
-            var storage = CargoStorageUI.instance ? CargoStorageUI.instance : new GameObject("cargo storage ui").AddComponent<CargoStorageUI>();
-            storage.OpenUI(carrier, dude);
-            return carrier;
+            Refs.observerMirror.transform.position = dude.position;
+            CargoStorageUI.instance.OpenUI(CargoCarrier.carriers[port], dude);
+            return CargoCarrier.carriers[port];
         }
 
         /// <summary>
         /// Runs test with the book open on 100000 crowns at Sand Port, its cart hired and the cart box
-        /// ticked, the game's cargo carriable; puts the cart and the cargo back after.
+        /// ticked, the game's cargo carriable; empties the cart and puts the cargo back after.
         /// </summary>
         static void WithCart(Action<IslandMarket, EconomyUI, CargoCarrier> test)
         {
@@ -250,21 +219,22 @@ namespace EconomyOverhaul.Tests
                 UnityEngine.Object.DestroyImmediate(prefab.itemRigidbodyC);
                 prefab.itemRigidbodyC = null;
                 prefab.amount = 0;
+                carrier.cargo.Clear();
                 CargoStorageUI.instance.CloseUI();
                 EconomyUI.instance.CloseUI();
-                UnityEngine.Object.DestroyImmediate(carrier.gameObject);
+                UnityEngine.Object.DestroyImmediate(Refs.observerMirror);
                 Refs.observerMirror = mirror;
             }
         }
 
-        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee, and sells from it at 20x.
+        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee (20 a crate of 10), and sells from it at 20x.
         [Fact]
         public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
         {
             WithCart((market, ui, carrier) =>
             {
                 TradeBatch quote = BulkTrade.Quote(ui, TradeAction.Buy, 10);
-                Assert.Equal(10 * 10 * 10, quote.CartFee);
+                Assert.Equal(10 * 20 * 10, quote.CartFee);
                 WithShift(ui.BuyGood);
                 Assert.Equal(10, carrier.cargo.Count);
                 Assert.Equal(100000 - quote.Total - quote.CartFee, PlayerGold.currency[0]);
@@ -272,7 +242,7 @@ namespace EconomyOverhaul.Tests
                 market.currentSupply[Good] = 100;
                 int before = PlayerGold.currency[0];
                 quote = BulkTrade.Quote(ui, TradeAction.Sell, 10);
-                Assert.Equal(10 * 10 * 20, quote.CartCharge);
+                Assert.Equal(10 * 20 * 20, quote.CartCharge);
                 WithShift(ui.SellGood);
                 Assert.Empty(carrier.cargo);
                 Assert.Equal(before + quote.Payout - quote.CartCharge, PlayerGold.currency[0]);
@@ -374,7 +344,7 @@ namespace EconomyOverhaul.Tests
             mission.missionIndex = 2;
             int before = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Length;
             Port.ports[SandPort].SpawnGoods(mission);
-            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>().missionIndex == 2).ToArray();
+            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>()?.missionIndex == 2).ToArray();
             Assert.Equal(3, crates.Length);
             Assert.Equal(before + 3, UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Length);
             var area = market.GetWarehouseArea().GetComponent<BoxCollider>().bounds;
@@ -402,7 +372,7 @@ namespace EconomyOverhaul.Tests
             var mission = new Mission(Port.ports[StonePort], Port.ports[SandPort], PrefabsDirectory.instance.GetGood(Good).gameObject, 2, 200, 1, 0, GameState.day + 10);
             mission.missionIndex = 3;
             Port.ports[StonePort].SpawnGoods(mission);
-            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>().missionIndex == 3).ToArray();
+            var crates = UnityEngine.Object.FindObjectsOfType<ShipItemCrate>().Where(c => c.GetComponent<Good>()?.missionIndex == 3).ToArray();
             Assert.Equal(2, crates.Length);
             Assert.Contains(PluginHost.Log, l => l.Contains("Mission crates at port 4: room for 0 of 2"));
             foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);

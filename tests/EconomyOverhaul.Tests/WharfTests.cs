@@ -67,11 +67,6 @@ namespace EconomyOverhaul.Tests
         public void TheWharfYardMakesHullCleaningAndRepairFree()
         {
             var w = Wharf();
-            if (!ShipyardUI.instance)
-            {
-                var ui = new GameObject("shipyard UI").AddComponent<ShipyardUI>();
-                ui.shipyardOrderText = new GameObject("order text").AddComponent<ShipyardOrderText>();
-            }
             var yard = w.Yard;
             HarmonyLib.Traverse.Create(yard).Field("hullCleaningPrice").SetValue(40);
             HarmonyLib.Traverse.Create(yard).Field("repairPrice").SetValue(60);

@@ -318,7 +318,18 @@ namespace EconomyOverhaul.Tests
             Assert.False(WoodPallets.Riding(crate));
         }
 
-        /// <summary>An island's scenery scene loaded beside the main one: its scenery root with the shipyard's keeper, and a shop area.</summary>
+        /// <summary>Island 1's scene loaded afresh, as the player comes back to the island (it holds the shipyard the
+        /// vendors know as Gold Rock City's); its scenery root, after the frames that set up its stock.</summary>
+        static Transform IslandOne()
+        {
+            SceneManager.UnloadScene(1);
+            StandInWorld.LoadIsland(1);
+            PluginHost.Frames(3, 1f);
+            return SceneManager.GetSceneByBuildIndex(1).GetRootGameObjects().Single(r => r.GetComponent<IslandSceneryScene>()).transform;
+        }
+
+        /// <summary>Another island's scenery scene, of a shipyard the stand-in world has none like, loaded beside the main
+        /// one: its scenery root with the shipyard's keeper, and shop areas or shopkeepers.</summary>
         static Transform SceneryScene(int buildIndex, string shipyardKeeper, params string[] others)
         {
             while (SceneManager.sceneCountInBuildSettings <= buildIndex)
@@ -345,22 +356,17 @@ namespace EconomyOverhaul.Tests
         public void TheShipyardSceneGetsAWoodStockAndAKeeperOfItsOwn()
         {
             PluginHost.NewGame();
-            var root = SceneryScene(1, "shipyardkeeper (11)", "shopkeeper (tools)", "shop area");
-            try
-            {
-                PluginHost.Frames(3, 1f);
+            var root = IslandOne();
 
-                Assert.Contains("Info: Wood vendor at Gold Rock City: 8 pallets, 12 plank bundles, 9 pole bundles.", PluginHost.Log);
-                Assert.Equal(8, Stock(root, WoodPallets.Template));
-                Assert.Equal(12, Stock(root, WoodPlanks.BundleTemplate));
-                Assert.Equal(9, Stock(root, WoodPoles.BundleTemplate));
-                var area = root.Find(WoodVendors.AreaName).GetComponent<ShopArea>();
-                var vendor = root.Find(WoodVendors.VendorName).GetComponent<Shopkeeper>();
-                Assert.Same(vendor, area.GetShopkeeper());
-                var bundle = Object.FindObjectsOfType<ShipItem>().First(i => WoodPlanks.IsBundle(i) && !i.sold);
-                Assert.True(vendor.GetLocalPrice(bundle) > 0);   // a share of lumber's price at the market
-            }
-            finally { SceneManager.UnloadScene(1); }
+            Assert.Contains("Info: Wood vendor at Gold Rock City: 8 pallets, 12 plank bundles, 9 pole bundles.", PluginHost.Log);
+            Assert.Equal(8, Stock(root, WoodPallets.Template));
+            Assert.Equal(12, Stock(root, WoodPlanks.BundleTemplate));
+            Assert.Equal(9, Stock(root, WoodPoles.BundleTemplate));
+            var area = root.Find(WoodVendors.AreaName).GetComponent<ShopArea>();
+            var vendor = root.Find(WoodVendors.VendorName).GetComponent<Shopkeeper>();
+            Assert.Same(vendor, area.GetShopkeeper());
+            var bundle = Object.FindObjectsOfType<ShipItem>().First(i => WoodPlanks.IsBundle(i) && !i.sold);
+            Assert.True(vendor.GetLocalPrice(bundle) > 0);   // a share of lumber's price at the market
         }
 
         [Fact]
@@ -387,23 +393,11 @@ namespace EconomyOverhaul.Tests
         public void AShopThatSellsOakumSellsACanvasPackBesideIt()
         {
             PluginHost.NewGame();
-            var root = SceneryScene(5, "shopkeeper", "shop area");
-            try
-            {
-                var area = root.Find("shop area").GetComponent<ShopArea>();
-                var oakum = new GameObject("oakum slot").AddComponent<ShopItemSpawner>();
-                oakum.transform.SetParent(area.transform, false);
-                // The oakum prefab, inactive as prefabs are, in the scene so it goes with it.
-                oakum.itemPrefab = new GameObject("oakum").AddComponent<ShipItemOakum>().gameObject;
-                oakum.itemPrefab.SetActive(false);
-                oakum.itemPrefab.transform.SetParent(root, false);
-                PluginHost.Frames(3, 1f);
+            var oakum = IslandOne().GetComponentsInChildren<ShopItemSpawner>().Single(s => (bool)s.itemPrefab.GetComponent<ShipItemOakum>());
 
-                var pack = area.itemsForSale.Single(Tarps.IsPack);
-                Assert.False(pack.sold);
-                Assert.Equal(0.3f, Vector3.Distance(oakum.transform.position, pack.transform.position), 2);
-            }
-            finally { SceneManager.UnloadScene(5); }
+            var pack = oakum.GetComponentInParent<ShopArea>().itemsForSale.Single(Tarps.IsPack);
+            Assert.False(pack.sold);
+            Assert.Equal(0.3f, Vector3.Distance(oakum.transform.position, pack.transform.position), 2);
         }
 
         [Fact]
