@@ -145,9 +145,15 @@ public static partial class StandInWorld
         keeper.drinkButton.transform.Find("bg+trigger").gameObject.AddComponent<GPButtonInterface>();
     }
 
-    /// <summary>A lot's sale sign beside it: the board with its price and the buy button.</summary>
+    /// <summary>A lot's sale sign beside it: the board with its price and the buy button; a ship's boarding ladder.</summary>
     static void Sign(PurchasableBoat lot)
     {
+        if (!lot.isHouse)
+        {
+            var ladder = Part("ladder", lot.transform).AddComponent<BoatLadder>();
+            ladder.GetComponent<MeshFilter>().sharedMesh.name = "ladder";
+            ladder.GetComponent<MeshRenderer>().sharedMaterial.name = "wood4";
+        }
         var sign = Part("purchase UI", lot.transform);
         sign.transform.localPosition = new Vector3(8, 2, 0);
         Make(typeof(TextMesh), "text (price)", sign.transform);
@@ -157,7 +163,7 @@ public static partial class StandInWorld
 
     static ShipItemOakum oakum;
 
-    /// <summary>Each island: its horizon, a mooring cleat, its cart carrier (none where a house's office adds one,
+    /// <summary>Each island: its horizon, the list of parts it hides while the player is far, a mooring cleat, its cart carrier (none where a house's office adds one,
     /// houses.csv cart "add"), and its scenery loaded. The shops' oakum is a prefab beside the others.</summary>
     static void Islands(List<string[]> ports, GameObject prefabs)
     {
@@ -172,6 +178,7 @@ public static partial class StandInWorld
             var horizon = island.gameObject.AddComponent<IslandHorizon>();
             horizon.islandIndex = index;
             horizon.economy = port.island;
+            island.gameObject.AddComponent<IslandPerformanceSwitcher>();
             var cleat = Part("cleat", island).AddComponent<GPButtonDockMooring>();
             cleat.transform.localPosition = new Vector3(0, 1, -20);
             cleat.spring = cleat.gameObject.AddComponent<SpringJoint>();
@@ -197,7 +204,8 @@ public static partial class StandInWorld
     /// <summary>Loads an island's scenery as the game does when the player comes near, in the island's scene at the
     /// build index of its number (the hub's lies in the main scene): a shop that sells oakum, the cart carrier's man
     /// with his cart, in island 1's scene the shipyard whose keeper the wood vendors look for, and in a wharf's
-    /// island (wharves.csv) the dock its piece is copied from, a deck 4 m square whose top is at its pivot.</summary>
+    /// island (wharves.csv) the dock its piece and lamp are copied from (a deck 4 m square whose top is at its pivot,
+    /// and a street lamp with its manager).</summary>
     public static void LoadIsland(int index)
     {
         var port = Port.ports.First(p => p.transform.parent.GetComponent<IslandHorizon>().islandIndex == index);
@@ -233,6 +241,10 @@ public static partial class StandInWorld
             var deck = Part(piece[1], dock.transform).GetComponent<BoxCollider>();
             deck.center = new Vector3(0, -0.5f, 0);
             deck.size = new Vector3(4, 1, 4);
+            var lamp = Part(row[5].Split('/')[1], dock.transform).AddComponent<IslandStreetlight>();
+            lamp.offMat = Paint();
+            Set(lamp, "onMat", Paint());
+            Set(dock.AddComponent<IslandStreetlightsManager>(), "streetlights", new List<IslandStreetlight> { lamp });
         }
     }
 
