@@ -1,7 +1,8 @@
 // The stand-in world's scene parts (the rest of the world is in StandInWorld.cs): the game's screens under the
-// UI canvas, each port's clerk with his desk and its tavern's rumour seller, each lot's sale sign, each island's
-// horizon, cleat, cart carrier and scenery scene (its shop, the shipyard the wood vendors stand by, a wharf's dock),
-// and the game's other interfaces. The parts the plug-in looks up by name carry the names it looks for.
+// UI canvas, each port's clerk with his desk and its tavern's rumour seller, each lot's sale sign (and a ship's
+// ladder), each island's horizon, cleat, cart carrier and scenery scene (its shop, the shipyard the wood vendors
+// stand by, a wharf's dock), and the game's other interfaces. The parts the plug-in looks up by name carry the
+// names it looks for.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -145,12 +146,14 @@ public static partial class StandInWorld
         keeper.drinkButton.transform.Find("bg+trigger").gameObject.AddComponent<GPButtonInterface>();
     }
 
-    /// <summary>A lot's sale sign beside it: the board with its price and the buy button; a ship's boarding ladder.</summary>
-    static void Sign(PurchasableBoat lot)
+    /// <summary>A lot's sale sign beside it (the board with its price and the buy button) and a ship's boarding ladder,
+    /// both off the market's floor.</summary>
+    static void Fittings(PurchasableBoat lot)
     {
         if (!lot.isHouse)
         {
             var ladder = Part("ladder", lot.transform).AddComponent<BoatLadder>();
+            ladder.transform.localPosition = new Vector3(-8, 1, 0);
             ladder.GetComponent<MeshFilter>().sharedMesh.name = "ladder";
             ladder.GetComponent<MeshRenderer>().sharedMaterial.name = "wood4";
         }
@@ -163,8 +166,9 @@ public static partial class StandInWorld
 
     static ShipItemOakum oakum;
 
-    /// <summary>Each island: its horizon, the list of parts it hides while the player is far, a mooring cleat, its cart carrier (none where a house's office adds one,
-    /// houses.csv cart "add"), and its scenery loaded. The shops' oakum is a prefab beside the others.</summary>
+    /// <summary>Each island: its horizon, the list of parts it hides while the player is far, a mooring cleat, its cart
+    /// carrier (none where a house's office adds one, houses.csv cart "add"), and its scenery loaded. The shops' oakum
+    /// is a prefab beside the others.</summary>
     static void Islands(List<string[]> ports, GameObject prefabs)
     {
         oakum = Part("oakum", prefabs.transform).AddComponent<ShipItemOakum>();

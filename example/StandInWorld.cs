@@ -125,7 +125,7 @@ public static partial class StandInWorld
         foreach (var row in Table("houses.csv"))
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
 
-        foreach (var lot in UnityEngine.Object.FindObjectsOfType<PurchasableBoat>()) Sign(lot);
+        foreach (var lot in UnityEngine.Object.FindObjectsOfType<PurchasableBoat>()) Fittings(lot);
         Islands(ports, holder);
         Interfaces();
 
