@@ -30,7 +30,6 @@ namespace EconomyOverhaul.Tests
             Paths.BepInExRootPath = Path.Combine(Path.GetTempPath(), "EconomyOverhaul-tests", Guid.NewGuid().ToString("N"));
             EngineLoop.Reset();
             BepInEx.Logging.Logger.Listeners.Add(e => Log.Add(e.Level + ": " + e.Data));
-            StandInWorld.Build();
             // The loader loads the other mods' assemblies and starts their plug-ins on its object before it starts the
             // plug-in, which looks their classes up by name and their plug-ins up in its registry.
             var mods = System.Reflection.Assembly.Load("OtherMods");
@@ -38,6 +37,8 @@ namespace EconomyOverhaul.Tests
             host = new GameObject("BepInEx_Manager");
             foreach (var mod in mods.GetTypes()) if (mod.IsSubclassOf(typeof(BaseUnityPlugin))) host.AddComponent(mod);
             host.AddComponent<Plugin>();
+            // The game loads its scene after the loader has started the plug-ins, so the world's parts wake patched.
+            StandInWorld.Build();
             EngineLoop.Frames(3);
             StartLog = new List<string>(Log);
         }
