@@ -348,9 +348,9 @@ namespace EconomyOverhaul.Tests
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
 
-        // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House) gets one added
-        // while its cart contract is bought and loses it when the office closes; a stored item of that
-        // carrier, loading with a save, makes it again.
+        // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House), converted by its own
+        // office's sign, gets one added while its cart contract is bought and loses it when the office closes; a
+        // stored item of that carrier, loading with a save, makes it again.
         [Fact]
         public void AnIslandWithoutACartCarrierGetsOneAddedWithTheCartContract()
         {
@@ -359,9 +359,14 @@ namespace EconomyOverhaul.Tests
             try
             {
                 Pledges.Find(reed).Purchase();
-                Assert.True(Office.Convert(reed));
+                Camera.main.transform.position = Pledges.Find(reed).transform.position + new Vector3(0, 2, -10);
+                PluginHost.Frames(70);
+                Transform ReedPart(string name) => OfficeSites.Site(reed).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
+                Press(ReedPart("trade office sign"));
+                Assert.True(Office.IsOffice(reed));
                 foreach (var u in new[] { OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Cart }) Assert.True(Office.Buy(reed, u), Office.UpgradeRefusal(reed, u));
                 PluginHost.Frames(70);
+                Assert.All(new[] { "table", "paper", "chest", "clerk" }, part => Assert.True(ReedPart("trade office " + part), part));
                 int island = OfficeCarts.IslandOf(reed);
                 var carrier = OfficeCarts.Carrier(island);
                 Assert.True(carrier);
