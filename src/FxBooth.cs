@@ -5,8 +5,8 @@ namespace EconomyOverhaul;
 
 /// <summary>
 /// The exchange booth's own logic, one per CurrencyExchangeUI: the player gives the wallet's
-/// currency for the booth port's (gold where they are the same), at the smoothed rates less the
-/// booth's fee. A box with an office treasury charges no fee. requested is the amount asked for,
+/// currency for the booth port's (gold where they are the same), or what the booth's currency
+/// tiles choose instead, at the smoothed rates less the booth's fee. A box with an office treasury charges no fee. requested is the amount asked for,
 /// to give or, after a buy-side change, to receive.
 /// </summary>
 internal sealed class FxBooth : MonoBehaviour
@@ -39,6 +39,9 @@ internal sealed class FxBooth : MonoBehaviour
         sold = GameState.currentCurrency;
         bought = market ? Fx.Currency(market) : FxRules.GoldCurrency;
         if (bought == sold) bought = sold == FxRules.GoldCurrency ? Rules.RegionCurrency(0) : FxRules.GoldCurrency;
+        // The booth's currency tiles start on these and then choose.
+        ui.sellCurrency = sold;
+        ui.buyCurrency = bought;
         requested = 0;
         requestBuy = false;
         Refresh();
@@ -55,6 +58,8 @@ internal sealed class FxBooth : MonoBehaviour
     internal void Refresh()
     {
         if (!World.Ready) return;
+        sold = ui.sellCurrency;
+        bought = ui.buyCurrency;
         FxState s = Fx.State;
         exchange = Rules.FlatExchange(s.smooth, s.rates, sold, bought, requested, requestBuy);
         if (exchange.Valid && !feeFree)

@@ -18,6 +18,8 @@ internal static class FxBoothLocationPatch
         PortDude dude = __instance.GetComponentInParent<PortDude>();
         Port port = dude && Port.ports != null ? Port.ports.FirstOrDefault(p => p && p.GetDude() == dude) : null;
         if (!port) port = __instance.GetComponentInParent<Port>();
+        // An office's treasury chest stands at its house's port.
+        if (!port && OfficeBox.Opening) port = Office.PortOf(OfficeBox.HouseOf(OfficeBox.Opening));
         Location = port ? port.portIndex : (int?)null;
     }
 

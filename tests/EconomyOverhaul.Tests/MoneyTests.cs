@@ -181,6 +181,22 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(95, PlayerGold.currency[Gold]);
         }
 
+        // J10: the booth's currency tiles choose what is given and what is received: 100 shells for marks.
+        [Fact]
+        public void BoothTilesChooseTheCurrencies()
+        {
+            PluginHost.NewGame();
+            GameState.currentCurrency = 0;
+            Wallet(0, 1000);
+            Chest(SandPort).OnActivate();
+            var ui = CurrencyExchangeUI.instance;
+            ui.transform.Find("button give currency (1)").GetComponent<CurrencyExchangeUIButton>().OnActivate();
+            ui.transform.Find("button take currency (2)").GetComponent<CurrencyExchangeUIButton>().OnActivate();
+            ui.ChangeSellAmount(100);
+            ui.ConfirmExchange();
+            Assert.Equal(new[] { 0, 900, 95 }, PlayerGold.currency.Take(3));
+        }
+
         // J10: the fee falls with the booth account's level (5% at 0, 1% at 10), and the Chronos booth charges half.
         [Theory]
         [InlineData(SandPort, 0, 95)]
