@@ -140,15 +140,7 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             Port[] before = Port.ports;
-            var go = new GameObject("Bottleneck Is.");
-            go.SetActive(false);
-            var port = go.AddComponent<Port>();
-            port.portIndex = BottleneckCompatibility.PortId;
-            port.region = PortRegion.emerald;
-            var market = go.AddComponent<IslandMarket>();
-            market.production = new float[65];
-            market.currentSupply = new float[World.Market(1).currentSupply.Length];
-            market.currentPlayerGoods = new int[market.currentSupply.Length];
+            var go = MarketTests.BottleneckPort().gameObject;
             try
             {
                 go.SetActive(true);

@@ -82,6 +82,22 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(factor, Rules.FlowFactor(supply, production, 100, capped, limit), 6);
         }
 
+        /// <summary>The Bottleneck mod's island port (not yet awake): its market holds the goods of this world; the
+        /// port is known by the longer production list of the game it comes from.</summary>
+        internal static IslandMarket BottleneckPort()
+        {
+            var go = new GameObject("Bottleneck Is.");
+            go.SetActive(false);
+            var port = go.AddComponent<Port>();
+            port.portIndex = BottleneckCompatibility.PortId;
+            port.region = PortRegion.emerald;
+            var market = go.AddComponent<IslandMarket>();
+            market.production = new float[65];
+            market.currentSupply = new float[World.Market(1).currentSupply.Length];
+            market.currentPlayerGoods = new int[market.currentSupply.Length];
+            return market;
+        }
+
         // J02: the Bottleneck port is found by index, region and name; while it matches it is
         // active, its pack (data/packs.bottleneck) is live and the port is managed from the pack's
         // rows, and it is in its region's tab exactly once; when it no longer matches, the pack
@@ -91,18 +107,9 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             Port[] before = Port.ports;
-            var go = new GameObject("Bottleneck Is.");
-            go.SetActive(false);
-            var port = go.AddComponent<Port>();
-            port.portIndex = BottleneckCompatibility.PortId;
-            port.region = PortRegion.emerald;
-            var market = go.AddComponent<IslandMarket>();
-            market.production = new float[65];
+            var market = BottleneckPort();
+            var go = market.gameObject;
             market.production[1] = 2;
-            // Its market holds the goods of this world; the port is known by the longer production
-            // list of the game it comes from.
-            market.currentSupply = new float[World.Market(1).currentSupply.Length];
-            market.currentPlayerGoods = new int[market.currentSupply.Length];
             market.econCycleDuration = 5;
             market.goodsSoftCapOverride = 30;
             try
