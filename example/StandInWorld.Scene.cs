@@ -31,7 +31,7 @@ public static partial class StandInWorld
     }
 
     /// <summary>The mission log book ("mission UI"): the rows of the current missions, five a page, with the page
-    /// buttons and the local and world tabs among them, and the details sheet with its labels, values, map and accept
+    /// buttons (back, previous, next) and the local and world tabs among them, and the details sheet with its labels, values, map and accept
     /// button. Its labels are written in Architect, its values in Kaushan.</summary>
     static void MissionBook(Transform canvas)
     {
@@ -45,12 +45,16 @@ public static partial class StandInWorld
             pages.SetParent(rows, false);
             foreach (var button in new[] { "back", "previous", "next", "local", "world" }) Button("mission button (" + button + ")", pages);
             Make(typeof(TextMesh), "text (page count)", pages);
+            // Back leaves the port's board; previous and next turn its pages.
+            foreach (var (button, step) in new[] { ("back", 0), ("previous", -1), ("next", 1) })
+                Set(pages.Find("mission button (" + button + ")/bg+trigger").gameObject.AddComponent<GPButtonMissionListPage>(), "step", step);
             foreach (var list in new[] { "local", "world" })
             {
                 var tab = pages.Find("mission button (" + list + ")/bg+trigger").gameObject.AddComponent<GPButtonMissionListWorld>();
                 tab.activeMat = Paint();
                 tab.inactiveMat = Paint();
-                if (list == "local") Set(log, "localButton", tab);
+                Set(tab, "world", list == "world");
+                Set(log, list + "Button", tab);
             }
             var sheet = Part("mission_details_UI_bg", log.transform);
             var page = sheet.AddComponent<MissionDetailsUI>();

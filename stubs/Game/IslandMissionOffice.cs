@@ -78,6 +78,7 @@ public class IslandMissionOffice : MonoBehaviour
         }
         missions = PruneNoSupplyMissions(missions);
         missions.Sort((a, b) => b.pricePerKm.CompareTo(a.pricePerKm));
+        origin.SetMissonCount(missions.Count);
         int first = page * missionsPerPage;
         if (first >= missions.Count) return new Mission[0];
         return missions.GetRange(first, Mathf.Min(missionsPerPage, missions.Count - first)).ToArray();

@@ -17,9 +17,11 @@ public class MissionListUI : MonoBehaviour
     [SerializeField] private GameObject currentMissionsUI;
     [SerializeField] private GameObject reputationUI;
     [SerializeField] private GPButtonMissionListWorld localButton;
+    [SerializeField] private GPButtonMissionListWorld worldButton;
     [SerializeField] private GPButtonLogMode[] logModeButtons;
     private PortDude currentPortDude;
     private int currentPage;
+    private bool world;
     private bool menuActive;
 
     private void Awake()
@@ -34,22 +36,49 @@ public class MissionListUI : MonoBehaviour
         if (!active) currentPortDude = null;
     }
 
+    /// <summary>Opens the board's first page afresh.</summary>
     public void ResetPage()
     {
         currentPage = 0;
+        ShowPage();
+    }
+
+    /// <summary>Turns the board's page by step (the previous and next buttons), within its first and last page:
+    /// the port's mission count over the office's missions a page.</summary>
+    public void TurnPage(int step)
+    {
+        Port port = currentPortDude ? currentPortDude.GetPort() : null;
+        IslandMissionOffice office = port ? port.GetComponent<IslandMissionOffice>() : null;
+        int page = currentPage + step;
+        if (!office || page < 0 || page * office.missionsPerPage >= port.GetMissionCount()) return;
+        currentPage = page;
+        ShowPage();
+    }
+
+    /// <summary>Shows the local or the world board (its tabs), lit on the chosen one, from its first page.</summary>
+    public void ShowWorldMissions(bool showWorld)
+    {
+        world = showWorld;
+        if (localButton) localButton.SetTabActive(!world);
+        if (worldButton) worldButton.SetTabActive(world);
+        ResetPage();
+    }
+
+    private void ShowPage()
+    {
+        Port port = currentPortDude ? currentPortDude.GetPort() : null;
+        if (port) port.GetMissions(currentPage, world);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnablePortMissionUI(PortDude dude)
     {
         currentPortDude = dude;
-        ResetPage();
         SetMenuActive(true);
         if (portWelcome) portWelcome.SetActive(true);
         if (list) list.SetActive(true);
         if (pageButtons) pageButtons.SetActive(true);
         if (details) details.SetActive(false);
-        Port port = dude ? dude.GetPort() : null;
-        if (port) port.GetMissions(currentPage, false);
+        ShowWorldMissions(false);
     }
 }

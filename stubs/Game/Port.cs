@@ -41,6 +41,9 @@ public class Port : MonoBehaviour
 
     public void SetMissonCount(int count) { missionCount = count; }
 
+    /// <summary>The missions the port's board holds, over all its pages.</summary>
+    public int GetMissionCount() { return missionCount; }
+
     /// <summary>Spawns the mission's goods at the port, one after another, and registers them to the mission.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnGoods(Mission mission)

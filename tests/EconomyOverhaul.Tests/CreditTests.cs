@@ -116,6 +116,8 @@ namespace EconomyOverhaul.Tests
             Assert.Contains(World.State.seized, s => s.pledge == loan.pledge);
             Assert.False(ship.isPurchased());
             Assert.True(ForcedMove.Busy);
+            PluginHost.Frames(2);
+            Assert.Equal(ForcedMove.BlackScreen, Sleep.instance.recoveryText.text);
             PluginHost.Frames(120);
             Assert.False(ForcedMove.Busy);
             Assert.Empty(EngineLoop.Errors);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using EconomyOverhaul;
 using HarmonyLib;
@@ -127,17 +128,18 @@ namespace EconomyOverhaul.Tests
             var board = BoardUI.Instance;
             Assert.Equal("Sort: Gold per mile", board.SortDrop.headText.text);
             Assert.Equal("Region: All regions", board.RegionDrop.headText.text);
-            Port.ports[PortIndex].GetMissions(0, true);
-            var perMile = ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).Select(m => m.totalPrice).ToList();
+            // The world board's first page, as its tab shows it (every island of another region lies over 140 away).
+            MissionListUI.instance.GetComponentsInChildren<GPButtonMissionListWorld>().Single(t => t.transform.parent.name == "mission button (world)").OnActivate();
+            List<Mission> Shown() => ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
+            var perMile = Shown().Select(m => m.totalPrice).ToList();
             Assert.NotEqual(perMile.OrderByDescending(p => p), perMile);
             try
             {
                 board.Click(true, (int)Rules.BoardSort.Gold);
                 Assert.Equal(Rules.BoardSort.Gold, Board.Sort);
                 Assert.Equal("Sort: Gold reward", board.SortDrop.headText.text);
-                // The world board's first page, as its tab shows it (every island of another region lies over 140 away).
-                Port.ports[PortIndex].GetMissions(0, true);
-                var shown = ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
+                // The pick remade the page the book shows.
+                var shown = Shown();
                 Assert.NotEmpty(shown);
                 Assert.Equal(shown.OrderByDescending(m => m.totalPrice).Select(m => m.totalPrice), shown.Select(m => m.totalPrice));
             }
