@@ -140,15 +140,14 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             Port[] before = Port.ports;
-            var go = MarketTests.BottleneckPort().gameObject;
             try
             {
-                go.SetActive(true);
+                MarketTests.Bottleneck.AddIsland();
                 PluginHost.Frames(40);
                 var lying = World.State.fleet.Where(b => b.network.Contains(BottleneckCompatibility.PortId)).ToList();
                 Assert.NotEmpty(lying);
                 foreach (var b in lying) { b.origin = BottleneckCompatibility.PortId; b.destination = -1; b.remaining = 1e9; }
-                UnityEngine.Object.DestroyImmediate(go);
+                MarketTests.Bottleneck.RemoveIsland();
                 PluginHost.Frames(40);
                 foreach (var b in lying) b.remaining = 0;
                 PluginHost.Frames(1);
@@ -157,7 +156,7 @@ namespace EconomyOverhaul.Tests
             }
             finally
             {
-                if (go) UnityEngine.Object.DestroyImmediate(go);
+                MarketTests.Bottleneck.RemoveIsland();
                 Port.ports = before;
                 PluginHost.Frames(40);
             }

@@ -82,21 +82,8 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(factor, Rules.FlowFactor(supply, production, 100, capped, limit), 6);
         }
 
-        /// <summary>The Bottleneck mod's island port (not yet awake): its market holds the goods of this world; the
-        /// port is known by the longer production list of the game it comes from.</summary>
-        internal static IslandMarket BottleneckPort()
-        {
-            var go = new GameObject("Bottleneck Is.");
-            go.SetActive(false);
-            var port = go.AddComponent<Port>();
-            port.portIndex = BottleneckCompatibility.PortId;
-            port.region = PortRegion.emerald;
-            var market = go.AddComponent<IslandMarket>();
-            market.production = new float[65];
-            market.currentSupply = new float[World.Market(1).currentSupply.Length];
-            market.currentPlayerGoods = new int[market.currentSupply.Length];
-            return market;
-        }
+        /// <summary>The Bottleneck Island mod's plug-in, which adds its island with its port and takes it away.</summary>
+        internal static BottleneckIsland.BottleneckIslandPlugin Bottleneck => BepInEx.Bootstrap.Chainloader.Plugins.OfType<BottleneckIsland.BottleneckIslandPlugin>().Single();
 
         // J02: the Bottleneck port is found by index, region and name; while it matches it is
         // active, its pack (data/packs.bottleneck) is live and the port is managed from the pack's
@@ -107,14 +94,10 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             Port[] before = Port.ports;
-            var market = BottleneckPort();
+            var market = Bottleneck.AddIsland();
             var go = market.gameObject;
-            market.production[1] = 2;
-            market.econCycleDuration = 5;
-            market.goodsSoftCapOverride = 30;
             try
             {
-                go.SetActive(true);
                 PluginHost.Frames(40);
                 Assert.True(BottleneckCompatibility.Active);
                 Assert.True(Supply.Contains(BottleneckCompatibility.PortId));
@@ -128,16 +111,17 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(40);
                 Assert.False(BottleneckCompatibility.Active);
                 Assert.False(Supply.Contains(BottleneckCompatibility.PortId));
-                Assert.Equal(2f, market.production[1]);
-                Assert.Equal(5f, market.econCycleDuration);
-                Assert.Equal(30f, market.goodsSoftCapOverride);
+                // The mod's market sets none of its own.
+                Assert.Equal(0f, market.production[1]);
+                Assert.Equal(0f, market.econCycleDuration);
+                Assert.Equal(0f, market.goodsSoftCapOverride);
                 EconomyUI.instance.InitializeRegionIslands();
                 Assert.DoesNotContain(BottleneckCompatibility.PortId, Fields.Get<int[][]>(EconomyUI.instance, "bookmarkIslands")[1]);
                 Assert.Empty(EngineLoop.Errors);
             }
             finally
             {
-                UnityEngine.Object.DestroyImmediate(go);
+                Bottleneck.RemoveIsland();
                 Port.ports = before;
                 PluginHost.Frames(40);
             }

@@ -291,6 +291,10 @@ namespace EconomyOverhaul.Tests
             OfficeSpots.TryGet(House, OfficePart.Drop, out var drop);
             Assert.True((bought.transform.position - Office.IslandRoot(House).TransformPoint(drop.Position)).magnitude < 1.5f);
             Assert.Equal("Not enough " + PlayerGold.GetCurrencyName(coin), OfficeItems.Refusal(House, lantern));
+            // The Modded tab lists Sail Damage's sailcloth.
+            OfficeItemsPage.Open(House, 2);
+            Assert.Contains(OfficeItemsPage.Instance.GetComponentsInChildren<TextMesh>(true), t => t.text.StartsWith("sailcloth"));
+            OfficeItemsPage.Close();
             Office.Quit(House);
             Assert.Equal("Not available", OfficeItems.Refusal(House, lantern));
         }

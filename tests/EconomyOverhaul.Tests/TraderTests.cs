@@ -9,9 +9,24 @@ using Xunit;
 namespace EconomyOverhaul.Tests
 {
     /// <summary>The visible traders (J40) on the stand-in world, whose islands lie at the shipped map's places,
-    /// so they sail the shipped lanes; a moved island has the lanes rebuilt around it (J43).</summary>
-    public class TraderTests
+    /// so they sail the shipped lanes; where Scrambled Seas scatters the islands the lanes are rebuilt around them (J43).</summary>
+    public class TraderTests : System.IDisposable
     {
+        /// <summary>The islands' places in the world; Scrambled Seas' start routine scatters them, and they go back
+        /// after the test.</summary>
+        readonly Vector3[] islandsAt;
+
+        public TraderTests()
+        {
+            PluginHost.Start();
+            islandsAt = Refs.islands.Select(t => t.localPosition).ToArray();
+        }
+
+        public void Dispose()
+        {
+            for (int i = 0; i < islandsAt.Length; i++) Refs.islands[i].localPosition = islandsAt[i];
+        }
+
         /// <summary>The player's eyes, where the traders are drawn around.</summary>
         static void Stand(Vector3 at)
         {
@@ -76,22 +91,16 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
-        public void OnAMovedMapTheLanesAreRebuiltAroundTheIslands()
+        public void OnAMapScrambledSeasScattersTheLanesAreRebuiltAroundTheIslands()
         {
             PluginHost.NewGame();
             Stand(Port.ports[4].transform.position);
-            var island = Refs.islands[4];
-            var was = island.localPosition;
-            try
-            {
-                island.localPosition = was + new Vector3(400, 0, 0);
-                PluginHost.NewGame();
-                Assert.True(Until(() => LaneMap.Scrambled != null));
-                Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Visible traders: the routes for this map are ready"));
-                // Port 4's harbour moved with its island.
-                Assert.Equal(LaneMap.VanillaHarbours[4].Approach.x + 400, LaneMap.HarbourOf(4).Approach.x, 0);
-            }
-            finally { island.localPosition = was; }
+            StandInWorld.StartMenu.StartNewGame();
+            StandInWorld.StartMenu.StartCoroutine(ScrambledSeas.Patches.StartNewGamePatch.MovePlayerToStartPos(StandInWorld.StartMenu));
+            Assert.True(Until(() => LaneMap.Scrambled != null));
+            Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Visible traders: the routes for this map are ready"));
+            // Port 4's harbour moved with its island.
+            Assert.Equal(LaneMap.VanillaHarbours[4].Approach.x + Refs.islands[4].localPosition.x - islandsAt[4].x, LaneMap.HarbourOf(4).Approach.x, 0);
             Assert.Empty(EngineLoop.Errors);
         }
 
