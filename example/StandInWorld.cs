@@ -132,6 +132,7 @@ public static partial class StandInWorld
         foreach (var lot in UnityEngine.Object.FindObjectsOfType<PurchasableBoat>()) Fittings(lot);
         Islands(ports, holder);
         Interfaces();
+        Yards(ports);
 
         // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there.
         var sets = regions.Select((_, region) =>

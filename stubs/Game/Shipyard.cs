@@ -35,11 +35,23 @@ public class Shipyard : MonoBehaviour
         return boatsInTrigger.Count > 0 ? boatsInTrigger[0] : null;
     }
 
+    /// <summary>Takes a boat in and prices her work in the region's coin: on a base of 3.5 times her price in gold,
+    /// cleaning 2.25 times the base, repair a tenth of it for each unit of her hull's capacity that is damaged.</summary>
     public void ReceiveBoat(GameObject boat)
     {
         if (!boatsInTrigger.Contains(boat)) boatsInTrigger.Add(boat);
         if (editedShipPosition) boat.transform.SetPositionAndRotation(editedShipPosition.position, editedShipPosition.rotation);
         GameState.currentShipyard = this;
+        PurchasableBoat lot = boat.GetComponent<PurchasableBoat>();
+        BoatDamage hull = boat.GetComponent<BoatDamage>();
+        float basePrice = Mathf.Round(lot ? lot.price * 3.5f : 0f);
+        hullCleaningPrice = InCoin(basePrice * 2.25f);
+        repairPrice = InCoin(hull ? basePrice * hull.hullDamage * hull.waterUnitsCapacity * 0.1f : 0f);
+    }
+
+    private int InCoin(float gold)
+    {
+        return CurrencyMarket.instance ? CurrencyMarket.instance.GetSellPriceInCurrency((PortRegion)region, gold, true) : Mathf.RoundToInt(gold);
     }
 
     public bool IncludeHullCleaning() { return hullCleaningOrdered; }

@@ -30,11 +30,11 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var boat = Pledges.Find(House);
-            boat.Purchase();
+            PlayerGold.currency[FxRules.GoldCurrency] = 100000 + boat.price;
+            Press(boat.transform.Find("purchase UI"));
             int region = Office.Region(House);
             int need = Reputations.Required(region, 6) - Reputations.Points(region);
             if (need > 0) PlayerReputation.ChangeReputation(need, (PortRegion)region);
-            PlayerGold.currency[FxRules.GoldCurrency] = 100000;
             if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
             Camera.main.transform.position = boat.transform.position + new Vector3(0, 2, -10);
             return boat;
@@ -361,7 +361,7 @@ namespace EconomyOverhaul.Tests
             OwnHouse();
             try
             {
-                Pledges.Find(reed).Purchase();
+                Press(Pledges.Find(reed).transform.Find("purchase UI"));
                 Camera.main.transform.position = Pledges.Find(reed).transform.position + new Vector3(0, 2, -10);
                 PluginHost.Frames(70);
                 Transform ReedPart(string name) => OfficeSites.Site(reed).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);

@@ -36,9 +36,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             // Trader 1 stays in port however long the lanes take to build.
             World.State.fleet.First(b => b.id == 1).remaining = 1e9;
-            var npc = new GameObject("npc boat");
-            npc.AddComponent<NPCBoatController>();
-            npc.transform.SetParent(Refs.shiftingWorld, false);
+            var npc = Refs.shiftingWorld.GetComponentsInChildren<NPCBoatController>(true).First().gameObject;
             float time = Sun.sun.localTime;
             Sun.sun.localTime = 22;
             try
@@ -49,6 +47,8 @@ namespace EconomyOverhaul.Tests
                 var trader = VisibleTraders.Of(1);
                 Assert.True(trader.Phase == VisibleTraders.Phase.Moored || trader.Phase == VisibleTraders.Phase.Anchored);
                 Assert.True(trader.Copy.Go.activeInHierarchy);
+                // At her wheel, a helmsman copied from the game's NPC boat.
+                Assert.True(trader.Copy.Go.transform.Find("helmsman"));
                 Assert.True(Vector3.Distance(trader.Copy.Go.transform.position, TraderOnePort()) < 3000);
                 // Its lantern is lit at night.
                 Assert.True(trader.Copy.Lit);
@@ -59,7 +59,7 @@ namespace EconomyOverhaul.Tests
                 Assert.Empty(VisibleTraders.Shown);
                 Assert.True(npc.activeSelf);
             }
-            finally { Settings.VisibleTraders.Value = true; Sun.sun.localTime = time; Object.Destroy(npc); }
+            finally { Settings.VisibleTraders.Value = true; Sun.sun.localTime = time; }
             Assert.Empty(EngineLoop.Errors);
         }
 

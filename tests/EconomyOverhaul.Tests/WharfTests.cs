@@ -67,19 +67,23 @@ namespace EconomyOverhaul.Tests
         public void TheWharfYardMakesHullCleaningAndRepairFree()
         {
             var w = Wharf();
-            var yard = w.Yard;
-            HarmonyLib.Traverse.Create(yard).Field("hullCleaningPrice").SetValue(40);
-            HarmonyLib.Traverse.Create(yard).Field("repairPrice").SetValue(60);
-            yard.SetOrder(true, true);
-            yard.UpdateOrder(true);
-            Assert.Equal(0, HarmonyLib.Traverse.Create(yard).Field("currentOrderTotal").GetValue<int>());
-            // The region's own yards still charge.
-            var other = new GameObject("a port's yard").AddComponent<Shipyard>();
-            HarmonyLib.Traverse.Create(other).Field("repairPrice").SetValue(60);
-            other.SetOrder(false, true);
-            other.UpdateOrder(true);
-            Assert.Equal(60, HarmonyLib.Traverse.Create(other).Field("currentOrderTotal").GetValue<int>());
-            Object.Destroy(other.gameObject);
+            var ship = Pledges.All().First(b => !b.isHouse).transform;
+            var (at, turn) = (ship.position, ship.rotation);
+            int Order(Shipyard yard)
+            {
+                yard.ReceiveBoat(ship.gameObject);
+                yard.SetOrder(true, true);
+                int total = HarmonyLib.Traverse.Create(yard).Field("currentOrderTotal").GetValue<int>();
+                yard.DischargeShip();
+                return total;
+            }
+            try
+            {
+                // The region's own yard charges for her cleaning; the wharf's does not.
+                Assert.True(Order(Object.FindObjectsOfType<Shipyard>().Single(y => y.region == w.Yard.region && y != w.Yard)) > 0);
+                Assert.Equal(0, Order(w.Yard));
+            }
+            finally { ship.SetPositionAndRotation(at, turn); }
         }
     }
 }
