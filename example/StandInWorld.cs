@@ -133,6 +133,7 @@ public static partial class StandInWorld
         Islands(ports, holder);
         Interfaces();
         SleepScreen();
+        Yards(ports);
 
         // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there.
         var sets = regions.Select((_, region) =>
