@@ -574,11 +574,11 @@ namespace EconomyOverhaul
 
             foreach (Port dest in Port.ports)
             {
-                // Every other destination the rules allow, with an approved price report,
-                // on this board and within the account's reach.
+                // Every other destination the rules allow, with an approved price report the
+                // port has from the traders, on this board and within the account's reach.
                 if (!dest || dest == origin || !Rules.DestinationPort(dest.portIndex) ||
                     !MarketEntry.Supply.Contains(dest.portIndex)) continue;
-                PriceReport report = market.knownPrices[dest.portIndex];
+                ReportState report = Fleet.Report(World.MarketData(origin.portIndex).reports, dest.portIndex);
                 if (report == null || !report.approved) continue;
                 float distance = Mission.GetDistance(origin, dest);
                 // Keeps only destinations on this board's side of the 140 distance split.
@@ -601,7 +601,7 @@ namespace EconomyOverhaul
                     Good good2 = item.GetComponent<Good>();
                     // Skips goods the player already carries on this route.
                     if (!good2 || good2.requiredRepLevel > level || Already(origin, dest, item.gameObject)) continue;
-                    float profit = report.sellPrices[good] - market.GetGoodPrice(good);
+                    float profit = report.sell[good] - market.GetGoodPrice(good);
                     if (!Rules.MissionWorthwhile(profit * count, distance)) continue;
                     Mission mission = new Mission(origin, dest, item.gameObject, count, Rules.MissionTotal(profit, count, distance, ocean, category),
                         1, 0, origin.GetDueDay(dest, good2));

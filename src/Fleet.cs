@@ -394,7 +394,7 @@ namespace EconomyOverhaul
                 int load = d.goods?.Length ?? 0;
                 text += load == 0 ? " She sailed empty."
                     : " She carried " + load.ToString(CultureInfo.InvariantCulture) + (boat != null ? " of her " + boat.units.ToString(CultureInfo.InvariantCulture) : "")
-                      + (load == 1 ? " crate." : " crates.");
+                      + ((boat != null ? boat.units : load) == 1 ? " crate." : " crates.");
             }
             return text;
         }

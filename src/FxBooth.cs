@@ -84,7 +84,7 @@ internal sealed class FxBooth : MonoBehaviour
         text.text = exchange.Valid
             ? "Give " + exchange.Sold.ToString("N0") + " " + PlayerGold.GetCurrencyName(sold)
                 + "\nReceive " + exchange.Received.ToString("N0") + " " + PlayerGold.GetCurrencyName(bought)
-                + "\nFee " + Math.Round(exchange.Fee).ToString("N0")
+                + "\nFee " + Math.Round(exchange.GrossReceived - exchange.Received).ToString("N0")
             : exchange.Error ?? "Choose an amount";
     }
 

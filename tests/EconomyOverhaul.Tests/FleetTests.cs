@@ -170,7 +170,7 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             BoatState boat = World.State.fleet.First();
-            World.MarketData(1).lastDeparture = new DepartureState { boat = boat.id, origin = 1, destination = 2, goods = new[] { 1, 1 }, calendarHour = World.CalendarHour - 5 };
+            World.MarketData(1).lastDeparture = new DepartureState { boat = boat.id, origin = 1, destination = 2, goods = new[] { 1 }, calendarHour = World.CalendarHour - 5 };
             TavernRumorsDude dude = Tavern(1);
             try
             {
@@ -187,7 +187,7 @@ namespace EconomyOverhaul.Tests
                 string said = Said(dude);
                 Assert.StartsWith("The last trader out of here sailed for Green Port", said);
                 Assert.Contains("She was a", said);
-                Assert.Contains("She carried 2 of her " + boat.units + " crates.", said);
+                Assert.Contains("She carried 1 of her " + boat.units + " crates.", said);
                 Assert.Equal(-1, Fleet.RumorDrink);
                 Assert.Empty(EngineLoop.Errors);
             }

@@ -26,12 +26,10 @@ namespace EconomyOverhaul.Tests
             var office = port.GetComponent<IslandMissionOffice>();
             Reputations.Change(Reputations.Required(Account, 8) - Reputations.Points(Account), Account);
             Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
-            // What the player learnt of the other ports: they pay well for every good.
-            var market = port.GetComponent<IslandMarket>();
-            Economy.EnsureKnownPrices(market);
-            var prices = Enumerable.Repeat(5000, market.currentSupply.Length).ToArray();
+            // What the port learnt of the other ports from the traders: they pay well for every good.
+            var prices = Enumerable.Repeat(5000, port.GetComponent<IslandMarket>().currentSupply.Length).ToArray();
             foreach (var other in Port.ports.Where(p => p != port))
-                market.knownPrices[other.portIndex] = new PriceReport { day = GameState.day, buyPrices = prices, sellPrices = prices, approved = true };
+                Fleet.PutReport(World.MarketData(PortIndex).reports, new ReportState { port = other.portIndex, day = GameState.day, buy = prices, sell = prices, approved = true });
             return office;
         }
 
@@ -94,14 +92,17 @@ namespace EconomyOverhaul.Tests
             Assert.Contains(office.GetData(), g => g > 0);
         }
 
-        // J20: the local board offers missions within the region from level 0; the world board, those to other regions once the reach takes them in.
+        // J20: after the traders have called in a new game, the local board offers missions within the region from level 0
+        // (the player's book has none of their reports); the world board, those to other regions once the reach takes them in.
         [Fact]
         public void LocalOffersStayInTheRegionFromLevelZeroAndWorldOffersGoBeyond()
         {
             PluginHost.NewGame();
-            var office = Office();
-            office.debugRunCycle = true;
-            PluginHost.Frames(3);
+            var office = Port.ports[PortIndex].GetComponent<IslandMissionOffice>();
+            // Three days at level 0: the traders call with the other ports' reports and the warehouse stocks up; then Sand
+            // Port's market holds a surplus of the staple it makes.
+            PluginHost.Frames(72, 60f);
+            World.Market(PortIndex).currentSupply[1] = 2 * Economy.Cap(PortIndex);
             Mission[] Offers(int level, bool world)
             {
                 Reputations.Change(Reputations.Required(Account, level) - Reputations.Points(Account), Account);

@@ -179,6 +179,9 @@ namespace EconomyOverhaul.Tests
             ui.ConfirmExchange();
             Assert.Equal(900, PlayerGold.currency[0]);
             Assert.Equal(95, PlayerGold.currency[Gold]);
+            // 10 given: the 9 received and the fee shown make the 10.
+            ui.ChangeSellAmount(10);
+            Assert.Matches(@"\nReceive 9 .*\nFee 1$", ui.transform.Find("text price info").GetComponent<TextMesh>().text);
         }
 
         // J10: the booth's currency tiles choose what is given and what is received: 100 shells for marks.
