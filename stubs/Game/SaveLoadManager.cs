@@ -1,4 +1,5 @@
-// Stand-in for the game's SaveLoadManager: the game's save and load: markets, mission offices and the mods' data, kept as the last save.
+// Stand-in for the game's SaveLoadManager: the game's save and load: the day and its time, markets, mission offices, the saved items
+// and the mods' data, kept as the last save.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,6 +19,8 @@ public class SaveLoadManager : MonoBehaviour
     private PriceReport[][] savedPrices = new PriceReport[0][];
     private int[][] savedMissionOffices = new int[0][];
     private int savedDay;
+    private float savedTime;
+    private List<SavePrefabData> savedPrefabs = new List<SavePrefabData>();
 
     private void Awake()
     {
@@ -57,12 +60,14 @@ public class SaveLoadManager : MonoBehaviour
         StartCoroutine(DoSaveGame(compressed));
     }
 
-    /// <summary>Writes the save over two frames: the mods' data, then each port's market and mission office.</summary>
+    /// <summary>Writes the save over two frames: the mods' data, the day and its time, then each port's market and mission office, and
+    /// each registered item.</summary>
     private IEnumerator DoSaveGame(bool compressed)
     {
         yield return null;
         SaveModData();
         savedDay = GameState.day;
+        savedTime = Sun.sun ? Sun.sun.localTime : 0f;
         int count = Port.ports.Length;
         savedSupply = new float[count][];
         savedPrices = new PriceReport[count][];
@@ -80,7 +85,28 @@ public class SaveLoadManager : MonoBehaviour
             IslandMissionOffice office = port.GetComponent<IslandMissionOffice>();
             if (office) savedMissionOffices[i] = office.GetData();
         }
+        savedPrefabs = GetCurrentPrefabs().Select(SaveData).ToList();
         yield return null;
+    }
+
+    /// <summary>An item's save data: its prefab, id, slot, parent and place, and the item's own state.</summary>
+    private static SavePrefabData SaveData(SaveablePrefab prefab)
+    {
+        ShipItem item = prefab.GetComponent<ShipItem>();
+        SavePrefabData data = new SavePrefabData();
+        data.prefabIndex = prefab.prefabIndex;
+        data.instanceId = prefab.instanceId;
+        data.parentObject = prefab.GetParentObject();
+        data.position = prefab.transform.position;
+        data.rotation = prefab.transform.rotation;
+        data.inventorySlot = item ? item.GetCurrentInventorySlot() : -1;
+        if (!item) return data;
+        data.health = item.health;
+        data.amount = item.amount;
+        data.sold = item.sold;
+        data.nailed = item.nailed;
+        data.daysInStorage = item.daysInStorage;
+        return data;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -96,12 +122,14 @@ public class SaveLoadManager : MonoBehaviour
         foreach (KeyValuePair<string, string> entry in savedModData) GameState.modData[entry.Key] = entry.Value;
     }
 
-    /// <summary>Puts the last save back: the day, each port's market and mission office, then the mods' data.</summary>
+    /// <summary>Puts the last save back: the day and its time, each port's market and mission office, the saved items in place of the
+    /// scene's (each made from its prefab and loaded), then the mods' data.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadGame()
     {
         GameState.currentlyLoading = true;
         GameState.day = savedDay;
+        if (Sun.sun) Sun.sun.localTime = savedTime;
         for (int i = 0; i < Port.ports.Length && i < savedSupply.Length; i++)
         {
             Port port = Port.ports[i];
@@ -111,6 +139,23 @@ public class SaveLoadManager : MonoBehaviour
             if (market && savedPrices[i] != null) market.knownPrices = (PriceReport[])savedPrices[i].Clone();
             IslandMissionOffice office = port.GetComponent<IslandMissionOffice>();
             if (office && savedMissionOffices[i] != null) office.LoadData(savedMissionOffices[i]);
+        }
+        // The scene's items go, as the game's loaded scene holds none but the save's.
+        foreach (SaveablePrefab prefab in GetCurrentPrefabs().ToArray())
+        {
+            ShipItem item = prefab.GetComponent<ShipItem>();
+            if (item) item.WithdrawFromCarrier();
+            if (item && item.itemRigidbodyC) DestroyImmediate(item.itemRigidbodyC.gameObject);
+            DestroyImmediate(prefab.gameObject);
+        }
+        GameObject[] directory = PrefabsDirectory.instance ? PrefabsDirectory.instance.directory : new GameObject[0];
+        foreach (SavePrefabData data in savedPrefabs)
+        {
+            if (data.prefabIndex < 0 || data.prefabIndex >= directory.Length || !directory[data.prefabIndex]) continue;
+            GameObject loaded = Instantiate(directory[data.prefabIndex]);
+            loaded.GetComponent<SaveablePrefab>().Load(data);
+            ShipItem item = loaded.GetComponent<ShipItem>();
+            if (item) item.OnLoad();
         }
         LoadModData();
         GameState.currentlyLoading = false;

@@ -1,4 +1,5 @@
-// Stand-in for the game's SavePrefabData: the saved state of one saveable item.
+// Stand-in for the game's SavePrefabData: the saved state of one saveable item: its prefab, id, slot (100 and up: a cart carrier's,
+// by its index), parent, place, and the item's health, amount, ownership, nailing and days in storage.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,4 +15,9 @@ public class SavePrefabData
     public int parentObject;
     public Vector3 position;
     public Quaternion rotation;
+    public float health;
+    public float amount;
+    public bool sold;
+    public bool nailed;
+    public int daysInStorage;
 }

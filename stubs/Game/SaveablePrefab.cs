@@ -1,4 +1,5 @@
-// Stand-in for the game's SaveablePrefab: the save identity of a spawned item: its prefab index, instance id and parent.
+// Stand-in for the game's SaveablePrefab: the save identity of a spawned item: its prefab index, instance id and parent; a save's
+// data loads back into it, the item's own state with it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,6 +31,24 @@ public class SaveablePrefab : MonoBehaviour
         parentObject = data.parentObject;
         transform.position = data.position;
         transform.rotation = data.rotation;
+        ShipItem item = GetComponent<ShipItem>();
+        if (item)
+        {
+            item.health = data.health;
+            item.amount = data.amount;
+            item.sold = data.sold;
+            item.nailed = data.nailed;
+            // A slot of 100 or more is the cart carrier's of that index less 100: the item goes back into its storage.
+            int carrierIndex = data.inventorySlot - 100;
+            CargoCarrier carrier = carrierIndex >= 0 && CargoCarrier.carriers != null && carrierIndex < CargoCarrier.carriers.Length ? CargoCarrier.carriers[carrierIndex] : null;
+            if (carrier)
+            {
+                if (item.GetItemRigidbody()) item.GetItemRigidbody().EnterInventorySlot(carrier.transform);
+                item.InsertIntoCargoCarrier(carrier);
+                item.daysInStorage = data.daysInStorage;
+                carrier.cargo.Add(item);
+            }
+        }
         if (SaveLoadManager.instance) SaveLoadManager.instance.RegisterPrefab(this);
     }
 }

@@ -77,12 +77,13 @@ public class ShipItem : PickupableItem
     public void InsertIntoCargoCarrier(CargoCarrier carrier)
     {
         currentCarrier = carrier;
+        currentInventorySlot = 100 + carrier.portIndex;
         daysInStorage = 0;
     }
 
     public void WithdrawFromCarrier()
     {
-        if (currentCarrier) currentCarrier.cargo.Remove(this);
+        if (currentCarrier) { currentCarrier.cargo.Remove(this); currentInventorySlot = -1; }
         currentCarrier = null;
     }
 

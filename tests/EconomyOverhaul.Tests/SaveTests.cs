@@ -114,6 +114,27 @@ namespace EconomyOverhaul.Tests
             return item;
         }
 
+        /// <summary>The game's save keeps a plank, which its load makes again in the shape its health codes, and the time of day, so
+        /// the mod's data reads as the save's own.</summary>
+        [Fact]
+        public void ASavedPlankLoadsBackInItsShapeAtTheSavedTimeOfDay()
+        {
+            PluginHost.NewGame();
+            var plank = Spawn(WoodPlanks.PlankIndex);
+            WoodPlanks.SetShape(plank, new Rules.PlankShape { length = 5, width = 2 });
+            var mesh = plank.GetComponent<MeshFilter>().sharedMesh;
+            int id = plank.GetComponent<SaveablePrefab>().instanceId;
+            Sun.sun.localTime = 15f;
+            Save();
+            Sun.sun.localTime = 20f;
+            StandInWorld.StartMenu.LoadGame();
+            PluginHost.Frames(10);
+
+            var loaded = Saves.GetCurrentPrefabs().Single(p => p.instanceId == id);
+            Assert.Same(mesh, loaded.GetComponent<MeshFilter>().sharedMesh);
+            Assert.DoesNotContain(PluginHost.Log, l => l.EndsWith("the save was written without the mod's latest data."));
+        }
+
         [Fact]
         public void PrepareToUninstallTakesTwoClicksRemovesTheModItemsAndTheNextSaveHoldsNothingOfTheMod()
         {
