@@ -1,8 +1,9 @@
 // The least world the plug-in's jobs need, as the game loads it once the mod loader has started
 // the plug-in: the ports of ports.csv with their islands and markets, the item prefabs the plug-in
 // reads by index (the goods of goods.csv among them), the ships and the houses that the tables
-// name, and the game's singletons; their scene parts are in StandInWorld.Scene.cs. It is built
-// from the plug-in's own embedded tables, so the data and the world agree.
+// name, and the game's singletons; their scene parts are in StandInWorld.Scene.cs, the ships' own
+// parts in StandInWorld.Ships.cs. It is built from the plug-in's own embedded tables, so the data
+// and the world agree.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,6 +82,7 @@ public static partial class StandInWorld
         foreach (int index in ItemPrefabs) directory[index] = Item<ShipItem>(holder, index, "item " + index, 20).gameObject;
         directory[91] = Item<ShipItemScroll>(holder, 91, "scroll", 5).gameObject;
         new GameObject("prefabs directory").AddComponent<PrefabsDirectory>().directory = directory;
+        PrefabsDirectory.instance.sails = Sails(holder);
 
         var ports = Table("ports.csv");
         Refs.islands = new Transform[ports.Count];
@@ -233,17 +235,12 @@ public static partial class StandInWorld
         lot.isHouse = house;
         lot.price = house ? 2000 : 1000;
         if (house) return;
-        // The hull as drawn, in the game's paint (a texture of the ship's own), with no collider; her mast with its sail.
+        // The hull as drawn, in the game's paint (a texture of the ship's own), with no collider (hers are her parts); her mast.
         var hull = Part("hull", go.transform);
         UnityEngine.Object.DestroyImmediate(hull.GetComponent<Collider>());
         hull.GetComponent<MeshRenderer>().sharedMaterial.mainTexture = new Texture2D(1, 1) { name = name + " paint" };
         var mast = new GameObject("mast").AddComponent<Mast>();
         mast.transform.SetParent(go.transform, false);
-        var sail = new GameObject("sail").AddComponent<Sail>();
-        sail.transform.SetParent(mast.transform, false);
-        sail.sailArea = 40;
-        typeof(Sail).GetField("price", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(sail, 300);
-        mast.sails.Add(sail.gameObject);
         go.AddComponent<BoatRefs>().masts = new[] { mast };
         go.AddComponent<Rigidbody>();
         go.AddComponent<BoatDamage>().waterUnitsCapacity = capacity;
@@ -253,5 +250,6 @@ public static partial class StandInWorld
         UnityEngine.Object.DestroyImmediate(water.GetComponent<Collider>());
         water.transform.SetParent(go.transform, false);
         water.AddComponent<BoatDamageWater>();
+        Ship(go, saveNumber);
     }
 }

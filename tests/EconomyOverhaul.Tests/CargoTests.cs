@@ -192,12 +192,11 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             PastTheStartHold();
-            var roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            roof.transform.position = new Vector3(500, 3, 500);
-            roof.transform.localScale = new Vector3(4, 0.2f, 4);
+            // In the hold of a cabin ship of the world's, under her deck and roof.
+            var roof = Pledges.All().Select(b => b.transform.Find("roof")).First(r => r).position;
             var lamp = new GameObject("lantern").AddComponent<ShipItem>();
             lamp.sold = true;
-            lamp.transform.position = new Vector3(500, 1.2f, 500);
+            lamp.transform.position = new Vector3(roof.x, 1.2f, roof.z);
             var light = new GameObject("light").AddComponent<Light>();
             light.transform.SetParent(lamp.transform, false);
             light.range = 10f;
@@ -205,7 +204,7 @@ namespace EconomyOverhaul.Tests
             var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
-            grain.transform.position = new Vector3(500, 0, 500);
+            grain.transform.position = new Vector3(roof.x, 0, roof.z);
             try
             {
                 PluginHost.Frames(61, 2f);   // wetter than the 80 that cargo dries back to
@@ -215,7 +214,7 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(lantern, CargoCondition.Health(grain) > wet);
             }
-            finally { Object.Destroy(sea.gameObject); Object.Destroy(roof); Object.Destroy(lamp.gameObject); }
+            finally { Object.Destroy(sea.gameObject); Object.Destroy(lamp.gameObject); }
         }
 
         static int Outline(ShipItem cargo) =>
@@ -256,8 +255,14 @@ namespace EconomyOverhaul.Tests
         /// <summary>With the pack in hand, R at each post, then E: the tarp is rigged over the corner.</summary>
         static ShipItem[] RigTarp(GoPointer pointer, ShipItem pack)
         {
-            pointer.PickUpItem(pack);
             var posts = new[] { Post(new Vector3(498, 2, 498)), Post(new Vector3(504, 2, 498)), Post(new Vector3(498, 2, 504)) };
+            RigTarp(pointer, pack, posts);
+            return posts;
+        }
+
+        static void RigTarp(GoPointer pointer, ShipItem pack, System.Collections.Generic.IEnumerable<GoPointerButton> posts)
+        {
+            pointer.PickUpItem(pack);
             foreach (var post in posts)
             {
                 pointer.PointAt(post);
@@ -267,7 +272,15 @@ namespace EconomyOverhaul.Tests
             PluginHost.Frames(1);
             Input.SetKey(KeyCode.E, false);
             PluginHost.Frames(1);
-            return posts;
+        }
+
+        [Fact]
+        public void ATarpTiedToAShipsRailPostsIsHers()
+        {
+            NewGame();
+            var ship = Pledges.All().First(b => !b.isHouse);
+            RigTarp(Pointer(), Tarps.SpawnPack(ship.transform.position, 100f), ship.GetComponentsInChildren<GoPointerButton>().Where(b => b.name == "rail post").Take(3));
+            Assert.Same(ship.transform, Assert.Single(TarpCloth.All).transform.parent);
         }
 
         [Fact]

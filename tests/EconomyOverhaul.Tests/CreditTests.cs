@@ -94,8 +94,10 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             OpenBook(10, gold: 0);
             EconomyUI.instance.CloseUI();
+            // Bought, she sails off her berth.
             var ship = Pledges.All().First(b => !b.isHouse);
             ship.Purchase();
+            ship.GetComponent<BoatMooringRopes>().UnmoorAllRopes();
 
             MoneyTests.Chest(PortIndex).OnActivate();
             var page = CurrencyExchangeUI.instance.GetComponent<BottomryPage>();
@@ -228,6 +230,23 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(0f, SailDamage.DamageModel.Instance.HoleArea(sail));
         }
 
+        [Fact]
+        public void ARentedShipWithARopeSlippedFromHerBerthsCleatIsNotTakenBack()
+        {
+            PluginHost.NewGame();
+            var ship = Pledges.All().Last(b => !b.isHouse);
+            int region = Rentals.HomeRegion(ship);
+            Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
+            PlayerGold.currency[Rentals.Currency(region)] = 1000000;
+            Assert.Null(Rentals.Rent(ship));
+            ship.GetComponent<BoatMooringRopes>().ropes[1].Unmoor();
+
+            Assert.Equal("Moor her at her berth first", Rentals.Return(ship));
+            Pledges.TieHome(ship);
+            Assert.Null(Rentals.Return(ship));
+            PluginHost.Frames(120);
+        }
+
         /// <summary>One crate taken on credit at Sand Port with the given reputation; its loan record.</summary>
         static CargoState Borrow(int reputation)
         {
@@ -285,7 +304,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             var loan = Borrow(Reputations.Required(Region, 4));
             var boat = Pledges.All().First(b => !b.isHouse);
-            var hold = boat.GetComponent<BoatLocalItems>() ?? boat.gameObject.AddComponent<BoatLocalItems>();
+            var hold = boat.GetComponent<BoatLocalItems>();
             var crate = Crate(loan);
             // Aboard: the crate lies in the boat and its save names the boat as its parent.
             crate.transform.SetParent(boat.transform, true);

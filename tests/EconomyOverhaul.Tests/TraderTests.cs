@@ -127,9 +127,7 @@ namespace EconomyOverhaul.Tests
             // The player's ship: a bought one of the stand-in world, with its impact collider.
             var ship = Object.FindObjectsOfType<PurchasableBoat>().First(b => !b.isHouse);
             ship.GetComponent<SaveableObject>().extraSetting = true;
-            var hull = new GameObject("hull impacts");
-            hull.transform.SetParent(ship.transform, false);
-            var impacts = hull.AddComponent<BoatImpactSoundsCollider>();
+            var impacts = ship.GetComponentInChildren<BoatImpactSoundsCollider>();
             // The stand-in ships have no body, so the copy gets the one the game's hull would give it.
             if (!trader.Copy.Body) TraderHulls.bodies.Add(trader.Copy.Body = trader.Copy.Go.AddComponent<Rigidbody>());
             var side = trader.Copy.Go.AddComponent<BoxCollider>();
@@ -146,7 +144,6 @@ namespace EconomyOverhaul.Tests
             {
                 TraderRep.TestLevel = -1;
                 ship.GetComponent<SaveableObject>().extraSetting = false;
-                Object.Destroy(hull);
                 Object.Destroy(side);
             }
         }
@@ -169,8 +166,7 @@ namespace EconomyOverhaul.Tests
             finally
             {
                 TraderRep.TestLevel = -1;
-                GameState.currentBoat = null;
-                Object.Destroy(ship);
+                Berth(ship);
             }
         }
 
@@ -184,8 +180,7 @@ namespace EconomyOverhaul.Tests
             {
                 PluginHost.Frames(120);
                 Assert.True(trader.Rep.Giving);
-                GameState.currentBoat = null;
-                Object.Destroy(ship);
+                Berth(ship);
                 PluginHost.Frames(90);
                 Assert.True(trader.Rep.Giving);
                 PluginHost.Frames(150);
@@ -195,8 +190,7 @@ namespace EconomyOverhaul.Tests
             finally
             {
                 TraderRep.TestLevel = -1;
-                GameState.currentBoat = null;
-                Object.Destroy(ship);
+                Berth(ship);
             }
         }
 
@@ -218,19 +212,10 @@ namespace EconomyOverhaul.Tests
             return trader;
         }
 
-        /// <summary>The player's ship, aboard, 60 m ahead on the trader's track: a 20 m hull.</summary>
-        static GameObject ShipAhead(VisibleTraders.Visual trader)
+        /// <summary>The player's ship, aboard, 60 m ahead on the trader's track: the world's brig, a 20 m hull.</summary>
+        static PurchasableBoat ShipAhead(VisibleTraders.Visual trader)
         {
-            var ship = new GameObject("player's ship");
-            ship.transform.SetParent(Refs.shiftingWorld, false);
-            ship.AddComponent<BoatRefs>().masts = new Mast[0];
-            var hull = new GameObject("hull");
-            hull.transform.SetParent(ship.transform, false);
-            hull.tag = "Boat";
-            var capsule = hull.AddComponent<CapsuleCollider>();
-            capsule.radius = 3;
-            capsule.height = 20;
-            capsule.direction = 2;
+            var ship = Pledges.All().Last(b => !b.isHouse);
             Vector2 dir = trader.Path.Direction(trader.S, 5);
             Vector2 at = trader.Path.At(trader.S + 60) + new Vector2(dir.y, -dir.x) * trader.Offset;
             ship.transform.position = new Vector3(at.x, 0, at.y);
@@ -238,6 +223,14 @@ namespace EconomyOverhaul.Tests
             GameState.currentBoat = ship.transform;
             Stand(ship.transform.position);
             return ship;
+        }
+
+        /// <summary>The ship back in her berth, the player off her.</summary>
+        static void Berth(PurchasableBoat ship)
+        {
+            GameState.currentBoat = null;
+            Assert.True(Pledges.Berth(ship, out var berth, out var turn));
+            ship.transform.SetPositionAndRotation(berth, turn);
         }
 
         /// <summary>Scrambled Seas' start routine runs on time; play waits for the economy's warm-up after it.</summary>

@@ -36,11 +36,10 @@ namespace EconomyOverhaul.Tests
         {
             var w = Wharf();
             var notice = MoneyTests.Notices();
+            // A ship's rope taken from her berth's cleat to the wharf's.
             var ship = Pledges.All().First(b => !b.isHouse);
-            var rope = new GameObject("mooring rope").AddComponent<PickupableBoatMooringRope>();
-            rope.gameObject.AddComponent<Rigidbody>();
-            rope.transform.SetParent(ship.transform, false);
-            (ship.GetComponent<BoatMooringRopes>() ?? ship.gameObject.AddComponent<BoatMooringRopes>()).ropes = new[] { rope };
+            var rope = ship.GetComponent<BoatMooringRopes>().ropes[0];
+            rope.Unmoor();
             rope.MoorTo(w.Cleats[0].GetComponent<GPButtonDockMooring>());
 
             // The house is no longer the player's, and the office's wharf goes with it.
@@ -49,6 +48,7 @@ namespace EconomyOverhaul.Tests
 
             Assert.Contains("is gone. Let go from it: " + Pledges.Name(Pledges.Index(ship)), notice.text);
             Assert.False(rope.IsMoored());
+            Pledges.TieHome(ship);
         }
 
         [Fact]
