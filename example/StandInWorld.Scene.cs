@@ -174,6 +174,7 @@ public static partial class StandInWorld
         oakum = Part("oakum", prefabs.transform).AddComponent<ShipItemOakum>();
         oakum.value = 20;
         oakum.amount = 1;
+        Body(oakum);
         foreach (var row in ports)
         {
             var port = Port.ports[int.Parse(row[0])];
@@ -191,6 +192,8 @@ public static partial class StandInWorld
                 var carrier = new GameObject("cart carrier");
                 carrier.SetActive(false);
                 carrier.transform.SetParent(island, false);
+                // By its cart man, away from the market's warehouse.
+                carrier.transform.localPosition = new Vector3(10, 1, -60);
                 var cart = carrier.AddComponent<CargoCarrier>();
                 cart.portIndex = index;
                 cart.currency = (Currency)port.region;
@@ -228,6 +231,7 @@ public static partial class StandInWorld
         var slot = new GameObject("oakum slot").AddComponent<ShopItemSpawner>();
         slot.transform.SetParent(shop.transform, false);
         slot.itemPrefab = oakum.gameObject;
+        Wares(shop, index);
         if (index == 1) Part("shipyardkeeper (11)", scenery.transform).transform.localPosition = new Vector3(-20, 1, -30);
         if (!Adds(port))
         {
@@ -241,7 +245,8 @@ public static partial class StandInWorld
             var piece = row[2].Split('/');
             var dock = new GameObject(piece[0]);
             if (index > 0) Into(dock, index);
-            dock.transform.position = scenery.transform.position;
+            // By the island's mooring cleat, which stands at its deck's edge.
+            dock.transform.position = scenery.transform.TransformPoint(new Vector3(0, 0.5f, -22));
             var deck = Part(piece[1], dock.transform).GetComponent<BoxCollider>();
             deck.center = new Vector3(0, -0.5f, 0);
             deck.size = new Vector3(4, 1, 4);

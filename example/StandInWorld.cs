@@ -1,7 +1,8 @@
 // The least world the plug-in's jobs need, as the game loads it once the mod loader has started
 // the plug-in: the ports of ports.csv with their islands and markets, the item prefabs the plug-in
 // reads by index (the goods of goods.csv among them), the ships and the houses that the tables
-// name, and the game's singletons; their scene parts are in StandInWorld.Scene.cs. It is built
+// name, and the game's singletons; their scene parts are in StandInWorld.Scene.cs, the items and
+// places the jobs use in StandInWorld.Items.cs. It is built
 // from the plug-in's own embedded tables, so the data and the world agree.
 using System;
 using System.Collections.Generic;
@@ -76,8 +77,7 @@ public static partial class StandInWorld
         // A good's prefab stands at its item index.
         int goodsFrom = -PrefabsDirectory.ItemToGoodIndex(0);
         var directory = new GameObject[goods.Max() + goodsFrom + 1];
-        foreach (int good in goods.SkipLast(1)) directory[good + goodsFrom] = Item<ShipItemCrate>(holder, good + goodsFrom, "good " + good, 100).gameObject;
-        directory[Lumber] = Item<ShipItem>(holder, Lumber, "lumber", 20).gameObject;
+        foreach (int good in goods) directory[good + goodsFrom] = Cargo(holder, good).gameObject;
         foreach (int index in ItemPrefabs) directory[index] = Item<ShipItem>(holder, index, "item " + index, 20).gameObject;
         directory[91] = Item<ShipItemScroll>(holder, 91, "scroll", 5).gameObject;
         new GameObject("prefabs directory").AddComponent<PrefabsDirectory>().directory = directory;
@@ -130,6 +130,7 @@ public static partial class StandInWorld
             Lot(int.Parse(row[0]), row[1], true, Port.ports[int.Parse(row[4])].transform);
 
         foreach (var lot in UnityEngine.Object.FindObjectsOfType<PurchasableBoat>()) Fittings(lot);
+        Items(holder, ports);
         Islands(ports, holder);
         Interfaces();
 
@@ -152,15 +153,7 @@ public static partial class StandInWorld
         item.value = value;
         item.mass = 10;
         go.AddComponent<SaveablePrefab>().prefabIndex = index;
-        // Only the trade goods carry a Good.
-        if (PrefabsDirectory.ItemToGoodIndex(index) > 0) go.AddComponent<Good>();
-        if (!(item is ShipItemCrate)) return item;
-        // A goods crate holds its units, and has its physics body, which it follows.
-        item.amount = CrateUnits;
-        var body = new GameObject(name + " body");
-        body.transform.SetParent(go.transform, false);
-        body.AddComponent<Rigidbody>().mass = item.mass;
-        item.itemRigidbodyC = body.AddComponent<ItemRigidbody>();
+        Body(item);
         return item;
     }
 

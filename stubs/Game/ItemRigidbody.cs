@@ -1,4 +1,5 @@
-// Stand-in for the game's ItemRigidbody: the physics body of an item, which carries the item each physics step unless it is attached or stowed.
+// Stand-in for the game's ItemRigidbody: the physics body of an item, which carries the item each physics step unless it is attached (a
+// stowed item rides with it in its slot).
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -61,7 +62,7 @@ public class ItemRigidbody : MonoBehaviour
         if (ship && GetBody()) body.mass = ship.mass;
     }
 
-    /// <summary>An item burnt away in a stove is destroyed; any other free item follows its body.</summary>
+    /// <summary>An item burnt away in a stove is destroyed; any other item not attached follows its body, into its slot too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
@@ -72,7 +73,7 @@ public class ItemRigidbody : MonoBehaviour
             ship.DestroyItem();
             return;
         }
-        if (attached || currentInventorySlot) return;
+        if (attached) return;
         ship.transform.position = transform.position;
         ship.transform.rotation = transform.rotation;
     }

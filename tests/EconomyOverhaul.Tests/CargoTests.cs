@@ -195,13 +195,9 @@ namespace EconomyOverhaul.Tests
             var roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
             roof.transform.position = new Vector3(500, 3, 500);
             roof.transform.localScale = new Vector3(4, 0.2f, 4);
-            var lamp = new GameObject("lantern").AddComponent<ShipItem>();
+            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], new Vector3(500, 1.2f, 500), Quaternion.identity).GetComponent<ShipItem>();
             lamp.sold = true;
-            lamp.transform.position = new Vector3(500, 1.2f, 500);
-            var light = new GameObject("light").AddComponent<Light>();
-            light.transform.SetParent(lamp.transform, false);
-            light.range = 10f;
-            light.enabled = lantern;
+            lamp.GetComponentInChildren<Light>().enabled = lantern;
             var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
@@ -282,11 +278,7 @@ namespace EconomyOverhaul.Tests
             Assert.False(pack, "the pack was not used up");
             Assert.Equal(posts, tarp.Tied);
 
-            var hammer = new GameObject("hammer").AddComponent<ShipItemHammer>();
-            hammer.sold = true;
-            pointer.PickUpItem(hammer);
-            pointer.PointAt(posts[1]);
-            hammer.OnAltActivate();
+            WoodTests.Hammer(posts[1]).OnAltActivate();
             PluginHost.Frames(1);
 
             Assert.False(posts[1].nailed);

@@ -57,7 +57,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(System.Math.Round(loan.principal * Rules.Interest(1)), loan.interest);
             Assert.Equal(10000, PlayerGold.currency[Region]);
             var crate = Crate(loan);
-            crate.gameObject.AddComponent<CrateInventory>();
 
             crate.UnsealCrate();
 
@@ -65,6 +64,49 @@ namespace EconomyOverhaul.Tests
             Assert.False(crate.sealedCrate);
             Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
             Assert.Empty(EngineLoop.Errors);
+        }
+
+        // J15: a financed barrel of a liquid good gives the steward no water, and pouring it into an empty bottle a shop
+        // sells repays its loan.
+        [Fact]
+        public void PouringAFinancedBarrelRepaysItsLoanAndTheStewardLeavesItTillThen()
+        {
+            PluginHost.NewGame();
+            var ui = OpenBook(10);
+            const int Liquid = 2;
+            Market.currentSupply[Liquid] = 40;
+            ui.currentSelectedGood = Liquid;
+            LoanButton(ui).OnActivate();
+            var loan = World.State.cargo.Single(c => c.loan);
+            var barrel = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p && p.instanceId == loan.id).GetComponent<ShipItemBottle>();
+            var steward = SailwindVirtualCrew.VirtualCrewManager.Instance;
+            Assert.False(steward.IsStewardWaterSource(barrel));
+            var bottle = UnityEngine.Object.FindObjectsOfType<ShipItemBottle>().First(b => !b.sold && b.health <= 0);
+            bottle.sold = true;
+
+            barrel.OnItemClick(bottle);
+
+            Assert.False(loan.loan);
+            Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
+            Assert.True(steward.IsStewardWaterSource(barrel));
+        }
+
+        // J15: the Kicia altar takes a financed crate as an offering and collects its debt.
+        [Fact]
+        public void TheKiciaAltarTakesAFinancedCrateAndCollectsItsDebt()
+        {
+            PluginHost.NewGame();
+            LoanButton(OpenBook(10)).OnActivate();
+            var loan = World.State.cargo.Single(c => c.loan);
+            var crate = Crate(loan);
+
+            // The physics engine's trigger message as the crate is laid on the altar.
+            AccessTools.Method(typeof(KiciaAltar), "OnTriggerEnter").Invoke(UnityEngine.Object.FindObjectOfType<KiciaAltar>(), new object[] { crate.GetComponent<Collider>() });
+            PluginHost.Frames(1);
+
+            Assert.False(crate);
+            Assert.False(loan.loan);
+            Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace EconomyOverhaul.Tests
         /// <summary>The rumour seller of a port's tavern.</summary>
         static TavernRumorsDude Tavern(int portIndex) => Port.ports[portIndex].GetComponent<TavernRumorsDude>();
 
-        /// <summary>The drinks and meals a test brought, taken away after it.</summary>
+        /// <summary>The drinks a test brought, taken away after it.</summary>
         static readonly List<GameObject> brought = new List<GameObject>();
 
         static void Remove()
@@ -60,9 +60,12 @@ namespace EconomyOverhaul.Tests
 
                 plate.OnActivate();
                 Assert.Equal(DemandTalk.Step.WaitFood, talk.step);
-                Assert.Equal(Rules.Wrap(Rules.FoodLine("something hot"), 33), dude.text.text);
+                // The seller asks for the meal his tavern's counter sells.
+                var counter = dude.GetComponentInChildren<ShopArea>();
+                Assert.Equal(Rules.Wrap(Rules.FoodLine(counter.GetComponentInChildren<ShopItemSpawner>().itemPrefab.name), 33), dude.text.text);
 
-                ShipItemFood meal = Item<ShipItemFood>("stew");
+                var meal = (ShipItemFood)counter.itemsForSale.Single();
+                meal.sold = true;
                 Enter(dude, meal);
                 Assert.Equal(DemandTalk.Step.FoodHere, talk.step);
                 plate.OnActivate();

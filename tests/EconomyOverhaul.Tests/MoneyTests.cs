@@ -351,7 +351,7 @@ namespace EconomyOverhaul.Tests
             market.currentSupply[good] = 50;
             var (shop, _, item) = Shop(SandPort, good);
             item.sold = true;
-            if (holdsItems) item.gameObject.AddComponent<CrateInventory>().containedItems.Add(UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[67]).GetComponent<ShipItem>());
+            if (holdsItems) item.GetComponent<CrateInventory>().containedItems.Add(UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[67]).GetComponent<ShipItem>());
             int price = shop.GetLocalPrice(item);
             Wallet(0);
             shop.TryToBuyItem(item);

@@ -169,27 +169,22 @@ namespace EconomyOverhaul.Tests
         {
             OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk);
             var site = OfficeSites.Site(House);
-            var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            ground.transform.position = Pledges.Find(House).transform.position + new Vector3(0, 0.5f, -5);
-            ground.transform.localScale = new Vector3(4, 1, 4);
+            // A spot on the island's ground by the office, clear of its table.
+            var at = Office.IslandRoot(House).Find("ground").position + new Vector3(-5, 0.5f, 6);
             var cam = Camera.main.transform;
-            cam.position = ground.transform.position + new Vector3(0, 3, -2);
-            cam.rotation = Quaternion.LookRotation(ground.transform.position + Vector3.up * 0.5f - cam.position);
-            try
-            {
-                ClerkPlacer.Begin(site);
-                PluginHost.Frames(30);
-                Assert.True(ClerkPlacer.Valid);
-                Input.SetMouseButton(0, true);
-                PluginHost.Frames(1);
-                Input.SetMouseButton(0, false);
-                Assert.False(ClerkPlacer.Active);
-                Assert.True((site.Clerk.transform.position - (ground.transform.position + Vector3.up * 0.5f)).magnitude < 0.1f);
-                Assert.True(site.ClerkSpot(out Vector3 spot, out _));
-                site.RemakeClerk();
-                Assert.Equal(spot, site.Clerk.transform.localPosition);
-            }
-            finally { Object.DestroyImmediate(ground); }
+            cam.position = at + new Vector3(0, 2.5f, -2);
+            cam.rotation = Quaternion.LookRotation(at - cam.position);
+            ClerkPlacer.Begin(site);
+            PluginHost.Frames(30);
+            Assert.True(ClerkPlacer.Valid);
+            Input.SetMouseButton(0, true);
+            PluginHost.Frames(1);
+            Input.SetMouseButton(0, false);
+            Assert.False(ClerkPlacer.Active);
+            Assert.True((site.Clerk.transform.position - at).magnitude < 0.1f);
+            Assert.True(site.ClerkSpot(out Vector3 spot, out _));
+            site.RemakeClerk();
+            Assert.Equal(spot, site.Clerk.transform.localPosition);
         }
 
         [Fact]

@@ -243,6 +243,19 @@ namespace EconomyOverhaul.Tests
             });
         }
 
+        // J12: the crates riding in the hired cart are the cart's: without it there is no cargo to sell.
+        [Fact]
+        public void CratesInTheCartAreNoWarehouseCargo()
+        {
+            WithCart((market, ui, carrier) =>
+            {
+                ui.BuyGood();
+                PluginHost.Frames(1);
+                Traverse.Create(ui.GetComponent<BulkTradeUI>()).Field("cart").GetValue<LoanAction>().OnActivate();
+                Assert.Equal("No cargo to sell", BulkTrade.Quote(ui, TradeAction.Sell, 1).Error);
+            });
+        }
+
         // J12: a sale from the cart is refused when the wallet can't pay the cart upfront, though the cart is paid in the sale's coin.
         [Fact]
         public void CartSaleIsRefusedWithoutTheCartsCash()

@@ -33,9 +33,11 @@ namespace EconomyOverhaul.Tests
             return Object.FindObjectsOfType<ShipItem>().Where(kind).Except(had).ToArray();
         }
 
-        static ShipItemHammer Hammer(ShipItem at)
+        /// <summary>A copy of the hammer a shop sells, bought, in hand, the pointer on the item.</summary>
+        internal static ShipItemHammer Hammer(ShipItem at)
         {
-            var hammer = new GameObject("hammer").AddComponent<ShipItemHammer>();
+            var sold = Object.FindObjectsOfType<ShopItemSpawner>().First(s => s.itemPrefab.GetComponent<ShipItemHammer>());
+            var hammer = Object.Instantiate(sold.itemPrefab).GetComponent<ShipItemHammer>();
             hammer.sold = true;
             Pointer().PickUpItem(hammer);
             pointer.PointAt(at);
@@ -93,14 +95,14 @@ namespace EconomyOverhaul.Tests
 
         [Theory]
         [InlineData(true, 0.02)]
-        [InlineData(false, 1 / 2240.0 / 100)]
+        [InlineData(false, 1 / 350.0 / 100)]
         public void APlankMendsAFixedShareOrWhatTheShipyardFeeWouldBuy(bool fixedShare, double mended)
         {
             PluginHost.NewGame();
             var boat = new GameObject("damaged boat").AddComponent<BoatDamage>();
             boat.hullDamage = 0.5f;
             boat.waterUnitsCapacity = 100f;
-            boat.gameObject.AddComponent<PurchasableBoat>().price = 1000;   // 1000 x 3.5% x 100 x 0.1 / (lumber 20 / 128) = 2240 planks a percent
+            boat.gameObject.AddComponent<PurchasableBoat>().price = 1000;   // 1000 x 3.5% x 100 x 0.1 / (lumber 128 / 128) = 350 planks a percent
             Settings.HammerTime.Value = 0;
             if (fixedShare) { Settings.PlanksNeeded.Value = Settings.PlankCount.FixedHalfPercent; Settings.PlankRepairPercent.Value = 2f; }
             try { Hammer(NailedPlank(boat)).OnAltActivate(); }
@@ -258,6 +260,27 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
+        public void ABracedPolePushedAgainstACleatPushesItsShipBack()
+        {
+            PluginHost.NewGame();
+            var pole = HeldPole();
+            var cleat = Object.FindObjectOfType<GPButtonDockMooring>().transform;
+            // Braced, its tip reaching past the cleat ahead.
+            pointer.transform.SetPositionAndRotation(cleat.position + new Vector3(-0.3f, 0.3f, -WoodPoles.Length(pole) / 2), Quaternion.identity);
+            pole.transform.rotation = Quaternion.identity;
+            Press(KeyCode.H);
+            var ship = Pledges.All().First(b => !b.isHouse).GetComponent<Rigidbody>();
+            ship.velocity = Vector3.zero;
+            pole.currentActualBoat = ship.transform;
+
+            Input.SetMouseButton(0, true);
+            try { pointer.DropItem(); PluginHost.Frames(1); }
+            finally { Input.SetMouseButton(0, false); }
+
+            Assert.True(ship.velocity.z < 0, "the ship was not pushed back: " + ship.velocity);
+        }
+
+        [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
             PluginHost.NewGame();
@@ -268,28 +291,17 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(0.2f, WoodPoles.Length(pole), 3);
         }
 
-        /// <summary>The physics copy the game gives every item in the world.</summary>
-        static T WithBody<T>(T item) where T : ShipItem
-        {
-            var copy = new GameObject(item.name + " body");
-            copy.transform.SetParent(item.transform, false);
-            item.itemRigidbodyC = copy.AddComponent<ItemRigidbody>();
-            return item;
-        }
-
         static ShipItem PlacedPallet(Vector3 at)
         {
-            var pallet = WithBody(Bought(WoodPallets.Template, at));
+            var pallet = Bought(WoodPallets.Template, at);
             pallet.nailed = true;
             return pallet;
         }
 
-        /// <summary>A bought regular crate of a good, in hand, the pointer looking down at the pallet.</summary>
-        static ShipItem CrateInHand(ShipItem pallet, string size = "standard crate")
+        /// <summary>A bought crate of a good (good 1's a standard crate, good 2's a barrel), in hand, the pointer looking down at the pallet.</summary>
+        static ShipItem CrateInHand(ShipItem pallet, int good = 1)
         {
-            var crate = WithBody(Bought(PrefabsDirectory.instance.GetGood(1).gameObject, pallet.transform.position + new Vector3(0, 0, -1.5f)));
-            crate.big = true;
-            crate.GetComponent<Good>().sizeDescription = size;
+            var crate = Bought(PrefabsDirectory.instance.GetGood(good).gameObject, pallet.transform.position + new Vector3(0, 0, -1.5f));
             var eye = pallet.transform.position + new Vector3(0, 1.6f, -1.2f);
             Pointer().transform.SetPositionAndRotation(eye, Quaternion.LookRotation(pallet.transform.position + Vector3.up * 0.2f - eye));
             pointer.PickUpItem(crate);
@@ -323,19 +335,32 @@ namespace EconomyOverhaul.Tests
         }
 
         [Theory]
-        [InlineData("small crate", true)]
-        [InlineData("barrel", false)]
-        public void APalletRefusesWhatIsNoRegularCrateAndASecondKindOfLoad(string size, bool palletHoldsCrates)
+        [InlineData(1, "small crate", true)]
+        [InlineData(2, null, false)]
+        public void APalletRefusesWhatIsNoRegularCrateAndASecondKindOfLoad(int good, string size, bool palletHoldsCrates)
         {
             PluginHost.NewGame();
             var pallet = PlacedPallet(new Vector3(760, 0, 760));
             if (palletHoldsCrates) CrateInHand(pallet).OnAltActivate(pointer);
-            var crate = CrateInHand(pallet, size);
+            var crate = CrateInHand(pallet, good);
+            if (size != null) crate.GetComponent<Good>().sizeDescription = size;
 
             crate.OnAltActivate(pointer);
 
             Assert.Same(crate, pointer.GetHeldItem());
             Assert.False(crate.itemRigidbodyC.attached);
+        }
+
+        [Fact]
+        public void TheHammerNailsALoosePalletToTheFloorUnderIt()
+        {
+            PluginHost.NewGame();
+            var floor = Port.ports[0].transform.Find("warehouse floor");
+            var pallet = Bought(WoodPallets.Template, floor.position + new Vector3(2, 0.6f, 2));
+
+            Hammer(pallet).OnAltActivate();
+
+            Assert.True(pallet.nailed);
         }
 
         [Fact]
