@@ -192,15 +192,11 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             PastTheStartHold();
-            // In the hold of a cabin ship of the world's, under her deck and roof.
+            // In the hold of a cabin ship of the world's, under her deck and roof, by a lantern of the world's.
             var roof = Pledges.All().Select(b => b.transform.Find("roof")).First(r => r).position;
-            var lamp = new GameObject("lantern").AddComponent<ShipItem>();
+            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], new Vector3(roof.x, 1.2f, roof.z), Quaternion.identity).GetComponent<ShipItem>();
             lamp.sold = true;
-            lamp.transform.position = new Vector3(roof.x, 1.2f, roof.z);
-            var light = new GameObject("light").AddComponent<Light>();
-            light.transform.SetParent(lamp.transform, false);
-            light.range = 10f;
-            light.enabled = lantern;
+            lamp.GetComponentInChildren<Light>().enabled = lantern;
             var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
@@ -295,11 +291,7 @@ namespace EconomyOverhaul.Tests
             Assert.False(pack, "the pack was not used up");
             Assert.Equal(posts, tarp.Tied);
 
-            var hammer = new GameObject("hammer").AddComponent<ShipItemHammer>();
-            hammer.sold = true;
-            pointer.PickUpItem(hammer);
-            pointer.PointAt(posts[1]);
-            hammer.OnAltActivate();
+            WoodTests.Hammer(posts[1]).OnAltActivate();
             PluginHost.Frames(1);
 
             Assert.False(posts[1].nailed);
