@@ -81,10 +81,8 @@ public static partial class StandInWorld
         Prefab<ShipItemHammer>(Hammer, "hammer");
         var stew = Prefab<ShipItemFood>(Stew, "stew");
         foreach (int index in OfficeWares.SelectMany(w => w))
-            if (index == Bottle || index >= 96 && index <= 98) Prefab<ShipItemBottle>(index, "bottle " + index).amount = index == Bottle ? 0 : 1;
+            if (index == Bottle || index >= 96 && index <= 98) Prefab<ShipItemBottle>(index, "bottle " + index).health = index == Bottle ? 0 : 1;
             else Prefab<ShipItem>(index, "item " + index);
-        // The empty bottle holds nothing.
-        directory[Bottle].GetComponent<ShipItem>().health = 0;
         foreach (int index in Lanterns)
         {
             var flame = new GameObject("flame");

@@ -15,7 +15,7 @@ public class PickupableBoatMooringRope : MonoBehaviour
     private void Awake()
     {
         initialLocalPos = transform.localPosition;
-        boatRigidbody = GetComponentInParent<Rigidbody>();
+        boatRigidbody = transform.parent ? transform.parent.GetComponentInParent<Rigidbody>() : null;
     }
 
     public Rigidbody GetBoatRigidbody() { return boatRigidbody; }

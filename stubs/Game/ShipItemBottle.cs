@@ -1,4 +1,4 @@
-// Stand-in for the game's ShipItemBottle: a bottle the player can drink from or fill.
+// Stand-in for the game's ShipItemBottle: a bottle the player can drink from or fill; its health is what it holds, up to its capacity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -14,7 +14,7 @@ public class ShipItemBottle : ShipItem
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Drink()
     {
-        amount = Mathf.Max(0f, amount - 0.1f * capacity);
+        health = Mathf.Max(0f, health - 0.1f * capacity);
     }
 
     /// <summary>Clicking another bottle on this one pours it in; says whether it did.</summary>
@@ -23,9 +23,9 @@ public class ShipItemBottle : ShipItem
     {
         ShipItemBottle other = heldItem as ShipItemBottle;
         if (!other || other == this) return false;
-        float poured = Mathf.Min(other.amount, capacity - amount);
-        amount += poured;
-        other.amount -= poured;
+        float poured = Mathf.Min(other.health, capacity - health);
+        health += poured;
+        other.health -= poured;
         return poured > 0f;
     }
 }

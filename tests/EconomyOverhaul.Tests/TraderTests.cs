@@ -137,8 +137,6 @@ namespace EconomyOverhaul.Tests
             var ship = Object.FindObjectsOfType<PurchasableBoat>().First(b => !b.isHouse);
             ship.GetComponent<SaveableObject>().extraSetting = true;
             var impacts = ship.GetComponentInChildren<BoatImpactSoundsCollider>();
-            // The stand-in ships have no body, so the copy gets the one the game's hull would give it.
-            if (!trader.Copy.Body) TraderHulls.bodies.Add(trader.Copy.Body = trader.Copy.Go.AddComponent<Rigidbody>());
             var side = trader.Copy.Go.AddComponent<BoxCollider>();
             TraderRep.TestLevel = level;
             try
