@@ -143,6 +143,7 @@ public static partial class StandInWorld
             return set;
         }).ToArray();
         typeof(StartMenu).GetField("starterSets", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(StartMenu, sets);
+        PlayerAndWeather(sets, regions.Count);
     }
 
     static T Item<T>(GameObject holder, int index, string name, int value) where T : ShipItem

@@ -99,12 +99,15 @@ namespace EconomyOverhaul.Tests
             PluginHost.Frames(11, 1f);
         }
 
+        /// <summary>The world's sea, raised or lowered by a test, back at its level.</summary>
+        static void Calm() => Crest.OceanRenderer.Instance.transform.position = Vector3.up * StandInWorld.SeaLevel;
+
         [Fact]
         public void SeaWaterWetsCargoAndItDriesOnceOutOfTheWater()
         {
             NewGame();
             PastTheStartHold();
-            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            var sea = Crest.OceanRenderer.Instance;
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
             grain.transform.position = new Vector3(500, 0, 500);
@@ -116,13 +119,30 @@ namespace EconomyOverhaul.Tests
                 Assert.Equal(0.1f + wet / 100f, CargoCondition.Factor(grain), 3);
                 Assert.Contains("Water Damage: " + Rules.WaterHintPercent(wet) + "%", grain.description);
                 Assert.Equal(WetOutline.Wet, Outline(grain));
+                Assert.Equal(Rules.WetOutlineColor, Camera.main.GetComponent<cakeslice.OutlineEffect>().lineColor1);
 
                 sea.transform.position = new Vector3(0, -10, 0);
                 PluginHost.Frames(61, 2f);
                 Assert.True(CargoCondition.Health(grain) > wet, "the cargo did not dry");
                 Assert.Equal(WetOutline.Drying, Outline(grain));
             }
-            finally { Object.Destroy(sea.gameObject); }
+            finally { Calm(); }
+        }
+
+        // J23: the rain of the world's storm wets the cargo left out under it.
+        [Fact]
+        public void StormRainWetsTheCargoLeftOutUnderIt()
+        {
+            NewGame();
+            PastTheStartHold();
+            var grain = Cargo(Grain, null);
+            grain.transform.position = Object.FindObjectOfType<WanderingStorm>().transform.position + Vector3.up;
+            try
+            {
+                PluginHost.Frames(61, 2f);
+                Assert.True(CargoCondition.Health(grain) < 100f, "the rain left the cargo dry");
+            }
+            finally { Object.Destroy(grain.gameObject); }
         }
 
         // J23: the water in a ship's hull wets the cargo standing in it.
@@ -151,7 +171,7 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             if (why != "hold after the start") PastTheStartHold();
-            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            var sea = Crest.OceanRenderer.Instance;
             sea.transform.position = new Vector3(0, why == "shallow water" ? -0.4f : 0.5f, 0);   // the crate stands from -0.5 to 0.5
             var cargo = Cargo(why == "waterproof good" ? Tools : Grain, null);
             cargo.transform.position = new Vector3(500, 0, 500);
@@ -161,7 +181,7 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(why == "hold after the start" ? 4 : 61, 2f);
                 Assert.Equal(100f, CargoCondition.Health(cargo));
             }
-            finally { Settings.WaterDamage.Value = true; Object.Destroy(sea.gameObject); }
+            finally { Settings.WaterDamage.Value = true; Calm(); }
         }
 
         [Fact]
@@ -169,7 +189,7 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             PastTheStartHold();
-            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            var sea = Crest.OceanRenderer.Instance;
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
             grain.transform.position = new Vector3(500, 0, 500);
@@ -182,7 +202,7 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(ruined, CargoCondition.Health(grain));
             }
-            finally { Object.Destroy(sea.gameObject); }
+            finally { Calm(); }
         }
 
         [Theory]
@@ -202,7 +222,7 @@ namespace EconomyOverhaul.Tests
             light.transform.SetParent(lamp.transform, false);
             light.range = 10f;
             light.enabled = lantern;
-            var sea = new GameObject("sea").AddComponent<Crest.OceanRenderer>();
+            var sea = Crest.OceanRenderer.Instance;
             sea.transform.position = new Vector3(0, 0.5f, 0);
             var grain = Cargo(Grain, null);
             grain.transform.position = new Vector3(500, 0, 500);
@@ -215,7 +235,7 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(lantern, CargoCondition.Health(grain) > wet);
             }
-            finally { Object.Destroy(sea.gameObject); Object.Destroy(roof); Object.Destroy(lamp.gameObject); }
+            finally { Calm(); Object.Destroy(roof); Object.Destroy(lamp.gameObject); }
         }
 
         static int Outline(ShipItem cargo) =>
@@ -234,12 +254,10 @@ namespace EconomyOverhaul.Tests
         /// <summary>The one pack of the player's that is not the start ship's own.</summary>
         static ShipItem TakenDownPack() => Object.FindObjectsOfType<ShipItem>().Single(p => Tarps.IsPack(p) && p.sold && !p.GetComponentInParent<StarterSet>());
 
-        static GoPointer pointer;
-
-        /// <summary>The player's one pointer, its hand empty. The game has one; a second would take the canvas pack's tie spots away.</summary>
+        /// <summary>The player's pointer, its hand empty.</summary>
         internal static GoPointer Pointer()
         {
-            if (!pointer) pointer = new GameObject("player pointer").AddComponent<GoPointer>();
+            var pointer = Camera.main.GetComponentInChildren<GoPointer>();
             pointer.DropItem();
             return pointer;
         }

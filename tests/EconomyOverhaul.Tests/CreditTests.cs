@@ -142,12 +142,11 @@ namespace EconomyOverhaul.Tests
             var reach = dude.GetComponentInChildren<LoanTutorialReach>();
             Assert.NotNull(reach);
             PlayerReputation.ChangeReputation(10 - PlayerReputation.GetSaveData()[Region], (PortRegion)Region);
-            var player = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-            player.tag = "Player";
+            var player = Refs.charController;
             player.transform.position = dude.transform.position + Vector3.forward;
 
             // The physics engine's trigger message as the player walks into the reach.
-            AccessTools.Method(typeof(LoanTutorialReach), "OnTriggerEnter").Invoke(reach, new object[] { player.GetComponent<Collider>() });
+            AccessTools.Method(typeof(LoanTutorialReach), "OnTriggerEnter").Invoke(reach, new object[] { player });
 
             var tutorial = dude.GetComponent<LoanTutorial>();
             Assert.Equal(LoanTutorial.Kind.Respondentia, tutorial.kind);
@@ -157,7 +156,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(LoanTutorial.Kind.None, tutorial.kind);
             Assert.True(World.State.tutorialRespondentia);
             Assert.Equal(LoanTutorial.Kind.None, LoanTutorial.Due(dude));
-            UnityEngine.Object.Destroy(player);
         }
     
 
@@ -166,7 +164,6 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var ship = Pledges.All().Last(b => !b.isHouse);
-            if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
             int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
             Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
             const int Start = 1000000;

@@ -11,8 +11,8 @@ namespace EconomyOverhaul.Tests
     {
         const int House = 3;
 
-        /// <summary>The office, its wharf and yard, the bought house and the player's camera by it go with the
-        /// test, so no other test's world has them.</summary>
+        /// <summary>The office, its wharf and yard and the bought house go with the test, so no other test's world
+        /// has them.</summary>
         public void Dispose() => LeaveHouse();
 
         internal static void LeaveHouse()
@@ -20,12 +20,10 @@ namespace EconomyOverhaul.Tests
             OfficeWharves.RemoveAll();
             OfficeSites.Clear();
             Pledges.Find(House).GetComponent<SaveableObject>().extraSetting = false;
-            if (Camera.main) Object.DestroyImmediate(Camera.main.gameObject);
-            Camera.main = null;
         }
 
         /// <summary>A new game in which the player owns the house, has the region's reputation 6 and gold,
-        /// and stands (a main camera) by the house.</summary>
+        /// and stands by the house.</summary>
         static PurchasableBoat OwnHouse()
         {
             PluginHost.NewGame();
@@ -35,8 +33,7 @@ namespace EconomyOverhaul.Tests
             int need = Reputations.Required(region, 6) - Reputations.Points(region);
             if (need > 0) PlayerReputation.ChangeReputation(need, (PortRegion)region);
             PlayerGold.currency[FxRules.GoldCurrency] = 100000;
-            if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
-            Camera.main.transform.position = boat.transform.position + new Vector3(0, 2, -10);
+            PluginHost.Look(boat.transform.position + new Vector3(0, 2, -10), boat.transform.position);
             return boat;
         }
 
@@ -172,9 +169,7 @@ namespace EconomyOverhaul.Tests
             var ground = GameObject.CreatePrimitive(PrimitiveType.Cube);
             ground.transform.position = Pledges.Find(House).transform.position + new Vector3(0, 0.5f, -5);
             ground.transform.localScale = new Vector3(4, 1, 4);
-            var cam = Camera.main.transform;
-            cam.position = ground.transform.position + new Vector3(0, 3, -2);
-            cam.rotation = Quaternion.LookRotation(ground.transform.position + Vector3.up * 0.5f - cam.position);
+            PluginHost.Look(ground.transform.position + new Vector3(0, 3, -2), ground.transform.position + Vector3.up * 0.5f);
             try
             {
                 ClerkPlacer.Begin(site);
@@ -362,7 +357,7 @@ namespace EconomyOverhaul.Tests
             try
             {
                 Pledges.Find(reed).Purchase();
-                Camera.main.transform.position = Pledges.Find(reed).transform.position + new Vector3(0, 2, -10);
+                PluginHost.Look(Pledges.Find(reed).transform.position + new Vector3(0, 2, -10), Pledges.Find(reed).transform.position);
                 PluginHost.Frames(70);
                 Transform ReedPart(string name) => OfficeSites.Site(reed).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
                 Press(ReedPart("trade office sign"));

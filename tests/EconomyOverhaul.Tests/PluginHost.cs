@@ -49,8 +49,9 @@ namespace EconomyOverhaul.Tests
             Start();
             Log.Clear();
             EngineLoop.Errors.Clear();
-            // A new game's scene: day one, the markets holding no stock.
+            // A new game's scene: day one, the markets holding no stock, the player looking ahead.
             GameState.day = 1;
+            Camera.main.transform.localRotation = Quaternion.identity;
             foreach (var port in Port.ports)
             {
                 var market = port.GetComponent<IslandMarket>();
@@ -60,6 +61,13 @@ namespace EconomyOverhaul.Tests
             StandInWorld.StartMenu.StartNewGame();
             for (int i = 0; i < 600 && (!World.Ready || Startup.Running || !GameState.playing); i++) EngineLoop.Frame();
             Assert.True(World.Ready && !Startup.IsPreparing, "the new game was not prepared");
+        }
+
+        /// <summary>The player stands with his eyes at eye, looking at the point at.</summary>
+        public static void Look(Vector3 eye, Vector3 at)
+        {
+            Refs.charController.transform.position += eye - Camera.main.transform.position;
+            Camera.main.transform.rotation = Quaternion.LookRotation(at - eye);
         }
 
         /// <summary>Runs frames of the given length.</summary>

@@ -185,8 +185,7 @@ namespace EconomyOverhaul.Tests
         static CargoCarrier HireCart(int port)
         {
             var dude = UnityEngine.Object.FindObjectsOfType<CargoTransportDude>().First(d => d.carrierIndex == port).transform;
-            Refs.observerMirror = new GameObject("observer mirror");
-            Refs.observerMirror.transform.position = dude.position;
+            Refs.charController.transform.position = dude.position;
             CargoStorageUI.instance.OpenUI(CargoCarrier.carriers[port], dude);
             return CargoCarrier.carriers[port];
         }
@@ -199,7 +198,6 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             ClearBought();
-            var mirror = Refs.observerMirror;
             var carrier = HireCart(SandPort);
             try
             {
@@ -215,8 +213,6 @@ namespace EconomyOverhaul.Tests
                 carrier.cargo.Clear();
                 CargoStorageUI.instance.CloseUI();
                 EconomyUI.instance.CloseUI();
-                UnityEngine.Object.DestroyImmediate(Refs.observerMirror);
-                Refs.observerMirror = mirror;
             }
         }
 
@@ -305,10 +301,9 @@ namespace EconomyOverhaul.Tests
         public void CrouchKeyIsIdleWhileTheBookIsOpen(bool bookOpen, bool crouches)
         {
             PluginHost.NewGame();
-            var input = (InputName)0;
-            GameInput.keyCodes[input] = new[] { KeyCode.C };
-            var player = new GameObject("player").AddComponent<PlayerCrouching>();
-            Traverse.Create(player).Field("crouchInput").SetValue(input);
+            var player = Refs.charController.GetComponent<PlayerCrouching>();
+            GameInput.keyCodes[Traverse.Create(player).Field("crouchInput").GetValue<InputName>()] = new[] { KeyCode.C };
+            bool was = player.crouching;
             if (bookOpen) OpenBook(Warehouse(SandPort), 200, 0);
             else EconomyUI.instance.CloseUI();
             try
@@ -316,13 +311,12 @@ namespace EconomyOverhaul.Tests
                 PluginHost.Frames(1);
                 Input.SetKey(KeyCode.C, true);
                 PluginHost.Frames(1);
-                Assert.Equal(crouches, player.crouching);
+                Assert.Equal(crouches, player.crouching != was);
             }
             finally
             {
                 Input.SetKey(KeyCode.C, false);
                 EconomyUI.instance.CloseUI();
-                UnityEngine.Object.DestroyImmediate(player.gameObject);
             }
         }
 

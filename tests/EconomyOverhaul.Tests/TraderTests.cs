@@ -12,12 +12,8 @@ namespace EconomyOverhaul.Tests
     /// so they sail the shipped lanes; a moved island has the lanes rebuilt around it (J43).</summary>
     public class TraderTests
     {
-        /// <summary>The player's eyes, where the traders are drawn around.</summary>
-        static void Stand(Vector3 at)
-        {
-            if (!Refs.observerMirror) Refs.observerMirror = new GameObject("observer mirror");
-            Refs.observerMirror.transform.position = at;
-        }
+        /// <summary>The player stands there; the traders are drawn around him.</summary>
+        static void Stand(Vector3 at) => Refs.charController.transform.position = at;
 
         /// <summary>Where trader 1 lies in port: the new game starts it at one of its ports, kilometres apart.</summary>
         static Vector3 TraderOnePort() => Port.ports[World.State.fleet.First(b => b.id == 1).origin].transform.position;
@@ -51,8 +47,8 @@ namespace EconomyOverhaul.Tests
                 Assert.True(trader.Copy.Go.activeInHierarchy);
                 Assert.True(Vector3.Distance(trader.Copy.Go.transform.position, TraderOnePort()) < 3000);
                 // Its lantern is lit at night.
-                Assert.True(trader.Copy.Lit);
-                Assert.False(npc.activeSelf);
+                Assert.True(Until(() => trader.Copy.Lit));
+                Assert.True(Until(() => !npc.activeSelf));
 
                 Settings.VisibleTraders.Value = false;
                 PluginHost.Frames(2);
@@ -204,6 +200,9 @@ namespace EconomyOverhaul.Tests
         static VisibleTraders.Visual TraderOneAtSea()
         {
             PluginHost.NewGame();
+            // The player may start beside it in port: he goes far off first, so it is drawn afresh at sea.
+            Stand(new Vector3(20000, 0, 20000));
+            Assert.True(Until(() => VisibleTraders.Of(1) == null));
             var boat = World.State.fleet.First(b => b.id == 1);
             boat.origin = 1;
             boat.destination = 0;

@@ -291,8 +291,8 @@ namespace EconomyOverhaul.Tests
             crate.big = true;
             crate.GetComponent<Good>().sizeDescription = size;
             var eye = pallet.transform.position + new Vector3(0, 1.6f, -1.2f);
-            Pointer().transform.SetPositionAndRotation(eye, Quaternion.LookRotation(pallet.transform.position + Vector3.up * 0.2f - eye));
-            pointer.PickUpItem(crate);
+            PluginHost.Look(eye, pallet.transform.position + Vector3.up * 0.2f);
+            Pointer().PickUpItem(crate);
             return crate;
         }
 
@@ -315,7 +315,7 @@ namespace EconomyOverhaul.Tests
             pallet.OnPickup();
             Assert.Contains("Info: Wood pallet picked up with 1 nailed crate(s).", PluginHost.Log);
             Vector3 slot = pallet.transform.InverseTransformPoint(crate.transform.position);
-            pointer.transform.position += new Vector3(3, 0, 0);
+            Refs.charController.transform.position += new Vector3(3, 0, 0);
             PluginHost.Frames(3);
             Assert.True(WoodPallets.Riding(crate));
             Assert.Equal(0f, Vector3.Distance(pallet.transform.TransformPoint(slot), crate.transform.position), 2);
