@@ -11,8 +11,8 @@ namespace EconomyOverhaul.Tests
     {
         const int House = 3;
 
-        /// <summary>The office, its wharf and yard, the bought house and the player's camera by it go with the
-        /// test, so no other test's world has them.</summary>
+        /// <summary>The office, its wharf and yard and the bought house go with the test, so no other test's world
+        /// has them.</summary>
         public void Dispose() => LeaveHouse();
 
         internal static void LeaveHouse()
@@ -20,12 +20,10 @@ namespace EconomyOverhaul.Tests
             OfficeWharves.RemoveAll();
             OfficeSites.Clear();
             Pledges.Find(House).GetComponent<SaveableObject>().extraSetting = false;
-            if (Camera.main) Object.DestroyImmediate(Camera.main.gameObject);
-            Camera.main = null;
         }
 
         /// <summary>A new game in which the player owns the house, has the region's reputation 6 and gold,
-        /// and stands (a main camera) by the house.</summary>
+        /// and stands by the house.</summary>
         static PurchasableBoat OwnHouse()
         {
             PluginHost.NewGame();
@@ -35,8 +33,7 @@ namespace EconomyOverhaul.Tests
             int region = Office.Region(House);
             int need = Reputations.Required(region, 6) - Reputations.Points(region);
             if (need > 0) PlayerReputation.ChangeReputation(need, (PortRegion)region);
-            if (!Camera.main) Camera.main = new GameObject("player camera").AddComponent<Camera>();
-            Camera.main.transform.position = boat.transform.position + new Vector3(0, 2, -10);
+            PluginHost.Look(boat.transform.position + new Vector3(0, 2, -10), boat.transform.position);
             return boat;
         }
 
@@ -171,9 +168,7 @@ namespace EconomyOverhaul.Tests
             var site = OfficeSites.Site(House);
             // A spot on the island's ground by the office, clear of its table.
             var at = Office.IslandRoot(House).Find("ground").position + new Vector3(-5, 0.5f, 6);
-            var cam = Camera.main.transform;
-            cam.position = at + new Vector3(0, 2.5f, -2);
-            cam.rotation = Quaternion.LookRotation(at - cam.position);
+            PluginHost.Look(at + new Vector3(0, 2.5f, -2), at);
             ClerkPlacer.Begin(site);
             PluginHost.Frames(30);
             Assert.True(ClerkPlacer.Valid);
@@ -361,7 +356,7 @@ namespace EconomyOverhaul.Tests
             try
             {
                 Press(Pledges.Find(reed).transform.Find("purchase UI"));
-                Camera.main.transform.position = Pledges.Find(reed).transform.position + new Vector3(0, 2, -10);
+                PluginHost.Look(Pledges.Find(reed).transform.position + new Vector3(0, 2, -10), Pledges.Find(reed).transform.position);
                 PluginHost.Frames(70);
                 Transform ReedPart(string name) => OfficeSites.Site(reed).GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
                 Press(ReedPart("trade office sign"));

@@ -303,8 +303,8 @@ namespace EconomyOverhaul.Tests
         {
             var crate = Bought(PrefabsDirectory.instance.GetGood(good).gameObject, pallet.transform.position + new Vector3(0, 0, -1.5f));
             var eye = pallet.transform.position + new Vector3(0, 1.6f, -1.2f);
-            Pointer().transform.SetPositionAndRotation(eye, Quaternion.LookRotation(pallet.transform.position + Vector3.up * 0.2f - eye));
-            pointer.PickUpItem(crate);
+            PluginHost.Look(eye, pallet.transform.position + Vector3.up * 0.2f);
+            Pointer().PickUpItem(crate);
             return crate;
         }
 
@@ -327,7 +327,7 @@ namespace EconomyOverhaul.Tests
             pallet.OnPickup();
             Assert.Contains("Info: Wood pallet picked up with 1 nailed crate(s).", PluginHost.Log);
             Vector3 slot = pallet.transform.InverseTransformPoint(crate.transform.position);
-            pointer.transform.position += new Vector3(3, 0, 0);
+            Refs.charController.transform.position += new Vector3(3, 0, 0);
             PluginHost.Frames(3);
             Assert.True(WoodPallets.Riding(crate));
             Assert.Equal(0f, Vector3.Distance(pallet.transform.TransformPoint(slot), crate.transform.position), 2);
