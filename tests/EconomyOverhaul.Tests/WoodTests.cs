@@ -260,24 +260,25 @@ namespace EconomyOverhaul.Tests
         }
 
         [Fact]
-        public void ABracedPolePushedAgainstACleatPushesItsShipBack()
+        public void ABracedPolePushedAgainstHerBerthsCleatPushesTheShipOffTheQuay()
         {
             PluginHost.NewGame();
-            var pole = HeldPole();
-            var cleat = Object.FindObjectOfType<GPButtonDockMooring>().transform;
-            // Braced, its tip reaching past the cleat ahead.
-            pointer.transform.SetPositionAndRotation(cleat.position + new Vector3(-0.3f, 0.3f, -WoodPoles.Length(pole) / 2), Quaternion.identity);
-            pole.transform.rotation = Quaternion.identity;
-            Press(KeyCode.H);
             var ship = Pledges.All().First(b => !b.isHouse).GetComponent<Rigidbody>();
-            ship.velocity = Vector3.zero;
+            var cleat = ship.GetComponent<BoatMooringRopes>().mooringFront;
+            var pole = HeldPole();
             pole.currentActualBoat = ship.transform;
+            // Crouched on her deck by her rail, facing the quay, the braced pole's tip reaching past her berth's cleat.
+            var toQuay = Quaternion.LookRotation(ship.transform.right);
+            pointer.transform.SetPositionAndRotation(cleat.position + toQuay * new Vector3(-0.3f, 0.3f, -1.5f), toQuay);
+            pole.transform.rotation = toQuay;
+            Press(KeyCode.H);
+            ship.velocity = Vector3.zero;
 
             Input.SetMouseButton(0, true);
             try { pointer.DropItem(); PluginHost.Frames(1); }
             finally { Input.SetMouseButton(0, false); }
 
-            Assert.True(ship.velocity.z < 0, "the ship was not pushed back: " + ship.velocity);
+            Assert.True(Vector3.Dot(ship.velocity, ship.transform.right) < 0, "the ship was not pushed off the quay: " + ship.velocity);
         }
 
         [Fact]
@@ -332,6 +333,24 @@ namespace EconomyOverhaul.Tests
             Assert.True(WoodPallets.Riding(crate));
             Assert.Equal(0f, Vector3.Distance(pallet.transform.TransformPoint(slot), crate.transform.position), 2);
             Assert.True(Vector3.Distance(new Vector3(740, 0, 740), crate.transform.position) > 2f, "the crate stayed behind");
+        }
+
+        [Fact]
+        public void AfterASaveAndLoadAPalletHoldsItsCrateInItsSlotAgain()
+        {
+            PluginHost.NewGame();
+            var pallet = PlacedPallet(new Vector3(790, 0, 790));
+            var crate = CrateInHand(pallet);
+            crate.OnAltActivate(pointer);
+            int id = crate.GetComponent<SaveablePrefab>().instanceId;
+            SaveLoadManager.instance.SaveGame(false);
+            PluginHost.Frames(3);
+
+            StandInWorld.StartMenu.LoadGame();
+            PluginHost.Frames(35);
+
+            var loaded = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p.instanceId == id).GetComponent<ShipItem>();
+            Assert.True(WoodPallets.Snapped(loaded));
         }
 
         [Theory]
