@@ -267,9 +267,10 @@ namespace EconomyOverhaul.Tests
             var cleat = ship.GetComponent<BoatMooringRopes>().mooringFront;
             var pole = HeldPole();
             pole.currentActualBoat = ship.transform;
-            // Crouched on her deck by her rail, facing the quay, the braced pole's tip reaching past her berth's cleat.
+            // Low on her deck by her rail, facing the quay, the braced pole's tip reaching past her berth's cleat.
             var toQuay = Quaternion.LookRotation(ship.transform.right);
-            pointer.transform.SetPositionAndRotation(cleat.position + toQuay * new Vector3(-0.3f, 0.3f, -1.5f), toQuay);
+            var eye = cleat.position + toQuay * new Vector3(-0.3f, 0.3f, -1.5f);
+            PluginHost.Look(eye, eye + ship.transform.right);
             pole.transform.rotation = toQuay;
             Press(KeyCode.H);
             ship.velocity = Vector3.zero;
