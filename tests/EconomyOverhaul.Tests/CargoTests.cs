@@ -129,20 +129,25 @@ namespace EconomyOverhaul.Tests
             finally { Calm(); }
         }
 
-        // J23: the rain of the world's storm wets the cargo left out under it.
-        [Fact]
-        public void StormRainWetsTheCargoLeftOutUnderIt()
+        // J23: the rain of the world's storm wets the cargo left out under it, not the cargo under a cabin ship's roof.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StormRainWetsTheCargoLeftOutUnderIt(bool underRoof)
         {
             NewGame();
             PastTheStartHold();
+            var storm = Object.FindObjectOfType<WanderingStorm>().transform;
+            var (at, roof) = (storm.position, Pledges.All().Select(b => b.transform.Find("roof")).First(r => r));
+            if (underRoof) storm.position = roof.position;
             var grain = Cargo(Grain, null);
-            grain.transform.position = Object.FindObjectOfType<WanderingStorm>().transform.position + Vector3.up;
+            grain.transform.position = underRoof ? roof.position + Vector3.down * 1.5f : storm.position + Vector3.up;
             try
             {
                 PluginHost.Frames(61, 2f);
-                Assert.True(CargoCondition.Health(grain) < 100f, "the rain left the cargo dry");
+                Assert.Equal(underRoof, CargoCondition.Health(grain) == 100f);
             }
-            finally { Object.Destroy(grain.gameObject); }
+            finally { storm.position = at; Object.Destroy(grain.gameObject); }
         }
 
         // J23: the water in a ship's hull wets the cargo standing in it.

@@ -39,7 +39,8 @@ namespace EconomyOverhaul.Tests
             host.AddComponent<Plugin>();
             // The game loads its scene after the loader has started the plug-ins, so the world's parts wake patched.
             StandInWorld.Build();
-            EngineLoop.Frames(3);
+            // Its first frames at the start menu, as the example's: the traders' templates and sail plans are taken.
+            EngineLoop.Frames(10);
             StartLog = new List<string>(Log);
         }
 

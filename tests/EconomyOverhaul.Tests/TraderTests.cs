@@ -74,6 +74,14 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
+        /// <summary>At the start menu each sail plan of data/trader_rigs.txt is put on its world ship and taken.</summary>
+        [Fact]
+        public void TheTradersSailPlansAreTakenOnTheWorldsShipsAtTheStartMenu()
+        {
+            Assert.NotEmpty(TraderRigs.Plans);
+            Assert.All(TraderRigs.Plans, p => Assert.NotNull(TraderHulls.Template(p.Name)));
+        }
+
         [Fact]
         public void FarFromThePlayerNoTraderIsDrawn()
         {
@@ -133,7 +141,8 @@ namespace EconomyOverhaul.Tests
             var ship = Object.FindObjectsOfType<PurchasableBoat>().First(b => !b.isHouse);
             ship.GetComponent<SaveableObject>().extraSetting = true;
             var impacts = ship.GetComponentInChildren<BoatImpactSoundsCollider>();
-            var side = trader.Copy.Go.AddComponent<BoxCollider>();
+            // Struck by her hull's side: a collider her copy keeps from the world's ship.
+            var side = trader.Copy.Go.GetComponentInChildren<Collider>();
             TraderRep.TestLevel = level;
             try
             {
@@ -147,24 +156,25 @@ namespace EconomyOverhaul.Tests
             {
                 TraderRep.TestLevel = -1;
                 ship.GetComponent<SaveableObject>().extraSetting = false;
-                Object.Destroy(side);
             }
         }
 
         /// <summary>On the sea lane from port 1 to port 0, the player's ship lying across the way of trader 1:
-        /// one of reputation 7-10 gives way, one of 4-6 goes round.</summary>
+        /// one of reputation 7-10 gives way, one of 4-6 goes round; each greets her as she comes near.</summary>
         [Theory]
-        [InlineData(8, "gives way to the player's ship")]
-        [InlineData(5, "goes round the player's ship at sea")]
-        public void ATraderAtSeaMeetsThePlayersShipByItsReputationBand(int level, string does)
+        [InlineData(8, "gives way to the player's ship", TraderBubble.KindClose)]
+        [InlineData(5, "goes round the player's ship at sea", TraderBubble.KindGreet)]
+        public void ATraderAtSeaMeetsThePlayersShipByItsReputationBand(int level, string does, int greets)
         {
             var trader = TraderOneAtSea();
             var ship = ShipAhead(trader);
             TraderRep.TestLevel = level;
             try
             {
-                PluginHost.Frames(120);
+                PluginHost.Frames(180);
                 Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains(does));
+                Assert.True(trader.Copy.Bubble);
+                Assert.Equal(greets, trader.Copy.BubbleKind);
             }
             finally
             {
