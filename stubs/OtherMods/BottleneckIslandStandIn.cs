@@ -1,5 +1,6 @@
 // Stand-in for the Bottleneck Island mod, which the plug-in finds by its port: its plug-in adds its island to the game's
-// world, with the port "Bottleneck Is." (port 67, in the emerald region) and the port's market, and can take it away.
+// world once the game's scene is loaded, with the port "Bottleneck Is." (port 67, in the emerald region) and the port's
+// market, and can take it away.
 using BepInEx;
 using UnityEngine;
 
@@ -12,6 +13,12 @@ namespace BottleneckIsland
 
         /// <summary>Its island, while it is in the world.</summary>
         public GameObject Island { get; private set; }
+
+        /// <summary>Once the game's scene is loaded, its island is added to the world.</summary>
+        private void Start()
+        {
+            if (Refs.shiftingWorld && Port.ports.Length > 0) AddIsland();
+        }
 
         /// <summary>Adds its island in the shifting world, south of the others, with the port and its market: the
         /// market holds the goods of the world's markets, and its production list is as long as that of the game it

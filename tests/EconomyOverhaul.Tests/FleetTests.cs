@@ -142,10 +142,8 @@ namespace EconomyOverhaul.Tests
         public void TradersLyingAtAPortThatWentAwaySailOnFromTheirNetworks()
         {
             PluginHost.NewGame();
-            Port[] before = Port.ports;
             try
             {
-                MarketTests.Bottleneck.AddIsland();
                 PluginHost.Frames(40);
                 var lying = World.State.fleet.Where(b => b.network.Contains(BottleneckCompatibility.PortId)).ToList();
                 Assert.NotEmpty(lying);
@@ -159,8 +157,7 @@ namespace EconomyOverhaul.Tests
             }
             finally
             {
-                MarketTests.Bottleneck.RemoveIsland();
-                Port.ports = before;
+                if (!MarketTests.Bottleneck.Island) MarketTests.Bottleneck.AddIsland();
                 PluginHost.Frames(40);
             }
         }

@@ -24,14 +24,15 @@ namespace EconomyOverhaul.Tests
 
         static void Cycle(IslandMarket m) => AccessTools.Method(typeof(IslandMarket), "EconCycle").Invoke(m, null);
 
-        // J01: Reed Bay (tier 2) makes good 3 and uses good 4 (supply.csv).
+        // J01: Reed Bay (tier 2) makes good 3 and uses good 4 (supply.csv), with its share of the Bottleneck
+        // pack's (live, as the mod's island is in the world): it uses some of good 1 and makes more of good 3.
         [Fact]
         public void ManagedMarketRestocksFromItsRowAndPricesAgainstItsCap()
         {
             PluginHost.NewGame();
             PluginHost.Frames(2);
             IslandMarket m = World.Market(3);
-            Assert.Equal(new[] { 0f, 0f, 0f, 1f, -0.25f, 0f }, m.production);
+            Assert.Equal(new[] { 0f, -0.17f, 0f, 1.5f, -0.25f, 0f }, m.production);
             Assert.Equal(150f, m.goodsSoftCapOverride);
             Assert.Equal(1 - 8f, m.supplyPurchaseLimit);
             // The game's tracker update is skipped and the economy's settings hold.
@@ -40,7 +41,7 @@ namespace EconomyOverhaul.Tests
             m.currentSupply[3] = 0;
             m.currentSupply[4] = 0;
             Cycle(m);
-            Assert.True(m.currentSupply[3] > 0 && m.currentSupply[3] <= 0.42f + 0.001f, "made " + m.currentSupply[3]);
+            Assert.True(m.currentSupply[3] > 0 && m.currentSupply[3] <= 0.63f + 0.001f, "made " + m.currentSupply[3]);
             Assert.True(m.currentSupply[4] < 0, "used " + m.currentSupply[4]);
 
             // Goods stay for sale down to the purchase floor, below the game's own 1.
@@ -93,8 +94,7 @@ namespace EconomyOverhaul.Tests
         public void BottleneckPortJoinsWhileItMatchesAndGivesBackItsValues()
         {
             PluginHost.NewGame();
-            Port[] before = Port.ports;
-            var market = Bottleneck.AddIsland();
+            var market = Bottleneck.Island.GetComponentInChildren<IslandMarket>();
             var go = market.gameObject;
             try
             {
@@ -121,8 +121,7 @@ namespace EconomyOverhaul.Tests
             }
             finally
             {
-                Bottleneck.RemoveIsland();
-                Port.ports = before;
+                go.name = "Bottleneck Is.";
                 PluginHost.Frames(40);
             }
         }

@@ -29,7 +29,7 @@ namespace EconomyOverhaul.Tests
             Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length);
             // What the port learnt of the other ports from the traders: they pay well for every good.
             var prices = Enumerable.Repeat(5000, port.GetComponent<IslandMarket>().currentSupply.Length).ToArray();
-            foreach (var other in Port.ports.Where(p => p != port))
+            foreach (var other in Port.ports.Where(p => p && p != port))
                 Fleet.PutReport(World.MarketData(PortIndex).reports, new ReportState { port = other.portIndex, day = GameState.day, buy = prices, sell = prices, approved = true });
             return office;
         }
@@ -101,9 +101,10 @@ namespace EconomyOverhaul.Tests
             PluginHost.NewGame();
             var office = Port.ports[PortIndex].GetComponent<IslandMissionOffice>();
             // Three days at level 0: the traders call with the other ports' reports and the warehouse stocks up; then Sand
-            // Port's market holds a surplus of the staple it makes.
+            // Port's market holds some stock of the staple it makes (its own making gives it that once the warehouse is full,
+            // some four weeks into a new game).
             PluginHost.Frames(72, 60f);
-            World.Market(PortIndex).currentSupply[1] = 2 * Economy.Cap(PortIndex);
+            World.Market(PortIndex).currentSupply[1] = Economy.Cap(PortIndex) / 2;
             Mission[] Offers(int level, bool world)
             {
                 Reputations.Change(Reputations.Required(Account, level) - Reputations.Points(Account), Account);
@@ -116,6 +117,9 @@ namespace EconomyOverhaul.Tests
             Assert.True(local.Length > 0 && local.All(m => m.originPort.region == m.destinationPort.region));
             Assert.True(world.Length > 0 && world.All(m => m.originPort.region != m.destinationPort.region));
         }
+
+        /// <summary>The offers of the board's page the book shows.</summary>
+        static List<Mission> Shown() => ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
 
         [Fact]
         public void BoardOpensWithSortAndRegionDropdownsAndSortsByGold()
@@ -131,7 +135,6 @@ namespace EconomyOverhaul.Tests
             Assert.Equal("Region: All regions", board.RegionDrop.headText.text);
             // The world board's first page, as its tab shows it (every island of another region lies over 140 away).
             MissionListUI.instance.GetComponentsInChildren<GPButtonMissionListWorld>().Single(t => t.transform.parent.name == "mission button (world)").OnActivate();
-            List<Mission> Shown() => ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
             var perMile = Shown().Select(m => m.totalPrice).ToList();
             Assert.NotEqual(perMile.OrderByDescending(p => p), perMile);
             try
@@ -146,6 +149,24 @@ namespace EconomyOverhaul.Tests
             }
             finally { board.Click(true, (int)Rules.BoardSort.PerMile); }
             Assert.Empty(EngineLoop.Errors);
+        }
+
+        // The book's next and previous plates turn the pages of offers the mod serves the board, five a page.
+        [Fact]
+        public void TheBooksNextAndPreviousPlatesTurnTheBoardsPages()
+        {
+            PluginHost.NewGame();
+            Office().LoadData(new[] { 1, 1, 1, 2, 2, 2 });
+            MissionListUI.instance.EnablePortMissionUI(Port.ports[PortIndex].GetDude());
+            void Press(string plate) => MissionListUI.instance.GetComponentsInChildren<GoPointerButton>().Single(b => b.transform.parent.name == "mission button (" + plate + ")").OnActivate();
+            Press("world");
+            var first = Shown();
+            Press("next");
+            var second = Shown();
+            Assert.NotEmpty(second);
+            Assert.Empty(first.Intersect(second));
+            Press("previous");
+            Assert.Equal(first, Shown());
         }
 
         /// <summary>The mission book's details page.</summary>

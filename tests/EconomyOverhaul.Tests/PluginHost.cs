@@ -57,6 +57,7 @@ namespace EconomyOverhaul.Tests
             pointer.localRotation = Quaternion.identity;
             foreach (var port in Port.ports)
             {
+                if (!port) continue;
                 var market = port.GetComponent<IslandMarket>();
                 System.Array.Clear(market.currentSupply, 0, market.currentSupply.Length);
                 System.Array.Clear(market.currentPlayerGoods, 0, market.currentPlayerGoods.Length);

@@ -114,16 +114,17 @@ namespace EconomyOverhaul.Tests
             return item;
         }
 
-        /// <summary>The game's save keeps a plank, which its load makes again in the shape its health codes, and the time of day, so
-        /// the mod's data reads as the save's own.</summary>
+        /// <summary>The game's save keeps a plank, which its load makes again in the shape its health codes, a crate, which gets its
+        /// condition again, and the time of day, so the mod's data reads as the save's own.</summary>
         [Fact]
-        public void ASavedPlankLoadsBackInItsShapeAtTheSavedTimeOfDay()
+        public void ASavedPlankAndCrateLoadBackInTheirShapeAndConditionAtTheSavedTimeOfDay()
         {
             PluginHost.NewGame();
             var plank = Spawn(WoodPlanks.PlankIndex);
             WoodPlanks.SetShape(plank, new Rules.PlankShape { length = 5, width = 2 });
             var mesh = plank.GetComponent<MeshFilter>().sharedMesh;
             int id = plank.GetComponent<SaveablePrefab>().instanceId;
+            int crate = Spawn(PrefabsDirectory.instance.GetGood(1).GetComponent<SaveablePrefab>().prefabIndex).GetComponent<SaveablePrefab>().instanceId;
             Sun.sun.localTime = 15f;
             Save();
             Sun.sun.localTime = 20f;
@@ -132,6 +133,7 @@ namespace EconomyOverhaul.Tests
 
             var loaded = Saves.GetCurrentPrefabs().Single(p => p.instanceId == id);
             Assert.Same(mesh, loaded.GetComponent<MeshFilter>().sharedMesh);
+            Assert.True(Saves.GetCurrentPrefabs().Single(p => p.instanceId == crate).GetComponent<CargoCondition>());
             Assert.DoesNotContain(PluginHost.Log, l => l.EndsWith("the save was written without the mod's latest data."));
         }
 
