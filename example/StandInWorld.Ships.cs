@@ -1,9 +1,10 @@
 // The stand-in world's ships' parts (the lots are in StandInWorld.cs): the game's sail prefabs in the prefabs
 // directory, and each ship at her own berth by port 0, her hull her size (hulls.csv length, beam and draft) with the
-// player's walk collider and the "Boat"-tagged capsule that sounds when she is struck, her rig (her customization and
-// her parts with their options, her mast carrying the sails she was saved with, made from the directory's prefabs),
-// her mooring ropes tied to her berth's front and back cleats, her momentum kept across a world shift, her items (the
-// hold that caches them when she sinks), and her deck with its hatch cover, rail posts and, on a cabin hull, the roof.
+// player's walk collider, the embark trigger that puts the player and items aboard and the "Boat"-tagged capsule that
+// sounds when she is struck, her rig (her customization and her parts with their options, her mast carrying the sails
+// she was saved with, made from the directory's prefabs), her mooring ropes tied to her berth's front and back cleats,
+// her momentum kept across a world shift, her items (the hold that caches them when she sinks), and her deck with its
+// hatch cover, rail posts and, on a cabin hull, the roof.
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -36,10 +37,22 @@ public static partial class StandInWorld
         ship.transform.localPosition = new Vector3(10 + 30 * saveNumber, 0, 0);
         var hull = ship.transform.Find("hull");
         hull.localScale = new Vector3(beam, 2 * draft, length);
-        var walk = new GameObject("hull player collider");
-        walk.transform.SetParent(hull, false);
-        walk.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
-        walk.AddComponent<HullPlayerCollider>();
+        // The player's walk collider in her own frame, her hull's shape under it; her embark trigger over her from keel
+        // to a head's height above her deck, leading onto it.
+        var walk = new GameObject("walk collider").transform;
+        walk.SetParent(ship.transform, false);
+        var floor = new GameObject("hull player collider");
+        floor.transform.SetParent(walk, false);
+        floor.transform.localScale = hull.localScale;
+        floor.AddComponent<MeshCollider>().sharedMesh = hull.GetComponent<MeshFilter>().sharedMesh;
+        floor.AddComponent<HullPlayerCollider>();
+        var embark = new GameObject("embark collider") { tag = "EmbarkColPlayer" };
+        embark.transform.SetParent(ship.transform, false);
+        var trigger = embark.AddComponent<BoxCollider>();
+        trigger.isTrigger = true;
+        trigger.center = new Vector3(0, 1.5f, 0);
+        trigger.size = new Vector3(beam, 2 * draft + 3, length);
+        embark.AddComponent<BoatEmbarkCollider>().walkCollider = walk;
         var body = new GameObject("hull collider");
         body.tag = "Boat";
         body.transform.SetParent(ship.transform, false);

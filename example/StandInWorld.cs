@@ -137,13 +137,16 @@ public static partial class StandInWorld
         SleepScreen();
         Yards(ports);
 
-        // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there.
+        // The start menu's starter sets, one a region, each held inactive with its start ship until a new game starts there;
+        // the start ship lies by the hub's quay west of its market, off the warehouse.
         var sets = regions.Select((_, region) =>
         {
             var set = new GameObject("starter set " + region).AddComponent<StarterSet>();
             set.gameObject.SetActive(false);
             set.region = region;
             set.starterBoat = new GameObject("start ship " + region).transform;
+            set.starterBoat.SetParent(Port.ports[0].transform, false);
+            set.starterBoat.localPosition = new Vector3(-20, 0, 0);
             return set;
         }).ToArray();
         typeof(StartMenu).GetField("starterSets", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(StartMenu, sets);

@@ -8,6 +8,15 @@ using UnityEngine;
 public class PlayerEmbarkerNew : MonoBehaviour
 {
     private Transform currentBoat;
+    private Collider embarkTrigger;
+
+    /// <summary>As the engine tells of a trigger he comes into: coming into a boat's embark trigger boards him.</summary>
+    private void FixedUpdate()
+    {
+        Collider trigger = BoatEmbarkCollider.Around(transform.position);
+        if (trigger && trigger != embarkTrigger) OnTriggerEnter(trigger);
+        embarkTrigger = trigger;
+    }
 
     public void ObserverTriggerEnter(Collider other)
     {

@@ -100,6 +100,15 @@ public class ShipItem : PickupableItem
         Destroy(gameObject);
     }
 
+    /// <summary>As the engine tells of the triggers it comes into and leaves: in a boat's embark trigger the item enters her,
+    /// out of the one it entered it leaves her.</summary>
+    private void FixedUpdate()
+    {
+        Collider trigger = BoatEmbarkCollider.Around(transform.position);
+        if (trigger && trigger != currentBoatCollider) EnterBoat(trigger);
+        else if (!trigger && currentBoatCollider && currentBoatCollider.GetComponent<BoatEmbarkCollider>()) ExitBoat();
+    }
+
     private void EnterBoat(Collider boatCollider)
     {
         currentBoatCollider = boatCollider;

@@ -12,7 +12,7 @@ namespace DangerousWaters
         public static void TakeCargo(int count)
         {
             if (!GameState.currentBoat) return;
-            foreach (Good good in Object.FindObjectsOfType<Good>().Where(g => g.GetComponent<ShipItem>().currentActualBoat == GameState.currentBoat).Take(count).ToList())
+            foreach (Good good in Object.FindObjectsOfType<Good>().Where(g => g.GetComponent<ShipItem>().currentActualBoat && GameState.currentBoat.IsChildOf(g.GetComponent<ShipItem>().currentActualBoat)).Take(count).ToList())
                 good.GetComponent<ShipItem>().DestroyItem();
         }
     }

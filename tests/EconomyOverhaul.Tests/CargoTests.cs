@@ -152,7 +152,7 @@ namespace EconomyOverhaul.Tests
             NewGame();
             PastTheStartHold();
             var ship = Object.FindObjectOfType<BoatDamageWater>().GetComponentInParent<BoatDamage>().transform;
-            var grain = Cargo(Grain, ship);
+            var grain = Cargo(Grain, null);
             grain.transform.position = ship.position;   // the crate stands from -0.5 to 0.5, the water at 0
             try
             {
@@ -212,25 +212,24 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             PastTheStartHold();
-            // In the hold of a cabin ship of the world's, under her deck and roof, by a lantern of the world's.
-            var roof = Pledges.All().Select(b => b.transform.Find("roof")).First(r => r).position;
-            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], new Vector3(roof.x, 1.2f, roof.z), Quaternion.identity).GetComponent<ShipItem>();
+            // In the hold of a ship of the world's, under her deck, by a lantern of the world's, her bilge water over the crate till it is pumped out.
+            var bilge = Object.FindObjectOfType<BoatDamageWater>().transform;
+            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], bilge.position + Vector3.up * 1.2f, Quaternion.identity).GetComponent<ShipItem>();
             lamp.sold = true;
             lamp.GetComponentInChildren<Light>().enabled = lantern;
-            var sea = Crest.OceanRenderer.Instance;
-            sea.transform.position = new Vector3(0, 0.5f, 0);
+            bilge.localPosition = Vector3.up * 0.5f;
             var grain = Cargo(Grain, null);
-            grain.transform.position = new Vector3(roof.x, 0, roof.z);
+            grain.transform.position = bilge.parent.position;
             try
             {
                 PluginHost.Frames(61, 2f);   // wetter than the 80 that cargo dries back to
                 float wet = CargoCondition.Health(grain);
                 Assert.True(wet < 80f);
-                sea.transform.position = new Vector3(0, -10, 0);
+                bilge.localPosition = Vector3.down * 10;
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(lantern, CargoCondition.Health(grain) > wet);
             }
-            finally { Calm(); Object.Destroy(lamp.gameObject); }
+            finally { bilge.localPosition = Vector3.zero; Object.Destroy(lamp.gameObject); Object.Destroy(grain.gameObject); }
         }
 
         static int Outline(ShipItem cargo) =>

@@ -365,8 +365,11 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var loan = Borrow(Reputations.Required(Region, 4));
-            // The crate lies aboard the player's boat.
-            GameState.currentBoat = Crate(loan).currentActualBoat = Pledges.All().First(b => !b.isHouse).transform;
+            // The crate lies in the hold of the boat the player stands on.
+            var boat = Pledges.All().First(b => !b.isHouse).transform;
+            Crate(loan).transform.position = boat.position;
+            Refs.charController.transform.position = boat.position + Vector3.up;
+            PluginHost.Frames(1);
 
             DangerousWaters.Plunder.TakeCargo(1);
 

@@ -24,13 +24,12 @@ namespace EconomyOverhaul.Tests
             brought.Clear();
         }
 
-        static T Item<T>(string name, float amount = 0) where T : ShipItem
+        /// <summary>A full bottle of the world's shops, bought, a drink of so many sips.</summary>
+        static ShipItemBottle Bottle(float sips)
         {
-            var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            go.name = name;
-            brought.Add(go);
-            var item = go.AddComponent<T>();
-            item.amount = amount;
+            var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[96]).GetComponent<ShipItemBottle>();
+            brought.Add(item.gameObject);
+            item.amount = sips;
             item.sold = true;
             return item;
         }
@@ -52,7 +51,7 @@ namespace EconomyOverhaul.Tests
             TavernRumorsDude dude = Tavern(1);
             try
             {
-                Enter(dude, Item<ShipItemBottle>("rum", 5));
+                Enter(dude, Bottle(5));
                 dude.ClickDrinkButton();
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
@@ -176,11 +175,11 @@ namespace EconomyOverhaul.Tests
             TavernRumorsDude dude = Tavern(1);
             try
             {
-                Enter(dude, Item<ShipItemBottle>("big jug", 9));
+                Enter(dude, Bottle(9));
                 Assert.Null(Drink(dude));
                 Assert.False(dude.drinkButton.activeSelf);
 
-                Enter(dude, Item<ShipItemBottle>("cup", 3));
+                Enter(dude, Bottle(3));
                 Assert.NotNull(Drink(dude));
                 // The first roll decides whether the last departure is known (under 0.4).
                 int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < Rules.LastDepartureKnown; });

@@ -266,7 +266,6 @@ namespace EconomyOverhaul.Tests
             var ship = Pledges.All().First(b => !b.isHouse).GetComponent<Rigidbody>();
             var cleat = ship.GetComponent<BoatMooringRopes>().mooringFront;
             var pole = HeldPole();
-            pole.currentActualBoat = ship.transform;
             // Low on her deck by her rail, facing the quay, the braced pole's tip reaching past her berth's cleat.
             var toQuay = Quaternion.LookRotation(ship.transform.right);
             var eye = cleat.position + toQuay * new Vector3(-0.3f, 0.3f, -1.5f);
