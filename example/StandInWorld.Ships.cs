@@ -37,6 +37,10 @@ public static partial class StandInWorld
         ship.transform.localPosition = new Vector3(10 + 30 * saveNumber, 0, 0);
         var hull = ship.transform.Find("hull");
         hull.localScale = new Vector3(beam, 2 * draft, length);
+        // Her bilge water on her hull's floor, from stem to stern.
+        var water = ship.transform.Find("damage water");
+        water.localScale = new Vector3(beam / 10, 1, length / 10);
+        water.localPosition = new Vector3(0, -draft, 0);
         // The player's walk collider in her own frame, her hull's shape under it; her embark trigger over her from keel
         // to a head's height above her deck, leading onto it.
         var walk = new GameObject("walk collider").transform;

@@ -156,15 +156,18 @@ namespace EconomyOverhaul.Tests
         {
             NewGame();
             PastTheStartHold();
-            var ship = Object.FindObjectOfType<BoatDamageWater>().GetComponentInParent<BoatDamage>().transform;
+            var ship = Object.FindObjectOfType<BoatDamageWater>().GetComponentInParent<BoatDamage>();
             var grain = Cargo(Grain, null);
-            grain.transform.position = ship.position;   // the crate stands from -0.5 to 0.5, the water at 0
+            grain.transform.position = ship.transform.position;   // the crate stands from -0.5 to 0.5, the water at 0 once she is flooded to her waterline
             try
             {
                 PluginHost.Frames(61, 2f);
+                Assert.Equal(100f, CargoCondition.Health(grain));
+                ship.waterLevel = ship.waterUnitsCapacity;
+                PluginHost.Frames(61, 2f);
                 Assert.True(CargoCondition.Health(grain) < 100f, "the bilge water left the cargo dry");
             }
-            finally { Object.Destroy(grain.gameObject); }
+            finally { ship.waterLevel = 0; Object.Destroy(grain.gameObject); }
         }
 
         [Theory]
@@ -218,23 +221,23 @@ namespace EconomyOverhaul.Tests
             NewGame();
             PastTheStartHold();
             // In the hold of a ship of the world's, under her deck, by a lantern of the world's, her bilge water over the crate till it is pumped out.
-            var bilge = Object.FindObjectOfType<BoatDamageWater>().transform;
-            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], bilge.position + Vector3.up * 1.2f, Quaternion.identity).GetComponent<ShipItem>();
+            var ship = Object.FindObjectOfType<BoatDamageWater>().GetComponentInParent<BoatDamage>();
+            var lamp = Object.Instantiate(PrefabsDirectory.instance.directory[110], ship.transform.position + Vector3.up * 1.2f, Quaternion.identity).GetComponent<ShipItem>();
             lamp.sold = true;
             lamp.GetComponentInChildren<Light>().enabled = lantern;
-            bilge.localPosition = Vector3.up * 0.5f;
+            ship.waterLevel = ship.waterUnitsCapacity;
             var grain = Cargo(Grain, null);
-            grain.transform.position = bilge.parent.position;
+            grain.transform.position = ship.transform.position;
             try
             {
                 PluginHost.Frames(61, 2f);   // wetter than the 80 that cargo dries back to
                 float wet = CargoCondition.Health(grain);
                 Assert.True(wet < 80f);
-                bilge.localPosition = Vector3.down * 10;
+                ship.waterLevel = 0;
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(lantern, CargoCondition.Health(grain) > wet);
             }
-            finally { bilge.localPosition = Vector3.zero; Object.Destroy(lamp.gameObject); Object.Destroy(grain.gameObject); }
+            finally { ship.waterLevel = 0; Object.Destroy(lamp.gameObject); Object.Destroy(grain.gameObject); }
         }
 
         static int Outline(ShipItem cargo) =>
