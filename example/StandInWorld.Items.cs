@@ -34,6 +34,9 @@ public static partial class StandInWorld
     /// sells Emerald's regional items, src/Plugin.cs).</summary>
     const int AltarPort = 3;
 
+    /// <summary>The liquid goods (goods.csv liquid 1), which come in barrels.</summary>
+    static readonly HashSet<int> Liquids = new HashSet<int>(Table("goods.csv").Where(r => r[3] == "1").Select(r => int.Parse(r[0])));
+
     /// <summary>What each island's shop sells beside its oakum, by island.</summary>
     static readonly Dictionary<int, List<GameObject>> wares = new Dictionary<int, List<GameObject>>();
 
@@ -58,7 +61,7 @@ public static partial class StandInWorld
             lumber.gameObject.AddComponent<Good>();
             return lumber;
         }
-        bool liquid = Table("goods.csv").Any(r => int.Parse(r[0]) == good && r[3] == "1");
+        bool liquid = Liquids.Contains(good);
         ShipItem item = liquid ? Item<ShipItemBottle>(holder, index, "good " + good, 100) : Item<ShipItemCrate>(holder, index, "good " + good, 100);
         item.amount = CrateUnits;
         item.big = true;
@@ -96,6 +99,8 @@ public static partial class StandInWorld
         Set(scroll, "page", page.GetComponent<MeshRenderer>());
         Set(scroll, "pages", new Texture[] { new Texture2D(1, 1) { name = "scroll page 1" }, new Texture2D(1, 1) { name = "scroll page 2" } });
 
+        var houses = Table("houses.csv");
+        var officeSpots = Table("office_spots.csv");
         foreach (var row in ports)
         {
             var port = Port.ports[int.Parse(row[0])];
@@ -127,7 +132,7 @@ public static partial class StandInWorld
             }
             // The ground the office stands on: level land under its spots (office_spots.csv), its top at their foot,
             // reaching four metres round them.
-            var spots = Table("houses.csv").Where(h => int.Parse(h[4]) == port.portIndex).SelectMany(h => Table("office_spots.csv").Where(s => s[0] == h[0]))
+            var spots = houses.Where(h => int.Parse(h[4]) == port.portIndex).SelectMany(h => officeSpots.Where(s => s[0] == h[0]))
                 .Select(s => new Vector3(float.Parse(s[2], CultureInfo.InvariantCulture), float.Parse(s[3], CultureInfo.InvariantCulture), float.Parse(s[4], CultureInfo.InvariantCulture))).ToList();
             if (spots.Count == 0) continue;
             var ground = Part("ground", island).transform;

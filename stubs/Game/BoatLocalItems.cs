@@ -22,10 +22,7 @@ public class BoatLocalItems : MonoBehaviour
         foreach (SaveablePrefab prefab in GetComponentsInChildren<SaveablePrefab>())
         {
             if (DestroySunkCargo(prefab)) continue;
-            SavePrefabData data = new SavePrefabData();
-            data.prefabIndex = prefab.prefabIndex;
-            data.instanceId = prefab.instanceId;
-            data.parentObject = prefab.GetParentObject();
+            SavePrefabData data = SaveLoadManager.SaveData(prefab);
             data.position = prefab.transform.localPosition;
             data.rotation = prefab.transform.localRotation;
             cachedItems.Add(data);

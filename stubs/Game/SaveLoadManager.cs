@@ -90,7 +90,7 @@ public class SaveLoadManager : MonoBehaviour
     }
 
     /// <summary>An item's save data: its prefab, id, slot, parent and place, and the item's own state.</summary>
-    private static SavePrefabData SaveData(SaveablePrefab prefab)
+    internal static SavePrefabData SaveData(SaveablePrefab prefab)
     {
         ShipItem item = prefab.GetComponent<ShipItem>();
         SavePrefabData data = new SavePrefabData();

@@ -205,15 +205,26 @@ namespace EconomyOverhaul.Tests
         }
     
 
-        [Fact]
-        public void RentalScrollRentsAShipAndReturningHerBillsTheDaysAndPaysTheDepositBack()
+        /// <summary>The coin of her region the player holds when he comes to rent a ship.</summary>
+        const int Start = 1000000;
+
+        /// <summary>A new game in which the player has the reputation to rent the world's last ship and holds Start of
+        /// her region's coin; the ship.</summary>
+        static PurchasableBoat RentableShip(out int currency)
         {
             PluginHost.NewGame();
             var ship = Pledges.All().Last(b => !b.isHouse);
-            int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
+            int region = Rentals.HomeRegion(ship);
+            currency = Rentals.Currency(region);
             Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
-            const int Start = 1000000;
             PlayerGold.currency[currency] = Start;
+            return ship;
+        }
+
+        [Fact]
+        public void RentalScrollRentsAShipAndReturningHerBillsTheDaysAndPaysTheDepositBack()
+        {
+            var ship = RentableShip(out int currency);
             PluginHost.Frames(70);
             var sign = ship.GetComponent<RentalSign>();
             Assert.True(sign.scroll.activeSelf);
@@ -250,11 +261,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void ARentedShipReturnedWithATornSailIsChargedDoubleTheSailRepair()
         {
-            PluginHost.NewGame();
-            var ship = Pledges.All().Last(b => !b.isHouse);
-            int region = Rentals.HomeRegion(ship), currency = Rentals.Currency(region);
-            Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
-            PlayerGold.currency[currency] = 1000000;
+            var ship = RentableShip(out int currency);
             Assert.Null(Rentals.Rent(ship));
             var rental = World.State.rental;
             var sail = ship.GetComponentInChildren<Sail>();
@@ -266,7 +273,7 @@ namespace EconomyOverhaul.Tests
             Assert.Null(Rentals.Return(ship));
 
             Assert.True(repair > 0);
-            Assert.Equal(1000000 - days - 2 * repair, PlayerGold.currency[currency]);
+            Assert.Equal(Start - days - 2 * repair, PlayerGold.currency[currency]);
             PluginHost.Frames(120);
             Assert.Equal(0f, SailDamage.DamageModel.Instance.HoleArea(sail));
         }
@@ -274,11 +281,7 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void ARentedShipWithARopeSlippedFromHerBerthsCleatIsNotTakenBack()
         {
-            PluginHost.NewGame();
-            var ship = Pledges.All().Last(b => !b.isHouse);
-            int region = Rentals.HomeRegion(ship);
-            Reputations.Change(Reputations.Required(region, Rules.RentalLevel) - Reputations.Points(region), region);
-            PlayerGold.currency[Rentals.Currency(region)] = 1000000;
+            var ship = RentableShip(out _);
             Assert.Null(Rentals.Rent(ship));
             ship.GetComponent<BoatMooringRopes>().ropes[1].Unmoor();
 
