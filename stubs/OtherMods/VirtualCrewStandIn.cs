@@ -1,12 +1,26 @@
-// Stand-in for the Virtual Crew mod's classes that the plug-in finds by name: its manager with the crew (the office's
-// crew recruitment, Office.2.cs OfficeCrew), its crewman and his role; the supercargo's sale of cargo at a port, the
-// steward's water source and the crew's cargo records with its pay patch's pending trade-book trades (the plug-in's
-// VirtualCrewCompatibility).
+// Stand-in for the Virtual Crew mod, which the plug-in finds through its plug-in in the loader's registry and its classes
+// by name: its manager with the crew (the office's crew recruitment, Office.2.cs OfficeCrew), its crewman and his role;
+// the supercargo's sale of cargo at a port, the steward's water source and the crew's cargo records, with its pay patch,
+// which its plug-in applies to the trade book: a trade-book trade is pending while the book trades, and the crew count
+// it once done (the plug-in's VirtualCrewCompatibility).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using BepInEx;
+using HarmonyLib;
 
 namespace SailwindVirtualCrew
 {
+    [BepInPlugin("com.zorkinian.virtualcrew", "Virtual Crew", "1.0.0")]
+    public class VirtualCrewPlugin : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            var harmony = new Harmony(Info.Metadata.GUID);
+            harmony.Patch(AccessTools.Method(typeof(EconomyUI), nameof(EconomyUI.SellGood)), new HarmonyMethod(typeof(CrewPayPatch), nameof(CrewPayPatch.Sale)), new HarmonyMethod(typeof(CrewPayPatch), nameof(CrewPayPatch.Count)));
+            harmony.Patch(AccessTools.Method(typeof(EconomyUI), nameof(EconomyUI.BuyGood)), new HarmonyMethod(typeof(CrewPayPatch), nameof(CrewPayPatch.Purchase)), new HarmonyMethod(typeof(CrewPayPatch), nameof(CrewPayPatch.Count)));
+        }
+    }
+
     public enum ShipRole { Deckhand, Navigator, Pilot, ChiefOfficer, Chef, Quartermaster, Supercargo, Lookout, Steward }
 
     public class Crewman
@@ -63,6 +77,28 @@ namespace SailwindVirtualCrew
     {
         public static CargoRecord PendingEconomySale;
         public static CargoRecord PendingEconomyPurchase;
+    }
+
+    /// <summary>The crew pay patch: the book's trade, at the book's price in the player's coin, pending while it trades.</summary>
+    public static class CrewPayPatch
+    {
+        public static void Sale(IslandMarket ___currentIsland, int ___currentSelectedGood, Currency ___currentPlayerCurrency)
+        {
+            CrewPayPatchState.PendingEconomySale = new CargoRecord { Price = ___currentIsland.GetSelfPriceReport()?.sellPrices[___currentSelectedGood] ?? 0, Currency = (int)___currentPlayerCurrency, Sold = true };
+        }
+
+        public static void Purchase(IslandMarket ___currentIsland, int ___currentSelectedGood, Currency ___currentPlayerCurrency)
+        {
+            CrewPayPatchState.PendingEconomyPurchase = new CargoRecord { Price = ___currentIsland.GetGoodPrice(___currentSelectedGood), Currency = (int)___currentPlayerCurrency };
+        }
+
+        /// <summary>The trade done, the crew count it for their pay.</summary>
+        public static void Count()
+        {
+            foreach (var record in new[] { CrewPayPatchState.PendingEconomySale, CrewPayPatchState.PendingEconomyPurchase })
+                if (record != null) VirtualCrewManager.Instance.CargoRecords.Add(record);
+            CrewPayPatchState.PendingEconomySale = CrewPayPatchState.PendingEconomyPurchase = null;
+        }
     }
 
     /// <summary>The supercargo's trade: he sells the crew's cargo at a port.</summary>

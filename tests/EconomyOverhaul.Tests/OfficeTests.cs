@@ -384,31 +384,20 @@ namespace EconomyOverhaul.Tests
         [Fact]
         public void TheCrewTabOffersFiveCandidatesOfItsOwnPoolAndHiresThemForFree()
         {
-            BepInEx.Bootstrap.Chainloader.PluginInfos[OfficeCrew.Guid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(OfficeCrew.Guid, "Virtual Crew", "1.0"));
-            // The mod is looked for once a session; this test's mod is there from now on.
-            HarmonyLib.AccessTools.Field(typeof(OfficeCrew), "tried").SetValue(null, false);
-            try
-            {
-                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Crew);
-                OfficePanel.Open(House);
-                OfficePanel.Instance.Tab = 1;
-                var candidates = OfficePanel.Instance.Candidates;
-                Assert.Equal(5, candidates.Count);
-                Assert.All(candidates, c => Assert.Contains(c.Name, SailwindVirtualCrew.VirtualCrewManager.CrewNamePool));
-                int gold = PlayerGold.currency[FxRules.GoldCurrency];
-                var crew = SailwindVirtualCrew.VirtualCrewManager.Instance.Crew;
-                int before = crew.Count;
-                Assert.True(OfficeCrew.Hire(House, candidates[0]));
-                Assert.Equal(before + 1, crew.Count);
-                Assert.Equal(gold, PlayerGold.currency[FxRules.GoldCurrency]);
-                Assert.Equal("Hired", OfficeCrew.Refusal(House, OfficeCrew.Candidates(House)[0]));
-                OfficePanel.Close();
-            }
-            finally
-            {
-                BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(OfficeCrew.Guid);
-                HarmonyLib.AccessTools.Field(typeof(OfficeCrew), "tried").SetValue(null, false);
-            }
+            OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Crew);
+            OfficePanel.Open(House);
+            OfficePanel.Instance.Tab = 1;
+            var candidates = OfficePanel.Instance.Candidates;
+            Assert.Equal(5, candidates.Count);
+            Assert.All(candidates, c => Assert.Contains(c.Name, SailwindVirtualCrew.VirtualCrewManager.CrewNamePool));
+            int gold = PlayerGold.currency[FxRules.GoldCurrency];
+            var crew = SailwindVirtualCrew.VirtualCrewManager.Instance.Crew;
+            int before = crew.Count;
+            Assert.True(OfficeCrew.Hire(House, candidates[0]));
+            Assert.Equal(before + 1, crew.Count);
+            Assert.Equal(gold, PlayerGold.currency[FxRules.GoldCurrency]);
+            Assert.Equal("Hired", OfficeCrew.Refusal(House, OfficeCrew.Candidates(House)[0]));
+            OfficePanel.Close();
         }
     }
 }

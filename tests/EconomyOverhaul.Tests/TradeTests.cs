@@ -280,31 +280,37 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(BulkTrade.Quote(ui, TradeAction.Buy, 10).Breakdown(), buy.description);
         }
 
-        // J12: Dizzy's own sale prefix is taken off while the mod sells for the book, and put back when the mod stops.
+        // J12: Dizzy's own sale prefix, which its plug-in applies, is taken off while the mod sells for the book, and put back when the mod stops.
         [Fact]
         public void DizzysSalePrefixIsSuspendedAndRestored()
         {
             PluginHost.NewGame();
-            var sale = AccessTools.Method(typeof(EconomyUI), nameof(EconomyUI.SellGood));
-            var dizzy = new Harmony(TradeSaleCompatibility.DizzyGuid);
-            dizzy.Patch(sale, prefix: new HarmonyMethod(typeof(Dizzy.Fixes.EconomyUiSellGoodPatch), "Prefix"));
+            Dizzy.Fixes.EconomyUiSellGoodPatch.Calls = 0;
+            OpenBook(Warehouse(SandPort), 200, 0).SellGood();
+            Assert.Equal(0, Dizzy.Fixes.EconomyUiSellGoodPatch.Calls);
+            TradeSaleCompatibility.Restore();
             try
             {
-                TradeSaleCompatibility.Install(new Harmony(Plugin.Guid));
-                Dizzy.Fixes.EconomyUiSellGoodPatch.Calls = 0;
-                OpenBook(Warehouse(SandPort), 200, 0).SellGood();
-                Assert.Equal(0, Dizzy.Fixes.EconomyUiSellGoodPatch.Calls);
-                Assert.Contains(Harmony.GetPatchInfo(sale).Prefixes, p => p.owner == Plugin.Guid);
-
-                TradeSaleCompatibility.Restore();
                 EconomyUI.instance.SellGood();
                 Assert.Equal(1, Dizzy.Fixes.EconomyUiSellGoodPatch.Calls);
             }
-            finally
-            {
-                TradeSaleCompatibility.Restore();
-                dizzy.UnpatchAll(TradeSaleCompatibility.DizzyGuid);
-            }
+            finally { TradeSaleCompatibility.Install(new Harmony(Plugin.Guid)); }
+        }
+
+        // J12: Virtual Crew's pay counts each crate the book sells once, at the book's price: its own record of the sale is cleared.
+        [Fact]
+        public void VirtualCrewsPayCountsEachCrateTheBookSellsOnceAtItsPrice()
+        {
+            PluginHost.NewGame();
+            ClearBought();
+            var ui = OpenBook(Warehouse(SandPort), 200, 100000);
+            WithShift(ui.BuyGood);
+            var records = SailwindVirtualCrew.VirtualCrewManager.Instance.CargoRecords;
+            records.Clear();
+            var sale = BulkTrade.Quote(ui, TradeAction.Sell, 10);
+            WithShift(ui.SellGood);
+            Assert.Equal(sale.Units.Select(u => u.Quote.Total), records.Select(r => r.Price));
+            Assert.All(records, r => Assert.True(r.Sold));
         }
 
         // J12: the crouch key does nothing while the trade book is open.
