@@ -64,6 +64,7 @@ public static partial class StandInWorld
         bool liquid = Liquids.Contains(good);
         ShipItem item = liquid ? Item<ShipItemBottle>(holder, index, "good " + good, 100) : Item<ShipItemCrate>(holder, index, "good " + good, 100);
         item.amount = CrateUnits;
+        if (liquid) Set(item, "capacity", item.health = CrateUnits);
         item.big = true;
         item.gameObject.AddComponent<Good>().sizeDescription = liquid ? "barrel" : "standard crate";
         if (!liquid) item.gameObject.AddComponent<CrateInventory>();

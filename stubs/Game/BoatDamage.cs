@@ -1,4 +1,5 @@
-// Stand-in for the game's BoatDamage: a boat's hull damage, the oakum that seals it and the water it takes in.
+// Stand-in for the game's BoatDamage: a boat's hull damage, the oakum that seals it and the water it takes in: each
+// minute, her damage's share of her capacity in units, less what the oakum seals, till she is full.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -15,6 +16,11 @@ public class BoatDamage : MonoBehaviour
     public void Impact(float damage)
     {
         hullDamage = Mathf.Clamp01(hullDamage + damage);
+    }
+
+    private void Update()
+    {
+        waterLevel = Mathf.Min(waterUnitsCapacity, waterLevel + Mathf.Max(0f, hullDamage * waterUnitsCapacity - oakum) * Time.deltaTime / 60f);
     }
 
     public Quaternion GetSinkRotation() { return sinkRotation; }

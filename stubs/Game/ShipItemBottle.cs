@@ -17,15 +17,17 @@ public class ShipItemBottle : ShipItem
         health = Mathf.Max(0f, health - 0.1f * capacity);
     }
 
-    /// <summary>Clicking another bottle on this one pours it in; says whether it did.</summary>
+    /// <summary>Clicking another bottle on this one pours the larger into the other, this one at an equal capacity;
+    /// says whether it did.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnItemClick(PickupableItem heldItem)
     {
         ShipItemBottle other = heldItem as ShipItemBottle;
         if (!other || other == this) return false;
-        float poured = Mathf.Min(other.health, capacity - health);
-        health += poured;
-        other.health -= poured;
+        ShipItemBottle from = other.capacity > capacity ? other : this, to = from == this ? other : this;
+        float poured = Mathf.Min(from.health, to.capacity - to.health);
+        to.health += poured;
+        from.health -= poured;
         return poured > 0f;
     }
 }

@@ -55,6 +55,27 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(0f, CargoCondition.Impact(cargo));
         }
 
+        // J22: her berth's cleat knocking the sloop's impact collider at 4 m/s damages her hull and the gems aboard her.
+        [Fact]
+        public void AKnockOnTheHullDamagesHerAndHerFragileCargo()
+        {
+            NewGame();
+            var sloop = Pledges.Find(1);
+            var hull = sloop.GetComponent<BoatDamage>();
+            var gems = Cargo(Gems, null);
+            gems.transform.position = sloop.transform.position;
+            try
+            {
+                PluginHost.Frames(2);   // aboard through her embark trigger
+                var cleat = sloop.GetComponent<BoatMooringRopes>().mooringFront.GetComponent<Collider>();
+                HarmonyLib.AccessTools.Method(typeof(BoatImpactSoundsCollider), "OnCollisionEnter").Invoke(sloop.GetComponentInChildren<BoatImpactSoundsCollider>(),
+                    new object[] { new Collision { collider = cleat, relativeVelocity = Vector3.right * 4 } });
+                Assert.Equal(0.04f, hull.hullDamage, 4);
+                Assert.Equal(10, Rules.DamagePercent(CargoCondition.Impact(gems)));
+            }
+            finally { hull.hullDamage = hull.waterLevel = 0; Object.Destroy(gems.gameObject); }
+        }
+
         /// <summary>A crate of tools on an accepted fragile mission from port 0 to port 1 paying 200 gold, aboard the boat.</summary>
         static Good FragileMissionTools(BoatDamage boat)
         {
@@ -150,9 +171,9 @@ namespace EconomyOverhaul.Tests
             finally { storm.position = at; Object.Destroy(grain.gameObject); }
         }
 
-        // J23: the water in a ship's hull wets the cargo standing in it.
+        // J23: a holed hull takes water, and the water in her hull wets the cargo standing in it.
         [Fact]
-        public void BilgeWaterWetsTheCargoStandingInIt()
+        public void AHoledHullTakesWaterAndItsBilgeWetsTheCargoStandingInIt()
         {
             NewGame();
             PastTheStartHold();
@@ -163,11 +184,12 @@ namespace EconomyOverhaul.Tests
             {
                 PluginHost.Frames(61, 2f);
                 Assert.Equal(100f, CargoCondition.Health(grain));
-                ship.waterLevel = ship.waterUnitsCapacity;
-                PluginHost.Frames(61, 2f);
+                ship.hullDamage = 0.5f;
+                PluginHost.Frames(61, 2f);   // two game hours holed: she fills to her waterline
+                Assert.Equal(ship.waterUnitsCapacity, ship.waterLevel);
                 Assert.True(CargoCondition.Health(grain) < 100f, "the bilge water left the cargo dry");
             }
-            finally { ship.waterLevel = 0; Object.Destroy(grain.gameObject); }
+            finally { ship.hullDamage = ship.waterLevel = 0; Object.Destroy(grain.gameObject); }
         }
 
         [Theory]

@@ -86,6 +86,7 @@ namespace EconomyOverhaul.Tests
 
             barrel.OnItemClick(bottle);
 
+            Assert.Equal((9f, 1f), (barrel.health, bottle.health));
             Assert.False(loan.loan);
             Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
             Assert.True(steward.IsStewardWaterSource(barrel));
