@@ -34,7 +34,7 @@ public class GoPointer : MonoBehaviour
     public void PickUpItem(PickupableItem item)
     {
         heldItem = item;
-        if (item is ShipItem ship) ship.held = this;
+        if (item is ShipItem ship) { ship.held = this; ship.OnPickup(); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -58,11 +58,14 @@ public class Mission
 
     public int GetDeliveredCount() { return deliveredGoods; }
 
+    /// <summary>Gives a good made for the mission to it; the good is saved with the game, under its own id.</summary>
     public void RegisterGood(GameObject good)
     {
         goods.Add(good);
         Good g = good ? good.GetComponent<Good>() : null;
         if (g) g.missionIndex = missionIndex;
+        SaveablePrefab prefab = good ? good.GetComponent<SaveablePrefab>() : null;
+        if (prefab) prefab.RegisterToSave();
     }
 
     /// <summary>Gold paid for one delivered unit.</summary>

@@ -11,13 +11,15 @@ namespace EconomyOverhaul.Tests
     {
         const int Grain = 1, Tools = 3, Gems = 4;   // goods.csv: 4 is fragile, 3 is waterproof
 
-        /// <summary>A crate of a good, bought and taken in hand aboard a boat: the game's pickup gives it its condition.</summary>
+        /// <summary>A crate of a good, bought, taken in hand and put down aboard a boat: the game's pickup gives it its condition.</summary>
         static ShipItem Cargo(int good, Transform boat)
         {
             var item = Object.Instantiate(PrefabsDirectory.instance.GetGood(good).gameObject).GetComponent<ShipItem>();
             item.sold = true;
             item.currentActualBoat = boat;
-            item.OnPickup();
+            var hand = Pointer();
+            hand.PickUpItem(item);
+            hand.DropItem();
             return item;
         }
 
@@ -68,7 +70,6 @@ namespace EconomyOverhaul.Tests
                 modifiers = (int)MissionModifier.Fragile
             });
             var tools = Cargo(Tools, boat.transform);
-            tools.GetComponent<SaveablePrefab>().RegisterToSave();
             mission.RegisterGood(tools.gameObject);
             return tools.GetComponent<Good>();
         }

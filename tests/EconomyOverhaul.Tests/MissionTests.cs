@@ -54,8 +54,6 @@ namespace EconomyOverhaul.Tests
             Port.ports[PortIndex].SpawnGoods(mission);
             var goods = UnityEngine.Object.FindObjectsOfType<Good>().Where(g => g.GetAssignedMission() == mission).ToList();
             Assert.Equal(mission.goodCount, goods.Count);
-            // The game saves the crates it spawns, each under its own id.
-            foreach (var g in goods) g.GetComponent<SaveablePrefab>().RegisterToSave();
             var destination = mission.destinationPort.GetComponent<IslandMarket>();
             int good = PrefabsDirectory.ItemToGoodIndex(record.prefab);
             float supply = destination.currentSupply[good];
@@ -64,6 +62,7 @@ namespace EconomyOverhaul.Tests
 
             Assert.Equal(gold + mission.totalPrice, PlayerGold.currency[currency], 1.0 * mission.goodCount);
             Assert.True(record.awarded);
+            Assert.DoesNotContain(mission, PlayerMissions.missions);
             Assert.True(destination.currentSupply[good] >= supply + 0.5f * goods.Count - 0.01f);
             Assert.Empty(EngineLoop.Errors);
         }

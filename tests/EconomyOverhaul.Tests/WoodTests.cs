@@ -151,6 +151,16 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(0.49f, boat.hullDamage, 4);
         }
 
+        [Fact]
+        public void ABoughtPlankTakenInHandNamesItsSizeAndMode()
+        {
+            PluginHost.NewGame();
+            var notice = MoneyTests.Notices();
+            var plank = Open(Bought(WoodPlanks.BundleTemplate, new Vector3(700, 0, 700)), WoodPlanks.IsPlank).First();
+            Pointer().PickUpItem(plank);
+            Assert.Equal("Wood plank " + WoodPlanks.SizeText(plank) + " (repair mode; brace key: placement mode)", notice.text);
+        }
+
         /// <summary>Holds a key down for one frame, then lets it go for one.</summary>
         static void Press(KeyCode key)
         {
@@ -164,7 +174,6 @@ namespace EconomyOverhaul.Tests
         {
             var pole = Open(Bought(WoodPoles.BundleTemplate, new Vector3(720, 0, 720)), WoodPoles.IsPole).First();
             Pointer().PickUpItem(pole);
-            pole.OnPickup();
             return pole;
         }
 
@@ -178,7 +187,6 @@ namespace EconomyOverhaul.Tests
 
             var pole = poles[0];
             Pointer().PickUpItem(pole);
-            pole.OnPickup();
             float length = WoodPoles.Length(pole);
             int diameter = WoodPoles.DiameterSteps(pole);
             Press(KeyCode.E);
@@ -325,7 +333,6 @@ namespace EconomyOverhaul.Tests
 
             crate.nailed = true;
             pointer.PickUpItem(pallet);
-            pallet.OnPickup();
             Assert.Contains("Info: Wood pallet picked up with 1 nailed crate(s).", PluginHost.Log);
             Vector3 slot = pallet.transform.InverseTransformPoint(crate.transform.position);
             Refs.charController.transform.position += new Vector3(3, 0, 0);
@@ -391,7 +398,6 @@ namespace EconomyOverhaul.Tests
             crate.OnAltActivate(pointer);
 
             pointer.PickUpItem(pallet);
-            pallet.OnPickup();
 
             Assert.Contains("Info: Wood pallet picked up with 0 nailed crate(s); 1 not nailed let go.", PluginHost.Log);
             Assert.False(crate.itemRigidbodyC.attached);
