@@ -214,9 +214,9 @@ public static partial class StandInWorld
 
     /// <summary>Loads an island's scenery as the game does when the player comes near, in the island's scene at the
     /// build index of its number (the hub's lies in the main scene): a shop that sells oakum, the cart carrier's man
-    /// with his cart, in island 1's scene the shipyard whose keeper the wood vendors look for, and in a wharf's
-    /// island (wharves.csv) the dock its piece and lamp are copied from (a deck 4 m square whose top is at its pivot,
-    /// and a street lamp with its manager).</summary>
+    /// with his cart (also where the carrier is the one a house's office adds), in island 1's scene the shipyard whose
+    /// keeper the wood vendors look for, and in a wharf's island (wharves.csv) the dock its piece and lamp are copied
+    /// from (a deck 4 m square whose top is at its pivot, and a street lamp with its manager).</summary>
     public static void LoadIsland(int index)
     {
         var port = Port.ports.First(p => p.transform.parent.GetComponent<IslandHorizon>().islandIndex == index);
@@ -237,13 +237,10 @@ public static partial class StandInWorld
         slot.itemPrefab = oakum.gameObject;
         Wares(shop, index);
         if (index == 1) Part("shipyardkeeper (11)", scenery.transform).transform.localPosition = new Vector3(-20, 1, -30);
-        if (!Adds(port))
-        {
-            var man = Part("cart dude", scenery.transform);
-            man.transform.localPosition = new Vector3(10, 1, -60);
-            man.AddComponent<CargoTransportDude>().carrierIndex = index;
-            Part("cart", man.transform);
-        }
+        var man = Part("cart dude", scenery.transform);
+        man.transform.localPosition = new Vector3(10, 1, -60);
+        man.AddComponent<CargoTransportDude>().carrierIndex = index;
+        Part("cart", man.transform);
         foreach (var row in Table("wharves.csv").Where(w => Table("houses.csv").Any(h => h[0] == w[0] && int.Parse(h[4]) == port.portIndex)))
         {
             var piece = row[2].Split('/');

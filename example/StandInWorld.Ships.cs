@@ -100,7 +100,8 @@ public static partial class StandInWorld
 
         ship.AddComponent<ShiftingRigidbody>();
         ship.AddComponent<BoatLocalItems>();
-        // Her deck over the hold, the hatch cover amidships, three rail posts a side, and a cabin's roof aft.
+        // Her deck over the hold, the hatch cover amidships, three rail posts a side standing from her deck to a cabin
+        // roof's height (a tarp tied to them lies over the crates on her deck), and a cabin's roof aft.
         var deck = Part("deck", ship.transform).transform;
         deck.localPosition = new Vector3(0, draft, 0);
         deck.localScale = new Vector3(beam, 0.1f, length);
@@ -111,8 +112,8 @@ public static partial class StandInWorld
             foreach (int place in new[] { -1, 0, 1 })
             {
                 var post = Part("rail post", ship.transform).AddComponent<GoPointerButton>().transform;
-                post.localPosition = new Vector3(side * (beam / 2 - 0.1f), draft + 0.5f, place * (length / 2 - 0.5f));
-                post.localScale = new Vector3(0.1f, 1, 0.1f);
+                post.localPosition = new Vector3(side * (beam / 2 - 0.1f), draft + 1.15f, place * (length / 2 - 0.5f));
+                post.localScale = new Vector3(0.1f, 2.2f, 0.1f);
             }
         if (row[11] != "cabin") return;
         var roof = Part("roof", ship.transform).transform;

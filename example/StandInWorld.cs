@@ -66,8 +66,10 @@ public static partial class StandInWorld
         book.currentSelectedGood = goods.Min();
         Set(book, "buttonMaterials", new[] { Paint(), Paint(), Paint() });
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
-        // The mission book and the exchange booth hang under the UI canvas, side by side.
+        // The mission book and the exchange booth hang under the UI canvas, side by side, which the UI camera shows over
+        // the player's view from a pace before it (their x running to the screen's left).
         var canvas = new GameObject("ui canvas").transform;
+        new GameObject("UI camera").AddComponent<Camera>().transform.SetPositionAndRotation(new Vector3(0, 0, 1.5f), Quaternion.Euler(0, 180, 0));
         MissionBook(canvas);
         Booth(canvas, regions.Count);
 

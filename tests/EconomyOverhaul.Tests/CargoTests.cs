@@ -304,6 +304,33 @@ namespace EconomyOverhaul.Tests
             Assert.Same(ship.transform, Assert.Single(TarpCloth.All).transform.parent);
         }
 
+        // J24: a tarp tied round four of the brig's rail posts, her middle and fore posts of each side, keeps the rain of
+        // the storm over her off the crate standing on her deck between them, forward of her hatch.
+        [Fact]
+        public void ATarpTiedToFourOfAShipsPostsCoversACrateOnHerDeckInTheRain()
+        {
+            NewGame();
+            PastTheStartHold();
+            Settings.CoverHint.Value = true;
+            var brig = Pledges.All().First(b => b.transform.Find("roof")).transform;
+            var posts = brig.GetComponentsInChildren<GoPointerButton>().Where(b => b.name == "rail post").ToArray();
+            var storm = Object.FindObjectOfType<WanderingStorm>().transform;
+            var at = storm.position;
+            storm.position = brig.position;
+            var grain = Cargo(Grain, null);
+            // On her deck amidships, two metres aft of her fore posts (she lies bow to the north).
+            var deck = brig.Find("deck").GetComponent<Collider>().bounds;
+            grain.transform.position = new Vector3(deck.center.x, deck.max.y + 0.5f, posts[2].transform.position.z - 2);
+            try
+            {
+                RigTarp(Pointer(), Tarps.SpawnPack(brig.position, 100f), new[] { posts[1], posts[2], posts[5], posts[4] });
+                PluginHost.Frames(61, 2f);
+                Assert.Contains("Cover: 100%", grain.description);
+                Assert.Equal(100f, CargoCondition.Health(grain));
+            }
+            finally { storm.position = at; Settings.CoverHint.Value = false; Object.Destroy(grain.gameObject); }
+        }
+
         [Fact]
         public void ACanvasPackRigsATarpOverCargoAndHammeringOutANailUntiesIt()
         {

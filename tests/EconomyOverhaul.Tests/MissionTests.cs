@@ -122,7 +122,7 @@ namespace EconomyOverhaul.Tests
         static List<Mission> Shown() => ((Mission[])AccessTools.Field(typeof(Port), "missions").GetValue(Port.ports[PortIndex])).Where(m => m != null).ToList();
 
         [Fact]
-        public void BoardOpensWithSortAndRegionDropdownsAndSortsByGold()
+        public void BoardOpensWithFullSortAndRegionDropdownsAndSortsByGold()
         {
             PluginHost.NewGame();
             Office();
@@ -131,6 +131,12 @@ namespace EconomyOverhaul.Tests
             MissionListUI.instance.EnablePortMissionUI(dude);
 
             var board = BoardUI.Instance;
+            // The screen leaves room beside the list for plates of their full share of its row.
+            var pages = board.SortDrop.head.transform.parent;
+            Bounds Plate(Transform button) => BookUI.InFrameBounds(button.Find("bg+trigger").GetComponent<MeshRenderer>(), pages);
+            Bounds row = Plate(pages.Find("mission button (back)")), sort = Plate(board.SortDrop.head.transform);
+            Assert.Equal(BoardUI.Width * row.size.x, sort.size.x, 3);
+            Assert.True(sort.min.x > row.max.x, "the dropdowns lie over the list");
             Assert.Equal("Sort: Gold per mile", board.SortDrop.headText.text);
             Assert.Equal("Region: All regions", board.RegionDrop.headText.text);
             // The world board's first page, as its tab shows it (every island of another region lies over 140 away).

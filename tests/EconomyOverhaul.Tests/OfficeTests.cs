@@ -346,8 +346,8 @@ namespace EconomyOverhaul.Tests
         }
 
         // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House), converted by its own
-        // office's sign, gets one added while its cart contract is bought and loses it when the office closes; a
-        // stored item of that carrier, loading with a save, makes it again.
+        // office's sign, gets one added while its cart contract is bought, hired at the office's cart man, and loses it
+        // when the office closes; a stored item of that carrier, loading with a save, makes it again.
         [Fact]
         public void AnIslandWithoutACartCarrierGetsOneAddedWithTheCartContract()
         {
@@ -368,6 +368,12 @@ namespace EconomyOverhaul.Tests
                 var carrier = OfficeCarts.Carrier(island);
                 Assert.True(carrier);
                 Assert.Equal(0f, carrier.transportPriceMult);
+                // Hired at the office's cart man, as at any island's.
+                var man = ReedPart("trade office cart dude");
+                Assert.True(man, "no cart man at the office");
+                CargoStorageUI.instance.OpenUI(CargoCarrier.carriers[man.GetComponent<CargoTransportDude>().carrierIndex], man);
+                Assert.Same(carrier, CartDelivery.Hired(Office.PortOf(reed).GetComponent<IslandMarket>(), out _));
+                CargoStorageUI.instance.CloseUI();
                 Office.Bankruptcy(Office.Region(reed));
                 OfficeCarts.Apply();
                 Assert.False(OfficeCarts.Carrier(island));
