@@ -40,7 +40,8 @@ public static partial class StandInWorld
     /// <summary>What each island's shop sells beside its oakum, by island.</summary>
     static readonly Dictionary<int, List<GameObject>> wares = new Dictionary<int, List<GameObject>>();
 
-    /// <summary>Every item has its physics body, a child it follows; each knows the other.</summary>
+    /// <summary>Every item has its physics body, made under it and, once in play, its separate copy that it follows; each
+    /// knows the other.</summary>
     static void Body(ShipItem item)
     {
         var body = new GameObject(item.name + " body");

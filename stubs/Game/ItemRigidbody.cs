@@ -1,5 +1,6 @@
-// Stand-in for the game's ItemRigidbody: the physics body of an item, which carries the item each physics step unless it is attached (a
-// stowed item rides with it in its slot).
+// Stand-in for the game's ItemRigidbody: the physics body of an item, its separate copy in the world or, aboard, under the boat's walk
+// collider; it carries the item each physics step unless it is attached (a stowed item rides with it in its slot), and is carried by
+// it while the item is held.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -46,13 +47,19 @@ public class ItemRigidbody : MonoBehaviour
         if (GetBody()) body.isKinematic = false;
     }
 
-    /// <summary>Moves the body under the walkable collider of the boat the item is on.</summary>
+    /// <summary>The body, made with its item, takes its own place.</summary>
+    private void Start() { ForceRigidbodyToWalkCol(); }
+
+    /// <summary>Moves the body under the walkable collider of the boat the item is on, to the item's place; off a boat, into the
+    /// world where it is. A body in a slot stays there.</summary>
     public void ForceRigidbodyToWalkCol()
     {
         ShipItem ship = GetShipItem();
         walkCol = ship ? ship.currentWalkCol : null;
         onBoat = walkCol;
-        if (walkCol) transform.SetParent(walkCol, true);
+        if (currentInventorySlot) return;
+        transform.SetParent(walkCol, true);
+        if (walkCol) transform.SetPositionAndRotation(ship.transform.position, ship.transform.rotation);
     }
 
     /// <summary>The body weighs what its item weighs.</summary>
@@ -62,7 +69,8 @@ public class ItemRigidbody : MonoBehaviour
         if (ship && GetBody()) body.mass = ship.mass;
     }
 
-    /// <summary>An item burnt away in a stove is destroyed; any other item not attached follows its body, into its slot too.</summary>
+    /// <summary>An item burnt away in a stove is destroyed; the body of a held item is kept at it; any other item not attached
+    /// follows its body, into its slot too.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
@@ -74,7 +82,7 @@ public class ItemRigidbody : MonoBehaviour
             return;
         }
         if (attached) return;
-        ship.transform.position = transform.position;
-        ship.transform.rotation = transform.rotation;
+        if (ship.held) transform.SetPositionAndRotation(ship.transform.position, ship.transform.rotation);
+        else ship.transform.SetPositionAndRotation(transform.position, transform.rotation);
     }
 }

@@ -112,8 +112,10 @@ public class ShipItem : PickupableItem
     private void EnterBoat(Collider boatCollider)
     {
         currentBoatCollider = boatCollider;
-        currentWalkCol = boatCollider.transform;
+        BoatEmbarkCollider embark = boatCollider.GetComponent<BoatEmbarkCollider>();
+        currentWalkCol = embark ? embark.walkCollider : boatCollider.transform;
         currentActualBoat = boatCollider.attachedRigidbody ? boatCollider.attachedRigidbody.transform : boatCollider.transform;
+        if (itemRigidbodyC) itemRigidbodyC.ForceRigidbodyToWalkCol();
     }
 
     private void ExitBoat()
@@ -121,6 +123,7 @@ public class ShipItem : PickupableItem
         currentBoatCollider = null;
         currentWalkCol = null;
         currentActualBoat = null;
+        if (itemRigidbodyC) itemRigidbodyC.ForceRigidbodyToWalkCol();
     }
 
     private void SetUpTargeter(Vector3 position, Quaternion rotation, Mesh mesh)

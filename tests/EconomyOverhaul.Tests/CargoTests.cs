@@ -240,6 +240,36 @@ namespace EconomyOverhaul.Tests
             finally { ship.waterLevel = 0; Object.Destroy(lamp.gameObject); Object.Destroy(grain.gameObject); }
         }
 
+        // J20: crates carried aboard a ship through her embark trigger sail with her.
+        [Fact]
+        public void CratesCarriedAboardStayAboardAsTheShipSails()
+        {
+            NewGame();
+            var ship = Pledges.All().First(b => !b.isHouse).transform;
+            var (at, turn) = (ship.position, ship.rotation);
+            var pointer = Pointer();
+            // Each taken off the quay beside her and put down on her deck, the player standing over it.
+            var crates = Enumerable.Range(0, 4).Select(i =>
+            {
+                var crate = Object.Instantiate(PrefabsDirectory.instance.GetGood(Grain).gameObject, ship.position + ship.right * 10, Quaternion.identity).GetComponent<ShipItem>();
+                pointer.PickUpItem(crate);
+                var spot = ship.TransformPoint(new Vector3(0, 2, i - 1.5f));
+                PluginHost.Look(spot, spot + ship.forward);
+                PluginHost.Frames(2);
+                pointer.DropItem();
+                return crate;
+            }).ToList();
+            var aboard = crates.Select(c => ship.InverseTransformPoint(c.transform.position)).ToList();
+            try
+            {
+                ship.position = Port.ports[1].transform.position + Vector3.right * 20;
+                PluginHost.Frames(3);
+                Assert.All(crates, c => Assert.Same(ship, c.currentActualBoat));
+                Assert.Equal(aboard, crates.Select(c => ship.InverseTransformPoint(c.transform.position)));
+            }
+            finally { ship.SetPositionAndRotation(at, turn); crates.ForEach(c => c.DestroyItem()); }
+        }
+
         static int Outline(ShipItem cargo) =>
             cargo.GetComponentsInChildren<cakeslice.Outline>(true).Select(o => o.enabled ? o.color : -1).FirstOrDefault();
 

@@ -281,6 +281,29 @@ namespace EconomyOverhaul.Tests
             Assert.True(Vector3.Dot(ship.velocity, ship.transform.right) < 0, "the ship was not pushed off the quay: " + ship.velocity);
         }
 
+        // J27: a braced pole held loosely again and put down at once lies where the brace held it, and is saved there.
+        [Fact]
+        public void ABracedPolePutDownLiesWhereTheBraceHeldIt()
+        {
+            PluginHost.NewGame();
+            var pole = HeldPole();
+            Press(KeyCode.H);
+            var braced = pole.transform.Find(WoodPoles.HeldLookName).position;
+            Input.SetKey(KeyCode.H, true);
+            try { PluginHost.Frames(1); pointer.DropItem(); }
+            finally { Input.SetKey(KeyCode.H, false); }
+            PluginHost.Frames(60);
+            Assert.Equal(0f, Vector3.Distance(braced, pole.transform.position), 3);
+
+            int id = pole.GetComponent<SaveablePrefab>().instanceId;
+            SaveLoadManager.instance.SaveGame(false);
+            PluginHost.Frames(3);
+            StandInWorld.StartMenu.LoadGame();
+            PluginHost.Frames(3);
+            var loaded = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p.instanceId == id);
+            Assert.Equal(0f, Vector3.Distance(braced, loaded.transform.position), 3);
+        }
+
         [Fact]
         public void APoleIsNoShorterThanTwentyCentimetres()
         {
