@@ -17,11 +17,13 @@ public class BuyItemUI : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>Opens the menu on the item, its button showing the shopkeeper's price.</summary>
     public void ActivateUI(ShipItem item, Shopkeeper shopkeeper, bool selling)
     {
         activeItem = item;
         activeShopkeeper = shopkeeper;
         playerIsSelling = selling;
+        if (buttonText) buttonText.text = (playerIsSelling ? "Sell" : "Buy") + " (" + shopkeeper.GetLocalPrice(item) + ")";
         if (menu) menu.SetActive(true);
     }
 
@@ -32,11 +34,9 @@ public class BuyItemUI : MonoBehaviour
         if (menu) menu.SetActive(false);
     }
 
-    /// <summary>Shows the item's price on the button while the menu is open.</summary>
+    /// <summary>The open menu's frame: its button keeps the price written when it opened.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (!menu || !menu.activeInHierarchy || !activeItem || !activeShopkeeper || !buttonText) return;
-        buttonText.text = (playerIsSelling ? "Sell" : "Buy") + " (" + activeShopkeeper.GetPrice(activeItem) + ")";
     }
 }

@@ -25,10 +25,12 @@ public class EconomyUI : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>Opens the book at the market, trading in its island's currency.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OpenUI(IslandMarket market)
     {
         currentIsland = market;
+        currentPlayerCurrency = (Currency)(int)market.GetPort().region;
         uiActive = true;
         InitializeRegionIslands();
         RefreshPage();

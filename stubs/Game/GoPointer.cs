@@ -35,12 +35,15 @@ public class GoPointer : MonoBehaviour
     {
         heldItem = item;
         if (item is ShipItem ship) ship.held = this;
+        // A mooring rope taken up comes off its cleat.
+        if (item is PickupableBoatMooringRope rope) { rope.Unmoor(); rope.held = true; }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DropItem()
     {
         if (heldItem is ShipItem ship) ship.held = null;
+        if (heldItem is PickupableBoatMooringRope rope) rope.held = false;
         heldItem = null;
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class PickupableBoatMooringRope : MonoBehaviour
+public class PickupableBoatMooringRope : PickupableItem
 {
     public bool held;
     private GPButtonDockMooring mooredTo;

@@ -84,13 +84,16 @@ public class Shipyard : MonoBehaviour
         text.DisplayCurrentText();
     }
 
-    /// <summary>Charges the order and lets the boat go at the release position.</summary>
+    /// <summary>Charges the order, mends her hull if repair is ordered, and lets the boat go at the release position;
+    /// a wallet that can't pay keeps her in the yard.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DischargeShip()
     {
         GameObject boat = GetCurrentBoat();
-        if (!boat) return;
+        if (!boat || PlayerGold.currency[region] < currentOrderTotal) return;
         PlayerGold.currency[region] -= currentOrderTotal;
+        BoatDamage hull = boat.GetComponent<BoatDamage>();
+        if (IncludeRepair() && hull) hull.hullDamage = 0f;
         if (shipReleasePosition) boat.transform.SetPositionAndRotation(shipReleasePosition.position, shipReleasePosition.rotation);
         boatsInTrigger.Remove(boat);
         hullCleaningOrdered = false;

@@ -32,8 +32,6 @@ namespace EconomyOverhaul.Tests
             Market.currentSupply[GoodIndex] = 40;
             var ui = EconomyUI.instance;
             ui.currentSelectedGood = GoodIndex;
-            // The book shows prices in the region's own coin, as the player last chose it.
-            AccessTools.Field(typeof(EconomyUI), "currentPlayerCurrency").SetValue(ui, (Currency)Region);
             ui.OpenUI(Market);
             PluginHost.Frames(2);
             return ui;
@@ -283,10 +281,13 @@ namespace EconomyOverhaul.Tests
         {
             var ship = RentableShip(out _);
             Assert.Null(Rentals.Rent(ship));
-            ship.GetComponent<BoatMooringRopes>().ropes[1].Unmoor();
+            var ropes = ship.GetComponent<BoatMooringRopes>();
+            ropes.ropes[1].Unmoor();
 
             Assert.Equal("Moor her at her berth first", Rentals.Return(ship));
-            Pledges.TieHome(ship);
+            // The player ties the rope back to her berth's cleat.
+            CargoTests.Pointer().PickUpItem(ropes.ropes[1]);
+            ropes.mooringBack.GetComponent<GPButtonDockMooring>().OnActivate();
             Assert.Null(Rentals.Return(ship));
             PluginHost.Frames(120);
         }

@@ -24,7 +24,7 @@ namespace EconomyOverhaul.Tests
             GameState.currentCurrency = currency;
         }
 
-        const int Hub = 0, SandPort = 1, Gold = 3;
+        const int Hub = 0, SandPort = 1, GreenPort = 2, Gold = 3;
 
         internal static int FirstGood => StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
 
@@ -306,19 +306,27 @@ namespace EconomyOverhaul.Tests
             Assert.InRange(back, 1, shop.GetLocalPrice(pack));
         }
 
-        // J11: the shop menu's button reads "Buy (N)" with the island price.
+        // J11: the shop menu's button holds the island price frame after frame: a hammer sold back at Green Port reads
+        // "Sell (N)" throughout, and the shop pays N.
         [Fact]
-        public void ShopButtonShowsTheIslandPrice()
+        public void ShopButtonHoldsTheIslandPrice()
         {
             PluginHost.NewGame();
-            int good = FirstGood;
-            Port.ports[SandPort].GetComponent<IslandMarket>().currentSupply[good] = 50;
-            var (shop, _, item) = Shop(SandPort, good);
-            var menu = BuyItemUI.instance;
-            menu.ActivateUI(item, shop, false);
-            PluginHost.Frames(2);
-            Assert.Equal("Buy (" + shop.GetLocalPrice(item) + ")", menu.buttonText.text);
-            menu.DeactivateUI();
+            var (shop, _, _) = Shop(GreenPort, FirstGood);
+            // The Shells have fallen a tenth since the start.
+            Fx.State.smooth[1] *= 0.9;
+            var hammer = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[2]).GetComponent<ShipItem>();
+            hammer.sold = true;
+            int price = shop.GetLocalPrice(hammer);
+            BuyItemUI.instance.ActivateUI(hammer, shop, true);
+            for (int i = 0; i < 10; i++)
+            {
+                PluginHost.Frames(1);
+                Assert.Equal("Sell (" + price + ")", BuyItemUI.instance.buttonText.text);
+            }
+            Wallet();
+            shop.TryToBuyItem(hammer);
+            Assert.Equal(price, PlayerGold.currency[1]);
         }
 
         // J11: a crate the player sells is priced by its recorded condition: whole from 90, else 0.1 plus its share.

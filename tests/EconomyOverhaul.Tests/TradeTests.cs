@@ -39,15 +39,15 @@ namespace EconomyOverhaul.Tests
 
         static string Text(TradeReceiptsUI ui, string field) => Traverse.Create(ui).Field(field).GetValue<TextMesh>().text;
 
-        /// <summary>Opens the trade book at the market on the good, with the pointer on its Buy and Sell buttons.</summary>
-        static EconomyUI OpenBook(IslandMarket market, float supply, int crowns)
+        /// <summary>Opens the trade book at the market on the good, with the pointer on its Buy and Sell buttons; the
+        /// player holds coins of the market's region only.</summary>
+        static EconomyUI OpenBook(IslandMarket market, float supply, int coins)
         {
             market.currentSupply[Good] = supply;
             for (int i = 0; i < PlayerGold.currency.Length; i++) PlayerGold.currency[i] = 0;
-            PlayerGold.currency[0] = crowns;
+            PlayerGold.currency[(int)market.GetPort().region] = coins;
             var ui = EconomyUI.instance;
             ui.currentSelectedGood = Good;
-            Traverse.Create(ui).Field("currentPlayerCurrency").SetValue((Currency)0);
             ui.OpenUI(market);
             Traverse.Create(ui).Field("buyButton").GetValue<EconomyUIButton>().SetLookedAt(true);
             Traverse.Create(ui).Field("sellButton").GetValue<EconomyUIButton>().SetLookedAt(true);
@@ -116,6 +116,20 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(199, market.currentSupply[Good]);
             PluginHost.Frames(1);
             Assert.Equal(far, Bought().Single());
+        }
+
+        // J12: away from the hub the book trades in the island's coin: at Green Port Shells pay, not Crowns.
+        [Fact]
+        public void BookTradesInTheIslandsCoin()
+        {
+            PluginHost.NewGame();
+            ClearBought();
+            var ui = OpenBook(Warehouse(GreenPort), 200, 100000);
+            PlayerGold.currency[0] = 100000;
+            ui.BuyGood();
+            Assert.Equal(100000, PlayerGold.currency[0]);
+            Assert.True(PlayerGold.currency[1] < 100000);
+            ClearBought();
         }
 
         // J12: the batch is what the held keys ask for, and only while the pointer is on the button.
@@ -364,7 +378,7 @@ namespace EconomyOverhaul.Tests
             var ui = OpenBook(market, 200, 100000);
             WithShift(ui.BuyGood);
             Assert.Equal("No room for 10 (room for 0)", shown.text);
-            Assert.Equal(100000, PlayerGold.currency[0]);
+            Assert.Equal(100000, PlayerGold.currency[2]);
             Assert.Equal(200, market.currentSupply[Good]);
             PluginHost.Frames(1);
             Assert.Empty(Bought());

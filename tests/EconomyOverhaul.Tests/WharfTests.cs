@@ -39,8 +39,8 @@ namespace EconomyOverhaul.Tests
             // A ship's rope taken from her berth's cleat to the wharf's.
             var ship = Pledges.All().First(b => !b.isHouse);
             var rope = ship.GetComponent<BoatMooringRopes>().ropes[0];
-            rope.Unmoor();
-            rope.MoorTo(w.Cleats[0].GetComponent<GPButtonDockMooring>());
+            CargoTests.Pointer().PickUpItem(rope);
+            w.Cleats[0].GetComponent<GPButtonDockMooring>().OnActivate();
 
             // The house is no longer the player's, and the office's wharf goes with it.
             Pledges.Find(House).GetComponent<SaveableObject>().extraSetting = false;
@@ -61,6 +61,28 @@ namespace EconomyOverhaul.Tests
             Assert.False(WharfGoods.Delivers(House));
             Assert.False(w.YardRoot);
             Assert.True(w.Built);
+        }
+
+        // J38: the region's yard mends a holed hull for its price, and keeps her while the wallet can't pay it.
+        [Fact]
+        public void TheRegionsYardMendsTheHullOnceItsOrderIsPaid()
+        {
+            PluginHost.NewGame();
+            var ship = Pledges.All().First(b => !b.isHouse);
+            var hull = ship.GetComponent<BoatDamage>();
+            var yard = Object.FindObjectsOfType<Shipyard>().First(y => y.region == 0 && !OfficeWharves.IsYard(y));
+            hull.hullDamage = 0.2f;
+            yard.ReceiveBoat(ship.gameObject);
+            yard.SetOrder(true, true);
+            int total = HarmonyLib.Traverse.Create(yard).Field("currentOrderTotal").GetValue<int>();
+            PlayerGold.currency[0] = total - 1;
+            yard.DischargeShip();
+            Assert.Equal(total - 1, PlayerGold.currency[0]);
+            Assert.Equal(0.2f, hull.hullDamage);
+            PlayerGold.currency[0] = total;
+            yard.DischargeShip();
+            Assert.Equal(0, PlayerGold.currency[0]);
+            Assert.Equal(0f, hull.hullDamage);
         }
 
         [Fact]
