@@ -210,7 +210,8 @@ internal static class BulkTrade
         var goods = new List<Good>();
         foreach (TradeUnit unit in batch.Units)
         {
-            GameObject made = UnityEngine.Object.Instantiate(prefab.gameObject, m.transform.position + Vector3.up, m.transform.rotation, FloatingOriginManager.instance.transform);
+            // Made high above the market, out of the rays that map its warehouse floor; placing moves them down.
+            GameObject made = UnityEngine.Object.Instantiate(prefab.gameObject, m.transform.position + Vector3.up * 1000f, m.transform.rotation, FloatingOriginManager.instance.transform);
             made.GetComponent<ShipItem>().sold = true;
             made.GetComponent<SaveablePrefab>().RegisterToSave();
             unit.Cargo = made.GetComponent<Good>();

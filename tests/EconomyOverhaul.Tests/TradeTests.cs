@@ -378,6 +378,26 @@ namespace EconomyOverhaul.Tests
             foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);
         }
 
+        // J13: a port's first batch of 100 leaves its walk map built, and its crates stand where the walk reaches.
+        [Fact]
+        public void FirstLargeBatchLeavesTheWalkMapBuilt()
+        {
+            PluginHost.NewGame();
+            ClearBought();
+            // Room for 100 crates; the session's first trade there, so the map earlier tests made is dropped.
+            var market = Warehouse(StonePort, 10);
+            CargoPlacement.Walks.Remove(market);
+            var ui = OpenBook(market, 200, 1000000);
+            Input.SetKey(KeyCode.RightControl, true);
+            ui.BuyGood();
+            Assert.Equal(100, 200 - market.currentSupply[Good]);
+            Assert.DoesNotContain(PluginHost.Log, l => l.Contains("walk reaches no neighbour"));
+            var walk = CargoPlacement.Walk(market);
+            Assert.NotNull(walk);
+            Assert.All(Bought(), c => Assert.True(CargoPlacement.Reachable(market, walk, c.transform.position)));
+            ClearBought();
+        }
+
         // J14: the receipt of a batch bought and sold shows both rows, and the sale opens to its price, cost and profit.
         [Fact]
         public void ReceiptShowsTheBatchesAndTheSalesProfit()
