@@ -1,4 +1,5 @@
-// Stand-in for the game's Mast: a mast of a boat and the sails rigged on it.
+// Stand-in for the game's Mast: a mast of a boat and the sails rigged on it; on its start it takes its slot in its boat's
+// masts.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,13 @@ public class Mast : MonoBehaviour
     public GameObject startSailPrefab;
     public GameObject[] startSailPrefabs = new GameObject[0];
     public float[] startSailsHeightOffsets = new float[0];
+    public int orderIndex;
+
+    private void Start()
+    {
+        BoatRefs refs = GetComponentInParent<BoatRefs>();
+        if (refs && refs.masts != null && orderIndex < refs.masts.Length) refs.masts[orderIndex] = this;
+    }
 
     /// <summary>Waits a physics step, then keeps the sail's swing within its angles.</summary>
     private IEnumerator CheckInitialAngles(GameObject sail)

@@ -147,30 +147,42 @@ namespace UnityEngine
             return original is Component ? map[original] : copy;
         }
 
-        // Fields of a copied component that point into the copied hierarchy are pointed at the copies (as the engine does).
-        static void RemapFields(Component comp, Dictionary<Object, Object> map)
+        // Fields of a copied component that point into the copied hierarchy are pointed at the copies, and its serialized
+        // data (serializable classes, arrays and lists) is copied by value, remapped the same way (as the engine does).
+        static void RemapFields(object owner, Dictionary<Object, Object> map)
         {
-            for (var type = comp.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+            for (var type = owner.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
             {
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    var v = f.GetValue(comp);
-                    if (v is Object o) { if (map.TryGetValue(o, out var n)) f.SetValue(comp, n); }
-                    else if (v is Array arr && typeof(Object).IsAssignableFrom(arr.GetType().GetElementType()))
-                    {
-                        var na = (Array)arr.Clone();
-                        for (int i = 0; i < na.Length; i++) if (na.GetValue(i) is Object e && map.TryGetValue(e, out var ne)) na.SetValue(ne, i);
-                        f.SetValue(comp, na);
-                    }
-                    else if (v is IList list && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)
-                             && typeof(Object).IsAssignableFrom(v.GetType().GetGenericArguments()[0]))
-                    {
-                        var nl = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (var e in list) nl.Add(e is Object eo && map.TryGetValue(eo, out var ne) ? ne : e);
-                        f.SetValue(comp, nl);
-                    }
+                    var v = f.GetValue(owner);
+                    var n = Copied(v, map, !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false) && (f.IsPublic || f.IsDefined(typeof(SerializeField), false)));
+                    if (!ReferenceEquals(n, v)) f.SetValue(owner, n);
                 }
             }
+        }
+        static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static object Copied(object v, Dictionary<Object, Object> map, bool serialized)
+        {
+            if (v is Object o) return map.TryGetValue(o, out var n) ? n : o;
+            var type = v?.GetType();
+            if (v is Array arr && (serialized || typeof(Object).IsAssignableFrom(type.GetElementType())))
+            {
+                var na = (Array)arr.Clone();
+                for (int i = 0; i < na.Length; i++) na.SetValue(Copied(na.GetValue(i), map, serialized), i);
+                return na;
+            }
+            if (v is IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)
+                && (serialized || typeof(Object).IsAssignableFrom(type.GetGenericArguments()[0])))
+            {
+                var nl = (IList)Activator.CreateInstance(type);
+                foreach (var e in list) nl.Add(Copied(e, map, serialized));
+                return nl;
+            }
+            if (!serialized || v == null || type.IsGenericType || type.Assembly == typeof(object).Assembly || !type.IsDefined(typeof(SerializableAttribute), false)) return v;
+            var c = memberwiseClone.Invoke(v, null);
+            RemapFields(c, map);
+            return c;
         }
 
         // ---- queries ----

@@ -345,6 +345,27 @@ namespace EconomyOverhaul.Tests
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
 
+        // J36: two of the world's ships kept for the office's fleet are drawn, a day on, on their own rigs; stripping
+        // their clones leaves the world's ships their part options.
+        [Fact]
+        public void KeptShipsOfTheFleetAreDrawnOnTheirOwnRigsAndTheirOriginalsKeepTheirParts()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Office.TransportGuid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Office.TransportGuid, "Transport", "1.0"));
+            try
+            {
+                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Fleet);
+                var ships = new[] { 1, 2 };
+                foreach (int ship in ships)
+                    Assert.True(OfficeFleetApi.AddKept(Office.Region(House), ship, "Kept " + ship, OfficeFleetApi.RigOf(Pledges.Find(ship).gameObject), ship) >= OfficeFleet.FirstId);
+                OfficeFleet.Midnight(GameState.day + 1);
+                PluginHost.Frames(120);
+                Assert.All(ships, s => Assert.True(Pledges.Find(s).GetComponent<BoatCustomParts>().availableParts[0].partOptions[0]));
+                Assert.DoesNotContain(PluginHost.Log, l => l.Contains("own template not made"));
+                Assert.All(World.State.playerFleet, b => Assert.Equal("own", FleetCopies.FleetReport(b.id)));
+            }
+            finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
+        }
+
         // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House), converted by its own
         // office's sign, gets one added while its cart contract is bought and loses it when the office closes; a
         // stored item of that carrier, loading with a save, makes it again.
