@@ -31,9 +31,14 @@ public class PrefabsDirectory : MonoBehaviour
     /// <summary>The item prefab of a trade good, by good index.</summary>
     public ShipItem GetGood(int goodIndex)
     {
-        int index = goodIndex + GoodsOffset;
-        if (index < 0 || index >= directory.Length || !directory[index]) return null;
-        return directory[index].GetComponent<ShipItem>();
+        GameObject prefab = Prefab(goodIndex + GoodsOffset);
+        return prefab ? prefab.GetComponent<ShipItem>() : null;
+    }
+
+    /// <summary>The item prefab at a directory index, or null.</summary>
+    internal GameObject Prefab(int index)
+    {
+        return index >= 0 && index < directory.Length ? directory[index] : null;
     }
 
     /// <summary>The good index of an item prefab index.</summary>

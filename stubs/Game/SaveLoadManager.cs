@@ -148,11 +148,11 @@ public class SaveLoadManager : MonoBehaviour
             if (item && item.itemRigidbodyC) DestroyImmediate(item.itemRigidbodyC.gameObject);
             DestroyImmediate(prefab.gameObject);
         }
-        GameObject[] directory = PrefabsDirectory.instance ? PrefabsDirectory.instance.directory : new GameObject[0];
         foreach (SavePrefabData data in savedPrefabs)
         {
-            if (data.prefabIndex < 0 || data.prefabIndex >= directory.Length || !directory[data.prefabIndex]) continue;
-            GameObject loaded = Instantiate(directory[data.prefabIndex]);
+            GameObject prefab = PrefabsDirectory.instance ? PrefabsDirectory.instance.Prefab(data.prefabIndex) : null;
+            if (!prefab) continue;
+            GameObject loaded = Instantiate(prefab);
             loaded.GetComponent<SaveablePrefab>().Load(data);
             ShipItem item = loaded.GetComponent<ShipItem>();
             if (item) item.OnLoad();

@@ -45,8 +45,7 @@ public class Shopkeeper : MonoBehaviour
     private static float Condition(ShipItem item)
     {
         SaveablePrefab saveable = item.GetComponent<SaveablePrefab>();
-        GameObject[] prefabs = PrefabsDirectory.instance ? PrefabsDirectory.instance.directory : new GameObject[0];
-        GameObject prefab = saveable && saveable.prefabIndex >= 0 && saveable.prefabIndex < prefabs.Length ? prefabs[saveable.prefabIndex] : null;
+        GameObject prefab = saveable && PrefabsDirectory.instance ? PrefabsDirectory.instance.Prefab(saveable.prefabIndex) : null;
         float full = prefab ? prefab.GetComponent<ShipItem>().health : 1f;
         return full > 0f ? Mathf.Clamp01(item.health / full) : 1f;
     }

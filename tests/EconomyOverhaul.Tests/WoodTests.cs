@@ -161,6 +161,17 @@ namespace EconomyOverhaul.Tests
             Assert.Equal("Wood plank " + WoodPlanks.SizeText(plank) + " (repair mode; brace key: placement mode)", notice.text);
         }
 
+        /// <summary>The item as the game saves it and loads it back, the given frames after the load.</summary>
+        static ShipItem SavedAndLoaded(ShipItem item, int frames)
+        {
+            int id = item.GetComponent<SaveablePrefab>().instanceId;
+            SaveLoadManager.instance.SaveGame(false);
+            PluginHost.Frames(3);
+            StandInWorld.StartMenu.LoadGame();
+            PluginHost.Frames(frames);
+            return SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p.instanceId == id).GetComponent<ShipItem>();
+        }
+
         /// <summary>Holds a key down for one frame, then lets it go for one.</summary>
         static void Press(KeyCode key)
         {
@@ -303,13 +314,7 @@ namespace EconomyOverhaul.Tests
             PluginHost.Frames(60);
             Assert.Equal(0f, Vector3.Distance(braced, pole.transform.position), 3);
 
-            int id = pole.GetComponent<SaveablePrefab>().instanceId;
-            SaveLoadManager.instance.SaveGame(false);
-            PluginHost.Frames(3);
-            StandInWorld.StartMenu.LoadGame();
-            PluginHost.Frames(3);
-            var loaded = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p.instanceId == id);
-            Assert.Equal(0f, Vector3.Distance(braced, loaded.transform.position), 3);
+            Assert.Equal(0f, Vector3.Distance(braced, SavedAndLoaded(pole, 3).transform.position), 3);
         }
 
         [Fact]
@@ -372,15 +377,7 @@ namespace EconomyOverhaul.Tests
             var pallet = PlacedPallet(new Vector3(790, 0, 790));
             var crate = CrateInHand(pallet);
             crate.OnAltActivate(pointer);
-            int id = crate.GetComponent<SaveablePrefab>().instanceId;
-            SaveLoadManager.instance.SaveGame(false);
-            PluginHost.Frames(3);
-
-            StandInWorld.StartMenu.LoadGame();
-            PluginHost.Frames(35);
-
-            var loaded = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p.instanceId == id).GetComponent<ShipItem>();
-            Assert.True(WoodPallets.Snapped(loaded));
+            Assert.True(WoodPallets.Snapped(SavedAndLoaded(crate, 35)));
         }
 
         [Theory]
