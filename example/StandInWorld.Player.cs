@@ -13,7 +13,7 @@ public static partial class StandInWorld
     const float Deck = 1.1f;
 
     /// <summary>The player as the game's scene holds him: his body (the character controller, tagged Player, two
-    /// metres tall from his feet at its origin) with his crouch and the embarker that boards him onto decks; the
+    /// metres tall from his feet at its origin) with his crouch (on Ctrl) and the embarker that boards him onto decks; the
     /// observer mirror where he stands; his eyes, the camera rig with the main camera, which draws the outlines; and
     /// under it his pointer with its placement preview, drawn in its own paint. Each starter set is the spot on its
     /// start ship's deck that a new game moves him to. Then the sea, and the weather with its regions and its
@@ -24,7 +24,8 @@ public static partial class StandInWorld
         var controller = body.AddComponent<CharacterController>();
         controller.center = Vector3.up;
         Refs.charController = controller;
-        body.AddComponent<PlayerCrouching>();
+        Set(body.AddComponent<PlayerCrouching>(), "crouchInput", InputName.CROUCH);
+        GameInput.keyCodes[InputName.CROUCH] = new[] { KeyCode.LeftControl, KeyCode.RightControl };
         body.AddComponent<PlayerEmbarkerNew>();
         Refs.observerMirror = new GameObject("observer mirror");
         Refs.observerMirror.transform.SetParent(body.transform, false);

@@ -5,5 +5,6 @@ public enum InputName
     RIGHT,
     JUMP,
     DROP,
-    CameraZoom
+    CameraZoom,
+    CROUCH
 }

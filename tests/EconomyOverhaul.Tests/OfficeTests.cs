@@ -392,7 +392,7 @@ namespace EconomyOverhaul.Tests
                 // Hired at the office's cart man, as at any island's.
                 var man = ReedPart("trade office cart dude");
                 Assert.True(man, "no cart man at the office");
-                CargoStorageUI.instance.OpenUI(CargoCarrier.carriers[man.GetComponent<CargoTransportDude>().carrierIndex], man);
+                Press(man);
                 Assert.Same(carrier, CartDelivery.Hired(Office.PortOf(reed).GetComponent<IslandMarket>(), out _));
                 CargoStorageUI.instance.CloseUI();
                 Office.Bankruptcy(Office.Region(reed));

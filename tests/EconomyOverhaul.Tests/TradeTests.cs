@@ -193,14 +193,14 @@ namespace EconomyOverhaul.Tests
         }
 
         /// <summary>
-        /// The port's cargo transport (its island's, here of the port's number), hired: the storage
-        /// panel open on it beside its cart man, the player looking on. Carrying costs 2 a unit of mass.
+        /// The port's cargo transport (its island's, here of the port's number), hired with a click on
+        /// its cart man, the player beside him. Carrying costs 2 a unit of mass.
         /// </summary>
         static CargoCarrier HireCart(int port)
         {
-            var dude = UnityEngine.Object.FindObjectsOfType<CargoTransportDude>().First(d => d.carrierIndex == port).transform;
-            Refs.charController.transform.position = dude.position;
-            CargoStorageUI.instance.OpenUI(CargoCarrier.carriers[port], dude);
+            var dude = UnityEngine.Object.FindObjectsOfType<CargoTransportDude>().First(d => d.carrierIndex == port);
+            Refs.charController.transform.position = dude.transform.position;
+            dude.OnActivate();
             return CargoCarrier.carriers[port];
         }
 
@@ -335,20 +335,19 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var player = Refs.charController.GetComponent<PlayerCrouching>();
-            GameInput.keyCodes[Traverse.Create(player).Field("crouchInput").GetValue<InputName>()] = new[] { KeyCode.C };
             bool was = player.crouching;
             if (bookOpen) OpenBook(Warehouse(SandPort), 200, 0);
             else EconomyUI.instance.CloseUI();
             try
             {
                 PluginHost.Frames(1);
-                Input.SetKey(KeyCode.C, true);
+                Input.SetKey(KeyCode.LeftControl, true);
                 PluginHost.Frames(1);
                 Assert.Equal(crouches, player.crouching != was);
             }
             finally
             {
-                Input.SetKey(KeyCode.C, false);
+                Input.SetKey(KeyCode.LeftControl, false);
                 EconomyUI.instance.CloseUI();
             }
         }
