@@ -2,7 +2,8 @@
 // StandInWorld.cs and StandInWorld.Scene.cs): each item prefab with its physics body; each good's prefab, a crate big
 // with its size and inventory or, for a liquid good, a barrel; the hammer, the lanterns with their flame, the bottles,
 // the scroll's page and pages, a tavern food and the items the office's Items page sells, each sold at a shop; a
-// tavern counter selling that food beside each rumour seller, the Kicia altar, and the ground by the office spots.
+// tavern counter selling that food and the drinks beside each rumour seller, the Kicia altar, and the ground by the
+// office spots.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,9 @@ public static partial class StandInWorld
 
     /// <summary>The empty bottle, a bottle of 10 sips.</summary>
     const int Bottle = 40;
+
+    /// <summary>The full bottles, each of a drink (its amount) the rumour seller takes, by prefab.</summary>
+    static readonly Dictionary<int, int> Drinks = new Dictionary<int, int> { { 96, 3 }, { 97, 6 }, { 98, 12 } };
 
     /// <summary>The lanterns, each with its flame.</summary>
     static readonly int[] Lanterns = { 110, 111, 112, 113, 114, 133, 134 };
@@ -86,7 +90,8 @@ public static partial class StandInWorld
         Prefab<ShipItemHammer>(Hammer, "hammer");
         var stew = Prefab<ShipItemFood>(Stew, "stew");
         foreach (int index in OfficeWares.SelectMany(w => w))
-            if (index == Bottle || index >= 96 && index <= 98) Prefab<ShipItemBottle>(index, "bottle " + index).health = index == Bottle ? 0 : 1;
+            if (index == Bottle) Prefab<ShipItemBottle>(index, "bottle " + index).health = 0;
+            else if (Drinks.TryGetValue(index, out int drink)) Prefab<ShipItemBottle>(index, "bottle " + index).amount = drink;
             else Prefab<ShipItem>(index, "item " + index);
         foreach (int index in Lanterns)
         {
@@ -114,7 +119,7 @@ public static partial class StandInWorld
             if (row[6] == "hub") sold.AddRange(OfficeWares[0]);
             if (row[6] == "capital") sold.AddRange(OfficeWares[(int)port.region + 1]);
             wares[index] = sold.Distinct().Select(i => directory[i]).ToList();
-            // The tavern's counter beside its rumour seller, off the market's warehouse, sells a meal.
+            // The tavern's counter beside its rumour seller, off the market's warehouse, sells a meal and the drinks.
             var counter = Part("tavern counter", port.transform).AddComponent<ShopArea>();
             counter.transform.localPosition = new Vector3(8, 0.5f, 0);
             var keeper = counter.gameObject.AddComponent<Shopkeeper>();
@@ -125,6 +130,13 @@ public static partial class StandInWorld
             meal.transform.SetParent(counter.transform, false);
             meal.transform.localPosition = Vector3.up;
             meal.itemPrefab = stew.gameObject;
+            foreach (int drink in Drinks.Keys)
+            {
+                var slot = new GameObject("drink slot").AddComponent<ShopItemSpawner>();
+                slot.transform.SetParent(counter.transform, false);
+                slot.transform.localPosition = new Vector3(0, 1, drink - 95);
+                slot.itemPrefab = directory[drink];
+            }
             if (port.portIndex == AltarPort)
             {
                 var altar = Part("kicia altar", island);

@@ -17,8 +17,9 @@ public class ShipItemBottle : ShipItem
         health = Mathf.Max(0f, health - 0.1f * capacity);
     }
 
-    /// <summary>Clicking another bottle on this one pours the larger into the other, this one at an equal capacity;
-    /// says whether it did.</summary>
+    /// <summary>Clicking another bottle on this one pours the larger into the other, this one at an equal capacity,
+    /// but none into one that holds another drink (its amount); an empty one takes the drink poured in. Says whether it
+    /// poured.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool OnItemClick(PickupableItem heldItem)
     {
@@ -26,8 +27,10 @@ public class ShipItemBottle : ShipItem
         if (!other || other == this) return false;
         ShipItemBottle from = other.capacity > capacity ? other : this, to = from == this ? other : this;
         float poured = Mathf.Min(from.health, to.capacity - to.health);
+        if (poured <= 0f || to.health > 0f && to.amount != from.amount) return false;
+        if (to.health <= 0f) to.amount = from.amount;
         to.health += poured;
         from.health -= poured;
-        return poured > 0f;
+        return true;
     }
 }

@@ -25,7 +25,7 @@ public class TavernRumorsDude : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClickDrinkButton()
     {
-        if (!currentDrink || currentDrink.amount <= 0f) return;
+        if (!currentDrink || currentDrink.amount <= 0f || currentDrink.health <= 0f) return;
         currentDrink.Drink();
         if (text) text.text = rumors ? rumors.GenerateRumorText(0) : "";
         if (drinkButton) drinkButton.SetActive(false);

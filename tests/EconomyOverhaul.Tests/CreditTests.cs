@@ -64,12 +64,14 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        // J15: a financed barrel of a liquid good gives the steward no water, and pouring it into an empty bottle a shop
-        // sells repays its loan.
+        // J15: a financed barrel of a liquid good gives the steward no water, pours none into a bottle of another drink,
+        // and pouring it into an empty bottle a shop sells repays its loan.
         [Fact]
         public void PouringAFinancedBarrelRepaysItsLoanAndTheStewardLeavesItTillThen()
         {
             PluginHost.NewGame();
+            var drink = FleetTests.Bought(12);
+            drink.Drink();
             var ui = OpenBook(10);
             const int Liquid = 2;
             Market.currentSupply[Liquid] = 40;
@@ -82,9 +84,10 @@ namespace EconomyOverhaul.Tests
             var bottle = UnityEngine.Object.FindObjectsOfType<ShipItemBottle>().First(b => !b.sold && b.health <= 0);
             bottle.sold = true;
 
+            Assert.False(barrel.OnItemClick(drink));
             barrel.OnItemClick(bottle);
 
-            Assert.Equal((9f, 1f), (barrel.health, bottle.health));
+            Assert.Equal((9f, 1f, barrel.amount), (barrel.health, bottle.health, bottle.amount));
             Assert.False(loan.loan);
             Assert.Equal(10000 - loan.principal - loan.interest, PlayerGold.currency[Region]);
             Assert.True(steward.IsStewardWaterSource(barrel));

@@ -24,13 +24,15 @@ namespace EconomyOverhaul.Tests
             brought.Clear();
         }
 
-        /// <summary>A full bottle of the world's shops, bought, a drink of so many sips.</summary>
-        static ShipItemBottle Bottle(float sips)
+        /// <summary>A drink of this kind (its amount) bought at Sand Port's tavern counter, which sells one of each; the
+        /// world outlives each game, so each test buys a kind of its own.</summary>
+        internal static ShipItemBottle Bought(int kind)
         {
-            var item = UnityEngine.Object.Instantiate(PrefabsDirectory.instance.directory[96]).GetComponent<ShipItemBottle>();
+            var counter = Tavern(1).GetComponentInChildren<ShopArea>();
+            var item = counter.itemsForSale.OfType<ShipItemBottle>().First(b => b.amount == kind);
+            PlayerGold.currency[0] = 1000;   // Sand Port's crowns
+            counter.GetComponent<Shopkeeper>().TryToSellItem(item);
             brought.Add(item.gameObject);
-            item.amount = sips;
-            item.sold = true;
             return item;
         }
 
@@ -51,7 +53,7 @@ namespace EconomyOverhaul.Tests
             TavernRumorsDude dude = Tavern(1);
             try
             {
-                Enter(dude, Bottle(5));
+                Enter(dude, Bought(6));
                 dude.ClickDrinkButton();
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
@@ -63,7 +65,7 @@ namespace EconomyOverhaul.Tests
                 var counter = dude.GetComponentInChildren<ShopArea>();
                 Assert.Equal(Rules.Wrap(Rules.FoodLine(counter.GetComponentInChildren<ShopItemSpawner>().itemPrefab.name), 33), dude.text.text);
 
-                var meal = (ShipItemFood)counter.itemsForSale.Single();
+                var meal = counter.itemsForSale.OfType<ShipItemFood>().Single();
                 meal.sold = true;
                 Enter(dude, meal);
                 Assert.Equal(DemandTalk.Step.FoodHere, talk.step);
@@ -162,7 +164,7 @@ namespace EconomyOverhaul.Tests
         }
 
         // J07: the rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's
-        // type and load, and a drink the rules refuse is handed back.
+        // type and load, a drink the rules refuse is handed back and an empty bottle buys nothing.
         [Fact]
         public void RumoursTellTheLastTraderByTheDrink()
         {
@@ -170,13 +172,20 @@ namespace EconomyOverhaul.Tests
             BoatState boat = World.State.fleet.First();
             World.MarketData(1).lastDeparture = new DepartureState { boat = boat.id, origin = 1, destination = 2, goods = new[] { 1 }, calendarHour = World.CalendarHour - 5 };
             TavernRumorsDude dude = Tavern(1);
+            ShipItemBottle drink = Bought(3), empty = UnityEngine.Object.FindObjectsOfType<ShipItemBottle>().First(b => !b.sold && b.health <= 0);
+            empty.sold = true;
             try
             {
-                Enter(dude, Bottle(9));
+                Enter(dude, empty);
                 Assert.Null(Drink(dude));
                 Assert.False(dude.drinkButton.activeSelf);
 
-                Enter(dude, Bottle(3));
+                // Poured into the empty bottle, the drink goes with it: the drained one buys nothing.
+                drink.OnItemClick(empty);
+                Enter(dude, drink);
+                dude.ClickDrinkButton();
+                Assert.Same(drink, Drink(dude));
+                Enter(dude, empty);
                 Assert.NotNull(Drink(dude));
                 // The first roll decides whether the last departure is known (under 0.4).
                 int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < Rules.LastDepartureKnown; });
