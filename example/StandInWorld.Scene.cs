@@ -150,14 +150,14 @@ public static partial class StandInWorld
         keeper.drinkButton.transform.Find("bg+trigger").gameObject.AddComponent<GPButtonInterface>();
     }
 
-    /// <summary>A lot's sale sign beside it (the board with its price and the buy button) and a ship's boarding ladder,
-    /// both off the market's floor.</summary>
+    /// <summary>A lot's sale sign beside it (the board with its price and the buy button) and a ship's boarding ladder
+    /// at her hull's side, both off the market's floor.</summary>
     static void Fittings(PurchasableBoat lot)
     {
         if (!lot.isHouse)
         {
             var ladder = Part("ladder", lot.transform).AddComponent<BoatLadder>();
-            ladder.transform.localPosition = new Vector3(-8, 1, 0);
+            ladder.transform.localPosition = new Vector3(-lot.transform.Find("hull").localScale.x / 2, 1, 0);
             ladder.GetComponent<MeshFilter>().sharedMesh.name = "ladder";
             ladder.GetComponent<MeshRenderer>().sharedMaterial.name = "wood4";
         }
@@ -254,7 +254,7 @@ public static partial class StandInWorld
             var lamp = Part(row[5].Split('/')[1], dock.transform).AddComponent<IslandStreetlight>();
             lamp.offMat = Paint();
             Set(lamp, "onMat", Paint());
-            Set(dock.AddComponent<IslandStreetlightsManager>(), "streetlights", new List<IslandStreetlight> { lamp });
+            lamp.streetlightManager = dock.AddComponent<IslandStreetlightsManager>();
         }
     }
 

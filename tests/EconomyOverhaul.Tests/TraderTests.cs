@@ -160,7 +160,8 @@ namespace EconomyOverhaul.Tests
         }
 
         /// <summary>On the sea lane from port 1 to port 0, the player's ship lying across the way of trader 1:
-        /// one of reputation 7-10 gives way, one of 4-6 goes round; each greets her as she comes near.</summary>
+        /// one of reputation 7-10 gives way, one of 4-6 goes round, with no solid part striking her hull; each greets her as she
+        /// comes near.</summary>
         [Theory]
         [InlineData(8, "gives way to the player's ship", TraderBubble.KindClose)]
         [InlineData(5, "goes round the player's ship at sea", TraderBubble.KindGreet)]
@@ -169,9 +170,12 @@ namespace EconomyOverhaul.Tests
             var trader = TraderOneAtSea();
             var ship = ShipAhead(trader);
             TraderRep.TestLevel = level;
+            var hull = ship.GetComponentInChildren<CapsuleCollider>();
             try
             {
-                PluginHost.Frames(180);
+                for (int i = 0; i < 600; i++, PluginHost.Frames(1))
+                    Assert.DoesNotContain(Physics.OverlapBox(hull.transform.position, new Vector3(hull.radius, hull.radius, hull.height / 2),
+                        hull.transform.rotation), c => c.transform.IsChildOf(trader.Copy.Go.transform));
                 Assert.Contains(PluginHost.Log, l => l.StartsWith("Info: Trader reputation: trader 1 ") && l.Contains(does));
                 Assert.True(trader.Copy.Bubble);
                 Assert.Equal(greets, trader.Copy.BubbleKind);

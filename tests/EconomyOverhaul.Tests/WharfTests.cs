@@ -31,6 +31,24 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
+        /// <summary>The wharf's lamp joins the island's lamps: out by day and lit at night, by the sun's clock.</summary>
+        [Fact]
+        public void TheWharfsLampFollowsTheIslandsLampsByTheSunsClock()
+        {
+            var lamp = Wharf().Lamps[0].GetComponentInChildren<IslandStreetlight>();
+            float time = Sun.sun.localTime;
+            try
+            {
+                Sun.sun.localTime = 12;
+                PluginHost.Frames(1);
+                Assert.Equal(lamp.offMat, lamp.GetComponent<Renderer>().sharedMaterial);
+                Sun.sun.localTime = 22;
+                PluginHost.Frames(1);
+                Assert.Equal(HarmonyLib.Traverse.Create(lamp).Field("onMat").GetValue<Material>(), lamp.GetComponent<Renderer>().sharedMaterial);
+            }
+            finally { Sun.sun.localTime = time; }
+        }
+
         [Fact]
         public void AShipMooredAtTheWharfIsLetGoWithANoticeWhenTheWharfIsGone()
         {
