@@ -61,10 +61,10 @@ public static partial class StandInWorld
         var tracker = new GameObject("market tracker").AddComponent<DebugMarketTracker>();
         DebugMarketTracker.goodsAmountSoftCap = 50;
         tracker.negativePriceMult = tracker.positivePriceMult = 1;
-        // The book opens on the first good; its rows are drawn plain, selected or held.
+        // The book opens on the first good; its rows are drawn plain, selected or held, and it holds a fourth paint.
         var book = Panel<EconomyUI>("economy book", goodCount);
         book.currentSelectedGood = goods.Min();
-        Set(book, "buttonMaterials", new[] { Paint(), Paint(), Paint() });
+        Set(book, "buttonMaterials", new[] { Paint(), Paint(), Paint(), Paint() });
         new GameObject("ui sounds").AddComponent<UISoundPlayer>();
         // The mission book and the exchange booth hang under the UI canvas, side by side, which the UI camera shows over
         // the player's view from a pace before it (their x running to the screen's left).
@@ -178,7 +178,7 @@ public static partial class StandInWorld
 
     /// <summary>One of the game's panels with the parts its scene holds, three levels down: each
     /// empty field of a part's type (texts, buttons, transforms, objects) gets a child of that name,
-    /// a list of buttons gets rows of them (a tab's mode is its row), and the parts' own fields
+    /// a list of buttons gets rows of them (a row's number is its tab's mode or its good), and the parts' own fields
     /// are filled one level down.</summary>
     static T Panel<T>(string name, int rows, Transform under = null, Action<T> named = null) where T : Component
     {
@@ -212,7 +212,7 @@ public static partial class StandInWorld
                     for (int i = 0; i < rows; i++)
                     {
                         var row = Make(f.FieldType.GetElementType(), f.Name + " " + i, under);
-                        row.GetType().GetField("mode", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.SetValue(row, i);
+                        foreach (var key in new[] { "mode", "index" }) row.GetType().GetField(key, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.SetValue(row, i);
                         list.SetValue(row, i);
                         if (depth > 0 && row is Component part && !(row is Transform)) Fill(part, part.transform, rows, depth - 1);
                     }

@@ -6,6 +6,15 @@ public class EconomyUIButton : GoPointerButton
     public int index;
     private TextMesh text;
 
+    /// <summary>A good's row (its index the good's, from 1) shows that good's page in the open book.</summary>
+    public override void OnActivate()
+    {
+        EconomyUI ui = GetComponentInParent<EconomyUI>();
+        if (index <= 0 || !ui || !ui.uiActive) return;
+        ui.currentSelectedGood = index;
+        ui.RefreshPage();
+    }
+
     public void SetButtonMaterial(Material material)
     {
         MeshRenderer renderer = GetComponent<MeshRenderer>();

@@ -22,6 +22,17 @@ public class Port : MonoBehaviour
         ports[portIndex] = this;
     }
 
+    /// <summary>The player is at the island of the port nearest him, and pays there in its coin, the one its trade
+    /// book opens in.</summary>
+    private void Update()
+    {
+        if (!Refs.observerMirror) return;
+        Vector3 player = Refs.observerMirror.transform.position;
+        foreach (Port port in ports)
+            if (port && (port.transform.position - player).sqrMagnitude < (transform.position - player).sqrMagnitude) return;
+        GameState.currentCurrency = (int)region;
+    }
+
     public string GetPortName() { return string.IsNullOrEmpty(portName) ? name : portName; }
 
     public PortDude GetDude() { return GetComponentInChildren<PortDude>(); }

@@ -31,8 +31,8 @@ namespace EconomyOverhaul.Tests
             PluginHost.Frames(1);
             Market.currentSupply[GoodIndex] = 40;
             var ui = EconomyUI.instance;
-            ui.currentSelectedGood = GoodIndex;
             ui.OpenUI(Market);
+            TradeTests.Row(GoodIndex).OnActivate();
             PluginHost.Frames(2);
             return ui;
         }
@@ -73,7 +73,7 @@ namespace EconomyOverhaul.Tests
             var ui = OpenBook(10);
             const int Liquid = 2;
             Market.currentSupply[Liquid] = 40;
-            ui.currentSelectedGood = Liquid;
+            TradeTests.Row(Liquid).OnActivate();
             LoanButton(ui).OnActivate();
             var loan = World.State.cargo.Single(c => c.loan);
             var barrel = SaveLoadManager.instance.GetCurrentPrefabs().Single(p => p && p.instanceId == loan.id).GetComponent<ShipItemBottle>();
@@ -323,7 +323,6 @@ namespace EconomyOverhaul.Tests
         {
             PluginHost.NewGame();
             var loan = Borrow(10);
-            GameState.currentCurrency = Region;
             var settled = Rules.Settle(loan.principal + loan.interest, SailwindVirtualCrew.SupercargoTradeService.GetSellPrice(Market, GoodIndex, Region), 1, 1);
 
             Assert.True(SailwindVirtualCrew.SupercargoTradeService.TrySellCargoAtPort(Crate(loan), Market, Region));

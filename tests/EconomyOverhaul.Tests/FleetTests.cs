@@ -112,8 +112,8 @@ namespace EconomyOverhaul.Tests
             IslandMarket green = World.Market(2);
             Economy.EnsureKnownPrices(green);
             green.knownPrices[3] = new PriceReport { day = 0, buyPrices = new int[5], sellPrices = new[] { 0, 0, 0, 77, 0 } };
-            EconomyUI.instance.currentSelectedGood = 3;
             EconomyUI.instance.OpenUI(green);
+            TradeTests.Row(3).OnActivate();
             string page = Fields.Get<TextMesh>(EconomyUI.instance, "textPortPrices").text;
             Assert.True(page.Contains("Reed Bay: 77"), page);
             EconomyUI.instance.CloseUI();

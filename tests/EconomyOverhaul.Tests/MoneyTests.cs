@@ -13,15 +13,13 @@ namespace EconomyOverhaul.Tests
     public class MoneyTests : IDisposable
     {
         readonly int[] reputation = (int[])PlayerReputation.GetSaveData().Clone();
-        readonly int currency = GameState.currentCurrency;
 
-        /// <summary>The booth is closed, Shift let go and the game's reputation and currency as they were after each test.</summary>
+        /// <summary>The booth is closed, Shift let go and the game's reputation as it was after each test.</summary>
         public void Dispose()
         {
             Input.SetKey(KeyCode.LeftShift, false);
             if (CurrencyExchangeUI.instance) CurrencyExchangeUI.instance.CloseUI();
             reputation.CopyTo(PlayerReputation.GetSaveData(), 0);
-            GameState.currentCurrency = currency;
         }
 
         const int Hub = 0, SandPort = 1, GreenPort = 2, Gold = 3;
@@ -171,7 +169,6 @@ namespace EconomyOverhaul.Tests
         public void BoothExchangesAtTheRatesLessItsFee()
         {
             PluginHost.NewGame();
-            GameState.currentCurrency = 0;
             Wallet(1000);
             Chest(SandPort).OnActivate();
             var ui = CurrencyExchangeUI.instance;
@@ -184,12 +181,23 @@ namespace EconomyOverhaul.Tests
             Assert.Matches(@"\nReceive 9 .*\nFee 1$", ui.transform.Find("text price info").GetComponent<TextMesh>().text);
         }
 
+        // J10: at Green Port the booth opens on giving shells, the coin of the island the player is at.
+        [Fact]
+        public void BoothOpensOnGivingTheIslandsCoin()
+        {
+            PluginHost.NewGame();
+            var chest = Chest(GreenPort).transform.position;
+            PluginHost.Look(chest + new Vector3(0, 1.7f, -1), chest);
+            PluginHost.Frames(1);
+            Chest(GreenPort).OnActivate();
+            Assert.Equal((int)Currency.Shells, CurrencyExchangeUI.instance.sellCurrency);
+        }
+
         // J10: the booth's currency tiles choose what is given and what is received: 100 shells for marks.
         [Fact]
         public void BoothTilesChooseTheCurrencies()
         {
             PluginHost.NewGame();
-            GameState.currentCurrency = 0;
             Wallet(0, 1000);
             Chest(SandPort).OnActivate();
             var ui = CurrencyExchangeUI.instance;
@@ -212,7 +220,6 @@ namespace EconomyOverhaul.Tests
             int account = Reputations.Account(Port.ports[port]);
             if (account == Reputations.Chronos) World.State.chronosReputation = Reputations.Required(account, level);
             else NativeReputation(account, Reputations.Required(account, level));
-            GameState.currentCurrency = 0;
             Wallet(1000);
             Chest(port).OnActivate();
             CurrencyExchangeUI.instance.ChangeBuyAmount(100);

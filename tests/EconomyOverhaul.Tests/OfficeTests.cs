@@ -203,7 +203,6 @@ namespace EconomyOverhaul.Tests
             var ui = EconomyUI.instance;
             var market = Office.PortOf(House).GetComponent<IslandMarket>();
             int good = StandInWorld.Table("goods.csv").Select(r => int.Parse(r[0])).First();
-            ui.currentSelectedGood = good;
             Press(OfficeSites.Site(House).Book.transform);
             Assert.True(ui.uiActive);
             Assert.Equal(House, OfficeBook.Active(ui));
@@ -227,7 +226,8 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(10, OfficeBook.Left(House));
         }
 
-        // J34 and J37: a good the port stocks is bought through the office's book at 10% off the port's price, onto the wharf.
+        // J34 and J37: a good the port stocks, picked in the office's book, is bought at 10% off the port's price onto the
+        // wharf, and its row wears the wharf's colour once another good is picked.
         [Fact]
         public void TheOfficeBookBuysAStockedGoodAtTenPercentOffOntoTheWharf()
         {
@@ -236,14 +236,16 @@ namespace EconomyOverhaul.Tests
             var market = Office.PortOf(House).GetComponent<IslandMarket>();
             int good = MoneyTests.FirstGood;
             market.currentSupply[good] = 200;
-            ui.currentSelectedGood = good;
             Press(OfficeSites.Site(House).Book.transform);
+            TradeTests.Row(good).OnActivate();
             PlayerGold.currency[(int)HarmonyLib.Traverse.Create(ui).Field("currentPlayerCurrency").GetValue<Currency>()] = 100000;
             float price = market.GetGoodPriceAtSupply(good, 200);
             Assert.Equal(Mathf.RoundToInt(price * (1f + (float)Rules.Spread(price)) * 0.9f), BulkTrade.Quote(ui, TradeAction.Buy, 1).Units.Single().Raw);
             ui.BuyGood();
             Assert.Equal(199, market.currentSupply[good]);
             Assert.Single(WharfGoods.Goods(House));
+            TradeTests.Row(good + 1).OnActivate();
+            Assert.Same(HarmonyLib.Traverse.Create(ui).Field("buttonMaterials").GetValue<Material[]>()[3], TradeTests.Row(good).GetComponent<MeshRenderer>().sharedMaterial);
             ui.CloseUI();
         }
 
@@ -255,8 +257,8 @@ namespace EconomyOverhaul.Tests
             var ui = EconomyUI.instance;
             var market = Office.PortOf(House).GetComponent<IslandMarket>();
             market.currentSupply[MoneyTests.FirstGood] = market.supplyPurchaseLimit - 1;
-            ui.currentSelectedGood = MoneyTests.FirstGood;
             Press(OfficeSites.Site(House).Book.transform);
+            TradeTests.Row(MoneyTests.FirstGood).OnActivate();
             PlayerGold.currency[(int)HarmonyLib.Traverse.Create(ui).Field("currentPlayerCurrency").GetValue<Currency>()] = 100000;
             ui.BuyGood();
             var crate = Assert.Single(WharfGoods.Goods(House));

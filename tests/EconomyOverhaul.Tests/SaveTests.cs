@@ -40,7 +40,6 @@ namespace EconomyOverhaul.Tests
             Assert.False(Sun.sun.SunPaused());
             // The held save went out once the preparation was done.
             Assert.StartsWith(StateCodec.BinaryPrefix, GameState.modData[Plugin.Guid]);
-            EconomyUI.instance.currentSelectedGood = int.Parse(StandInWorld.Table("goods.csv")[0][0]);
             EconomyUI.instance.OpenUI(World.Market(0));
             Assert.True(EconomyUI.instance.uiActive);
             EconomyUI.instance.CloseUI();

@@ -35,6 +35,9 @@ namespace EconomyOverhaul.Tests
             return market;
         }
 
+        /// <summary>The trade book's row of a good.</summary>
+        internal static EconomyUIButton Row(int good) => Traverse.Create(EconomyUI.instance).Field("goodsListButtons").GetValue<EconomyUIButton[]>()[good];
+
         static TradeReceiptsUI ReceiptBook() => UnityEngine.Object.FindObjectOfType<TradeReceiptsUI>();
 
         static string Text(TradeReceiptsUI ui, string field) => Traverse.Create(ui).Field(field).GetValue<TextMesh>().text;
@@ -47,8 +50,8 @@ namespace EconomyOverhaul.Tests
             for (int i = 0; i < PlayerGold.currency.Length; i++) PlayerGold.currency[i] = 0;
             PlayerGold.currency[(int)market.GetPort().region] = coins;
             var ui = EconomyUI.instance;
-            ui.currentSelectedGood = Good;
             ui.OpenUI(market);
+            Row(Good).OnActivate();
             Traverse.Create(ui).Field("buyButton").GetValue<EconomyUIButton>().SetLookedAt(true);
             Traverse.Create(ui).Field("sellButton").GetValue<EconomyUIButton>().SetLookedAt(true);
             return ui;
