@@ -106,11 +106,11 @@ namespace EconomyOverhaul.Tests
         public void TheChestOpensTheExchangeWithATreasuryTabThatOpensTheLedger()
         {
             OfficeWith(OfficeUpgrade.Treasury);
-            GameState.currentCurrency = FxRules.GoldCurrency;
             Press(Part("trade office chest"));
             Assert.True(CurrencyExchangeUI.instance.gameObject.activeSelf);
-            // The chest stands at the house's port, so it exchanges into the region's coin.
-            Assert.Equal(Fx.Currency(Office.PortOf(House).GetComponent<IslandMarket>()), CurrencyExchangeUI.instance.buyCurrency);
+            // The chest stands at the house's port, so it takes the region's coin, for gold.
+            Assert.Equal(Fx.Currency(Office.PortOf(House).GetComponent<IslandMarket>()), CurrencyExchangeUI.instance.sellCurrency);
+            Assert.Equal(FxRules.GoldCurrency, CurrencyExchangeUI.instance.buyCurrency);
             var tab = CurrencyExchangeUI.instance.transform.Find("button treasury tab");
             Assert.True(tab.gameObject.activeSelf);
             tab.GetComponent<LoanAction>().OnActivate();
