@@ -9,7 +9,7 @@ namespace EconomyOverhaul.Tests
     /// <summary>Cargo condition (J22 fragile cargo, J23 water), canvas tarps (J24) and the starting items (J25).</summary>
     public class CargoTests
     {
-        const int Grain = 1, Tools = 3, Gems = 4;   // goods.csv: 4 is fragile, 3 is waterproof
+        const int Grain = 1, Tools = 3, Gems = 4;   // goods.csv: 4 is fragile, 3 is waterproof and fragile on half its missions
 
         /// <summary>A crate of a good, bought, taken in hand and put down aboard a boat: the game's pickup gives it its condition.</summary>
         static ShipItem Cargo(int good, Transform boat)
@@ -78,40 +78,45 @@ namespace EconomyOverhaul.Tests
             finally { hull.hullDamage = hull.waterLevel = 0; Object.Destroy(gems.gameObject); }
         }
 
-        /// <summary>A crate of tools on an accepted fragile mission from port 0 to port 1 paying 200 gold, aboard the boat.</summary>
+        /// <summary>A crate of tools, aboard the boat, on the first fragile mission Reed Bay's board offers as the new game plays
+        /// on a day at a time, its account at level 1 (tools need it), accepted.</summary>
         static Good FragileMissionTools(BoatDamage boat)
         {
-            var prefab = PrefabsDirectory.instance.GetGood(Tools).gameObject;
-            var mission = new Mission(Port.ports[0], Port.ports[1], prefab, 1, 200, 1f, 0, GameState.day + 10) { missionIndex = 0 };
-            PlayerMissions.missions[0] = mission;
-            World.State.missions.RemoveAll(r => r.slot == 0);
-            World.State.missions.Add(new MissionState
+            var reed = Port.ports[3];
+            Reputations.Change(Reputations.Required(1, 1) - Reputations.Points(1), 1);
+            Mission mission = null;
+            for (int day = 0; mission == null && day < 30; day++)
             {
-                slot = 0, origin = 0, destination = 1, prefab = prefab.GetComponent<SaveablePrefab>().prefabIndex, dueDay = mission.dueDay, totalPrice = 200,
-                modifiers = (int)MissionModifier.Fragile
-            });
+                PluginHost.Frames(24, 60f);
+                reed.GetDude().ActivateMissionListUI(false);
+                mission = reed.GetComponent<IslandMissionOffice>().GenerateMissions(0, false)
+                    .FirstOrDefault(m => { Missions.Info(m, out _, out var modifiers); return (modifiers & MissionModifier.Fragile) != 0; });
+            }
+            Assert.NotNull(mission);
+            PlayerMissions.AcceptMission(mission);
             var tools = Cargo(Tools, boat.transform);
             mission.RegisterGood(tools.gameObject);
             return tools.GetComponent<Good>();
         }
 
         [Theory]
-        [InlineData(0f, 200)]
-        [InlineData(0.1f, 75)]
-        public void AFragileMissionsToolsTakeImpactsAndPayDoubleOnlyIntact(float hit, int paid)
+        [InlineData(0f, 1f)]
+        [InlineData(0.1f, 0.375f)]   // damaged: half the pay, times 0.75 kept
+        public void AFragileMissionsToolsTakeImpactsAndPayDoubleOnlyIntact(float hit, float share)
         {
             NewGame();
             var boat = new GameObject("struck boat").AddComponent<BoatDamage>();
-            var tools = FragileMissionTools(boat);
-            int region = (int)Port.ports[1].region, gold = PlayerGold.currency[region];
             try
             {
+                var tools = FragileMissionTools(boat);
+                var mission = tools.GetAssignedMission();
+                int region = (int)mission.destinationPort.region, gold = PlayerGold.currency[region], pay = mission.GetDeliveryPrice();
                 if (hit > 0) boat.Impact(hit);
                 Assert.Equal(hit * 250f, CargoCondition.Impact(tools.GetComponent<ShipItem>()), 3);
                 tools.Deliver();
-                Assert.Equal(gold + paid, PlayerGold.currency[region]);   // damaged: half of 200, times 0.75 kept
+                Assert.Equal(gold + pay * share, PlayerGold.currency[region], 1.0);   // the fragile offer's pay, doubled, is paid whole only intact
             }
-            finally { PlayerMissions.missions[0] = null; }
+            finally { System.Array.Clear(PlayerMissions.missions, 0, PlayerMissions.missions.Length); Reputations.Change(-Reputations.Points(1), 1); }
         }
 
         /// <summary>The start of a new game holds water damage back; the game lets the start flag go once play is under way.</summary>
