@@ -136,7 +136,8 @@ public static partial class StandInWorld
     }
 
     /// <summary>The port's tavern keeper, who sells rumours beside the port's (the plug-in finds the port beside
-    /// them): his speech bubble with its text, and the drink button (plate and label) in it.</summary>
+    /// them): his speech bubble with its text, and the drink button (plate and label) in it, whose plate gives him
+    /// the offered drink.</summary>
     static void Tavern(GameObject port)
     {
         port.AddComponent<PortRumors>();
@@ -147,7 +148,7 @@ public static partial class StandInWorld
         keeper.speechUI.transform.localPosition = new Vector3(10, 2, 0);
         keeper.text = (TextMesh)Make(typeof(TextMesh), "text", Part("bubble", keeper.speechUI.transform).transform);
         keeper.drinkButton = Button("drink button", keeper.speechUI.transform).gameObject;
-        keeper.drinkButton.transform.Find("bg+trigger").gameObject.AddComponent<GPButtonInterface>();
+        keeper.drinkButton.transform.Find("bg+trigger").gameObject.AddComponent<GPButtonInterface>().onActivateInterface = port;
     }
 
     /// <summary>A lot's sale sign beside it (the board with its price and the buy button) and a ship's boarding ladder

@@ -79,9 +79,9 @@ public class EconomyUI : MonoBehaviour
         {
             if (!button) continue;
             int good = button.index;
-            if (good == currentSelectedGood) button.SetButtonMaterial(buttonMaterials[1]);
-            else if (good > 0 && good < currentIsland.currentPlayerGoods.Length && currentIsland.currentPlayerGoods[good] > 0) button.SetButtonMaterial(buttonMaterials[2]);
-            else button.SetButtonMaterial(buttonMaterials[0]);
+            if (good == currentSelectedGood) button.SetButtonMaterial(buttonMaterials[2]);
+            else if (good > 0 && good < currentIsland.currentPlayerGoods.Length && currentIsland.currentPlayerGoods[good] > 0) button.SetButtonMaterial(buttonMaterials[0]);
+            else button.SetButtonMaterial(buttonMaterials[1]);
         }
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class TavernRumorsDude : MonoBehaviour
+public class TavernRumorsDude : MonoBehaviour, IGPButton
 {
     public int portIndex;
     public GameObject drinkButton;
@@ -32,6 +32,9 @@ public class TavernRumorsDude : MonoBehaviour
         // The drink is taken: the keeper holds none until the next one is offered.
         currentDrink = null;
     }
+
+    /// <summary>A click on the drink plate, whose button points here, gives the offered drink.</summary>
+    public void Activate() => ClickDrinkButton();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)

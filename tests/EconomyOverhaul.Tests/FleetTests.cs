@@ -41,6 +41,9 @@ namespace EconomyOverhaul.Tests
 
         static ShipItemBottle Drink(TavernRumorsDude dude) => Traverse.Create(dude).Field<ShipItemBottle>("currentDrink").Value;
 
+        // A click on the keeper's drink plate gives him the offered drink.
+        static void ClickDrinkPlate(TavernRumorsDude dude) => dude.drinkButton.GetComponentInChildren<GPButtonInterface>().OnActivate();
+
         static string Said(TavernRumorsDude dude) => dude.text.text.Replace('\n', ' ');
 
         // J05: after a drink, the seller offers news of other captains, asks for food, and once it
@@ -54,7 +57,7 @@ namespace EconomyOverhaul.Tests
             try
             {
                 Enter(dude, Bought(6));
-                dude.ClickDrinkButton();
+                ClickDrinkPlate(dude);
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
                 var plate = dude.drinkButton.transform.parent.Find("economic news button").GetComponentInChildren<GPButtonInterface>();
@@ -183,14 +186,14 @@ namespace EconomyOverhaul.Tests
                 // Poured into the empty bottle, the drink goes with it: the drained one buys nothing.
                 drink.OnItemClick(empty);
                 Enter(dude, drink);
-                dude.ClickDrinkButton();
+                ClickDrinkPlate(dude);
                 Assert.Same(drink, Drink(dude));
                 Enter(dude, empty);
                 Assert.NotNull(Drink(dude));
                 // The first roll decides whether the last departure is known (under 0.4).
                 int seed = Enumerable.Range(0, 100).First(s => { UnityEngine.Random.InitState(s); return UnityEngine.Random.value < Rules.LastDepartureKnown; });
                 UnityEngine.Random.InitState(seed);
-                dude.ClickDrinkButton();
+                ClickDrinkPlate(dude);
                 string said = Said(dude);
                 Assert.StartsWith("The last trader out of here sailed for Green Port", said);
                 Assert.Contains("She was a", said);

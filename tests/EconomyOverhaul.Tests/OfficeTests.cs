@@ -258,6 +258,9 @@ namespace EconomyOverhaul.Tests
             var market = Office.PortOf(House).GetComponent<IslandMarket>();
             market.currentSupply[MoneyTests.FirstGood] = market.supplyPurchaseLimit - 1;
             Press(OfficeSites.Site(House).Book.transform);
+            TradeTests.Row(MoneyTests.FirstGood + 1).OnActivate();
+            // The office's mark on the row of the good it can get here is not a plain row's colour.
+            Assert.NotSame(TradeTests.Row(MoneyTests.FirstGood + 2).GetComponent<MeshRenderer>().sharedMaterial, TradeTests.Row(MoneyTests.FirstGood).GetComponent<MeshRenderer>().sharedMaterial);
             TradeTests.Row(MoneyTests.FirstGood).OnActivate();
             PlayerGold.currency[(int)HarmonyLib.Traverse.Create(ui).Field("currentPlayerCurrency").GetValue<Currency>()] = 100000;
             ui.BuyGood();
