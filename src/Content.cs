@@ -238,7 +238,7 @@ namespace EconomyOverhaul
             var fx = s.fx;
             if (fx != null)
             {
-                int was = (fx.rates?.Length ?? 0) - 1;
+                int was = floats.Count(c => c < (fx.rates?.Length ?? 0));
                 fx.rates = Grow(fx.rates, width, rates);
                 fx.basis = Grow(fx.basis, width, rates);
                 fx.smooth = Grow(fx.smooth, width, rates);
