@@ -253,6 +253,7 @@ namespace EconomyOverhaul
             if (step == Step.Asking) Show("What news of other captains?");
             else if (step == Step.Where) Show("And where might I find such goods?");
             else if (step == Step.Age) Show("How old is this news?");
+            else if (step == Step.FoodHere) Show("Give food");
             else if (step == Step.WaitFood)
             {
                 var box = dude.GetComponent<Collider>();

@@ -21,11 +21,11 @@ public class TavernRumorsDude : MonoBehaviour, IGPButton
         if (speechUI) speechUI.SetActive(false);
     }
 
-    /// <summary>A full bottle offered to the keeper buys a rumour.</summary>
+    /// <summary>A full bottle offered to the keeper buys a rumour; without one he asks for a drink.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ClickDrinkButton()
     {
-        if (!currentDrink || currentDrink.amount <= 0f || currentDrink.health <= 0f) return;
+        if (!currentDrink || currentDrink.amount <= 0f || currentDrink.health <= 0f) { if (text) text.text = "You owe me a drink."; return; }
         currentDrink.Drink();
         if (text) text.text = rumors ? rumors.GenerateRumorText(0) : "";
         if (drinkButton) drinkButton.SetActive(false);
@@ -39,6 +39,13 @@ public class TavernRumorsDude : MonoBehaviour, IGPButton
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerEnter(Collider other)
     {
+        // The player coming up to him opens his talk, with the drink button.
+        if (other.CompareTag("Player"))
+        {
+            if (speechUI) speechUI.SetActive(true);
+            if (drinkButton) drinkButton.SetActive(true);
+            return;
+        }
         ShipItemBottle bottle = other.GetComponent<ShipItemBottle>();
         if (!bottle || !bottle.sold) return;
         currentDrink = bottle;

@@ -56,7 +56,8 @@ namespace EconomyOverhaul.Tests
             TavernRumorsDude dude = Tavern(1);
             try
             {
-                Enter(dude, Bought(6));
+                var drink = Bought(6);
+                Enter(dude, drink);
                 ClickDrinkPlate(dude);
                 DemandTalk talk = dude.GetComponent<DemandTalk>();
                 Assert.Equal(DemandTalk.Step.Asking, talk.step);
@@ -72,6 +73,16 @@ namespace EconomyOverhaul.Tests
                 meal.sold = true;
                 Enter(dude, meal);
                 Assert.Equal(DemandTalk.Step.FoodHere, talk.step);
+                // The drink button pressed with no drink makes him ask for one, which hides the meal's
+                // plate; it comes back once a drink has ended that line.
+                Enter(dude, Refs.charController);
+                ClickDrinkPlate(dude);
+                PluginHost.Frames(1);
+                Assert.False(plate.gameObject.activeInHierarchy);
+                Enter(dude, drink);
+                ClickDrinkPlate(dude);
+                PluginHost.Frames(1);
+                Assert.True(plate.gameObject.activeInHierarchy);
                 plate.OnActivate();
                 Assert.Equal(DemandTalk.Step.Where, talk.step);
                 DemandEvent told = talk.told;
