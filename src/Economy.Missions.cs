@@ -561,7 +561,7 @@ namespace EconomyOverhaul
 
             Port origin = market.GetPort();
             var list = new System.Collections.Generic.List<Mission>();
-            int[] warehouse = office.GetData();
+            int[] warehouse = office.GetData() ?? new int[0];
             // Each cargo offer's profit per crate, map and category, so it can be priced
             // again once pruning has cut its crate count.
             var bases = new System.Collections.Generic.Dictionary<Mission, Tuple<float, bool, MissionCategory>>();

@@ -657,7 +657,7 @@ namespace EconomyOverhaul
             Economy.EnsureKnownPrices(m, 0, false);
             Port origin = m.GetPort();
             List<Mission> list = new List<Mission>();
-            int[] warehouse = office.GetData();
+            int[] warehouse = office.GetData() ?? new int[0];
             var pricePerKm = new Dictionary<Mission, (float gold, bool bulk, MissionCategory category)>();
             // Port 33 never offers contracts, and it is also skipped below as a destination.
             if (origin.portIndex == 33)

@@ -656,7 +656,7 @@ namespace EconomyOverhaul
             MarketEntry.Economy.EnsureKnownPrices(m, 0, false);
             Port origin = m.GetPort();
             var missions = new List<Mission>();
-            int[] warehouse = office.GetData();
+            int[] warehouse = office.GetData() ?? new int[0];
             var premiumOf = new Dictionary<Mission, (float premium, bool ocean, MissionCategory category)>();
             // A port Rules does not let send missions gets an empty board.
             if (!Rules.MissionsFrom(origin.portIndex)) return missions;
