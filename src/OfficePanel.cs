@@ -133,7 +133,7 @@ namespace EconomyOverhaul
         int shipSelected;
         float dismissAsked;
 
-        internal int ShipSelected { get => shipSelected; set { shipSelected = value; routeOpen = false; Refresh(); } }
+        internal int ShipSelected { get => shipSelected; set { shipSelected = value; dismissAsked = 0f; routeOpen = false; Refresh(); } }
 
         /// <summary>
         /// Fleet needs the upgrade only bought. Crew and Items need theirs bought and working.
@@ -354,7 +354,7 @@ namespace EconomyOverhaul
                     TextAnchor.UpperLeft, TextAlignment.Left, 0.62f);
                 rowBoxes[i] = rows[i].gameObject.AddComponent<BoxCollider>();
                 // Captures its own index
-                Action press = () => { if (tab == FleetTab) shipSelected = index; else if (tab == CrewTab) crewSelected = index; else selected = index; routeOpen = false; Click(); Refresh(); };
+                Action press = () => { if (tab == FleetTab) { shipSelected = index; dismissAsked = 0f; } else if (tab == CrewTab) crewSelected = index; else selected = index; routeOpen = false; Click(); Refresh(); };
                 var act = rows[i].gameObject.AddComponent<LoanAction>();
                 act.action = press;
                 act.lookText = "Select";

@@ -1,5 +1,6 @@
 using System.Linq;
 using EconomyOverhaul;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -316,6 +317,31 @@ namespace EconomyOverhaul.Tests
                 OfficeFleet.Dismiss(i);
                 Assert.Empty(OfficeFleet.Of(House));
                 Assert.Equal(Pledges.Find(sloop).price * 8 / 10, Office.Treasury(region, FxRules.GoldCurrency));
+            }
+            finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
+        }
+
+        [Fact]
+        public void ADismissalArmedOnOneShipIsNotCarriedToTheNextShipPicked()
+        {
+            BepInEx.Bootstrap.Chainloader.PluginInfos[Office.TransportGuid] = new BepInEx.PluginInfo(new BepInEx.BepInPlugin(Office.TransportGuid, "Transport", "1.0"));
+            try
+            {
+                OfficeWith(OfficeUpgrade.Treasury, OfficeUpgrade.Clerk, OfficeUpgrade.Fleet);
+                foreach (string name in new[] { "Swift", "Fleet" })
+                    Assert.True(OfficeFleetApi.Add(Office.Region(House), 1, name, OfficeFleetApi.RigOf(Pledges.Find(1).gameObject)) >= OfficeFleet.FirstId);
+                // The game has run longer than the four seconds a dismissal stays armed.
+                PluginHost.Frames(5, 1f);
+                OfficePanel.Open(House);
+                OfficePanel.Instance.Tab = 5;
+                var panel = Traverse.Create(OfficePanel.Instance);
+                var extra = panel.Field<LoanAction>("extra").Value;
+                extra.OnActivate();
+                PluginHost.Frames(40);
+                panel.Field<TextMesh[]>("rows").Value[1].GetComponent<LoanAction>().OnActivate();
+                extra.OnActivate();
+                Assert.Equal(2, OfficeFleet.Of(House).Count());
+                OfficePanel.Close();
             }
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
