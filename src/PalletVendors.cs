@@ -169,7 +169,7 @@ namespace EconomyOverhaul
                 seller.RegisterShop(area);
                 // The copy is registered and also written into the area's keeper field so the area
                 // knows who sells it.
-                Fields.Set(area, "keeper", seller);
+                Fields.Set(shop, "keeper", seller);
             }
 
             foreach (var (name, at) in layoutSlots)
