@@ -493,6 +493,8 @@ namespace EconomyOverhaul
                 thing.item.nailed = false; thing.item.itemRigidbodyC.attached = false; let++;
             }
             load.things.Clear();
+            if (WoodPlanks.IsPlank(load.pole)) WoodPlanks.ApplyLook(load.pole);
+            else if (load.pole && !ReferenceEquals(PoleBrace.Braced, load.pole)) WoodPoles.SetLength(load.pole, WoodPoles.Length(load.pole));
             if (let > 0) Plugin.Log?.LogInfo("A wood pole was removed or put away: " + let + " thing(s) on it let go.");
         }
 
