@@ -198,6 +198,7 @@ static class StateCodec
 		// checks.
 		if (result.version < 6)
 			Share(result);
+		result.version = 7;
 		foreach (BoatState boat in result.fleet)
 		{
 			// Speed and wait come from the current definitions rather than the save; a boat with
