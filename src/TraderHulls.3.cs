@@ -177,7 +177,14 @@ namespace EconomyOverhaul
 
             // Sails whose objects were destroyed by stripping are dropped before the kinds are
             // judged.
+            var sailsBefore = tpl.Sails.ToList();
             tpl.Sails.RemoveAll(s => !s.T);
+            // Flags that follow a sail take that sail's new index, or the wind when it is gone.
+            foreach (var f in tpl.Flags.Where(f => f.Drive == 1))
+            {
+                f.Sail = tpl.Sails.IndexOf(sailsBefore[f.Sail]);
+                if (f.Sail < 0) f.Drive = 2;
+            }
             tpl.AllSquare = Rules.AllSquare(tpl.Sails.Select(s => s.Kind));
             tpl.SquaresKept = Rules.SquaresKept(tpl.Sails.Select(s => s.Kind));
 

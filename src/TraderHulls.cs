@@ -704,7 +704,14 @@ namespace EconomyOverhaul
             }
             // Rigs whose transform no longer exists are dropped. AllSquare is then worked out from
             // the survivors, so it can differ from the value used for bracing above.
+            var sailsBefore = t.Sails.ToList();
             t.Sails.RemoveAll(s => !s.T);
+            // Flags that follow a sail take that sail's new index, or the wind when it is gone.
+            foreach (var f in t.Flags.Where(f => f.Drive == 1))
+            {
+                f.Sail = t.Sails.IndexOf(sailsBefore[f.Sail]);
+                if (f.Sail < 0) f.Drive = 2;
+            }
             t.AllSquare = Rules.AllSquare(t.Sails.Select(s => s.Kind));
             t.SquaresKept = Rules.SquaresKept(t.Sails.Select(s => s.Kind));
             foreach (var s in t.Sails) s.Path = IndexPath(s.T, copy.transform);
