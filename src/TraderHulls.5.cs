@@ -90,10 +90,12 @@ namespace EconomyOverhaul
 					// counted.
 					if (mine.ContainsKey(path)) shared++; else mine[path] = r;
 				}
-				// His parts no NPC wears go, unless other renderers hang under them.
+				// His parts no NPC wears go, unless other renderers hang under them or no outfit
+				// can be worn.
+				var anyKept = starts.Any(o => o.Key.All(mine.ContainsKey));
 				foreach (var p in mine)
 				{
-					if (ownParts.Contains(p.Key) || !p.Value) continue;
+					if (ownParts.Contains(p.Key) || !p.Value || !anyKept) continue;
 					if (p.Value.GetComponentsInChildren<SkinnedMeshRenderer>(true).All(r => r == p.Value)) Object.DestroyImmediate(p.Value.gameObject);
 				}
 				// Outfit Parts index into this sorted list.
@@ -124,6 +126,7 @@ namespace EconomyOverhaul
 				// Taken before any bake swaps the rig's meshes, so these stay his originals, in
 				// the order of helmParts.
 				helmMeshes = helmParts.Select(p => mine[p].sharedMesh).ToArray();
+				if (outfits.Count > 0)
 				foreach (var p in helmParts)
 				{
 					var r = mine[p];

@@ -180,7 +180,7 @@ namespace EconomyOverhaul
             if (multiple && gizmos.Count > 0)
             {
                 // Parts no NPC wears are removed from the template, unless
-                // other renderers hang below them.
+                // other renderers hang below them or no outfit can be worn.
                 var stock = new HashSet<string>(
                     gizmos.SelectMany(o => o.Key));
                 var mine = new Dictionary<string, SkinnedMeshRenderer>();
@@ -193,10 +193,11 @@ namespace EconomyOverhaul
                     if (mine.ContainsKey(p)) { named++; continue; }
                     mine[p] = r;
                 }
+                var anyKept = gizmos.Any(o => o.Key.All(mine.ContainsKey));
                 foreach (var p in mine)
                 {
                     // A part nobody wears is kept when another skinned renderer sits below it.
-                    if (!stock.Contains(p.Key) && p.Value
+                    if (anyKept && !stock.Contains(p.Key) && p.Value
                         && p.Value.GetComponentsInChildren<SkinnedMeshRenderer>(true).All(r => r == p.Value))
                     {
                         Object.DestroyImmediate(p.Value.gameObject);
@@ -247,6 +248,7 @@ namespace EconomyOverhaul
                 helmMeshes = helmParts.Select(p => mine[p].sharedMesh).ToArray();
                 // Each kept part waits inactive, under active parents, until an
                 // outfit switches it on.
+                if (outfits.Count > 0)
                 foreach (var part in helmParts)
                 {
                     var r = mine[part];
