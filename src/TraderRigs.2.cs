@@ -193,6 +193,7 @@ namespace EconomyOverhaul
                             else
                             {
                                 options[j] = k;
+                                moved.Add(j);
                                 said.Add(j + ": " + r.optionName + " (required by " + chosen.optionName + ")");
                                 moving = true;
                             }
@@ -252,6 +253,7 @@ namespace EconomyOverhaul
             SaveBoatCustomizationData c = new SaveBoatCustomizationData { partActiveOptions = new List<int>(d.partActiveOptions ?? new List<int>()) };
             // Only grown, never shrunk, so the clone keeps at least the default mast array length.
             if (d.masts != null && d.masts.Length > c.masts.Length) c.masts = new bool[d.masts.Length];
+            if (d.masts != null) Array.Copy(d.masts, c.masts, d.masts.Length);
             foreach (SaveSailData s in d.sails ?? new List<SaveSailData>())
                 c.sails.Add(new SaveSailData { prefabIndex = s.prefabIndex, mastIndex = s.mastIndex, installHeight = s.installHeight,
                     minAngle = s.minAngle, maxAngle = s.maxAngle, health = s.health, sailColor = s.sailColor, scaleY = s.scaleY, scaleZ = s.scaleZ });

@@ -278,9 +278,9 @@ namespace EconomyOverhaul
         internal static SaveBoatCustomizationData Clone(SaveBoatCustomizationData d)
         {
             var o = new SaveBoatCustomizationData { partActiveOptions = new List<int>(d.partActiveOptions ?? new List<int>()) };
-            // Only a longer array replaces the one the constructor made, and the new array starts
-            // all false.
+            // Only a longer array replaces the one the constructor made; the flags are copied in.
             if (d.masts != null && d.masts.Length > o.masts.Length) o.masts = new bool[d.masts.Length];
+            if (d.masts != null) Array.Copy(d.masts, o.masts, d.masts.Length);
             foreach (var s in d.sails ?? new List<SaveSailData>())
                 o.sails.Add(new SaveSailData { prefabIndex = s.prefabIndex, mastIndex = s.mastIndex, installHeight = s.installHeight,
                     minAngle = s.minAngle, maxAngle = s.maxAngle, health = s.health, sailColor = s.sailColor, scaleY = s.scaleY, scaleZ = s.scaleZ });
