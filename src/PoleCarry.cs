@@ -427,7 +427,14 @@ namespace EconomyOverhaul
             // A reference check is used because a destroyed item still needs its key taken out.
             if (ReferenceEquals(item, null)) return;
             riding.Remove(item);
-            if (item && item.itemRigidbodyC) { ridingCopies.Remove(item.itemRigidbodyC); return; }
+            if (item && item.itemRigidbodyC)
+            {
+                ridingCopies.Remove(item.itemRigidbodyC);
+                // A thing's colliders are solid again once it no longer rides.
+                foreach (var collider in item.itemRigidbodyC.GetComponentsInChildren<Collider>(true))
+                    if (collider && collider.isTrigger) collider.isTrigger = false;
+                return;
+            }
             // With the item destroyed its copy can't be read, so every dead copy is cleared
             // instead.
             ridingCopies.RemoveWhere(c => !c);

@@ -757,7 +757,13 @@ namespace EconomyOverhaul
             if (r == null || ReferenceEquals(r.crate, null)) return;
             var crate = r.crate;
             riders.Remove(crate);
-            if (crate && crate.itemRigidbodyC) riderCopies.Remove(crate.itemRigidbodyC);
+            if (crate && crate.itemRigidbodyC)
+            {
+                riderCopies.Remove(crate.itemRigidbodyC);
+                // A rider's colliders are solid again once it no longer rides.
+                foreach (var collider in crate.itemRigidbodyC.GetComponentsInChildren<Collider>(true))
+                    if (collider && collider.isTrigger) collider.isTrigger = false;
+            }
             else
             {
                 foreach (var gone in riderCopies.Keys.Where(k => !k).ToList())
