@@ -236,6 +236,8 @@ namespace EconomyOverhaul
             tm.text = Layout(Lines[line], out float width);
             // A plain backing is sized to the laid-out line.
             if (!backMesh) bgo.transform.localScale = new Vector3(width / 2f, halfHeight * Times, 1f);
+            // The copied backing spans the natural width, so it is stretched by how far the words outgrow it.
+            else { var s = bgo.transform.localScale; bgo.transform.localScale = new Vector3(s.x * width / (2f * halfWidth * Times), s.y, s.z); }
             var tmr = tgo.GetComponent<MeshRenderer>();
             tmr.sharedMaterial = textMaterial;
 

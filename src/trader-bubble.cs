@@ -386,6 +386,12 @@ namespace EconomyOverhaul
                 // reach over there.
                 back.transform.localScale = new Vector3(width / 2, halfHeight * Times * HeightShare, 1f);
             }
+            else
+            {
+                // The copied backing spans the inner width, so it is stretched by how far the words outgrow it.
+                Vector3 s = back.transform.localScale;
+                back.transform.localScale = new Vector3(s.x * width / (2 * halfWidth * Times * TextTimes), s.y, s.z);
+            }
             MeshRenderer textRen = words.GetComponent<MeshRenderer>();
             textRen.sharedMaterial = textMaterial;
             foreach (Renderer ren in new Renderer[] { backRen, textRen })
