@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>Cargo condition (J22 fragile cargo, J23 water), canvas tarps (J24) and the starting items (J25).</summary>
+    /// <summary>Cargo condition (fragile cargo, water), canvas tarps and the starting items.</summary>
     public class CargoTests
     {
         const int Grain = 1, Tools = 3, Gems = 4;   // goods.csv: 4 is fragile, 3 is waterproof and fragile on half its missions
@@ -57,7 +57,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(0f, CargoCondition.Impact(cargo));
         }
 
-        // J22: her berth's cleat knocking the sloop's impact collider at 4 m/s damages her hull and the gems aboard her.
+        // Her berth's cleat knocking the sloop's impact collider at 4 m/s damages her hull and the gems aboard her.
         [Fact]
         public void AKnockOnTheHullDamagesHerAndHerFragileCargo()
         {
@@ -156,7 +156,7 @@ namespace EconomyOverhaul.Tests
             finally { Calm(); }
         }
 
-        // J23: the rain of the world's storm wets the cargo left out under it, not the cargo under a cabin ship's roof.
+        // The rain of the world's storm wets the cargo left out under it, not the cargo under a cabin ship's roof.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -177,7 +177,7 @@ namespace EconomyOverhaul.Tests
             finally { storm.position = at; Object.Destroy(grain.gameObject); }
         }
 
-        // J23: a holed hull takes water, and the water in her hull wets the cargo standing in it.
+        // A holed hull takes water, and the water in her hull wets the cargo standing in it.
         [Fact]
         public void AHoledHullTakesWaterAndItsBilgeWetsTheCargoStandingInIt()
         {
@@ -268,7 +268,7 @@ namespace EconomyOverhaul.Tests
             finally { ship.waterLevel = 0; Object.Destroy(lamp.gameObject); Object.Destroy(grain.gameObject); }
         }
 
-        // J20: crates carried aboard a ship through her embark trigger sail with her.
+        // Crates carried aboard a ship through her embark trigger sail with her.
         [Fact]
         public void CratesCarriedAboardStayAboardAsTheShipSails()
         {
@@ -362,7 +362,7 @@ namespace EconomyOverhaul.Tests
             Assert.Same(ship.transform, Assert.Single(TarpCloth.All).transform.parent);
         }
 
-        // J24: a tarp tied round four of the brig's rail posts, her middle and fore posts of each side, keeps the rain of
+        // A tarp tied round four of the brig's rail posts, her middle and fore posts of each side, keeps the rain of
         // the storm over her off the crate standing on her deck between them, forward of her hatch.
         [Fact]
         public void ATarpTiedToFourOfAShipsPostsCoversACrateOnHerDeckInTheRain()

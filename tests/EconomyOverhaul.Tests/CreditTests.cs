@@ -64,7 +64,7 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        // J15: a financed barrel of a liquid good gives the steward no water, pours none into a bottle of another drink,
+        // A financed barrel of a liquid good gives the steward no water, pours none into a bottle of another drink,
         // and pouring it into an empty bottle a shop sells repays its loan.
         [Fact]
         public void PouringAFinancedBarrelRepaysItsLoanAndTheStewardLeavesItTillThen()
@@ -93,7 +93,7 @@ namespace EconomyOverhaul.Tests
             Assert.True(steward.IsStewardWaterSource(barrel));
         }
 
-        // J15: the Kicia altar takes a financed crate as an offering and collects its debt.
+        // The Kicia altar takes a financed crate as an offering and collects its debt.
         [Fact]
         public void TheKiciaAltarTakesAFinancedCrateAndCollectsItsDebt()
         {

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The tavern's demand news (J05), the trader fleet and the trade book's reports (J06)
-    /// and the tavern's trader rumours (J07).</summary>
+    /// <summary>The tavern's demand news, the trader fleet and the trade book's reports
+    /// and the tavern's trader rumours.</summary>
     public class FleetTests
     {
         /// <summary>The rumour seller of a port's tavern.</summary>
@@ -46,7 +46,7 @@ namespace EconomyOverhaul.Tests
 
         static string Said(TavernRumorsDude dude) => dude.text.text.Replace('\n', ' ');
 
-        // J05: after a drink, the seller offers news of other captains, asks for food, and once it
+        // After a drink, the seller offers news of other captains, asks for food, and once it
         // is brought tells where a good is wanted, where it is made and how old the news is.
         [Fact]
         public void TavernTellsDemandNewsForAMeal()
@@ -110,7 +110,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(3, Rules.PickNews(events, new[] { 1, 2, 3 }));
         }
 
-        // J06: a market's own report is captured with its supply and cap; the trade book shows a
+        // A market's own report is captured with its supply and cap; the trade book shows a
         // report of any age, day 0 too; the traders carry reports from port to port, and into the
         // books once the reputation unlocks them: the hub's book too, from the traders that sail
         // between it and the capitals.
@@ -152,7 +152,7 @@ namespace EconomyOverhaul.Tests
             finally { GameState.day = day; Sun.sun.localTime = time; PlayerReputation.ChangeReputation(-need, PortRegion.alankh); }
         }
 
-        // J06: the traders lying at the Bottleneck port when the port goes sail on from a port of their networks.
+        // The traders lying at the Bottleneck port when the port goes sail on from a port of their networks.
         [Fact]
         public void TradersLyingAtAPortThatWentAwaySailOnFromTheirNetworks()
         {
@@ -177,7 +177,7 @@ namespace EconomyOverhaul.Tests
             }
         }
 
-        // J07: the rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's
+        // The rumour seller talks of the traders; a drink of 2 to 4 tells the last trader's
         // type and load, a drink the rules refuse is handed back and an empty bottle buys nothing.
         [Fact]
         public void RumoursTellTheLastTraderByTheDrink()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The port markets (J01), extra ports (J02), port capacity (J03) and demand events (J04).</summary>
+    /// <summary>The port markets, extra ports, port capacity and demand events.</summary>
     public class MarketTests
     {
         /// <summary>A new game in markets as the game's freshly loaded scene holds them: no stock
@@ -24,7 +24,7 @@ namespace EconomyOverhaul.Tests
 
         static void Cycle(IslandMarket m) => AccessTools.Method(typeof(IslandMarket), "EconCycle").Invoke(m, null);
 
-        // J01: Reed Bay (tier 2) makes good 3 and uses good 4 (supply.csv), with its share of the Bottleneck
+        // Reed Bay (tier 2) makes good 3 and uses good 4 (supply.csv), with its share of the Bottleneck
         // pack's (live, as the mod's island is in the world): it uses some of good 1 and makes more of good 3.
         [Fact]
         public void ManagedMarketRestocksFromItsRowAndPricesAgainstItsCap()
@@ -86,7 +86,7 @@ namespace EconomyOverhaul.Tests
         /// <summary>The Bottleneck Island mod's plug-in, which adds its island with its port and takes it away.</summary>
         internal static BottleneckIsland.BottleneckIslandPlugin Bottleneck => BepInEx.Bootstrap.Chainloader.Plugins.OfType<BottleneckIsland.BottleneckIslandPlugin>().Single();
 
-        // J02: the Bottleneck port is found by index, region and name; while it matches it is
+        // The Bottleneck port is found by index, region and name; while it matches it is
         // active, its pack (data/packs.bottleneck) is live and the port is managed from the pack's
         // rows, and it is in its region's tab exactly once; when it no longer matches, the pack
         // goes off, its tab goes and its native market values come back.
@@ -126,7 +126,7 @@ namespace EconomyOverhaul.Tests
             }
         }
 
-        // J02: a pack's make goes evenly to the main ports that don't make the good, its use to the
+        // A pack's make goes evenly to the main ports that don't make the good, its use to the
         // ports that do, weighted by what they make, in whole hundredths.
         [Fact]
         public void PackSharesSplitMakeAndUseOverTheMainPorts()
@@ -154,7 +154,7 @@ namespace EconomyOverhaul.Tests
             Assert.Contains("port 67 makes 0.50 of good 2, which every main port makes: not shared", unshared);
         }
 
-        // J03: the mission screen shows the port's capacity; a delivered mission's award raises the
+        // The mission screen shows the port's capacity; a delivered mission's award raises the
         // cap and the purchase floor, at most to twice the base.
         [Fact]
         public void CapacityAwardRaisesCapAndFloorUpToDouble()
@@ -190,7 +190,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(award, Rules.CapacityAward(category, world, origin));
         }
 
-        // J04: the new game's first midnight makes demand events; a sale that lifts the port's
+        // The new game's first midnight makes demand events; a sale that lifts the port's
         // supply over the done line ends one, and the next midnight past its time expires another.
         [Fact]
         public void DemandEventsEndWhenCoveredOrExpired()

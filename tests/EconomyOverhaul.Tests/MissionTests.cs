@@ -92,7 +92,7 @@ namespace EconomyOverhaul.Tests
             Assert.Contains(office.GetData(), g => g > 0);
         }
 
-        // J20: after the traders have called in a new game, the local board offers missions within the region from level 0
+        // After the traders have called in a new game, the local board offers missions within the region from level 0
         // (the player's book has none of their reports); the world board, those to other regions once the reach takes them in.
         [Fact]
         public void LocalOffersStayInTheRegionFromLevelZeroAndWorldOffersGoBeyond()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>Reputation accounts (J08), the setlevel command (J09), the exchange booth (J10) and shop prices (J11).</summary>
+    /// <summary>Reputation accounts, the setlevel command, the exchange booth and shop prices.</summary>
     public class MoneyTests : IDisposable
     {
         readonly int[] reputation = (int[])PlayerReputation.GetSaveData().Clone();
@@ -39,7 +39,7 @@ namespace EconomyOverhaul.Tests
 
         static void NativeReputation(int region, int points) => PlayerReputation.GetSaveData()[region] = points;
 
-        // J08: a delivery's reward goes to the destination's account once, not to the game's regions.
+        // A delivery's reward goes to the destination's account once, not to the game's regions.
         [Fact]
         public void DeliveryRewardGoesOnceToTheDestinationsAccount()
         {
@@ -53,7 +53,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(native, PlayerReputation.GetSaveData());
         }
 
-        // J08: an abandoned mission costs the account of the port that gave it, and Chronos stays at 0 or more.
+        // An abandoned mission costs the account of the port that gave it, and Chronos stays at 0 or more.
         [Theory]
         [InlineData(500)]
         [InlineData(0)]
@@ -70,7 +70,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(native, PlayerReputation.GetSaveData());
         }
 
-        // J08: the origin's level sets how many missions may be held: min(5, level + 2).
+        // The origin's level sets how many missions may be held: min(5, level + 2).
         [Theory]
         [InlineData(0, 2)]
         [InlineData(2, 4)]
@@ -88,7 +88,7 @@ namespace EconomyOverhaul.Tests
             finally { PlayerMissions.missions = new Mission[5]; }
         }
 
-        // J08: the mission page's "log full" warning uses the origin account's limit, not the game's region table.
+        // The mission page's "log full" warning uses the origin account's limit, not the game's region table.
         [Theory]
         [InlineData(0, true)]
         [InlineData(3, false)]
@@ -109,7 +109,7 @@ namespace EconomyOverhaul.Tests
             finally { PlayerMissions.missions = new Mission[5]; }
         }
 
-        // J08: a shop's reputation discount reads the port's account (Chronos at the hub), not the game's region.
+        // A shop's reputation discount reads the port's account (Chronos at the hub), not the game's region.
         [Theory]
         [InlineData(Hub, 10)]
         [InlineData(SandPort, 20)]
@@ -124,7 +124,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(price, shop.GetPrice(table));
         }
 
-        // J09: setlevel 3 N sets Chronos to the start of level N, with a notice, and the command itself stays out.
+        // setlevel 3 N sets Chronos to the start of level N, with a notice, and the command itself stays out.
         [Fact]
         public void SetLevelThreeSetsChronosToTheStartOfTheLevel()
         {
@@ -140,7 +140,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal("<region (0-2 native, 3 Chronos)> <level (0-10)>", command.Usage);
         }
 
-        // J09: other regions go to the command; a bad Chronos level gets the usage and changes nothing.
+        // Other regions go to the command; a bad Chronos level gets the usage and changes nothing.
         [Theory]
         [InlineData(new[] { "1", "6" }, true, null)]
         [InlineData(new[] { "3", "11" }, false, "Usage: setlevel 3")]
@@ -164,7 +164,7 @@ namespace EconomyOverhaul.Tests
             for (int i = 0; i < PlayerGold.currency.Length; i++) PlayerGold.currency[i] = i < coins.Length ? coins[i] : 0;
         }
 
-        // J10: the booth asked for 100 gold takes 100 crowns at even rates and pays 100 less its 5% fee.
+        // The booth asked for 100 gold takes 100 crowns at even rates and pays 100 less its 5% fee.
         [Fact]
         public void BoothExchangesAtTheRatesLessItsFee()
         {
@@ -181,7 +181,7 @@ namespace EconomyOverhaul.Tests
             Assert.Matches(@"\nReceive 9 .*\nFee 1$", ui.transform.Find("text price info").GetComponent<TextMesh>().text);
         }
 
-        // J10: at Green Port the booth opens on giving shells, the coin of the island the player is at.
+        // At Green Port the booth opens on giving shells, the coin of the island the player is at.
         [Fact]
         public void BoothOpensOnGivingTheIslandsCoin()
         {
@@ -193,7 +193,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal((int)Currency.Shells, CurrencyExchangeUI.instance.sellCurrency);
         }
 
-        // J10: the booth's currency tiles choose what is given and what is received: 100 shells for marks.
+        // The booth's currency tiles choose what is given and what is received: 100 shells for marks.
         [Fact]
         public void BoothTilesChooseTheCurrencies()
         {
@@ -208,7 +208,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(new[] { 0, 900, 95 }, PlayerGold.currency.Take(3));
         }
 
-        // J10: the fee falls with the booth account's level (5% at 0, 1% at 10), and the Chronos booth charges half.
+        // The fee falls with the booth account's level (5% at 0, 1% at 10), and the Chronos booth charges half.
         [Theory]
         [InlineData(SandPort, 0, 95)]
         [InlineData(SandPort, 10, 99)]
@@ -227,7 +227,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(received, PlayerGold.currency[Gold]);
         }
 
-        // J10: days of trading float the rates and the booth's table shows five days of three coins.
+        // Days of trading float the rates and the booth's table shows five days of three coins.
         [Fact]
         public void RateTableShowsFiveDaysOfFloatingRates()
         {
@@ -251,7 +251,7 @@ namespace EconomyOverhaul.Tests
             finally { GameState.day = day; }
         }
 
-        // J10: Shift over an amount button multiplies its step by 1000; without Shift or off the button it is the plain step.
+        // Shift over an amount button multiplies its step by 1000; without Shift or off the button it is the plain step.
         [Theory]
         [InlineData(true, true, 100000)]
         [InlineData(false, true, 100)]
@@ -279,7 +279,7 @@ namespace EconomyOverhaul.Tests
             return (shop, area, item);
         }
 
-        // J11: the shop prices a good in the island's coins at the floating rate and sells it for that.
+        // The shop prices a good in the island's coins at the floating rate and sells it for that.
         [Fact]
         public void ShopSellsInTheIslandsCurrencyAtTheFloatingRate()
         {
@@ -301,7 +301,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(49, market.currentSupply[good]);
         }
 
-        // J11: a canvas pack sells back for no more than a new one costs.
+        // A canvas pack sells back for no more than a new one costs.
         [Fact]
         public void ACanvasPackSellsBackForNoMoreThanANewOne()
         {
@@ -313,7 +313,7 @@ namespace EconomyOverhaul.Tests
             Assert.InRange(back, 1, shop.GetLocalPrice(pack));
         }
 
-        // J11: the shop menu's button holds the island price frame after frame: a hammer sold back at Green Port reads
+        // The shop menu's button holds the island price frame after frame: a hammer sold back at Green Port reads
         // "Sell (N)" throughout, and the shop pays N.
         [Fact]
         public void ShopButtonHoldsTheIslandPrice()
@@ -336,7 +336,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(price, PlayerGold.currency[1]);
         }
 
-        // J11: a crate the player sells is priced by its recorded condition: whole from 90, else 0.1 plus its share.
+        // A crate the player sells is priced by its recorded condition: whole from 90, else 0.1 plus its share.
         [Theory]
         [InlineData(100, 50)]
         [InlineData(90, 50)]
@@ -356,7 +356,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(price, shop.GetLocalPrice(item));
         }
 
-        // J11: the player sells a bought crate back for the shop's price, but not while it holds items.
+        // The player sells a bought crate back for the shop's price, but not while it holds items.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

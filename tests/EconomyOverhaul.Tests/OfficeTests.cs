@@ -6,8 +6,8 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The trade office (J30 to J39) at the stand-in world's Harbour House (save number 3, Green Port); the
-    /// added cart carrier (J33) at its Reed House (4, Reed Bay).</summary>
+    /// <summary>The trade office at the stand-in world's Harbour House (save number 3, Green Port); the
+    /// added cart carrier at its Reed House (4, Reed Bay).</summary>
     public class OfficeTests : System.IDisposable
     {
         const int House = 3;
@@ -227,7 +227,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(10, OfficeBook.Left(House));
         }
 
-        // J34 and J37: a good the port stocks, picked in the office's book, is bought at 10% off the port's price onto the
+        // A good the port stocks, picked in the office's book, is bought at 10% off the port's price onto the
         // wharf, and its row wears the wharf's colour once another good is picked.
         [Fact]
         public void TheOfficeBookBuysAStockedGoodAtTenPercentOffOntoTheWharf()
@@ -250,7 +250,7 @@ namespace EconomyOverhaul.Tests
             ui.CloseUI();
         }
 
-        // J34: a crate of a good the port neither stocks nor makes (supply.csv) is got from other sources, counted against the day's ten.
+        // A crate of a good the port neither stocks nor makes (supply.csv) is got from other sources, counted against the day's ten.
         [Fact]
         public void TheOfficeBookGetsAnAbsentGoodFromOtherSources()
         {
@@ -346,7 +346,7 @@ namespace EconomyOverhaul.Tests
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
 
-        // J36: a brig's route changes from one kind of office_fleet.csv to another, which reshapes it to that
+        // A brig's route changes from one kind of office_fleet.csv to another, which reshapes it to that
         // kind's fleet.csv group; the Chronos kind is refused below Chronos reputation 6 and taken at 6.
         [Fact]
         public void AShipsRouteChangesKindAndTheChronosKindNeedsChronosReputationSix()
@@ -376,7 +376,7 @@ namespace EconomyOverhaul.Tests
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
 
-        // J36: two of the world's ships kept for the office's fleet are drawn, a day on, on their own rigs; stripping
+        // Two of the world's ships kept for the office's fleet are drawn, a day on, on their own rigs; stripping
         // their clones leaves the world's ships their part options.
         [Fact]
         public void KeptShipsOfTheFleetAreDrawnOnTheirOwnRigsAndTheirOriginalsKeepTheirParts()
@@ -397,7 +397,7 @@ namespace EconomyOverhaul.Tests
             finally { BepInEx.Bootstrap.Chainloader.PluginInfos.Remove(Office.TransportGuid); }
         }
 
-        // J33: a house whose island has no cart carrier (houses.csv cart "add", the Reed House), converted by its own
+        // A house whose island has no cart carrier (houses.csv cart "add", the Reed House), converted by its own
         // office's sign, gets one added while its cart contract is bought, hired at the office's cart man, and loses it
         // when the office closes; a stored item of that carrier, loading with a save, makes it again.
         [Fact]

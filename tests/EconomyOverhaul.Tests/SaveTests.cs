@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The mod's life in a game: the warm-up (J44), the save and load of its state (J45), the uninstall (J46).</summary>
+    /// <summary>The mod's life in a game: the warm-up, the save and load of its state, the uninstall.</summary>
     public class SaveTests
     {
         static SaveLoadManager Saves => SaveLoadManager.instance;

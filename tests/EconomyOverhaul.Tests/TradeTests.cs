@@ -8,7 +8,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The trade book's batches (J12), placing bought cargo (J13) and the detailed receipts (J14).</summary>
+    /// <summary>The trade book's batches, placing bought cargo and the detailed receipts.</summary>
     public class TradeTests : IDisposable
     {
         readonly Currency wallet = EconomyUI.instance ? Traverse.Create(EconomyUI.instance).Field("currentPlayerCurrency").GetValue<Currency>() : 0;
@@ -72,7 +72,7 @@ namespace EconomyOverhaul.Tests
             foreach (var crate in Bought()) UnityEngine.Object.DestroyImmediate(crate.gameObject);
         }
 
-        // J12 and J13: Shift over Buy buys 10 crates, set down inside the warehouse area; Shift over Sell sells them back.
+        // Shift over Buy buys 10 crates, set down inside the warehouse area; Shift over Sell sells them back.
         [Fact]
         public void BookBuysAndSellsABatchFromTheWarehouse()
         {
@@ -99,7 +99,7 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(EngineLoop.Errors);
         }
 
-        // J12: the book sells a crate in the warehouse, and not one lying 2 km from the market.
+        // The book sells a crate in the warehouse, and not one lying 2 km from the market.
         [Fact]
         public void FarCrateIsNotSold()
         {
@@ -121,7 +121,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(far, Bought().Single());
         }
 
-        // J12: away from the hub the book trades in the island's coin: at Green Port Shells pay, not Crowns.
+        // Away from the hub the book trades in the island's coin: at Green Port Shells pay, not Crowns.
         [Fact]
         public void BookTradesInTheIslandsCoin()
         {
@@ -135,7 +135,7 @@ namespace EconomyOverhaul.Tests
             ClearBought();
         }
 
-        // J12: the batch is what the held keys ask for, and only while the pointer is on the button.
+        // The batch is what the held keys ask for, and only while the pointer is on the button.
         [Theory]
         [InlineData(false, false, true, 1)]
         [InlineData(true, false, true, 10)]
@@ -157,7 +157,7 @@ namespace EconomyOverhaul.Tests
             }
         }
 
-        // J12: a batch the wallet or the stock can't cover is refused whole: nothing paid, made or taken.
+        // A batch the wallet or the stock can't cover is refused whole: nothing paid, made or taken.
         [Theory]
         [InlineData(500, 200, "Not enough money")]
         [InlineData(100000, 3, "Only 3 for sale")]
@@ -177,7 +177,7 @@ namespace EconomyOverhaul.Tests
             Assert.Empty(Bought());
         }
 
-        // J12: the pills preview the held batch, and a wallet in another coin than the port's notes the FX fees.
+        // The pills preview the held batch, and a wallet in another coin than the port's notes the FX fees.
         [Theory]
         [InlineData(0, "")]
         [InlineData(1, "FX fees included")]
@@ -233,7 +233,7 @@ namespace EconomyOverhaul.Tests
             }
         }
 
-        // J12: with the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee (20 a crate of 10), and sells from it at 20x.
+        // With the cart box ticked, a bought batch rides in the hired cart at 10x the transport fee (20 a crate of 10), and sells from it at 20x.
         [Fact]
         public void CartCarriesTheBatchAtTenTimesTheFeeAndSellsItAtTwenty()
         {
@@ -256,7 +256,7 @@ namespace EconomyOverhaul.Tests
             });
         }
 
-        // J12: the crates riding in the hired cart are the cart's: without it there is no cargo to sell.
+        // The crates riding in the hired cart are the cart's: without it there is no cargo to sell.
         [Fact]
         public void CratesInTheCartAreNoWarehouseCargo()
         {
@@ -269,7 +269,7 @@ namespace EconomyOverhaul.Tests
             });
         }
 
-        // J12: a sale from the cart is refused when the wallet can't pay the cart upfront, though the cart is paid in the sale's coin.
+        // A sale from the cart is refused when the wallet can't pay the cart upfront, though the cart is paid in the sale's coin.
         [Fact]
         public void CartSaleIsRefusedWithoutTheCartsCash()
         {
@@ -285,7 +285,7 @@ namespace EconomyOverhaul.Tests
             });
         }
 
-        // J12: the hovered pill's hover text is the breakdown of the batch it would trade.
+        // The hovered pill's hover text is the breakdown of the batch it would trade.
         [Fact]
         public void PillShowsTheBreakdownOfItsBatch()
         {
@@ -297,7 +297,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(BulkTrade.Quote(ui, TradeAction.Buy, 10).Breakdown(), buy.description);
         }
 
-        // J12: Dizzy's own sale prefix, which its plug-in applies, is taken off while the mod sells for the book, and put back when the mod stops.
+        // Dizzy's own sale prefix, which its plug-in applies, is taken off while the mod sells for the book, and put back when the mod stops.
         [Fact]
         public void DizzysSalePrefixIsSuspendedAndRestored()
         {
@@ -314,7 +314,7 @@ namespace EconomyOverhaul.Tests
             finally { TradeSaleCompatibility.Install(new Harmony(Plugin.Guid)); }
         }
 
-        // J12: Virtual Crew's pay counts each crate the book sells once, at the book's price: its own record of the sale is cleared.
+        // Virtual Crew's pay counts each crate the book sells once, at the book's price: its own record of the sale is cleared.
         [Fact]
         public void VirtualCrewsPayCountsEachCrateTheBookSellsOnceAtItsPrice()
         {
@@ -330,7 +330,7 @@ namespace EconomyOverhaul.Tests
             Assert.All(records, r => Assert.True(r.Sold));
         }
 
-        // J12: the crouch key does nothing while the trade book is open.
+        // The crouch key does nothing while the trade book is open.
         [Theory]
         [InlineData(true, false)]
         [InlineData(false, true)]
@@ -355,7 +355,7 @@ namespace EconomyOverhaul.Tests
             }
         }
 
-        // J13: a mission's crates spawn into the market's warehouse, each in its own spot, and stay the mission's.
+        // A mission's crates spawn into the market's warehouse, each in its own spot, and stay the mission's.
         [Fact]
         public void MissionCratesAreSetDownInTheWarehouse()
         {
@@ -375,7 +375,7 @@ namespace EconomyOverhaul.Tests
             foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);
         }
 
-        // J13: with no room in the warehouse a bought batch is undone with a notice, and mission crates stay where the game puts them.
+        // With no room in the warehouse a bought batch is undone with a notice, and mission crates stay where the game puts them.
         [Fact]
         public void NoRoomUndoesTheBatchAndLeavesMissionCratesAtTheGamesSpots()
         {
@@ -400,7 +400,7 @@ namespace EconomyOverhaul.Tests
             foreach (var crate in crates) UnityEngine.Object.DestroyImmediate(crate.gameObject);
         }
 
-        // J13: a port's first batch of 100 leaves its walk map built, and its crates stand where the walk reaches.
+        // A port's first batch of 100 leaves its walk map built, and its crates stand where the walk reaches.
         [Fact]
         public void FirstLargeBatchLeavesTheWalkMapBuilt()
         {
@@ -420,7 +420,7 @@ namespace EconomyOverhaul.Tests
             ClearBought();
         }
 
-        // J14: the receipt of a batch bought and sold shows both rows, and the sale opens to its price, cost and profit.
+        // The receipt of a batch bought and sold shows both rows, and the sale opens to its price, cost and profit.
         [Fact]
         public void ReceiptShowsTheBatchesAndTheSalesProfit()
         {
@@ -453,7 +453,7 @@ namespace EconomyOverhaul.Tests
             Assert.Contains(ReceiptPage.Green + "+" + (revenue - cost) + ReceiptPage.End, Text(book, "totalText"));
         }
 
-        // J14: a soaked crate's sale breaks out the water damage between the undamaged price and what it paid.
+        // A soaked crate's sale breaks out the water damage between the undamaged price and what it paid.
         [Fact]
         public void ReceiptBreaksOutTheWaterDamage()
         {
@@ -484,7 +484,7 @@ namespace EconomyOverhaul.Tests
             Assert.Equal(Math.Round(price * 0.6), paid, 0);
         }
 
-        // J14: only the last 12 receipts are kept, newest first.
+        // Only the last 12 receipts are kept, newest first.
         [Fact]
         public void OnlyTheLast12ReceiptsAreKept()
         {

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The visible traders (J40) on the stand-in world, whose islands lie at the shipped map's places,
-    /// so they sail the shipped lanes; where Scrambled Seas scatters the islands the lanes are rebuilt around them (J43).</summary>
+    /// <summary>The visible traders on the stand-in world, whose islands lie at the shipped map's places,
+    /// so they sail the shipped lanes; where Scrambled Seas scatters the islands the lanes are rebuilt around them.</summary>
     public class TraderTests : System.IDisposable
     {
         /// <summary>The islands' places in the world; Scrambled Seas' start routine scatters them, and they go back

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The office wharf (J37) and its sail yard (J38) at the Harbour House (wharves.csv: a pier).</summary>
+    /// <summary>The office wharf and its sail yard at the Harbour House (wharves.csv: a pier).</summary>
     public class WharfTests : System.IDisposable
     {
         const int House = 3;
@@ -81,7 +81,7 @@ namespace EconomyOverhaul.Tests
             Assert.True(w.Built);
         }
 
-        // J38: the region's yard mends a holed hull for its price, and keeps her while the wallet can't pay it.
+        // The region's yard mends a holed hull for its price, and keeps her while the wallet can't pay it.
         [Fact]
         public void TheRegionsYardMendsTheHullOnceItsOrderIsPaid()
         {

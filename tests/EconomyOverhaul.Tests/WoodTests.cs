@@ -6,7 +6,7 @@ using Xunit;
 
 namespace EconomyOverhaul.Tests
 {
-    /// <summary>The wood goods: planks (J26), poles (J27), pallets (J28) and their vendors at the shipyards (J29).</summary>
+    /// <summary>The wood goods: planks, poles, pallets and their vendors at the shipyards.</summary>
     public class WoodTests
     {
         static GoPointer pointer;
@@ -300,7 +300,7 @@ namespace EconomyOverhaul.Tests
             Assert.True(Vector3.Dot(ship.velocity, ship.transform.right) < 0, "the ship was not pushed off the quay: " + ship.velocity);
         }
 
-        // J27: a braced pole held loosely again and put down at once lies where the brace held it, and is saved there.
+        // A braced pole held loosely again and put down at once lies where the brace held it, and is saved there.
         [Fact]
         public void ABracedPolePutDownLiesWhereTheBraceHeldIt()
         {
