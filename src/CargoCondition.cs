@@ -79,7 +79,7 @@ namespace EconomyOverhaul
             CargoCondition c = item ? item.GetComponent<CargoCondition>() : null;
             if (c) return c.health;
             CargoState record = item ? CargoRecords.Of(item) : null;
-            return record != null ? (float)record.health : 100f;
+            return record != null ? record.health : 100f;
         }
 
         internal static float Impact(ShipItem item)
@@ -87,7 +87,7 @@ namespace EconomyOverhaul
             CargoCondition c = item ? item.GetComponent<CargoCondition>() : null;
             if (c) return c.impact;
             CargoState record = item ? CargoRecords.Of(item) : null;
-            return record != null ? (float)record.impact : 0f;
+            return record != null ? record.impact : 0f;
         }
 
         /// <summary>
@@ -519,8 +519,8 @@ namespace EconomyOverhaul
             CargoState record = item && World.Ready ? CargoRecords.Of(item) : null;
             if (record != null)
             {
-                health = Mathf.Clamp((float)record.health, 0f, 100f);
-                impact = Mathf.Clamp((float)record.impact, 0f, 100f);
+                health = Mathf.Clamp(record.health, 0f, 100f);
+                impact = Mathf.Clamp(record.impact, 0f, 100f);
                 stain = record.stainHistory != null && record.stainHistory.Length == StainColumns * StainRows ? (byte[])record.stainHistory.Clone() : null;
             }
             cover = -1f;

@@ -521,7 +521,7 @@ namespace EconomyOverhaul
             foreach (var f in Embedded.Csv("regions.csv", header: true))
             {
                 var tags = f[10].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                var row = new RegionRow { Region = int.Parse(f[0]), Name = (string)f[1], Currency = int.Parse(f[2]), Account = int.Parse(f[3]), Rate = double.Parse(f[4], CultureInfo.InvariantCulture), Lane = (string)f[5], Board = (string)f[6], Coin = (string)f[7], Ruler = (string)f[8], Title = (string)f[9], Gold = tags.Contains("gold"), OwnRep = tags.Contains("ownrep") };
+                var row = new RegionRow { Region = int.Parse(f[0]), Name = f[1], Currency = int.Parse(f[2]), Account = int.Parse(f[3]), Rate = double.Parse(f[4], CultureInfo.InvariantCulture), Lane = f[5], Board = f[6], Coin = f[7], Ruler = f[8], Title = f[9], Gold = tags.Contains("gold"), OwnRep = tags.Contains("ownrep") };
                 // Region numbers must run 0, 1, 2 in file order, so regionTable[r].Region == r and
                 // Region() can index directly. No two rows may share a currency.
                 if (row.Region != Regions.Count || row.Currency < 0 || row.Account < 0 || !(row.Rate > 0) || double.IsInfinity(row.Rate) || Regions.Any(r => r.Currency == row.Currency)) throw new InvalidDataException("Invalid region row: " + string.Join(",", f));
@@ -560,7 +560,7 @@ namespace EconomyOverhaul
             {
                 var office = new OfficeKindRow
                 {
-                    Name = (string)f[1], Route = (string)f[2], Group = (string)f[3], Home = (OfficeHome)TraderKind.Choice(f[4], "home", new[] { "region", "capital", "none" }),
+                    Name = f[1], Route = f[2], Group = f[3], Home = (OfficeHome)TraderKind.Choice(f[4], "home", new[] { "region", "capital", "none" }),
                     Fee = Number(f[5]), Share = Number(f[6]), ShareBig = Number(f[7]),
                     Early = double.Parse(f[8], CultureInfo.InvariantCulture), EarlyBig = double.Parse(f[9], CultureInfo.InvariantCulture),
                     Hulls = HullIds(f[10], "office_fleet.csv") ?? Array.Empty<int>(), ChronosRep = int.Parse(f[11]) };
@@ -619,7 +619,7 @@ namespace EconomyOverhaul
             HouseRow Of(string house, string file) => houses.FirstOrDefault(h => h.House == int.Parse(house)) ?? throw new InvalidDataException($"{file} names the house {house}, which houses.csv has no row for");
             foreach (var f in Embedded.Csv("houses.csv", header: true))
             {
-                var h = new HouseRow { House = int.Parse(f[0]), Object = (string)f[1], Mod = (string)f[2], Name = (string)f[3], Port = int.Parse(f[4]), Table = int.Parse(f[5]), Cart = (string)f[6] };
+                var h = new HouseRow { House = int.Parse(f[0]), Object = f[1], Mod = f[2], Name = f[3], Port = int.Parse(f[4]), Table = int.Parse(f[5]), Cart = f[6] };
                 TraderKind.Choice(h.Cart, "cart", new[] { "on", "keep", "add" });
                 h.Region = Ports.TryGetValue(h.Port, out var port) || packPorts.TryGetValue(h.Port, out port) ? port.Region : -1;
                 // House numbers are positive and never equal a hull number. The region comes from
@@ -631,7 +631,7 @@ namespace EconomyOverhaul
             foreach (var f in Embedded.Csv("wharves.csv", header: true))
             {
                 var h = Of(f[0], "wharves.csv");
-                var w = new WharfRow { Kind = (string)f[1], Piece = (string)f[2], Mesh = (string)f[3], Cleat = (string)f[4], Lamp = (string)f[5], Post = (string)f[6], Rope = (string)f[7], Path = (string)f[8] };
+                var w = new WharfRow { Kind = f[1], Piece = f[2], Mesh = f[3], Cleat = f[4], Lamp = f[5], Post = f[6], Rope = f[7], Path = f[8] };
                 int kind = TraderKind.Choice(w.Kind, "kind", new[] { "pier", "grotto" });
                 TraderKind.Choice(w.Path, "path", new[] { "", "oasis" });
                 // A house has at most one wharf. A pier needs a piece, every wharf needs a cleat,
@@ -649,7 +649,7 @@ namespace EconomyOverhaul
                 // columns. wharf_spots drops empty cells instead.
                 var v = f.Skip(2).Select(Number).ToArray();
                 if (!Enum.IsDefined(typeof(OfficePart), f[1]) || v.Length != 10 || h.Places.Any(p => p.Part == f[1])) throw new InvalidDataException("Invalid office_spots.csv row: " + string.Join(",", f));
-                h.Places.Add(new HouseSpot { Part = (string)f[1], V = v });
+                h.Places.Add(new HouseSpot { Part = f[1], V = v });
             }
             foreach (var f in Embedded.Csv("wharf_spots.csv", header: true))
             {
@@ -661,7 +661,7 @@ namespace EconomyOverhaul
                 // part and index pair may appear once per house.
                 if (h.Wharf == null || (!cleat && !Enum.IsDefined(typeof(WharfPart), f[1])) || index < 0 || v.Length != (cleat ? 3 : 10) || h.WharfPlaces.Any(p => p.Part == f[1] && p.Index == index))
                     throw new InvalidDataException("Invalid wharf_spots.csv row: " + string.Join(",", f));
-                h.WharfPlaces.Add(new HouseSpot { Part = (string)f[1], Index = index, V = v });
+                h.WharfPlaces.Add(new HouseSpot { Part = f[1], Index = index, V = v });
             }
         }
 
@@ -670,7 +670,7 @@ namespace EconomyOverhaul
         {
             foreach (var f in Embedded.Csv(file, header: true))
             {
-                string kind = (string)f[0];
+                string kind = f[0];
                 // A group name must be non-empty and must not end in a digit.
                 if (kind.Length == 0 || char.IsDigit(kind[kind.Length - 1])) throw new InvalidDataException($"{file}: the group \"{kind}\" is empty or ends in a digit");
                 var k = new TraderKind(f, 20);
@@ -698,7 +698,7 @@ namespace EconomyOverhaul
             {
                 var h = new HullRow
                 {
-                    Key = (string)f[0], Index = Id(f[1]), Object = (string)f[2], Mod = (string)f[3], Name = (string)f[4],
+                    Key = f[0], Index = Id(f[1]), Object = f[2], Mod = f[3], Name = f[4],
                     Class = TraderKind.Choice(f[5], "class", new[] { "small", "medium", "large" }), Pool = int.Parse(f[6]), Lantern = int.Parse(f[7]),
                     Units = Id(f[8]), Weight = Id(f[9]),
                     Helm = f[10].Length > 0 ? f[10].Split(' ').Select(Number).ToArray() : null,
@@ -730,7 +730,7 @@ namespace EconomyOverhaul
                 // and no name, 2 fit takes five, and 3 range takes two.
                 if (v.Length != (kind == 3 ? 2 : kind == 2 ? 5 : 3) || (kind >= 2) != (f[2].Length > 0) || (kind == 1 && h.Places.Any(p => p.Kind == "cargo")))
                     throw new InvalidDataException("Invalid hull_places.csv row: " + string.Join(",", f));
-                h.Places.Add(new HullPlace { Kind = (string)f[1], Name = (string)f[2], V = v });
+                h.Places.Add(new HullPlace { Kind = f[1], Name = f[2], V = v });
             }
         }
 
@@ -741,8 +741,8 @@ namespace EconomyOverhaul
             {
                 var row = new PortRow
                 {
-                    Port = int.Parse(f[0]), Name = (string)f[1], Tier = Id(f[2]), Region = Id(f[3]), Account = Id(f[4]), Island = Id(f[5]),
-                    Pack = pack, Flags = f[6].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), Mod = (string)f[7],
+                    Port = int.Parse(f[0]), Name = f[1], Tier = Id(f[2]), Region = Id(f[3]), Account = Id(f[4]), Island = Id(f[5]),
+                    Pack = pack, Flags = f[6].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), Mod = f[7],
                     X = Measured(f[8]), Z = Measured(f[9]), Radius = Measured(f[10]) };
                 string problem = ModRowProblem(row) ?? PortProblem(row);
                 if (problem != null) throw new InvalidDataException(file + $": port {row.Port} " + problem);

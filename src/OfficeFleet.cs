@@ -433,7 +433,7 @@ namespace EconomyOverhaul
             // The 1.25 is a placeholder until Shape has set the boat's wait.
             var b = new BoatState { id = NextId(), origin = port.portIndex, remaining = 1.25 };
             if (!Shape(b, house, hull, kind)) { return NotAssigned; }
-            b.remaining = Math.Max(1.25, (double)b.wait);
+            b.remaining = Math.Max(1.25, b.wait);
             // Gives the new ship the current report of every market on its network.
             foreach (int n in b.network)
                 if (World.Market(n))
@@ -517,7 +517,7 @@ namespace EconomyOverhaul
             // Only the first route starts the port wait and the start day that Estimate counts
             // from.
             if (!first) { return; }
-            b.remaining = Math.Max(1.25, (double)b.wait);
+            b.remaining = Math.Max(1.25, b.wait);
             // Grows the arrays if fleetStart is shorter than the fleet before writing to it.
             if (s.fleetStart == null || s.fleetStart.Length < Ships.Count) { Fit(); }
             s.fleetStart[i] = GameState.day;

@@ -729,7 +729,7 @@ namespace EconomyOverhaul
                     if (takers.Length == 0)
                     {
                         unshared.Add("port " + pack.Port + (makes ? " makes " : " uses ")
-                            + ((decimal)hundredths / 100m).ToString("0.00", CultureInfo.InvariantCulture)
+                            + (hundredths / 100m).ToString("0.00", CultureInfo.InvariantCulture)
                             + " of good " + good + ", which " + (makes ? "every main port makes" : "no main port makes") + ": not shared");
                         continue;
                     }

@@ -74,7 +74,7 @@ namespace EconomyOverhaul
         internal LanePath Trip(int from, int to) {
             if (from == to) return null;
             // Unique only while port indices stay below 1000.
-            long key = (long)from * 1000L + to;
+            long key = from * 1000L + to;
             LanePath cached;
             // A stored null also counts as a hit, so pairs with no way are not searched again.
             if (trips.TryGetValue(key, out cached)) return cached;

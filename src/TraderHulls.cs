@@ -469,7 +469,7 @@ namespace EconomyOverhaul
                 // Yards sweep from -90 to 90 and other sails only across Lo..Hi, in half-degree
                 // steps. Angles where the force axis lies within about 17 degrees of vertical are
                 // skipped, because its horizontal part is under 0.3 there.
-                for (var r = rig.Yard ? -90f : (float)rig.Lo; r <= (rig.Yard ? 90f : (float)rig.Hi); r += .5f)
+                for (var r = rig.Yard ? -90f : rig.Lo; r <= (rig.Yard ? 90f : rig.Hi); r += .5f)
                 {
                     t.localRotation = rig.Base * Quaternion.AngleAxis(r, rig.Axis);
                     var f = Force(); f.y = 0f;

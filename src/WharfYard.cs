@@ -74,7 +74,7 @@ namespace EconomyOverhaul
                 // the end.
                 yr.SetActive(false);
                 OfficeSpots.Place(yr.transform, root, ypose.Position, ypose.Turn, ypose.Scale);
-                BoxCollider cove = yr.AddComponent<BoxCollider>() as BoxCollider;
+                BoxCollider cove = yr.AddComponent<BoxCollider>();
                 // The trigger the sails land in.
                 cove.isTrigger = true;
                 cove.size = WharfSpots.YardArea;
@@ -110,7 +110,7 @@ namespace EconomyOverhaul
                 docs.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
                 docs.AddComponent<MeshRenderer>().sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
                 // A trigger round the papers.
-                BoxCollider doc = docs.AddComponent<BoxCollider>() as BoxCollider;
+                BoxCollider doc = docs.AddComponent<BoxCollider>();
                 doc.isTrigger = true;
                 doc.size = WharfSpots.PaperBox;
                 doc.center = WharfSpots.PaperCentre;
