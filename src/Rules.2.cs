@@ -526,7 +526,7 @@ namespace EconomyOverhaul
             }
         }
 
-        // Which of the model's axes lies along the wanted depth and height.
+        // Which wanted axes take the model's z and y axes.
         public static (int, int) LoadAxes(Vector3 size, Vector3 want)
         {
             int[] best = null;

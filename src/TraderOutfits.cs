@@ -110,7 +110,7 @@ namespace EconomyOverhaul
             }
 
             // One row per distinct worn outfit: part paths and their materials.
-            var gizmos = new List<KeyValuePair<string[], Material[][]>>();
+            var rows = new List<KeyValuePair<string[], Material[][]>>();
             var fromNpc = new List<string>();
             // The meshes and bone counts the NPC itself wears, one per row.
             var rowMeshes = new List<Mesh[]>();
@@ -143,7 +143,7 @@ namespace EconomyOverhaul
                         + string.Join(",", p.Value.sharedMaterials
                             .Select(m => m ? m.GetInstanceID().ToString() : "-").ToArray())).ToArray());
                     if (!seen.Add(key)) continue;
-                    gizmos.Add(new KeyValuePair<string[], Material[][]>(
+                    rows.Add(new KeyValuePair<string[], Material[][]>(
                         worn.Select(p => p.Key).ToArray(),
                         worn.Select(p => p.Value.sharedMaterials).ToArray()));
                     rowMeshes.Add(worn.Select(p => p.Value.sharedMesh).ToArray());
@@ -177,12 +177,12 @@ namespace EconomyOverhaul
                 // A component that throws on destroy is skipped, so the rest are still stripped.
                 try { Object.DestroyImmediate(c); } catch { }
             }
-            if (multiple && gizmos.Count > 0)
+            if (multiple && rows.Count > 0)
             {
                 // Parts no NPC wears are removed from the template, unless
                 // other renderers hang below them or no outfit can be worn.
                 var stock = new HashSet<string>(
-                    gizmos.SelectMany(o => o.Key));
+                    rows.SelectMany(o => o.Key));
                 var mine = new Dictionary<string, SkinnedMeshRenderer>();
                 int named = 0;
                 foreach (var r in Clothes(go.transform))
@@ -193,7 +193,7 @@ namespace EconomyOverhaul
                     if (mine.ContainsKey(p)) { named++; continue; }
                     mine[p] = r;
                 }
-                var anyKept = gizmos.Any(o => o.Key.All(mine.ContainsKey));
+                var anyKept = rows.Any(o => o.Key.All(mine.ContainsKey));
                 foreach (var p in mine)
                 {
                     // A part nobody wears is kept when another skinned renderer sits below it.
@@ -211,10 +211,10 @@ namespace EconomyOverhaul
                 // mesh differs from his, it is kept only if the bone count matches.
                 var index = new Dictionary<string, int>();
                 for (int i = 0; i < helmParts.Length; i++) index[helmParts[i]] = i;
-                int stripped = 0, broken = 0, other = 0;
-                for (int o = 0; o < gizmos.Count; o++)
+                int unlike = 0, broken = 0, other = 0;
+                for (int o = 0; o < rows.Count; o++)
                 {
-                    var oparts = gizmos[o].Key;
+                    var oparts = rows[o].Key;
                     // One part missing from helmParts drops the whole row.
                     if (oparts.Any(p => !index.ContainsKey(p))) { broken++; continue; }
                     var omeshes = new Mesh[oparts.Length];
@@ -226,13 +226,13 @@ namespace EconomyOverhaul
                         // worn in its place.
                         if (rowMeshes[o][s] != mine[oparts[s]].sharedMesh)
                         {
-                            stripped++;
+                            unlike++;
                             if (rowBones[o][s] == mine[oparts[s]].bones.Length)
                                 omeshes[s] = rowMeshes[o][s];
                             else other++;
                         }
                     }
-                    var materials = gizmos[o].Value;
+                    var materials = rows[o].Value;
                     outfits.Add(new Outfit
                     {
                         Parts = oparts.Select(p => index[p]).ToArray(),
@@ -267,7 +267,7 @@ namespace EconomyOverhaul
                             + outfits.Count(x => x.Kind == k)).ToArray())
                     + "), " + helmParts.Length + " of " + mine.Count + " parts kept"
                     + (broken > 0 ? ", " + broken + " outfits with parts the helmsman lacks dropped" : "")
-                    + ", meshes unlike the helmsman's " + stripped + " (worn as the NPC's own but "
+                    + ", meshes unlike the helmsman's " + unlike + " (worn as the NPC's own but "
                     + other + " of another rig)"
                     + (named > 0 ? ", " + named + " parts named alike" : "");
             }

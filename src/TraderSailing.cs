@@ -45,17 +45,17 @@ namespace EconomyOverhaul
                     forward = straight ? v.Leg.StraightDir : v.Leg.Direction(v.U, s);
                     // the breadth at her stem, and which part of it she holds
                     {
-                        // a kept heading or sternway ends once there is no turning room left, the
+                        // a kept heading or sternway ends once there is turning room, the
                         // leg has run out, or (for the heading) she has run her whole turn's need
                         // (offshore.md - Rules.TurnNeed)
                         if (v.KeepHeading || v.Sternway)
                         {
-                            bool blocked = VisibleTraders.TurnRoomAt(v, v.Leg, v.U);
+                            bool turnRoom = VisibleTraders.TurnRoomAt(v, v.Leg, v.U);
                             bool end = v.Back ? v.U <= 0.01f : v.U >= v.Leg.Length - 0.01f;
-                            if (v.KeepHeading && (blocked || end ||
+                            if (v.KeepHeading && (turnRoom || end ||
                                 Mathf.Abs(v.U - v.KeepFrom) >= Rules.TurnNeed(v.Size.x, v.Size.y))) v.KeepHeading = false;
-                            // and held she lets it go once her stem has run out of arm - or out of leg
-                            if (v.Sternway && !v.KeepHeading && (blocked || end)) v.Sternway = false;
+                            // and held she lets it go once she has room to turn - or runs out of leg
+                            if (v.Sternway && !v.KeepHeading && (turnRoom || end)) v.Sternway = false;
                         }
 
                         // she hugs herself to the shallows coming up; and in open water there is
