@@ -299,11 +299,11 @@ using UnityEngine;
 		}
 		static Dictionary<(string,int,bool),FleetDefinition>Looks()
 		{
-			var row=new Dictionary<(string,int,bool),FleetDefinition>();
+			var rows=new Dictionary<(string,int,bool),FleetDefinition>();
 			foreach(var d in Current)
-				if(!row.ContainsKey((d.Group,d.Home,d.Ffl)))
-					row.Add((d.Group,d.Home,d.Ffl),d);
-			return row;
+				if(!rows.ContainsKey((d.Group,d.Home,d.Ffl)))
+					rows.Add((d.Group,d.Home,d.Ffl),d);
+			return rows;
 		}
 		static readonly Dictionary<(string,int,bool),FleetDefinition>looks=Looks();
 		internal static FleetDefinition Look(string group,int home,bool ffl)

@@ -168,12 +168,12 @@ namespace EconomyOverhaul
         {
             if (!hook || !hook.GetComponent<ShipItemLampHook>() || !hook.itemRigidbodyC) return null;
             var joint = hook.itemRigidbodyC.GetComponent<ConfigurableJoint>();
-            var rod = joint && joint.connectedBody ? joint.connectedBody.GetComponent<ItemRigidbody>() : null;
-            var pole = rod ? rod.GetShipItem() : null;
-            var hanging = pole ? pole.GetComponent<HangableItem>() : null;
+            var copy = joint && joint.connectedBody ? joint.connectedBody.GetComponent<ItemRigidbody>() : null;
+            var item = copy ? copy.GetShipItem() : null;
+            var hanging = item ? item.GetComponent<HangableItem>() : null;
             // Only an item that reports it is hanging counts; one merely joined to the hook does
             // not.
-            return hanging && hanging.IsHanging() ? pole : null;
+            return hanging && hanging.IsHanging() ? item : null;
         }
 
         private static bool StillHung(Thing t)
@@ -214,12 +214,12 @@ namespace EconomyOverhaul
             queue.Enqueue(pole);
             while (queue.Count > 0)
             {
-                var sized = queue.Dequeue();
+                var carrier = queue.Dequeue();
                 foreach (var candidate in fixedItems)
                 {
                     // Each item is put in one list once, so a poles laid in a loop cannot make the
                     // search run forever.
-                    if (gripping.Contains(candidate) || loose.Contains(candidate) || !On(sized, candidate)) continue;
+                    if (gripping.Contains(candidate) || loose.Contains(candidate) || !On(carrier, candidate)) continue;
                     // Only nailed poles and planks are searched further; a nailed item of any
                     // other kind rides but holds nothing on itself.
                     if (candidate.nailed) { gripping.Add(candidate); if (WoodPoles.IsPole(candidate) || WoodPlanks.IsPlank(candidate)) queue.Enqueue(candidate); }
@@ -248,14 +248,14 @@ namespace EconomyOverhaul
             // Things hung from the hooks among them are not found by the search above, so each
             // hook's hanging thing is taken along too.
             int swinging = 0;
-            foreach (var phase in gripping)
+            foreach (var hook in gripping)
             {
-                var hung = HungOn(phase);
+                var hung = HungOn(hook);
                 // A thing already riding this load is not added twice when it also hangs from one
                 // of its hooks.
                 if (!hung || (riding.TryGetValue(hung, out var held) && held == load)) continue;
                 Leave(hung);
-                load.things.Add(new Thing { item = hung, hook = phase, hung = true });
+                load.things.Add(new Thing { item = hung, hook = hook, hung = true });
                 riding[hung] = load; ridingCopies.Add(hung.itemRigidbodyC); swinging++;
             }
             Chain(load);
@@ -276,10 +276,10 @@ namespace EconomyOverhaul
         {
             var pole = load.pole;
             // A plank or a missing pole keeps its own rod length and mass, with no chaining.
-            float rod = pole ? WoodPoles.RodLength(pole) : 0f;
+            float reach = pole ? WoodPoles.RodLength(pole) : 0f;
             float mass = pole ? pole.mass : 0f;
-            if (!WoodPoles.IsPole(pole)) { load.reach = rod; load.mass = mass; return; }
-            var tip = new Vector3(0f, 0f, -rod);
+            if (!WoodPoles.IsPole(pole)) { load.reach = reach; load.mass = mass; return; }
+            var tip = new Vector3(0f, 0f, -reach);
             float girth = WoodPoles.Diameter(pole) / 2f;
             // There can be at most as many joints as things, which bounds the loop even if poles
             // point back at each other.
@@ -300,13 +300,13 @@ namespace EconomyOverhaul
                 // The new tip is the far end of the joined pole; for example, a 1 m pole laid at z
                 // = -2 puts the tip at z = -3.
                 tip = next.at + next.turn * (Vector3.back * WoodPoles.Length(next.item));
-                rod = -tip.z;
+                reach = -tip.z;
                 mass += next.item.mass;
                 // The next joint is tested against the girth of the pole just added, not the first
                 // one.
                 girth = WoodPoles.Diameter(next.item) / 2f;
             }
-            load.reach = rod; load.mass = mass;
+            load.reach = reach; load.mass = mass;
         }
 
         // Called for an item's copy after its physics step: a carried pole puts the things on it

@@ -2037,7 +2037,7 @@ namespace EconomyOverhaul
             if (field.Length != 4 || field[1].Length == 0) return false;
             var ic = System.Globalization.CultureInfo.InvariantCulture;
             var style = System.Globalization.NumberStyles.Integer;
-            int[] Half(string text)
+            int[] ReadNumbers(string text)
             {
                 var list = new List<int>();
                 foreach (string token in text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
@@ -2050,7 +2050,7 @@ namespace EconomyOverhaul
             }
             int code;
             if (!int.TryParse(field[0], style, ic, out code) || code < 0) return false;
-            int[] s = Half(field[2]), c = Half(field[3]);
+            int[] s = ReadNumbers(field[2]), c = ReadNumbers(field[3]);
             if (s == null || c == null) return false;
             (region, name, sails, colours) = (code, field[1], s, c);
             return true;

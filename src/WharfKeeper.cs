@@ -51,10 +51,10 @@ namespace EconomyOverhaul
                 core.transform.localPosition = dude.transform.InverseTransformPoint(model.position);
                 core.transform.localRotation = Quaternion.Inverse(dude.transform.rotation) * model.rotation;
                 Vector3 size = model.lossyScale;
-                Vector3 parent = keeper.transform.lossyScale;
+                Vector3 parentScale = keeper.transform.lossyScale;
                 // Divided by the keeper's world scale, so the clone keeps the model's world size.
                 // For example, 1.2 under a parent at 2 becomes 0.6.
-                core.transform.localScale = new Vector3(size.x / parent.x, size.y / parent.y, size.z / parent.z);
+                core.transform.localScale = new Vector3(size.x / parentScale.x, size.y / parentScale.y, size.z / parentScale.z);
                 ClerkGuard guard = keeper.AddComponent<ClerkGuard>();
                 guard.model = core.transform;
                 guard.kept = new HashSet<Transform>(core.GetComponentsInChildren<Transform>(true));
