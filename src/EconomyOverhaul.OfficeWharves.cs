@@ -254,7 +254,7 @@ namespace EconomyOverhaul {
                     if (loaded && !w.Built) WharfBuild.Build(w);
                     else if (!loaded && w.Built) WharfBuild.DropBuilt(w);
                     // For 30 s after building, saved moorings are applied on every poll.
-                    if (w.Built && Time.unscaledTime < w.BuiltAt + 30f) WharfMooring.MoorSaved(w);
+                    if (w.Built && Time.unscaledTime < w.BuiltAt + WharfSpots.MoorSavedFor) WharfMooring.MoorSaved(w);
                     bool working = w.Built && Office.Working(house, OfficeUpgrade.Wharf);
                     if (working && !w.YardRoot) WharfYard.MakeYard(w);
                     else if (!working && w.YardRoot && !InUse(w)) WharfYard.DropYard(w);

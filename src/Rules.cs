@@ -3542,7 +3542,7 @@ namespace EconomyOverhaul
         /// </summary>
         public static float TarpHealth(float startHealth, double startClock, double now, bool wearing)
         {
-            return (float)Clamp(wearing ? Finite(startHealth) - TarpWearPerDay * Math.Max(0, now - startClock) : Finite(startHealth), 0, 100);
+            return (float)Clamp(wearing ? Finite(startHealth) - TarpWearPerDay * Math.Max(0, now - startClock) : Finite(startHealth), 0, TarpFullHealth);
         }
 
         private static float Finite(float x)

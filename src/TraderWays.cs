@@ -19,7 +19,7 @@ namespace EconomyOverhaul
         /// </summary>
         internal static WayLook Look(LanePath leg, float from, bool placeAtEnd,
             IList<HullBox> ships, float length, float beam, float offset,
-            double margin = 2, double spare = 6)
+            double margin = Rules.WayMargin, double spare = Rules.SingleFileSpare)
         {
             var r = new WayLook { At = float.PositiveInfinity, Aside = float.NaN, StretchStart = -1f };
             if (leg == null || ships == null || ships.Count == 0)
@@ -96,7 +96,7 @@ namespace EconomyOverhaul
         /// a narrow sample at 50 blocks 35 to 65.
         /// </summary>
         private static bool[] SingleFileNear(LanePath leg, bool placeAtEnd, float length, float beam,
-            float shipBeam, double spare = 6)
+            float shipBeam, double spare = Rules.SingleFileSpare)
         {
             int n = Mathf.FloorToInt(leg.Length / Step) + 2;
             var narrow = new bool[n];
@@ -114,7 +114,7 @@ namespace EconomyOverhaul
             return block;
         }
 
-        private static bool Narrow(LanePath leg, bool placeAtEnd, float s, float beam, float shipBeam, double spare = 6)
+        private static bool Narrow(LanePath leg, bool placeAtEnd, float s, float beam, float shipBeam, double spare = Rules.SingleFileSpare)
         {
             // The first PlaceSkip units from the place end never count as narrow.
             if ((placeAtEnd ? leg.Length - s : s) < PlaceSkip)
@@ -130,7 +130,7 @@ namespace EconomyOverhaul
         /// that narrow run.
         /// </summary>
         internal static float StretchStart(LanePath leg, bool placeAtEnd, float beam, float shipBeam,
-            float s, float length, double spare = 6)
+            float s, float length, double spare = Rules.SingleFileSpare)
         {
             int start = Mathf.RoundToInt(s / Step);
             int span = Mathf.CeilToInt(length / Step);
