@@ -121,27 +121,27 @@ internal static class ClerkPlacer
             if (swallow && !AnyHeld()) swallow = false;
             return;
         }
-        var a = site.Clerk; var cam = Camera.main;
+        var clerk = site.Clerk; var cam = Camera.main;
         // Any of these gone ends the move and puts him back.
-        if (!a || !cam || !GameState.playing || !Office.Live(site.house)) { Cancel(); return; }
+        if (!clerk || !cam || !GameState.playing || !Office.Live(site.house)) { Cancel(); return; }
         valid = Aim(new Ray(cam.transform.position, cam.transform.forward), out Vector3 p, out string why);
         if (valid)
         {
-            a.transform.position = p;
+            clerk.transform.position = p;
             // Faces the player until any turn at all sets a yaw of his own.
             if (float.IsNaN(yaw))
             {
                 // Height is dropped so he turns only about the vertical. Within 0.1 units (squared
                 // 0.01) the direction is unreliable, so he keeps his facing.
                 var d = cam.transform.position - p; d.y = 0;
-                if (d.sqrMagnitude > 0.01f) a.transform.rotation = Quaternion.LookRotation(d.normalized, Vector3.up);
+                if (d.sqrMagnitude > 0.01f) clerk.transform.rotation = Quaternion.LookRotation(d.normalized, Vector3.up);
             }
         }
         // The turn keys, held; the mouse wheel comes in through Turn.
         int dir = (Held(InputName.RIGHT) ? 1 : 0) - (Held(InputName.LEFT) ? 1 : 0);
         // The first turn starts from his current facing, so he doesn't snap.
-        if (dir != 0) { if (float.IsNaN(yaw)) yaw = a.transform.eulerAngles.y; yaw = Rules.ClerkTurn(yaw, dir, Time.unscaledDeltaTime); }
-        if (!float.IsNaN(yaw)) a.transform.rotation = Rules.ClerkFacing(yaw);
+        if (dir != 0) { if (float.IsNaN(yaw)) yaw = clerk.transform.eulerAngles.y; yaw = Rules.ClerkTurn(yaw, dir, Time.unscaledDeltaTime); }
+        if (!float.IsNaN(yaw)) clerk.transform.rotation = Rules.ClerkFacing(yaw);
         // A short grace after Begin, so the press that started this doesn't also end it.
         if (Time.unscaledTime - started < 0.3f) return;
         if (Input.GetMouseButtonDown(0) || Down(InputName.JUMP))

@@ -28,10 +28,10 @@ namespace EconomyOverhaul
         internal static CargoState Find(ShipItem item)
         {
             // Unity's bool conversion also treats destroyed items as missing.
-            var id = (bool)item ? item.GetComponent<SaveablePrefab>() : null;
+            var prefab = (bool)item ? item.GetComponent<SaveablePrefab>() : null;
             CargoState value;
             // Closed records return null, so callers only see open loans.
-            return id && World.Cargo.TryGetValue(id.instanceId, out value) && value.loan ? value : null;
+            return prefab && World.Cargo.TryGetValue(prefab.instanceId, out value) && value.loan ? value : null;
         }
 
         internal static bool Financed(int id)
@@ -414,14 +414,14 @@ namespace EconomyOverhaul
         {
             if (!__runOriginal) return true;
             var held = heldItem as ShipItemBottle;
-            var dock = __instance.GetComponent<Good>();
+            var good = __instance.GetComponent<Good>();
             // Unsold or mission bottles never carry debt here.
-            if (!__instance.sold || (dock && dock.GetMissionIndex() >= 0)) return true;
+            if (!__instance.sold || (good && good.GetMissionIndex() >= 0)) return true;
             var from = __instance; var to = held;
             if (held)
             {
-                var die = held.GetComponent<Good>();
-                if (!held.sold || (die && die.GetMissionIndex() >= 0)) return true;
+                var heldGood = held.GetComponent<Good>();
+                if (!held.sold || (heldGood && heldGood.GetMissionIndex() >= 0)) return true;
                 // The larger-capacity bottle is the source, and only the source pays its loan.
                 if (held.GetCapacity() > __instance.GetCapacity()) { from = held; to = __instance; }
                 // No debt is collected when nothing would be poured: an empty source, a full

@@ -205,15 +205,15 @@ namespace EconomyOverhaul
         {
             var items = Slots;
             bool changed = false;
-            foreach (var pair in items)
+            foreach (var slot in items)
             {
-                int region = pair.Row.Region, id = pair.Row.Port;
+                int region = slot.Row.Region, id = slot.Row.Port;
                 // Regions outside the array, or without a tab, are skipped.
                 if (region < 0 || region >= islands.Length || islands[region] == null) continue;
                 var tab = islands[region];
                 int count = 0;
                 foreach (int other in tab) if (other == id) count++;
-                bool want = live.Contains(pair.Pack);
+                bool want = live.Contains(slot.Pack);
                 // A live pack's port appears exactly once and an inactive one's not at all. A tab
                 // {3,7,7} with port 7 wanted becomes {3,7}.
                 if (want ? count == 1 : count == 0) continue;

@@ -65,8 +65,8 @@ namespace EconomyOverhaul
         [HarmonyAfter("com.melterio.defthands")]
         internal static void Postfix(PickupableItem item)
         {
-            ShipItem sold = item as ShipItem;
-            if (sold != null && WoodPoles.IsRod(sold) && sold.sold) DeftHands.Hold(sold);
+            ShipItem rod = item as ShipItem;
+            if (rod != null && WoodPoles.IsRod(rod) && rod.sold) DeftHands.Hold(rod);
         }
     }
 

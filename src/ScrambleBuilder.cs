@@ -584,17 +584,17 @@ namespace EconomyOverhaul
             // The lanes within each group, then one between each two groups from exits 1.5 km beyond
             // their farthest ports on the line between their centres, then from each port to the exits
             // toward the other groups.
-            var pairs = ports.Where(p => !map.Shut.Contains(p)).ToList();
-            var group = byGroup.Keys.OrderBy(k => k).ToList();
-            for (int i = 0; i < pairs.Count; i++)
-                for (int j = i + 1; j < pairs.Count; j++)
-                    if (map.GroupOf[pairs[i]] == map.GroupOf[pairs[j]])
-                        map.InGroup[pairs[i] * 1000L + pairs[j]] = Search(map.Harbours[pairs[i]].Approach,
-                            map.Harbours[pairs[j]].Approach, pairs[i] + "-" + pairs[j]);
-            for (int i = 0; i < group.Count; i++)
-                for (int j = i + 1; j < group.Count; j++)
+            var openPorts = ports.Where(p => !map.Shut.Contains(p)).ToList();
+            var groups = byGroup.Keys.OrderBy(k => k).ToList();
+            for (int i = 0; i < openPorts.Count; i++)
+                for (int j = i + 1; j < openPorts.Count; j++)
+                    if (map.GroupOf[openPorts[i]] == map.GroupOf[openPorts[j]])
+                        map.InGroup[openPorts[i] * 1000L + openPorts[j]] = Search(map.Harbours[openPorts[i]].Approach,
+                            map.Harbours[openPorts[j]].Approach, openPorts[i] + "-" + openPorts[j]);
+            for (int i = 0; i < groups.Count; i++)
+                for (int j = i + 1; j < groups.Count; j++)
                 {
-                    int a = group[i], b = group[j];
+                    int a = groups[i], b = groups[j];
                     var dir = (centre[b] - centre[a]).normalized;
                     // Each exit moves to the nearest cell that reaches open sea, or stays where it
                     // is when none is found within 200 km.
@@ -607,8 +607,8 @@ namespace EconomyOverhaul
                     map.Exits[b * 100L + a] = pb;
                     map.Lanes[a * 100L + b] = Search(pa, pb, "group " + a + "|" + b);
                 }
-            foreach (int port in pairs)
-                foreach (int g in group)
+            foreach (int port in openPorts)
+                foreach (int g in groups)
                 {
                     int own = map.GroupOf[port];
                     if (g == own) continue;

@@ -391,7 +391,7 @@ namespace EconomyOverhaul
         internal sealed class TypeBinder : System.Runtime.Serialization.SerializationBinder
         {
             internal static readonly TypeBinder Instance = new TypeBinder();
-            private readonly Dictionary<string, Type> found = new Dictionary<string, Type>();
+            private readonly Dictionary<string, Type> cache = new Dictionary<string, Type>();
             private static readonly Assembly Own = typeof(SaveState).Assembly;
             private static readonly Assembly Core = typeof(object).Assembly;
             private static readonly string OwnName = Own.GetName().Name;
@@ -406,17 +406,17 @@ namespace EconomyOverhaul
             {
                 var key = typeName + ", " + assemblyName;
                 // The binder is one shared instance, so its cache is read and filled under a lock.
-                lock (found)
+                lock (cache)
                 {
                     Type found;
-                    if (!this.found.TryGetValue(key, out found))
+                    if (!cache.TryGetValue(key, out found))
                     {
                         // Names that fail to resolve throw rather than return null. Assemblies
                         // other than this one and the core library are refused by Resolve.
                         found = Type.GetType(key, Resolve, null, true);
                         // A refused type is never cached, so every occurrence of it throws.
                         if (!Allowed.Contains(found)) throw new InvalidDataException("Economic save names a type it may not hold: " + found.FullName);
-                        this.found.Add(key, found);
+                        cache.Add(key, found);
                     }
                     return found;
                 }

@@ -223,11 +223,11 @@ namespace EconomyOverhaul
                 // A queued name with no plan is dropped without a log.
                 if (p == null) return;
                 var boat = Original(p.Hull);
-                var care = boat ? boat.GetComponent<SaveableBoatCustomization>() : null;
-                if (!care) { Plugin.Log?.LogWarning("Visible traders: plan " + p.Name + " not taken: hull " + p.Hull + " has no rig."); return; }
+                var custom = boat ? boat.GetComponent<SaveableBoatCustomization>() : null;
+                if (!custom) { Plugin.Log?.LogWarning("Visible traders: plan " + p.Name + " not taken: hull " + p.Hull + " has no rig."); return; }
                 // The rig put on the hull must be the plan's.
-                var foreign = TraderRigs.Check(p, boat.GetComponent<BoatCustomParts>(), boat.GetComponent<BoatRefs>(), false);
-                if (foreign != null) { Plugin.Log?.LogWarning("Visible traders: plan " + p.Name + " not used (" + foreign + "): its traders keep the stock rig."); return; }
+                var misfit = TraderRigs.Check(p, boat.GetComponent<BoatCustomParts>(), boat.GetComponent<BoatRefs>(), false);
+                if (misfit != null) { Plugin.Log?.LogWarning("Visible traders: plan " + p.Name + " not used (" + misfit + "): its traders keep the stock rig."); return; }
                 // planHull below zero marks the first plan of a hull. The stock rig and the mod
                 // data are saved once here and restored by PutStockBack after that hull's last
                 // plan.
@@ -239,7 +239,7 @@ namespace EconomyOverhaul
                     // The masts' coroutines are stopped while plans are swapped on. PutStockBack
                     // starts CheckInitialAngles again for every sail afterwards.
                     foreach (var m in boat.GetComponent<BoatRefs>().masts) if (m) m.StopAllCoroutines();
-                    planStock = TraderRigs.Clone(care.GetData());
+                    planStock = TraderRigs.Clone(custom.GetData());
                     // StockRigs gets a clone of its own, so the entry shares no object with
                     // planStock, which is cleared after restoring.
                     StockRigs[p.Hull] = TraderRigs.Clone(planStock);
@@ -248,7 +248,7 @@ namespace EconomyOverhaul
                 planOptions[p.Name] = parts;
                 Plugin.Log?.LogInfo("Visible traders: plan " + p.Name + "'s hull parts from its sails' masts: " + basis +
                     " (options " + string.Join(",", parts.Select(o => o.ToString()).ToArray()) + ")");
-                TraderRigs.PutOn(care, p, parts, null);
+                TraderRigs.PutOn(custom, p, parts, null);
                 var off = boat.GetComponent<BoatRefs>().masts
                     .Where(m => m && m.sails.Count > 0 && !m.gameObject.activeInHierarchy)
                     .Select(m => m.name + " under " + FirstOff(m.transform)).ToArray();
@@ -273,13 +273,13 @@ namespace EconomyOverhaul
             try
             {
                 var boat = Original(hull);
-                var care = boat ? boat.GetComponent<SaveableBoatCustomization>() : null;
-                if (!care) return;
+                var custom = boat ? boat.GetComponent<SaveableBoatCustomization>() : null;
+                if (!custom) return;
                 // The mod data is restored before LoadData and again in finally, so it matches the
                 // saved copy even when loading the rig throws.
                 if (planModData != null && GameState.modData != null) { GameState.modData.Clear(); foreach (var e in planModData) GameState.modData[e.Key] = e.Value; }
                 // A clone is loaded, so the kept planStock is never handed to the game.
-                care.LoadData(TraderRigs.Clone(planStock));
+                custom.LoadData(TraderRigs.Clone(planStock));
                 var reopened = 0;
                 if (checkInitialAngles != null)
                     foreach (var mast in boat.GetComponent<BoatRefs>().masts)
@@ -385,7 +385,7 @@ namespace EconomyOverhaul
         {
             var list = new List<SailData>();
             var root = boat.transform;
-            var fast = root.GetComponentsInChildren<RopeControllerSailAngle>(true);
+            var angleControllers = root.GetComponentsInChildren<RopeControllerSailAngle>(true);
             var jibs = root.GetComponentsInChildren<RopeControllerSailAngleJib>(true);
             foreach (var sail in root.GetComponentsInChildren<Sail>(true))
             {
@@ -395,7 +395,7 @@ namespace EconomyOverhaul
                 var joint = sail.GetComponent<HingeJoint>();
                 var d = new SailData { Path = IndexPath(sail.transform, root), Min = sail.minAngle, Max = sail.maxAngle };
                 if (joint) d.Axis = joint.axis;
-                var ctl = joint ? fast.FirstOrDefault(c => c && c.sailHinge == joint) : null;
+                var ctl = joint ? angleControllers.FirstOrDefault(c => c && c.sailHinge == joint) : null;
                 var jb = joint ? jibs.Where(c => c && c.jibAngleMaster && c.jibAngleMaster.sailHinge == joint).ToArray() : new RopeControllerSailAngleJib[0];
                 if (ctl)
                 {
@@ -544,8 +544,8 @@ namespace EconomyOverhaul
                     // scale in the bones does not tilt them.
                     var n = skinning.inverse.transpose.MultiplyVector(sum).normalized;
                     rig.Face = (Quaternion.Inverse(rig.T.rotation) * n).normalized;
-                    var kind = rig.Yard ? rig.T.right : rig.T.up;
-                    why.Append(rig.T.name + " " + (Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Vector3.Dot(n, kind)))) * Mathf.Rad2Deg).ToString("F0") +
+                    var forceAxis = rig.Yard ? rig.T.right : rig.T.up;
+                    why.Append(rig.T.name + " " + (Mathf.Acos(Mathf.Min(1f, Mathf.Abs(Vector3.Dot(n, forceAxis)))) * Mathf.Rad2Deg).ToString("F0") +
                         " off its force axis (flat " + flat.ToString("F2") + ", " + (idx >= 0 ? "bone " + bones[idx].name : "its own transform") + ")");
                     return;
                 }
@@ -566,8 +566,8 @@ namespace EconomyOverhaul
                 m.name.IndexOf("extension", StringComparison.OrdinalIgnoreCase) < 0).ToList();
             var pos = masts.Select(m =>
             { var p = root.InverseTransformPoint(m.transform.position); var u = root.InverseTransformDirection(m.transform.up); if (u.y < .7f) u = Vector3.up; return new double[] { p.x, p.y, p.z, u.x, u.y, u.z }; }).ToList();
-            var hulls = HullData.Lanterns(hull).Select(v => new double[] { v.x, v.y, v.z }).ToList();
-            var decided = Rules.LanternsOnMasts(hulls, pos, hulls.Count == 0 ? 4.3 : double.NaN);
+            var places = HullData.Lanterns(hull).Select(v => new double[] { v.x, v.y, v.z }).ToList();
+            var decided = Rules.LanternsOnMasts(places, pos, places.Count == 0 ? 4.3 : double.NaN);
             var r = decided.Select(a => new Vector3((float)a[0], (float)a[1], (float)a[2])).ToArray();
             why = " on " + string.Join(", ", masts.Select(m => m.name).ToArray()) + " at " + string.Join(" ", r.Select(v => v.ToString("F2")).ToArray());
             return r;
@@ -647,10 +647,10 @@ namespace EconomyOverhaul
             var hp = copy.GetComponentsInChildren<HullPlayerCollider>(true).Select(p => p.GetComponent<MeshCollider>()).FirstOrDefault(m => m && m.sharedMesh);
             if (!hp)
             {
-                var secondary = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
+                var sailTransforms = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
                 var help = copy.GetComponentsInChildren<MeshCollider>(true)
                     .Where(m => m.sharedMesh && !m.isTrigger && !m.name.Contains("walk") && !m.name.Contains("embark") &&
-                        !secondary.Any(s => m.transform.IsChildOf(s))).OrderByDescending(HullStrip.Volume).FirstOrDefault();
+                        !sailTransforms.Any(s => m.transform.IsChildOf(s))).OrderByDescending(HullStrip.Volume).FirstOrDefault();
                 hp = help;
             }
             var playerAt = hp ? hp.transform : null;
@@ -689,9 +689,9 @@ namespace EconomyOverhaul
             else
             {
                 // Else every solid collider outside the sails is copied onto the player layer.
-                var secondary = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
+                var sailTransforms = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
                 foreach (var col in copy.GetComponentsInChildren<Collider>(true).Where(c => !c.isTrigger &&
-                    !secondary.Any(s => c.transform.IsChildOf(s))).ToList())
+                    !sailTransforms.Any(s => c.transform.IsChildOf(s))).ToList())
                 {
                     var g = new GameObject("player collider"); g.layer = PlayerHullLayer; g.transform.SetParent(col.transform, false);
                     if (col is BoxCollider b) { var copyc = g.AddComponent<BoxCollider>(); copyc.center = b.center; copyc.size = b.size; }

@@ -135,16 +135,16 @@ namespace EconomyOverhaul
             for (int i = 0; i < p.Options.Length; i++)
                 if (p.Options[i] < 0 || p.Options[i] >= parts.availableParts[i].partOptions.Count)
                     return "part " + i + " has no option " + p.Options[i];
-            var sail = PrefabsDirectory.instance ? PrefabsDirectory.instance.sails : null;
+            var sailPrefabs = PrefabsDirectory.instance ? PrefabsDirectory.instance.sails : null;
             foreach (var s in p.Sails)
             {
                 // Existence comes first, so the mod and refusal checks below can read the Sail
                 // component without a null test.
-                if (s.Prefab < 0 || sail == null || s.Prefab >= sail.Length || !sail[s.Prefab] || !sail[s.Prefab].GetComponent<Sail>())
+                if (s.Prefab < 0 || sailPrefabs == null || s.Prefab >= sailPrefabs.Length || !sailPrefabs[s.Prefab] || !sailPrefabs[s.Prefab].GetComponent<Sail>())
                     return "sail " + s.Prefab + " is not in the game";
                 if (s.Prefab >= FirstModSail && !fleet) return "sail " + s.Prefab + " is not a vanilla sail";
-                if (s.Prefab >= FirstModSail && Rules.FleetSailRefused(sail[s.Prefab].GetComponent<Sail>().sailName))
-                    return "sail " + s.Prefab + " (" + sail[s.Prefab].GetComponent<Sail>().sailName + ") can't be drawn on a trader";
+                if (s.Prefab >= FirstModSail && Rules.FleetSailRefused(sailPrefabs[s.Prefab].GetComponent<Sail>().sailName))
+                    return "sail " + s.Prefab + " (" + sailPrefabs[s.Prefab].GetComponent<Sail>().sailName + ") can't be drawn on a trader";
                 // the sail the plan was traced off must still be the sail at that index
                 var req = s.Prefab >= FirstModSail ? p.ModSails.FirstOrDefault(m => m.Index == s.Prefab) : null;
                 if (req != null && ModSailMissing(req) != null) return "sail " + s.Prefab + " is not " + req.Object + " as when the ship joined";

@@ -226,13 +226,13 @@ namespace EconomyOverhaul
                 return;
             }
             var scenery = scene.GetRootGameObjects().FirstOrDefault(g => g.name == "scenery");
-            var collider = scenery ? scenery.transform.Find("fence stone (7)") : null;
-            var box = collider ? collider.GetComponent<BoxCollider>() : null;
+            var fence = scenery ? scenery.transform.Find("fence stone (7)") : null;
+            var box = fence ? fence.GetComponent<BoxCollider>() : null;
             var drawing = scenery ? scenery.transform.Find("_mesh combiner ( buildings_A_paint/New Game Object") : null;
             var filter = drawing ? drawing.GetComponent<MeshFilter>() : null;
             var game = filter ? filter.sharedMesh : null;
             // The position is compared in island space after the scenery's lag offset is added.
-            var place = collider && w.Island ? w.Island.InverseTransformPoint(collider.position + WharfLamps.SceneryLag(scenery.transform)) : Vector3.zero;
+            var place = fence && w.Island ? w.Island.InverseTransformPoint(fence.position + WharfLamps.SceneryLag(scenery.transform)) : Vector3.zero;
             if (!box || !game || !WharfSpots.FenceMatches(place, game.vertexCount, game.bounds.center, game.bounds.size))
             {
                 OfficeWharves.Warn(w.House, "the warm wall behind the gap (scenery/fence stone (7)) or its drawing isn't the game's as the wharf knows it"
@@ -376,9 +376,9 @@ namespace EconomyOverhaul
             }
             var near = WharfSpots.TryGet(w.House, WharfPart.Cross, out var end)
                 ? w.Island.TransformPoint(end.Position) : w.Island.position;
-            var mesh = WharfSpots.PieceMesh(w.House);
+            var meshName = WharfSpots.PieceMesh(w.House);
             var m = (from f in s.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<MeshFilter>(true))
-                     where f && f.sharedMesh && f.sharedMesh.name == mesh && f.name.StartsWith(mesh, StringComparison.Ordinal)
+                     where f && f.sharedMesh && f.sharedMesh.name == meshName && f.name.StartsWith(meshName, StringComparison.Ordinal)
                         && Mathf.Abs(f.transform.forward.y) > 0.995f
                      orderby (f.transform.position - near).sqrMagnitude
                      select f).FirstOrDefault();
@@ -414,19 +414,19 @@ namespace EconomyOverhaul
             // The cached meshes are reloaded if any of them has been destroyed.
             if (dockMeshes == null || dockMeshes.Any(m => !m))
             {
-                var board = WoodEntry.ObjMesh.LoadAll("EconomyOverhaul.Data.wharf_dock.obj", "trade office wharf dock");
+                var meshes = WoodEntry.ObjMesh.LoadAll("EconomyOverhaul.Data.wharf_dock.obj", "trade office wharf dock");
                 // Index 0 is used as the board and index 1 as the poles, so the file must hold
                 // exactly these two. The throw undoes the whole build.
-                if (board.Count != 2)
+                if (meshes.Count != 2)
                 {
-                    throw new InvalidOperationException("the embedded dock holds " + board.Count + " meshes, not 2");
+                    throw new InvalidOperationException("the embedded dock holds " + meshes.Count + " meshes, not 2");
                 }
-                foreach (var m in board)
+                foreach (var m in meshes)
                 {
                     m.RecalculateTangents();
                     m.hideFlags = HideFlags.HideAndDontSave;
                 }
-                dockMeshes = board.ToArray();
+                dockMeshes = meshes.ToArray();
             }
             paint = DockPaint();
             var hold = new GameObject("trade office hold");

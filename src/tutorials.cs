@@ -60,12 +60,12 @@ namespace EconomyOverhaul
             holder.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(holder);
 
-            var tea = dude.speechUI.transform;
+            var speech = dude.speechUI.transform;
             // The local pose is kept because each copy is re-parented under a dude, and Build puts
             // this pose back.
-            atPos = tea.localPosition;
-            atTurn = tea.localRotation;
-            atScale = tea.localScale;
+            atPos = speech.localPosition;
+            atTurn = speech.localRotation;
+            atScale = speech.localScale;
 
             template = UnityEngine.Object.Instantiate(dude.speechUI, holder.transform, false);
             template.name = "loan tutorial speech ui";
@@ -129,8 +129,8 @@ namespace EconomyOverhaul
 
         internal static SphereCollider Reach(PortDude dude)
         {
-            var lens = dude ? dude.GetComponentInChildren<LoanTutorialReach>(true) : null;
-            return lens ? lens.GetComponent<SphereCollider>() : null;
+            var reach = dude ? dude.GetComponentInChildren<LoanTutorialReach>(true) : null;
+            return reach ? reach.GetComponent<SphereCollider>() : null;
         }
 
         // Close enough: the closest point of the other's bounds lies within the reach, give or
