@@ -648,10 +648,9 @@ namespace EconomyOverhaul
             if (!hp)
             {
                 var sailTransforms = copy.GetComponentsInChildren<Sail>(true).Select(s => s.transform).ToArray();
-                var help = copy.GetComponentsInChildren<MeshCollider>(true)
+                hp = copy.GetComponentsInChildren<MeshCollider>(true)
                     .Where(m => m.sharedMesh && !m.isTrigger && !m.name.Contains("walk") && !m.name.Contains("embark") &&
                         !sailTransforms.Any(s => m.transform.IsChildOf(s))).OrderByDescending(HullStrip.Volume).FirstOrDefault();
-                hp = help;
             }
             var playerAt = hp ? hp.transform : null;
             var playerMesh = hp ? hp.sharedMesh : null;
