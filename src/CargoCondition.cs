@@ -435,11 +435,11 @@ namespace EconomyOverhaul
             Vector3 size = local.size;
             Vector4 inverse = new Vector4(size.x > 0 ? 1f / size.x : 0f, size.y > 0 ? 1f / size.y : 0f, size.z > 0 ? 1f / size.z : 0f, 0f);
             int grain = CargoStainMaterial.CrackGrain(renderers);
-            int m2 = 0;
+            int next = 0;
             foreach (MeshRenderer r in renderers)
             {
-                if (!r || r.name == WetOutline.ShellName || m2 >= stainMaterials.Count) continue;
-                Material m = stainMaterials[m2++];
+                if (!r || r.name == WetOutline.ShellName || next >= stainMaterials.Count) continue;
+                Material m = stainMaterials[next++];
                 if (stainTexture) m.SetTexture(CargoStainMaterial.HistoryId, stainTexture);
                 if (CargoStainMaterial.Noise) m.SetTexture(CargoStainMaterial.NoiseId, CargoStainMaterial.Noise);
                 m.SetMatrix(CargoStainMaterial.MatrixId, transform.worldToLocalMatrix * r.transform.localToWorldMatrix);

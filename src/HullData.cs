@@ -155,9 +155,9 @@ internal static class HullData
         var skipped = 0;
         if (float.IsNaN(r.Length) || float.IsNaN(r.Beam))
         {
-            // If no collider gives a point, stbd stays below port and the check below stops the
+            // If no collider gives a point, fore stays below aft and the check below stops the
             // read.
-            float lo = float.MaxValue, hi = float.MinValue, port = float.MaxValue, stbd = float.MinValue;
+            float lo = float.MaxValue, hi = float.MinValue, aft = float.MaxValue, fore = float.MinValue;
             var pts = new List<Vector3>();
             foreach (var c in t.GetComponentsInChildren<Collider>(true))
             {
@@ -176,12 +176,12 @@ internal static class HullData
                 {
                     lo = Mathf.Min(lo, p.x);
                     hi = Mathf.Max(hi, p.x);
-                    port = Mathf.Min(port, p.z);
-                    stbd = Mathf.Max(stbd, p.z);
+                    aft = Mathf.Min(aft, p.z);
+                    fore = Mathf.Max(fore, p.z);
                 }
             }
 
-            if (stbd < port)
+            if (fore < aft)
             {
                 Plugin.Log?.LogWarning("Visible traders: hull " + r.Key + " not drawn: no solid collider on its ship"
                     + " to read its size from.");
@@ -190,7 +190,7 @@ internal static class HullData
 
             // Length is the spread along the root's local z and beam the spread along x. Both are
             // written into the row, so every later call for this hull reuses them.
-            if (float.IsNaN(r.Length)) r.Length = stbd - port;
+            if (float.IsNaN(r.Length)) r.Length = fore - aft;
             if (float.IsNaN(r.Beam)) r.Beam = hi - lo;
         }
 

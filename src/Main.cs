@@ -303,14 +303,14 @@ namespace EconomyOverhaul {
 		}
 		private static System.Collections.IList Labels(HarmonyLib.CodeInstruction c) { return Fields.Get<System.Collections.IList>(c, "labels"); }
 		// A vanilla market runs a copy of the game's own code, its labels renamed.
-		internal static System.Collections.Generic.List<HarmonyLib.CodeInstruction> GameCopy(System.Collections.Generic.List<HarmonyLib.CodeInstruction> code, System.Func<object> define, System.Type label) {
+		internal static System.Collections.Generic.List<HarmonyLib.CodeInstruction> GameCopy(System.Collections.Generic.List<HarmonyLib.CodeInstruction> code, System.Func<object> define, System.Type labelType) {
 			var renamed = new System.Collections.Generic.Dictionary<object, object>();
 			System.Func<object, object> rename = old => { object found; if (!renamed.TryGetValue(old, out found)) renamed[old] = found = define(); return found; };
 			var copy = new System.Collections.Generic.List<HarmonyLib.CodeInstruction>(code.Count);
 			foreach (HarmonyLib.CodeInstruction c in code) {
 				object operand = c.operand;
-				if (operand != null && operand.GetType() == label) operand = rename(operand);
-				else if (operand is System.Array a && a.GetType().GetElementType() == label) { System.Array targets = System.Array.CreateInstance(label, a.Length); for (int i = 0; i < a.Length; i++) targets.SetValue(rename(a.GetValue(i)), i); operand = targets; }
+				if (operand != null && operand.GetType() == labelType) operand = rename(operand);
+				else if (operand is System.Array a && a.GetType().GetElementType() == labelType) { System.Array targets = System.Array.CreateInstance(labelType, a.Length); for (int i = 0; i < a.Length; i++) targets.SetValue(rename(a.GetValue(i)), i); operand = targets; }
 				HarmonyLib.CodeInstruction made = new HarmonyLib.CodeInstruction(c.opcode, operand); System.Collections.IList labels = Labels(made);
 				foreach (object l in Labels(c)) labels.Add(rename(l));
 				// Exception blocks are copied too, or try/catch regions would be lost.

@@ -270,12 +270,12 @@ namespace EconomyOverhaul
             if (w != null && w.D == d && w.From == d.alphamapResolution)
             {
                 if (w.Error != null) { fine = null; gaveUp = true; Warn($"the paint grid could not be made finer ({w.Error}); no path"); return; }
-                var near = w.Done;
-                if (near == null) return;                          // the worker is still at the cells
+                var finer = w.Done;
+                if (finer == null) return;                         // the worker is still at the cells
                 fine = null;
                 // The finer grid was worked out with the old channel count, so it is thrown away
                 // and the next frame reads the grid again.
-                if (near.GetLength(2) != d.alphamapLayers) return; // the layer set changed underneath the job
+                if (finer.GetLength(2) != d.alphamapLayers) return; // the layer set changed underneath the job
                 double threadMs = w.Clock.Elapsed.TotalMilliseconds;
                 var mainSw = Stopwatch.StartNew();
                 int was = w.From, to = was * 2;
@@ -288,7 +288,7 @@ namespace EconomyOverhaul
                     Warn($"the paint grid stayed {d.alphamapResolution} when set to {to}; no path");
                     return;
                 }
-                d.SetAlphamaps(0, 0, near);                        // the whole grid
+                d.SetAlphamaps(0, 0, finer);                       // the whole grid
                 Plugin.Log.LogInfo($"Trade office: Oasis's path: the ground's paint grid made {to} " +
                     $"(from {was}, {(d.size.x / to).ToString("F2", CultureInfo.InvariantCulture)} m a cell; no other mod had): " +
                     $"read {Ms(w.ReadMs)}, worked out on a thread in {Ms(threadMs)}, " +
@@ -522,21 +522,21 @@ namespace EconomyOverhaul
                         // A cell's share comes from blending the recorded values at the four
                         // cells of the old grid around its centre (bilinear); a cell outside the
                         // recorded rectangle keeps what it has.
-                        float bx = (y0 + y + 0.5f) / k - 0.5f, by = (x0 + x + 0.5f) / k - 0.5f;
-                        int qy = Mathf.Clamp(Mathf.FloorToInt(bx), 0, p.Res - 1);
+                        float by = (y0 + y + 0.5f) / k - 0.5f, bx = (x0 + x + 0.5f) / k - 0.5f;
+                        int qy = Mathf.Clamp(Mathf.FloorToInt(by), 0, p.Res - 1);
                         int qy2 = Math.Min(p.Res - 1, qy + 1);
-                        int qx = Mathf.Clamp(Mathf.FloorToInt(by), 0, p.Res - 1);
+                        int qx = Mathf.Clamp(Mathf.FloorToInt(bx), 0, p.Res - 1);
                         int qx2 = Math.Min(p.Res - 1, qx + 1);
                         // All four old cells must lie inside the recorded rectangle, because
                         // p.Orig holds nothing outside it.
                         if (qy >= p.Y && qy2 < p.Y + p.H && qx >= p.X && qx2 < p.X + p.W)
                         {
-                            float fy = Mathf.Clamp01(bx - qy), f2y = Mathf.Clamp01(by - qx);
+                            float fy = Mathf.Clamp01(by - qy), fx = Mathf.Clamp01(bx - qx);
                             for (int j = 0; j < channels; j++)
-                                shares[j] = (1f - f2y) * (1f - fy) * p.Orig[qy - p.Y, qx - p.X, j]
-                                    + f2y * (1f - fy) * p.Orig[qy - p.Y, qx2 - p.X, j]
-                                    + (1f - f2y) * fy * p.Orig[qy2 - p.Y, qx - p.X, j]
-                                    + f2y * fy * p.Orig[qy2 - p.Y, qx2 - p.X, j];
+                                shares[j] = (1f - fx) * (1f - fy) * p.Orig[qy - p.Y, qx - p.X, j]
+                                    + fx * (1f - fy) * p.Orig[qy - p.Y, qx2 - p.X, j]
+                                    + (1f - fx) * fy * p.Orig[qy2 - p.Y, qx - p.X, j]
+                                    + fx * fy * p.Orig[qy2 - p.Y, qx2 - p.X, j];
                             if (mix[y, x, at] > shares[at] + limit)
                             { Rules.TakeOff(mix, y, x, at, shares[at], shares); rebuilt++; }
                         }

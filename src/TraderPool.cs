@@ -98,10 +98,10 @@ namespace EconomyOverhaul {
             c.SailClothLooks = c.SailCloths.Select(k => !k ? null : k.GetComponent<Renderer>()).ToArray();
             // The flags' cloths.
             c.FlagCloths = t.Flags.Select(f => { var tr = TraderHulls.FindIndex(go.transform, f.Path); return !tr ? null : tr.GetComponent<Cloth>(); }).ToArray();
-            Transform heln = go.transform.Find("helmsman");
-            if (heln && TraderOutfits.helmRig) {
-                c.HelmLook = heln.GetComponent<MeshFilter>();
-                c.HelmRenderer = heln.GetComponent<MeshRenderer>();
+            Transform helmsman = go.transform.Find("helmsman");
+            if (helmsman && TraderOutfits.helmRig) {
+                c.HelmLook = helmsman.GetComponent<MeshFilter>();
+                c.HelmRenderer = helmsman.GetComponent<MeshRenderer>();
             }
             if (c.Body) TraderHulls.bodies.Add(c.Body);
             // Parked before activation so the copy's first active frame is below the sea. Hide
@@ -303,8 +303,8 @@ namespace EconomyOverhaul {
             if (!look) return;
             KeyValuePair<Quaternion, Bounds> shape = TraderHulls.goodShapes[good];
             Bounds lb = shape.Value;
-            Quaternion look2 = shape.Key;
-            Bounds fit = TraderOutfits.Turned(lb, look2); // dimensions under the good's own rotation
+            Quaternion goodTurn = shape.Key;
+            Bounds fit = TraderOutfits.Turned(lb, goodTurn); // dimensions under the good's own rotation
             // Distinct mesh names joined by spaces form the key HullData.FitOf matches.
             string key = string.Join(" ", look.GetComponentsInChildren<MeshFilter>(true).Where(m => m.sharedMesh).Select(m => m.sharedMesh.name).Distinct().ToArray());
             int hull = c.Template.Hull;
@@ -317,10 +317,10 @@ namespace EconomyOverhaul {
             // A quarter turn about y when the abaft fit is across or the front deck place is
             // abreast.
             Quaternion lay = fitAbaft != null && fitAbaft.Across || abreast ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
-            Bounds placed = TraderOutfits.Turned(lb, lay * look2);
-            GameObject island = UnityEngine.Object.Instantiate(look, c.Go.transform, false);
-            island.name = "deck cargo";
-            island.transform.localRotation = lay * look2 * look.transform.localRotation;
+            Bounds placed = TraderOutfits.Turned(lb, lay * goodTurn);
+            GameObject deckCargo = UnityEngine.Object.Instantiate(look, c.Go.transform, false);
+            deckCargo.name = "deck cargo";
+            deckCargo.transform.localRotation = lay * goodTurn * look.transform.localRotation;
             // The model's own bottom stands on the cargo spot.
             float px = fitAbaft != null ? fitAbaft.X : cargo.x;
             float py = cargo.y;
@@ -329,11 +329,11 @@ namespace EconomyOverhaul {
             else if (below) pz = (float)Rules.CabinCargoZ(placed.size.z, placed.size.y);
             // Places the bottom centre of the turned bounds on the spot, 0.02 up. Example: spot
             // (0, 1.5, -3) and bounds center (0.1, 0.4, 0.2), min.y 0 give (-0.1, 1.52, -3.2).
-            island.transform.localPosition = new Vector3(px, py + 0.02f, pz) - new Vector3(placed.center.x, placed.min.y, placed.center.z);
-            island.SetActive(true);
+            deckCargo.transform.localPosition = new Vector3(px, py + 0.02f, pz) - new Vector3(placed.center.x, placed.min.y, placed.center.z);
+            deckCargo.SetActive(true);
             // On a hidden copy the cargo stays unpainted until the renderer step of ShowStep.
-            foreach (Renderer r in island.GetComponentsInChildren<Renderer>(true)) r.enabled = c.Shown;
-            c.Cargo = island;
+            foreach (Renderer r in deckCargo.GetComponentsInChildren<Renderer>(true)) r.enabled = c.Shown;
+            c.Cargo = deckCargo;
         }
 
         private static GameObject GoodLook(int good) {

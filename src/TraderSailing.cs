@@ -85,10 +85,10 @@ namespace EconomyOverhaul
                         // width from her stern to twenty metres past her bow (offshore.md)
                         else if (Rules.KeepsRight(wa, wb))
                         {
-                            float hermine = v.Size.x / 2f;
+                            float halfLength = v.Size.x / 2f;
                             // A 40 m hull at U = 100 reads the width over 80 to 140: her stern to
                             // 20 m past her bow.
-                            v.Leg.WidthOver(v.U - hermine, v.U + hermine + 20f, out float ga, out float gb);
+                            v.Leg.WidthOver(v.U - halfLength, v.U + halfLength + 20f, out float ga, out float gb);
                             edge = (float)Rules.KeepRight(cap, ga, gb, v.Size.y);
                         }
                     }
@@ -402,12 +402,12 @@ namespace EconomyOverhaul
             Vector2 water = v.Velocity * (float)Rules.SailingSpeed(1, clock);
             Vector2 blows = VisibleTraders.WindBlows();
             Vector3 ground = new Vector3(blows.x, 0f, blows.y) * v.Wind;
-            Vector3 drag = ground - new Vector3(water.x, 0f, water.y);
-            v.Apparent = drag;
+            Vector3 apparent = ground - new Vector3(water.x, 0f, water.y);
+            v.Apparent = apparent;
             Vector2 fwd = VisibleTraders.DirOf(v.Yaw);
             // Below a tiny apparent wind the true wind's origin stands in, so the angle is not
             // read from noise.
-            Vector2 from = drag.sqrMagnitude > 1e-4f ? new Vector2(-drag.x, -drag.z) : -blows;
+            Vector2 from = apparent.sqrMagnitude > 1e-4f ? new Vector2(-apparent.x, -apparent.z) : -blows;
 
             // With no direction at all, the last Awa is kept; its sign follows which side of her
             // fore-aft line the wind comes from.
@@ -503,8 +503,8 @@ namespace EconomyOverhaul
             // and what she is pushed by: each sail's share of the apparent wind along its face
             Transform h = c.Go.transform;
             Vector3 f = h.forward, right = h.right;
-            float speed = drag.magnitude;
-            Vector3 drive = speed > 1e-4f ? drag / speed : Vector3.zero;
+            float speed = apparent.magnitude;
+            Vector3 drive = speed > 1e-4f ? apparent / speed : Vector3.zero;
             for (int i = 0; i < c.Sails.Length && i < rigs.Count; i++)
             {
                 Sail sail = c.Sails[i];
@@ -518,7 +518,7 @@ namespace EconomyOverhaul
                 int s = side == 0 ? 0 : v.SailSides[i] != 0 ? v.SailSides[i] : side;
                 // With no side, no wind or no transform, the sail gets the raw apparent wind and
                 // no push is worked out.
-                if (s == 0 || speed <= 1e-4f || !c.SailT[i]) { sail.apparentWind = drag; continue; }
+                if (s == 0 || speed <= 1e-4f || !c.SailT[i]) { sail.apparentWind = apparent; continue; }
 
                 // the sail's face, turned to point forward for a square sail and to her side
                 // for the others
@@ -542,7 +542,7 @@ namespace EconomyOverhaul
                 var flag = flags[i];
                 // Drive 1 falls back to the true wind when the sail index is out of range or the
                 // sail is missing.
-                Vector3 wind = flag.Drive == 0 ? drag
+                Vector3 wind = flag.Drive == 0 ? apparent
                     : flag.Drive == 1 && flag.Sail < c.Sails.Length && c.Sails[flag.Sail] ? c.Sails[flag.Sail].apparentWind
                     : trueWind;
                 cloth.externalAcceleration = wind * flag.Mult;

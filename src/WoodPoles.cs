@@ -203,7 +203,7 @@ namespace EconomyOverhaul
             if (meshes.TryGetValue(key, out mesh) && mesh) { return mesh; }
 
             float length = tenths / 10f;
-            float radius2 = Thickness * Rules.PoleDiameterScale(steps) / 2f;
+            float radius = Thickness * Rules.PoleDiameterScale(steps) / 2f;
 
             var verts = new List<Vector3>();
             var normals = new List<Vector3>();
@@ -223,7 +223,7 @@ namespace EconomyOverhaul
             {
                 float angle = facet * 2 * Mathf.PI / Sides;
                 Vector3 normal = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-                Vector3 offset = normal * radius2;
+                Vector3 offset = normal * radius;
                 // u runs from U0 up to U0 + UWidth at the half-way facet and back down, so both
                 // halves of the tube mirror the same strip of the wood texture.
                 float u = U0 + UWidth * (1f - Mathf.Abs(2f * facet / Sides - 1f));
@@ -257,14 +257,14 @@ namespace EconomyOverhaul
                 int tipVert = verts.Count;
                 verts.Add(new Vector3(0f, 0f, tip));
                 normals.Add(outward);
-                uvs.Add(new Vector2(0.7705f, V0 + radius2 * UvPerMetre));
+                uvs.Add(new Vector2(0.7705f, V0 + radius * UvPerMetre));
                 for (int facet = 0; facet < Sides; facet++)
                 {
                     float angle = facet * 2 * Mathf.PI / Sides;
-                    verts.Add(new Vector3(Mathf.Cos(angle) * radius2, Mathf.Sin(angle) * radius2, tip));
+                    verts.Add(new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, tip));
                     normals.Add(outward);
                     uvs.Add(new Vector2(U0 + (Mathf.Cos(angle) + 1f) / 2f * UWidth,
-                                        V0 + (Mathf.Sin(angle) + 1f) * radius2 * UvPerMetre));
+                                        V0 + (Mathf.Sin(angle) + 1f) * radius * UvPerMetre));
                 }
                 for (int facet = 0; facet < Sides; facet++)
                 {
