@@ -237,8 +237,7 @@ namespace EconomyOverhaul
             // AimOff is the turn still owed after this frame; next frame it slows the lateral
             // slide through StraightSlow and TurnSlow.
             v.AimOff = Mathf.Abs(Mathf.DeltaAngle(v.Yaw, yaw));
-            Vector2 me2 = VisibleTraders.PlayerReal();
-            float d = (new Vector2((float)px, (float)pz) - me2).magnitude;
+            float d = (new Vector2((float)px, (float)pz) - VisibleTraders.PlayerReal()).magnitude;
 
             // the hull rides the waves: four points sampled on the LIVE ocean - its own height
             // evaluation, where the mesh is drawn - stem/stern for pitch, sides for roll, and the
