@@ -510,7 +510,7 @@ namespace EconomyOverhaul
             Own(held);
             changed = 'l'; leanFrame = Time.frameCount;
             // The lean clamps to -90..90 unless the limit is lifted, in which case it wraps round.
-            lean = LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, lean + wheel * DegreesPerInput) : Mathf.Clamp(lean + wheel * DegreesPerInput, -90f, MaxLean);
+            lean = LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, lean + wheel * DegreesPerInput) : Mathf.Clamp(lean + wheel * DegreesPerInput, -MaxLean, MaxLean);
             Transform look = held.transform.Find(HeldLookName);
             if ((bool)look) { HeldPose(look, RodLength(held), lean); }
         }
@@ -556,7 +556,7 @@ namespace EconomyOverhaul
             // The game's own roll is taken off only when recorded for this pole within the last
             // two frames; older readings are ignored.
             float seen = Lean(pole) - ((bool)pole && pole == rolledPole && Time.frameCount - rolledFrame <= 2 ? otherRoll : 0f);
-            return LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, seen) : Mathf.Clamp(seen, -90f, MaxLean);
+            return LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, seen) : Mathf.Clamp(seen, -MaxLean, MaxLean);
         }
 
         internal static string AngleText(ShipItem pole, bool degreeSign)
