@@ -203,7 +203,7 @@ namespace EconomyOverhaul
             if (meshes.TryGetValue(key, out mesh) && mesh) { return mesh; }
 
             float length = tenths / 10f;
-            float radius2 = Thickness * Rules.PoleDiameterScale(steps) / 2f;
+            float radius = Thickness * Rules.PoleDiameterScale(steps) / 2f;
 
             var verts = new List<Vector3>();
             var normals = new List<Vector3>();
@@ -223,7 +223,7 @@ namespace EconomyOverhaul
             {
                 float angle = facet * 2 * Mathf.PI / Sides;
                 Vector3 normal = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-                Vector3 offset = normal * radius2;
+                Vector3 offset = normal * radius;
                 // u runs from U0 up to U0 + UWidth at the half-way facet and back down, so both
                 // halves of the tube mirror the same strip of the wood texture.
                 float u = U0 + UWidth * (1f - Mathf.Abs(2f * facet / Sides - 1f));
@@ -257,14 +257,14 @@ namespace EconomyOverhaul
                 int tipVert = verts.Count;
                 verts.Add(new Vector3(0f, 0f, tip));
                 normals.Add(outward);
-                uvs.Add(new Vector2(0.7705f, V0 + radius2 * UvPerMetre));
+                uvs.Add(new Vector2(0.7705f, V0 + radius * UvPerMetre));
                 for (int facet = 0; facet < Sides; facet++)
                 {
                     float angle = facet * 2 * Mathf.PI / Sides;
-                    verts.Add(new Vector3(Mathf.Cos(angle) * radius2, Mathf.Sin(angle) * radius2, tip));
+                    verts.Add(new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, tip));
                     normals.Add(outward);
                     uvs.Add(new Vector2(U0 + (Mathf.Cos(angle) + 1f) / 2f * UWidth,
-                                        V0 + (Mathf.Sin(angle) + 1f) * radius2 * UvPerMetre));
+                                        V0 + (Mathf.Sin(angle) + 1f) * radius * UvPerMetre));
                 }
                 for (int facet = 0; facet < Sides; facet++)
                 {
@@ -510,7 +510,7 @@ namespace EconomyOverhaul
             Own(held);
             changed = 'l'; leanFrame = Time.frameCount;
             // The lean clamps to -90..90 unless the limit is lifted, in which case it wraps round.
-            lean = LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, lean + wheel * DegreesPerInput) : Mathf.Clamp(lean + wheel * DegreesPerInput, -90f, MaxLean);
+            lean = LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, lean + wheel * DegreesPerInput) : Mathf.Clamp(lean + wheel * DegreesPerInput, -MaxLean, MaxLean);
             Transform look = held.transform.Find(HeldLookName);
             if ((bool)look) { HeldPose(look, RodLength(held), lean); }
         }
@@ -556,7 +556,7 @@ namespace EconomyOverhaul
             // The game's own roll is taken off only when recorded for this pole within the last
             // two frames; older readings are ignored.
             float seen = Lean(pole) - ((bool)pole && pole == rolledPole && Time.frameCount - rolledFrame <= 2 ? otherRoll : 0f);
-            return LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, seen) : Mathf.Clamp(seen, -90f, MaxLean);
+            return LeanLimit >= NoTiltLimit ? Mathf.DeltaAngle(0f, seen) : Mathf.Clamp(seen, -MaxLean, MaxLean);
         }
 
         internal static string AngleText(ShipItem pole, bool degreeSign)
