@@ -107,10 +107,10 @@ namespace EconomyOverhaul
             var source = native.GetComponent<MeshFilter>();
             Mesh shape = source ? source.sharedMesh : null;
             plate.AddComponent<MeshFilter>().sharedMesh = shape;
-            var paper = plate.AddComponent<MeshRenderer>();
+            var plateRenderer = plate.AddComponent<MeshRenderer>();
             var material = new Material(native.sharedMaterial);
             if (material.HasProperty("_Color")) material.color = color;
-            paper.sharedMaterial = material;
+            plateRenderer.sharedMaterial = material;
             if (shape)
             {
                 var box = plate.AddComponent<BoxCollider>();
@@ -120,12 +120,12 @@ namespace EconomyOverhaul
 
             // The holder is level with the page, so stretching it along the page's x and z sizes
             // the plate's bounds on the page exactly.
-            Bounds at = InFrameBounds(paper, parent);
+            Bounds at = InFrameBounds(plateRenderer, parent);
             Vector3 stretch = Vector3.one;
             if (at.size.x > 0.00001f) stretch.x = width / at.size.x;
             if (at.size.z > 0.00001f) stretch.z = height / at.size.z;
             holder.transform.localScale = stretch;
-            at = InFrameBounds(paper, parent);
+            at = InFrameBounds(plateRenderer, parent);
             Vector3 want = Position(x, y, PlateHeight);
             holder.transform.localPosition += want - at.center;
 

@@ -64,10 +64,10 @@ namespace EconomyOverhaul
                 // units.
                 area.transform.localScale = new Vector3(1f / lossy.x, 1f / lossy.y, 1f / lossy.z);
                 area.transform.SetPositionAndRotation(new Vector3(center.x, (lowest + highest) / 2f, center.z), turn);
-                var box2 = area.AddComponent<BoxCollider>();
-                box2.isTrigger = true;
-                box2.size = new Vector3(max.x - min.x, highest - lowest, max.z - min.z);
-                areas.Add(box2);
+                var areaBox = area.AddComponent<BoxCollider>();
+                areaBox.isTrigger = true;
+                areaBox.size = new Vector3(max.x - min.x, highest - lowest, max.z - min.z);
+                areas.Add(areaBox);
                 // Origins runs parallel to Areas; index n of one belongs to index n of the other.
                 origins.Add(new Vector3(center.x, top + 0.3f, center.z));
             }

@@ -302,7 +302,7 @@ namespace EconomyOverhaul {
                         // Four neighbours 0.4 m away must hit the same collider within 0.5 m of
                         // the spot's local height; a spot at 2.0 with one neighbour at 2.6 is
                         // rejected.
-                        bool level2 = new[] {
+                        bool flat = new[] {
                             new Vector2(0.4f, 0f), new Vector2(-0.4f, 0f),
                             new Vector2(0f, 0.4f), new Vector2(0f, -0.4f)
                         }.All(o => {
@@ -312,7 +312,7 @@ namespace EconomyOverhaul {
                                 && Mathf.Abs(walk.InverseTransformPoint(
                                     hit.Value.point).y - deck) <= 0.5f;
                         });
-                        if (level2) {
+                        if (flat) {
                             // The spot is taken into the parent's space and raised 1.5 m, so the
                             // body drops onto the deck.
                             return level.TransformPoint(
@@ -389,7 +389,7 @@ namespace EconomyOverhaul {
                     }
                 }
             }
-            var m = b.GetComponent<BoatMooringRopes>();
+            var moorings = b.GetComponent<BoatMooringRopes>();
             var damage = b.GetComponent<BoatDamage>();
             if (trip.restore && damage) {
                 // A restored lot comes back sound.
@@ -401,24 +401,24 @@ namespace EconomyOverhaul {
             // A ship afloat stays put with no berth known, or when restored
             // at its home cleats already; a taken berth is tried again
             // later. A sunk ship always goes back.
-            bool put = !trip.sunk && (!known
+            bool staysPut = !trip.sunk && (!known
                 || (trip.restore && Rentals.AtHomeCleats(b)));
             // A taken berth is deferred through HomeLater and counts as handled, so this pass does
             // not move the ship.
-            if (!put && known && !trip.sunk && Pledges.BerthTaken(b, berth)) {
+            if (!staysPut && known && !trip.sunk && Pledges.BerthTaken(b, berth)) {
                 Pledges.HomeLater(b);
-                put = true;
+                staysPut = true;
             }
-            if (!put) {
+            if (!staysPut) {
                 bool recovering = GameState.recovering;
                 GameState.recovering = true;
                 try {
                     // Untie whatever the repossessor left behind and
                     // present a calm hull.
-                    if (m) {
-                        m.UnmoorAllRopes();
-                        if (m.GetAnchorController()) {
-                            m.GetAnchorController().ResetAnchor();
+                    if (moorings) {
+                        moorings.UnmoorAllRopes();
+                        if (moorings.GetAnchorController()) {
+                            moorings.GetAnchorController().ResetAnchor();
                         }
                     }
                     if (damage) {
@@ -436,12 +436,12 @@ namespace EconomyOverhaul {
                     }
                     if (trip.sunk && damage) {
                         // Put it back at the attitude it sank in.
-                        var upright = damage.GetSinkRotation();
+                        var sinkTurn = damage.GetSinkRotation();
                         // A quaternion with squared length at or below 0.5, such as an all-zero
                         // one, is not applied as a rotation.
-                        if ((upright.x * upright.x + upright.y * upright.y
-                            + upright.z * upright.z + upright.w * upright.w) > 0.5f) {
-                            b.transform.rotation = upright;
+                        if ((sinkTurn.x * sinkTurn.x + sinkTurn.y * sinkTurn.y
+                            + sinkTurn.z * sinkTurn.z + sinkTurn.w * sinkTurn.w) > 0.5f) {
+                            b.transform.rotation = sinkTurn;
                         }
                         var stores = b.GetComponent<BoatLocalItems>();
                         if (stores) {

@@ -38,7 +38,7 @@ namespace EconomyOverhaul
                 Plugin.Log.LogWarning("EconomyOverhaul: the mission page's texts were not found; the game's page is kept.");
                 return;
                 }
-            Missions.Info(mission, out var category2, out var modifiers);
+            Missions.Info(mission, out var missionCategory, out var modifiers);
             bool postal = Missions.Postal(mission);
 
             Y(originLabel, 0.748f); Y(origin, 0.674f);
@@ -46,9 +46,9 @@ namespace EconomyOverhaul
 
             // The category is shown unless it is general goods; fragile goods
             // are flagged beside it.
-            categoryLabel.gameObject.SetActive(category2 != MissionCategory.None);
-            category.gameObject.SetActive(category2 != MissionCategory.None);
-            category.text = Rules.CategoryName(category2) + ((modifiers & MissionModifier.Fragile) != 0 ? " (FRAGILE)" : "");
+            categoryLabel.gameObject.SetActive(missionCategory != MissionCategory.None);
+            category.gameObject.SetActive(missionCategory != MissionCategory.None);
+            category.text = Rules.CategoryName(missionCategory) + ((modifiers & MissionModifier.Fragile) != 0 ? " (FRAGILE)" : "");
 
             // Postal Expansion's letter location goes under the destination
             // when that is shown, and takes its place when it is not.
@@ -62,20 +62,20 @@ namespace EconomyOverhaul
                 Y(Postal(destination, "postal_expansion_letter_location_value"), connection ? 0.333f : 0.501f);
                 }
             var delivery = Postal(distance, "postal_expansion_letter_delivery_hours_label");
-            bool kept = delivery && delivery.gameObject.activeSelf;
+            bool deliveryShown = delivery && delivery.gameObject.activeSelf;
 
             // The due day, distance and prices go down the lower right; the
             // letter's delivery hours, when shown, take the line under the due
             // day and push the rest down.
             Y(dueLabel, -0.235f); Y(due, -0.238f);
-            if (kept)
+            if (deliveryShown)
                 {
                 Y(delivery, -0.32f);
                 Y(Postal(distance, "postal_expansion_letter_delivery_hours_value"), -0.32f);
                 }
             // The delivery hours line pushes distance and both prices down by one row, for example
             // distance moves from -0.332 to -0.405.
-            float shift = kept ? -0.073f : 0f;
+            float shift = deliveryShown ? -0.073f : 0f;
             Y(distance, -0.332f + shift);
             Y(perUnit, -0.404f + shift);
             Y(perMile, -0.475f + shift);
@@ -87,8 +87,8 @@ namespace EconomyOverhaul
             if (!postal)
                 {
                 bool world = Missions.IsWorld(mission);
-                atOrigin.text = "+" + (Rules.CapacityAward(category2, world, true) + Rules.ModifierCapacity(category2, modifiers, true)).ToString() + " at origin";
-                atDestination.text = "+" + (Rules.CapacityAward(category2, world, false) + Rules.ModifierCapacity(category2, modifiers, false)).ToString() + " at destination";
+                atOrigin.text = "+" + (Rules.CapacityAward(missionCategory, world, true) + Rules.ModifierCapacity(missionCategory, modifiers, true)).ToString() + " at origin";
+                atDestination.text = "+" + (Rules.CapacityAward(missionCategory, world, false) + Rules.ModifierCapacity(missionCategory, modifiers, false)).ToString() + " at destination";
                 }
             // The product is computed in int, so a very large count times reputation would wrap.
             reputation.text = (DeliveryRep(mission) * mission.goodCount).ToString() + " reputation";

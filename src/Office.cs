@@ -88,10 +88,10 @@ namespace EconomyOverhaul
             // regions of 4 coins and now 4 regions of 5 coins, old index 5 (region 1, coin 1)
             // lands at 6, and region 3 starts empty.
             int from = a.Length / saved;
-            int shift = Math.Min(from, coins);
+            int kept = Math.Min(from, coins);
             var b = new int[n];
             for (int r = 0; r < Math.Min(saved, regions); r++)
-                Array.Copy(a, r * from, b, r * coins, shift);
+                Array.Copy(a, r * from, b, r * coins, kept);
             return b;
         }
 

@@ -53,13 +53,13 @@ namespace EconomyOverhaul
         /// </summary>
         internal void Sync()
         {
-            bool owned = Office.IsOffice(house) && LoanEntry.Pledges.Owned(boat);
+            bool ownedOffice = Office.IsOffice(house) && LoanEntry.Pledges.Owned(boat);
             // The sign shows only while the boat is pledged, not yet an office, and the region's
             // reputation level is at least 6.
-            if (!owned && LoanEntry.Pledges.Owned(boat) && MarketEntry.Reputations.Level(Office.Region(house)) >= 6)
+            if (!ownedOffice && LoanEntry.Pledges.Owned(boat) && MarketEntry.Reputations.Level(Office.Region(house)) >= 6)
             { if (!sign) MakeSign(); }
             else if (sign) { Destroy(sign); sign = null; }
-            if (owned)
+            if (ownedOffice)
             {
                 if (!table) MakeTable();
                 if (!paper) MakePaper();
@@ -70,13 +70,13 @@ namespace EconomyOverhaul
                 if (paper) Destroy(paper);
                 table = paper = null;
             }
-            if (owned && Office.Has(house, OfficeUpgrade.Treasury))
+            if (ownedOffice && Office.Has(house, OfficeUpgrade.Treasury))
             { if (!chest) MakeChest(); }
             else if (chest) { Destroy(chest); chest = null; }
-            if (owned && Office.Has(house, OfficeUpgrade.Clerk))
+            if (ownedOffice && Office.Has(house, OfficeUpgrade.Clerk))
             { if (!clerkRoot) MakeClerk(); }
             else if (clerkRoot) { Destroy(clerkRoot); clerkRoot = null; }
-            if (owned && Office.Has(house, OfficeUpgrade.Cart))
+            if (ownedOffice && Office.Has(house, OfficeUpgrade.Cart))
             {
                 if (!cartDude) MakeCartDude();
                 // The pause follows the cart's working state on every Sync. MakeCartDude can leave
@@ -93,7 +93,7 @@ namespace EconomyOverhaul
                 pausedParts.Clear();
                 pausedColliders.Clear();
             }
-            if (owned && Office.Working(house, OfficeUpgrade.Cooperation))
+            if (ownedOffice && Office.Working(house, OfficeUpgrade.Cooperation))
             { if (!book) MakeBook(); }
             else if (book) { Destroy(book); book = null; }
         }
@@ -104,9 +104,9 @@ namespace EconomyOverhaul
         {
             book = Copy(MissionPart("ui_book")?.gameObject, OfficePart.Book, "trade office book", delegate (GameObject c)
             {
-                GPButtonPortMissions port = c.GetComponentInChildren<GPButtonPortMissions>(true);
-                if (!port) return false;
-                port.gameObject.AddComponent<OfficeBookMark>().house = house;
+                GPButtonPortMissions missionButton = c.GetComponentInChildren<GPButtonPortMissions>(true);
+                if (!missionButton) return false;
+                missionButton.gameObject.AddComponent<OfficeBookMark>().house = house;
                 return true;
             });
         }
@@ -194,8 +194,8 @@ namespace EconomyOverhaul
         internal GameObject Clerk { get { return clerkRoot; } }
         private void MakeClerk()
         {
-            PortDude port = this.port ? this.port.GetDude() : null;
-            Transform model = port ? port.GetComponentsInChildren<NPCAnimations>(true).Select(a => a.transform).FirstOrDefault() : null;
+            PortDude dude = this.port ? this.port.GetDude() : null;
+            Transform model = dude ? dude.GetComponentsInChildren<NPCAnimations>(true).Select(a => a.transform).FirstOrDefault() : null;
             OfficePose pose;
             if (!model || !OfficeSpots.TryGet(house, OfficePart.Clerk, out pose)) return;
             clerkRoot = new GameObject("trade office clerk");
@@ -222,8 +222,8 @@ namespace EconomyOverhaul
             clone.transform.SetParent(clerkRoot.transform, false);
             // These keep the model's offset and turn relative to the port dude, so he stands at
             // the office as he stood at the port.
-            clone.transform.localPosition = port.transform.InverseTransformPoint(model.position);
-            clone.transform.localRotation = Quaternion.Inverse(port.transform.rotation) * model.rotation;
+            clone.transform.localPosition = dude.transform.InverseTransformPoint(model.position);
+            clone.transform.localRotation = Quaternion.Inverse(dude.transform.rotation) * model.rotation;
             Vector3 srcScale = model.lossyScale, dst = clerkRoot.transform.lossyScale;
             // The local scale is divided by the root's world scale so his world size matches the
             // source. For example, a source at 1.2 under a root at 0.6 gets 2.
@@ -566,15 +566,15 @@ namespace EconomyOverhaul
             if (!source || !OfficeSpots.TryGet(house, part, out pose)) return null;
             GameObject holder = new GameObject("trade office hold");
             holder.SetActive(false);
-            GameObject dude = Instantiate(source, holder.transform);
-            dude.name = name;
-            foreach (Outline outline in dude.GetComponentsInChildren<Outline>(true)) DestroyImmediate(outline);
+            GameObject copy = Instantiate(source, holder.transform);
+            copy.name = name;
+            foreach (Outline outline in copy.GetComponentsInChildren<Outline>(true)) DestroyImmediate(outline);
             // When prepare fails, the whole copy goes with its holder and nothing is placed.
-            if (prepare != null && !prepare(dude)) { Destroy(holder); return null; }
-            OfficeSpots.Place(dude.transform, transform, pose);
+            if (prepare != null && !prepare(copy)) { Destroy(holder); return null; }
+            OfficeSpots.Place(copy.transform, transform, pose);
             Destroy(holder);
-            dude.SetActive(true);
-            return dude;
+            copy.SetActive(true);
+            return copy;
         }
 
         // A named part of the port dude's mission UI.
@@ -681,10 +681,10 @@ namespace EconomyOverhaul
             // the mission paper's buttons open this house's office panel.
             paper = Copy(MissionPart("mission_details_UI_bg_001")?.gameObject, OfficePart.Paper, "trade office paper", delegate (GameObject c)
             {
-                foreach (GPButtonPortMissions port in c.GetComponentsInChildren<GPButtonPortMissions>(true))
+                foreach (GPButtonPortMissions missionButton in c.GetComponentsInChildren<GPButtonPortMissions>(true))
                 {
-                    GameObject where = port.gameObject;
-                    DestroyImmediate(port);
+                    GameObject where = missionButton.gameObject;
+                    DestroyImmediate(missionButton);
                     LoanAction action = where.AddComponent<LoanAction>();
                     action.action = delegate { if (UISoundPlayer.instance) UISoundPlayer.instance.PlayUIClickSound(); OfficePanel.Open(house); };
                     action.lookText = "Trade office";

@@ -383,11 +383,11 @@ namespace EconomyOverhaul
             float mult;
             // Only ModdedList fills shopMult, so until it has run every prefab prices at
             // multiplier 1.
-            var market = shopMult.TryGetValue(e.Prefab, out mult) ? mult : 1f;
+            var multiplier = shopMult.TryGetValue(e.Prefab, out mult) ? mult : 1f;
             // Rounds up to a whole coin and never charges less than 1. The 1e-9 keeps float error
             // from pushing an exact result up a coin: value 100 at rate 1 gives 100 * 1.1 =
             // 110.00000000000001, which becomes 110, not 111.
-            return Math.Max(1, (int)Math.Ceiling(ShopValue(e.Prefab, item.value) * market * 1.1 * MarketEntry.Fx.State.smooth[Office.Coin(house)] - 1e-9));
+            return Math.Max(1, (int)Math.Ceiling(ShopValue(e.Prefab, item.value) * multiplier * 1.1 * MarketEntry.Fx.State.smooth[Office.Coin(house)] - 1e-9));
         }
 
         internal static int ShopValue(int prefab, int value)

@@ -203,8 +203,8 @@ namespace EconomyOverhaul
         private static string FindPlan(BoatState b, List<BoatState> fleet)
         {
             bool lagoon = Lagoon(b);
-            var subjects = TraderEntry.FleetDefinitions.Look(b.group, b.home, lagoon);
-            int place = subjects != null && subjects.Plans.Length > 1 ? TraderEntry.FleetDefinitions.Place(b, fleet) : -1;
+            var definition = TraderEntry.FleetDefinitions.Look(b.group, b.home, lagoon);
+            int place = definition != null && definition.Plans.Length > 1 ? TraderEntry.FleetDefinitions.Place(b, fleet) : -1;
             return Rules.TraderPlan(b.group, b.home, lagoon, place);
         }
 
@@ -510,14 +510,14 @@ namespace EconomyOverhaul
                 Frame(true);
                 clock = FrameParts.Now;
                 // The traders wanted are scanned twice a second.
-                bool pooled = false;
-                if (!hideAll && Clock.Real >= nextScan) { nextScan = Clock.Real + 0.5f; Scan(); pooled = true; FrameParts.Add(3, clock); }
+                bool scanned = false;
+                if (!hideAll && Clock.Real >= nextScan) { nextScan = Clock.Real + 0.5f; Scan(); scanned = true; FrameParts.Add(3, clock); }
                 // At most one trader is put up a frame, and none on a frame that scanned.
                 clock = FrameParts.Now;
                 // Entries already drawn are skipped. At most one Begin runs, and the entry is
                 // dropped from the queue even if Begin draws nothing; the next scan queues it
                 // again.
-                while (!pooled && !hideAll && toBegin.Count > 0) { var w = toBegin[0]; toBegin.RemoveAt(0); if (shown.ContainsKey(w.id)) continue; Begin(w); FrameParts.Add(7, clock); break; }
+                while (!scanned && !hideAll && toBegin.Count > 0) { var w = toBegin[0]; toBegin.RemoveAt(0); if (shown.ContainsKey(w.id)) continue; Begin(w); FrameParts.Add(7, clock); break; }
                 clock = FrameParts.Now; TraderPool.EnableQueued(); FrameParts.Add(8, clock);
                 float fdt = Time.deltaTime;
                 // Step and Release can remove entries from shown while they run, so the loop walks
@@ -672,9 +672,9 @@ namespace EconomyOverhaul
             {
                 bounds = new Bounds(Shift(h.Approach, 12f), new Vector3(span, 30f, span));
                 // The anchorage box is widened by the anchor radius on each side.
-                float grey = span + 2f * h.AnchorRadius;
-                bounds.Encapsulate(new Bounds(Shift(h.Anchorage, 12f), new Vector3(grey, 30f, grey)));
-                foreach (TraderBerth b2 in h.Berths) bounds.Encapsulate(new Bounds(Shift(b2.Centre, 12f), new Vector3(span, 30f, span)));
+                float anchorSpan = span + 2f * h.AnchorRadius;
+                bounds.Encapsulate(new Bounds(Shift(h.Anchorage, 12f), new Vector3(anchorSpan, 30f, anchorSpan)));
+                foreach (TraderBerth berth in h.Berths) bounds.Encapsulate(new Bounds(Shift(berth.Centre, 12f), new Vector3(span, 30f, span)));
             }
             else bounds = new Bounds(Shift(at, 12f), new Vector3(span + 120f, 30f, span + 120f));
             return GeometryUtility.TestPlanesAABB(frustum, bounds);
@@ -692,12 +692,12 @@ namespace EconomyOverhaul
         private static void Begin(BoatState b)
         {
             var timer = Stopwatch.StartNew();
-            int place = HullOf(b);
-            string boat = KeyOf(b);
-            TraderCopy t = TraderPool.Take(boat);
+            int hull = HullOf(b);
+            string key = KeyOf(b);
+            TraderCopy t = TraderPool.Take(key);
             // With no copy in the pool nothing is drawn this time.
             if (t == null) return;                  // a build is drawn only once its copy is in the pool
-            var v = new Visual { Boat = b, Copy = t, Hull = place, Key = boat, Class = Rules.HullClass(place), Size = HullData.Size(place), Draft = HullData.Draft(place) };
+            var v = new Visual { Boat = b, Copy = t, Hull = hull, Key = key, Class = Rules.HullClass(hull), Size = HullData.Size(hull), Draft = HullData.Draft(hull) };
             if (b.destination >= 0)
             {
                 if (!SetTrip(v)) return;

@@ -156,8 +156,8 @@ namespace EconomyOverhaul
 
             var go = Object.Instantiate(source.gameObject, TraderHulls.holder.transform, false);
             go.name = "helmsman template";
-            var multiple = go.transform.Find("Modular_Characters");
-            if (multiple)
+            var wardrobe = go.transform.Find("Modular_Characters");
+            if (wardrobe)
             {
                 // Children are copied to a list first, since destroying them changes the child
                 // list being walked. Only "Modular_Characters" and "Root" survive.
@@ -177,7 +177,7 @@ namespace EconomyOverhaul
                 // A component that throws on destroy is skipped, so the rest are still stripped.
                 try { Object.DestroyImmediate(c); } catch { }
             }
-            if (multiple && rows.Count > 0)
+            if (wardrobe && rows.Count > 0)
             {
                 // Parts no NPC wears are removed from the template, unless
                 // other renderers hang below them or no outfit can be worn.
@@ -306,11 +306,11 @@ namespace EconomyOverhaul
             var box = new GameObject("helmsman template") { layer = proto.gameObject.layer };
             box.transform.SetParent(TraderHulls.holder.transform, false);
             box.AddComponent<MeshFilter>();
-            var buy = box.AddComponent<MeshRenderer>();
-            buy.shadowCastingMode = proto.shadowCastingMode;
-            buy.receiveShadows = proto.receiveShadows;
-            buy.lightProbeUsage = proto.lightProbeUsage;
-            buy.reflectionProbeUsage = proto.reflectionProbeUsage;
+            var renderer = box.AddComponent<MeshRenderer>();
+            renderer.shadowCastingMode = proto.shadowCastingMode;
+            renderer.receiveShadows = proto.receiveShadows;
+            renderer.lightProbeUsage = proto.lightProbeUsage;
+            renderer.reflectionProbeUsage = proto.reflectionProbeUsage;
             return box;
         }
 
@@ -342,14 +342,14 @@ namespace EconomyOverhaul
                 r.gameObject.SetActive(false);
             for (int o = 0; o < row.Parts.Length; o++)
             {
-                var gizmo = modelRoot.Find(helmParts[row.Parts[o]]);
-                var mine = gizmo ? gizmo.GetComponent<SkinnedMeshRenderer>() : null;
+                var partTransform = modelRoot.Find(helmParts[row.Parts[o]]);
+                var mine = partTransform ? partTransform.GetComponent<SkinnedMeshRenderer>() : null;
                 if (!mine) continue;
                 // A mesh swapped in here stays on that model's renderer.
                 if (row.Meshes != null && o < row.Meshes.Length && row.Meshes[o])
                     mine.sharedMesh = row.Meshes[o];
                 mine.sharedMaterials = row.Materials[o];
-                gizmo.gameObject.SetActive(true);
+                partTransform.gameObject.SetActive(true);
             }
             return true;
         }
@@ -359,29 +359,29 @@ namespace EconomyOverhaul
             var clock = Stopwatch.StartNew();
             // Bakes each worn part in the helmsman's rig and combines them,
             // in his model space, into one mesh.
-            var axis = helmRig.transform;
+            var rig = helmRig.transform;
             // Scale is left out of this matrix and the one below, so vertices end up in his rig's
             // position and rotation at unit scale.
-            var worldToModel = Matrix4x4.TRS(axis.position, axis.rotation, Vector3.one).inverse;
+            var worldToModel = Matrix4x4.TRS(rig.position, rig.rotation, Vector3.one).inverse;
             // One submesh per distinct material.
             var groups = new Dictionary<Material, List<CombineInstance>>();
             var order = new List<Material>();
             var baked = new List<Mesh>();
             for (int slot = 0; slot < o.Parts.Length; slot++)
             {
-                var gizmo = axis.Find(helmParts[o.Parts[slot]]);
-                var part = gizmo ? gizmo.GetComponent<SkinnedMeshRenderer>() : null;
+                var partTransform = rig.Find(helmParts[o.Parts[slot]]);
+                var part = partTransform ? partTransform.GetComponent<SkinnedMeshRenderer>() : null;
                 if (!part) continue;
                 // The row's own mesh where it has one, else the helmsman's.
                 part.sharedMesh = o.Meshes != null && o.Meshes[slot] ? o.Meshes[slot] : helmMeshes[o.Parts[slot]];
                 // The part is active only for its own bake. It then goes back to waiting inactive,
                 // still holding this row's mesh until the next bake sets it again.
-                gizmo.gameObject.SetActive(true);
+                partTransform.gameObject.SetActive(true);
                 var baked_mesh = new Mesh();
                 part.BakeMesh(baked_mesh);
-                gizmo.gameObject.SetActive(false);
+                partTransform.gameObject.SetActive(false);
                 baked.Add(baked_mesh);
-                var toHelmsmanModel = worldToModel * Matrix4x4.TRS(gizmo.position, gizmo.rotation, Vector3.one);
+                var toHelmsmanModel = worldToModel * Matrix4x4.TRS(partTransform.position, partTransform.rotation, Vector3.one);
                 var materials = o.Materials[slot];
                 // Submeshes past the end of the part's material array, or with a null material,
                 // are left out of the combined mesh.

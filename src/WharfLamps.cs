@@ -18,14 +18,14 @@ namespace EconomyOverhaul
       // Old copies are dropped and unregistered first, so building again never leaves a second set
       // of lamps standing.
       DropLamps(w);
-      int house = OfficeWharves.SceneIndex(w.House);
+      int scene = OfficeWharves.SceneIndex(w.House);
       // The list is set before any early return, so a wharf whose originals are missing still ends
       // with an empty list.
       List<GameObject> lamps = new List<GameObject>(); w.Lamps = lamps;
       if (WharfSpots.LampPost(w.House) != null)
       {
-        Transform original = WharfBuild.FindInScene(house, WharfSpots.LampPost(w.House));
-        Transform rope = WharfBuild.FindInScene(house, WharfSpots.LampRope(w.House));
+        Transform original = WharfBuild.FindInScene(scene, WharfSpots.LampPost(w.House));
+        Transform rope = WharfBuild.FindInScene(scene, WharfSpots.LampRope(w.House));
         if (original == null || rope == null) { OfficeWharves.Warn(w.House, "the island's rope post or rope not found in its scene; no lamps"); return; }
         // This throws if the scene has no lamp manager, leaving the wharf with the empty list.
         List<IslandStreetlight> woken = Woken(w, rope.root);
@@ -35,8 +35,8 @@ namespace EconomyOverhaul
         // For example, a streetlight at (10,2,0) with the halo at (10,2.5,0) gives an offset of
         // 0.5 up its own axis, kept however a lantern is turned. With either part missing the
         // offset is zero.
-        Transform hot = rope.Find("halo"); Vector3 lamp = positionedOn && hot
-          ? Quaternion.Inverse(positionedOn.rotation) * (hot.position - positionedOn.position) : Vector3.zero;
+        Transform ropeHalo = rope.Find("halo"); Vector3 haloOffset = positionedOn && ropeHalo
+          ? Quaternion.Inverse(positionedOn.rotation) * (ropeHalo.position - positionedOn.position) : Vector3.zero;
         WharfPose[] posts = WharfSpots.Of(w.House, WharfPart.LampPost), holds = WharfSpots.Of(w.House, WharfPart.LampRope), lanterns = WharfSpots.Of(w.House, WharfPart.Lantern);
         for (int i = 0; i < lanterns.Length; i++)
         {
@@ -58,14 +58,14 @@ namespace EconomyOverhaul
               // 1 gives a local scale of 0.5.
               Vector3 was = sl.lossyScale; sl.localScale = Vector3.Scale(sl.localScale, new Vector3(lanterns[i].Scale.x / was.x, lanterns[i].Scale.y / was.y, lanterns[i].Scale.z / was.z));
               // The halo is put back at its kept offset once the streetlight has moved.
-              if (halo && hot) halo.position = sl.position + sl.rotation * lamp; }
+              if (halo && ropeHalo) halo.position = sl.position + sl.rotation * haloOffset; }
           }
         }
       }
       else
       {
         // One copy of the island's lamp at each lamp spot.
-        Transform lamp = WharfBuild.FindInScene(house, WharfSpots.LampPath(w.House));
+        Transform lamp = WharfBuild.FindInScene(scene, WharfSpots.LampPath(w.House));
         if (lamp == null) { OfficeWharves.Warn(w.House, "the island's lamp (" + WharfSpots.LampPath(w.House) + ") not found in its scene; no lamps"); return; }
         List<IslandStreetlight> woken = Woken(w, lamp.root);
         foreach (WharfPose sp in WharfSpots.Of(w.House, WharfPart.Lamp))
