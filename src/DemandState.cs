@@ -200,7 +200,7 @@ namespace EconomyOverhaul
 			// candidate is (id, same region as here, distance).
 			var candidates = Active.Where(e => e.demand >= 0 && e.demand < Port.ports.Length && Port.ports[e.demand])
 				.Select(e => (e.id, Port.ports[e.demand].region == here.region,
-					(double)TraderEntry.Fleet.Distance(port, e.demand)))
+					TraderEntry.Fleet.Distance(port, e.demand)))
 				.ToList();
 			// Already-heard ids are passed in, but not added here. GiveFood adds an id once the
 			// news is told.
