@@ -375,7 +375,7 @@ namespace EconomyOverhaul
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Treasury, Needs = OfficeUpgrade.Office, Name = "Treasury",
-                Price = 100, Built = true,
+                Price = Rules.TreasuryPrice, Built = true,
                 Text = "Unlock a currency exchange chest on the table: you can "
                      + "exchange here without an FX fee.\n\n"
                      + "This is the base of the operation: everything the trade office earns or spends will be taken from here. "
@@ -384,25 +384,25 @@ namespace EconomyOverhaul
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Clerk, Needs = OfficeUpgrade.Treasury, Name = "Clerk",
-                Price = 50, Built = true,
+                Price = Rules.ClerkPrice, Built = true,
                 Text = "A clerk to help you manage the office. You need to hire a clerk to unlock further upgrades.\n\n(Salary: {0} {1} a day)",
             },
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Cart, Needs = OfficeUpgrade.Clerk, Name = "Cart contract",
-                Price = 100, Built = true,
+                Price = Rules.CartPrice, Built = true,
                 Text = "Cart transport at this port becomes free. A cart service will be added beside the office entrance.",
             },
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Fleet, Needs = OfficeUpgrade.Clerk, Name = "Trade fleet",
-                Price = 200, Built = true,
+                Price = Rules.FleetPrice, Built = true,
                 Text = "Start the trade fleet to earn gold for you. Add ships to the fleet in Shipwright's storage. The trader ship will look the same as how you rigged it. All the maintenance fees, trade losses and profits go into the treasury. If the treasury is empty, the traders will stop operating. Unlocks the trader summary tab in the Treasury UI. Each office supports 3 traders.",
             },
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Cooperation, Needs = OfficeUpgrade.Clerk, Name = "Local office cooperation",
-                Price = 500, Built = true,
+                Price = Rules.CooperationPrice, Built = true,
                 Text = "The office's own trade book, connected to the local market. You can buy goods here with 10% off. "
                      + "It also provides all the unsealable trade goods, even if the local port doesn't produce them. "
                      + "They will be at a higher price, with a limit of 10 crates per day.",
@@ -410,19 +410,19 @@ namespace EconomyOverhaul
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Items, Needs = OfficeUpgrade.Cooperation, Name = "Unique item purchase",
-                Price = 500, Built = true,
+                Price = Rules.ItemsPrice, Built = true,
                 Text = "Buy unique items, regional variant items and modded items sold at other ports, at a 10% higher price.",
             },
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Wharf, Needs = OfficeUpgrade.Cooperation, Name = "Office wharf",
-                Price = 1500, Built = true,
+                Price = Rules.WharfPrice, Built = true,
                 Text = "A pier by the office with a shipyard. Cargo bought at the office's trade book is delivered there.",
             },
             new UpgradeInfo
             {
                 Bit = OfficeUpgrade.Crew, Needs = OfficeUpgrade.Clerk, Name = "Crew recruitment",
-                Price = 100, Built = true,
+                Price = Rules.CrewPrice, Built = true,
                 Text = "Requires the Virtual Crew mod. A separate pool to recruit crew from.",
             },
         };
@@ -467,8 +467,8 @@ namespace EconomyOverhaul
             if (Pledged(house)) return "The house is pledged";
             int region = Region(house);
             int level = MarketEntry.Reputations.Level(region);
-            if (level < 6)
-                return "Needs " + BookUI.RegionName(region) + " reputation " + 6;
+            if (level < Rules.OfficeLevel)
+                return "Needs " + BookUI.RegionName(region) + " reputation " + Rules.OfficeLevel;
             if (PlayerGold.currency[MarketEntry.FxRules.GoldCurrency] < Rules.OfficePrice(boat.price))
                 return "Not enough gold";
             return null;

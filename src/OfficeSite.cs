@@ -56,7 +56,7 @@ namespace EconomyOverhaul
             bool ownedOffice = Office.IsOffice(house) && LoanEntry.Pledges.Owned(boat);
             // The sign shows only while the boat is pledged, not yet an office, and the region's
             // reputation level is at least 6.
-            if (!ownedOffice && LoanEntry.Pledges.Owned(boat) && MarketEntry.Reputations.Level(Office.Region(house)) >= 6)
+            if (!ownedOffice && LoanEntry.Pledges.Owned(boat) && MarketEntry.Reputations.Level(Office.Region(house)) >= Rules.OfficeLevel)
             { if (!sign) MakeSign(); }
             else if (sign) { Destroy(sign); sign = null; }
             if (ownedOffice)
@@ -500,8 +500,8 @@ namespace EconomyOverhaul
             OfficeState state = World.State?.office;
             // Each slot holds 7 floats: position x, y, z, then turn x, y, z, w, in the clerk
             // root's local space. Slot 2, for example, starts at 14.
-            int slot = Office.Slot(house) * 7;
-            if (state?.clerkSpot == null || slot < 0 || state.clerkSpot.Length < slot + 7) return false;
+            int slot = Office.Slot(house) * Office.ClerkSpotValues;
+            if (state?.clerkSpot == null || slot < 0 || state.clerkSpot.Length < slot + Office.ClerkSpotValues) return false;
             turn = new Quaternion(state.clerkSpot[slot + 3], state.clerkSpot[slot + 4], state.clerkSpot[slot + 5], state.clerkSpot[slot + 6]);
             // An all-zero quaternion is no rotation at all, so it reads as nothing stored for this
             // slot.
@@ -517,8 +517,8 @@ namespace EconomyOverhaul
             OfficeState state = Office.State;
             // The array is grown to 7 floats for each slot before writing, so a newly added slot
             // has room.
-            Office.Fit(ref state.clerkSpot, Office.SlotCount(state) * 7);
-            int slot = Office.Slot(house) * 7;
+            Office.Fit(ref state.clerkSpot, Office.SlotCount(state) * Office.ClerkSpotValues);
+            int slot = Office.Slot(house) * Office.ClerkSpotValues;
             Vector3 position = clerkRoot.transform.localPosition;
             Quaternion turn = clerkRoot.transform.localRotation;
             state.clerkSpot[slot] = position.x;
@@ -639,7 +639,7 @@ namespace EconomyOverhaul
             string refusal = Office.ConvertRefusal(house);
             signText.text = "TRADE OFFICE\n\n"
                 + (refusal == null || refusal == "Not enough gold" ? Rules.OfficePrice(boat.price).ToString() + " gold" :
-                   refusal.StartsWith("Needs ", System.StringComparison.Ordinal) && refusal.Contains("reputation") ? "needs " + BookUI.RegionName(region) + " rep. " + 6 :
+                   refusal.StartsWith("Needs ", System.StringComparison.Ordinal) && refusal.Contains("reputation") ? "needs " + BookUI.RegionName(region) + " rep. " + Rules.OfficeLevel :
                    refusal.ToLowerInvariant());
             if (signLabel) signLabel.text = "Convert";
         }

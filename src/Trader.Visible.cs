@@ -446,7 +446,7 @@ namespace EconomyOverhaul
         {
             long clock = FrameParts.Now;
             TraderHulls.Poll();
-            FrameParts.Add(17, clock);   // 17: the hull poll
+            FrameParts.Add(FrameParts.Templates, clock);   // 17: the hull poll
             // TrafficDt is read and zeroed, so each frame steps exactly the time that built up
             // since the last one.
             double step = TrafficDt;
@@ -454,12 +454,12 @@ namespace EconomyOverhaul
             if (!Settings.VisibleTradersEnabled || Uninstall.Prepared)
             {
                 // Switched off, or the mod is being removed: nothing is left drawn.
-                if (shown.Count > 0 || TraderPool.HasPool || TraderContacts.npcOff.Count > 0 || TraderContacts.NpcBoatsHidden) { long off = FrameParts.Now; Off(); FrameParts.Add(5, off); }
+                if (shown.Count > 0 || TraderPool.HasPool || TraderContacts.npcOff.Count > 0 || TraderContacts.NpcBoatsHidden) { long off = FrameParts.Now; Off(); FrameParts.Add(FrameParts.Release, off); }
                 return;
             }
             if (!TraderHulls.Captured) return;   // no trader is drawn until the mesh sets are catalogued
             // The copies are built one step a frame, never while the game loads.
-            clock = FrameParts.Now; if (!TraderPool.PoolDone && !GameState.currentlyLoading) { TraderPool.BuildStep(); FrameParts.Add(0, clock); } else if (!TraderPool.LooksReady && !GameState.currentlyLoading) { TraderPool.LookStep(); FrameParts.Add(1, clock); }
+            clock = FrameParts.Now; if (!TraderPool.PoolDone && !GameState.currentlyLoading) { TraderPool.BuildStep(); FrameParts.Add(FrameParts.Build, clock); } else if (!TraderPool.LooksReady && !GameState.currentlyLoading) { TraderPool.LookStep(); FrameParts.Add(FrameParts.Looks, clock); }
             if (!World.Ready || World.Loading || Startup.BlocksGameplay || GameState.currentlyLoading || !Refs.observerMirror || !FloatingOriginManager.instance || !LaneMap.Loaded)
             { if (shown.Count > 0) ReleaseAll(); AskEarly(); return; }   // nothing new begins while anything above is not settled
             if (!scrambled.HasValue)
@@ -498,11 +498,11 @@ namespace EconomyOverhaul
                 }
             }
             // The office fleet's copies are built once the pool is ready and nothing waits to be put up.
-            if (TraderPool.PoolDone && TraderPool.LooksReady && toBegin.Count == 0) { clock = FrameParts.Now; if (FleetCopies.FleetStep()) FrameParts.Add(0, clock); }
+            if (TraderPool.PoolDone && TraderPool.LooksReady && toBegin.Count == 0) { clock = FrameParts.Now; if (FleetCopies.FleetStep()) FrameParts.Add(FrameParts.Build, clock); }
 
             // When every trader is hidden no scan or put-up runs, but the traders already drawn
             // are still stepped.
-            clock = FrameParts.Now; bool hideAll = TraderContacts.NpcBoats(true); FrameParts.Add(2, clock);
+            clock = FrameParts.Now; bool hideAll = TraderContacts.NpcBoats(true); FrameParts.Add(FrameParts.Npc, clock);
 
             watch.Restart();
             try
@@ -511,14 +511,14 @@ namespace EconomyOverhaul
                 clock = FrameParts.Now;
                 // The traders wanted are scanned twice a second.
                 bool scanned = false;
-                if (!hideAll && Clock.Real >= nextScan) { nextScan = Clock.Real + 0.5f; Scan(); scanned = true; FrameParts.Add(3, clock); }
+                if (!hideAll && Clock.Real >= nextScan) { nextScan = Clock.Real + 0.5f; Scan(); scanned = true; FrameParts.Add(FrameParts.Scan, clock); }
                 // At most one trader is put up a frame, and none on a frame that scanned.
                 clock = FrameParts.Now;
                 // Entries already drawn are skipped. At most one Begin runs, and the entry is
                 // dropped from the queue even if Begin draws nothing; the next scan queues it
                 // again.
-                while (!scanned && !hideAll && toBegin.Count > 0) { var w = toBegin[0]; toBegin.RemoveAt(0); if (shown.ContainsKey(w.id)) continue; Begin(w); FrameParts.Add(7, clock); break; }
-                clock = FrameParts.Now; TraderPool.EnableQueued(); FrameParts.Add(8, clock);
+                while (!scanned && !hideAll && toBegin.Count > 0) { var w = toBegin[0]; toBegin.RemoveAt(0); if (shown.ContainsKey(w.id)) continue; Begin(w); FrameParts.Add(FrameParts.Begin, clock); break; }
+                clock = FrameParts.Now; TraderPool.EnableQueued(); FrameParts.Add(FrameParts.Cloth, clock);
                 float fdt = Time.deltaTime;
                 // Step and Release can remove entries from shown while they run, so the loop walks
                 // a copy.
@@ -602,7 +602,7 @@ namespace EconomyOverhaul
             if (extra != null)
                 foreach (BoatState b in extra)
                     Consider(b);
-            FrameParts.Add(4, clock);   // 4: the walk over the whole fleet
+            FrameParts.Add(FrameParts.ScanPlaces, clock);   // 4: the walk over the whole fleet
             // Per pool set, the rules pick which of the wanted are drawn.
             var keep = new HashSet<int>();
             // Each mesh set has its own cap from Rules.TraderPool, so the pick is made per set.
@@ -618,7 +618,7 @@ namespace EconomyOverhaul
             // A copy is taken because Release removes from shown.
             foreach (Visual v in shown.Values.Where(x => !keep.Contains(x.Boat.id)).ToList())
                 Release(v);
-            FrameParts.Add(5, clock);   // 5: release
+            FrameParts.Add(FrameParts.Release, clock);   // 5: release
 
             // The new ones are put up nearest first.
             toBegin.Clear();
@@ -634,7 +634,7 @@ namespace EconomyOverhaul
                 if (v.Copy.Lit != lit) TraderPool.SetLit(v.Copy, lit);
                 SetDeck(v);
             }
-            FrameParts.Add(6, clock);   // 6: deck and lights of the traders already drawn
+            FrameParts.Add(FrameParts.LitCargo, clock);   // 6: deck and lights of the traders already drawn
         }
 
         // What the copy's deck shows: the cargo it carries, or the one it sailed in on while it lies in port.
@@ -832,11 +832,11 @@ namespace EconomyOverhaul
             BoatState b = v.Boat;
             long clock = FrameParts.Now;
             // One put-up step a frame, so the copy is shown piece by piece.
-            if (v.ShowStep < TraderPool.ShowSteps(v.Copy) && TraderPool.MayStep(v.Copy, v.ShowStep)) { var clk = Stopwatch.StartNew(); TraderPool.ShowStep(v.Copy, v.ShowStep); double ms = clk.Elapsed.TotalMilliseconds; int kind = TraderPool.StepKind(v.Copy, v.ShowStep); ShowStepMs[kind] = Math.Max(ShowStepMs[kind], ms); LastShowMs = ms; if (ms > MaxShowMs) MaxShowMs = ms; if (kind == 1 && ClothMs.Count < 60) ClothMs.Add("hull " + v.Hull + " trader " + b.id + " cloth " + v.ShowStep + " of " + v.Copy.Cloths.Length + ": " + ms.ToString("F2") + " ms"); v.ShowStep++; ShowStepsRun++; FrameParts.Add(9, clock); }   // 9: the put-up steps
+            if (v.ShowStep < TraderPool.ShowSteps(v.Copy) && TraderPool.MayStep(v.Copy, v.ShowStep)) { var clk = Stopwatch.StartNew(); TraderPool.ShowStep(v.Copy, v.ShowStep); double ms = clk.Elapsed.TotalMilliseconds; int kind = TraderPool.StepKind(v.Copy, v.ShowStep); ShowStepMs[kind] = Math.Max(ShowStepMs[kind], ms); LastShowMs = ms; if (ms > MaxShowMs) MaxShowMs = ms; if (kind == 1 && ClothMs.Count < 60) ClothMs.Add("hull " + v.Hull + " trader " + b.id + " cloth " + v.ShowStep + " of " + v.Copy.Cloths.Length + ": " + ms.ToString("F2") + " ms"); v.ShowStep++; ShowStepsRun++; FrameParts.Add(FrameParts.Show, clock); }   // 9: the put-up steps
             clock = FrameParts.Now;
             // Each trader reads its wind every 2 s.
             if (Clock.Now >= v.NextWind) { v.NextWind = Clock.Now + 2f; v.Wind = TraderSailing.Strength(v.Pos); }
-            FrameParts.Add(10, clock);   // 10: the wind read
+            FrameParts.Add(FrameParts.Wind, clock);   // 10: the wind read
             clock = FrameParts.Now;
             // The economy moved the trader on: arrived, or on another trip.
             if (v.Phase == Phase.Sail && b.destination < 0) Arrived(v);
@@ -879,7 +879,7 @@ namespace EconomyOverhaul
                     v.NextCheck = 0f;
                 }
             }
-            FrameParts.Add(11, clock);   // 11: the trip changes
+            FrameParts.Add(FrameParts.Trips, clock);   // 11: the trip changes
 
             clock = FrameParts.Now;
             if (v.Phase == Phase.Wait && b.destination < 0 && Clock.Now >= v.NextCheck)
@@ -931,7 +931,7 @@ namespace EconomyOverhaul
                 }
             }
 
-            FrameParts.Add(12, clock);   // 12: the phase walk
+            FrameParts.Add(FrameParts.Berths, clock);   // 12: the phase walk
             clock = FrameParts.Now;
             // Its speed right now: its pace, trimmed by the wind over it.
             v.Speed = (float)Rules.TraderSpeed(b.speed, v.Wind, Vector2.Dot(DirOf(v.Yaw), WindBlows()));
@@ -954,14 +954,14 @@ namespace EconomyOverhaul
 
                 else v.Speed *= (float)(Rules.TurnSlow(v.AimOff) * ((v.KeepHeading || v.Sternway) ? 0.5 : 1));
             }
-            if (Clock.Now >= v.NextShips) { TraderContacts.SaleShips(v); FrameParts.Add(13, clock); clock = FrameParts.Now; }
-            if (Clock.Now >= v.NextContact) { TraderContacts.Contacts(v, v.Phase == Phase.Sail || v.Phase == Phase.LegOut || v.Phase == Phase.LegIn); FrameParts.Add(14, clock); clock = FrameParts.Now; }
+            if (Clock.Now >= v.NextShips) { TraderContacts.SaleShips(v); FrameParts.Add(FrameParts.SaleShips, clock); clock = FrameParts.Now; }
+            if (Clock.Now >= v.NextContact) { TraderContacts.Contacts(v, v.Phase == Phase.Sail || v.Phase == Phase.LegOut || v.Phase == Phase.LegIn); FrameParts.Add(FrameParts.Contacts, clock); clock = FrameParts.Now; }
 
             TraderSailing.Pose(v, dt, fdt, false);
-            FrameParts.Add(15, clock);   // 15: the pose
+            FrameParts.Add(FrameParts.Pose, clock);   // 15: the pose
             clock = FrameParts.Now;
             TraderSailing.Sails(v, dt, fdt);
-            FrameParts.Add(16, clock);   // 16: the sails
+            FrameParts.Add(FrameParts.Sails, clock);   // 16: the sails
         }
 
         private static void Arrived(Visual v)
