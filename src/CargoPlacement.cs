@@ -281,12 +281,12 @@ namespace EconomyOverhaul
         private static bool StableCargo(Collider collider)
         {
             if (!Cargo(collider)) return false;
-            ShipItem ship = collider.GetComponentInParent<ShipItem>();
-            ItemRigidbody item = ship ? ship.GetItemRigidbody()
+            ShipItem shipItem = collider.GetComponentInParent<ShipItem>();
+            ItemRigidbody itemBody = shipItem ? shipItem.GetItemRigidbody()
                 : collider.GetComponentInParent<ItemRigidbody>();
-            if (!ship && item) ship = item.GetShipItem();
-            if (ship && (ship.held || ship.GetCurrentInventorySlot() >= 100)) return false;
-            Rigidbody body = item ? item.GetBody() : collider.attachedRigidbody;
+            if (!shipItem && itemBody) shipItem = itemBody.GetShipItem();
+            if (shipItem && (shipItem.held || shipItem.GetCurrentInventorySlot() >= 100)) return false;
+            Rigidbody body = itemBody ? itemBody.GetBody() : collider.attachedRigidbody;
             // A kinematic body, or cargo with no body, counts as at rest.
             if (body && !body.isKinematic)
                 return body.velocity.sqrMagnitude < .04f && body.angularVelocity.sqrMagnitude < .04f;
@@ -381,7 +381,7 @@ namespace EconomyOverhaul
         // from the market's origin.
         internal static bool Reachable(IslandMarket market, WalkMap walk, Vector3 center)
         {
-            bool hdit = Physics.queriesHitBackfaces;
+            bool oldBackfaces = Physics.queriesHitBackfaces;
             // Backfaces must be hit for the test above. The previous setting is restored even when
             // a query throws.
             Physics.queriesHitBackfaces = true;
@@ -394,7 +394,7 @@ namespace EconomyOverhaul
                     hit.Value.normal.y < WalkMap.WalkNormal) return false;
                 return walk.Steps(hit.Value.point, market.transform.position, CargoPlacement.Frame(market));
             }
-            finally { Physics.queriesHitBackfaces = hdit; }
+            finally { Physics.queriesHitBackfaces = oldBackfaces; }
         }
 
         // The market's rotation, or, where the market is not upright, a
@@ -580,9 +580,9 @@ namespace EconomyOverhaul
                 int cx = Mathf.RoundToInt(at.x / Cell), cz = Mathf.RoundToInt(at.z / Cell);
                 for (int dx = -1; dx <= 1; dx++) for (int dz = -1; dz <= 1; dz++)
                 {
-                    if (!cells.TryGetValue(Key(cx + dx, cz + dz), out List<int> line)) continue;
+                    if (!cells.TryGetValue(Key(cx + dx, cz + dz), out List<int> samples)) continue;
                     // Both ends of the line are raised by the reached sample's headroom.
-                    foreach (int index in line) if (Reached[index] && Mathf.Abs(Points[index].y - at.y) <= MaxRise &&
+                    foreach (int index in samples) if (Reached[index] && Mathf.Abs(Points[index].y - at.y) <= MaxRise &&
                         Clear(floor + Vector3.up * Heights[index], World(index, origin, frame) + Vector3.up * Heights[index])) return true;
                 }
                 return false;
@@ -686,7 +686,7 @@ namespace EconomyOverhaul
             Quaternion frame = Frame(market);
             List<Good> leftover = new List<Good>(goods);
             found = 0;
-            bool tipped = true;
+            bool placedAny = true;
             Quaternion[] frames = new[] { frame, frame * Quaternion.Euler(0f, 90f, 0f), frame * Quaternion.Euler(0f, -90f, 0f) };
             Quaternion[] original = goods.Select(g => g.transform.rotation).ToArray();
             bool rough = Rules.RoughPort(market.GetPortIndex());
@@ -708,9 +708,9 @@ namespace EconomyOverhaul
             }
             // Each pass tries every turn for the pieces still left, and goes on
             // while some turn placed at least one.
-            while (leftover.Count > 0 && tipped)
+            while (leftover.Count > 0 && placedAny)
             {
-                tipped = false;
+                placedAny = false;
                 foreach (Quaternion axis in frames)
                 {
                     if (leftover.Count == 0) break;
@@ -718,7 +718,7 @@ namespace EconomyOverhaul
                     int fits = Plan(market, leftover, axis, rough, true);
                     // Plan always fills a prefix of the list, so the pieces it placed are the
                     // first fits.
-                    if (fits > 0) { found += fits; leftover.RemoveRange(0, fits); tipped = true; }
+                    if (fits > 0) { found += fits; leftover.RemoveRange(0, fits); placedAny = true; }
                 }
             }
             // Only the tail is still leftover, because pieces were removed only from the front.

@@ -587,7 +587,7 @@ namespace EconomyOverhaul
                 bool ocean = Mission.UseOceanMapFor(origin, dest);
 
                 // One offer per worthwhile good in stock.
-                int offers = 0;
+                int offerCount = 0;
                 for (int good = 1; good < market.currentSupply.Length; good++)
                 {
                     MissionCategory category = Rules.Category(good);
@@ -598,20 +598,20 @@ namespace EconomyOverhaul
                     if (count <= 0) continue;
                     ShipItem item = PrefabsDirectory.instance.GetGood(good);
                     if (!item) continue;
-                    Good good2 = item.GetComponent<Good>();
+                    Good goodData = item.GetComponent<Good>();
                     // Skips goods the player already carries on this route.
-                    if (!good2 || good2.requiredRepLevel > level || Already(origin, dest, item.gameObject)) continue;
+                    if (!goodData || goodData.requiredRepLevel > level || Already(origin, dest, item.gameObject)) continue;
                     float profit = report.sell[good] - market.GetGoodPrice(good);
                     if (!Rules.MissionWorthwhile(profit * count, distance)) continue;
                     Mission mission = new Mission(origin, dest, item.gameObject, count, Rules.MissionTotal(profit, count, distance, ocean, category),
-                        1, 0, origin.GetDueDay(dest, good2));
+                        1, 0, origin.GetDueDay(dest, goodData));
                     list.Add(mission);
                     bases[mission] = new Tuple<float, bool, MissionCategory>(profit, ocean, category);
-                    offers++;
+                    offerCount++;
                 }
                 ShipItem parcel = PrefabsDirectory.instance.GetGood(51);
                 if (parcel && !Already(origin, dest, parcel.gameObject))
-                    list.Add((Mission)Fields.Call(office, "GenerateMailMission", new object[] { parcel.GetComponent<Good>(), dest, distance, offers }));
+                    list.Add((Mission)Fields.Call(office, "GenerateMailMission", new object[] { parcel.GetComponent<Good>(), dest, distance, offerCount }));
             }
             // Best pay per distance first, before pruning and the pay cut.
             list.Sort((a, b) => b.pricePerKm.CompareTo(a.pricePerKm));

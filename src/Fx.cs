@@ -211,26 +211,26 @@ internal static class Fx
     /// A sale's pressure. When the unit sold carried the pressure of its purchase, that is taken
     /// back first, so a unit bought and sold again moves the rates only by the sale.
     /// </summary>
-    internal static void RecordSale(int currency, double coins, TradeSource source, bool changedPressure, int changedCrop, double priorFill)
+    internal static void RecordSale(int currency, double coins, TradeSource source, bool changedPressure, int purchaseCurrency, double purchasePressure)
     {
         FxState s = State;
         double[] book = Source(s, source);
-        if (changedPressure && changedCrop >= 0 && changedCrop < book.Length) book[changedCrop] -= priorFill;
+        if (changedPressure && purchaseCurrency >= 0 && purchaseCurrency < book.Length) book[purchaseCurrency] -= purchasePressure;
         Record(currency, coins, false, source);
     }
 
     /// <summary>
-    /// Takes the purchase pressure a cargo record carries off the record: crop is its currency and
-    /// priorFill its amount. False when the item carries none.
+    /// Takes the purchase pressure a cargo record carries off the record: currency is its currency
+    /// and pressure its amount. False when the item carries none.
     /// </summary>
-    internal static bool PurchasePressure(ShipItem item, out int crop, out double priorFill)
+    internal static bool PurchasePressure(ShipItem item, out int currency, out double pressure)
     {
-        crop = -1;
-        priorFill = 0;
+        currency = -1;
+        pressure = 0;
         CargoState record = CargoRecords.Of(item);
         if (record == null || !(record.fxPressure > 0)) return false;
-        crop = record.fxCurrency;
-        priorFill = record.fxPressure;
+        currency = record.fxCurrency;
+        pressure = record.fxPressure;
         record.fxPressure = 0;
         return true;
     }

@@ -35,8 +35,8 @@ namespace EconomyOverhaul
             // Wages first
             if (Owed)
             {
-                string paywages = Office.PayWages(house);
-                if (paywages != null) Notice.Show(paywages);
+                string refusal = Office.PayWages(house);
+                if (refusal != null) Notice.Show(refusal);
             }
             else if (tab == CrewTab)
             { if (crewSelected < candidates.Count) OfficeCrew.Hire(house, candidates[crewSelected]); }
@@ -61,7 +61,7 @@ namespace EconomyOverhaul
             if (!Office.Live(house)) return;
             var yard = OfficeSites.Site(house);
             string place = yard && yard.Port ? yard.Port.GetPortName() : LoanEntry.Pledges.Name(house);
-            int gold = Office.Coin(house);
+            int coin = Office.Coin(house);
             title.text = "Trade office · " + place;
 
             // Falls back when the tab's upgrade is no longer there or working.
@@ -102,8 +102,8 @@ namespace EconomyOverhaul
                 for (int i = 0; i < rows.Length; i++) { rows[i].text = ""; rowBoxes[i].enabled = false; }
                 infoTitle.text = "The clerk's wages";
                 SetInfo("You don't have enough gold in the treasury to pay the clerk. You cannot use the trade office until you have paid off their salary.",
-                    "Owed: " + wages.ToString("N0") + " " + PlayerGold.GetCurrencyName(gold) +
-                    "\nTreasury: " + Office.Treasury(Office.Region(house), gold).ToString("N0") +
+                    "Owed: " + wages.ToString("N0") + " " + PlayerGold.GetCurrencyName(coin) +
+                    "\nTreasury: " + Office.Treasury(Office.Region(house), coin).ToString("N0") +
                     "\nHe quits in " + Days(Math.Max(1, 30 - Office.OwedDays(house))), "");
                 confirmText.text = "Pay wages";
                 confirm.lookText = "Pay wages";
@@ -151,7 +151,7 @@ namespace EconomyOverhaul
             string refusal = bought ? null : Office.UpgradeRefusal(house, chosen.Bit);
             // The clerk's text is a format string, taking the salary and the currency name.
             string effect = chosen.Bit == OfficeUpgrade.Clerk
-                ? string.Format(chosen.Text, Office.Salary(house).ToString("N0"), PlayerGold.GetCurrencyName(gold))
+                ? string.Format(chosen.Text, Office.Salary(house).ToString("N0"), PlayerGold.GetCurrencyName(coin))
                 : chosen.Text;
             string price = bought ? "" : "Price: " + chosen.Price.ToString("N0") + " gold\nYou have "
                 + PlayerGold.currency[MarketEntry.FxRules.GoldCurrency].ToString("N0") + " gold";
@@ -204,21 +204,21 @@ namespace EconomyOverhaul
             float height = 0f;
             float priceH = Lines(price) * LineHeight(infoPrice);
             // The shrink steps, from full size down to 60%.
-            float[] candidates = { 1f, 0.92f, 0.85f, 0.78f, 0.72f, 0.66f, 0.6f };
+            float[] steps = { 1f, 0.92f, 0.85f, 0.78f, 0.72f, 0.66f, 0.6f };
             string[] fittedLines = (text ?? "").Split('\n');
             // With wholeRows, the next step down is taken if it keeps those first lines unbroken
-            int fittedIndex = candidates.Length - 1;
+            int fittedIndex = steps.Length - 1;
             // Takes the first step that fits. If none fits, the smallest step is used.
-            for (int i = 0; i < candidates.Length; i++)
-                if (Apply(candidates[i])) { fittedIndex = i; break; }
+            for (int i = 0; i < steps.Length; i++)
+                if (Apply(steps[i])) { fittedIndex = i; break; }
             int chosenIndex = fittedIndex;
             // Only the fitted step and the one after it are tried.
             if (wholeRows > 0)
-                for (int i = fittedIndex; i <= Math.Min(fittedIndex + 1, candidates.Length - 1); i++)
-                    if (Apply(candidates[i]) && fittedLines.Take(wholeRows).All(l => BookUI.MeasureLine(infoText, l) <= InfoWidth))
+                for (int i = fittedIndex; i <= Math.Min(fittedIndex + 1, steps.Length - 1); i++)
+                    if (Apply(steps[i]) && fittedLines.Take(wholeRows).All(l => BookUI.MeasureLine(infoText, l) <= InfoWidth))
                     { chosenIndex = i; break; }
             // Applied again because the trial loops leave the last scale they tried.
-            Apply(candidates[chosenIndex]);
+            Apply(steps[chosenIndex]);
             infoText.text = wrapped;
             infoPrice.text = price ?? "";
             InfoLines = Lines(wrapped);
@@ -289,11 +289,11 @@ namespace EconomyOverhaul
             else foreach (var c in candidates) c.Hired = c.Hired || IsHired(c.Slot);
             for (int i = 0; i < rows.Length; i++)
             {
-                bool listed = i < candidates.Count;
-                rows[i].text = listed ? (i == crewSelected ? "> " : "") + candidates[i].Name + ", "
+                bool inList = i < candidates.Count;
+                rows[i].text = inList ? (i == crewSelected ? "> " : "") + candidates[i].Name + ", "
                     + OfficeCrew.RoleNames[candidates[i].Role] + (candidates[i].Hired ? "  (hired)" : "") : "";
-                rowBoxes[i].enabled = listed;
-                if (listed) FitBox(rows[i], rowBoxes[i]);
+                rowBoxes[i].enabled = inList;
+                if (inList) FitBox(rows[i], rowBoxes[i]);
             }
             var chosen = crewSelected < candidates.Count ? candidates[crewSelected] : null;
             infoTitle.text = chosen != null ? chosen.Name : "No candidates";
@@ -317,11 +317,11 @@ namespace EconomyOverhaul
             if (shipSelected >= fleet.Count) shipSelected = 0;
             for (int i = 0; i < rows.Length; i++)
             {
-                bool listed = i < fleet.Count;
-                rows[i].text = listed ? (i == shipSelected ? "> " : "") + state.fleetName[fleet[i]]
+                bool inList = i < fleet.Count;
+                rows[i].text = inList ? (i == shipSelected ? "> " : "") + state.fleetName[fleet[i]]
                     + ", " + LoanEntry.Pledges.Name(state.fleetHull[fleet[i]]) : "";
-                rowBoxes[i].enabled = listed;
-                if (listed) FitBox(rows[i], rowBoxes[i]);
+                rowBoxes[i].enabled = inList;
+                if (inList) FitBox(rows[i], rowBoxes[i]);
             }
             if (fleet.Count == 0)
             {

@@ -61,12 +61,12 @@ namespace EconomyOverhaul
                     // at the water factor and 81 actually paid, Water is 10 and Cargo is 9. With
                     // cargoKept at 1, printed is the actual quote, so Cargo is 0 and the whole gap
                     // is Water.
-                    int damage = Fx.Quote(u.Raw, batch.Market, wallet, false, 1.0, false).Total;
+                    int undamaged = Fx.Quote(u.Raw, batch.Market, wallet, false, 1.0, false).Total;
                     int printed = cargoKept < 1f
                         ? Fx.Quote(u.Raw, batch.Market, wallet, false, water, false).Total
                         : u.Quote.Total;
-                    unit.Price = damage;
-                    unit.Water = damage - printed;
+                    unit.Price = undamaged;
+                    unit.Water = undamaged - printed;
                     unit.Cargo = printed - u.Quote.Total;
                     CargoState loan = LoanEntry.Loans.Find(cargo);
                     if (loan != null)
@@ -501,19 +501,19 @@ namespace EconomyOverhaul
                 line++;
                 // The bought and paid detail of the open good, a rule, then its profit
                 // as a line of its own.
-                if (item == open) foreach (ReceiptLine rule in detail)
+                if (item == open) foreach (ReceiptLine entry in detail)
                 {
                     // Port is one above the Port.ports index; 0 means no port.
-                    string label = rule.Kind == ReceiptLineKind.Rule ? "" : rule.Port > 0 ? rule.Label + " <size=40>(" + PortName(rule.Port - 1) + ")</size>" : rule.Label;
+                    string label = entry.Kind == ReceiptLineKind.Rule ? "" : entry.Port > 0 ? entry.Label + " <size=40>(" + PortName(entry.Port - 1) + ")</size>" : entry.Label;
                     goods.Append(label == "" ? "" : Ink(label)).Append('\n');
                     // Empty cells keep every column on the same line count.
                     amounts.Append('\n');
-                    unit.Append(rule.Each > 0 ? Ink(rule.Each.ToString("0.0")) : "").Append('\n');
-                    total.Append(rule.Kind == ReceiptLineKind.Rule ? Ink(Rule)
-                        : rule.Kind == ReceiptLineKind.Profit ? (rule.Value >= 0 ? Green : Red) + Signed(rule.Value) + End
-                        : rule.Kind == ReceiptLineKind.Shortfall ? Red + Signed(rule.Value) + End
-                        : Ink(Signed(rule.Value))).Append('\n');
-                    coin.Append(rule.Kind == ReceiptLineKind.Rule ? "" : Ink(PlayerGold.GetCurrencyName(rule.Currency))).Append('\n');
+                    unit.Append(entry.Each > 0 ? Ink(entry.Each.ToString("0.0")) : "").Append('\n');
+                    total.Append(entry.Kind == ReceiptLineKind.Rule ? Ink(Rule)
+                        : entry.Kind == ReceiptLineKind.Profit ? (entry.Value >= 0 ? Green : Red) + Signed(entry.Value) + End
+                        : entry.Kind == ReceiptLineKind.Shortfall ? Red + Signed(entry.Value) + End
+                        : Ink(Signed(entry.Value))).Append('\n');
+                    coin.Append(entry.Kind == ReceiptLineKind.Rule ? "" : Ink(PlayerGold.GetCurrencyName(entry.Currency))).Append('\n');
                     line++;
                 }
             }

@@ -24,9 +24,9 @@ namespace EconomyOverhaul
         // Is a player's ship holding that spot, where its hull still is.
         internal static bool PlaceHeld(VisibleTraders.Visual v, TraderHarbour h, UnityEngine.Vector2 at)
         {
-            var holder = AnchorWorld(h, at);
+            var spot = AnchorWorld(h, at);
             foreach (var hull in TraderContacts.PlayerHulls())
-                if (Rules.SlotHeld(holder.x, holder.y, hull, v.Size.x)) return true;
+                if (Rules.SlotHeld(spot.x, spot.y, hull, v.Size.x)) return true;
             return false;
         }
 

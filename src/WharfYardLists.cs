@@ -98,10 +98,10 @@ namespace EconomyOverhaul
                 }
                 foreach (string line in File.ReadAllLines(path))
                 {
-                    if (Rules.ReadYardLine(line, out int region, out string name, out int[] lists, out int[] colours))
+                    if (Rules.ReadYardLine(line, out int region, out string name, out int[] sails, out int[] colours))
                     {
                         // A later line for the same region replaces an earlier one.
-                        kept[region] = new Kept { Name = name, Sails = lists, Colours = colours };
+                        kept[region] = new Kept { Name = name, Sails = sails, Colours = colours };
                     }
                     else if (line.Trim().Length > 0)
                     {
@@ -139,11 +139,11 @@ namespace EconomyOverhaul
         {
             string id = yard.name;
             int region = yard.region;
-            GameObject[] made = yard.sailPrefabs;
+            GameObject[] yardSails = yard.sailPrefabs;
             int[] cols = yard.availableSailColors;
             string skip = Rules.YardSkip(
                 id,
-                (made == null ? 0 : made.Length),
+                (yardSails == null ? 0 : yardSails.Length),
                 (cols == null ? 0 : cols.Length));
             // This mod's own yards are skipped silently, before any logging.
             if (skip == "this mod's own wharf yard")
@@ -172,25 +172,25 @@ namespace EconomyOverhaul
                 Tell("early " + id, detail + " skipped: the game's sail list not ready.");
                 return;
             }
-            int[] lists, colours;
-            bool own = Current(region, out lists, out colours);
+            int[] sails, colours;
+            bool listed = Current(region, out sails, out colours);
             // A matching list gets no version bump and no write, so no wharf is rebuilt.
-            if (own && Rules.SameSails(made, directory, lists, same) && Rules.SameNumbers(cols, colours))
+            if (listed && Rules.SameSails(yardSails, directory, sails, same) && Rules.SameNumbers(cols, colours))
             {
                 Tell("same " + region, detail + ": its sails and colours match the wharf's list (" + From(region) + ").");
                 return;
             }
             // One sail that is not the directory's own entry at its prefabIndex abandons the whole
             // copy. The region's list is then left unchanged.
-            int[] written = new int[made.Length];
-            for (int i = 0; i < made.Length; i++)
+            int[] written = new int[yardSails.Length];
+            for (int i = 0; i < yardSails.Length; i++)
             {
-                GameObject made2 = made[i];
-                Sail sail = made2 ? made2.GetComponent<Sail>() : null;
+                GameObject sailPrefab = yardSails[i];
+                Sail sail = sailPrefab ? sailPrefab.GetComponent<Sail>() : null;
                 int prefab = sail ? sail.prefabIndex : -1;
-                if (prefab < 0 || prefab >= directory.Length || directory[prefab] != made2)
+                if (prefab < 0 || prefab >= directory.Length || directory[prefab] != sailPrefab)
                 {
-                    Tell("own " + id, detail + " skipped: its sail " + i + " (" + (made2 ? made2.name : "none") + ") is not the game's own; its lists not copied.");
+                    Tell("own " + id, detail + " skipped: its sail " + i + " (" + (sailPrefab ? sailPrefab.name : "none") + ") is not the game's own; its lists not copied.");
                     return;
                 }
                 written[i] = prefab;
@@ -201,7 +201,7 @@ namespace EconomyOverhaul
             // Every wharf yard of this region now reads as stale and gets renewed.
             versions[region] = Version(region) + 1;
             Plugin.Log.LogInfo("Trade office: region " + region + "'s wharf yard list copied from " + id + ": "
-                + Rules.YardChange(own ? lists : null, written, own ? colours : null, copied) + ".");
+                + Rules.YardChange(listed ? sails : null, written, listed ? colours : null, copied) + ".");
             // Written after kept is updated, so a failed write still leaves the copy in use for
             // the session.
             Write();

@@ -48,15 +48,15 @@ namespace EconomyOverhaul
             // Registration runs at most once, because Registered is true once Template is set. A
             // missing directory or directory array leaves pallets off without logging anything.
             if (Registered || !directory || directory.directory == null) return;
-            var directory0 = directory.directory;
+            var prefabs = directory.directory;
             // A non-null entry at PalletIndex means that slot is already taken, so the pallet is
             // not registered and that entry is never overwritten.
-            if (directory0.Length > PalletIndex && directory0[PalletIndex] != null)
+            if (prefabs.Length > PalletIndex && prefabs[PalletIndex] != null)
             {
                 Plugin.Log?.LogError("Prefab slot " + PalletIndex.ToString() + " is used by another mod; wood pallets are disabled.");
                 return;
             }
-            if (directory0.Length <= LumberIndex || directory0[LumberIndex] == null)
+            if (prefabs.Length <= LumberIndex || prefabs[LumberIndex] == null)
             {
                 Plugin.Log?.LogError("Lumber prefab missing; wood pallets are disabled.");
                 return;
@@ -66,18 +66,18 @@ namespace EconomyOverhaul
                 var host = new GameObject("EconomyOverhaul pallet template");
                 host.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(host);
-                var parentMat = directory0[LumberIndex].GetComponent<MeshRenderer>().sharedMaterial;
-                var palletMat = new Material(parentMat) { name = parentMat.name + " (pallet)" };
+                var lumberMat = prefabs[LumberIndex].GetComponent<MeshRenderer>().sharedMaterial;
+                var palletMat = new Material(lumberMat) { name = lumberMat.name + " (pallet)" };
                 if (palletMat.HasProperty("_Color"))
                 {
-                    var c = parentMat.color;
+                    var c = lumberMat.color;
                     // Each colour channel is multiplied by 0.85 and alpha is kept; for example, a
                     // red of 0.8 becomes 0.68.
                     const float darken = 0.85f;
                     palletMat.color = new Color(c.r * darken, c.g * darken, c.b * darken, c.a);
                 }
                 var mesh = ObjMesh.Load("EconomyOverhaul.Data.wood_pallet.obj", "wood pallet");
-                var pallet = WoodPlanks.Template(directory0[LumberIndex], host.transform, PalletIndex.ToString() + " wood pallet",
+                var pallet = WoodPlanks.Template(prefabs[LumberIndex], host.transform, PalletIndex.ToString() + " wood pallet",
                     mesh, palletMat, PalletIndex, "wood pallet", 750, 80f, true);
                 // The pallet is not a good.
                 UnityEngine.Object.DestroyImmediate(pallet.GetComponent<Good>());
@@ -86,19 +86,19 @@ namespace EconomyOverhaul
                 var ropes = new GameObject(RopesName);
                 ropes.transform.SetParent(pallet.transform, false);
                 ropes.AddComponent<MeshFilter>();
-                ropes.AddComponent<MeshRenderer>().sharedMaterial = parentMat;
+                ropes.AddComponent<MeshRenderer>().sharedMaterial = lumberMat;
                 ropes.SetActive(false);
-                Wood = parentMat;
+                Wood = lumberMat;
                 // If the directory array is too short to reach PalletIndex, it is replaced by a
                 // copy grown to PalletIndex + 1 entries. The new array is written back to
                 // directory.directory so that the game sees the pallet entry.
-                if (directory0.Length <= PalletIndex)
+                if (prefabs.Length <= PalletIndex)
                 {
                     var grown = new GameObject[PalletIndex + 1];
-                    Array.Copy(directory0, grown, directory0.Length);
-                    directory.directory = directory0 = grown;
+                    Array.Copy(prefabs, grown, prefabs.Length);
+                    directory.directory = prefabs = grown;
                 }
-                directory0[PalletIndex] = pallet;
+                prefabs[PalletIndex] = pallet;
                 Template = pallet;
                 Plugin.Log?.LogInfo("Registered wood pallet (" + PalletIndex.ToString() + ").");
             }
@@ -392,12 +392,12 @@ namespace EconomyOverhaul
             // On a boat the rigidbody copy follows the walk collider.
             if (item.currentActualBoat && item.currentWalkCol) body.ForceRigidbodyToWalkCol();
             else body.transform.SetPositionAndRotation(pose.position, pose.rotation);
-            var body0 = body.GetBody();
-            if (!body0) return;
-            body0.position = body.transform.position;        // in case it has not been synced since it last moved
-            body0.rotation = body.transform.rotation;
+            var rb = body.GetBody();
+            if (!rb) return;
+            rb.position = body.transform.position;        // in case it has not been synced since it last moved
+            rb.rotation = body.transform.rotation;
             // A kinematic body is never given a velocity, so its velocities are left alone.
-            if (!body0.isKinematic) { body0.velocity = Vector3.zero; body0.angularVelocity = Vector3.zero; }
+            if (!rb.isKinematic) { rb.velocity = Vector3.zero; rb.angularVelocity = Vector3.zero; }
         }
 
         /// <summary>The pallet, slot and frame of the last ghost drawn.</summary>
@@ -501,24 +501,24 @@ namespace EconomyOverhaul
                     foreach (var side in new[] { (across, upright), (upright, -across), (-across, -upright), (-upright, across) })
                     {
                         var normal = side.Item1;
-                        var point = side.Item2;
+                        var tangent = side.Item2;
                         int at = vertices.Count;
-                        vertices.Add(from + (normal + point) * half);
-                        vertices.Add(from + (normal - point) * half);
-                        vertices.Add(to + (normal - point) * half);
-                        vertices.Add(to + (normal + point) * half);
+                        vertices.Add(from + (normal + tangent) * half);
+                        vertices.Add(from + (normal - tangent) * half);
+                        vertices.Add(to + (normal - tangent) * half);
+                        vertices.Add(to + (normal + tangent) * half);
                         for (int v = 0; v < 4; v++) normals.Add(normal);
                         indices.AddRange(new[] { at, at + 1, at + 2, at, at + 2, at + 3 });
                     }
                     // One cap quad at each end.
                     foreach (var end in new[] { (from, -along), (to, along) })
                     {
-                        var point0 = end.Item1;
+                        var centre = end.Item1;
                         var outward = end.Item2;
                         int at = vertices.Count;
                         foreach (var (sa, sb) in new[] { (1, 1), (1, -1), (-1, -1), (-1, 1) })
                         {
-                            vertices.Add(point0 + (across * sa + upright * sb) * half);
+                            vertices.Add(centre + (across * sa + upright * sb) * half);
                             normals.Add(outward);
                         }
                         // The cap at the start faces backwards, so its triangle winding is
