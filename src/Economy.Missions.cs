@@ -294,8 +294,8 @@ namespace EconomyOverhaul
             bool pristine = (modifiers & MissionModifier.Pristine) != 0, fragile = (modifiers & MissionModifier.Fragile) != 0;
             // The ruin penalties replace the reward and apply even when the base reputation is
             // zero or negative.
-            if (item && pristine && Ruined(item, true)) return -50;
-            if (item && fragile && Ruined(item, false)) return -100;
+            if (item && pristine && Ruined(item, true)) return Rules.PristineRuinedRep;
+            if (item && fragile && Ruined(item, false)) return Rules.FragileRuinedRep;
             // Non-positive reputation passes through unscaled.
             if (rep <= 0) return rep;
             float scale = Rules.CategoryReputation(category) *
@@ -629,7 +629,7 @@ namespace EconomyOverhaul
             }
             if (unworthy.Count > 0) list = list.Where(x => !unworthy.Contains(x)).ToList();
             bool[] keep = Rules.KeepOffersByPay(list.Select(x => x.pricePerKm).ToArray(),
-                list.Select(Postal).ToArray(), 30);
+                list.Select(Postal).ToArray(), Rules.MissionListCap);
             list = list.Where((x, i) => keep[i]).ToList();
             // Modifiers are rolled after pruning and before the currency conversion.
             ApplyModifiers(warehouse, list, level);

@@ -481,7 +481,7 @@ namespace EconomyOverhaul
             var normals = new List<Vector3>();
             var indices = new List<int>();
             // This is half the rope width, so each rope is a square tube 0.025 wide.
-            float half = 0.0125f;
+            float half = Rules.RopeHalf;
             foreach (var loop in Rules.RopeLoops(load))
             {
                 for (int j = 0; j < loop.Length; j++)
