@@ -633,11 +633,11 @@ namespace EconomyOverhaul
         [HarmonyAfter("com.modauthor.postalexpansion")]
         private static void Postfix(Mission __instance, ref int __result)
         {
-            bool open = Missions.Delivering && Missions.Delivering.GetAssignedMission() == __instance;
+            bool delivering = Missions.Delivering && Missions.Delivering.GetAssignedMission() == __instance;
             // Called even with nothing being delivered, with a null item, so every reputation read
             // goes through DeliveryReputation.
             __result = Missions.DeliveryReputation(__instance, __result,
-                open ? Missions.Delivering.GetComponent<ShipItem>() : null);
+                delivering ? Missions.Delivering.GetComponent<ShipItem>() : null);
         }
     }
     [HarmonyPatch(typeof(Mission), nameof(Mission.DeliverGood))]

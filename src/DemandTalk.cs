@@ -47,12 +47,12 @@ namespace EconomyOverhaul
 			button.name = "economic news button";
 			// Plate height is the collider height times its y scale, or 0.2 without a BoxCollider.
 			// Size 0.1 at scale 2 gives 0.2.
-			float w = src.GetComponent<BoxCollider>() ? src.GetComponent<BoxCollider>().size.y *
+			float height = src.GetComponent<BoxCollider>() ? src.GetComponent<BoxCollider>().size.y *
 				src.transform.localScale.y : 0.2f;
 			atDrink = src.transform.localPosition;
 			// Places the plate 1.3 heights below the drink button, along its local up. With a
 			// height of 0.2 that is 0.26.
-			belowDrink = atDrink - src.transform.localRotation * Vector3.up * w * 1.3f;
+			belowDrink = atDrink - src.transform.localRotation * Vector3.up * height * 1.3f;
 			button.transform.localPosition = atDrink;
 			GPButtonInterface body = button.GetComponentInChildren<GPButtonInterface>(true);
 			if (body)
@@ -131,8 +131,8 @@ namespace EconomyOverhaul
 		/// so its text keeps its size.</summary>
 		private void AdaptPlate()
 		{
-			Renderer shape = label ? label.GetComponent<Renderer>() : null;
-			if (!shape || !label.transform.IsChildOf(button.transform)) return;
+			Renderer labelRenderer = label ? label.GetComponent<Renderer>() : null;
+			if (!labelRenderer || !label.transform.IsChildOf(button.transform)) return;
 			Vector3 across = dude.speechUI.transform.right;
 			// Width of a bounds box along the speech UI's right direction.
 			float W(Bounds b) => Mathf.Abs(b.size.x * across.x) + Mathf.Abs(b.size.y * across.y) + Mathf.Abs(b.size.z * across.z);
@@ -143,14 +143,14 @@ namespace EconomyOverhaul
 				return a[0] >= a[1] && a[0] >= a[2] ? 0 : a[1] >= a[2] ? 1 : 2;
 			}
 			Renderer[] rs = button.GetComponentsInChildren<Renderer>(true)
-				.Where(r => r != shape && !r.GetComponent<TextMesh>()).ToArray();
+				.Where(r => r != labelRenderer && !r.GetComponent<TextMesh>()).ToArray();
 			if (rs.Length == 0) return;
 			Bounds span = rs[0].bounds;
 			foreach (Renderer r in rs) span.Encapsulate(r.bounds);
 			const float Margin = 1.15f;
 			// Label width with a 15% margin over plate width, clamped to 1–4. A label of 0.5 on a
 			// plate of 0.4 gives about 1.44.
-			float f = Mathf.Clamp(W(shape.bounds) * Margin / Mathf.Max(0.001f, W(span)), 1f, 4f);
+			float f = Mathf.Clamp(W(labelRenderer.bounds) * Margin / Mathf.Max(0.001f, W(span)), 1f, 4f);
 			// Within 1% of fitting, the plate stays as it is.
 			if (f <= 1.01f) return;
 			button.transform.localScale = Stretch(plateScale, Axis(button.transform), f);

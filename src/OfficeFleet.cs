@@ -492,8 +492,8 @@ namespace EconomyOverhaul
             OfficeState s = World.State?.office;
             if (s == null || i < 0 || i >= Ships.Count) { return "No ship"; }
             if (Array.IndexOf(Allowed(s.fleetHull[i]), kind) < 0) { return "This hull can't take that route"; }
-            string body = RowRefusal(kind, Office.Region(s.fleetHouse[i]));
-            if (body != null) { return body; }
+            string refusal = RowRefusal(kind, Office.Region(s.fleetHouse[i]));
+            if (refusal != null) { return refusal; }
             // A ChronosRep of 0 means the route needs no reputation.
             int level = Table[kind].ChronosRep;
             if (level > 0 && MarketEntry.Reputations.Level(MarketEntry.Reputations.Chronos) < level)
@@ -669,12 +669,12 @@ namespace EconomyOverhaul
             OfficeState s = Office.State;
             int house = s.fleetHouse[i], region = Office.Region(house);
             int sale = Rules.CoinClamp(saleCurrency);
-            double s2;
-            double sales2 = sales.TryGetValue(b, out s2) ? s2 : 0d;
+            double total;
+            double tripSales = sales.TryGetValue(b, out total) ? total : 0d;
             sales.Remove(b);
             // The trip's profit in gold is its sales less its purchases. The cost is cleared here
             // so the next trip starts from zero.
-            double profit = sales2 - s.fleetCost[i];
+            double profit = tripSales - s.fleetCost[i];
             s.fleetCost[i] = 0;
             // The office's share, negative after a loss. A ship with no route gets a share of 0.
             double part = profit * Share(s.fleetKind[i], b.units);
@@ -700,7 +700,7 @@ namespace EconomyOverhaul
             s.fleetLife[i] = (int)Math.Max(-2147483648L, Math.Min(2147483647L, s.fleetLife[i] + (long)Math.Round(part)));
             if (!Fitted()) { Fit(); }
             // Signed coins for the trip log and the best-trip record.
-            int kept = part >= 0 ? owed : -owed;
+            int coins = part >= 0 ? owed : -owed;
             Sold goods;
             soldGoods.TryGetValue(b, out goods);
             soldGoods.Remove(b);
@@ -719,8 +719,8 @@ namespace EconomyOverhaul
             {
                 s.fleetLast[i] = (int)Math.Round(part);
                 s.fleetLastCoin[i] = sale;
-                s.fleetLastCoins[i] = kept;
-                LogTrip(i, b.destination, sale, kept, best, best >= 0 ? goods.Crates[best] : 0);
+                s.fleetLastCoins[i] = coins;
+                LogTrip(i, b.destination, sale, coins, best, best >= 0 ? goods.Crates[best] : 0);
                 int value = (int)Math.Max(-2147483648.0, Math.Min(2147483647.0, Math.Round(part)));
                 // fleetBestPort holds the port plus one, so 0 means no best trip yet and port 0
                 // can still be stored.
@@ -728,7 +728,7 @@ namespace EconomyOverhaul
                 {
                     s.fleetBestPort[i] = b.destination + 1;
                     s.fleetBestCoin[i] = sale;
-                    s.fleetBestCoins[i] = kept;
+                    s.fleetBestCoins[i] = coins;
                     s.fleetBestValue[i] = value;
                 }
             }

@@ -73,32 +73,32 @@ namespace EconomyOverhaul
             GameObject listParch = Fields.Get<GameObject>(log, "list");
             GameObject listUi = Fields.Get<GameObject>(log, "currentMissionsUI");
             GameObject detailsSrc = Fields.Get<GameObject>(log, "details");
-            GPButtonMissionListWorld tabs = Fields.Get<GPButtonMissionListWorld>(log, "localButton");
-            if (!listParch || !listUi || !detailsSrc || !tabs) return false;
-            tabOn = tabs.activeMat;
-            tabOff = tabs.inactiveMat;
+            GPButtonMissionListWorld localButton = Fields.Get<GPButtonMissionListWorld>(log, "localButton");
+            if (!listParch || !listUi || !detailsSrc || !localButton) return false;
+            tabOn = localButton.activeMat;
+            tabOff = localButton.inactiveMat;
 
             // ---- the parchment ------------------------------------------------------------
             GameObject paper = OfficeUiParts.Clone(listParch, transform, false);
             paper.name = "items list parchment";
             Transform ui = OfficeUiParts.Clone(listUi, transform, false).transform;
             ui.name = "items list";
-            Transform r1 = OfficeUiParts.Find(ui, "mission button (3)");
-            Transform r3 = OfficeUiParts.Find(ui, "mission button (4)");
-            if (!r1 || !r3) return false;
+            Transform slot3 = OfficeUiParts.Find(ui, "mission button (3)");
+            Transform slot4 = OfficeUiParts.Find(ui, "mission button (4)");
+            if (!slot3 || !slot4) return false;
             // One row step. growth is two of them because the sheet has slots 0 to 4 and Rows is
             // 7.
-            float dy = r1.localPosition.y - r3.localPosition.y;
+            float dy = slot3.localPosition.y - slot4.localPosition.y;
             float growth = dy * 2f;
             const float gap = 0.012f;
 
             // the rows past the sheet's own are copies of its last slot, one step further down each
             for (int i = 5; i < Rows; i++)
             {
-                Transform row = Instantiate(r3.gameObject, r3.parent).transform;
+                Transform row = Instantiate(slot4.gameObject, slot4.parent).transform;
                 row.name = "mission button (" + i + ")";
                 // The i = 5 slot goes one step below "mission button (4)", i = 6 two steps below.
-                row.localPosition = r3.localPosition - new Vector3(0f, dy * (i - 4), 0f);
+                row.localPosition = slot4.localPosition - new Vector3(0f, dy * (i - 4), 0f);
             }
 
             Material guide = null;
@@ -425,7 +425,7 @@ namespace EconomyOverhaul
                 if (bg) bg.sharedMaterial = filterRow && filterLook ? filterLook : rowLook ?? bg.sharedMaterial;
             }
             pageCount.text = ((picking ? optionPage : page) + 1) + " / " + pages;
-            int h = Office.Coin(house);
+            int coin = Office.Coin(house);
             // selected is an index into items, which can shrink on any refresh. An index past the
             // end, or the option list being open, hides the details sheet rather than showing a
             // stale entry.
@@ -439,10 +439,10 @@ namespace EconomyOverhaul
             priceLabel.text = "Price:";
             int worth = OfficeItems.Price(house, chosen);
             // A price of zero or less shows as "-".
-            price.text = worth > 0 ? worth.ToString("N0") + " " + PlayerGold.GetCurrencyName(h) : "-";
-            // h is the currency index from Office.Coin, the same one used for the price's currency
+            price.text = worth > 0 ? worth.ToString("N0") + " " + PlayerGold.GetCurrencyName(coin) : "-";
+            // coin is the currency index from Office.Coin, the same one used for the price's currency
             // name, so both lines name one currency.
-            have.text = "You have " + PlayerGold.currency[h].ToString("N0");
+            have.text = "You have " + PlayerGold.currency[coin].ToString("N0");
         }
 
         private void Buy()

@@ -275,16 +275,16 @@ namespace EconomyOverhaul
             details.SetParent(scrollBg.transform, false);
             details.localPosition = new Vector3(-0.167f, -0.005f, -0.182f);
             details.localScale = new Vector3(0.409766f, 0.270000f, 0.270002f);
-            var place = new Vector3(0.0068f, 0.0085f, 0.0085f);
+            var textScale = new Vector3(0.0068f, 0.0085f, 0.0085f);
             title = Text(nameParts, details, "title", 0f, 0.851f, 0.648f, null, null, null, 1.5f);
 
             // The tabs - the mission list's button, lit on the chosen one - each with its printed child taken off
-            Transform lists = mission ? mission.Find("current mission buttons/page buttons/mission button (local)") : null;
+            Transform listButton = mission ? mission.Find("current mission buttons/page buttons/mission button (local)") : null;
             // Read by reflection. Without these materials the plates keep their own, and
             // RouteChosen returns -1.
-            var heldList = MissionListUI.instance ? Fields.Get<GPButtonMissionListWorld>(MissionListUI.instance, "localButton") : null;
-            tabOnMat = heldList ? heldList.activeMat : null;
-            tabOffMat = heldList ? heldList.inactiveMat : null;
+            var localButton = MissionListUI.instance ? Fields.Get<GPButtonMissionListWorld>(MissionListUI.instance, "localButton") : null;
+            tabOnMat = localButton ? localButton.activeMat : null;
+            tabOffMat = localButton ? localButton.inactiveMat : null;
             for (int i = 0; i < tabs.Length; i++)
             {
                 // A copy for the closure, since every lambda would otherwise share the loop
@@ -298,7 +298,7 @@ namespace EconomyOverhaul
                     tab = t; routeOpen = false; Refresh();
                 };
                 // The x here is provisional, as Refresh moves each tab to fit its words.
-                tabs[i] = Text(buttonParts, details, "tab " + i, 0.676f - 0.27f * i, TabY, 0.648f, place * 1.6f,
+                tabs[i] = Text(buttonParts, details, "tab " + i, 0.676f - 0.27f * i, TabY, 0.648f, textScale * 1.6f,
                     TextAnchor.MiddleCenter, TextAlignment.Center, 0.32f);
                 tabBoxes[i] = tabs[i].gameObject.AddComponent<BoxCollider>();
                 var act = tabs[i].gameObject.AddComponent<LoanAction>();
@@ -306,9 +306,9 @@ namespace EconomyOverhaul
                 act.lookText = "";
                 // Without the list button there are no plates, and the label's own collider and
                 // action still work.
-                if (lists)
+                if (listButton)
                 {
-                    var clone = OfficeUiParts.Clone(lists.gameObject, details, true);
+                    var clone = OfficeUiParts.Clone(listButton.gameObject, details, true);
                     clone.name = "tab plate " + i;
                     var ui = clone.transform.Find("text");
                     if (ui) UnityEngine.Object.DestroyImmediate(ui.gameObject);
@@ -324,7 +324,7 @@ namespace EconomyOverhaul
                 // A copy for the closure, as with the tabs.
                 int r = i;
                 Action press = () => PickRoute(r);
-                routeTexts[i] = Text(buttonParts, details, "route " + i, RouteX, 0f, 0.648f, place * 1.6f,
+                routeTexts[i] = Text(buttonParts, details, "route " + i, RouteX, 0f, 0.648f, textScale * 1.6f,
                     TextAnchor.MiddleCenter, TextAlignment.Center, 0.61f);
                 routeBoxes[i] = routeTexts[i].gameObject.AddComponent<BoxCollider>();
                 // Off until ShowRoutes lays the choices out.
@@ -332,9 +332,9 @@ namespace EconomyOverhaul
                 routeLabelActions[i] = routeTexts[i].gameObject.AddComponent<LoanAction>();
                 routeLabelActions[i].action = press;
                 routeLabelActions[i].lookText = "";
-                if (lists)
+                if (listButton)
                 {
-                    var clone = OfficeUiParts.Clone(lists.gameObject, details, true);
+                    var clone = OfficeUiParts.Clone(listButton.gameObject, details, true);
                     clone.name = "route plate " + i;
                     var ui = clone.transform.Find("text");
                     if (ui) UnityEngine.Object.DestroyImmediate(ui.gameObject);
@@ -360,7 +360,7 @@ namespace EconomyOverhaul
                 act.lookText = "Select";
             }
             infoTitle = Text(textParts, details, "info title", StatusGap, InfoTitleTop, 0.648f, null, TextAnchor.UpperLeft, TextAlignment.Left, TitleWidth);
-            infoText = Text(textParts, details, "info text", StatusGap, InfoTop, 0.648f, place, TextAnchor.UpperLeft, TextAlignment.Left, TitleWidth);
+            infoText = Text(textParts, details, "info text", StatusGap, InfoTop, 0.648f, textScale, TextAnchor.UpperLeft, TextAlignment.Left, TitleWidth);
             // The full-size scale that SetInfo's shrink steps multiply.
             infoScale = infoText.transform.localScale;
             infoPrice = Text(buttonParts, details, "info price", StatusGap, 0.05f, 0.648f, null, TextAnchor.UpperLeft, TextAlignment.Left, TitleWidth);

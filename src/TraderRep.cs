@@ -330,7 +330,7 @@ namespace EconomyOverhaul
             double place = Mathf.Clamp((float)Rules.LaneShare(v.Boat.id) * sea + v.Avoid, -sea, sea);
             // The old value is kept so the "can't get round" message is logged only when the block
             // begins.
-            float wasBlocked = s.BlockGap;
+            float oldBlockGap = s.BlockGap;
             s.BlockGap = -1f;
             if (spans.Count == 0 || Clear(place, margin))
             {
@@ -383,7 +383,7 @@ namespace EconomyOverhaul
                 // nor stops.
                 if (!float.IsPositiveInfinity(stopAt))
                 {
-                    if (wasBlocked < 0f)
+                    if (oldBlockGap < 0f)
                         Plugin.Log?.LogInfo("Trader reputation: " + Name(v) + " can't get round the player's ship at sea: it stops 8 m short ("
                                           + stopAt.ToString("F1") + " m ahead).");
                     s.BlockGap = stopAt;

@@ -566,12 +566,12 @@ namespace EconomyOverhaul
 
             // Bookmark 1 is drawn active only when the fleet is offered and chosen. Bookmark 2,
             // Close, is left out of the loop on purpose.
-            bool[] interesting = new bool[2] { tab == 0, fleet && tab == 1 };
+            bool[] active = new bool[2] { tab == 0, fleet && tab == 1 };
             for (int k = 0; k < 2; k++)
             {
                 var renderer = marks[k].GetComponent<Renderer>();
-                if (renderer) renderer.sharedMaterial = interesting[k] ? markOn[k] ?? renderer.sharedMaterial : markOff[k] ?? renderer.sharedMaterial;
-                marks[k].transform.localPosition = interesting[k] ? markOnAt[k] : markOffAt[k];
+                if (renderer) renderer.sharedMaterial = active[k] ? markOn[k] ?? renderer.sharedMaterial : markOff[k] ?? renderer.sharedMaterial;
+                marks[k].transform.localPosition = active[k] ? markOnAt[k] : markOffAt[k];
             }
             marks[1].SetActive(fleet);
             // The treasury page stays hidden while the amount window is open. Otherwise the
@@ -637,12 +637,12 @@ namespace EconomyOverhaul
 
         void RefreshFleet()
         {
-            var now = Office.State;
+            var state = Office.State;
             // Fleet indices whose office is in this region, in fleet order. If fleetHouse is null
             // or shorter than Ships, the extra ships are left out.
             var traders = Enumerable.Range(0, OfficeFleet.Ships.Count)
-                .Where(i => now.fleetHouse != null && i < now.fleetHouse.Length &&
-                    Office.Region(now.fleetHouse[i]) == region)
+                .Where(i => state.fleetHouse != null && i < state.fleetHouse.Length &&
+                    Office.Region(state.fleetHouse[i]) == region)
                 .ToList();
             fleetSubtitle.text = BookUI.RegionName(region) + ": " + traders.Count + (traders.Count == 1 ? " ship" : " ships");
             // Reset the selection when the list shrank below it, for example after a ship left
@@ -659,8 +659,8 @@ namespace EconomyOverhaul
                 shipRows[r].transform.parent.gameObject.SetActive(has);
                 var renderer = shipRows[r].GetComponent<MeshRenderer>();
                 if (renderer) renderer.sharedMaterial = r == shipSelected ? rowSelected : rowNormal;
-                shipNames[r].text = has ? now.fleetName[i] : "";
-                shipHulls[r].text = has ? LoanEntry.Pledges.Name(now.fleetHull[i]) : "";
+                shipNames[r].text = has ? state.fleetName[i] : "";
+                shipHulls[r].text = has ? LoanEntry.Pledges.Name(state.fleetHull[i]) : "";
                 shipKinds[r].text = has ? OfficeFleet.KindShort(i) : "";
             }
             fleetEmpty.text = traders.Count == 0
@@ -681,11 +681,11 @@ namespace EconomyOverhaul
             // handle is the fleet-wide index. shipSelected is only the row within this region's
             // list.
             int handle = traders[shipSelected];
-            shipTitle.text = now.fleetName[handle];
+            shipTitle.text = state.fleetName[handle];
 
             var values = new[]
             {
-                OfficeFleet.Gold(now.fleetLife[handle]).ToString("0.0") + " gold",
+                OfficeFleet.Gold(state.fleetLife[handle]).ToString("0.0") + " gold",
                 OfficeFleet.DaysIn(handle).ToString()
             };
             var labels = new[] { "Lifetime profit", "Days in fleet" };

@@ -110,16 +110,16 @@ namespace EconomyOverhaul
                 docs.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
                 docs.AddComponent<MeshRenderer>().sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
                 // A trigger round the papers.
-                BoxCollider doc = docs.AddComponent<BoxCollider>();
-                doc.isTrigger = true;
-                doc.size = WharfSpots.PaperBox;
-                doc.center = WharfSpots.PaperCentre;
+                BoxCollider paperTrigger = docs.AddComponent<BoxCollider>();
+                paperTrigger.isTrigger = true;
+                paperTrigger.size = WharfSpots.PaperBox;
+                paperTrigger.center = WharfSpots.PaperCentre;
                 // A child object for the documents' keeper field.
-                GameObject low = new GameObject("trade office wharf keeper night switch");
-                low.transform.SetParent(docs.transform, false);
-                ShipyardDocuments docss = docs.AddComponent<ShipyardDocuments>();
-                docss.shipyard = y;
-                docss.keeper = low;
+                GameObject nightSwitch = new GameObject("trade office wharf keeper night switch");
+                nightSwitch.transform.SetParent(docs.transform, false);
+                ShipyardDocuments documents = docs.AddComponent<ShipyardDocuments>();
+                documents.shipyard = y;
+                documents.keeper = nightSwitch;
                 OfficeSpots.Place(docs.transform, root, docpose.Position, docpose.Turn, docpose.Scale);
                 // Activated last, once the yard and its papers are fully wired.
                 yr.SetActive(true);
