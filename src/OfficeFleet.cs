@@ -645,7 +645,7 @@ namespace EconomyOverhaul
             if (buying)
             {
                 OfficeState s = Office.State;
-                s.fleetCost[i] = (int)Math.Min(2147483647, s.fleetCost[i] + Math.Round(gold));
+                s.fleetCost[i] = (int)Math.Min(int.MaxValue, s.fleetCost[i] + Math.Round(gold));
             }
             else
             {
@@ -684,8 +684,8 @@ namespace EconomyOverhaul
             int at = Office.TreasuryAt(s.treasury, region, sale);
             if (part >= 0)
             {
-                s.treasury[at] = (int)Math.Min(2147483647, (long)s.treasury[at] + owed);
-                s.earned[at] = (int)Math.Min(2147483647, (long)s.earned[at] + owed);
+                s.treasury[at] = (int)Math.Min(int.MaxValue, (long)s.treasury[at] + owed);
+                s.earned[at] = (int)Math.Min(int.MaxValue, (long)s.earned[at] + owed);
                 OfficeRecords.Add(house, RecordKind.Trip, sale, owed);
             }
             else
@@ -697,7 +697,7 @@ namespace EconomyOverhaul
                 OfficeRecords.Add(house, RecordKind.Trip, sale, -take);
             }
             // The lifetime total is kept in gold, rounded and held within the int range.
-            s.fleetLife[i] = (int)Math.Max(-2147483648L, Math.Min(2147483647L, s.fleetLife[i] + (long)Math.Round(part)));
+            s.fleetLife[i] = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, s.fleetLife[i] + (long)Math.Round(part)));
             if (!Fitted()) { Fit(); }
             // Signed coins for the trip log and the best-trip record.
             int coins = part >= 0 ? owed : -owed;
@@ -721,7 +721,7 @@ namespace EconomyOverhaul
                 s.fleetLastCoin[i] = sale;
                 s.fleetLastCoins[i] = coins;
                 LogTrip(i, b.destination, sale, coins, best, best >= 0 ? goods.Crates[best] : 0);
-                int value = (int)Math.Max(-2147483648.0, Math.Min(2147483647.0, Math.Round(part)));
+                int value = (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Math.Round(part)));
                 // fleetBestPort holds the port plus one, so 0 means no best trip yet and port 0
                 // can still be stored.
                 if (s.fleetBestPort[i] == 0 || value > s.fleetBestValue[i])
