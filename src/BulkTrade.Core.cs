@@ -289,13 +289,13 @@ internal static class BulkTrade
         foreach (TradeUnit unit in batch.Units)
         {
             ShipItem item = unit.Cargo.GetComponent<ShipItem>();
-            bool changed = Fx.PurchasePressure(item, out int crop, out double prior);
+            bool changed = Fx.PurchasePressure(item, out int purchaseCurrency, out double purchasePressure);
             int payout = Loans.SettleSale(item, unit.Quote.Total, batch.Currency, m);
             m.SellGood(batch.Good);
             if (batch.Carrier) CartDelivery.Detach(item);
             PlayerGold.currency[batch.Currency] = checked(PlayerGold.currency[batch.Currency] + payout);
             paid += payout;
-            Fx.RecordSale(batch.Currency, unit.Quote.Gross, TradeSource.Cargo, changed, crop, prior);
+            Fx.RecordSale(batch.Currency, unit.Quote.Gross, TradeSource.Cargo, changed, purchaseCurrency, purchasePressure);
             item.DestroyItem();
         }
         if (cart > 0) PlayerGold.currency[batch.CartCurrency] = checked((int)(PlayerGold.currency[batch.CartCurrency] - cart));

@@ -444,7 +444,7 @@ namespace EconomyOverhaul
                 if (CargoStainMaterial.Noise) m.SetTexture(CargoStainMaterial.NoiseId, CargoStainMaterial.Noise);
                 m.SetMatrix(CargoStainMaterial.MatrixId, transform.worldToLocalMatrix * r.transform.localToWorldMatrix);
                 m.SetVector(CargoStainMaterial.MinId, local.min);
-                m.SetVector(CargoStainMaterial.SizeId, inverse);
+                m.SetVector(CargoStainMaterial.InvSizeId, inverse);
                 m.SetFloat(CargoStainMaterial.VisibleId, marks ? 1f : 0f);
                 Texture crack = CargoStainMaterial.CrackTexture();
                 if (crack) m.SetTexture(CargoStainMaterial.CrackId, crack);

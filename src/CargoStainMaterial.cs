@@ -7,7 +7,7 @@ namespace EconomyOverhaul
 		internal static readonly int NoiseId = Shader.PropertyToID("_StainNoise");
 		internal static readonly int MatrixId = Shader.PropertyToID("_RendererToCargo");
 		internal static readonly int MinId = Shader.PropertyToID("_CargoMin");
-		internal static readonly int SizeId = Shader.PropertyToID("_CargoInvSize");
+		internal static readonly int InvSizeId = Shader.PropertyToID("_CargoInvSize");
 		internal static readonly int VisibleId = Shader.PropertyToID("_StainVisible");
 		internal static readonly int CrackId = Shader.PropertyToID("_CrackMask");
 		internal static readonly int CrackCutId = Shader.PropertyToID("_CrackCut");

@@ -543,12 +543,12 @@ internal static class FxShops {
 		}
 		int good = item.GetComponent<Good>()
 			? PrefabsDirectory.ItemToGoodIndex(item.GetComponent<SaveablePrefab>().prefabIndex) : -1;
-		int changedCrop = -1;
-		double priorFill = 0;
+		int purchaseCurrency = -1;
+		double purchasePressure = 0;
 		// Purchase pressure is captured only for sales, and its prior fill is passed to RecordSale
 		// below.
 		bool changedPressure = !playerBuy && Fx.PurchasePressure(item,
-			out changedCrop, out priorFill);
+			out purchaseCurrency, out purchasePressure);
 		// The item is taken off the shop's list before Sell so it cannot be offered again; the
 		// area falls back to the shopkeeper's own when the item has none.
 		if (playerBuy) {
@@ -576,7 +576,7 @@ internal static class FxShops {
 			Fx.Record(currency, quote.Gross, true, TradeSource.Shop);
 		else
 			Fx.RecordSale(currency, quote.Gross, TradeSource.Shop,
-				changedPressure, changedCrop, priorFill);
+				changedPressure, purchaseCurrency, purchasePressure);
 		if (BuyItemUI.instance) {
 			BuyItemUI.instance.DeactivateUI();
 			if (playerBuy)
