@@ -117,7 +117,7 @@ namespace EconomyOverhaul {
             }
         }
 
-        // The platform's materials, in order of their mesh materials —
+        // Each region's yard sails, as indices into the game's sail prefabs —
         static internal readonly int[][] Sails = new[] {
             new[]{4,0,1,3,9,7,8,6,10,12,11,2,15,16,14,13,
                   59,60,61,70,71,72,75,76,77,80,81,82,78,79,73,62,63},
