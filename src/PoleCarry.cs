@@ -483,9 +483,15 @@ namespace EconomyOverhaul
             // for their tarps afterwards.
             var planted = load.things.Where(t => !t.hung && t.item && t.item.nailed && WoodPoles.IsPole(t.item)).Select(t => t.item).ToList();
             Remove(load); load.things.Clear();
+            OwnSize(load);
+            if (Tarps.Registered) foreach (var item in planted) Tarps.PoleMoved(item, false);
+        }
+
+        // A plank gets its look back, and a pole its own length unless it is braced.
+        private static void OwnSize(Load load)
+        {
             if (WoodPlanks.IsPlank(load.pole)) WoodPlanks.ApplyLook(load.pole);
             else if (load.pole && !ReferenceEquals(PoleBrace.Braced, load.pole)) WoodPoles.SetLength(load.pole, WoodPoles.Length(load.pole));
-            if (Tarps.Registered) foreach (var item in planted) Tarps.PoleMoved(item, false);
         }
 
         private static void LetGo(Load load)
@@ -500,8 +506,7 @@ namespace EconomyOverhaul
                 thing.item.nailed = false; thing.item.itemRigidbodyC.attached = false; let++;
             }
             load.things.Clear();
-            if (WoodPlanks.IsPlank(load.pole)) WoodPlanks.ApplyLook(load.pole);
-            else if (load.pole && !ReferenceEquals(PoleBrace.Braced, load.pole)) WoodPoles.SetLength(load.pole, WoodPoles.Length(load.pole));
+            OwnSize(load);
             if (let > 0) Plugin.Log?.LogInfo("A wood pole was removed or put away: " + let + " thing(s) on it let go.");
         }
 
