@@ -12,8 +12,8 @@ namespace EconomyOverhaul
     static class AcceptMissionPatch
     {
         /// <summary>
-        /// Returning false skips the game's AcceptMission, and the Postfix still runs, so
-        /// Missions.Accepted must tolerate a mission that was not added.
+        /// Returning false skips the game's AcceptMission; the Postfix still runs, but records
+        /// nothing then.
         /// </summary>
         static bool Prefix(Mission mission)
         {
@@ -26,9 +26,9 @@ namespace EconomyOverhaul
                 || PlayerMissions.GetMissionCount() < Reputations.MaxMissions(mission.originPort);
         }
 
-        static void Postfix(Mission mission)
+        static void Postfix(Mission mission, bool __runOriginal)
         {
-            if (mission != null) Missions.Accepted(mission);
+            if (__runOriginal && mission != null) Missions.Accepted(mission);
         }
     }
 
